@@ -1,0 +1,7 @@
+namespace DorleRaLibS.Base
+{
+  /// <summary>
+  /// Desktop is 0, the value of any unset ApplicationMode field.
+  /// </summary>
+  public enum ApplicationMode { Desktop, ClientServerLocal, ClientServer}
+}

@@ -1,0 +1,7 @@
+namespace DorleRaLibS.Graph
+{
+    /// <summary>
+    /// Line is member 0, which makes it the default plot style.
+    /// </summary>
+    public enum SpectrumPlotStyle { Line, Sticks, LinesPoints }
+}

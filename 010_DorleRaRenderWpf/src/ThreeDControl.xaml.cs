@@ -1,0 +1,8 @@
+namespace DorleRaRenderWpf
+{
+	using System.Windows.Controls;
+
+	public partial class ThreeDControl : UserControl
+	{
+	}
+}

@@ -1,0 +1,24 @@
+using BaseLibS.Api;
+using BaseLibS.Chem;
+using BaseLibS.Graph.Table;
+using BaseLibS.Num;
+using BaseLibS.Param;
+using BaseLibS.Util;
+using MsLib.Ms;
+using MsLib.Spec;
+using sd = System.Diagnostics;
+
+namespace MsLib.Predict.Intens
+{
+    /// <summary>
+    /// Training input type for IntensPredMethod.Train. It adds nothing to PeptideInstance.
+    /// </summary>
+    public class IntensPredPeptideInstance : PeptideInstance
+    {
+        public IntensPredPeptideInstance() : base()
+        {
+        }
+
+
+    }
+}

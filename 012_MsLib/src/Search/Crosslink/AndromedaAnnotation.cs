@@ -1,0 +1,25 @@
+namespace MsLib.Search.Crosslink;
+
+public class AndromedaAnnotation {
+    internal int Index { get; }
+    internal AndromedaAnnotationType Type { get; }
+    internal bool IsNtermini { get; }
+
+    public AndromedaAnnotation(string annotation) {
+        // Only a "b" or "a" prefix clears this flag. A "y" prefix or any unrecognised prefix
+        // leaves it true, and an unrecognised one also leaves Type at its default.
+        IsNtermini = true;
+        if (annotation.StartsWith("y")) {
+            Type = AndromedaAnnotationType.Y;
+        } else if (annotation.StartsWith("b")) {
+            Type = AndromedaAnnotationType.B;
+            IsNtermini = false;
+        } else if (annotation.StartsWith("a")) {
+            Type = AndromedaAnnotationType.A;
+            IsNtermini = false;
+        }
+        // Everything after the first character must be an integer, e.g. "y12" gives 12. Other
+        // suffixes throw.
+        Index = int.Parse(annotation.Substring(1));
+    }
+}
