@@ -109,7 +109,7 @@ namespace MqparConverter
                 Converter.Convert(inputReader, convertedOutput);
             }
 
-            return 1;
+            return 0;
         }
     }
 }

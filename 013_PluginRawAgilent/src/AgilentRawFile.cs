@@ -95,7 +95,7 @@ namespace PluginRawAgilent
             var res = new ScanInfo
             {
                 positiveIonMode = scan.IonPolarity == 0,
-                msLevel = scan.MSLevelInfo == MSLevel.MS ? MsLevel.Ms : MsLevel.Msms,
+                msLevel = scan.MSLevelInfo == MSLevel.MS ? MsLevel.MS1 : MsLevel.MS2,
                 min=scan.MeasuredMassRange.Start, 
                 max = scan.MeasuredMassRange.End,
                 ms2ParentMz = parentMz,
@@ -105,16 +105,16 @@ namespace PluginRawAgilent
                 isSim = false,
                 ms2IsolationMin = parentMz - 2,
                 ms2IsolationMax = parentMz + 2,
-                analyzer = MassAnalyzerEnum.TOF,
+                analyzer = MassAnalyzerEnum.Tof,
                 resolution = double.NaN,
                 basepeakIntensity = ArrayUtils.Max(scan.YArray),
                 intenseCompFactor = double.NaN, emIntenseComp = double.NaN, rawOvFtT = double.NaN,
-                ms2FragType = FragmentationTypeEnum.CID,
+                ms2FragType = FragmentationTypeEnum.Cid,
                 summations = 1, ionInjectionTime = 1
             };
             // Collision energy is set only for non-MS1 scans and otherwise keeps the ScanInfo
             // default.
-            if (res.msLevel != MsLevel.Ms)
+            if (res.msLevel != MsLevel.MS1)
             {
                 res.energy = (float)scan.CollisionEnergy;
             }

@@ -461,8 +461,8 @@ namespace PluginRawBrukerTdf
             var f = data.frames[scanNumber - 1];
             var si = new ScanInfo()
             {
-                positiveIonMode = true,
-                msLevel = (f.msmsType == 0) ? MsLevel.Ms1 : MsLevel.Ms2,
+                positiveIonMode = f.positive,
+                msLevel = (f.msmsType == 0) ? MsLevel.MS1 : MsLevel.MS2,
                 min = 300d, max = 2500d,
                 tic = (float)f.summedIntensities,
                 rt = (float)f.time / 60d,
@@ -481,7 +481,7 @@ namespace PluginRawBrukerTdf
             };
             if (!data.isPasef)
             {
-                if (si.msLevel == MsLevel.Ms2)
+                if (si.msLevel == MsLevel.MS2)
                 {
                     // DIA window groups are looked up only for MS2 frames in non-PASEF runs, keyed
                     // by scan number.

@@ -600,11 +600,11 @@ namespace PluginRawThermo
             switch (filter.MassAnalyzer)
             {
                 case MassAnalyzerType.MassAnalyzerFTMS:
-                    return MassAnalyzerEnum.FT;
+                    return MassAnalyzerEnum.FTMS;
                 case MassAnalyzerType.MassAnalyzerITMS:
-                    return MassAnalyzerEnum.IT;
+                    return MassAnalyzerEnum.ITMS;
                 case MassAnalyzerType.MassAnalyzerTOFMS:
-                    return MassAnalyzerEnum.TOF;
+                    return MassAnalyzerEnum.Tof;
                 case MassAnalyzerType.MassAnalyzerSector:
                     return MassAnalyzerEnum.DS;
                 case MassAnalyzerType.MassAnalyzerSQMS:

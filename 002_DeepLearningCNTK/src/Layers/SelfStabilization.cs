@@ -11,7 +11,7 @@ namespace DeepLearningCNTK.Layers
     {
         /// <inheritdoc />
         public SelfStabilization(string name = "SelfStabilizer")
-            : base(name, null)
+            : base(name, null, null, null)
         {
         }
 

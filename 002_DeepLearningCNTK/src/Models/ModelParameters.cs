@@ -143,7 +143,7 @@ namespace DeepLearningCNTK.Models
             var sequenceEmbedding = new Embedding(parameters.SequenceEmbeddingDim)
                 .Call(sequenceInputVar, device);
 
-            var rnn = new StackedBiLSTM(parameters.RnnSeqDims, selfStabilization: new SelfStabilization())
+            var rnn = new StackedBiLSTM(parameters.RnnSeqDims, selfStabilizerLayer: new SelfStabilization())
                 .Call(sequenceEmbedding, device);
 
             var toBeConcatenated = new VariableVector {rnn};

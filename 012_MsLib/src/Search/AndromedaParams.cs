@@ -186,23 +186,23 @@ namespace MsLib.Search
 
         /// <summary>
         /// The strings must match StringToEnzymeMode so that values survive a write and read back.
-        /// Example: semiboth is written as "semispecific".
+        /// Example: Semispecific is written as "semispecific".
         /// </summary>
         internal static string EnzymeModeToString(EnzymeMode enzymeMode)
         {
             switch (enzymeMode)
             {
-                case BaseLibS.Ms.Search.EnzymeMode.specific:
+                case BaseLibS.Mol.EnzymeMode.Specific:
                     return "specific";
-                case BaseLibS.Ms.Search.EnzymeMode.semiN:
+                case BaseLibS.Mol.EnzymeMode.SemispecificFreeNterminus:
                     return "semispecific_n";
-                case BaseLibS.Ms.Search.EnzymeMode.semiC:
+                case BaseLibS.Mol.EnzymeMode.SemispecificFreeCterminus:
                     return "semispecific_c";
-                case BaseLibS.Ms.Search.EnzymeMode.semiboth:
+                case BaseLibS.Mol.EnzymeMode.Semispecific:
                     return "semispecific";
-                case BaseLibS.Ms.Search.EnzymeMode.unspecific:
+                case BaseLibS.Mol.EnzymeMode.Unspecific:
                     return "unspecific";
-                case BaseLibS.Ms.Search.EnzymeMode.none:
+                case BaseLibS.Mol.EnzymeMode.None:
                     return "none";
                 default:
                     throw new Exception("Never get here.");
@@ -219,17 +219,17 @@ namespace MsLib.Search
             switch (s)
             {
                 case "specific":
-                    return EnzymeMode.specific;
+                    return BaseLibS.Mol.EnzymeMode.Specific;
                 case "semispecific_n":
-                    return EnzymeMode.semiN;
+                    return BaseLibS.Mol.EnzymeMode.SemispecificFreeNterminus;
                 case "semispecific_c":
-                    return EnzymeMode.semiC;
+                    return BaseLibS.Mol.EnzymeMode.SemispecificFreeCterminus;
                 case "semispecific":
-                    return EnzymeMode.semiboth;
+                    return BaseLibS.Mol.EnzymeMode.Semispecific;
                 case "unspecific":
-                    return EnzymeMode.unspecific;
+                    return BaseLibS.Mol.EnzymeMode.Unspecific;
                 case "none":
-                    return EnzymeMode.none;
+                    return BaseLibS.Mol.EnzymeMode.None;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -739,7 +739,7 @@ namespace MsLib.Search
 
 
         /// <summary>
-        /// Matching ignores case. "reverse" maps to revert and "random" to shuffle, which is the
+        /// Matching ignores case. "reverse" maps to revert and "random" to randomize, which is the
         /// inverse of DecoyModeToString. Any other text throws.
         /// </summary>
         public static DecoyMode StringToDecoyMode(string s)
@@ -747,13 +747,13 @@ namespace MsLib.Search
             switch (s.ToLower())
             {
                 case "none":
-                    return DecoyMode.none;
+                    return BaseLibS.Ms.Decoy.DecoyMode.none;
                 case "reverse":
-                    return DecoyMode.revert;
+                    return BaseLibS.Ms.Decoy.DecoyMode.revert;
                 case "random":
-                    return DecoyMode.shuffle;
+                    return BaseLibS.Ms.Decoy.DecoyMode.randomize;
                 case "reward":
-                    return DecoyMode.reward;
+                    return BaseLibS.Ms.Decoy.DecoyMode.reward;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -768,7 +768,7 @@ namespace MsLib.Search
                     return "none";
                 case BaseLibS.Ms.Decoy.DecoyMode.revert:
                     return "reverse";
-                case BaseLibS.Ms.Decoy.DecoyMode.shuffle:
+                case BaseLibS.Ms.Decoy.DecoyMode.randomize:
                     return "random";
                 case BaseLibS.Ms.Decoy.DecoyMode.reward:
                     return "reward";

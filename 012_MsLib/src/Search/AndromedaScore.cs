@@ -1127,11 +1127,11 @@ namespace MsLib.Search
                                     // Dependent modifications restricted away from a terminus are
                                     // not offered on the first or last residue, while the label
                                     // itself still is.
-                                    if ((pos == ModificationPosition.notNterm || pos == ModificationPosition.notTerm) && k == 0)
+                                    if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && k == 0)
                                     {
                                         continue;
                                     }
-                                    if ((pos == ModificationPosition.notCterm || pos == ModificationPosition.notTerm) && k == ss.Length - 1)
+                                    if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && k == ss.Length - 1)
                                     {
                                         continue;
                                     }
@@ -1148,7 +1148,7 @@ namespace MsLib.Search
                         Add(mods, 0, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinNterm && !isProteinNterm)
+                            if (m.Position == ModificationPosition.ProteinNterm && !isProteinNterm)
                             {
                                 continue;
                             }
@@ -1160,7 +1160,7 @@ namespace MsLib.Search
                         Add(mods, ss.Length + 1, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinCterm && !isProteinCterm)
+                            if (m.Position == ModificationPosition.ProteinCterm && !isProteinCterm)
                             {
                                 continue;
                             }
@@ -1217,11 +1217,11 @@ namespace MsLib.Search
                                 foreach (Modification2 tmpMod in dependentMods)
                                 {
                                     ModificationPosition pos = tmpMod.Position;
-                                    if ((pos == ModificationPosition.notNterm || pos == ModificationPosition.notTerm) && k == 0)
+                                    if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && k == 0)
                                     {
                                         continue;
                                     }
-                                    if ((pos == ModificationPosition.notCterm || pos == ModificationPosition.notTerm) && k == ss.Length - 1)
+                                    if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && k == ss.Length - 1)
                                     {
                                         continue;
                                     }
@@ -1238,7 +1238,7 @@ namespace MsLib.Search
                         Add(mods, 0, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinNterm && !isProteinNterm)
+                            if (m.Position == ModificationPosition.ProteinNterm && !isProteinNterm)
                             {
                                 continue;
                             }
@@ -1250,7 +1250,7 @@ namespace MsLib.Search
                         Add(mods, ss.Length + 1, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinCterm && !isProteinCterm)
+                            if (m.Position == ModificationPosition.ProteinCterm && !isProteinCterm)
                             {
                                 continue;
                             }
@@ -1281,11 +1281,11 @@ namespace MsLib.Search
                                 foreach (Modification2 tmpMod in dependentMods)
                                 {
                                     ModificationPosition pos = tmpMod.Position;
-                                    if ((pos == ModificationPosition.notNterm || pos == ModificationPosition.notTerm) && k == 0)
+                                    if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && k == 0)
                                     {
                                         continue;
                                     }
-                                    if ((pos == ModificationPosition.notCterm || pos == ModificationPosition.notTerm) && k == ss2.Length - 1)
+                                    if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && k == ss2.Length - 1)
                                     {
                                         continue;
                                     }
@@ -1302,7 +1302,7 @@ namespace MsLib.Search
                         Add(mods, ss.Length + 2, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinNterm && !isProteinNterm2)
+                            if (m.Position == ModificationPosition.ProteinNterm && !isProteinNterm2)
                             {
                                 continue;
                             }
@@ -1314,7 +1314,7 @@ namespace MsLib.Search
                         Add(mods, ss.Length + 2 + ss2.Length + 1, labelMod);
                         foreach (Modification2 m in dependentMods)
                         {
-                            if (m.Position == ModificationPosition.proteinCterm && !isProteinCterm2)
+                            if (m.Position == ModificationPosition.ProteinCterm && !isProteinCterm2)
                             {
                                 continue;
                             }

@@ -12,8 +12,6 @@ using MsLib.Predict.Rank;
 using MsLib.Search.Score;
 using MsLib.Annot;
 using BaseLibS.Graph;
-using MsLib.Spec;
-using MsLib.Inst;
 
 namespace MsLib.Search
 {
@@ -205,7 +203,7 @@ namespace MsLib.Search
             short[] dependent, short[] ranks, short[] left, short[] right,
             int nspec, double* specMasses, int* specTopx, bool* used, float* n, int nlen, float* k,
             int klen, double mass, bool[] bins, int nbins, int[] binInds, double topxWindow,
-            int[] topIntens, double[] internalFragmentMasses, float internalFragmentWeight)
+            int[] topIntens, double[] internalFragmentMasses = null, float internalFragmentWeight = 0)
         {
             CountMatchesQSearchEngineM(args, nmasses, masses, dependent, ranks, left, right, nspec, specMasses,
                 specTopx, n, k, klen, used, bins, nbins, binInds,

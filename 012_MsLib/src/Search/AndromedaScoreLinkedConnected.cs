@@ -268,7 +268,7 @@ namespace MsLib.Search
             PeptideModificationState peptide1 = pms.Item1;
             PeptideModificationState peptide2 = pms.Item2;
 
-            if (position == ModificationPosition.anyNterm || position == ModificationPosition.proteinNterm)
+            if (position == ModificationPosition.AnyNterm || position == ModificationPosition.ProteinNterm)
             {
                 // Terminal modifications take at most one per peptide. n == 2 needs both termini
                 // free, and n == 1 branches into one pair per free terminus.
@@ -301,7 +301,7 @@ namespace MsLib.Search
             }
             // The N-terminal branch falls through here when n matches no case. For N-terminal
             // positions the next check is false, so residue placement below is attempted instead.
-            if (position == ModificationPosition.anyCterm || position == ModificationPosition.proteinCterm)
+            if (position == ModificationPosition.AnyCterm || position == ModificationPosition.ProteinCterm)
             {
 
                 if (n == 2 && peptide1.CTermModification == ushort.MaxValue && peptide2.CTermModification == ushort.MaxValue)
@@ -409,11 +409,11 @@ namespace MsLib.Search
             HashSet<int> ret = new HashSet<int>();
             for (int i = 0; i < sequence.Length; i++)
             {
-                if ((pos == ModificationPosition.notNterm || pos == ModificationPosition.notTerm) && i == 0)
+                if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && i == 0)
                 {
                     continue;
                 }
-                if ((pos == ModificationPosition.notCterm || pos == ModificationPosition.notTerm) && i == sequence.Length - 1)
+                if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && i == sequence.Length - 1)
                 {
                     continue;
                 }

@@ -1545,7 +1545,7 @@ namespace MsLib.Search {
             }
             // A terminal modification can be placed only once, and only while its terminus is
             // free. Any other count yields nothing.
-            if (pos == ModificationPosition.anyNterm || pos == ModificationPosition.proteinNterm)
+            if (pos == ModificationPosition.AnyNterm || pos == ModificationPosition.ProteinNterm)
             {
                 if (n == 1 && peptide.NTermModification == PeptideModificationState.unmodifiedIndex)
                 {
@@ -1555,7 +1555,7 @@ namespace MsLib.Search {
                 }
                 return new PeptideModificationState[0];
             }
-            if (pos == ModificationPosition.anyCterm || pos == ModificationPosition.proteinCterm)
+            if (pos == ModificationPosition.AnyCterm || pos == ModificationPosition.ProteinCterm)
             {
                 if (n == 1 && peptide.CTermModification == PeptideModificationState.unmodifiedIndex)
                 {
@@ -1569,11 +1569,11 @@ namespace MsLib.Search {
             for (int i = 0; i < sequence.Length; i++)
             {
                 // Position restrictions exclude the first and/or last residue.
-                if ((pos == ModificationPosition.notNterm || pos == ModificationPosition.notTerm) && i == 0)
+                if ((pos == ModificationPosition.NotNterm || pos == ModificationPosition.NotTerm) && i == 0)
                 {
                     continue;
                 }
-                if ((pos == ModificationPosition.notCterm || pos == ModificationPosition.notTerm) && i == sequence.Length - 1)
+                if ((pos == ModificationPosition.NotCterm || pos == ModificationPosition.NotTerm) && i == sequence.Length - 1)
                 {
                     continue;
                 }

@@ -1,5 +1,4 @@
 using MsLib.Annot;
-using MsLib.Spec;
 using System;
 
 namespace MsLib.Search

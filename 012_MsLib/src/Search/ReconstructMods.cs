@@ -6,7 +6,6 @@ using BaseLibS.Param;
 using BaseLibS.Num.Solvers;
 using MsLib;
 using MsLib.Data.ModPep;
-using MsLib.Data.Spectra;
 using MsLib.Data.Peptide;
 using BaseLibS.Num;
 
@@ -98,7 +97,7 @@ namespace MsLib.Search{
         double deltaMass = 0;
         // add the fixed terminal modification if present
         switch(mod.NewTerminusType){
-          case NewTerminusType.nterm:
+          case NewTerminusType.Nterm:
             if(fixedNtermMod != null){
               deltaMass = fixedNtermMod.DeltaMass;
             }else{
@@ -112,7 +111,7 @@ namespace MsLib.Search{
               }
             }
             break;
-          case NewTerminusType.cterm:
+          case NewTerminusType.Cterm:
             if(fixedCtermMod != null){
               deltaMass = fixedCtermMod.DeltaMass;
             }else{
@@ -141,10 +140,10 @@ namespace MsLib.Search{
           foreach(var peptide1 in ret){
             var list = new List<int>();
             for(int i = 0; i < peptideSequence.Length; i++){  
-              if((pos == ModificationPosition.notNterm 
-                  || pos == ModificationPosition.notTerm) && i == 0) continue;
-              if((pos == ModificationPosition.notCterm
-                  || pos == ModificationPosition.notTerm) && i == peptideSequence.Length - 1) break;
+              if((pos == ModificationPosition.NotNterm 
+                  || pos == ModificationPosition.NotTerm) && i == 0) continue;
+              if((pos == ModificationPosition.NotCterm
+                  || pos == ModificationPosition.NotTerm) && i == peptideSequence.Length - 1) break;
               // ushort.MaxValue means the position is unmodified, so one residue never takes two
               // mods.
               if(peptideSequence[i] == aa && peptide1.modifications.GetModificationAt(i) == ushort.MaxValue)
@@ -171,7 +170,7 @@ namespace MsLib.Search{
       }
 
       // apply N-term
-      if(pos == ModificationPosition.anyNterm || (pos == ModificationPosition.proteinNterm && isProteinNterm)){
+      if(pos == ModificationPosition.AnyNterm || (pos == ModificationPosition.ProteinNterm && isProteinNterm)){
         var ret1 = new List<ModifiedPeptide>();
         foreach(var peptide1 in ret){
           // The N-terminus must be free, and the mod needs a '-' site or one matching the first
@@ -192,7 +191,7 @@ namespace MsLib.Search{
       }
 
       // apply C-term
-      if(pos == ModificationPosition.anyCterm || (pos == ModificationPosition.proteinCterm && isProteinCterm)){
+      if(pos == ModificationPosition.AnyCterm || (pos == ModificationPosition.ProteinCterm && isProteinCterm)){
         var ret2 = new List<ModifiedPeptide>();
         foreach(var peptide1 in ret){
           if(peptide1.modifications.CTermModification == ushort.MaxValue && FitsTerm(mod, peptideSequence[peptideSequence.Length - 1])){

@@ -5,7 +5,6 @@ using System.Linq;
 using System.IO.Compression;
 using CNTK;
 using DeepLearningCNTK.Losses;
-using DeepLearningCNTK.Models.SequenceClassification;
 
 namespace DeepLearningCNTK.Models.SequenceRegression
 {

@@ -6,10 +6,8 @@ using BaseLibS.Ms.Search;
 using BaseLibS.Num;
 using BaseLibS.Util;
 using DorleRaLibS.Base;
-using DorleRaLibS.Domains.Peptides.Data.Fasta;
 using DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using DorleRaLibS.Domains.Peptides.Matching;
-using DorleRaLibS.Domains.Peptides.Params;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Fragment;
@@ -404,7 +402,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
          get {
             HashSet<char> set = new HashSet<char>();
             foreach (GroupParams group in groups) {
-               char[] specialAas = group.SpecialAas;
+               IEnumerable<char> specialAas = group.SpecialAas;
                foreach (char c in specialAas) {
                   set.Add(c);
                }
@@ -1051,7 +1049,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
       public EquatableArray<string> GetEnzymes(string exp)
       {
          GroupParams g = GetGroupParams(exp);
-         return g.enzymeMode != EnzymeMode.SingleEnzymes ? null : new EquatableArray<string>(g.enzymes);
+         return g.enzymeMode != EnzymeMode.Specific ? null : new EquatableArray<string>(g.enzymes);
       }
 
       /// <summary>
@@ -1063,7 +1061,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
          {
             for (int i = 0; i < FileCount; i++) {
                GroupParams g = GetGroupParamsForFile(i);
-               if (g.enzymeMode != EnzymeMode.SingleEnzymes) {
+               if (g.enzymeMode != EnzymeMode.Specific) {
                   continue;
                }
                hs.Add(new EquatableArray<string>(g.enzymes));

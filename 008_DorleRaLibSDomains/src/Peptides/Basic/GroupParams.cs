@@ -206,11 +206,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         public int minPairedPepLenXl = 6;
         public FastaFileInfo[] crosslinkFastaFiles = new FastaFileInfo[0];
         public ReporterNormalization reporterNormalization = MsLib.Data.Protein.ReporterNormalization.ProteinIntensity;
-        public double isobaricWeightExponent = 0.5;
+        public double isobaricWeightExponent = 0.75;
         public LfqMode lfqMode = MsLib.Data.Protein.LfqMode.Standard;
-        public EnzymeMode enzymeMode = BaseLibS.Mol.EnzymeMode.SingleEnzyme;
+        public EnzymeMode enzymeMode = BaseLibS.Mol.EnzymeMode.Specific;
         public NeucodeIntensityMode neucodeIntensityMode = DorleRaLibS.Domains.Peptides.Neucode.NeucodeIntensityMode.MaxElution;
-        public EnzymeMode enzymeModeFirstSearch = BaseLibS.Mol.EnzymeMode.SingleEnzyme;
+        public EnzymeMode enzymeModeFirstSearch = BaseLibS.Mol.EnzymeMode.Specific;
         public LcmsRunType lcmsRunType = LcmsRunTypes.standard;
         public int maxCharge = 7;
         public int minPeakLen = 2;
@@ -474,7 +474,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
             if (firstSearch) {
                 // In multi-enzyme modes the first search drops all variable modifications. The
                 // first-search list is used only in single-enzyme mode.
-                if (enzymeMode != BaseLibS.Mol.EnzymeMode.SingleEnzyme) {
+                if (enzymeMode != BaseLibS.Mol.EnzymeMode.Specific) {
                     varMods = new string[0];
                 } else if (useVariableModificationsFirstSearch) {
                     varMods = variableModificationsFirstSearch;

@@ -1556,11 +1556,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             switch (mmmmmm.Value2)
             {
                 case 0:
-                    r = VariationMode.None;
+                    r = VariationMode.none;
                     parseRule = "";
                     break;
                 case 1:
-                    r = VariationMode.Fasta;
+                    r = VariationMode.FASTA;
                     if (BuildType.publicVersion)
                     {
                         parseRule = "";
@@ -1582,7 +1582,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     }
                     break;
                 case 2:
-                    r = VariationMode.Codons;
+                    r = VariationMode.codons;
                     parseRule = "";
                     break;
                 default:
@@ -1647,10 +1647,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
 
             switch (value)
             {
-                case VariationMode.None:
+                case VariationMode.none:
                     mmmmmm.Value = 0;
                     break;
-                case VariationMode.Fasta:
+                case VariationMode.FASTA:
                     mmmmmm.Value = 1;
                     if (!BuildType.publicVersion)
                     {
@@ -1664,7 +1664,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     }
 
                     break;
-                case VariationMode.Codons:
+                case VariationMode.codons:
                     mmmmmm.Value = 2;
                     break;
                 default:

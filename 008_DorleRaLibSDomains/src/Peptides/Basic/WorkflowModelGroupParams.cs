@@ -93,8 +93,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                         TotalWidth = 735
                     }
                 }, "Type");
-            // The six digestion modes map to EnzymeMode by position: Full=0, SemiNTermSpec=1,
-            // SemiCTermSpec=2, Semi=3, Arbitrary=4 and NoDigestion=5. Only "Specific" (index 0)
+            // The six digestion modes map to EnzymeMode by position: Specific=0, SemispecificFreeNterminus=1,
+            // SemispecificFreeCterminus=2, Semispecific=3, Unspecific=4 and None=5. Only "Specific" (index 0)
             // gets "Max. missed cleavages". This is why GetMaxMissedCleavages returns 0 for every
             // other mode. Indices 4 and 5 have no enzyme chooser, so GetEnzymes returns an empty
             // array for them.
@@ -886,10 +886,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             SetAdditionalVariableModifications(groupParams.additionalVariableModifications, parameters);
             SetAdditionalModificationsProteinList(groupParams.additionalVariableModificationProteins, parameters);
             parameters.GetParam<int>("Max. number of modifications per peptide").Value = groupParams.maxNmods;
-            // The enzyme list under mode 4 (Arbitrary) or 5 (NoDigestion) has no chooser, so it is
+            // The enzyme list under mode 4 (Unspecific) or 5 (None) has no chooser, so it is
             // not written for those modes.
             SetEnzymeMode(groupParams.enzymeMode, parameters);
-            if (groupParams.enzymeMode != EnzymeMode.Arbitrary && groupParams.enzymeMode != EnzymeMode.NoDigestion)
+            if (groupParams.enzymeMode != EnzymeMode.Unspecific && groupParams.enzymeMode != EnzymeMode.None)
             {
                 SetEnzymes(groupParams.enzymes, parameters);
             }
@@ -900,9 +900,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             if (groupParams.useEnzymeFirstSearch)
             {
                 SetEnzymeModeFirstSearch(groupParams.enzymeModeFirstSearch, parameters);
-                // This test does not exclude NoDigestion. The first-search digestion chooser has
+                // This test does not exclude None. The first-search digestion chooser has
                 // only five modes (0 to 4).
-                if (groupParams.enzymeModeFirstSearch != EnzymeMode.Arbitrary)
+                if (groupParams.enzymeModeFirstSearch != EnzymeMode.Unspecific)
                 {
                     SetEnzymesFirstSearch(groupParams.enzymesFirstSearch, parameters);
                 }
@@ -1155,15 +1155,15 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             var modeP = parameters.GetParamWithSubParams<int>("Mode");
             switch (mode)
             {
-                case CrosslinkMode.AllCrosslinked_AllCrosslinked:
+                case CrosslinkMode.AllProteinsXAllProteins:
                     modeP.Value = 0;
                     modeP.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.AllCrosslinked_ExperimentallyIdentifiedHighAbundanceCrosslinked:
+                case CrosslinkMode.AllProteinsXIdentifiedProteins:
                     modeP.Value = 1;
                     modeP.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.AllCrosslinked_PeptidesWithSpecificModification:
+                case CrosslinkMode.AllProteinsXPeptidesWithMod:
                     modeP.Value = 2;
                     modeP.UpdateControlFromValue();
                     Parameters subParams2 = modeP.GetSubParameters();
@@ -1171,7 +1171,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     modP2.Value = modIndex;
                     modP2.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.AllCrosslinked_SpecificProteins:
+                case CrosslinkMode.AllProteinsXSpecificProteins:
                     modeP.Value = 3;
                     modeP.UpdateControlFromValue();
                     Parameters subParams3 = modeP.GetSubParameters();
@@ -1181,7 +1181,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     fastaFilesP2.Value = FastaFileInfo.AdaptFastaFiles(crosslinkFastaFiles);
                     fastaFilesP2.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.AllCrosslinked_SpecificSites:
+                case CrosslinkMode.AllProteinsXSpecificSites:
                     modeP.Value = 4;
                     modeP.UpdateControlFromValue();
                     Parameters subParams4 = modeP.GetSubParameters();
@@ -1189,11 +1189,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     sitesP2.Value = crosslinkSites;
                     sitesP2.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.IdentfiedCrosslinked_IdentifiedCrosslinked:
+                case CrosslinkMode.IdentifiedProteinsXIdentifiedProteins:
                     modeP.Value = 5;
                     modeP.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.IdentifiedCrosslinked_PeptidesWithSpecificModification:
+                case CrosslinkMode.IdentifiedProteinsXPeptidesWithMod:
                     modeP.Value = 6;
                     modeP.UpdateControlFromValue();
                     Parameters subParams6 = modeP.GetSubParameters();
@@ -1201,7 +1201,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     modP6.Value = modIndex;
                     modP6.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.IdentifiedCrosslinked_SpecificProteins:
+                case CrosslinkMode.IdentifiedProteinsXSpecificProteins:
                     modeP.Value = 7;
                     modeP.UpdateControlFromValue();
                     Parameters subParams7 = modeP.GetSubParameters();
@@ -1209,7 +1209,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     fastaFilesP7.Value = FastaFileInfo.AdaptFastaFiles(crosslinkFastaFiles);
                     fastaFilesP7.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.IdentifiedCrosslinked_SpecificSites:
+                case CrosslinkMode.IdentifiedProteinsXSpecificSites:
                     modeP.Value = 8;
                     modeP.UpdateControlFromValue();
                     Parameters subParams8 = modeP.GetSubParameters();
@@ -1217,7 +1217,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     sitesP8.Value = crosslinkSites;
                     sitesP8.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.PeptidesWithSpecificModification_PeptidesWithSpecificModification:
+                case CrosslinkMode.PeptidesWithModXPeptidesWithMod:
                     modeP.Value = 9;
                     modeP.UpdateControlFromValue();
                     Parameters subParams9 = modeP.GetSubParameters();
@@ -1225,7 +1225,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     modP9.Value = modIndex;
                     modP9.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.PeptidesWithSpecificModification_SpecificProteins:
+                case CrosslinkMode.PeptidesWithModXSpecificProteins:
                     modeP.Value = 10;
                     modeP.UpdateControlFromValue();
                     //modification
@@ -1239,7 +1239,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     fastaFilesP11.Value = FastaFileInfo.AdaptFastaFiles(crosslinkFastaFiles);
                     fastaFilesP11.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.PeptidesWithSpecificModification_SpecificSites:
+                case CrosslinkMode.PeptidesWithModXSpecificSites:
                     modeP.Value = 11;
                     modeP.UpdateControlFromValue();
                     //modification
@@ -1253,7 +1253,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     sitesP13.Value = crosslinkSites;
                     sitesP13.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.SpecificProteins_SpecificProteins:
+                case CrosslinkMode.SpecificProteinsXSpecificProteins:
                     modeP.Value = 12;
                     modeP.UpdateControlFromValue();
                     Parameters subParams14 = modeP.GetSubParameters();
@@ -1261,7 +1261,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     fastaFilesP14.Value = FastaFileInfo.AdaptFastaFiles(crosslinkFastaFiles);
                     fastaFilesP14.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.SpecificProteins_SpecificSites:
+                case CrosslinkMode.SpecificProteinsXSpecificSites:
                     modeP.Value = 13;
                     modeP.UpdateControlFromValue();
                     //fasta
@@ -1275,7 +1275,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     sitesP16.Value = crosslinkSites;
                     sitesP16.UpdateControlFromValue();
                     break;
-                case CrosslinkMode.SpecificSites_SpecificSites:
+                case CrosslinkMode.SpecificSitesXSpecificSites:
                     modeP.Value = 14;
                     modeP.UpdateControlFromValue();
                     Parameters subParams17 = modeP.GetSubParameters();
@@ -1319,22 +1319,22 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             var enzymeP = firstSearchEnzymeP.GetSubParameters().GetParamWithSubParams<int>("Digestion mode");
             switch (value)
             {
-                case EnzymeMode.Full:
+                case EnzymeMode.Specific:
                     enzymeP.Value = 0;
                     break;
-                case EnzymeMode.SemiNTermSpec:
+                case EnzymeMode.SemispecificFreeNterminus:
                     enzymeP.Value = 1;
                     break;
-                case EnzymeMode.SemiCTermSpec:
+                case EnzymeMode.SemispecificFreeCterminus:
                     enzymeP.Value = 2;
                     break;
-                case EnzymeMode.Semi:
+                case EnzymeMode.Semispecific:
                     enzymeP.Value = 3;
                     break;
-                case EnzymeMode.Arbitrary:
+                case EnzymeMode.Unspecific:
                     enzymeP.Value = 4;
                     break;
-                case EnzymeMode.NoDigestion:
+                case EnzymeMode.None:
                     enzymeP.Value = 5;
                     break;
                 default:
@@ -1475,22 +1475,22 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             var enzymeP = parameters.GetParamWithSubParams<int>("Digestion mode");
             switch (value)
             {
-                case EnzymeMode.Full:
+                case EnzymeMode.Specific:
                     enzymeP.Value = 0;
                     break;
-                case EnzymeMode.SemiNTermSpec:
+                case EnzymeMode.SemispecificFreeNterminus:
                     enzymeP.Value = 1;
                     break;
-                case EnzymeMode.SemiCTermSpec:
+                case EnzymeMode.SemispecificFreeCterminus:
                     enzymeP.Value = 2;
                     break;
-                case EnzymeMode.Semi:
+                case EnzymeMode.Semispecific:
                     enzymeP.Value = 3;
                     break;
-                case EnzymeMode.Arbitrary:
+                case EnzymeMode.Unspecific:
                     enzymeP.Value = 4;
                     break;
-                case EnzymeMode.NoDigestion:
+                case EnzymeMode.None:
                     enzymeP.Value = 5;
                     break;
                 default:
@@ -2853,9 +2853,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             switch (modeParam.Value)
             {
                 case 0:
-                    return CrosslinkMode.AllCrosslinked_AllCrosslinked;
+                    return CrosslinkMode.AllProteinsXAllProteins;
                 case 1:
-                    return CrosslinkMode.AllCrosslinked_ExperimentallyIdentifiedHighAbundanceCrosslinked;
+                    return CrosslinkMode.AllProteinsXIdentifiedProteins;
                 case 2:
                     Parameters subParams3 = modeParam.GetSubParameters();
                     Parameter<int> modParam3 = subParams3.GetParam<int>("Modification");
@@ -2863,47 +2863,47 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     int modIndex3 = modParam3.Value;
                     // An index below 0 means no modification was chosen and gives an empty array.
                     modifications = modIndex3 < 0 ? new string[0] : new[] { Tables.GetCleavedCrosslinkModifications()[modIndex3] };
-                    return CrosslinkMode.AllCrosslinked_PeptidesWithSpecificModification;
+                    return CrosslinkMode.AllProteinsXPeptidesWithMod;
                 case 3:
                     Parameters subParams4 = modeParam.GetSubParameters();
                     Parameter<string[][]> fastaFilesP4 = subParams4.GetParam<string[][]>("Fasta files");
                     fastaFilesP4.SetValueFromControl();
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP4.Value);
-                    return CrosslinkMode.AllCrosslinked_SpecificProteins;
+                    return CrosslinkMode.AllProteinsXSpecificProteins;
                 case 4:
                     Parameters subParams5 = modeParam.GetSubParameters();
                     Parameter<string[]> sitesParam5 = subParams5.GetParam<string[]>("Sites");
                     sitesParam5.SetValueFromControl();
                     sites = sitesParam5.Value;
-                    return CrosslinkMode.AllCrosslinked_SpecificSites;
+                    return CrosslinkMode.AllProteinsXSpecificSites;
                 case 5:
-                    return CrosslinkMode.IdentfiedCrosslinked_IdentifiedCrosslinked;
+                    return CrosslinkMode.IdentifiedProteinsXIdentifiedProteins;
                 case 6:
                     Parameters subParams7 = modeParam.GetSubParameters();
                     Parameter<int> modParam7 = subParams7.GetParam<int>("Modification");
                     modParam7.SetValueFromControl();
                     int modIndex7 = modParam7.Value;
                     modifications = modIndex7 < 0 ? new string[0] : new[] { Tables.GetCleavedCrosslinkModifications()[modIndex7] };
-                    return CrosslinkMode.IdentifiedCrosslinked_PeptidesWithSpecificModification;
+                    return CrosslinkMode.IdentifiedProteinsXPeptidesWithMod;
                 case 7:
                     Parameters subParams8 = modeParam.GetSubParameters();
                     Parameter<string[][]> fastaFilesP8 = subParams8.GetParam<string[][]>("Fasta files");
                     fastaFilesP8.SetValueFromControl();
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP8.Value);
-                    return CrosslinkMode.IdentifiedCrosslinked_SpecificProteins;
+                    return CrosslinkMode.IdentifiedProteinsXSpecificProteins;
                 case 8:
                     Parameters subParams9 = modeParam.GetSubParameters();
                     Parameter<string[]> sitesParam9 = subParams9.GetParam<string[]>("Sites");
                     sitesParam9.SetValueFromControl();
                     sites = sitesParam9.Value;
-                    return CrosslinkMode.IdentifiedCrosslinked_SpecificSites;
+                    return CrosslinkMode.IdentifiedProteinsXSpecificSites;
                 case 9:
                     Parameters subParams10 = modeParam.GetSubParameters();
                     Parameter<int> modParam10 = subParams10.GetParam<int>("Modification");
                     modParam10.SetValueFromControl();
                     int modIndex10 = modParam10.Value;
                     modifications = modIndex10 < 0 ? new string[0] : new[] { Tables.GetCleavedCrosslinkModifications()[modIndex10] };
-                    return CrosslinkMode.PeptidesWithSpecificModification_PeptidesWithSpecificModification;
+                    return CrosslinkMode.PeptidesWithModXPeptidesWithMod;
                 case 10://peptides with spec. mod, specific proteins
                     Parameters subParams11 = modeParam.GetSubParameters();
                     Parameter<int> modParam11 = subParams11.GetParam<int>("Modification");
@@ -2914,7 +2914,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     Parameter<string[][]> fastaFilesP12 = subParams12.GetParam<string[][]>("Fasta files");
                     modParam11.SetValueFromControl();
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP12.Value);
-                    return CrosslinkMode.PeptidesWithSpecificModification_SpecificProteins;
+                    return CrosslinkMode.PeptidesWithModXSpecificProteins;
                 case 11://peptides with spec. mod,specific sites
                     Parameters subParams13 = modeParam.GetSubParameters();
                     Parameter<int> modParam13 = subParams13.GetParam<int>("Modification");
@@ -2925,13 +2925,13 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     Parameter<string[]> sitesParam14 = subParams14.GetParam<string[]>("Sites");
                     modParam13.SetValueFromControl();
                     sites = sitesParam14.Value;
-                    return CrosslinkMode.PeptidesWithSpecificModification_SpecificSites;
+                    return CrosslinkMode.PeptidesWithModXSpecificSites;
                 case 12:
                     Parameters subParams15 = modeParam.GetSubParameters();
                     Parameter<string[][]> fastaFilesP15 = subParams15.GetParam<string[][]>("Fasta files");
                     fastaFilesP15.SetValueFromControl();
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP15.Value);
-                    return CrosslinkMode.SpecificProteins_SpecificProteins;
+                    return CrosslinkMode.SpecificProteinsXSpecificProteins;
                 case 13:
                     Parameters subParams16 = modeParam.GetSubParameters();
                     Parameter<string[][]> fastaFilesP16 = subParams16.GetParam<string[][]>("Fasta files");
@@ -2941,13 +2941,13 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     Parameter<string[]> sitesParam17 = subParams17.GetParam<string[]>("Sites");
                     fastaFilesP16.SetValueFromControl();
                     sites = sitesParam17.Value;
-                    return CrosslinkMode.SpecificProteins_SpecificSites;
+                    return CrosslinkMode.SpecificProteinsXSpecificSites;
                 case 14:
                     Parameters subParams18 = modeParam.GetSubParameters();
                     Parameter<string[]> sitesParam18 = subParams18.GetParam<string[]>("Sites");
                     sitesParam18.SetValueFromControl();
                     sites = sitesParam18.Value;
-                    return CrosslinkMode.SpecificSites_SpecificSites;
+                    return CrosslinkMode.SpecificSitesXSpecificSites;
                 case 15:
                     Parameters subParams19 = modeParam.GetSubParameters();
                     Parameter<string[]> filesParam19 = subParams19.GetParam<string[]>("Network files");
@@ -3414,30 +3414,30 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         }
 
         /// <summary>
-        /// Unchecked gives Full. The enzymes are then empty, and the setter is skipped when
+        /// Unchecked gives Specific. The enzymes are then empty, and the setter is skipped when
         /// reloading.
         /// </summary>
         private static EnzymeMode GetEnzymeModeFirstSearch(Parameters parameters)
         {
             var firstSearchEnzymeP = parameters.GetParamWithSubParams<bool>("Separate enzyme for first search");
             firstSearchEnzymeP.SetValueFromControl();
-            if (!firstSearchEnzymeP.Value) return EnzymeMode.Full;
+            if (!firstSearchEnzymeP.Value) return EnzymeMode.Specific;
             var enzymeP = firstSearchEnzymeP.GetSubParameters().GetParamWithSubParams<int>("Digestion mode");
             enzymeP.SetValueFromControl();
             switch (enzymeP.Value)
             {
                 case 0:
-                    return EnzymeMode.Full;
+                    return EnzymeMode.Specific;
                 case 1:
-                    return EnzymeMode.SemiNTermSpec;
+                    return EnzymeMode.SemispecificFreeNterminus;
                 case 2:
-                    return EnzymeMode.SemiCTermSpec;
+                    return EnzymeMode.SemispecificFreeCterminus;
                 case 3:
-                    return EnzymeMode.Semi;
+                    return EnzymeMode.Semispecific;
                 case 4:
-                    return EnzymeMode.Arbitrary;
+                    return EnzymeMode.Unspecific;
                 case 5:
-                    return EnzymeMode.NoDigestion;
+                    return EnzymeMode.None;
                 default:
                     throw new Exception("Never get here");
             }
@@ -3474,17 +3474,17 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             switch (enzymeP.Value)
             {
                 case 0:
-                    return EnzymeMode.Full;
+                    return EnzymeMode.Specific;
                 case 1:
-                    return EnzymeMode.SemiNTermSpec;
+                    return EnzymeMode.SemispecificFreeNterminus;
                 case 2:
-                    return EnzymeMode.SemiCTermSpec;
+                    return EnzymeMode.SemispecificFreeCterminus;
                 case 3:
-                    return EnzymeMode.Semi;
+                    return EnzymeMode.Semispecific;
                 case 4:
-                    return EnzymeMode.Arbitrary;
+                    return EnzymeMode.Unspecific;
                 case 5:
-                    return EnzymeMode.NoDigestion;
+                    return EnzymeMode.None;
                 default:
                     throw new Exception("Never get here");
             }

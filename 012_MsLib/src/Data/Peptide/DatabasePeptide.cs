@@ -281,7 +281,7 @@ namespace MsLib.Data.Peptide
                 // on the peptide; it is then added once per site.
                 switch (mod.NewTerminusType)
                 {
-                    case NewTerminusType.ModifiedNterminus:
+                    case NewTerminusType.Nterm:
                         if (fixedNtermMod != null)
                         {
                             ct = fixedNtermMod.DeltaMass;
@@ -301,7 +301,7 @@ namespace MsLib.Data.Peptide
                             }
                         }
                         break;
-                    case NewTerminusType.ModifiedCterminus:
+                    case NewTerminusType.Cterm:
                         if (fixedCtermMod != null)
                         {
                             ct = fixedCtermMod.DeltaMass;
@@ -337,10 +337,10 @@ namespace MsLib.Data.Peptide
                         // Find all sites that match this modification in the peptide
                         for (var i = 0; i < sequence.Length; i++)
                         {
-                            // NotNTerm and NotTerm skip the first residue, while NotCTerm and
+                            // NotNterm and NotTerm skip the first residue, while NotCterm and
                             // NotTerm stop before the last one.
-                            if ((type == ModificationPosition.NotNTerm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
-                            if ((type == ModificationPosition.NotCTerm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
+                            if ((type == ModificationPosition.NotNterm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
+                            if ((type == ModificationPosition.NotCterm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
                             // Match && unmodified && number of mods not exceeded
                             var site = mod.GetSite(sequence[i]);
                             // The positions.Count + m < maxMods test caps the total: with one
@@ -399,8 +399,8 @@ namespace MsLib.Data.Peptide
                             // Find all sites that match this modification in the peptide
                             for (var i = 0; i < sequence.Length; i++)
                             {
-                                if ((type == ModificationPosition.NotNTerm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
-                                if ((type == ModificationPosition.NotCTerm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
+                                if ((type == ModificationPosition.NotNterm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
+                                if ((type == ModificationPosition.NotCterm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
                                 // Match && unmodified && number of mods not exceeded
                                 if (sequence[i] == amino && mpep.modifications.GetModificationAt(i) == ushort.MaxValue && (positions.Count + m) < maxMods) { positions.Add(i); }
                             }
@@ -426,8 +426,8 @@ namespace MsLib.Data.Peptide
             }
 
             // Then, sites tied to N-term
-            if (type == ModificationPosition.ProteinNTerm ||
-                (type == ModificationPosition.ProteinNTermNotProteinNterm && IsProteinNterm))
+            if (type == ModificationPosition.AnyNterm ||
+                (type == ModificationPosition.ProteinNterm && IsProteinNterm))
             {
                 toBeAdded.Clear();
                 foreach (var mpep in help)
@@ -456,8 +456,8 @@ namespace MsLib.Data.Peptide
                 }
             }
             // Then, sites tied to C-term
-            if (type == ModificationPosition.ProteinCTerm ||
-                (type == ModificationPosition.ProteinCTermNotProteinCterm && IsProteinCterm))
+            if (type == ModificationPosition.AnyCterm ||
+                (type == ModificationPosition.ProteinCterm && IsProteinCterm))
             {
                 toBeAdded.Clear();
                 foreach (var mpep in help)
@@ -528,7 +528,7 @@ namespace MsLib.Data.Peptide
                 double ct = 0;
                 switch (mod.NewTerminusType)
                 {
-                    case NewTerminusType.ModifiedNterminus:
+                    case NewTerminusType.Nterm:
                         if (fixedNtermMod != null)
                         {
                             ct = fixedNtermMod.DeltaMass;
@@ -546,7 +546,7 @@ namespace MsLib.Data.Peptide
                             }
                         }
                         break;
-                    case NewTerminusType.ModifiedCterminus:
+                    case NewTerminusType.Cterm:
                         if (fixedCtermMod != null)
                         {
                             ct = fixedCtermMod.DeltaMass;
@@ -581,8 +581,8 @@ namespace MsLib.Data.Peptide
                     // Find all sites that match this modification in the peptide
                     for (var i = 0; i < sequence.Length; i++)
                     {
-                        if ((type == ModificationPosition.NotNTerm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
-                        if ((type == ModificationPosition.NotCTerm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
+                        if ((type == ModificationPosition.NotNterm || type == ModificationPosition.NotTerm) && i == 0) { continue; }
+                        if ((type == ModificationPosition.NotCterm || type == ModificationPosition.NotTerm) && i == sequence.Length - 1) { break; }
                         if (sequence[i] == amino && mpep.modifications.GetModificationAt(i) == ushort.MaxValue && (positions.Count + m) < maxMods) { positions.Add(i); }
                     }
 
@@ -599,8 +599,8 @@ namespace MsLib.Data.Peptide
             }
 
             // Then, sites tied to N-term
-            if (type == ModificationPosition.ProteinNTerm ||
-                (type == ModificationPosition.ProteinNTermNotProteinNterm && IsProteinNterm))
+            if (type == ModificationPosition.AnyNterm ||
+                (type == ModificationPosition.ProteinNterm && IsProteinNterm))
             {
                 var c = peptide;
                 var mpeptideModifications = c.modifications;
@@ -615,8 +615,8 @@ namespace MsLib.Data.Peptide
                 }
             }
             // Then, sites tied to C-term
-            if (type == ModificationPosition.ProteinCTerm ||
-                (type == ModificationPosition.ProteinCTermNotProteinCterm && IsProteinCterm))
+            if (type == ModificationPosition.AnyCterm ||
+                (type == ModificationPosition.ProteinCterm && IsProteinCterm))
             {
                 var c = peptide;
                 var mpeptideModifications = c.modifications;

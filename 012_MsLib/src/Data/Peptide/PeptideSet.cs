@@ -5,7 +5,6 @@ using System.Linq;
 
 using BaseLibS.Num;
 using BaseLibS.Util;
-using BaseLibS.Chem;
 using BaseLibS.Ms.Decoy;
 using BaseLibS.Mol;
 using MsLib.Data.ModPep;

@@ -19,7 +19,6 @@ using BaseLibS.Util;
 using MsLib.Data.Psm;
 using MsLib.Data.Sites;
 using MsLib.Search;
-using MsLib.Search.Filter;
 
 namespace MsLib.Data.Protein {
     public static class ProtAssembly {
@@ -154,7 +153,7 @@ namespace MsLib.Data.Protein {
         /// Returns the sorted, distinct peptide sequences of one protein over all gc digestion
         /// settings. A null protein yields an empty array.
         /// </summary>
-        internal static string[] GetPeptideToIndex2(Protein p, Func<int, (EnzymeMode, int, string[])> gps, int gc, bool independentEnzymes,
+        internal static string[] GetPeptideToIndex2(BaseLibS.Ms.Data.Protein.Protein p, Func<int, (EnzymeMode, int, string[])> gps, int gc, bool independentEnzymes,
             VariationMode variationMode, string variationParseRule, int maxPeptideLengthForUnspecificSearch, DecoyStrategy decoyStrategy,
             int minPepLen) {
             HashSet<string> allPeptides = new HashSet<string>();
@@ -321,7 +320,7 @@ namespace MsLib.Data.Protein {
                 }
                 foreach (string proteinId in pg.ProteinIds) {
                     if (!info.ContainsKey(proteinId)) {
-                        Protein prot = null;
+                        BaseLibS.Ms.Data.Protein.Protein prot = null;
                         try {
                             prot = sets[ithread].Get(proteinId);
                         }
@@ -1643,7 +1642,7 @@ namespace MsLib.Data.Protein {
             // The digest for the peptide tables is fixed here: specific Trypsin/P, 2 missed
             // cleavages, minimum length 7, a length cap of 25 for non-specific modes, and reversal
             // decoys with "KR" passed as the strategy argument.
-            ProtInfo1 info = ProtAssembly.GetInfo2(tmpProteinGroups, proteinSet3, i => (EnzymeMode.Specific, 2, new[] { "Trypsin/P" }), 1, combinedFolder, false, VariationMode.None, "", 25 , new DecoyStrategyRevert("KR"), 7);
+            ProtInfo1 info = ProtAssembly.GetInfo2(tmpProteinGroups, proteinSet3, i => (EnzymeMode.Specific, 2, new[] { "Trypsin/P" }), 1, combinedFolder, false, VariationMode.none, "", 25 , new DecoyStrategyRevert("KR"), 7);
             Dictionary<string, ProtInfo3> info3 = ProtAssembly.GetInfo3(tmpProteinGroups, proteinSet3, 1, false);
             // The call uses one thread, minimums of 1 peptide, 1 razor peptide and 0 unique
             // peptides, annotation from the FASTA, and no unidentified peptides or custom groups.

@@ -178,7 +178,7 @@ namespace MsLib.Data.Protein
                 // Copied into a local so the lambda captures this iteration's value instead of the
                 // loop variable.
                 int pind = i;
-                Protein p = proteinSet.Get(i);
+                BaseLibS.Ms.Data.Protein.Protein p = proteinSet.Get(i);
                 p.Digest(enzymeMode, minPepLen, maxPepLen, missedCleavages, enz, independentEnzymes, (sequence, isNterm, isCterm, isMutated, names, basePep) => peptideSet.Add(sequence, pind, isNterm, isCterm, isMutated, basePep, p.Decoy, nterm, cterm, masses, decoyStrategy, p.Proteogenomic), variationMode, "", false);
             }
             // Must run before the file names are read so that all of this worker's temporary
@@ -261,11 +261,11 @@ namespace MsLib.Data.Protein
         {
             switch (decoyMode)
             {
-                case DecoyMode.Randomize:
+                case DecoyMode.randomize:
                     return new DecoyStrategyRandomize(specialAas, proteinRandomizationSeed);
-                case DecoyMode.Revert:
+                case DecoyMode.revert:
                     return new DecoyStrategyRevert(specialAas);
-                case DecoyMode.Reward:
+                case DecoyMode.reward:
                     return new DecoyStrategyReward(specialAas);
             }
             return null;

@@ -4,8 +4,6 @@ using BaseLibS.Graph.Table;
 using BaseLibS.Num;
 using BaseLibS.Param;
 using BaseLibS.Util;
-using MsLib.Ms;
-using MsLib.Spec;
 using sd = System.Diagnostics;
 
 namespace MsLib.Predict.Intens

@@ -14,6 +14,7 @@ namespace MsLib.Predict.Rank
     /// </summary>
     public class TrainedRankPredictionModel : RankPredictionModel
     {
+        private readonly IntensPredModel _ipModel;
         public TrainedRankPredictionModel(IntensPredModel ipModel)
         {
             _ipModel = ipModel;
@@ -27,7 +28,7 @@ namespace MsLib.Predict.Rank
             param.Charge = charge;
             param.MassAnalyzer = massAnalyzer;
             // Rejected parameters return null before the intensity model is called.
-            if (!ValidInput(param))
+            if (!_ipModel.ValidInput(param))
                 return null;
             // With no annotation given, y1 to y6 go to positions 0 to 5 and b1 to b6 to positions
             // 6 to 11. The returned ranks follow this order.

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using BaseLibS.Data;
 using BaseLibS.Ms.Data.Protein;
-using BaseLibS.Ms.Spectrum;
 using BaseLibS.Num;
 using BaseLibS.Num.Math;
 using BaseLibS.Num.Table;
@@ -13,8 +12,6 @@ using BaseLibS.Util;
 using MsLib.Analyzer;
 using MsLib.Data.Peptide;
 using MsLib.Fragment;
-using MsLib.Mass;
-using MsLib.Predict.Chlorophyllib;
 using MsLib.Predict.Rank;
 using NumPluginBase.Predictor.VarSel;
 using BaseLibS.Mol;
@@ -1207,7 +1204,7 @@ namespace MsLib.Search.Crosslink {
 			PeptideModificationState peptide2 = pms.Item2;
 
 			// N-term
-			if (position == ModificationPosition.PeptideNterm ||
+			if (position == ModificationPosition.AnyNterm ||
 				position == ModificationPosition.ProteinNterm) {
 				// A terminal modification counted twice must sit on both peptides' termini, and
 				// only when both are still free.
@@ -1245,7 +1242,7 @@ namespace MsLib.Search.Crosslink {
 			}
 
 			// C-term
-			if (position == ModificationPosition.PeptideCterm ||
+			if (position == ModificationPosition.AnyCterm ||
 				position == ModificationPosition.ProteinCterm) {
 				if (n == 2 && peptide1.CTermModification == ushort.MaxValue && peptide2.CTermModification == ushort.MaxValue) {
 					PeptideModificationState peptide1Copy = peptide1.Clone();

@@ -1,28 +1,10 @@
 using System;
-using BaseLibS.Cmd;
-using BaseLibS.Graph;
 using BaseLibS.Mol;
-using BaseLibS.Mol.Features;
 using BaseLibS.Param;
-using BaseLibS.Param.Function;
-using BaseLibS.Param.Solution;
-using BaseLibS.Parse;
-using BaseLibS.Spec.Mass;
-using BaseLibS.Spec.MassSpecData;
-using BaseLibS.Spec.Reporter;
 using BaseLibS.Util;
-using DeconTools.Utilities;
-using DorleRaLibS.Constants;
-using DorleRaLibS.LabelFree;
-using DorleRaLibS.Mol;
-using DorleRaLibS.MqResults;
-using DorleRaLibS.Search;
 using Utils;
-using BaseLibS.Spec.Tag;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
-using BaseLibS.Graph.Basic;
-using DorleRaLibS.Spectral;
 
 namespace DorleRaLibS.Domains.Peptides.Data.RunTypes {
     /// <summary>

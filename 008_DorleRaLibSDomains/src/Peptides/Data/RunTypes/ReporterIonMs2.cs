@@ -1,25 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BaseLibS.Cmd;
 using BaseLibS.Mol;
-using BaseLibS.Mol.Features;
 using BaseLibS.Param;
-using BaseLibS.Param.Function;
-using BaseLibS.Param.Solution;
-using BaseLibS.Parse;
-using BaseLibS.Spec.Mass;
-using BaseLibS.Spec.MassSpecData;
-using BaseLibS.Spec.Reporter;
 using BaseLibS.Util;
-using DeconTools.Utilities;
-using DorleRaLibS.Constants;
-using DorleRaLibS.LabelFree;
-using DorleRaLibS.Search;
 using Utils;
-using BaseLibS.Graph;
 using BaseLibS.Num;
-using BaseLibS.Spec.Tag;
 
 namespace DorleRaLibS.Domains.Peptides.Data.RunTypes {
     /// <summary>

@@ -1,30 +1,13 @@
 using System.Linq;
-using BaseLibS.Cmd;
 using BaseLibS.Mol;
-using BaseLibS.Mol.Features;
 using BaseLibS.Param;
-using BaseLibS.Param.Function;
-using BaseLibS.Param.Solution;
-using BaseLibS.Parse;
-using BaseLibS.Spec.Mass;
-using BaseLibS.Spec.MassSpecData;
-using BaseLibS.Spec.Reporter;
 using BaseLibS.Util;
-using DeconTools.Utilities;
-using DorleRaLibS.Constants;
 using DorleRaLibS.Graph;
-using DorleRaLibS.LabelFree;
-using DorleRaLibS.Search;
 using Utils;
-using BaseLibS.Graph;
 using BaseLibS.Num;
-using BaseLibS.Spec.Tag;
 using System;
-using BaseLibS.Algorithm;
 using System.Collections.Concurrent;
 using BaseLibS.Num.Vector;
-using BaseLibS.Graph.Basic;
-using DorleRaLibS.Spectral;
 
 namespace DorleRaLibS.Domains.Peptides.Data.RunTypes {
     /// <summary>

@@ -1,0 +1,22 @@
+using BaseLibS.Util;
+
+namespace Utils
+{
+	/// <summary>
+	/// Settings of this build. publicVersion stays a const, since callers use it in constant
+	/// expressions; the public build hides the features still in development.
+	/// </summary>
+	public static class BuildType
+	{
+		public const bool publicVersion = true;
+#if DEBUG
+		public static readonly bool debug = true;
+#else
+		public static readonly bool debug = false;
+#endif
+		/// <summary>
+		/// How workers run their tasks: each task in its own task-runner process.
+		/// </summary>
+		public static readonly CalculationType calculationType = CalculationType.ExternalProcess;
+	}
+}

@@ -1,0 +1,27 @@
+// Stand-in for BaseLibS.Mol.Modification2: a modification looked up by name in the modification table.
+using System.Linq;
+
+namespace BaseLibS.Mol {
+	public class Modification2 {
+		private readonly Modification mod;
+		public Modification2(string name) : this(Tables.Modifications[name]) { }
+		public Modification2(Modification mod) {
+			this.mod = mod;
+		}
+		public string Name => mod.Name;
+		public ushort Index => mod.Index;
+		public double DeltaMass => mod.DeltaMass;
+		public ModificationPosition Position => mod.Position;
+		public ModificationType ModificationType => mod.ModificationType;
+		public int AaCount => mod.AaCount;
+		public char GetAaAt(int i) => mod.GetAaAt(i);
+		public bool IsInternal => mod.IsInternal;
+		public bool IsNterminal => mod.IsNterminal;
+		public bool IsProteinTerminal => mod.IsProteinTerminal;
+		/// <summary>Phosphate on S or T is lost as H3PO4 on fragmentation; no other table entry has a neutral loss.</summary>
+		public bool HasNeutralLoss => mod.Composition == "HO3P" && mod.Sites.Any(s => s.Aa == 'S' || s.Aa == 'T');
+		public double CalcMonoisotopicMass() => mod.DeltaMass;
+		public static Modification2[] FromStrings(string[] names) => names.Select(n => new Modification2(n)).ToArray();
+		public override string ToString() => Name;
+	}
+}

@@ -1,0 +1,4 @@
+// Stand-in for BaseLibS.Mol.ModificationPosition: where in a peptide or protein a modification may sit.
+namespace BaseLibS.Mol {
+	public enum ModificationPosition { Anywhere, NotNterm, NotCterm, NotTerm, AnyNterm, AnyCterm, ProteinNterm, ProteinCterm }
+}

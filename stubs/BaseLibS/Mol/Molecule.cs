@@ -1,0 +1,64 @@
+// Stand-in for BaseLibS.Mol.Molecule: an elemental composition with its monoisotopic mass, and common mass constants.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace BaseLibS.Mol {
+	public class Molecule {
+		public const double massProton = 1.00727646688;
+		public const double massH = 1.00782503207;
+		public const double massWater = 18.0105646837;
+		public const double massAmmonia = 17.0265491015;
+		public const double c13C12Diff = 1.0033548378;
+		public const double sulphurShift = 1.9957959;
+		private static readonly Regex token = new Regex(@"([A-Z][a-z]?x?)\s*(?:\((-?\d+)\)|(-?\d+))?");
+
+		/// <summary>Element indices into <see cref="ChemElements.Elements"/>, ascending; parallel to <see cref="AtomCount"/>.</summary>
+		public int[] AtomType { get; private set; }
+		public int[] AtomCount { get; private set; }
+
+		/// <summary>Parses formulas such as "C2H3NO", "H(3) C(2) N O" or "C(-6) Cx(6)"; counts of the same element add up.</summary>
+		public Molecule(string formula) {
+			var counts = new SortedDictionary<int, int>();
+			foreach (Match m in token.Matches(formula ?? "")) {
+				string n = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+				Add(counts, ChemElements.IndexOf(m.Groups[1].Value), n.Length == 0 ? 1 : int.Parse(n));
+			}
+			Set(counts);
+		}
+
+		internal Molecule(SortedDictionary<int, int> counts) {
+			Set(counts);
+		}
+
+		private void Set(SortedDictionary<int, int> counts) {
+			var nonzero = counts.Where(kv => kv.Value != 0).ToArray();
+			AtomType = nonzero.Select(kv => kv.Key).ToArray();
+			AtomCount = nonzero.Select(kv => kv.Value).ToArray();
+		}
+
+		internal static void Add(SortedDictionary<int, int> counts, int type, int n) {
+			counts.TryGetValue(type, out int c);
+			counts[type] = c + n;
+		}
+
+		public double MonoIsotopicMass {
+			get {
+				double m = 0;
+				for (int i = 0; i < AtomType.Length; i++) m += AtomCount[i] * ChemElements.Elements[AtomType[i]].MonoIsotopicMass;
+				return m;
+			}
+		}
+
+		/// <summary>Formula such as "C2H3NO", elements in table order, count omitted when 1.</summary>
+		public string GetEmpiricalFormula() {
+			var sb = new StringBuilder();
+			for (int i = 0; i < AtomType.Length; i++) {
+				sb.Append(ChemElements.Elements[AtomType[i]].Symbol);
+				if (AtomCount[i] != 1) sb.Append(AtomCount[i]);
+			}
+			return sb.ToString();
+		}
+	}
+}

@@ -1,0 +1,56 @@
+// Stand-in for BaseLibS.Mol.Tables: the built-in tables of modifications, enzymes and cross-linkers.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BaseLibS.Mol {
+	public static class Tables {
+		public static readonly Modification[] ModificationList = {
+			new Modification("Carbamidomethyl (C)", "H(3) C(2) N O", "C", ModificationPosition.Anywhere),
+			new Modification("Oxidation (M)", "O", "M", ModificationPosition.Anywhere),
+			new Modification("Acetyl (Protein N-term)", "H(2) C(2) O", "-", ModificationPosition.ProteinNterm),
+			new Modification("Acetyl (K)", "H(2) C(2) O", "K", ModificationPosition.NotCterm),
+			new Modification("Phospho (STY)", "H O(3) P", "STY", ModificationPosition.Anywhere),
+			new Modification("Deamidation (NQ)", "H(-1) N(-1) O", "NQ", ModificationPosition.Anywhere),
+			new Modification("Deamidation (N)", "H(-1) N(-1) O", "N", ModificationPosition.Anywhere),
+			new Modification("Gln->pyro-Glu", "H(-3) N(-1)", "Q", ModificationPosition.AnyNterm),
+			new Modification("Glu->pyro-Glu", "H(-2) O(-1)", "E", ModificationPosition.AnyNterm),
+			new Modification("Amidated (Protein C-term)", "H N O(-1)", "-", ModificationPosition.ProteinCterm),
+			new Modification("Methyl (KR)", "H(2) C", "KR", ModificationPosition.Anywhere),
+			new Modification("Dimethyl (K)", "H(4) C(2)", "K", ModificationPosition.Anywhere),
+			new Modification("GlyGly (K)", "H(6) C(4) N(2) O(2)", "K", ModificationPosition.NotCterm),
+			new Modification("Arg6", "C(-6) Cx(6)", "R", ModificationPosition.Anywhere, ModificationType.Label),
+			new Modification("Arg10", "C(-6) Cx(6) N(-4) Nx(4)", "R", ModificationPosition.Anywhere, ModificationType.Label),
+			new Modification("Lys4", "H(-4) Hx(4)", "K", ModificationPosition.Anywhere, ModificationType.Label),
+			new Modification("Lys8", "C(-6) Cx(6) N(-2) Nx(2)", "K", ModificationPosition.Anywhere, ModificationType.Label),
+		};
+		public static readonly Dictionary<string, Modification> Modifications = new Dictionary<string, Modification>();
+		static Tables() {
+			for (int i = 0; i < ModificationList.Length; i++) {
+				ModificationList[i].Index = (ushort)i;
+				Modifications.Add(ModificationList[i].Name, ModificationList[i]);
+			}
+		}
+
+		public static readonly Dictionary<string, Enzyme> Enzymes = new[] {
+			new Enzyme("Trypsin", "KR", notBefore: "P"), new Enzyme("Trypsin/P", "KR"),
+			new Enzyme("LysC", "K", notBefore: "P"), new Enzyme("LysC/P", "K"), new Enzyme("ArgC", "R", notBefore: "P"),
+			new Enzyme("GluC", "E", notBefore: "P"), new Enzyme("AspN", "", "D"), new Enzyme("LysN", "", "K"),
+			new Enzyme("Chymotrypsin", "FLWY", notBefore: "P"), new Enzyme("Chymotrypsin+", "FLMWY", notBefore: "P")
+		}.ToDictionary(e => e.Name);
+
+		public static readonly Dictionary<string, CrossLinker> CrossLinkers = new[] {
+			new CrossLinker("DSS", "C(8) H(10) O(2)", "C(8) H(12) O(3)", "K", "K", true, true),
+			new CrossLinker("BS3", "C(8) H(10) O(2)", "C(8) H(12) O(3)", "K", "K", true, true),
+			new CrossLinker("DSSO", "C(6) H(6) O(3) S", "C(6) H(8) O(4) S", "K", "K", true, true, "C(3) H(4) O(2) S", "C(3) H(2) O")
+		}.ToDictionary(x => x.Name);
+
+		/// <summary>Looks up modifications by name; an unknown name throws.</summary>
+		public static Modification[] FromStrings(string[] names) => names.Select(n => Modifications[n]).ToArray();
+
+		/// <summary>Looks up enzymes by name; an unknown name throws.</summary>
+		public static Enzyme[] ToEnzymes(this string[] names) => names.Select(n => Enzymes[n]).ToArray();
+
+		public static string[] GetIdentifierParseRules(FastaFileInfo[] fastaFiles) =>
+			fastaFiles.Select(f => f.identifierParseRule).ToArray();
+	}
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BaseLibS.Mol;
+using BaseLibS.Ms.Decoy;
+using BaseLibS.Ms.Search;
+using MsLib.Data.Peptide;
+using MsLib.Data.Protein;
+using MsLib.Search;
+using Xunit;
+
+namespace Tests
+{
+    public class MolDomainTests
+    {
+        private static string TempDir()
+        {
+            string d = Path.Combine(Path.GetTempPath(), "moltest" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(d);
+            return d;
+        }
+
+        [Fact]
+        public void GetProteinSetReadsFastaAndAddsReversedDecoys()
+        {
+            string dir = TempDir();
+            string fasta = Path.Combine(dir, "db.fasta");
+            File.WriteAllText(fasta, ">sp|P1|A_HUMAN Alpha OS=Homo sapiens GN=ALPHA\nMKPEPTIDER\nAAK\n>sp|P2|B_HUMAN Beta\nGGGR\n>sp|P1|A_HUMAN again\nWWW\n");
+            var info = new FastaFileInfo(fasta, @">.*\|(.*)\|", ">(.*)", "", "", "", "");
+            var set = new PeptideListController(dir).GetProteinSet(new[] { info }, new FastaFileInfo[0],
+                ProteinUtil.GetDecoyStrategy(DecoyMode.revert, "KR"), false, false);
+            Assert.Equal(4, set.Count);
+            Assert.Equal("P1", set.GetName(0));
+            Assert.Equal("MKPEPTIDERAAK", set.Get("P1").AaSequence);
+            Assert.True(set.GetIsDecoy(2));
+            Assert.Equal("KAAREDITPEPKM", set.Get("REV__P1").AaSequence);
+        }
+
+        [Fact]
+        public void TrypsinCleavesAfterKAndRButNotBeforeP()
+        {
+            var p = new BaseLibS.Ms.Data.Protein.Protein("X", "", "AAKPGGRCCKDD", false, false, false);
+            var found = new List<(string, bool, bool)>();
+            p.Digest(EnzymeMode.Specific, 1, 100, 1, new[] { "Trypsin" }.ToEnzymes(), false,
+                (s, n, c, m, names, b) => found.Add((s, n, c)), VariationMode.none, "", false);
+            Assert.Equal(new[] { "AAKPGGR", "AAKPGGRCCK", "CCK", "CCKDD", "DD" }, found.Select(x => x.Item1).OrderBy(x => x).ToArray());
+            Assert.Contains(("AAKPGGR", true, false), found);
+            Assert.Contains(("DD", false, true), found);
+        }
+
+        [Fact]
+        public void ModifiedSequenceGivesModificationMasses()
+        {
+            var (seq, state) = PeptideModificationState.FromString("_(Acetyl (Protein N-term))PEPM(Oxidation (M))C(Carbamidomethyl (C))K_");
+            Assert.Equal("PEPMCK", seq);
+            Assert.Equal(42.010565 + 15.994915 + 57.021464, state.GetDeltaMass(), 5);
+            Assert.Equal(3, state.ProjectToCounts().ModificationTypes.Length);
+        }
+
+        [Fact]
+        public void DecoyModeStringsRoundTrip()
+        {
+            Assert.Equal(DecoyMode.randomize, AndromedaParams.StringToDecoyMode("Random"));
+            Assert.Equal("random", AndromedaParams.DecoyModeToString(DecoyMode.randomize));
+        }
+    }
+}
