@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using BaseLibS.Api;
 using BaseLibS.Num.Vector;
 using BaseLibS.Param;
 

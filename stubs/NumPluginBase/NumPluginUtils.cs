@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BaseLibS.Api;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;

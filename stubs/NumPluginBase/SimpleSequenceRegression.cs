@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BaseLibS.Api;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
@@ -25,7 +26,7 @@ namespace NumPluginBase
             double[] y, AllModifications allMods, Parameters param, int nthreads, Responder responder)
         {
             var model = new SimpleSequenceRegressionModel(param.GetParam<int>("Word length").Value,
-                param.GetParam<int>("Terminal length").Value, allMods?.Names);
+                param.GetParam<int>("Terminal length").Value, allMods?.Modifications.Select(m => m.Index).ToArray() ?? new ushort[0]);
             BaseVector[] x = seqs.Select((s, i) => model.Features(s, mods?[i], meta?[i])).ToArray();
             responder?.Comment("Training " + method.GetType().Name + " on " + x.Length + " peptides");
             model.Model = method.Train(x, y, param, nthreads);
@@ -37,16 +38,16 @@ namespace NumPluginBase
     {
         private const string aas = "ACDEFGHIKLMNPQRSTVWY";
         private int wordLength, termLength;
-        private AllModifications allMods;
+        private ushort[] modIndices;
         internal RegressionModel Model;
 
         public SimpleSequenceRegressionModel() { }
 
-        internal SimpleSequenceRegressionModel(int wordLength, int termLength, string[] modNames)
+        internal SimpleSequenceRegressionModel(int wordLength, int termLength, ushort[] modIndices)
         {
             this.wordLength = wordLength;
             this.termLength = termLength;
-            allMods = new AllModifications(modNames);
+            this.modIndices = modIndices;
         }
 
         /// <summary>Counts of every amino-acid word, one-hot residues at both termini, length, modification
@@ -73,7 +74,8 @@ namespace NumPluginBase
                 f.AddRange(OneHot(i < seq.Length ? seq[seq.Length - 1 - i] : ' '));
             }
             f.Add(seq.Length);
-            f.AddRange(allMods.Count(mods));
+            ushort[] present = mods?.GetAllModifications() ?? new ushort[0];
+            f.AddRange(modIndices.Select(m => (double) present.Count(x => x == m)));
             if (meta != null) f.AddRange(meta.ToArray());
             return new DoubleArrayVector(f);
         }
@@ -93,8 +95,8 @@ namespace NumPluginBase
         {
             w.Write(wordLength);
             w.Write(termLength);
-            w.Write(allMods.Names.Length);
-            foreach (string s in allMods.Names) w.Write(s);
+            w.Write(modIndices.Length);
+            foreach (ushort m in modIndices) w.Write(m);
             Model.Write(w);
         }
 
@@ -102,7 +104,7 @@ namespace NumPluginBase
         {
             wordLength = r.ReadInt32();
             termLength = r.ReadInt32();
-            allMods = new AllModifications(Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadString()).ToArray());
+            modIndices = Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadUInt16()).ToArray();
             Model = ReadModel<RegressionModel>(r);
         }
     }

@@ -1,4 +1,5 @@
 // Stand-in for the list of vector regression methods offered for choice: 0 SVM, 1 linear regression, 2 KNN.
+using BaseLibS.Api;
 using BaseLibS.Num.Vector;
 using NumPluginBase.Regression;
 

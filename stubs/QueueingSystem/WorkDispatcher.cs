@@ -61,7 +61,7 @@ namespace QueueingSystem
 		protected abstract string MessagePrefix { get; }
 		protected abstract int SoftwareId { get; }
 		protected virtual string GetComment(int taskIndex) => "";
-		protected virtual string Executable => "DorleRaTaskCore.exe";
+		private const string Executable = "DorleRaTaskCore.exe";
 		/// <summary>
 		/// The task runner started with dotnet when the job runs under .NET Core.
 		/// </summary>
@@ -109,7 +109,7 @@ namespace QueueingSystem
 					}
 					catch (Exception e)
 					{
-						errors.Enqueue(MessagePrefix + " " + GetComment(taskIndex) + " (task " + taskIndex + "): " + e.Message);
+						errors.Enqueue(MessagePrefix + " " + (GetComment(taskIndex) + " ").TrimStart() + "(task " + taskIndex + "): " + e.Message);
 					}
 					finally
 					{
@@ -170,7 +170,7 @@ namespace QueueingSystem
 					responder.Comment(line);
 				}
 				p.WaitForExit();
-				if (p.ExitCode != 0) throw new Exception(error.Result.Trim());
+				if (p.ExitCode != 0) throw new Exception("task runner exited with code " + p.ExitCode + ": " + error.Result.Trim());
 			}
 		}
 
@@ -188,14 +188,19 @@ namespace QueueingSystem
 			}
 		}
 
+		/// <summary>
+		/// Numbers in invariant culture, doubles and floats in round-trip form.
+		/// </summary>
 		private static string ToArg(object o) =>
-			o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
+			o is IFormattable f ? f.ToString(o is double || o is float ? "R" : null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
 
 		/// <summary>
-		/// Quotes an argument so that the started program receives it unchanged.
+		/// Quotes an argument so that the started program receives it unchanged: in single quotes
+		/// for mono on Unix, which splits a command line as a shell does, else by the Windows rules.
 		/// </summary>
 		private static string Quote(string arg)
 		{
+			if (Environment.OSVersion.Platform == PlatformID.Unix) return "'" + arg.Replace("'", "'\\''") + "'";
 			if (arg.Length > 0 && arg.IndexOfAny(new[] {' ', '\t', '"'}) < 0) return arg;
 			var sb = new StringBuilder("\"");
 			var backslashes = 0;

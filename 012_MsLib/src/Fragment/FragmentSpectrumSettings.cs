@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using BaseLibS.Util;
+
 namespace MsLib.Fragment {
     /// <summary>
     /// Fragment-spectrum settings of one mass analyzer: matching, de novo and de-isotoping
@@ -20,12 +24,27 @@ namespace MsLib.Fragment {
         public bool DependentLosses { get; set; }
         public bool Recalibration { get; set; }
 
-        public FragmentSpectrumSettings() { }
+        /// <summary>The settings as elements of a parameter file, in file order.</summary>
+        public readonly List<InputParameter> vals = new List<InputParameter> {
+            new InputParameter<string>("name", "Name"), new InputParameter<double>("matchTolerance", "MatchTolerance"),
+            new InputParameter<bool>("matchToleranceInPpm", "MatchToleranceInPpm"), new InputParameter<double>("deNovoTolerance", "DeNovoTolerance"),
+            new InputParameter<bool>("deNovoToleranceInPpm", "DeNovoToleranceInPpm"), new InputParameter<double>("deisotopeTolerance", "DeisotopeTolerance"),
+            new InputParameter<bool>("deisotopeToleranceInPpm", "DeisotopeToleranceInPpm"), new InputParameter<bool>("deisotope", "Deisotope"),
+            new InputParameter<int>("topx", "Topx"), new InputParameter<double>("topxInterval", "TopxInterval"),
+            new InputParameter<bool>("higherCharges", "HigherCharges"), new InputParameter<bool>("includeWater", "IncludeWater"),
+            new InputParameter<bool>("includeAmmonia", "IncludeAmmonia"), new InputParameter<bool>("dependentLosses", "DependentLosses"),
+            new InputParameter<bool>("recalibration", "Recalibration")
+        };
+        public readonly Dictionary<string, InputParameter> map;
+
+        public FragmentSpectrumSettings() {
+            map = vals.ToDictionary(v => v.Name);
+        }
 
         public FragmentSpectrumSettings(string name, int topx, double topxInterval, double matchTolerance,
             bool matchToleranceInPpm, double deNovoTolerance, bool deNovoToleranceInPpm, double deisotopeTolerance,
             bool deisotopeToleranceInPpm, bool deisotope, bool higherCharges, bool includeWater, bool includeAmmonia,
-            bool dependentLosses, bool recalibration) {
+            bool dependentLosses, bool recalibration) : this() {
             Name = name;
             Topx = topx;
             TopxInterval = topxInterval;
@@ -44,6 +63,7 @@ namespace MsLib.Fragment {
         }
 
         public FragmentSpectrumSettings Clone() {
+            // map and vals hold no values, so the clone may share them.
             return (FragmentSpectrumSettings) MemberwiseClone();
         }
 

@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using BaseLibS.Util;
+
 namespace MsLib.Fragment {
     /// <summary>
     /// Scoring settings of one fragmentation type: connected-ladder scoring and internal fragments.
@@ -12,10 +16,22 @@ namespace MsLib.Fragment {
         public double InternalFragmentWeight { get; set; }
         public string InternalFragmentAas { get; set; }
 
-        public FragmentationTypeSettings() { }
+        /// <summary>The settings as elements of a parameter file, in file order.</summary>
+        public readonly List<InputParameter> vals = new List<InputParameter> {
+            new InputParameter<string>("name", "Name"), new InputParameter<bool>("connected", "Connected"),
+            new InputParameter<double>("connectedScore0", "ConnectedScore0"), new InputParameter<double>("connectedScore1", "ConnectedScore1"),
+            new InputParameter<double>("connectedScore2", "ConnectedScore2"), new InputParameter<bool>("internalFragments", "InternalFragments"),
+            new InputParameter<double>("internalFragmentWeight", "InternalFragmentWeight"),
+            new InputParameter<string>("internalFragmentAas", "InternalFragmentAas")
+        };
+        public readonly Dictionary<string, InputParameter> map;
+
+        public FragmentationTypeSettings() {
+            map = vals.ToDictionary(v => v.Name);
+        }
 
         public FragmentationTypeSettings(string name, bool connected, double connectedScore0, double connectedScore1,
-            double connectedScore2, bool internalFragments, double internalFragmentWeight, string internalFragmentAas) {
+            double connectedScore2, bool internalFragments, double internalFragmentWeight, string internalFragmentAas) : this() {
             Name = name;
             Connected = connected;
             ConnectedScore0 = connectedScore0;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BaseLibS.Exc;
 using BaseLibS.Ms;
 using BaseLibS.Mol;
 using BaseLibS.Num.Spec.Fit;

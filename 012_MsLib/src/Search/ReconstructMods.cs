@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BaseLibS.Graph;
 using BaseLibS.Mol;
 using BaseLibS.Param;
-using BaseLibS.Num.Solvers;
 using MsLib;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;

@@ -10,7 +10,6 @@ using BaseLibS.Num;
 using BaseLibS.Ms;
 using BaseLibS.Util;
 using BaseLibS.Num;
-using BaseLibS.Thermo;
 using BaseLibS.Ms;
 
 namespace MsLib.Util {

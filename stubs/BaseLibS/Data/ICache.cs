@@ -1,4 +1,5 @@
 // Stand-in for the outside library's bounded key/value caches (plain and thread-safe).
+using System;
 using System.Collections.Generic;
 
 namespace BaseLibS.Data {
@@ -14,7 +15,7 @@ namespace BaseLibS.Data {
         void Clear();
     }
 
-    public class Cache<TKey, TValue> : ICache<TKey, TValue> {
+    public class Cache<TKey, TValue> : ICache<TKey, TValue>, IDisposable {
         private readonly Dictionary<TKey, TValue> map = new Dictionary<TKey, TValue>();
         private readonly Queue<TKey> order = new Queue<TKey>();
         public int MaxEntries { get; set; } = int.MaxValue;
@@ -33,6 +34,8 @@ namespace BaseLibS.Data {
             map.Clear();
             order.Clear();
         }
+
+        public void Dispose() => Clear();
     }
 
     /// <summary>A Cache whose members may be called from several threads at once.</summary>

@@ -15,6 +15,8 @@ namespace BaseLibS.Graph {
         public static Color2 FromArgb(int r, int g, int b) => new Color2(255, r, g, b);
         public static Color2 FromArgb(int argb) => new Color2((argb >> 24) & 255, (argb >> 16) & 255, (argb >> 8) & 255, argb & 255);
         public int ToArgb() => (A << 24) | (R << 16) | (G << 8) | B;
+        /// <summary>The colour as one ARGB integer.</summary>
+        public int Value => ToArgb();
         public override string ToString() => $"Color2[A={A}, R={R}, G={G}, B={B}]";
         public static Color2 Empty => default(Color2);
         public static Color2 Transparent => FromArgb(0, 255, 255, 255);

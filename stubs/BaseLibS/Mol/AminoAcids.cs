@@ -1,5 +1,6 @@
 // Stand-in for BaseLibS.Mol.AminoAcids: residue compositions and monoisotopic masses of the amino acids.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace BaseLibS.Mol {
 	public static class AminoAcids {
@@ -17,15 +18,29 @@ namespace BaseLibS.Mol {
 		/// <summary>a ions are b ions minus CO.</summary>
 		public const double aIonMassOffset = -27.99491461956;
 		/// <summary>Residue masses by one-letter code; looking up an unknown letter throws.</summary>
-		public static readonly Dictionary<char, double> AaMonoMasses = new Dictionary<char, double>();
-		static AminoAcids() {
-			foreach (var kv in formulas) AaMonoMasses[kv.Key] = new Molecule(kv.Value).MonoIsotopicMass;
-		}
+		public static readonly Dictionary<char, double> AaMonoMasses = formulas.ToDictionary(kv => kv.Key, kv => new Molecule(kv.Value).MonoIsotopicMass);
+
+		public static readonly char[] SingleLetterAas = StandardSingleLetterAas.ToCharArray();
+		/// <summary>The standard amino acids, one object each, in <see cref="StandardSingleLetterAas"/> order.</summary>
+		public static readonly AminoAcid[] standardAminoAcids = SingleLetterAas.Select(c => new AminoAcid(c, AaMonoMasses[c])).ToArray();
+		/// <summary>The standard amino acid object for a letter; null for other letters.</summary>
+		public static AminoAcid FromLetter(char letter) => standardAminoAcids.FirstOrDefault(a => a.Letter == letter);
+		public static char[] GetSingleLetters(AminoAcid[] aas) => aas.Select(a => a.Letter).ToArray();
 
 		/// <summary>Mass of the free peptide: residues plus water.</summary>
 		public static double CalcMonoisotopicMass(string sequence) {
 			double m = Molecule.massWater;
 			foreach (char c in sequence) m += AaMonoMasses[c];
+			return m;
+		}
+
+		/// <summary>Mass of the free peptide carrying the fixed modifications: residue modifications on every matching residue, terminal ones once.</summary>
+		public static double CalcMonoisotopicMass(string sequence, Modification[] fixedMods) {
+			double m = CalcMonoisotopicMass(sequence);
+			foreach (Modification mod in fixedMods) {
+				if (mod.IsInternal) m += sequence.Count(c => mod.HasAa(c)) * mod.DeltaMass;
+				else m += mod.DeltaMass;
+			}
 			return m;
 		}
 

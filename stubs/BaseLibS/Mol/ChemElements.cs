@@ -1,11 +1,11 @@
-// Stand-in for BaseLibS.Mol.ChemElements: the element table; heavy isotopes carry an 'x' (Cx = 13C, Nx = 15N, Hx = 2H, Ox = 18O).
+// Stand-in for BaseLibS.Mol.ChemElements: the element table, C and H first; heavy isotopes carry an 'x' (Cx = 13C, Nx = 15N, Hx = 2H, Ox = 18O).
 using System.Collections.Generic;
 
 namespace BaseLibS.Mol {
 	public static class ChemElements {
 		public static readonly ChemElement[] Elements = {
-			new ChemElement("H", 1.00782503207), new ChemElement("Hx", 2.0141017778), new ChemElement("C", 12.0),
-			new ChemElement("Cx", 13.0033548378), new ChemElement("N", 14.0030740048), new ChemElement("Nx", 15.0001088982),
+			new ChemElement("C", 12.0), new ChemElement("Cx", 13.0033548378), new ChemElement("H", 1.00782503207),
+			new ChemElement("Hx", 2.0141017778), new ChemElement("N", 14.0030740048), new ChemElement("Nx", 15.0001088982),
 			new ChemElement("O", 15.99491461956), new ChemElement("Ox", 17.999161), new ChemElement("P", 30.97376163),
 			new ChemElement("S", 31.972071), new ChemElement("Na", 22.9897692809), new ChemElement("K", 38.96370668),
 			new ChemElement("Cl", 34.96885268), new ChemElement("Se", 79.9165213), new ChemElement("F", 18.99840322),

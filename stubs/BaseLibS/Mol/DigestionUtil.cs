@@ -15,6 +15,21 @@ namespace BaseLibS.Mol {
 				.Where(i => set.Any(e => e.Cleaves(sequence[i], sequence[i + 1]))).ToArray()).ToArray();
 		}
 
+		/// <summary>
+		/// Missed cleavages inside the peptide (fewest over the enzyme sets). pseudo is set when a residue the enzymes
+		/// cut after stays uncut inside the peptide, as K before P for trypsin.
+		/// </summary>
+		public static int GetNcleave(Enzyme[] enzymes, bool independentEnzymes, string sequence, ref bool pseudo) {
+			int n = CleavageIndices(sequence, enzymes, independentEnzymes).Min(c => c.Length);
+			string special = string.Concat(enzymes.Select(e => e.GetSpecialAas()));
+			int sites = sequence.Take(Math.Max(0, sequence.Length - 1)).Count(c => special.IndexOf(c) >= 0);
+			if (sites > n) pseudo = true;
+			return n;
+		}
+
+		/// <summary>True if every residue has a known mass.</summary>
+		public static bool ValidPeptide(string sequence) => sequence.All(AminoAcids.AaMonoMasses.ContainsKey);
+
 		/// <summary>Number of distinct fully cleaved peptides without missed cleavages whose length is in [minLen, maxLen].</summary>
 		public static int CountPeptides(string sequence, Enzyme[] enzymes, bool independentEnzymes, int minLen, int maxLen) {
 			var found = new HashSet<(int, int)>();

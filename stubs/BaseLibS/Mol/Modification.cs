@@ -12,12 +12,14 @@ namespace BaseLibS.Mol {
 		public ModificationSite[] Sites { get; }
 
 		/// <param name="sites">Residue letters; "-" for any residue (terminal modifications).</param>
+		/// <param name="neutralLoss">Composition lost on fragmentation from the residues named in lossSites.</param>
 		public Modification(string name, string composition, string sites, ModificationPosition position,
-			ModificationType type = ModificationType.Standard, NewTerminusType newTerminus = NewTerminusType.None) {
+			ModificationType type = ModificationType.Standard, NewTerminusType newTerminus = NewTerminusType.None,
+			string neutralLoss = null, string lossSites = "") {
 			Name = name;
 			Composition = composition;
 			DeltaMass = new Molecule(composition).MonoIsotopicMass;
-			Sites = sites.Select(c => new ModificationSite(c)).ToArray();
+			Sites = sites.Select(c => new ModificationSite(c, lossSites.IndexOf(c) >= 0 ? new[] { neutralLoss } : null)).ToArray();
 			Position = position;
 			ModificationType = type;
 			NewTerminusType = newTerminus;

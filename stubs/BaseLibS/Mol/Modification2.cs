@@ -1,4 +1,5 @@
 // Stand-in for BaseLibS.Mol.Modification2: a modification looked up by name in the modification table.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
@@ -18,10 +19,9 @@ namespace BaseLibS.Mol {
 		public bool IsInternal => mod.IsInternal;
 		public bool IsNterminal => mod.IsNterminal;
 		public bool IsProteinTerminal => mod.IsProteinTerminal;
-		/// <summary>Phosphate on S or T is lost as H3PO4 on fragmentation; no other table entry has a neutral loss.</summary>
-		public bool HasNeutralLoss => mod.Composition == "HO3P" && mod.Sites.Any(s => s.Aa == 'S' || s.Aa == 'T');
+		public bool HasNeutralLoss => mod.Sites.Any(s => s.neutralloss_collection.Length > 0);
 		public double CalcMonoisotopicMass() => mod.DeltaMass;
-		public static Modification2[] FromStrings(string[] names) => names.Select(n => new Modification2(n)).ToArray();
+		public static Modification2[] FromStrings(IEnumerable<string> names) => names.Select(n => new Modification2(n)).ToArray();
 		public override string ToString() => Name;
 	}
 }

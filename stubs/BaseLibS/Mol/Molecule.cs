@@ -1,4 +1,5 @@
 // Stand-in for BaseLibS.Mol.Molecule: an elemental composition with its monoisotopic mass, and common mass constants.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -49,6 +50,29 @@ namespace BaseLibS.Mol {
 				for (int i = 0; i < AtomType.Length; i++) m += AtomCount[i] * ChemElements.Elements[AtomType[i]].MonoIsotopicMass;
 				return m;
 			}
+		}
+
+		/// <summary>Number of atoms of the element with this symbol ("Cx" for 13C and so on).</summary>
+		public int CountAtoms(string symbol) {
+			int i = Array.IndexOf(AtomType, ChemElements.IndexOf(symbol));
+			return i < 0 ? 0 : AtomCount[i];
+		}
+		public int GetHCount() => CountAtoms("H");
+		public int GetOCount() => CountAtoms("O");
+		public int GetSCount() => CountAtoms("S");
+
+		/// <summary>What formula1 has beyond formula2, and what formula2 has beyond formula1.</summary>
+		public static Tuple<Molecule, Molecule> GetDifferences(string formula1, string formula2) {
+			Molecule a = new Molecule(formula1), b = new Molecule(formula2);
+			var d1 = new SortedDictionary<int, int>();
+			var d2 = new SortedDictionary<int, int>();
+			for (int k = 0; k < ChemElements.Elements.Length; k++) {
+				string s = ChemElements.Elements[k].Symbol;
+				int diff = a.CountAtoms(s) - b.CountAtoms(s);
+				if (diff > 0) d1[k] = diff;
+				else if (diff < 0) d2[k] = -diff;
+			}
+			return Tuple.Create(new Molecule(d1), new Molecule(d2));
 		}
 
 		/// <summary>Formula such as "C2H3NO", elements in table order, count omitted when 1.</summary>

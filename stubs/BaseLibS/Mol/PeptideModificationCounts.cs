@@ -16,6 +16,8 @@ namespace BaseLibS.Mol {
 			counts = g.Select(x => x.Count()).ToArray();
 		}
 
+		public PeptideModificationCounts() : this(new ushort[0]) { }
+
 		public PeptideModificationCounts(BinaryReader reader) {
 			int n = reader.ReadInt32();
 			ModificationTypes = new ushort[n];

@@ -37,6 +37,83 @@ namespace BaseLibS.Mol {
 
 		public double GetDeltaMass() => GetAllModifications().Sum(m => Tables.ModificationList[m].DeltaMass);
 
+		public double CalcMass() => GetDeltaMass();
+
+		/// <summary>Number of residues carrying one of the given modifications.</summary>
+		public int GetCount(ICollection<ushort> modifications) => Modifications.Count(modifications.Contains);
+
+		/// <summary>The residue modifications in reverse order; the terminal ones stay.</summary>
+		public PeptideModificationState Revert() =>
+			new PeptideModificationState(Modifications.Reverse().ToArray(), NTermModification, CTermModification);
+
+		/// <summary>A copy without stable-isotope and isobaric labels.</summary>
+		public PeptideModificationState RemoveLabelModifications() {
+			ushort Keep(ushort m) => IsLabel(m) ? unmodifiedIndex : m;
+			return new PeptideModificationState(Modifications.Select(Keep).ToArray(), Keep(NTermModification), Keep(CTermModification));
+		}
+
+		private static bool IsLabel(ushort m) => m != unmodifiedIndex && (Tables.ModificationList[m].IsIsotopicMod ||
+			Tables.ModificationList[m].ModificationType == ModificationType.IsobaricLabel);
+
+		/// <summary>
+		/// A state holding only labels: those of this state, and fixed label modifications on the matching residues
+		/// of sequence that this state leaves unmodified.
+		/// </summary>
+		public PeptideModificationState GetLabelModifications(ushort[] fixedMods, string sequence) {
+			ushort Label(ushort m) => IsLabel(m) ? m : unmodifiedIndex;
+			var result = new PeptideModificationState(Modifications.Select(Label).ToArray(), Label(NTermModification), Label(CTermModification));
+			foreach (ushort f in fixedMods.Where(IsLabel)) {
+				Modification mod = Tables.ModificationList[f];
+				for (int i = 0; i < sequence.Length && i < Length; i++) {
+					if (mod.IsInternal && mod.HasAa(sequence[i]) && Modifications[i] == unmodifiedIndex) result.Modifications[i] = f;
+				}
+			}
+			return result;
+		}
+
+		/// <summary>Indices joined by commas: N-terminus, each residue, C-terminus; unmodified places are empty.</summary>
+		public override string ToString() => string.Join(",", new[] { NTermModification }.Concat(Modifications).Concat(new[] { CTermModification })
+			.Select(m => m == unmodifiedIndex ? "" : m.ToString()));
+
+		/// <summary>Reads what <see cref="ToString"/> wrote.</summary>
+		public static PeptideModificationState Parse(string s) {
+			ushort[] v = s.Split(',').Select(x => x.Length == 0 ? unmodifiedIndex : ushort.Parse(x)).ToArray();
+			return new PeptideModificationState(v.Skip(1).Take(v.Length - 2).ToArray(), v[0], v[v.Length - 1]);
+		}
+
+		/// <summary>The modifications that change the chemistry of the peptide, labels left out.</summary>
+		public PeptideModificationState GetTrueModifications() => RemoveLabelModifications();
+
+		/// <summary>Splits "_(mod)PEPM(mod)K_" into the N-terminal part "_(mod)", the residues "PEPM(mod)K" and the C-terminal "_".</summary>
+		public static void SplitTermini(string modifiedSequence, out string nterm, out string cterm, out string main) {
+			int start = modifiedSequence.StartsWith("_") ? 1 : 0;
+			if (start < modifiedSequence.Length && modifiedSequence[start] == '(') start = ClosingParenthesis(modifiedSequence, start) + 1;
+			int end = modifiedSequence.EndsWith("_") ? modifiedSequence.Length - 1 : modifiedSequence.Length;
+			nterm = modifiedSequence.Substring(0, start);
+			cterm = modifiedSequence.Substring(end);
+			main = modifiedSequence.Substring(start, Math.Max(0, end - start));
+		}
+
+		/// <summary>One part per residue, each with the modification in parentheses that follows it.</summary>
+		public static string[] SplitMainSequence(string main) {
+			var parts = new List<string>();
+			for (int i = 0; i < main.Length; i++) {
+				int end = i + 1 < main.Length && main[i + 1] == '(' ? ClosingParenthesis(main, i + 1) : i;
+				parts.Add(main.Substring(i, end - i + 1));
+				i = end;
+			}
+			return parts.ToArray();
+		}
+
+		private static int ClosingParenthesis(string s, int open) {
+			int depth = 0;
+			for (int j = open; j < s.Length; j++) {
+				if (s[j] == '(') depth++;
+				else if (s[j] == ')' && --depth == 0) return j;
+			}
+			return s.Length - 1;
+		}
+
 		public PeptideModificationCounts ProjectToCounts() => new PeptideModificationCounts(GetAllModifications());
 
 		public void Write(BinaryWriter writer) {
@@ -69,11 +146,7 @@ namespace BaseLibS.Mol {
 					seq.Add(s[i]);
 					continue;
 				}
-				int depth = 0, j = i;
-				for (; j < s.Length; j++) {
-					if (s[j] == '(') depth++;
-					else if (s[j] == ')' && --depth == 0) break;
-				}
+				int j = ClosingParenthesis(s, i);
 				mods.Add((seq.Count - 1, s.Substring(i + 1, j - i - 1)));
 				i = j;
 			}

@@ -1,4 +1,5 @@
 // Stand-in for BaseLibS.Mol.Tables: the built-in tables of modifications, enzymes and cross-linkers.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -9,7 +10,7 @@ namespace BaseLibS.Mol {
 			new Modification("Oxidation (M)", "O", "M", ModificationPosition.Anywhere),
 			new Modification("Acetyl (Protein N-term)", "H(2) C(2) O", "-", ModificationPosition.ProteinNterm),
 			new Modification("Acetyl (K)", "H(2) C(2) O", "K", ModificationPosition.NotCterm),
-			new Modification("Phospho (STY)", "H O(3) P", "STY", ModificationPosition.Anywhere),
+			new Modification("Phospho (STY)", "H O(3) P", "STY", ModificationPosition.Anywhere, neutralLoss: "H(3) O(4) P", lossSites: "ST"),
 			new Modification("Deamidation (NQ)", "H(-1) N(-1) O", "NQ", ModificationPosition.Anywhere),
 			new Modification("Deamidation (N)", "H(-1) N(-1) O", "N", ModificationPosition.Anywhere),
 			new Modification("Gln->pyro-Glu", "H(-3) N(-1)", "Q", ModificationPosition.AnyNterm),
@@ -46,6 +47,24 @@ namespace BaseLibS.Mol {
 
 		/// <summary>Looks up modifications by name; an unknown name throws.</summary>
 		public static Modification[] FromStrings(string[] names) => names.Select(n => Modifications[n]).ToArray();
+
+		/// <summary>All modifications named in the lists, each once.</summary>
+		public static Modification[] FromStrings(string[][] names) => FromStrings(names.SelectMany(n => n).Distinct().ToArray());
+
+		public static Modification[] ToModifications(string[] names) => FromStrings(names);
+		public static ushort[] FromStringsToInds(string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
+		public static ushort[] ToModificationIds(string[] names) => FromStringsToInds(names);
+		public static Modification[] FromIndices(ushort[] indices) => indices.Select(i => ModificationList[i]).ToArray();
+		public static string[] ToModificationStrings(ushort[] indices) => indices.Select(i => ModificationList[i].Name).ToArray();
+
+		private static string[] Names(Func<Modification, bool> which) => ModificationList.Where(which).Select(m => m.Name).ToArray();
+		public static string[] GetLabelModifications() => Names(m => m.ModificationType == ModificationType.Label);
+		public static string[] GetNeucodeModifications() => Names(m => m.ModificationType == ModificationType.NeuCodeLabel);
+		public static string[] GetCleavedCrosslinkModifications() => Names(m => m.ModificationType == ModificationType.CleavedCrosslink);
+		public static string[] GetNonlabelModifications() => Names(m => m.ModificationType != ModificationType.Label &&
+			m.ModificationType != ModificationType.NeuCodeLabel && m.ModificationType != ModificationType.IsobaricLabel);
+		public static string[] GetEnzymes() => Enzymes.Keys.ToArray();
+		public static string[] GetCrossLinkers() => CrossLinkers.Keys.ToArray();
 
 		/// <summary>Looks up enzymes by name; an unknown name throws.</summary>
 		public static Enzyme[] ToEnzymes(this string[] names) => names.Select(n => Enzymes[n]).ToArray();

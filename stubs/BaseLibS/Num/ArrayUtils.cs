@@ -20,6 +20,8 @@ namespace BaseLibS.Num
 
         public static T[] SubArray<T>(this IList<T> a, int len) => SubArray(a, 0, len);
 
+        public static T[] SubArrayFrom<T>(this IList<T> a, int start) => SubArray(a, start, a.Count);
+
         public static T[] SubArray<T>(this IList<T> a, int start, int end)
         {
             var r = new T[Math.Max(0, end - start)];
@@ -66,12 +68,12 @@ namespace BaseLibS.Num
             return r;
         }
 
-        public static void Revert<T>(IList<T> a)
+        public static void Revert<T>(this IList<T> a)
         {
             for (int i = 0, j = a.Count - 1; i < j; i++, j--) (a[i], a[j]) = (a[j], a[i]);
         }
 
-        public static T[] EveryNth<T>(IList<T> a, int n)
+        public static T[] EveryNth<T>(this IList<T> a, int n)
         {
             var r = new List<T>();
             for (int i = 0; i < a.Count; i += Math.Max(1, n)) r.Add(a[i]);
@@ -79,7 +81,7 @@ namespace BaseLibS.Num
         }
 
         /// <summary>Splits <paramref name="a"/> into <paramref name="n"/> contiguous parts of near-equal size.</summary>
-        public static T[][] Split<T>(IList<T> a, int n)
+        public static T[][] Split<T>(this IList<T> a, int n)
         {
             n = Math.Max(1, Math.Min(n, a.Count));
             var r = new T[n][];
@@ -92,7 +94,10 @@ namespace BaseLibS.Num
             return r;
         }
 
-        public static T[] Remove<T>(IList<T> a, T value) => a.Where(x => !EqualityComparer<T>.Default.Equals(x, value)).ToArray();
+        public static T[] Remove<T>(this IList<T> a, T value) => a.Where(x => !EqualityComparer<T>.Default.Equals(x, value)).ToArray();
+
+        /// <summary>The elements whose positions are not in <paramref name="inds"/>.</summary>
+        public static T[] Remove<T>(IList<T> a, IList<int> inds) => SubArray(a, Complement(inds, a.Count));
 
         public static T[] RemoveAtIndex<T>(IList<T> a, int index) => a.Where((x, i) => i != index).ToArray();
 
@@ -172,16 +177,17 @@ namespace BaseLibS.Num
         public static T MostFrequentValue<T>(this IEnumerable<T> a) =>
             a.GroupBy(x => x).OrderByDescending(g => g.Count()).ThenBy(g => g.Key, Comparer<T>.Create(Cmp)).First().Key;
 
-        public static T[] GetTopN<T>(IList<T> a, int n)
+        /// <summary>Indices of the <paramref name="n"/> largest values, largest first.</summary>
+        public static int[] GetTopN<T>(IList<T> a, int n)
         {
             int[] o = Order(a);
             Revert(o);
-            return SubArray(a, o.Take(n).ToArray());
+            return o.Take(n).ToArray();
         }
 
         // ---- searching in sorted arrays ----
         /// <summary>Index of the last element &lt;= x, or -1.</summary>
-        public static int FloorIndex<T>(IList<T> a, T x)
+        public static int FloorIndex<T>(this IList<T> a, T x)
         {
             int lo = 0, hi = a.Count;
             while (lo < hi)
@@ -193,7 +199,7 @@ namespace BaseLibS.Num
         }
 
         /// <summary>Index of the first element &gt;= x, or -1.</summary>
-        public static int CeilIndex<T>(IList<T> a, T x)
+        public static int CeilIndex<T>(this IList<T> a, T x)
         {
             int lo = 0, hi = a.Count;
             while (lo < hi)
@@ -223,7 +229,7 @@ namespace BaseLibS.Num
         }
 
         /// <summary>Finds x in sorted <paramref name="a"/>; pos0..pos1 is the range of equal elements (both -1 if absent).</summary>
-        public static bool BinarySearchWithTies<T>(IList<T> a, T x, out int pos0, out int pos1)
+        public static bool BinarySearchWithTies<T>(this IList<T> a, T x, out int pos0, out int pos1)
         {
             pos0 = CeilIndex(a, x);
             if (pos0 < 0 || Cmp(a[pos0], x) != 0)
@@ -236,8 +242,8 @@ namespace BaseLibS.Num
         }
 
         // ---- extrema ----
-        public static T Min<T>(IList<T> a) => a[MinInd(a)];
-        public static T Max<T>(IList<T> a) => a[MaxInd(a)];
+        public static T Min<T>(this IList<T> a) => a[MinInd(a)];
+        public static T Max<T>(this IList<T> a) => a[MaxInd(a)];
 
         public static int MinInd<T>(this IList<T> a)
         {
@@ -285,11 +291,11 @@ namespace BaseLibS.Num
             return p;
         }
 
-        public static double Sum(IList<float> a) => a.Sum(x => (double) x);
+        public static double Sum(this IList<float> a) => a.Sum(x => (double) x);
         public static int Sum(IList<int> a) => a.Sum();
         public static long Sum(IList<long> a) => a.Sum();
 
-        public static double Mean(IList<double> a) => a.Count == 0 ? double.NaN : Sum(a) / a.Count;
+        public static double Mean(this IList<double> a) => a.Count == 0 ? double.NaN : Sum(a) / a.Count;
         public static double Mean(IList<float> a) => a.Count == 0 ? double.NaN : Sum(a) / a.Count;
         public static double Mean(IList<int> a) => a.Count == 0 ? double.NaN : (double) a.Sum(x => (long) x) / a.Count;
 
@@ -310,6 +316,8 @@ namespace BaseLibS.Num
             return Mean(a);
         }
 
+        public static double Quantile(this IList<float> a, double q) => Quantile(ToDoubles(a), q);
+
         public static double Median(this IList<double> a) => Quantile(a, 0.5);
         public static double Median(this IList<float> a) => Quantile(a.Select(x => (double) x).ToArray(), 0.5);
         public static double Median(this IList<int> a) => Quantile(a.Select(x => (double) x).ToArray(), 0.5);
@@ -322,7 +330,7 @@ namespace BaseLibS.Num
         }
 
         /// <summary>Quantile with linear interpolation between order statistics, NaN values ignored.</summary>
-        public static double Quantile(IList<double> a, double q)
+        public static double Quantile(this IList<double> a, double q)
         {
             double[] s = a.Where(x => !double.IsNaN(x)).ToArray();
             if (s.Length == 0) return double.NaN;
@@ -372,6 +380,8 @@ namespace BaseLibS.Num
             return sxy / Math.Sqrt(sxx * syy);
         }
 
+        public static double Cosine(IList<float> x, IList<float> y) => Cosine(ToDoubles(x), ToDoubles(y));
+
         public static double Cosine(IList<double> x, IList<double> y)
         {
             double sxy = 0, sxx = 0, syy = 0;
@@ -397,6 +407,20 @@ namespace BaseLibS.Num
             }
             return r;
         }
+
+        /// <summary>Running median over a window of 2*width+1 points, shrunk at the ends.</summary>
+        public static double[] SmoothMedian(this IList<double> a, int width) =>
+            Enumerable.Range(0, a.Count).Select(i => Median(SubArray(a, Math.Max(0, i - width), Math.Min(a.Count, i + width + 1)))).ToArray();
+
+        /// <summary>Full width at half maximum of the distribution of the values, taken as that of a normal
+        /// distribution with the robust spread 1.4826 * median absolute deviation.</summary>
+        public static double FullWidthHalfMaximum(IList<double> a)
+        {
+            double m = Median(a);
+            return 2 * Math.Sqrt(2 * Math.Log(2)) * 1.4826 * Median(a.Select(x => Math.Abs(x - m)).ToArray());
+        }
+
+        public static bool Or(this IList<bool> a) => a.Any(x => x);
 
         public static float[] SmoothMean(IList<float> a, int width) => ToFloats(SmoothMean(ToDoubles(a), width));
 

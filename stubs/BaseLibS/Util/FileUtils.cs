@@ -66,14 +66,14 @@ namespace BaseLibS.Util {
             }
         }
 
-        public static byte[] Compress(byte[] data) {
+        public static byte[] Compress(this byte[] data) {
             using (MemoryStream ms = new MemoryStream()) {
                 using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress)) gz.Write(data, 0, data.Length);
                 return ms.ToArray();
             }
         }
 
-        public static byte[] Decompress(byte[] data) {
+        public static byte[] Decompress(this byte[] data) {
             using (GZipStream gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
             using (MemoryStream ms = new MemoryStream()) {
                 gz.CopyTo(ms);

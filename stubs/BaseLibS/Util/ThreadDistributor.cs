@@ -17,6 +17,8 @@ namespace BaseLibS.Util {
             this.nTasks = nTasks;
             this.calculation = calculation;
         }
+        /// <summary>Milliseconds to wait between starting one thread and the next.</summary>
+        public int DelayMs { get; set; }
         /// <summary>Runs all tasks and returns when they are done; the first exception a task threw is rethrown.</summary>
         public void Start() {
             int next = -1;
@@ -35,6 +37,7 @@ namespace BaseLibS.Util {
                     }
                 });
                 threads.Add(thread);
+                if (t > 0 && DelayMs > 0) Thread.Sleep(DelayMs);
                 thread.Start();
             }
             foreach (Thread thread in threads) {

@@ -1,6 +1,7 @@
 // Stand-in for NumPluginBase.Regression.KnnRegression: k-nearest-neighbour regression (Euclidean distance).
 using System.IO;
 using System.Linq;
+using BaseLibS.Api;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
 using BaseLibS.Param;

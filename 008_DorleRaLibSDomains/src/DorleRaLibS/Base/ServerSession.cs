@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace DorleRaLibS.Base
 {
-    public static class ServerSession
+    public partial class ServerSession
     {
         /// <summary>
         /// Reads the reference channels of a file as typed in the file table: channel numbers as

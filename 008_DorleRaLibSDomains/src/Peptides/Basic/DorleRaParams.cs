@@ -381,11 +381,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
       private static BoxCarMode StringToBoxCarMode(string b) {
          switch (b.ToLower()) {
             case "all":
-               return BoxCarMode.all;
+               return BoxCarMode.All;
             case "full":
-               return BoxCarMode.full;
+               return BoxCarMode.FullScans;
             case "boxcar":
-               return BoxCarMode.boxCar;
+               return BoxCarMode.BoxCarScans;
          }
 
          throw new Exception("Never get here.");
@@ -428,12 +428,12 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
       }
 
       /// <summary>
-      /// True only when some group uses the Iso20 variant; HasLfq covers any non-zero mode.
+      /// True only when some group uses the Lfq20 variant; HasLfq covers any non-zero mode.
       /// </summary>
       public bool HasLfq20 {
          get {
             foreach (GroupParams gs in groups) {
-               if (gs.lfqMode == MsLib.Data.Protein.LfqMode.Iso20) {
+               if (gs.lfqMode == MsLib.Data.Protein.LfqMode.Lfq20) {
                   return true;
                }
             }

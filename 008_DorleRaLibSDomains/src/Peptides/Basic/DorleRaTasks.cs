@@ -270,7 +270,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 GroupParams group = mqpar.GetGroupParamsForFile(fileIndex);
                 // Nonspecific groups add no enzyme list; maxMissedCleavages is still the maximum
                 // over all files, and 0 when there are no files.
-                if (group.enzymeMode != EnzymeMode.nonspecific)
+                if (group.enzymeMode != EnzymeMode.Unspecific)
                 {
                     allEnzymesHashSet.Add(new EquatableArray<string>(group.enzymes));
                 }

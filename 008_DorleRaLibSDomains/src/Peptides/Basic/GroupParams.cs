@@ -205,9 +205,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         public bool timsCollapseMsms = true;
         public int minPairedPepLenXl = 6;
         public FastaFileInfo[] crosslinkFastaFiles = new FastaFileInfo[0];
-        public ReporterNormalization reporterNormalization = MsLib.Data.Protein.ReporterNormalization.ProteinIntensity;
+        public ReporterNormalization reporterNormalization = MsLib.Data.Protein.ReporterNormalization.None;
         public double isobaricWeightExponent = 0.75;
-        public LfqMode lfqMode = MsLib.Data.Protein.LfqMode.Standard;
+        public LfqMode lfqMode = MsLib.Data.Protein.LfqMode.Lfq;
         public EnzymeMode enzymeMode = BaseLibS.Mol.EnzymeMode.Specific;
         public NeucodeIntensityMode neucodeIntensityMode = DorleRaLibS.Domains.Peptides.Neucode.NeucodeIntensityMode.MaxElution;
         public EnzymeMode enzymeModeFirstSearch = BaseLibS.Mol.EnzymeMode.Specific;
@@ -529,7 +529,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
             }
             VariationMode variationMode = mqpar.variationMode;
             if (firstSearch) {
-                variationMode = VariationMode.ReportAllModsMulti;
+                variationMode = VariationMode.none;
             }
 
             return new AndromedaParams(enz, enzymeMode1, mqpar.independentEnzymes, maxMissedCleavages, varMods, firstSearch ? new string[0] : MultiModifications, fixedMods, files, filesProt, decoyMode, mqpar.includeContaminants, mqpar.SpecialAas, mainSearchTol, massInPpm, maxCombi, hasAdditionalVariableModifications && !firstSearch, firstSearch ? new string[0][] : additionalVariableModifications, firstSearch ? new string[0][] : additionalVariableModificationProteins, maxPepMass, maxNmods, mqpar.minPeptideLengthForUnspecificSearch, mqpar.maxPeptideLengthForUnspecificSearch, maxCharge, variationMode, mqpar.disableMd5, crossLinker, mqpar.andromedaCacheSize, mqpar.cacheBinInds, mqpar.etdIncludeB, mqpar.intensityPredictionsFile, mqpar.intensPred, mqpar.intensPredModelReTrain);

@@ -1439,7 +1439,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 case 0:
                     return QuantMode.All;
                 case 1:
-                    return QuantMode.UniqueRazor;
+                    return QuantMode.Razor;
                 case 2:
                     return QuantMode.Unique;
                 default:
@@ -1680,7 +1680,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 case QuantMode.All:
                     c.Value = 0;
                     break;
-                case QuantMode.UniqueRazor:
+                case QuantMode.Razor:
                     c.Value = 1;
                     break;
                 case QuantMode.Unique:

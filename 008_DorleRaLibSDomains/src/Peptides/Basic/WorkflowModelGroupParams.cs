@@ -62,7 +62,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     new SingleChoiceWithSubParams("Normalization type", 1) { Values = normType, SubParams = subParamsNormType },
                     GetFastLfqParameter(),
                     GetRestrictFeatureParameter()));
-            // The third mode ("LFQ 2.0", which maps to LfqMode.Cluster) exists only when hasLfq20
+            // The third mode ("LFQ 2.0", which maps to LfqMode.Lfq20) exists only when hasLfq20
             // is set. Its sub-parameters match classic LFQ except for the min. ratio count.
             if (DorleRaConstants.hasLfq20)
             {
@@ -269,7 +269,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                         }
                     }, "Cross links", false);
             }
-            // The mode index maps to LfqMode: None=0, Classic=1 and Cluster=2. The value list and
+            // The mode index maps to LfqMode: None=0, Lfq=1 and Lfq20=2. The value list and
             // subParamsLfqMode must have the same length.
             runType.AddParameterGroup(
                 new Parameter[]
@@ -855,7 +855,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 // control's previous state. They write only if that state was on.
                 SetFastLfq(groupParams.fastLfq, parameters);
                 // Only classic mode has the min. ratio count control.
-                if (groupParams.lfqMode == LfqMode.Classic)
+                if (groupParams.lfqMode == LfqMode.Lfq)
                 {
                     SetLfqMinRatioCount(groupParams.lfqMinRatioCount, parameters);
                 }
@@ -1458,10 +1458,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 case LfqMode.None:
                     lfqParamsP.Value = 0;
                     break;
-                case LfqMode.Classic:
+                case LfqMode.Lfq:
                     lfqParamsP.Value = 1;
                     break;
-                case LfqMode.Cluster:
+                case LfqMode.Lfq20:
                     lfqParamsP.Value = 2;
                     break;
                 default:
@@ -1614,11 +1614,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             {
                 case ComplementaryReporterType.None:
                     return 0;
-                case ComplementaryReporterType.Reverse_Reporter_Only:
+                case ComplementaryReporterType.ChargedLoss:
                     return 1;
-                case ComplementaryReporterType.Forward_Reporter_Only:
+                case ComplementaryReporterType.NeutralLoss:
                     return 2;
-                case ComplementaryReporterType.Forward_And_Reverse_Reporter:
+                case ComplementaryReporterType.NeutralLoss2:
                     return 3;
                 default:
                     throw new Exception("Never get here.");
@@ -1632,11 +1632,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         {
             switch (reporterType)
             {
-                case ReporterNormalization.VarianceMinimization:
+                case ReporterNormalization.None:
                     return 0;
-                case ReporterNormalization.AutomaticPeptideBased:
+                case ReporterNormalization.MedianOfRatioToReference:
                     return 1;
-                case ReporterNormalization.Manual:
+                case ReporterNormalization.WeightedMedianOfRatioToReference:
                     return 2;
                 default:
                     throw new Exception("Never get here.");
@@ -1648,11 +1648,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             switch (reporterType)
             {
                 case 0:
-                    return ReporterNormalization.VarianceMinimization;
+                    return ReporterNormalization.None;
                 case 1:
-                    return ReporterNormalization.AutomaticPeptideBased;
+                    return ReporterNormalization.MedianOfRatioToReference;
                 case 2:
-                    return ReporterNormalization.Manual;
+                    return ReporterNormalization.WeightedMedianOfRatioToReference;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -3156,7 +3156,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     reporterBasePeakRatio = double.NaN;
                     timsIsobaricLabels = false;
                     reporterType = ComplementaryReporterType.None;
-                    reporterNormalization = ReporterNormalization.VarianceMinimization;
+                    reporterNormalization = ReporterNormalization.None;
                     return new IsobaricLabelInfo[0];
                 }
                 var tmp = reporterIonsP.GetSubParameters();
@@ -3184,7 +3184,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 reporterBasePeakRatio = double.NaN;
                 timsIsobaricLabels = false;
                 reporterType = ComplementaryReporterType.None;
-                reporterNormalization = ReporterNormalization.VarianceMinimization;
+                reporterNormalization = ReporterNormalization.None;
                 return new IsobaricLabelInfo[0];
             }
             var runTypeP1 = parameters.GetParamWithSubParams<int>("Type");
@@ -3258,11 +3258,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 case 0:
                     return ComplementaryReporterType.None;
                 case 1:
-                    return ComplementaryReporterType.Reverse_Reporter_Only;
+                    return ComplementaryReporterType.ChargedLoss;
                 case 2:
-                    return ComplementaryReporterType.Forward_Reporter_Only;
+                    return ComplementaryReporterType.NeutralLoss;
                 case 3:
-                    return ComplementaryReporterType.Forward_And_Reverse_Reporter;
+                    return ComplementaryReporterType.NeutralLoss2;
                 default:
                     throw new Exception("Never get here.");
             }
@@ -3302,7 +3302,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         }
 
         /// <summary>
-        /// Index 2 maps to LfqMode.Cluster, which is labelled "LFQ 2.0" in the form.
+        /// Index 2 maps to LfqMode.Lfq20, which is labelled "LFQ 2.0" in the form.
         /// </summary>
         private static LfqMode GetLfqMode(Parameters parameters)
         {
@@ -3313,9 +3313,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 case 0:
                     return LfqMode.None;
                 case 1:
-                    return LfqMode.Classic;
+                    return LfqMode.Lfq;
                 case 2:
-                    return LfqMode.Cluster;
+                    return LfqMode.Lfq20;
                 default:
                     throw new Exception("Never get here.");
             }

@@ -735,9 +735,9 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
         public static void CreateProteinAndPeptideList(out string[][] proteinNames, out string[][] peptideSequences, out byte[][] isMutated, ProteinSet proteinSet, DorleRaParams mqpar)
         {
             bool splitByTaxonomy = mqpar.splitProteinGroupsByTaxonomy;
-            // infraclass is only a placeholder. It is ignored unless splitting by taxonomy is
+            // Species is only a placeholder. It is ignored unless splitting by taxonomy is
             // switched on.
-            TaxonomyRank rank = TaxonomyRank.infraclass; //not used when splitByTaxonomy = false
+            TaxonomyRank rank = TaxonomyRank.Species; //not used when splitByTaxonomy = false
             if (splitByTaxonomy) {
                 rank = TaxonomyRanks.FromString(mqpar.taxonomyLevel);
             }
@@ -770,7 +770,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 // Digestion with enzymeMode SingleN has no upper length limit, because
                 // ushort.MaxValue is used. Other modes are capped at
                 // maxPeptideLengthForUnspecificSearch.
-                p.Digest(groupParams.enzymeMode, mqpar.minPepLen, groupParams.enzymeMode != EnzymeMode.SingleN ? mqpar.maxPeptideLengthForUnspecificSearch : ushort.MaxValue,
+                p.Digest(groupParams.enzymeMode, mqpar.minPepLen, groupParams.enzymeMode != EnzymeMode.Specific ? mqpar.maxPeptideLengthForUnspecificSearch : ushort.MaxValue,
                     groupParams.maxMissedCleavages, Tables.ToEnzymes(groupParams.enzymes), independentEnzymes,
                     delegate (string s, bool isN, bool isC, byte miss, string[] names, string basePep)
                     {

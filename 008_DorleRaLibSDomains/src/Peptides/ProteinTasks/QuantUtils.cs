@@ -72,7 +72,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
         {
             var proteinGroup = new DataTableWriterSerializer(txtFolder + Path.DirectorySeparatorChar + @"proteinGroups.txt", null, false);
             ProteinGroupTable.CreateColumns(proteinGroup, info, info.HasProteinNames, info.HasGeneNames, info.GetInternalModifications(), true,
-                info.allGlobalExperimentValues, VariationMode.None, false, info.hasFractions,
+                info.allGlobalExperimentValues, VariationMode.none, false, info.hasFractions,
                 info.allFractionValues, pqp.includeMatches, s => 1, true,
                 exp => info.projectEvidence[info.globalExpName2EvidenceFileIndex[exp]].multiplicity,
                 false, pqp.ibaq, pqp.top3, pqp.avalon, false, "", new string[0], false);
@@ -93,7 +93,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 return evInfo.expInd2GlobalRawFileIndices[Array.BinarySearch(evInfo.allExperimentValues, expEx)];
             };
             ProteinGroupTable.Fill(proteinGroup, info, proteinSet, info.HasProteinNames, info.HasGeneNames, info.AllEnzymes, info.GetInternalModifications(),
-                true, info.allGlobalExperimentValues, VariationMode.None, false, info.hasFractions, pqp.includeMatches,
+                true, info.allGlobalExperimentValues, VariationMode.none, false, info.hasFractions, pqp.includeMatches,
                 s => 1, true,
                 exp =>
                 {

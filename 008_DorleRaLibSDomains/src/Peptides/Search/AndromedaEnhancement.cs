@@ -850,7 +850,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 var peptide = identifications.GetPeptidesAt(i)[0];
                 short ncs;
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     string sequence = peptide.Peptide1.Sequence;
                     var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, sequence, out bool consecutiveCleave);
@@ -882,7 +882,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             var enzymeMode = gp.enzymeMode;
             // Files whose enzyme mode is not Full keep their PEPs, even though their data were
             // used in the pooled fit.
-            if (enzymeMode != EnzymeMode.Full)
+            if (enzymeMode != EnzymeMode.Specific)
             {
                 runLayer.Dispose();
                 return;
@@ -1039,7 +1039,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             int n = identifications.Count;
 
             var enzymeMode = gp.enzymeMode;
-            if (enzymeMode != EnzymeMode.Full)
+            if (enzymeMode != EnzymeMode.Specific)
             {
                 runLayer.Dispose();
                 return;
@@ -1079,7 +1079,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 double pep = peptide.Pep;
                 peps.Add(pep);
                 short ncs;
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     string sequence = peptide.Peptide1.Sequence;
                     var ncleave = DigestionUtil.GetNcleave(enzymes, independentEnzymes, sequence, out bool consecutiveCleave);

@@ -1114,7 +1114,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 short ncleave;
                 // Missed cleavages are counted only for fully specific digestion; otherwise every
                 // entry gets 0.
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     bool pseudo = false;
                     // The pseudo flag is discarded; only the count is kept.
@@ -1165,7 +1165,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 AndromedaPeptide pp = identifications.GetPeptidesAt(i)[0];
                 short ncleave;
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
@@ -1210,7 +1210,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             EnzymeMode enzymeMode = gp.enzymeMode;
             // Without fully specific digestion, PEPs are left as they are. The collection pass
             // then saw only 0 cleavages for these files.
-            if (enzymeMode != EnzymeMode.Full)
+            if (enzymeMode != EnzymeMode.Specific)
             {
                 runLayer.Dispose();
                 return;
@@ -1221,7 +1221,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 AndromedaPeptide pp = identifications.GetPeptidesAt(i)[0];
                 double pep = pp.Pep;
                 short ncleave;
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
@@ -1256,7 +1256,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             IdentificationsSpCross identifications = runLayer.GetIdentificationsSpCross();
 
             EnzymeMode enzymeMode = gp.enzymeMode;
-            if (enzymeMode != EnzymeMode.Full)
+            if (enzymeMode != EnzymeMode.Specific)
             {
                 runLayer.Dispose();
                 return;
@@ -1267,7 +1267,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 AndromedaPeptide pp = identifications.GetPeptidesAt(i)[0];
                 double pep = pp.Pep;
                 short ncleave;
-                if (enzymeMode == EnzymeMode.Full)
+                if (enzymeMode == EnzymeMode.Specific)
                 {
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,

@@ -183,7 +183,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				string[] variableModifications = gp.variableModifications;
 				// Variable modifications are dropped unless cleavage is full, and otherwise may be
 				// replaced by the first-search list.
-				if (gp.enzymeMode != EnzymeMode.fullCleavage) {
+				if (gp.enzymeMode != EnzymeMode.Specific) {
 					variableModifications = new string[] { };
 				} else if (gp.useVariableModificationsFirstSearch) {
 					variableModifications = gp.variableModificationsFirstSearch;

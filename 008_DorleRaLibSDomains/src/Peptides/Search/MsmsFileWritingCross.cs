@@ -730,7 +730,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 byte multiplicity = param.Multiplicity;
                 // The merge size limit is 5 MiB when the enzyme mode is anything other than single
                 // enzyme, and 50 MiB otherwise.
-                long mmaxSize = param.enzymeMode != EnzymeMode.SingleEnzyme ? 5242880 : 52428800;
+                long mmaxSize = param.enzymeMode != EnzymeMode.Specific ? 5242880 : 52428800;
 
                 if (multiplicity == 1) // no sililation
                 {

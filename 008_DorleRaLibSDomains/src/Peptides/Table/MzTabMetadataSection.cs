@@ -112,10 +112,10 @@ namespace DorleRaLibS.Domains.Peptides.Table
         {
             switch (modificationPosition)
             {
-                case ModificationPosition.Cterm:
+                case ModificationPosition.AnyCterm:
                     return "C-term";
 
-                case ModificationPosition.Nterm:
+                case ModificationPosition.AnyNterm:
                     return "N-term";
 
                 case ModificationPosition.ProteinCterm:

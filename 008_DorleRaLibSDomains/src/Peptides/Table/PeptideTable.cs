@@ -83,7 +83,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             table.AddColumn("Length", 45, ColumnType.Integer,
                 "The length of the sequence stored in the column \"Sequence\".");
 
-            if (mqpar.variationMode != VariationMode.NoVariations)
+            if (mqpar.variationMode != VariationMode.none)
             {
                 table.AddColumn("Mutated", 45, ColumnType.String);
                 table.AddColumn("Mutation names", 45, ColumnType.String);
@@ -956,7 +956,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     row["Potential contaminant"] = "+";
                 }
 
-                if (mqpar.variationMode != VariationMode.NoVariations)
+                if (mqpar.variationMode != VariationMode.none)
                 {
                     row["Mutated"] = pep.MutationString;
                     // Mutation names are de-duplicated and empty names are dropped.

@@ -113,7 +113,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                 table.AddColumn("Gene names", 80, ColumnType.String, "Names of the genes associated to the proteins contained within the group.");
             }
             // Mutation columns come as pairs: an overall pair followed by one pair per experiment.
-            if (variationMode != VariationMode.None) {
+            if (variationMode != VariationMode.none) {
                 table.AddColumn("Mutated peptide count", 45, ColumnType.Numeric);
                 table.AddColumn("Mutation names", 45, ColumnType.String);
                 if (hasExperiments) {
@@ -1432,7 +1432,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                 // The overall MS/MS count is written for every group. It gets a value only when
                 // the null experiment maps to multiplicity 1.
                 FillMsmsCount(group, cdata, row, null, peptideMap, exp2Multiplicity, getFileIndicesNoPtm, quantMode, useCounterparts, restrictProteinQuantification, hasDia);
-                if (variationMode != VariationMode.None) {
+                if (variationMode != VariationMode.none) {
                     row["Mutated peptide count"] = group.GetMutatedPeptideCount(null, peptideMap);
                     row["Mutation names"] = group.GetMutatedPeptideNames(null, peptideMap, j);
                     if (hasExperiments) {

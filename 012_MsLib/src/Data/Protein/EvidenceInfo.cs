@@ -268,6 +268,26 @@ namespace MsLib.Data.Protein
         public bool HasMultipleIntensities => false;
 
         /// <summary>
+        /// Reads back what WriteFileInfo wrote; a missing file leaves the modifications as they are.
+        /// </summary>
+        public void ReadFileInfo()
+        {
+            string file = Path.Combine(Folder, "fileInfo");
+            if (!File.Exists(file))
+            {
+                return;
+            }
+            var reader = FileUtils.GetBinaryReader(file);
+            int n = reader.ReadInt32();
+            restrictQuantificationMods = new HashSet<ushort>();
+            for (int i = 0; i < n; i++)
+            {
+                restrictQuantificationMods.Add(reader.ReadUInt16());
+            }
+            reader.Close();
+        }
+
+        /// <summary>
         /// Writes an Int32 count of the quantifiable modification indices followed by each ushort
         /// index.
         /// </summary>

@@ -12,6 +12,7 @@ using BaseLibS.Util;
 using BaseLibS.Data;
 using BaseLibS.Mol;
 using DeepLearningCNTK.Models;
+using DeepLearningCNTK.Wrapper;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Psm;
@@ -37,7 +38,7 @@ namespace MsLib.Data.Protein
 
         public static ValidationMethod lfqValidationMethod = ValidationMethod.CrossValidation;
 
-        public static SequencePredictionType lfqPredictionType = SequencePredictionType.Cntk;
+        public static SequencePredictionType lfqPredictionType = SequencePredictionType.RnnCntk;
 
         public static int wordLength = 2;
 
@@ -198,11 +199,11 @@ namespace MsLib.Data.Protein
                     return GetXgboostPredictor(termLen);
                 case SequencePredictionType.Svm:
                     return GetSvmPredictor(termLen);
-                case SequencePredictionType.NeuralNet:
+                case SequencePredictionType.Fcnn:
                     return GetFcnnPredictor(termLen);
-                case SequencePredictionType.Cntk:
+                case SequencePredictionType.RnnCntk:
                     return GetCntkPredictor();
-                case SequencePredictionType.Tensorflow:
+                case SequencePredictionType.RnnTensorflow:
                     return GetTensorflowPredictor();
                 default:
                     throw new Exception("Never get here.");
@@ -262,7 +263,7 @@ namespace MsLib.Data.Protein
 
         private static (SequenceRegressionMethod, Parameters) GetCntkPredictor()
         {
-            var predictionMethod = new RnnCntkSequenceRegression(PredictionType.LookupVector);
+            var predictionMethod = new RnnCntkSequenceRegression(PredictionType.CorrectionFactor);
             var parameters = predictionMethod.Parameters;
             return (predictionMethod, parameters);
         }
@@ -539,13 +540,13 @@ namespace MsLib.Data.Protein
             SequenceRegressionModel model;
             switch (predictionType)
             {
-                case SequencePredictionType.Cntk:
+                case SequencePredictionType.RnnCntk:
                     model = new RnnCntkSequenceRegressionModel();
                     break;
-                case SequencePredictionType.Tensorflow:
+                case SequencePredictionType.RnnTensorflow:
                     model = new RnnTensorflowSequenceRegressionModel();
                     break;
-                case SequencePredictionType.NeuralNet:
+                case SequencePredictionType.Fcnn:
                 case SequencePredictionType.Xgboost:
                 case SequencePredictionType.Svm:
                     model = new SimpleSequenceRegressionModel();

@@ -1,7 +1,5 @@
 using System;
-using BaseLibS.Graph.Table;
 using BaseLibS.Num;
-using BaseLibS.Num.Table;
 using BaseLibS.Util;
 using MsLib.Analyzer;
 using MsLib.Annot;

@@ -1,6 +1,5 @@
 using BaseLibS.Api;
 using BaseLibS.Param;
-using BaseLibS.Stat;
 using BaseLibS.Num.Vector;
 using MsLib.Predict;
 

@@ -1,6 +1,4 @@
 using BaseLibS.Api;
-using BaseLibS.Chem;
-using BaseLibS.Graph.Table;
 using BaseLibS.Num;
 using BaseLibS.Param;
 using BaseLibS.Util;

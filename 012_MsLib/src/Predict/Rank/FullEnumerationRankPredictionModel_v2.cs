@@ -1,5 +1,4 @@
 using System;
-using BaseLibS.Dat.Table;
 using MsLib.Analyzer;
 using MsLib.Annot;
 using System.Collections.Generic;

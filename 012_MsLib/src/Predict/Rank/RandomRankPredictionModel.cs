@@ -1,4 +1,3 @@
-using BaseLibS.Dat.Table;
 using BaseLibS.Num;
 using MsLib.Analyzer;
 using MsLib.Annot;

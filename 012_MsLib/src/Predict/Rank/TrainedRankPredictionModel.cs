@@ -1,5 +1,4 @@
 using BaseLibS.Num.Vector;
-using BaseLibS.Stat;
 using MsLib.Analyzer;
 using MsLib.Fragment;
 using BaseLibS.Mol;

@@ -5,18 +5,13 @@ using System.Linq;
 using BaseLibS.Data;
 using BaseLibS.Ms.Data.Protein;
 using BaseLibS.Num;
-using BaseLibS.Num.Math;
-using BaseLibS.Num.Table;
 using BaseLibS.Param;
 using BaseLibS.Util;
 using MsLib.Analyzer;
 using MsLib.Data.Peptide;
 using MsLib.Fragment;
 using MsLib.Predict.Rank;
-using NumPluginBase.Predictor.VarSel;
 using BaseLibS.Mol;
-using BaseLibS.Num.Sampling;
-using QueueingSystem.CompressedSerializer;
 using MsLib.Annot;
 using MsLib.Search.Score;
 using MsLib.Data.ModPep;
@@ -1639,11 +1634,11 @@ namespace MsLib.Search.Crosslink {
 			foreach (AndromedaAnnotation annot in annotations) {
 				var type = annot.Type;
 				switch (type) {
-					case AndromedaAnnotationType.AIon:
-					case AndromedaAnnotationType.AMinusIonA:
+					case AndromedaAnnotationType.B:
+					case AndromedaAnnotationType.A:
 						iona[annot.Index - 1] = true;
 						break;
-					case AndromedaAnnotationType.CIon:
+					case AndromedaAnnotationType.Y:
 						ionc[annot.Index - 1] = true;
 						break;
 					default:

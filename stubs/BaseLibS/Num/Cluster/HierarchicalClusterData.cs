@@ -1,6 +1,7 @@
 // Stand-in for BaseLibS.Num.Cluster.HierarchicalClusterData: a cluster tree with subtree queries and cutting.
 using System.Collections.Generic;
 using System.Linq;
+using BaseLibS.Graph;
 
 namespace BaseLibS.Num.Cluster
 {
@@ -12,7 +13,17 @@ namespace BaseLibS.Num.Cluster
         /// or -1-node for a subtree) that make it up.</summary>
         public int[][] clusters = new int[0][];
 
+        /// <summary>Display colours of named clusters.</summary>
+        public Dictionary<string, Color2> clusterColors = new Dictionary<string, Color2>();
+
         public HierarchicalClusterData(HierarchicalClusterNode[] nodes) => this.nodes = nodes;
+
+        public HierarchicalClusterData(HierarchicalClusterNode[] nodes, int[][] clusters, Dictionary<string, Color2> clusterColors)
+        {
+            this.nodes = nodes;
+            this.clusters = clusters;
+            this.clusterColors = clusterColors;
+        }
 
         /// <summary>Number of leaves below each node.</summary>
         public int[] Sizes

@@ -6,7 +6,16 @@ namespace BaseLibS.Num.Vector
     public abstract class BaseVector
     {
         public abstract int Length { get; }
-        public abstract double this[int i] { get; }
+        public abstract double this[int i] { get; set; }
+
+        public abstract BaseVector Copy();
+
+        public bool ContainsNaNOrInf()
+        {
+            for (int i = 0; i < Length; i++)
+                if (double.IsNaN(this[i]) || double.IsInfinity(this[i])) return true;
+            return false;
+        }
 
         public double[] ToArray()
         {
@@ -27,6 +36,12 @@ namespace BaseLibS.Num.Vector
         }
 
         public override int Length => values.Length;
-        public override double this[int i] => values[i];
+        public override double this[int i]
+        {
+            get => values[i];
+            set => values[i] = value;
+        }
+
+        public override BaseVector Copy() => new DoubleArrayVector(values);
     }
 }

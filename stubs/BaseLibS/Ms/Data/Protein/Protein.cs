@@ -10,18 +10,22 @@ namespace BaseLibS.Ms.Data.Protein {
 		public string Accession { get; }
 		public string Description { get; }
 		public string AaSequence { get; }
-		public bool Decoy { get; }
+		public bool Decoy { get; set; }
 		public bool Contaminant { get; }
 		/// <summary>From the proteogenomics FASTA files.</summary>
 		public bool Proteogenomic { get; }
+		/// <summary>NCBI taxonomy id of the source organism; empty if not known.</summary>
+		public string TaxonomyId { get; }
 
-		public Protein(string accession, string description, string aaSequence, bool decoy, bool contaminant, bool proteogenomic) {
+		public Protein(string accession, string description, string aaSequence, bool decoy, bool contaminant, bool proteogenomic,
+			string taxonomyId = "") {
 			Accession = accession;
 			Description = description;
 			AaSequence = aaSequence;
 			Decoy = decoy;
 			Contaminant = contaminant;
 			Proteogenomic = proteogenomic;
+			TaxonomyId = taxonomyId ?? "";
 		}
 
 		public int Length => AaSequence.Length;

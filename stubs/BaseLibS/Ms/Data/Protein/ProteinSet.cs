@@ -26,7 +26,7 @@ namespace BaseLibS.Ms.Data.Protein {
 			foreach (string line in File.ReadLines(ProteinFile)) {
 				string[] w = line.Split('\t');
 				int flags = int.Parse(w[0]);
-				Add(new Protein(w[1], w[2], w[3], (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0));
+				Add(new Protein(w[1], w[2], w[3], (flags & 1) != 0, (flags & 2) != 0, (flags & 4) != 0, w[4]));
 			}
 		}
 
@@ -47,14 +47,14 @@ namespace BaseLibS.Ms.Data.Protein {
 			if (decoyStrategy != null) {
 				foreach (var p in proteins.ToArray()) {
 					Add(new Protein(decoyPrefix + p.Accession, p.Description, decoyStrategy.ProcessProtein(p.AaSequence), true,
-						p.Contaminant, p.Proteogenomic));
+						p.Contaminant, p.Proteogenomic, p.TaxonomyId));
 				}
 			}
 			Directory.CreateDirectory(folderName);
 			using (var w = new StreamWriter(ProteinFile)) {
 				foreach (var p in proteins) {
 					int flags = (p.Decoy ? 1 : 0) | (p.Contaminant ? 2 : 0) | (p.Proteogenomic ? 4 : 0);
-					w.WriteLine(flags + "\t" + p.Accession + "\t" + p.Description + "\t" + p.AaSequence);
+					w.WriteLine(flags + "\t" + p.Accession + "\t" + p.Description + "\t" + p.AaSequence + "\t" + p.TaxonomyId);
 				}
 			}
 		}
@@ -70,8 +70,10 @@ namespace BaseLibS.Ms.Data.Protein {
 				if (header != null && seq.Length > 0) {
 					string acc = prefix + Parse(header, file.identifierParseRule, @">\s*([^\s]*)");
 					string desc = Parse(header, file.descriptionParseRule, @">(.*)").Replace('\t', ' ');
+					string tax = string.IsNullOrEmpty(file.taxonomyParseRule) ? "" : Parse(header, file.taxonomyParseRule, "()");
 					if (index.ContainsKey(acc)) duplicates.Add(acc);
-					else Add(new Protein(acc, desc, seq.ToString().TrimEnd('*'), false, contaminant, proteogenomic));
+					else Add(new Protein(acc, desc, seq.ToString().TrimEnd('*'), false, contaminant, proteogenomic,
+						tax.Length > 0 ? tax : file.taxonomyId));
 				}
 				header = line;
 				seq.Clear();

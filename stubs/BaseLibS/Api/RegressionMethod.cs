@@ -1,9 +1,10 @@
 // Stand-in for the regression/classification plug-in interfaces of BaseLibS: methods train models on feature vectors.
 using System;
 using System.IO;
+using BaseLibS.Num.Vector;
 using BaseLibS.Param;
 
-namespace BaseLibS.Num.Vector
+namespace BaseLibS.Api
 {
     public abstract class RegressionMethod
     {

@@ -6,32 +6,8 @@ using BaseLibS.Param;
 using BaseLibS.Num.Vector;
 using BaseLibS.Util;
 
-namespace BaseLibS.Num
+namespace BaseLibS.Api
 {
-    /// <summary>The variable modifications a sequence model distinguishes, in a fixed order.</summary>
-    public class AllModifications
-    {
-        public string[] Names { get; }
-        private readonly Dictionary<ushort, int> slot = new Dictionary<ushort, int>();
-
-        public AllModifications(string[] names)
-        {
-            Names = names ?? new string[0];
-            for (int i = 0; i < Names.Length; i++)
-                if (Tables.Modifications.TryGetValue(Names[i], out Modification m)) slot[m.Index] = i;
-        }
-
-        /// <summary>Count of each listed modification in <paramref name="mods"/>; others are not counted.</summary>
-        public double[] Count(PeptideModificationState mods)
-        {
-            var r = new double[Names.Length];
-            if (mods == null) return r;
-            foreach (ushort m in mods.GetAllModifications())
-                if (slot.TryGetValue(m, out int i)) r[i]++;
-            return r;
-        }
-    }
-
     public abstract class SequenceRegressionMethod
     {
         public abstract Parameters Parameters { get; }

@@ -1,0 +1,9 @@
+// Stand-in for the outside library's choice of grid lines in a plot.
+namespace BaseLibS.Graph.Base {
+    public enum GridType {
+        /// <summary>No grid lines.</summary>
+        None,
+        /// <summary>Lines at major and minor tics.</summary>
+        Full
+    }
+}

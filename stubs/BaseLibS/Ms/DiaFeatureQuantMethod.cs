@@ -1,0 +1,4 @@
+// Stand-in for BaseLibS.Ms.DiaFeatureQuantMethod: how DIA features are quantified; values equal the parameter indices.
+namespace BaseLibS.Ms {
+	public enum DiaFeatureQuantMethod { HillFit, Average, AdvancedPeakSplitter }
+}

@@ -1,0 +1,4 @@
+// Stand-in for BaseLibS.Ms.PrecursorFilterType: how DIA matches are filtered on their precursors; values equal the parameter indices.
+namespace BaseLibS.Ms {
+	public enum PrecursorFilterType { Basic, Multiplexed, LibraryMs1 }
+}

@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using BaseLibS.Mol;
+using BaseLibS.Ms.Search;
+using BaseLibS.Util;
+using MsLib.Annot;
+using MsLib.Data.Peptide;
+using MsLib.Fragment;
+using MsLib.Predict.Rank;
+using MsLib.Search;
+using MsLib.Util;
+using Xunit;
+
+namespace Tests {
+    public class MsLibTests : IDisposable {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "mslibtests_" + Guid.NewGuid().ToString("N"));
+
+        public MsLibTests() {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose() {
+            try {
+                Directory.Delete(dir, true);
+            } catch (IOException) {
+            }
+        }
+
+        // ---- peptide database ----
+
+        private const string protein1 = "MAGKPEPTIDERSAMPLEKWWWKLLQEK";
+        private const string protein2 = "GGGGRPEPTIDERTTTTK";
+
+        private string[] Digest(int missedCleavages, string cacheName) {
+            string fasta = Path.Combine(dir, "test.fasta");
+            File.WriteAllText(fasta, ">P1 first\n" + protein1 + "\n>P2 second\n" + protein2 + "\n");
+            var info = new FastaFileInfo(fasta, ">([^ ]*)", ">[^ ]* (.*)", "", "", "", "");
+            string cache = Path.Combine(dir, cacheName);
+            Directory.CreateDirectory(cache);
+            var controller = new PeptideListController(cache);
+            PeptideSet set = controller.GetPeptideSet(cache, new[] { info }, new FastaFileInfo[0], null, false,
+                new[] { "Trypsin/P" }, EnzymeMode.Specific, false, missedCleavages, new string[0], 7, 25, 2, dir,
+                CalculationType.Thread, false, false, VariationMode.none, false);
+            var result = new List<string>();
+            set.Reset();
+            while (set.HasNext()) {
+                result.Add(set.Next().Peptide1.Sequence);
+            }
+            set.Dispose();
+            result.Sort(StringComparer.Ordinal);
+            return result.ToArray();
+        }
+
+        [Fact]
+        public void GetPeptideSetDigestsFastaWithTrypsin() {
+            // Specific digestion keeps peptides of at least 6 residues (LLQEK, TTTTK and GGGGR are
+            // too short); PEPTIDER occurs in both proteins and is stored once.
+            Assert.Equal(new[] { "PEPTIDER", "SAMPLEK" }, Digest(0, "c0"));
+        }
+
+        [Fact]
+        public void GetPeptideSetWithMissedCleavageAddsJoinedPeptides() {
+            string[] peptides = Digest(1, "c1");
+            Assert.Contains("PEPTIDERSAMPLEK", peptides);
+            Assert.Contains("WWWKLLQEK", peptides);
+            Assert.Contains("PEPTIDERTTTTK", peptides);
+            Assert.DoesNotContain("MAGK", peptides);
+        }
+
+        // ---- mzML ----
+
+        private static string Binary(double[] values, bool bits64, bool zlib) {
+            byte[] data = bits64
+                ? values.SelectMany(BitConverter.GetBytes).ToArray()
+                : values.SelectMany(v => BitConverter.GetBytes((float) v)).ToArray();
+            if (zlib) {
+                var ms = new MemoryStream();
+                ms.WriteByte(0x78);
+                ms.WriteByte(0x9C);
+                using (var d = new DeflateStream(ms, CompressionMode.Compress, true)) {
+                    d.Write(data, 0, data.Length);
+                }
+                uint a = 1, b = 0;
+                foreach (byte x in data) {
+                    a = (a + x) % 65521;
+                    b = (b + a) % 65521;
+                }
+                uint adler = (b << 16) | a;
+                ms.Write(new[] { (byte) (adler >> 24), (byte) (adler >> 16), (byte) (adler >> 8), (byte) adler }, 0, 4);
+                data = ms.ToArray();
+            }
+            return Convert.ToBase64String(data);
+        }
+
+        private static string Array(string axis, double[] values, bool bits64, bool zlib) {
+            return "<binaryDataArray encodedLength=\"0\">\n" +
+                   "<cvParam cvRef=\"MS\" accession=\"" + (bits64 ? "MS:1000523" : "MS:1000521") + "\" name=\"float\" value=\"\"/>\n" +
+                   "<cvParam cvRef=\"MS\" accession=\"" + (zlib ? "MS:1000574" : "MS:1000576") + "\" name=\"compression\" value=\"\"/>\n" +
+                   "<cvParam cvRef=\"MS\" accession=\"" + axis + "\" name=\"array\" value=\"\"/>\n" +
+                   "<binary>" + Binary(values, bits64, zlib) + "</binary>\n</binaryDataArray>\n";
+        }
+
+        /// <summary>Writes an indexed mzML file with one MS1 and one zlib-compressed MS2 spectrum.</summary>
+        private string WriteMzMl() {
+            var sb = new StringBuilder();
+            sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<indexedmzML>\n<mzML>\n<run>\n<spectrumList count=\"2\">\n");
+            var offsets = new List<long>();
+            offsets.Add(sb.Length);
+            sb.Append("<spectrum index=\"0\" id=\"controllerType=0 controllerNumber=1 scan=5\">\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
+                      "<binaryDataArrayList count=\"2\">\n" +
+                      Array("MS:1000514", new[] { 500.25, 300.5, 400.125 }, true, false) +
+                      Array("MS:1000515", new[] { 10.0, 30.0, 20.0 }, true, false) +
+                      "</binaryDataArrayList>\n</spectrum>\n");
+            offsets.Add(sb.Length);
+            sb.Append("<spectrum index=\"1\" id=\"controllerType=0 controllerNumber=1 scan=6\">\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"450.75\"/>\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/>\n" +
+                      "<cvParam cvRef=\"MS\" accession=\"MS:1000598\" name=\"ETD\" value=\"\"/>\n" +
+                      "<binaryDataArrayList count=\"2\">\n" +
+                      Array("MS:1000514", new[] { 101.5, 202.25 }, false, true) +
+                      Array("MS:1000515", new[] { 7.0, 9.0 }, false, true) +
+                      "</binaryDataArrayList>\n</spectrum>\n");
+            sb.Append("</spectrumList>\n</run>\n</mzML>\n");
+            long indexOffset = sb.Length;
+            sb.Append("<indexList count=\"1\">\n<index name=\"spectrum\">\n");
+            sb.Append("<offset idRef=\"controllerType=0 controllerNumber=1 scan=5\">" + offsets[0] + "</offset>\n");
+            sb.Append("<offset idRef=\"controllerType=0 controllerNumber=1 scan=6\">" + offsets[1] + "</offset>\n");
+            sb.Append("</index>\n</indexList>\n<indexListOffset>" + indexOffset + "</indexListOffset>\n</indexedmzML>\n");
+            string path = Path.Combine(dir, "test.mzML");
+            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
+            return path;
+        }
+
+        [Fact]
+        public void MzMlReturnsSpectraSortedByMass() {
+            var mzml = new MzMl(WriteMzMl());
+            Assert.Equal(2, mzml.GetNumSpectra());
+            Assert.Equal(5, mzml.GetFirstSpectrumNumber());
+            Assert.Equal(6, mzml.GetLastSpectrumNumber());
+            var spectrum = mzml.GetSpectrumFromScanNum(5);
+            Assert.Equal(new[] { 300.5, 400.125, 500.25 }, spectrum.Masses);
+            Assert.Equal(new[] { 30f, 20f, 10f }, spectrum.Intensities);
+        }
+
+        [Fact]
+        public void MzMlInflatesZlibArraysAndReadsHeader() {
+            var mzml = new MzMl(WriteMzMl());
+            double[,] list = mzml.GetMassListFromScanNum(6);
+            Assert.Equal(101.5, list[0, 0], 4);
+            Assert.Equal(202.25, list[0, 1], 4);
+            Assert.Equal(9.0, list[1, 1], 4);
+            MzMl.ScanHeader header = mzml.GetScanHeader(6);
+            Assert.Equal(2, header.MsLevel);
+            Assert.Equal(450.75, header.PrecursorMz, 6);
+            Assert.Equal(2, header.PrecursorCharge);
+            Assert.Equal(BaseLibS.Ms.FragmentationTypeEnum.Etd, header.FragmentationType);
+        }
+
+        [Fact]
+        public void MzMlRejectsScanOutsideIndex() {
+            var mzml = new MzMl(WriteMzMl());
+            Assert.ThrowsAny<Exception>(() => mzml.GetSpectrumFromScanNum(7));
+        }
+
+        // ---- fragment series ----
+
+        [Fact]
+        public void HcdQueryMassesHoldBAndYLadders() {
+            var args = new ScoreArgs(20, true, false, false, false, false, 100000, 12, false, 1, 1, 1);
+            const string sequence = "PEPTIDEK";
+            double[] masses = FragmentationType.hcd.GetQueryMasses(args, new EmptyRankPredictionModel(), sequence,
+                null, null, null, null, new PeptideModificationInfo(new Modification2[0], sequence, false, false),
+                new PeptideModificationState(sequence.Length), FragmentationType.hcd, 2, true, false, false,
+                new double[0], new char[0], null, null, null, out PeakAnnotation[] annotation, out short[] dependent,
+                out short[] ranks, out short[] left, out short[] right, null);
+            string[] names = PeakAnnotation.ToStrings(annotation);
+            // y1 of a C-terminal lysine and b2 of PE.
+            Assert.Equal(147.11280, masses[System.Array.IndexOf(names, "y1")], 4);
+            Assert.Equal(227.10263, masses[System.Array.IndexOf(names, "b2")], 4);
+            Assert.Equal(7, names.Count(n => n.StartsWith("y")));
+            Assert.Null(ranks);
+            Assert.Equal(-1, left[0]);
+            Assert.Equal(0, left[1]);
+        }
+
+        [Fact]
+        public void FixedModificationShiftsOnlyItsResidue() {
+            var args = new ScoreArgs(20, true, false, false, false, false, 100000, 12, false, 1, 1, 1);
+            const string sequence = "PECK";
+            var fixedMods = new PeptideModificationInfo(new[] { new Modification2("Carbamidomethyl (C)") }, sequence, false, false);
+            double[] masses = FragmentationType.cid.GetQueryMasses(args, null, sequence, null, null, null, null, fixedMods,
+                new PeptideModificationState(sequence.Length), FragmentationType.cid, 1, false, false, false,
+                new double[0], new char[0], null, null, null, out PeakAnnotation[] annotation, out _, out _, out _, out _, null);
+            string[] names = PeakAnnotation.ToStrings(annotation);
+            Assert.Equal(147.11280, masses[System.Array.IndexOf(names, "y1")], 4);
+            Assert.Equal(147.11280 + 103.00919 + 57.02146, masses[System.Array.IndexOf(names, "y2")], 4);
+        }
+
+        [Fact]
+        public void RankPredictionRanksByPredictedValue() {
+            FragmentSeries.CreateAnnot();
+            var values = new Dictionary<PeakAnnotation, double> {
+                { FragmentSeries.ySeriesAnnot[0], 5 }, { FragmentSeries.ySeriesAnnot[1], 50 }
+            };
+            short[] ranks = new RankProbe().Ranks(values, new[] {
+                FragmentSeries.ySeriesAnnot[0], FragmentSeries.bSeriesAnnot[0], FragmentSeries.ySeriesAnnot[1]
+            });
+            Assert.Equal(new short[] { 1, 2, 0 }, ranks);
+        }
+
+        private class RankProbe : RankPredictionModel {
+            public override short[] GetRanks(FragmentationType fragType, int charge, string sequence,
+                PeptideModificationState varMods, PeakAnnotation[] annotation, MsLib.Analyzer.MsmsMassAnalyzer massAnalyzer) {
+                return null;
+            }
+
+            public short[] Ranks(Dictionary<PeakAnnotation, double> values, PeakAnnotation[] annotation) {
+                return GetRank(values, annotation);
+            }
+        }
+    }
+}
