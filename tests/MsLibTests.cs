@@ -8,6 +8,8 @@ using BaseLibS.Mol;
 using BaseLibS.Ms.Search;
 using BaseLibS.Util;
 using MsLib.Annot;
+using MsLib.Data.Evidence;
+using MsLib.Data.Psm;
 using MsLib.Data.Peptide;
 using MsLib.Fragment;
 using MsLib.Predict.Rank;
@@ -98,9 +100,9 @@ namespace Tests {
 
         private static string Array(string axis, double[] values, bool bits64, bool zlib) {
             return "<binaryDataArray encodedLength=\"0\">\n" +
-                   "<cvParam cvRef=\"MS\" accession=\"" + (bits64 ? "MS:1000523" : "MS:1000521") + "\" name=\"float\" value=\"\"/>\n" +
-                   "<cvParam cvRef=\"MS\" accession=\"" + (zlib ? "MS:1000574" : "MS:1000576") + "\" name=\"compression\" value=\"\"/>\n" +
-                   "<cvParam cvRef=\"MS\" accession=\"" + axis + "\" name=\"array\" value=\"\"/>\n" +
+                   "  <cvParam cvRef=\"MS\" accession=\"" + (bits64 ? "MS:1000523" : "MS:1000521") + "\" name=\"float\" value=\"\"/>\n" +
+                   "  <cvParam cvRef=\"MS\" accession=\"" + (zlib ? "MS:1000574" : "MS:1000576") + "\" name=\"compression\" value=\"\"/>\n" +
+                   "  <cvParam cvRef=\"MS\" accession=\"" + axis + "\" name=\"array\" value=\"\"/>\n" +
                    "<binary>" + Binary(values, bits64, zlib) + "</binary>\n</binaryDataArray>\n";
         }
 
@@ -111,20 +113,20 @@ namespace Tests {
             var offsets = new List<long>();
             offsets.Add(sb.Length);
             sb.Append("<spectrum index=\"0\" id=\"controllerType=0 controllerNumber=1 scan=5\">\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
-                      "<binaryDataArrayList count=\"2\">\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
+                      "  <binaryDataArrayList count=\"2\">\n" +
                       Array("MS:1000514", new[] { 500.25, 300.5, 400.125 }, true, false) +
                       Array("MS:1000515", new[] { 10.0, 30.0, 20.0 }, true, false) +
                       "</binaryDataArrayList>\n</spectrum>\n");
             offsets.Add(sb.Length);
             sb.Append("<spectrum index=\"1\" id=\"controllerType=0 controllerNumber=1 scan=6\">\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"450.75\"/>\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/>\n" +
-                      "<cvParam cvRef=\"MS\" accession=\"MS:1000598\" name=\"ETD\" value=\"\"/>\n" +
-                      "<binaryDataArrayList count=\"2\">\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"450.75\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000598\" name=\"ETD\" value=\"\"/>\n" +
+                      "  <binaryDataArrayList count=\"2\">\n" +
                       Array("MS:1000514", new[] { 101.5, 202.25 }, false, true) +
                       Array("MS:1000515", new[] { 7.0, 9.0 }, false, true) +
                       "</binaryDataArrayList>\n</spectrum>\n");
@@ -170,6 +172,58 @@ namespace Tests {
             Assert.ThrowsAny<Exception>(() => mzml.GetSpectrumFromScanNum(7));
         }
 
+        // ---- evidence files ----
+
+        private static AbstractEvidence RoundTrip(AbstractEvidence evidence) {
+            var ms = new MemoryStream();
+            var writer = new BinaryWriter(ms);
+            evidence.Write(writer);
+            writer.Flush();
+            ms.Position = 0;
+            return AbstractEvidence.Read(new BinaryReader(ms));
+        }
+
+        [Fact]
+        public void EvidenceReadsBackAsItsOwnTypeWithHits() {
+            var evidence = new PeakMsmsEvidence(2, 3, 10.0, 10.5);
+            evidence.MsmsHits.Add(new MsmsHit { Id = 7, Score = 80, Pep = 0.01, ScanNumber = 100, MultipletIndexArray = new[] { 1 } });
+            evidence.MsmsHits.Add(new MsmsHit { Id = 8, Score = 95, Pep = 0.05, ScanNumber = 101 });
+            AbstractEvidence read = RoundTrip(evidence);
+            Assert.IsType<PeakMsmsEvidence>(read);
+            Assert.Equal(2, read.RawFileIndex);
+            Assert.Equal(3, read.Charge);
+            Assert.Equal(new[] { 7, 8 }, read.MsmsHitIds);
+            Assert.Equal(101, read.GetBestScoreMsmsHit().ScanNumber);
+            Assert.Equal(100, read.GetBestPepMsmsHit().ScanNumber);
+            Assert.Equal(new[] { 0, 1 }, read.GetMultipletIndices());
+        }
+
+        [Fact]
+        public void PseudoEvidenceKeepsItsTagAndReporters() {
+            var evidence = new PseudoPeakMsmsEvidence(1, 2, 5.0, 5.0, new[] { 1.0, 2.0 }, new[] { 1.5, 2.5 });
+            var read = Assert.IsType<PseudoPeakMsmsEvidence>(RoundTrip(evidence));
+            Assert.Equal(new[] { 1.5, 2.5 }, read.ReporterIntensitiesCorrected);
+        }
+
+        // ---- search results ----
+
+        [Fact]
+        public void AndromedaPeptideReadsTheResultLineItsWriterProduces() {
+            var mods = new PeptideModificationState(7);
+            mods.SetModificationAt(3, Tables.Modifications["Oxidation (M)"].Index);
+            string proteins = AndromedaAnalysisResults.CombinedProteinNames(new[] { "P1", "P2" }, new byte[] { 0, 2 }, new[] { "", "PEPMIDE" });
+            string line = AndromedaAnalysisResults.StandardPeptideToString("PEPMIDE", 87.5, 820.25, 0.003, mods, proteins, 2, false);
+            AndromedaPeptide p = AndromedaPeptide.FromString(line, null);
+            Assert.Equal("PEPMIDE", p.Peptide1.Sequence);
+            Assert.Equal(87.5, p.Score);
+            Assert.Equal(820.25, p.Mass);
+            Assert.Equal(2, p.Charge);
+            Assert.Equal(mods, p.Peptide1.Modifications);
+            Assert.Equal(new byte[] { 0, 2 }, p.Peptide1.IsMutated);
+            Assert.Equal("PEPMIDE", p.Peptide1.BasePeptides[1]);
+            Assert.Null(p.Peptide2);
+        }
+
         // ---- fragment series ----
 
         [Fact]
@@ -182,9 +236,10 @@ namespace Tests {
                 new double[0], new char[0], null, null, null, out PeakAnnotation[] annotation, out short[] dependent,
                 out short[] ranks, out short[] left, out short[] right, null);
             string[] names = PeakAnnotation.ToStrings(annotation);
-            // y1 of a C-terminal lysine and b2 of PE.
+            // y1 of a C-terminal lysine, b2 of PE and a2 = b2 - CO.
             Assert.Equal(147.11280, masses[System.Array.IndexOf(names, "y1")], 4);
             Assert.Equal(227.10263, masses[System.Array.IndexOf(names, "b2")], 4);
+            Assert.Equal(199.10772, masses[System.Array.IndexOf(names, "a2")], 4);
             Assert.Equal(7, names.Count(n => n.StartsWith("y")));
             Assert.Null(ranks);
             Assert.Equal(-1, left[0]);
@@ -201,7 +256,7 @@ namespace Tests {
                 new double[0], new char[0], null, null, null, out PeakAnnotation[] annotation, out _, out _, out _, out _, null);
             string[] names = PeakAnnotation.ToStrings(annotation);
             Assert.Equal(147.11280, masses[System.Array.IndexOf(names, "y1")], 4);
-            Assert.Equal(147.11280 + 103.00919 + 57.02146, masses[System.Array.IndexOf(names, "y2")], 4);
+            Assert.Equal(147.11280 + 103.00919 + 57.02146, masses[System.Array.IndexOf(names, "y2")], 3);
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace Tests
                 "<DorleRaParams xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" name=\"old session\" numThreads=\"3\">\n" +
                 "   <dorleRaVersion>1.5.8.3</dorleRaVersion>\n" +
                 "   <fastaFiles>\n      <string>/db/yeast.fasta</string>\n   </fastaFiles>\n" +
-                "   <msmsParamsArray>\n      <msmsParams Name=\"FTMS\" MatchTolerance=\"20\" />\n   </msmsParamsArray>\n" +
+                "   <msmsParamsArray>\n      <msmsParams name=\"FTMS\" matchTolerance=\"20\" />\n   </msmsParamsArray>\n" +
                 "</DorleRaParams>\n");
             string output = Path.Combine(dir, "new.xml");
 
@@ -103,7 +103,7 @@ namespace Tests
             Assert.Empty(root.Attributes());
             Assert.Equal("old session", root.Element("name").Value);
             Assert.Equal("1.6.1.0", root.Element("dorleRaVersion").Value);
-            Assert.Equal("20", root.Element("msmsParamsArray").Element("msmsParams").Element("MatchTolerance").Value);
+            Assert.Equal("20", root.Element("msmsParamsArray").Element("msmsParams").Element("matchTolerance").Value);
             // Still the old layout, so it is read with the oldest reader: sequence files by path.
             var read = new DorleRaParams(output);
             Assert.Equal(3, read.numThreads);

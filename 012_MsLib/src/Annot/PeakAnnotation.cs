@@ -28,6 +28,9 @@ namespace MsLib.Annot {
             text = series + index + suffix + (charge > 1 ? "(" + charge + "+)" : "");
         }
 
+        /// <summary>True for the N-terminal series a, b and c (and their variants).</summary>
+        public bool IsNTerminal => Series.Length > 0 && "abc".IndexOf(Series[0]) >= 0;
+
         public override string ToString() => text;
 
         /// <summary>Text of each annotation; null entries give empty strings.</summary>

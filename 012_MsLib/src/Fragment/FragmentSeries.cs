@@ -7,8 +7,9 @@ using MsLib.Search;
 namespace MsLib.Fragment {
     /// <summary>
     /// Fragment ladders of a peptide and the shared annotation tables. N-terminal masses[i] is the
-    /// residue sum of the first i + 1 residues, C-terminal masses[i] that of the last i + 1, both
-    /// with all modifications; the series methods turn them into singly charged ion masses.
+    /// singly protonated residue sum of the first i + 1 residues (the b ion), C-terminal masses[i]
+    /// the plain residue sum of the last i + 1, both with all modifications; the series methods
+    /// turn them into singly charged ion masses.
     /// Annotation table entry i belongs to ion number i + 1.
     /// </summary>
     public static class FragmentSeries {
@@ -117,7 +118,7 @@ namespace MsLib.Fragment {
         }
 
         /// <summary>
-        /// N-terminal residue sums for the fragments 1 .. n-1 (or those listed in ntermInds, each
+        /// Protonated N-terminal residue sums for the fragments 1 .. n-1 (or those listed in ntermInds, each
         /// shifted by ntermMass). charge2End is the first fragment holding a basic residue (K, R,
         /// H), from which on doubly charged ions are possible, or -1; aStart is the a2 position.
         /// </summary>
@@ -128,7 +129,7 @@ namespace MsLib.Fragment {
             double[] res = GetResidueMasses(sequence, fixedMods, varMods, fixedMasses, fixedMassesAa, fixedNtermMod,
                 fixedCtermMod, specialMods);
             var cum = new double[System.Math.Max(0, res.Length - 1)];
-            double sum = 0;
+            double sum = Molecule.massProton;
             charge2End = -1;
             for (int i = 0; i < cum.Length; i++) {
                 sum += res[i];
@@ -182,10 +183,10 @@ namespace MsLib.Fragment {
             return result;
         }
 
-        public static double[] GetBSeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massProton);
-        public static double[] GetASeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massProton - massCo);
-        public static double[] GetCSeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massProton + Molecule.massAmmonia);
-        public static double[] GetCmSeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massProton + Molecule.massAmmonia - Molecule.massH);
+        public static double[] GetBSeries(double[] ntermMasses) => Add(ntermMasses, 0);
+        public static double[] GetASeries(double[] ntermMasses) => Add(ntermMasses, AminoAcids.aIonMassOffset);
+        public static double[] GetCSeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massAmmonia);
+        public static double[] GetCmSeries(double[] ntermMasses) => Add(ntermMasses, Molecule.massAmmonia - Molecule.massH);
         public static double[] GetYSeries(double[] ctermMasses) => Add(ctermMasses, Molecule.massProton + Molecule.massWater);
         public static double[] GetXSeries(double[] ctermMasses) => Add(ctermMasses, Molecule.massProton + Molecule.massWater + massCo - 2 * Molecule.massH);
         public static double[] GetZSeries(double[] ctermMasses) => Add(ctermMasses, Molecule.massProton + Molecule.massWater - Molecule.massAmmonia);
@@ -208,7 +209,7 @@ namespace MsLib.Fragment {
             out PeakAnnotation[] des, Dictionary<ushort, Modification2> specialMods) {
             CreateAnnot();
             return Full(sequence, fixedMods, varMods, specialMods, true,
-                Molecule.massProton + Molecule.massAmmonia + Molecule.massH, cpSeriesAnnot, out des);
+                Molecule.massAmmonia + Molecule.massH, cpSeriesAnnot, out des);
         }
 
         public static double[] GetZDotSeries(string sequence, PeptideModificationInfo fixedMods, PeptideModificationState varMods,

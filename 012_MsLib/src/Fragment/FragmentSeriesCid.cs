@@ -45,6 +45,10 @@ namespace MsLib.Fragment {
             Array.Copy(masses, total1, noDiag);
             Array.Copy(annotations, annotation, noDiag);
             Array.Copy(dependents, dependent, noDiag);
+            if (calcNeighbors) {
+                Array.Copy(lefts, left, noDiag);
+                Array.Copy(rights, right, noDiag);
+            }
             Array.Copy(diagMasses2, 0, total1, noDiag, diagCount);
             Array.Copy(annotations2, 0, annotation, noDiag, diagCount);
             // Diagnostic peaks belong to no series. They depend on no parent peak and have no

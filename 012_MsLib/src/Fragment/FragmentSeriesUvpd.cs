@@ -59,6 +59,10 @@ namespace MsLib.Fragment {
             Array.Copy(massesNoDiagnostic, masses, size);
             Array.Copy(annotationNoDiagnostic, annotation, size);
             Array.Copy(dependentNoDiagnostic, dependent, size);
+            if (calcNeighbors) {
+                Array.Copy(leftNoDiagnostic, left, size);
+                Array.Copy(rightNoDiagnostic, right, size);
+            }
 
             //next get the diagnostic masses appended
             //diagnostic masses

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BaseLibS.Ms;
 using BaseLibS.Mol;
-using BaseLibS.Num.Spec.Fit;
 using BaseLibS.Num.Vector;
 using BaseLibS.Param;
 using BaseLibS.Util;

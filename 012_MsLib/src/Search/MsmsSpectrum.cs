@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BaseLibS.Util;
 
 namespace MsLib.Search {
@@ -64,5 +65,13 @@ namespace MsLib.Search {
         }
 
         public int Count => masses.Length;
+
+        /// <summary>Sorts the peaks by mass, keeping each intensity and charge with its mass.</summary>
+        public void SortMasses() {
+            int[] order = System.Linq.Enumerable.Range(0, masses.Length).OrderBy(i => masses[i]).ToArray();
+            masses = order.Select(i => masses[i]).ToArray();
+            intensities = order.Select(i => intensities[i]).ToArray();
+            charges = order.Select(i => charges[i]).ToArray();
+        }
     }
 }

@@ -119,9 +119,9 @@ namespace BaseLibS.Num
         }
 
         /// <summary>Maps each value to its position in <paramref name="a"/>.</summary>
-        public static Dictionary<int, int> InverseMap(this IList<int> a)
+        public static Dictionary<T, int> InverseMap<T>(this IList<T> a)
         {
-            var r = new Dictionary<int, int>();
+            var r = new Dictionary<T, int>();
             for (int i = 0; i < a.Count; i++) r[a[i]] = i;
             return r;
         }

@@ -44,11 +44,6 @@ namespace BaseLibS.Table {
 
         public long RowCount => filePos.Count;
 
-        public override void AddColumn(string name, int width, ColumnType columnType, string description = "") {
-            if (txtWriter != null) throw new InvalidOperationException("Columns cannot be added after the first row.");
-            base.AddColumn(name, width, columnType, description);
-        }
-
         public void AddRow(DataRow2 row) {
             if (txtWriter == null) Open();
             object[] values = row.ItemArray;

@@ -54,7 +54,7 @@ namespace BaseLibS.Table {
         public IList<TableColumn> Columns => columns;
 
         /// <summary>A column whose name is already present is ignored.</summary>
-        public virtual void AddColumn(string name, int width, ColumnType columnType, string description = "") {
+        public void AddColumn(string name, int width, ColumnType columnType, string description = "") {
             if (nameToIndex.ContainsKey(name)) return;
             nameToIndex.Add(name, columns.Count);
             columns.Add(new TableColumn(name, width, columnType, description));

@@ -129,6 +129,14 @@ namespace BaseLibS.Util {
             }
         }
 
+        public static void Write(this Dictionary<string, string> x, BinaryWriter writer) {
+            writer.Write(x.Count);
+            foreach (KeyValuePair<string, string> p in x) {
+                WriteString(p.Key, writer);
+                WriteString(p.Value, writer);
+            }
+        }
+
         public static double[] ReadDoubleArray(this BinaryReader reader) => Read(reader, reader.ReadDouble);
         public static float[] ReadFloatArray(this BinaryReader reader) => Read(reader, reader.ReadSingle);
         public static float[] ReadSingleArray(this BinaryReader reader) => Read(reader, reader.ReadSingle);
@@ -153,6 +161,16 @@ namespace BaseLibS.Util {
             double[,] result = new double[n0, n1];
             for (int i = 0; i < n0; i++) {
                 for (int j = 0; j < n1; j++) result[i, j] = reader.ReadDouble();
+            }
+            return result;
+        }
+
+        public static Dictionary<string, string> ReadDictionaryStringString(this BinaryReader reader) {
+            int n = reader.ReadInt32();
+            Dictionary<string, string> result = new Dictionary<string, string>(n);
+            for (int i = 0; i < n; i++) {
+                string key = ReadString(reader);
+                result.Add(key, ReadString(reader));
             }
             return result;
         }

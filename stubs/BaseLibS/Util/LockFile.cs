@@ -1,24 +1,22 @@
-// Stand-in for the outside library's inter-process lock on a path (a ".lock" file held open exclusively).
+// Stand-in for the outside library's inter-process lock on a folder: a lock file inside it, held open exclusively.
 using System;
 using System.IO;
 using System.Threading;
 
 namespace BaseLibS.Util {
     public class LockFile {
-        private readonly string lockPath;
+        private readonly string folder;
         private FileStream stream;
-        public LockFile(string path) {
-            lockPath = path + ".lock";
+        public LockFile(string folder) {
+            this.folder = folder;
         }
-        /// <summary>Blocks until this process holds the lock; the lock file is created if missing.</summary>
+        /// <summary>Blocks until this process holds the lock; the folder is created if missing.</summary>
         public void Lock() {
             if (stream != null) {
                 return;
             }
-            string dir = Path.GetDirectoryName(Path.GetFullPath(lockPath));
-            if (!string.IsNullOrEmpty(dir)) {
-                Directory.CreateDirectory(dir);
-            }
+            Directory.CreateDirectory(folder);
+            string lockPath = Path.Combine(folder, ".lock");
             while (true) {
                 try {
                     stream = new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1,

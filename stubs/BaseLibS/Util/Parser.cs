@@ -13,6 +13,7 @@ namespace BaseLibS.Util {
         public static decimal Decimal(string s) => decimal.Parse(s.Trim(), styles, inv);
         public static int Int(string s) => int.Parse(s.Trim(), NumberStyles.Integer, inv);
         public static bool TryDouble(string s, out double x) => double.TryParse(s?.Trim(), styles, inv, out x);
+        public static bool TryFloat(string s, out float x) => float.TryParse(s?.Trim(), styles, inv, out x);
         public static bool TryInt(string s, out int x) => int.TryParse(s?.Trim(), NumberStyles.Integer, inv, out x);
 
         /// <summary>Round-trip text of the value in the invariant culture.</summary>
@@ -21,6 +22,7 @@ namespace BaseLibS.Util {
         public static string ToString(decimal x) => x.ToString(inv);
         public static string ToString(int x) => x.ToString(inv);
         public static string ToString(long x) => x.ToString(inv);
+        public static string ToString(char x) => x.ToString();
         public static string ToString(object x) => x is IFormattable f ? f.ToString(null, inv) : x?.ToString() ?? "";
     }
 }

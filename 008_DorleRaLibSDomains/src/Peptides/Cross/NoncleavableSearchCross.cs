@@ -6,7 +6,6 @@ using mqpeptides = DorleRaLibS.Domains.Peptides;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
-using MsLib.File.Sec;
 using MsLib.Search;
 using MsLib.Search.Crosslink;
 using System.IO;

@@ -1,12 +1,8 @@
 using BaseLibS.Data;
 using BaseLibS.Num;
-using BaseLibS.Num.Fitting;
-using BaseLibS.Num.Gridding;
 using BaseLibS.Num.Vector;
 using BaseLibS.Util;
 using BaseLibS.Graph;
-using BaseLibS.Num.Graph;
-using BaseLibS.Graph.Table;
 using DorleRaLibS.Domains.Peptides.Data;
 using System.Linq.Expressions;
 

@@ -11,7 +11,6 @@ using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Work;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
-using MsLib.Mol.Modification;
 using MsLib.Search;
 
 namespace DorleRaLibS.Domains.Peptides.Search {

@@ -3,7 +3,6 @@ using System.IO;
 using BaseLibS.Mol;
 using BaseLibS.Table;
 using DorleRaLibS.Domains.Peptides.Basic;
-using DorleRaLibS.Domains.Peptides.Data.Mappings;
 using MsLib.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Table

@@ -1,8 +1,6 @@
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Data;
 using DorleRaLibS.Graph;
-using MsLib.Files;
-using DorleRaLibS.Util;
 using Data = DorleRaLibS.Domains.TopDown.Data;
 using BaseLibS.Mol;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DeconPluginLib;
-using BaseLibS.Mass;
 using BaseLibS.Num;
 using BaseLibS.Param;
 using BaseLibS.Table;

@@ -74,6 +74,7 @@ namespace MsLib.Data.Evidence {
 
         public virtual double GetPep() => GetBestPepMsmsHit()?.Pep ?? double.NaN;
         public virtual double GetScore() => GetBestScoreMsmsHit()?.Score ?? double.NaN;
+        public double GetDeltaScore() => GetBestDeltaScoreMsmsHit()?.DeltaScore ?? double.NaN;
 
         /// <summary>Label states (multiplet members) identified by the MS/MS hits, sorted.</summary>
         public virtual int[] GetMultipletIndices() {

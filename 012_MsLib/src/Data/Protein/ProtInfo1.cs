@@ -17,7 +17,7 @@ namespace MsLib.Data.Protein {
 
         public bool ContainsKey(string proteinId) => digests.ContainsKey(proteinId);
 
-        /// <summary>peptides must be sorted ordinally.</summary>
+        /// <summary>peptides must be sorted with the default string order (Array.Sort).</summary>
         public void Add(string proteinId, string[] peptides) {
             if (finished) {
                 throw new InvalidOperationException("Cannot add after Finish.");
@@ -39,7 +39,7 @@ namespace MsLib.Data.Protein {
                 digests.TryGetValue(kv.Key, out string[] digest);
                 var d = new Dictionary<string, bool>();
                 foreach (string pep in kv.Value) {
-                    d[pep] = digest != null && Array.BinarySearch(digest, pep, StringComparer.Ordinal) >= 0;
+                    d[pep] = digest != null && Array.BinarySearch(digest, pep) >= 0;
                 }
                 result.Add(kv.Key, d);
             }

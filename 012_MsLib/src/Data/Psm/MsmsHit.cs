@@ -24,6 +24,13 @@ namespace MsLib.Data.Psm {
         public double DeltaScore { get; set; } = double.NaN;
         public double Pep { get; set; } = double.NaN;
         public double LocalizationProb { get; set; } = double.NaN;
+        /// <summary>Share of the precursor in the isolation window and in the whole MS1 scan, and of the base peak.</summary>
+        public double IntensityFractionWindow { get; set; } = double.NaN;
+        public double IntensityFractionTotal { get; set; } = double.NaN;
+        public double BasePeakFraction { get; set; } = double.NaN;
+        /// <summary>Matched peaks: their theoretical masses and the measured minus theoretical mass.</summary>
+        public double[] Masses { get; set; } = new double[0];
+        public double[] MassDiffs { get; set; } = new double[0];
         /// <summary>Label state (multiplet member) of the identified peptide, one entry per label set.</summary>
         public int[] MultipletIndexArray { get; set; } = { 0 };
         /// <summary>Per modification: the probability of it sitting on each residue.</summary>
@@ -52,6 +59,11 @@ namespace MsLib.Data.Psm {
             DeltaScore = reader.ReadDouble();
             Pep = reader.ReadDouble();
             LocalizationProb = reader.ReadDouble();
+            IntensityFractionWindow = reader.ReadDouble();
+            IntensityFractionTotal = reader.ReadDouble();
+            BasePeakFraction = reader.ReadDouble();
+            Masses = FileUtils.ReadDoubleArray(reader);
+            MassDiffs = FileUtils.ReadDoubleArray(reader);
             MultipletIndexArray = FileUtils.ReadInt32Array(reader);
             ModProbabilities = ReadDict(reader);
             ModScoreDiffs = ReadDict(reader);
@@ -93,6 +105,11 @@ namespace MsLib.Data.Psm {
             writer.Write(DeltaScore);
             writer.Write(Pep);
             writer.Write(LocalizationProb);
+            writer.Write(IntensityFractionWindow);
+            writer.Write(IntensityFractionTotal);
+            writer.Write(BasePeakFraction);
+            FileUtils.Write(Masses, writer);
+            FileUtils.Write(MassDiffs, writer);
             FileUtils.Write(MultipletIndexArray, writer);
             WriteDict(ModProbabilities, writer);
             WriteDict(ModScoreDiffs, writer);

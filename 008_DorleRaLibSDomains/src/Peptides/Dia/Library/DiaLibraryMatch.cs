@@ -6,7 +6,6 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Ms;
 using BaseLibS.Util;
-using BaseLibS.Num.Spectra;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.Library

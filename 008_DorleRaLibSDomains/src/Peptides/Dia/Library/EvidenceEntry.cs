@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DorleRaLibS.AlgorithmsPeptides;
 using MsLib.Data.Evidence;
-using MsLib.Data.Evidence.Simple;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.Library
 {

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using DorleRaLibS.AlgorithmsPeptides;
 using BaseLibS.Num;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
 

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
-using DorleRaLibS.AlgorithmsPeptides;
 using System;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
-using MsLib.Data.Evidence.Simple;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.Library
 {
