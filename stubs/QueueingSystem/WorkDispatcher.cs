@@ -30,6 +30,8 @@ namespace QueueingSystem
 		private readonly bool dotNetCore;
 		private readonly bool profile;
 		private static readonly object commentLock = new object();
+		private volatile bool aborted;
+		private readonly List<Process> processes = new List<Process>();
 
 		public int Nthreads { get; }
 		public int NTasks => nTasks();
@@ -84,7 +86,7 @@ namespace QueueingSystem
 		{
 			if (calculationType == CalculationType.Local)
 			{
-				for (var i = 0; i < NTasks; i++) RunTask(i);
+				for (var i = 0; i < NTasks && !aborted; i++) RunTask(i);
 				return;
 			}
 			var threads = Math.Max(1, Nthreads);
@@ -92,7 +94,7 @@ namespace QueueingSystem
 			var lk = new object();
 			var errors = new ConcurrentQueue<string>();
 			var running = new List<Thread>();
-			for (var i = 0; i < NTasks && errors.IsEmpty; i++)
+			for (var i = 0; i < NTasks && errors.IsEmpty && !aborted; i++)
 			{
 				var taskIndex = i;
 				var need = Math.Min(Math.Max(1, GetNumInternalThreads(i)), threads);
@@ -125,6 +127,21 @@ namespace QueueingSystem
 			}
 			foreach (var t in running) t.Join();
 			if (!errors.IsEmpty) throw new Exception(string.Join(Environment.NewLine, errors));
+		}
+
+		/// <summary>
+		/// Stops the job: no further task starts, and the running task-runner processes are killed.
+		/// </summary>
+		public void Abort()
+		{
+			aborted = true;
+			lock (processes)
+			{
+				foreach (var p in processes)
+				{
+					try { p.Kill(); } catch (InvalidOperationException) { }
+				}
+			}
 		}
 
 		private void RunTask(int taskIndex)
@@ -163,6 +180,7 @@ namespace QueueingSystem
 			};
 			using (var p = Process.Start(info))
 			{
+				lock (processes) processes.Add(p);
 				var error = p.StandardError.ReadToEndAsync();
 				string line;
 				while ((line = p.StandardOutput.ReadLine()) != null)
@@ -170,6 +188,8 @@ namespace QueueingSystem
 					responder.Comment(line);
 				}
 				p.WaitForExit();
+				lock (processes) processes.Remove(p);
+				if (aborted) return;
 				if (p.ExitCode != 0) throw new Exception("task runner exited with code " + p.ExitCode + ": " + error.Result.Trim());
 			}
 		}

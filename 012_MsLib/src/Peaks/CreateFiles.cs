@@ -68,7 +68,7 @@ namespace MsLib.Peaks
             var param4 = new SingleChoiceWithSubParams("Regression algorithm")
             {
                 Values = new[] { "Support vector machine", "Linear regression", "KNN" },
-                SubParams = new[] {new Parameters(new Parameter[] { param3, Csv }), kernelParamEmpty, new Parameters(new Parameter[] { param2, new IntParam("Number of neighbours", 5) })},
+                SubParams = new[] {new Parameters(new Parameter[] { param3, Csv.GetParam("C") }), kernelParamEmpty, new Parameters(new Parameter[] { param2, new IntParam("Number of neighbours", 5) })},
                 Value = 0
             };
 

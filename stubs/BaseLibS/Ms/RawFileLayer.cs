@@ -187,6 +187,10 @@ namespace BaseLibS.Ms {
             return rawFile.ReadSpectrum(Ms2ScanNumbers[indMin], Ms2ScanNumbers[indMax], imsMin, imsMax, readCentroids, resolution, mzMin, mzMax, false);
         }
 
+        public Spectrum GetMs2Spectrum(int ind, bool readCentroids) {
+            return GetMs2Spectrum(ind, ind, 0, ms2[ind].nImsScans - 1, readCentroids, ms2[ind].resolution, ms2[ind].min, ms2[ind].max);
+        }
+
         public void GetMs2SpectrumArray(int ind, bool readCentroids, ref double[] masses, ref float[] intensities) {
             Spectrum s = GetMs2Spectrum(ind, ind, 0, ms2[ind].nImsScans - 1, readCentroids, ms2[ind].resolution, ms2[ind].min, ms2[ind].max);
             masses = s.Masses;

@@ -650,7 +650,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         /// <summary>
         /// Checks the isobaric labels and lays them out as a table with one row per distinct
         /// reporter mass and one column per distinct specificity (an amino acid letter, "-N" or
-        /// "-C"). Each label must have an Anywhere, AnyNterminal or AnyCterminal position, exactly
+        /// "-C"). Each label must have an Anywhere, AnyNterm or AnyCterm position, exactly
         /// one site, exactly one diagnostic ion and no neutral losses. Anything else throws.
         /// </summary>
         public static Modification[,] GetIsobaricLabels(out double[] allMasses, out string[] allSpecificities, out Modification[][] representativeMods, out double[,] correction, Modification[] isoLabels, Dictionary<string, IsobaricLabelInfo> labelInfo) {
@@ -658,7 +658,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
             double[] reporterMasses = new double[isoLabels.Length];
             for (int i = 0; i < isoLabels.Length; i++) {
                 Modification label = isoLabels[i];
-                if (label.Position != BaseLibS.Mol.ModificationPosition.Anywhere && label.Position != BaseLibS.Mol.ModificationPosition.AnyNterminal && label.Position != BaseLibS.Mol.ModificationPosition.AnyCterminal) {
+                if (label.Position != BaseLibS.Mol.ModificationPosition.Anywhere && label.Position != BaseLibS.Mol.ModificationPosition.AnyNterm && label.Position != BaseLibS.Mol.ModificationPosition.AnyCterm) {
                     throw new Exception("Illegal isobaric label: " + label.Name);
                 }
                 if (label.Sites.Length != 1) {
@@ -918,9 +918,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         private static string GetSpecificity(Modification label) {
             var modP = label.Position;
             switch (modP) {
-                case ModificationPosition.AnyNterminal:
+                case ModificationPosition.AnyNterm:
                     return "-N";
-                case ModificationPosition.AnyCterminal:
+                case ModificationPosition.AnyCterm:
                     return "-C";
             }
             ModificationSite site = label.Sites[0];

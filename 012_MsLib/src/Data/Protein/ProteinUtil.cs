@@ -69,13 +69,13 @@ namespace MsLib.Data.Protein
         /// </summary>
         internal static void WriteFastaFiles(StreamWriter writer, FastaFileInfo[] fastaFiles)
         {
-            writer.WriteLine(fastaFiles.GetFastaFilePath().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetIdentifierParseRule().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetDescriptionParseRule().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetTaxonomyParseRule().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetTaxonomyId().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetVariationParseRule().JoinQuotedCsv());
-            writer.WriteLine(fastaFiles.GetModificationParseRule().JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetFastaFilePath(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetIdentifierParseRule(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetDescriptionParseRule(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetTaxonomyParseRule(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetTaxonomyId(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetVariationParseRule(fastaFiles).JoinQuotedCsv());
+            writer.WriteLine(FastaFileInfo.GetModificationParseRule(fastaFiles).JoinQuotedCsv());
         }
 
         internal static FastaFileInfo[] ReadFastaFiles(StreamReader reader)
