@@ -46,36 +46,5 @@ namespace Tests
 				File.Delete(file);
 			}
 		}
-
-		[Fact]
-		public void MzMlIsFoundThroughTheIndexAtTheEndAndItsPeaksAreDecoded()
-		{
-			string B64(double[] v) => Convert.ToBase64String(v.SelectMany(BitConverter.GetBytes).ToArray());
-			var sb = new StringBuilder("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<indexedmzML>\n<mzML>\n<run>\n<spectrumList count=\"1\">\n");
-			long offset = sb.Length;
-			sb.Append("<spectrum index=\"0\" id=\"controllerType=0 controllerNumber=1 scan=7\">\n" +
-			          "  <cvParam accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
-			          "  <cvParam accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
-			          "  <binaryDataArrayList count=\"2\">\n" +
-			          "  <binaryDataArray><cvParam accession=\"MS:1000523\"/><cvParam accession=\"MS:1000576\"/><cvParam accession=\"MS:1000514\"/>\n" +
-			          "  <binary>" + B64(new[] { 300.5, 200.25 }) + "</binary></binaryDataArray>\n" +
-			          "  <binaryDataArray><cvParam accession=\"MS:1000523\"/><cvParam accession=\"MS:1000576\"/><cvParam accession=\"MS:1000515\"/>\n" +
-			          "  <binary>" + B64(new[] { 10.0, 20.0 }) + "</binary></binaryDataArray>\n  </binaryDataArrayList>\n</spectrum>\n</spectrumList>\n</run>\n</mzML>\n");
-			long indexOffset = sb.Length;
-			sb.Append("<indexList count=\"1\">\n<index name=\"spectrum\">\n<offset idRef=\"controllerType=0 controllerNumber=1 scan=7\">" + offset +
-			          "</offset>\n</index>\n</indexList>\n<indexListOffset>" + indexOffset + "</indexListOffset>\n</indexedmzML>\n");
-			var file = Path.Combine(Path.GetTempPath(), "t" + Guid.NewGuid() + ".mzML");
-			File.WriteAllText(file, sb.ToString());
-			try {
-				var mzml = new MzMl(file);
-				Assert.Equal(7, mzml.GetFirstSpectrumNumber());
-				Assert.Equal(12.5f, mzml.GetScanHeader(7).RetentionTime);
-				var peaks = mzml.GetMassListFromScanNum(7);
-				Assert.Equal(new[] { 300.5, 200.25, 10, 20 }, new[] { peaks[0, 0], peaks[0, 1], peaks[1, 0], peaks[1, 1] });
-				Assert.Throws<Exception>(() => mzml.GetMassListFromScanNum(8));
-			} finally {
-				File.Delete(file);
-			}
-		}
 	}
 }

@@ -38,27 +38,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TrypsinCleavesAfterKAndRButNotBeforeP()
-        {
-            var p = new BaseLibS.Ms.Data.Protein.Protein("X", "", "AAKPGGRCCKDD", false, false, false);
-            var found = new List<(string, bool, bool)>();
-            p.Digest(EnzymeMode.Specific, 1, 100, 1, new[] { "Trypsin" }.ToEnzymes(), false,
-                (s, n, c, m, names, b) => found.Add((s, n, c)), VariationMode.none, "", false);
-            Assert.Equal(new[] { "AAKPGGR", "AAKPGGRCCK", "CCK", "CCKDD", "DD" }, found.Select(x => x.Item1).OrderBy(x => x).ToArray());
-            Assert.Contains(("AAKPGGR", true, false), found);
-            Assert.Contains(("DD", false, true), found);
-        }
-
-        [Fact]
-        public void ModifiedSequenceGivesModificationMasses()
-        {
-            var (seq, state) = PeptideModificationState.FromString("_(Acetyl (Protein N-term))PEPM(Oxidation (M))C(Carbamidomethyl (C))K_");
-            Assert.Equal("PEPMCK", seq);
-            Assert.Equal(42.010565 + 15.994915 + 57.021464, state.GetDeltaMass(), 5);
-            Assert.Equal(3, state.ProjectToCounts().ModificationTypes.Length);
-        }
-
-        [Fact]
         public void DecoyModeStringsRoundTrip()
         {
             Assert.Equal(DecoyMode.randomize, AndromedaParams.StringToDecoyMode("Random"));

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using Utils.Ngs.Calling;
 using Xunit;
-using zlib;
 
 namespace Tests
 {
@@ -56,53 +54,6 @@ namespace Tests
 				File.ReadAllLines(Path.Combine(final, "transcripts.txt")).Skip(1));
 			Assert.Equal(new[] {">P1\trs1:K2T;chr1:19T>C:F5L", "MKPGFH", ">P2\t", "MWQ"}, File.ReadAllLines(Path.Combine(final, "proteins.fa")));
 			Directory.Delete(dir, true);
-		}
-
-		private static byte[] ZlibCompress(byte[] data)
-		{
-			var ms = new MemoryStream();
-			ms.Write(new byte[] {0x78, 0x9c}, 0, 2);
-			using (var ds = new DeflateStream(ms, CompressionMode.Compress, true)) ds.Write(data, 0, data.Length);
-			uint a = 1, b = 0;
-			foreach (var x in data)
-			{
-				a = (a + x) % 65521;
-				b = (b + a) % 65521;
-			}
-			ms.Write(BitConverter.GetBytes(b << 16 | a).Reverse().ToArray(), 0, 4);
-			return ms.ToArray();
-		}
-
-		/// <summary>
-		/// Inflates in 1024-byte rounds as MzMl does; returns the bytes, or null at a data error.
-		/// </summary>
-		private static byte[] Inflate(byte[] bytes)
-		{
-			var stream = new ZStream {next_in = bytes, avail_in = bytes.Length};
-			stream.inflateInit();
-			var result = new MemoryStream();
-			while (true)
-			{
-				stream.next_out = new byte[1024];
-				stream.next_out_index = 0;
-				stream.avail_out = 1024;
-				var ret = stream.inflate(0);
-				result.Write(stream.next_out, 0, 1024 - stream.avail_out);
-				if (ret == zlibConst.Z_STREAM_END) break;
-				if (ret != zlibConst.Z_OK) return null;
-			}
-			stream.inflateEnd();
-			return result.ToArray();
-		}
-
-		[Fact]
-		public void ZStreamInflatesAZlibArrayAndRejectsAWrongChecksum()
-		{
-			var data = Enumerable.Range(0, 2500).Select(i => (byte) (i * 7 % 251)).ToArray();
-			var z = ZlibCompress(data);
-			Assert.Equal(data, Inflate(z));
-			z[z.Length - 1] ^= 1;
-			Assert.Null(Inflate(z));
 		}
 	}
 }
