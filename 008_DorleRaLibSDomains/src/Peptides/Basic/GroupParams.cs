@@ -206,7 +206,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         public int minPairedPepLenXl = 6;
         public FastaFileInfo[] crosslinkFastaFiles = new FastaFileInfo[0];
         public ReporterNormalization reporterNormalization = MsLib.Data.Protein.ReporterNormalization.None;
-        public double isobaricWeightExponent = 0.75;
+        public double isobaricWeightExponent = 0.5;
         public LfqMode lfqMode = MsLib.Data.Protein.LfqMode.Lfq;
         public EnzymeMode enzymeMode = BaseLibS.Mol.EnzymeMode.Specific;
         public NeucodeIntensityMode neucodeIntensityMode = DorleRaLibS.Domains.Peptides.Neucode.NeucodeIntensityMode.MaxElution;
