@@ -59,7 +59,7 @@ namespace Tests {
 
         [Fact]
         public void GetPeptideSetDigestsFastaWithTrypsin() {
-            // Specific digestion keeps peptides of at least 6 residues (LLQEK, TTTTK and GGGGR are
+            // Specific digestion keeps peptides of at least 7 residues (LLQEK, TTTTK and GGGGR are
             // too short); PEPTIDER occurs in both proteins and is stored once.
             Assert.Equal(new[] { "PEPTIDER", "SAMPLEK" }, Digest(0, "c0"));
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using BaseLibS.Mol;
 using DorleRaLibS.Domains.Peptides.Basic;
@@ -83,6 +84,17 @@ namespace Tests
             Assert.Equal("9606", fasta.taxonomyId);
 
             Assert.Equal(0, ProgramRunner.Run("MqparConverter.exe", "test \"" + path + "\"", out string output));
+        }
+
+        [Fact]
+        public void LabelSetsGiveTheirResiduesAndTwoLabelsOfEqualMassFailTheCountFilter()
+        {
+            var group = new GroupParams { multiplicity = 2, labelMods = new[] { "", "Lys8;Arg10" } };
+
+            Assert.Equal(new[] { 'K', 'R' }, group.GetAllAas().Select(aa => aa.Letter).OrderBy(c => c));
+            Assert.True(group.FilterAacounts);
+            group.labelMods = new[] { "", "Deamidation (NQ);Deamidation (N)" };
+            Assert.False(group.FilterAacounts);
         }
 
         [Fact]

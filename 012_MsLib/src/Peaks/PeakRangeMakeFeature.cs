@@ -326,18 +326,18 @@ namespace MsLib.Peaks
             var intensity1 = intensity2_maxIntensityInd_minOne_plusOne.ToArray();
             switch (centroidPosition)
             {
-                case BaseLibS.Ms.CentroidPosition.EN:
+                case BaseLibS.Ms.CentroidPosition.Center:
                     // The integer division happens before Floor. With 5 points, midR1 is 2, which
                     // is the maximum. With a clipped window of 4 or 3 points, it may not be the
                     // maximum.
                     var midR1 = Convert.ToInt32(Math.Floor(Convert.ToDouble(mas1.Length / 2)));
                     centerMass = EstimateN(mas1, intensity1, midR1);
                     return centerMass;
-                case BaseLibS.Ms.CentroidPosition.Wt:
+                case BaseLibS.Ms.CentroidPosition.Weight:
                     centerMass = EstimateWeightedMean(mas1, intensity1);
                     return centerMass;
                 default:
-                    // Only EN and Wt are handled. Any other CentroidPosition value throws.
+                    // Only Center and Weight are handled. Any other CentroidPosition value throws.
                     throw new Exception("Never get here.");
             }
         }

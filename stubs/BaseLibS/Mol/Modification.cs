@@ -32,6 +32,9 @@ namespace BaseLibS.Mol {
 		public bool IsInternal => Position <= ModificationPosition.NotTerm;
 		public bool IsNterminal => Position == ModificationPosition.AnyNterm || Position == ModificationPosition.ProteinNterm;
 		public bool IsCterminal => Position == ModificationPosition.AnyCterm || Position == ModificationPosition.ProteinCterm;
+		/// <summary>Terminal modifications are applied in a step of their own after the internal ones, one for each terminus.</summary>
+		public bool IsNterminalStep => IsNterminal;
+		public bool IsCterminalStep => IsCterminal;
 		public bool IsProteinTerminal => Position == ModificationPosition.ProteinNterm || Position == ModificationPosition.ProteinCterm;
 		/// <summary>Stable-isotope labels change only the isotopes, not the chemistry of the residue.</summary>
 		public bool IsIsotopicMod => ModificationType == ModificationType.Label || ModificationType == ModificationType.NeuCodeLabel;

@@ -61,6 +61,15 @@ namespace BaseLibS.Mol {
 		public int GetOCount() => CountAtoms("O");
 		public int GetSCount() => CountAtoms("S");
 
+		/// <summary>The atoms of both molecules together.</summary>
+		public static Molecule Sum(Molecule a, Molecule b) {
+			var counts = new SortedDictionary<int, int>();
+			foreach (Molecule m in new[] { a, b }) {
+				for (int i = 0; i < m.AtomType.Length; i++) Add(counts, m.AtomType[i], m.AtomCount[i]);
+			}
+			return new Molecule(counts);
+		}
+
 		/// <summary>What formula1 has beyond formula2, and what formula2 has beyond formula1.</summary>
 		public static Tuple<Molecule, Molecule> GetDifferences(string formula1, string formula2) {
 			Molecule a = new Molecule(formula1), b = new Molecule(formula2);

@@ -52,6 +52,9 @@ namespace BaseLibS.Mol {
 		public static Modification[] FromStrings(string[][] names) => FromStrings(names.SelectMany(n => n).Distinct().ToArray());
 
 		public static Modification[] ToModifications(string[] names) => FromStrings(names);
+		/// <summary>The internal and the terminal label of each isobaric channel, where given.</summary>
+		public static Modification[] ToModifications(IsobaricLabelInfo[] labels) =>
+			FromStrings(labels.SelectMany(l => new[] { l.internalLabel, l.terminalLabel }).Where(n => !string.IsNullOrEmpty(n)).ToArray());
 		public static ushort[] FromStringsToInds(string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
 		public static ushort[] ToModificationIds(string[] names) => FromStringsToInds(names);
 		public static Modification[] FromIndices(ushort[] indices) => indices.Select(i => ModificationList[i]).ToArray();

@@ -1,4 +1,5 @@
-// Stand-in for BaseLibS.Ms.CentroidPosition: how the centre of a profile peak is estimated (EN: from the apex neighbourhood, Wt: intensity-weighted mean).
+// Stand-in for BaseLibS.Ms.CentroidPosition: how the centre of a profile peak is estimated (Center: Gaussian fit around the apex,
+// Weight: intensity-weighted mean); the first three values equal the "Centroid Position" parameter indices.
 namespace BaseLibS.Ms {
-	public enum CentroidPosition { Off, IsolationScan, EN, Wt }
+	public enum CentroidPosition { Center, Weight, Mode, IsolationScan }
 }

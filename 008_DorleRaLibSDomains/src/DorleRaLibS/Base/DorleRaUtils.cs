@@ -8,7 +8,7 @@ using BaseLibS.Ms;
 using MsLib.Instrument;
 
 namespace DorleRaLibS.Base {
-	public static class DorleRaUtils {
+	public static partial class DorleRaUtils {
 		public const string msmsIds = "MS/MS IDs";
 		public const string rawFile = "Raw file";
 		public const string scanIndex = "Scan index";
@@ -351,43 +351,6 @@ namespace DorleRaLibS.Base {
 			startInfo.CreateNoWindow = !hasShell;
 			startInfo.UseShellExecute = hasShell;
 			newProcess.Start();
-		}
-
-		/// <summary>
-		/// softwareId picks the workflow dispatcher; taskType, args and responder are passed
-		/// through unchanged. An unknown ID throws.
-		/// </summary>
-		public static void Run(int softwareId, int taskType, string[] args, Responder responder)
-		{
-			switch (softwareId)
-			{
-				case 0:
-					Domains.Peptides.Work.DorleRaWorkDispatcherUtil.PerformTask(taskType, args, responder);
-					break;
-				case 1:
-					Domains.TopDown.Work.DorleRaTdWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				case 2:
-					Domains.Metabolites.Work.DorleRaMWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				case 3:
-					MsLib.Work.MsLibWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				// ID 4 is accepted but does nothing.
-				case 4:
-					break;
-				case 5:
-					Domains.Lipids.Work.DorleRaLWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				case 6:
-					Domains.Brain.Work.DorleRaBWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				case 7:
-					Domains.Ngs.Work.DorleRaNWorkDispatcher.PerformTask(taskType, args, responder);
-					break;
-				default:
-					throw new Exception("Unknown software ID.");
-			}
 		}
 
 		public static string GetDotNetCoreMessage()

@@ -206,7 +206,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         public int minPairedPepLenXl = 6;
         public FastaFileInfo[] crosslinkFastaFiles = new FastaFileInfo[0];
         public ReporterNormalization reporterNormalization = MsLib.Data.Protein.ReporterNormalization.None;
-        public double isobaricWeightExponent = 0.5;
+        public double isobaricWeightExponent = 0.75;
         public LfqMode lfqMode = MsLib.Data.Protein.LfqMode.Lfq;
         public EnzymeMode enzymeMode = BaseLibS.Mol.EnzymeMode.Specific;
         public NeucodeIntensityMode neucodeIntensityMode = DorleRaLibS.Domains.Peptides.Neucode.NeucodeIntensityMode.MaxElution;
@@ -232,7 +232,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
         public double intensityThresholdMs1 = 500;
         public double intensityThresholdMs2 = 500;
         public IntensityDetermination intensityDetermination = BaseLibS.Ms.IntensityDetermination.Sum;
-        public CentroidPosition centroidPosition = BaseLibS.Ms.CentroidPosition.Off;
+        public CentroidPosition centroidPosition = BaseLibS.Ms.CentroidPosition.Center;
         public MsInstrument msInstrument = MsInstruments.thermoOrbi;
 
         private readonly object locker = new object();
