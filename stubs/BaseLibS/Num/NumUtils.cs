@@ -193,15 +193,17 @@ namespace BaseLibS.Num
             return res.Sum(r => Math.Abs(r - aa));
         }
 
-        /// <summary>The position in <paramref name="data"/> at which <paramref name="pattern"/> best starts (highest
-        /// Pearson correlation of data with the shifted, zero-padded pattern); the correlation goes to <paramref name="corr"/>.</summary>
+        /// <summary>The isotope index of the first point of <paramref name="data"/> at which <paramref name="pattern"/> fits it
+        /// best (highest Pearson correlation of data with the pattern shifted by it, zero outside the pattern): data[j] is
+        /// pattern[j + result], so a negative result puts points before the pattern's first. The correlation goes to
+        /// <paramref name="corr"/>.</summary>
         public static int Fit(IList<double> pattern, IList<double> data, out double corr)
         {
             corr = double.NaN;
             int best = 0;
-            for (int s = 0; s < data.Count; s++)
+            for (int s = 1 - data.Count; s < pattern.Count; s++)
             {
-                double[] e = Enumerable.Range(0, data.Count).Select(j => j - s >= 0 && j - s < pattern.Count ? pattern[j - s] : 0).ToArray();
+                double[] e = Enumerable.Range(0, data.Count).Select(j => j + s >= 0 && j + s < pattern.Count ? pattern[j + s] : 0).ToArray();
                 double c = ArrayUtils.Correlation(e, data);
                 if (!double.IsNaN(c) && !(c <= corr))
                 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BaseLibS.Ms;
-using DorleRaLibS.Domains.TopDown.Data;
 using BaseLibS.Num;
-using BaseLibS.Num.Spectra;
 using BaseLibS.Util;
 
 namespace DorleRaLibS.Data {
