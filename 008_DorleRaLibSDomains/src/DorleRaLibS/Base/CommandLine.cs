@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using CommandLine;
 using CommandLine.Text;
+using Parser = CommandLine.Parser;
 using QueueingSystem;
 
 namespace DorleRaLibS.Base
