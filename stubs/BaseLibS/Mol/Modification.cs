@@ -1,4 +1,5 @@
 // Stand-in for BaseLibS.Mol.Modification: a modification table entry with composition, mass, sites and position.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
@@ -44,6 +45,9 @@ namespace BaseLibS.Mol {
 		public static bool IsStandardVarMod(ModificationType type) => type == ModificationType.Standard;
 
 		public static Modification[] FromStrings(string[] names) => Tables.FromStrings(names);
+		public static Modification[] FromStrings(IEnumerable<string> names) => Tables.FromStrings(names.ToArray());
+		/// <summary>The modifications keyed by their table index.</summary>
+		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) => mods.ToDictionary(m => m.Index);
 		public static string[] ToStrings(Modification[] mods) => mods.Select(m => m.Name).ToArray();
 	}
 }

@@ -12,6 +12,8 @@ namespace MsLib.Data.Evidence
         IsoMsms,
         MultiSecpep,
         MultiMatch,
-        MultiMatchMsms
+        MultiMatchMsms,
+        MultiMsmsAa,
+        MsmsAa
     }
 }

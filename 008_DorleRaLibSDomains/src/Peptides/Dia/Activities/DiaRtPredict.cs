@@ -28,8 +28,8 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
 {
     public static class DiaRtPredict
     {
-        public static readonly SequencePredictionType rtPredictionType = SequencePredictionType.cntk;
-        public static readonly ValidationMethod rtValidationMethod = ValidationMethod.crossValidation;
+        public static readonly SequencePredictionType rtPredictionType = SequencePredictionType.RnnCntk;
+        public static readonly ValidationMethod rtValidationMethod = ValidationMethod.CrossValidation;
         public static readonly double scoreThreshold = 4.95;
 
         internal static void TrainRtPredictor(string mqparFile, int nthreads, int round, Responder responder)
@@ -152,12 +152,12 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
             // cntk and tensorflow are handled after the switch; any other type throws.
             switch (rtPredictionType)
             {
-                case SequencePredictionType.xgboost: return GetXgboostPredictor(wordLength, termLength);
-                case SequencePredictionType.svm: return GetSvmPredictor(wordLength, termLength);
-                case SequencePredictionType.fcnn: return GetFcnnPredictor(wordLength, termLength);
+                case SequencePredictionType.Xgboost: return GetXgboostPredictor(wordLength, termLength);
+                case SequencePredictionType.Svm: return GetSvmPredictor(wordLength, termLength);
+                case SequencePredictionType.Fcnn: return GetFcnnPredictor(wordLength, termLength);
             }
-            if (rtPredictionType == SequencePredictionType.cntk) return GetCntkPredictor();
-            if (rtPredictionType == SequencePredictionType.tensorflow) return GetTensorflowPredictor();
+            if (rtPredictionType == SequencePredictionType.RnnCntk) return GetCntkPredictor();
+            if (rtPredictionType == SequencePredictionType.RnnTensorflow) return GetTensorflowPredictor();
             throw new Exception("Never get here.");
         }
 
@@ -209,7 +209,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
 
         private static (SequenceRegressionMethod, Parameters) GetCntkPredictor()
         {
-            var method = new RnnCntkSequenceRegression(PredictionType.manual);
+            var method = new RnnCntkSequenceRegression(PredictionType.RetentionTime);
             var param = method.Parameters;
             return (method, param);
         }
@@ -270,7 +270,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
 
             // Validation runs on the same data before the final training and writes its results
             // next to the model; it does not change the model that is saved.
-            if (rtValidationMethod != ValidationMethod.none)
+            if (rtValidationMethod != ValidationMethod.None)
             {
                 responder.Comment("Validating");
                 var (rtPredict, mu) = NumPluginUtils.RegressionPerformanceValidation(seqs, mods, null, rts, method, param, nthreads, allModifications, rtValidationMethod);
@@ -288,10 +288,10 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
         private static int GetNumTrainingInstances(SequencePredictionType sequencePredictionType)
         {
             // The training set size cap depends on the predictor type; an unlisted type throws.
-            if (sequencePredictionType == SequencePredictionType.svm) return 10000;
-            if (sequencePredictionType == SequencePredictionType.xgboost) return 20000;
-            if (sequencePredictionType == SequencePredictionType.tensorflow || sequencePredictionType == SequencePredictionType.fcnn) return 50000;
-            if (sequencePredictionType == SequencePredictionType.cntk) return 30000;
+            if (sequencePredictionType == SequencePredictionType.Svm) return 10000;
+            if (sequencePredictionType == SequencePredictionType.Xgboost) return 20000;
+            if (sequencePredictionType == SequencePredictionType.RnnTensorflow || sequencePredictionType == SequencePredictionType.Fcnn) return 50000;
+            if (sequencePredictionType == SequencePredictionType.RnnCntk) return 30000;
             throw new Exception("Never get here.");
         }
 
@@ -300,13 +300,13 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
             SequenceRegressionModel model;
             switch (predictionType)
             {
-                case SequencePredictionType.xgboost:
-                case SequencePredictionType.svm:
-                case SequencePredictionType.fcnn:
+                case SequencePredictionType.Xgboost:
+                case SequencePredictionType.Svm:
+                case SequencePredictionType.Fcnn:
                     model = new SimpleSequenceRegressionModel(); break;
-                case SequencePredictionType.tensorflow:
+                case SequencePredictionType.RnnTensorflow:
                     model = new RnnTensorflowSequenceRegressionModel(); break;
-                case SequencePredictionType.cntk:
+                case SequencePredictionType.RnnCntk:
                     model = new RnnCntkSequenceRegressionModel(); break;
                 default:
                     throw new Exception("Never get here.");

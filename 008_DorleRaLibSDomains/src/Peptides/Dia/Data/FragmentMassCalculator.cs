@@ -54,7 +54,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Data {
         throw new ArgumentException("Unknown main series.");
     }
     private double[] CreateASeries() {
-        var seq = FragmentSeries.GetNtermMasses(sequence, fixedMods, mods);
+        var seq = FragmentSeries.GetNtermMasses(sequence, null, null, out _, out _, fixedMods, mods, null, null, null, null, null);
         seq = SubtractProton(seq);
         return FragmentSeries.GetASeries(seq);
     }
@@ -66,12 +66,12 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Data {
     }
 
     private double[] CreateBSeries() {
-        var seq = FragmentSeries.GetNtermMasses(sequence, fixedMods, mods);
+        var seq = FragmentSeries.GetNtermMasses(sequence, null, null, out _, out _, fixedMods, mods, null, null, null, null, null);
         seq = SubtractProton(seq);
         return FragmentSeries.GetBSeries(seq);
     }
     private double[] CreateYSeries() {
-        var seq = FragmentSeries.GetCtermMasses(sequence, fixedMods, mods);
+        var seq = FragmentSeries.GetCtermMasses(sequence, null, null, out _, fixedMods, mods, null, null, null, null, null);
         seq = SubtractProton(seq);
         return FragmentSeries.GetYSeries(seq);
     }

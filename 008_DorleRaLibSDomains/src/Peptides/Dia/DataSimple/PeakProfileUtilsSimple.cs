@@ -7,6 +7,9 @@ using DorleRaLibS.Domains.Peptides.Dia.Data;
 using DorleRaLibS.Domains.Peptides.Dia.Old.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
+    // The Utils library's namespace would hide the Utils class at the outer level.
+    using Utils = Old.Util.Utils;
+
     /// <summary>
     /// Helpers for matching isotope-peak profiles, given as (m/z, isotope index, intensities)
     /// tuples, and for chaining matches into amino-acid sequence tags.

@@ -162,8 +162,8 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
                 var type = AbstractEvidence.Name2Enum(types[i]);
                 // Only evidence types backed by MS/MS spectra can supply fragment intensities, so
                 // all other types are skipped.
-                if (type != EvidenceEnum.MULTIMSMSAA && type != EvidenceEnum.MSMSAA && type != EvidenceEnum.MULTIMSMS &&
-                    type != EvidenceEnum.MSMS) continue;
+                if (type != EvidenceEnum.MultiMsmsAa && type != EvidenceEnum.MsmsAa && type != EvidenceEnum.MultiMsms &&
+                    type != EvidenceEnum.Msms) continue;
                 EvidenceEntry evidence = isTims
                     ? (EvidenceEntry)new EvidenceEntryTims(rt[i], calRt[i], calRtMin[i], calRtMax[i], calCcs[i],
                         intensity[i], type, profileCalibratedK0Inv == null ? null : profileCalibratedK0Inv[i], profileIntensities == null ? null : profileIntensities[i])
@@ -535,7 +535,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             const double neutralLossDeltaWindow = 0.1;
             const int tempRtTolerance = 1;
             const float tempIonMobility = 10000;
-            const EvidenceEnum evidenceType = EvidenceEnum.MULTIMSMS;
+            const EvidenceEnum evidenceType = EvidenceEnum.MultiMsms;
             // Carbamidomethyl (C) is passed as a fixed modification when fragment masses are
             // calculated.
             var mods = Modification.FromStrings(new List<string>() {"Carbamidomethyl (C)"});

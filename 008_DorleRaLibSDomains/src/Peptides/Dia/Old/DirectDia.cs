@@ -27,6 +27,9 @@ using MsLib.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.Old
 {
+    // The Utils library's namespace would hide the Utils class at the outer level.
+    using Utils = Util.Utils;
+
     public static class DirectDia
     {
         /// <summary>

@@ -12,8 +12,8 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old.Util
         public static class Utils
         {
             public static IEnumerable<IDiaNode> Nodes(this DirectDiaData data) {
-                var ms1 = data.singleMsmsPeaks.Select(p => new DiaNode(p));
-                var tags = data.tags.Select(t => new DiaNode(t));
+                var ms1 = data.singleMsmsPeaks.Select(p => new DiaNode(p, null));
+                var tags = data.tags.Select(t => new DiaNode(t, null));
                 return ms1.Concat(tags);
             }
 
@@ -105,7 +105,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old.Util
             }
 
             
-            public static IEnumerable<TEntry> NonOverlapping<TEntry, TNode>(IEnumerable<TEntry> entries, Func<TEntry, TNode[]> key)
+            public static IEnumerable<TEntry> NonOverlapping<TEntry, TNode>(this IEnumerable<TEntry> entries, Func<TEntry, TNode[]> key)
             {
                 var visited = new HashSet<TNode>();
                 foreach (var entry in entries)
