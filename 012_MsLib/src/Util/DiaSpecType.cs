@@ -6,5 +6,6 @@ namespace MsLib.Util;
 public enum DiaSpecType
 {
     WithPrecursor,
-    WithoutPrecursor
+    WithoutPrecursor,
+    Monti
 }

@@ -380,7 +380,7 @@ namespace BaseLibS.Num
             return sxy / Math.Sqrt(sxx * syy);
         }
 
-        public static double Cosine(IList<float> x, IList<float> y) => Cosine(ToDoubles(x), ToDoubles(y));
+        public static float Cosine(IList<float> x, IList<float> y) => (float) Cosine(ToDoubles(x), ToDoubles(y));
 
         public static double Cosine(IList<double> x, IList<double> y)
         {

@@ -165,6 +165,32 @@ namespace BaseLibS.Num
             b = c[1];
         }
 
+        /// <summary>Straight line y = slope x + intercept: through the origin (intercept 0) or not, by least squares
+        /// or, when robust, by least absolute deviations.</summary>
+        public static void LinearFit(IList<double> x, IList<double> y, bool throughOrigin, bool robust, out double slope,
+            out double intercept)
+        {
+            if (throughOrigin)
+            {
+                double sxy = 0, sxx = 0;
+                for (int i = 0; i < x.Count; i++)
+                {
+                    sxy += x[i] * y[i];
+                    sxx += x[i] * x[i];
+                }
+                slope = sxy / sxx;
+                intercept = 0;
+            }
+            else if (robust)
+            {
+                Medfit(x, y, out intercept, out slope, out _);
+            }
+            else
+            {
+                LinearFit(x, y, out intercept, out slope);
+            }
+        }
+
         /// <summary>Straight line y = a + b x minimizing the sum of absolute deviations; absd is the mean
         /// absolute deviation.</summary>
         public static void Medfit(IList<double> x, IList<double> y, out double a, out double b, out double absd)

@@ -375,7 +375,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
             {
                 // In BoxCar runs only the full-scan MS1 spectra are kept, so retention times are
                 // indexed the same way as the scans that matches refer to.
-                var rawBox = new RawLayerMs1BoxCarScans(rawLayer, rawLayer.GetConsecutiveSimScans(), BoxCarMode.cyclic) { Buffered = true };
+                var rawBox = new RawLayerMs1BoxCarScans(rawLayer, rawLayer.GetConsecutiveSimScans(), BoxCarMode.FullScans) { Buffered = true };
                 var inds = rawBox.indsFullScan;
                 return ArrayUtils.SubArray(rawLayer.Ms1Rt, inds);
             }

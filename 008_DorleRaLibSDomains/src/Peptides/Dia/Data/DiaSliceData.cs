@@ -709,7 +709,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Data
             }
         }
         
-        public abstract (float[], bool[], double, bool) MatchFromLibrary1(int rtInd, int imsInd, (int[], int[]) m, double[] msmsMasses,
+        public abstract (float[], bool[], double, bool) MatchFromLibrary1(int rtInd, int imsInd, (int[] fragInds, int[] profileInds) m, double[] msmsMasses,
             double precMass, IDiaMzRecalibrationData precRecal, IDiaMzRecalibrationData fragRecal);
 
         public abstract (int[], double[], float[], float[], float[], double[], double[], (int[], bool[], int, double, double, double, int,

@@ -222,7 +222,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple
         /// without a pair stay at 0 and false.
         /// </summary>
         public override (float[], bool[], double, bool) MatchFromLibrary1(int rtInd, int imsInd,
-            (int[], int[]) m, double[] msmsMasses, double precMass, IDiaMzRecalibrationData precRecal, IDiaMzRecalibrationData fragRecal)
+            (int[] fragInds, int[] profileInds) m, double[] msmsMasses, double precMass, IDiaMzRecalibrationData precRecal, IDiaMzRecalibrationData fragRecal)
         {
             var numFrags = msmsMasses.Length;
             var fragIntensities = new float[numFrags];

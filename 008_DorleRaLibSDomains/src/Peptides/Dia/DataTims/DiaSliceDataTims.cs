@@ -27,7 +27,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims
         /// Reads the layout that Write produces: the base part, then the precursor count and
         /// profiles, then the fragment count and profiles. Both sides must keep the same order.
         /// </summary>
-        public DiaSliceDataTims(BinaryReader reader) : base(reader, withExperimental: true)
+        public DiaSliceDataTims(BinaryReader reader) : base(reader, isTims: true)
         {
             int precNum = reader.ReadInt32();
             Precursors = new PeakProfileTims[precNum];

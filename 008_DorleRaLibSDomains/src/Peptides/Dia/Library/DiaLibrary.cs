@@ -9,7 +9,6 @@ using System.Linq;
 using System.Text;
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
-using DorleRaLibS.Functionality;
 using MsLib.Data.Evidence;
 using MsLib.Data.Protein;
 

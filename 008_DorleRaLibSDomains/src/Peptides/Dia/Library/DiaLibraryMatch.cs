@@ -290,7 +290,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             this.PrecMatchScore = (float)best.precMatchScore;
             this.PrecMatchBefore = best.precMatchBefore;
 
-            (this.FragMatchProfileInds, this.FragMassErrorsPpm, this.FragIntensities, this.ApexFragIntensities, this.SumFragIntensities, this.CalibratedFragMasses, this.UncalibratedFragMasses, this.FragPeakLen, this.FragIso, this.PrecMatchProfileInd, this.PrecMassErrorPpm, this.CalibratedPrecMass, this.UncalibratedPrecMass, this.PrecursorPeakLen, this.PrecIntensity, this.ApexPrecIntensity, this.SumPrecIntensity, this.PrecursorIso) = sliceData.MatchFromLibrary2(best.maxScanInd, best.maxImsInd, fragInds, profileInds, calcFragMasses, calcPrecMass, precMzRecalData, fragMzRecalData);
+            (this.FragMatchProfileInds, this.FragMassErrorsPpm, this.FragIntensities, this.ApexFragIntensities, this.SumFragIntensities, this.CalibratedFragMasses, this.UncalibratedFragMasses, (this.FragPeakLen, this.FragIso, this.PrecMatchProfileInd, this.PrecMassErrorPpm, this.CalibratedPrecMass, this.UncalibratedPrecMass, this.PrecursorPeakLen, (this.PrecIntensity, this.ApexPrecIntensity, this.SumPrecIntensity, this.PrecursorIso))) = sliceData.MatchFromLibrary2(best.maxScanInd, best.maxImsInd, fragInds, profileInds, calcFragMasses, calcPrecMass, precMzRecalData, fragMzRecalData);
 
             this.LibFragIntensities = libFragIntensities;
 

@@ -18,7 +18,6 @@ using BaseLibS.Mol;
 using BaseLibS.Param;
 using BaseLibS.Util;
 using BaseLibS.Data;
-using MsLib.Binning;
 using MsLib.Data.Peptide;
 using MsLib.Data.ModPep;
 using MsLib.Fragment;
@@ -234,7 +233,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old
                     string combinedProteinNames = AndromedaAnalysisResults.CombinedProteinNames(proteinNames.ToList(), databasePeptide.IsMutated, databasePeptide.BasePeptideArray.ToList());
                     // Fields are tab separated: sequence, score, monoisotopic mass, modification
                     // state, protein names, spectrum type.
-                    string[] values = new string[] { databasePeptide.Sequence, penalty.ToString(), databasePeptide.MonoisotopicMass.ToString(), modificationState.ToString(), combinedProteinNames, DiaSpecType.MONTI.ToString() };
+                    string[] values = new string[] { databasePeptide.Sequence, penalty.ToString(), databasePeptide.MonoisotopicMass.ToString(), modificationState.ToString(), combinedProteinNames, DiaSpecType.Monti.ToString() };
                     string line = string.Join("\t", values);
                     streamWriter.WriteLine(line);
                 }
