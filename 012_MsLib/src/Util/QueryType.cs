@@ -7,5 +7,8 @@ public enum QueryType
 {
     Multiplet,
     Isotope,
-    Peak
+    Peak,
+    Compomics,
+    Oud,
+    Csv
 }

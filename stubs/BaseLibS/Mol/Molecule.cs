@@ -84,6 +84,10 @@ namespace BaseLibS.Mol {
 			return Tuple.Create(new Molecule(d1), new Molecule(d2));
 		}
 
+		/// <summary>Molecules with the same atoms are equal.</summary>
+		public override bool Equals(object obj) => obj is Molecule m && AtomType.SequenceEqual(m.AtomType) && AtomCount.SequenceEqual(m.AtomCount);
+		public override int GetHashCode() => GetEmpiricalFormula().GetHashCode();
+
 		/// <summary>Formula such as "C2H3NO", elements in table order, count omitted when 1.</summary>
 		public string GetEmpiricalFormula() {
 			var sb = new StringBuilder();

@@ -6,7 +6,7 @@ namespace DorleRaLibS.Domains.TopDown.Deconvolution {
     public static class DeconvolveRawLayerWithPlugin {
         public static void DeconvolveAllSpectra(RawLayerMs1 rawFile, IDeconvolutionPlugin deconvolutionPlugin,
             string rawFileName) {
-            if (deconvolutionPlugin.Type == DeconvolutionPluginType.Summation) {
+            if (deconvolutionPlugin.Type == DeconvolutionPluginType.FullXml) {
                 var scanTimes = new double[rawFile.Count];
                 for (var i = 0; i < rawFile.Count; i++)
                     scanTimes[i] = rawFile.GetTime(i);
@@ -16,7 +16,7 @@ namespace DorleRaLibS.Domains.TopDown.Deconvolution {
             }
 
             for (var i = 0; i < rawFile.Count; i++) {
-                var spec = rawFile.GetSpectrum(i);
+                var spec = rawFile.GetSpectrum(i, true);
                 var len = i == 0 ? rawFile.GetTime(i + 1) - rawFile.GetTime(i)
                     : i == rawFile.Count - 1 ? rawFile.GetTime(i) - rawFile.GetTime(i - 1)
                     : (rawFile.GetTime(i + 1) - rawFile.GetTime(i - 1)) / 2;

@@ -37,7 +37,7 @@ namespace DorleRaLibS.Domains.TopDown.PreProcessing {
                 iStart = 0;
             var iStop = rawFile.GetIndexFromRt(tStop);
 
-            var s = rawFile.GetSpectrum(0);
+            var s = rawFile.GetSpectrum(0, false);
             var diffs = new double[s.Masses.Length - 1];
             for (var i = 0; i < s.Masses.Length - 1; i++)
                 diffs[i] = s.Masses[i + 1] - s.Masses[i];
@@ -68,7 +68,7 @@ namespace DorleRaLibS.Domains.TopDown.PreProcessing {
 
                 var timeBin = (int)((t - tStart) / timeBinSize);
                 scanNums[timeBin]++;
-                var spectrum = rawFile.GetSpectrum(i);
+                var spectrum = rawFile.GetSpectrum(i, false);
                 AddSpectrumToBins(spectrum, mzStart, mzStop, mzBinSize, mzData, intData[timeBin]);
             }
 
