@@ -3,5 +3,5 @@ namespace DorleRaLibS.Base
   /// <summary>
   /// Desktop is 0, the value of any unset ApplicationMode field.
   /// </summary>
-  public enum ApplicationMode { Desktop, ClientServerLocal, ClientServer}
+  public enum ApplicationMode { Desktop, ClientServerLocal, ClientServer, Integrated = Desktop, Standalone = ClientServerLocal, Client = ClientServer}
 }
