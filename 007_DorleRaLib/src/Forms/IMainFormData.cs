@@ -106,7 +106,7 @@ namespace DorleRaLib.Forms
         /// rule when the parameters are rebuilt.
         /// </summary>
         void UpdateMqParameters(int numThreads, bool sendEmail, Func<Parameters, BasicGroupParams> getGroupParams);
-        TableLayoutPanel AddButtonRow(float sfX);
+        TableLayoutPanel AddButtonRow(float sfX = 1.0f);
         void EmailButton_OnClick(object sender, EventArgs e);
         void EmailToggleButton_OnChecked(object sender, EventArgs e);
         void StartButton_OnClick(object sender, EventArgs e);
