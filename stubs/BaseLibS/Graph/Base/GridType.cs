@@ -4,6 +4,8 @@ namespace BaseLibS.Graph.Base {
         /// <summary>No grid lines.</summary>
         None,
         /// <summary>Lines at major and minor tics.</summary>
-        Full
+        Full,
+        /// <summary>The names other callers give to the same choices.</summary>
+        Invisible = None, Grid = Full, Both = Full
     }
 }
