@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using BaseLibS.Table;
+using DorleRaLib;
+using DorleRaLib.Forms;
+using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaPLib;
+using Xunit;
+
+namespace Tests
+{
+    // The desktop program: the main window as DorleRa.exe makes it, driven under Xvfb.
+    public class DesktopTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "DesktopTests_" + Guid.NewGuid().ToString("N"));
+
+        public DesktopTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void MainWindowLoadsParameterFileIntoRawFileTable()
+        {
+            string[] rawFiles = { Path.Combine(dir, "a.raw"), Path.Combine(dir, "b.raw") };
+            foreach (string f in rawFiles)
+                File.WriteAllText(f, "");
+            var mqpar = new DorleRaParams
+            {
+                name = "session", numThreads = 2, FilePaths = rawFiles, Experiments = new[] { "e1", "e2" },
+                Fractions = new[] { short.MaxValue, short.MaxValue }, Ptms = new[] { false, false },
+                ParamGroupIndices = new[] { 0, 0 }, ReferenceChannel = new[] { "", "" },
+                groups = new[] { new GroupParams() }
+            };
+            string path = Path.Combine(dir, "mqpar.xml");
+            mqpar.Write(path, new Version(2, 1, 0, 0));
+
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            var mainForm = Assert.IsType<DorleRaMainForm>(form);
+            try
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.True(mainForm.FormData.LoadParams(path));
+                Application.DoEvents();
+
+                DataTable2 table = mainForm.FormData.FileTable;
+                Assert.Equal(rawFiles, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "File")));
+                Assert.Equal(new[] { "e1", "e2" }, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "Experiment")));
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
+    }
+}
