@@ -1,5 +1,6 @@
 // Stand-in for the outside library's in-memory table.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace BaseLibS.Table {
     public class DataTable2 : TableBase, IDataTable {
@@ -10,5 +11,13 @@ namespace BaseLibS.Table {
         public void Clear() => rows.Clear();
         public DataRow2 GetRow(int index) => rows[index];
         public IList<DataRow2> Rows => rows;
+        public object GetEntry(int row, int column) => rows[row][column];
+        public object GetEntry(int row, string column) => rows[row][column];
+        public void SetEntry(int row, int column, object value) => rows[row][column] = value;
+
+        /// <summary>Removes the rows at the given indices, in any order.</summary>
+        public void RemoveRows(int[] rowIndices) {
+            foreach (int i in rowIndices.Distinct().OrderByDescending(i => i)) rows.RemoveAt(i);
+        }
     }
 }

@@ -15,6 +15,25 @@ namespace BaseLibS.Util {
         public static string executablePath = AppDomain.CurrentDomain.BaseDirectory;
 
         /// <summary>Folder "conf" beside the running program, holding configuration files.</summary>
+        public static bool IsUnix() => Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX;
+
+        /// <summary>
+        /// What keeps the program from running here: a program folder or a temporary folder that
+        /// can't be written to. Null when all is well.
+        /// </summary>
+        public static string BasicChecks() {
+            foreach (string folder in new[] { executablePath, Path.GetTempPath() }) {
+                string probe = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".tmp");
+                try {
+                    File.WriteAllText(probe, "");
+                    File.Delete(probe);
+                } catch (Exception e) {
+                    return "The folder " + folder + " can't be written to: " + e.Message;
+                }
+            }
+            return null;
+        }
+
         public static string GetConfigPath() {
             return Path.Combine(executablePath, "conf");
         }

@@ -18,6 +18,20 @@ namespace BaseLibS.Util {
             return o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
         }
 
+        /// <summary>Breaks the text into lines of at most maxLength characters, at whitespace.</summary>
+        public static string ReturnAtWhitespace(string s, int maxLength = 80) {
+            var lines = new List<string>();
+            string line = "";
+            foreach (string word in s.Split((char[]) null, StringSplitOptions.RemoveEmptyEntries)) {
+                if (line.Length > 0 && line.Length + 1 + word.Length > maxLength) {
+                    lines.Add(line);
+                    line = word;
+                } else line = line.Length == 0 ? word : line + " " + word;
+            }
+            if (line.Length > 0) lines.Add(line);
+            return string.Join("\n", lines);
+        }
+
         public static string Concat<T>(string separator, IEnumerable<T> o) {
             return o == null ? "" : string.Join(separator, o.Select(Str));
         }
