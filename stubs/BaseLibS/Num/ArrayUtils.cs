@@ -18,7 +18,7 @@ namespace BaseLibS.Num
             return r;
         }
 
-        public static T[] SubArray<T>(this IList<T> a, int len) => SubArray(a, 0, len);
+        public static T[] SubArray<T>(this IList<T> a, int len) => SubArray(a, 0, Math.Min(len, a.Count));
 
         public static T[] SubArrayFrom<T>(this IList<T> a, int start) => SubArray(a, start, a.Count);
 

@@ -80,5 +80,17 @@ namespace BaseLibS.Num
             double dx = xs[i + 1] - xs[i];
             return dx == 0 ? ys[i] : ys[i] + (ys[i + 1] - ys[i]) * (x - xs[i]) / dx;
         }
+
+        /// <summary>The value at x, with the slope there in <paramref name="dydx"/> (0 where the function is flat).</summary>
+        public double Get(double x, out double dydx)
+        {
+            int n = xs.Length;
+            dydx = 0;
+            if (n < 2 || flat && (x <= xs[0] || x >= xs[n - 1])) return Get(x);
+            int i = Math.Max(0, Math.Min(n - 2, ArrayUtils.FloorIndex(xs, x)));
+            double dx = xs[i + 1] - xs[i];
+            dydx = dx == 0 ? 0 : (ys[i + 1] - ys[i]) / dx;
+            return Get(x);
+        }
     }
 }

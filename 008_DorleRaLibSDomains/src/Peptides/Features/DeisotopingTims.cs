@@ -4,7 +4,6 @@ using BaseLibS.Num.Vector;
 using BaseLibS.Util;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
-using DorleRaLibS.Data.Chemistry.Masses;
 using DorleRaLibS.Domains.Peptides.Data.Pdetect;
 using System;
 using System.Collections.Generic;
