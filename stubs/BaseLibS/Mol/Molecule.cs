@@ -9,6 +9,7 @@ namespace BaseLibS.Mol {
 	public class Molecule {
 		public const double massProton = 1.00727646688;
 		public const double massH = 1.00782503207;
+		public const double massO = 15.9949146221;
 		public const double massWater = 18.0105646837;
 		public const double massAmmonia = 17.0265491015;
 		public const double c13C12Diff = 1.0033548378;

@@ -132,7 +132,7 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
             Mv(name + Suffix.I, "1");
             Mv(name + Suffix.t1, "1");
             Mv(name + Suffix.t2, "1");
-            pl.SetIndexData(readNeucodeClusters: true);
+            pl.SetIndexData(true);
             pl.WriteCount();
             // -1 marks the cached count as stale so it is reread from the new files.
             pl.PeakCount = -1;

@@ -166,7 +166,7 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
 
         private static int[] GetValidIsotopes(double[,][] sums, double[][] dm, NeucodeIntensityMode mode)
         {
-            return (mode == NeucodeIntensityMode.Max) ? GetValidIsotopesMax(sums) : GetValidIsotopes(sums, dm);
+            return (mode == NeucodeIntensityMode.MaxElutionMaxIso) ? GetValidIsotopesMax(sums) : GetValidIsotopes(sums, dm);
         }
 
         /// <summary>
@@ -263,9 +263,9 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
         {
             switch (mode)
             {
-                case NeucodeIntensityMode.Max:
-                // The value after Max is handled like Max.
-                case NeucodeIntensityMode.Max + 1:
+                case NeucodeIntensityMode.MaxElutionMaxIso:
+                // MaxElution is handled like MaxElutionMaxIso.
+                case NeucodeIntensityMode.MaxElution:
                     return ArrayUtils.Max(p);
                 case NeucodeIntensityMode.TotalSum:
                     return ArrayUtils.Sum(p);

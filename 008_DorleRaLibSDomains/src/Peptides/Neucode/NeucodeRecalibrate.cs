@@ -2,10 +2,8 @@ using BaseLibS.Data;
 using BaseLibS.Graph;
 using BaseLibS.Mol;
 using BaseLibS.Num;
-using BaseLibS.Num.Graph;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.Peptides.Basic;
-using DorleRaLibS.Domains.Peptides.Calibration;
 using DorleRaLibS.Domains.Peptides.Data;
 using MsLib.Search;
 using MsLib.Util;
@@ -22,7 +20,7 @@ namespace DorleRaLibS.Domains.Peptides.Neucode {
             DorleRaParams mp = DorleRaParams.Read(mqparFile);
             GroupParams gp = mp.GetGroupParamsForFile(fileIndex);
             // Runs of any other type leave no output files at all.
-            if (!gp.lcmsRunType.Equals(RunTypes.LcmsRunTypes.neuCode)) {
+            if (!gp.lcmsRunType.Equals(Data.RunTypes.LcmsRunTypes.neuCode)) {
                 return;
             }
             String runPath = mp.FilePaths[fileIndex];
