@@ -85,6 +85,58 @@ namespace BaseLibS.Mol {
 			return Tuple.Create(new Molecule(d1), new Molecule(d2));
 		}
 
+		/// <summary>Heavy isotopes of C, H, N, O and S: mass shift from the light isotope and natural abundance.</summary>
+		private static readonly Dictionary<string, (double shift, double abundance)[]> heavyIsotopes =
+			new Dictionary<string, (double, double)[]> {
+				{"C", new[] {(1.0033548378, 0.0107)}}, {"H", new[] {(1.0062767, 0.000115)}}, {"N", new[] {(0.9970349, 0.00364)}},
+				{"O", new[] {(1.0042169, 0.00038), (2.0042454, 0.00205)}}, {"S", new[] {(0.9993878, 0.0075), (1.9957959, 0.0425)}}
+			};
+
+		/// <summary>
+		/// The isotope pattern of the molecule with the deuterium abundance raised by enrichment
+		/// above its natural 0.000115: [0] the masses, [1] the relative abundances (summing to 1).
+		/// Peaks closer than resolution are merged at their weighted mass; peaks below 1e-6 of
+		/// the total are dropped.
+		/// </summary>
+		public double[][] GetIsotopeDistributionAlteredDeuterium(double enrichment, double resolution) {
+			var dist = new List<(double mass, double ab)> {(MonoIsotopicMass, 1)};
+			for (int i = 0; i < AtomType.Length; i++) {
+				string symbol = ChemElements.Elements[AtomType[i]].Symbol;
+				if (!heavyIsotopes.TryGetValue(symbol, out var heavy)) continue;
+				var atom = new List<(double, double)>();
+				double light = 1;
+				foreach (var (shift, natural) in heavy) {
+					double ab = symbol == "H" ? Math.Max(0, natural + enrichment) : natural;
+					atom.Add((shift, ab));
+					light -= ab;
+				}
+				atom.Insert(0, (0.0, light));
+				for (int n = 0; n < AtomCount[i]; n++) {
+					var next = new List<(double, double)>();
+					foreach (var (m, a) in dist) {
+						foreach (var (shift, ab) in atom) next.Add((m + shift, a * ab));
+					}
+					dist = MergeIsotopePeaks(next, resolution);
+				}
+			}
+			return new[] {dist.Select(d => d.mass).ToArray(), dist.Select(d => d.ab).ToArray()};
+		}
+
+		private static List<(double, double)> MergeIsotopePeaks(List<(double mass, double ab)> peaks, double resolution) {
+			var result = new List<(double mass, double ab)>();
+			foreach (var p in peaks.OrderBy(p => p.mass)) {
+				if (result.Count > 0 && p.mass - result[result.Count - 1].mass < resolution) {
+					var last = result[result.Count - 1];
+					double ab = last.ab + p.ab;
+					result[result.Count - 1] = ((last.mass * last.ab + p.mass * p.ab) / ab, ab);
+				} else {
+					result.Add(p);
+				}
+			}
+			double total = result.Sum(p => p.ab);
+			return result.Where(p => p.ab >= 1e-6 * total).Select(p => (p.mass, p.ab / total)).ToList();
+		}
+
 		/// <summary>Molecules with the same atoms are equal.</summary>
 		public override bool Equals(object obj) => obj is Molecule m && AtomType.SequenceEqual(m.AtomType) && AtomCount.SequenceEqual(m.AtomCount);
 		public override int GetHashCode() => GetEmpiricalFormula().GetHashCode();

@@ -11,6 +11,9 @@ namespace BaseLibS.Mol {
 		public string GeneName { get; private set; } = "";
 		/// <summary>Positions of known modification sites; none are known here.</summary>
 		public int[] ModPosPsp { get; } = new int[0];
+		/// <summary>UniProt sequence features by kind; none are known here.</summary>
+		public System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, BaseLibS.Parse.Uniprot.UniprotFeature[]> Features { get; } =
+			new System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, BaseLibS.Parse.Uniprot.UniprotFeature[]>();
 
 		public ProteinAnnotation(string accession, string description) {
 			Accession = accession;

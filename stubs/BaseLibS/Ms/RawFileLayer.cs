@@ -197,6 +197,15 @@ namespace BaseLibS.Ms {
             intensities = s.Intensities;
         }
 
+        public void GetMs1SpectrumArray(int ind, bool readCentroids, ref double[] masses, ref float[] intensities) {
+            Spectrum s = GetMs1Spectrum(ind, readCentroids);
+            masses = s.Masses;
+            intensities = s.Intensities;
+        }
+
+        /// <summary>The MS1 scan nearest in time to the MS2 scan at ind.</summary>
+        public int GetClosestMs1IndForMs2Ind(int ind) => GetMs1IndexFromRt(Ms2Rt[ind]);
+
         public void GetMs3SpectrumArray(int ind, bool readCentroids, out double[] masses, out float[] intensities) {
             Spectrum s = rawFile.ReadSpectrum(Ms3ScanNumbers[ind], Ms3ScanNumbers[ind], 0, ms3[ind].nImsScans - 1, readCentroids,
                 ms3[ind].resolution, ms3[ind].min, ms3[ind].max, false);

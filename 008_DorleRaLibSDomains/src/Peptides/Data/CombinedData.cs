@@ -4,7 +4,6 @@ using BaseLibS.Num;
 using BaseLibS.Parse.Uniprot;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.Peptides.Basic;
-using DorleRaLibS.Domains.Peptides.Data.Util;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;

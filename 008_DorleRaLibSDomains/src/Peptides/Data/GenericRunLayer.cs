@@ -3,29 +3,21 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using BaseLibS.Cl;
-using BaseLibS.CollectionExtensions;
-using BaseLibS.General;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Num.Vector;
 using BaseLibS.Ms;
-using BaseLibS.Ms.Cal;
-using BaseLibS.Ms.Data.Grouping;
-using BaseLibS.Ms.Data.Match;
 using BaseLibS.Ms.Data.Protein;
 using BaseLibS.Param;
 using BaseLibS.Util;
 
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
-using DorleRaLibS.Domains.Activities.Data;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 using DorleRaLibS.Domains.Peptides.Denovo;
 using DorleRaLibS.Domains.Peptides.Dependent;
 using DorleRaLibS.Domains.Peptides.Features;
-using DorleRaLibS.Domains.Peptides.Files;
 using DorleRaLibS.Domains.Peptides.MassDiff;
 using DorleRaLibS.Domains.Peptides.Matching;
 using DorleRaLibS.Domains.Peptides.Search;
@@ -34,7 +26,6 @@ using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Evidence;
 using MsLib.Data.Protein;
-using MsLib.OpenSwath;
 using MsLib.Predict.Rank;
 using MsLib.Search;
 using MsLib.Util;
@@ -153,24 +144,24 @@ namespace DorleRaLibS.Domains.Peptides.Data
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(BasePath));
             }
-            MultiIdentifications = new Identifications(BasePath + Suffix.Iden());
-            IsotopeIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.isotope));
-            PeakIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.peak));
-            MultiIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll());
-            IsotopeIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll(QueryType.isotope));
-            PeakIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll(QueryType.peak));
-            MultiIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross());
-            IsotopeIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.isotope));
-            PeakIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.peak));
+            MultiIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Multiplet));
+            IsotopeIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Isotope));
+            PeakIdentifications = new Identifications(BasePath + Suffix.Iden(QueryType.Peak));
+            MultiIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll(QueryType.Multiplet));
+            IsotopeIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll(QueryType.Isotope));
+            PeakIdentificationsAll = new Identifications(BasePath + Suffix.IdenAll(QueryType.Peak));
+            MultiIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Multiplet));
+            IsotopeIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Isotope));
+            PeakIdentificationsCross = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Peak));
             // The MS3 cross-link stores reuse the cross-link suffix with an extra "_" plus the ms3
             // suffix, so they never share a file with the MS2 stores.
-            MultiIdentificationsCrossMs3 = new IdentificationsCross(BasePath + Suffix.IdenCross() + "_" + Suffix.ms3);
-            PeakIdentificationsCrossMs3 = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.peak) + "_" + Suffix.ms3);
+            MultiIdentificationsCrossMs3 = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Multiplet) + "_" + Suffix.ms3);
+            PeakIdentificationsCrossMs3 = new IdentificationsCross(BasePath + Suffix.IdenCross(QueryType.Peak) + "_" + Suffix.ms3);
 
             MultiIdentificationsSp = new IdentificationsSp(BasePath + Suffix.idenSp);
             MultiIdentificationsSpCross = new IdentificationsSpCross(BasePath + Suffix.idenSpCross);
-            MultiDpi = new DependentIdentifications(BasePath + Suffix.Dep());
-            IsoDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.isotope));
+            MultiDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.Multiplet));
+            IsoDpi = new DependentIdentifications(BasePath + Suffix.Dep(QueryType.Isotope));
             DenovoIdentifications = new DenovoIdentifications(BasePath + Suffix.tags);
             MassDiffIdentifications = new MassDiffIdentifications(BasePath + Suffix.mDiff);
             Results = new Results(BasePath + Suffix.res);
@@ -684,7 +675,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
         public void CopyMultiIdentifications()
         {
             MultiIdentifications.Read();
-            MultiIdentificationsAll.type = QueryType.device;
+            MultiIdentificationsAll.type = QueryType.Multiplet;
             MultiIdentificationsAll.SetData(MultiIdentifications.scanNumbers, MultiIdentifications.peptides, MultiIdentifications.FixedModifications,
               MultiIdentifications.HighestScoringCorrect);
             MultiIdentificationsAll.Write();
@@ -727,7 +718,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
         public void CopyPeakIdentifications()
         {
             PeakIdentifications.Read();
-            PeakIdentificationsAll.type = QueryType.peak;
+            PeakIdentificationsAll.type = QueryType.Peak;
             PeakIdentificationsAll.SetData(PeakIdentifications.scanNumbers, PeakIdentifications.peptides, PeakIdentifications.FixedModifications,
               PeakIdentifications.HighestScoringCorrect);
             PeakIdentificationsAll.Write();
@@ -804,17 +795,17 @@ namespace DorleRaLibS.Domains.Peptides.Data
         }
 
         /// <summary>
-        /// Returns null for any query type other than device, isotope or peak.
+        /// Returns null for any query type other than Multiplet, Isotope or Peak.
         /// </summary>
         public Identifications GetIdentifications(QueryType type)
         {
             switch (type)
             {
-                case QueryType.device:
+                case QueryType.Multiplet:
                     return MultiIdentifications;
-                case QueryType.isotope:
+                case QueryType.Isotope:
                     return IsotopeIdentifications;
-                case QueryType.peak:
+                case QueryType.Peak:
                     return PeakIdentifications;
             }
             return null;
@@ -824,11 +815,11 @@ namespace DorleRaLibS.Domains.Peptides.Data
         {
             switch (type)
             {
-                case QueryType.device:
+                case QueryType.Multiplet:
                     return MultiIdentificationsCross;
-                case QueryType.isotope:
+                case QueryType.Isotope:
                     return IsotopeIdentificationsCross;
-                case QueryType.peak:
+                case QueryType.Peak:
                     return PeakIdentificationsCross;
             }
             return null;
@@ -839,11 +830,11 @@ namespace DorleRaLibS.Domains.Peptides.Data
         /// </summary>
         public IdentificationsCross GetIdentificationsCrossMs3(QueryType type)
         {
-            if (type == QueryType.device)
+            if (type == QueryType.Multiplet)
             {
                 return MultiIdentificationsCrossMs3;
             }
-            if (type == QueryType.peak)
+            if (type == QueryType.Peak)
             { 
                 return PeakIdentificationsCrossMs3;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Mol;
 using BaseLibS.Ms;
+using BaseLibS.Num;
 using BaseLibS.Ms.Data.Protein;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
@@ -14,6 +15,7 @@ using DorleRaLibS.Domains.Peptides.Search;
 using MsLib.Data.Evidence.Dia;
 using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
+using MsLib.Data.Psm;
 using MsLib.Search;
 
 namespace DorleRaLibS.Domains.Peptides.Data
@@ -240,7 +242,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
                         match.Charge,
                         match.GetIntensity(diaQuantMethod, diaTopNForQuant, diaFeatureQuantMethod),
                         match.GetIntensities(diaQuantMethod, diaTopNForQuant, diaFeatureQuantMethod),
-                        match.PrecIntensity, match.FragIntensities.Sum(), match.Pep, match.SecondScore, match.Qvalue,
+                        match.PrecIntensity, (float) match.FragIntensities.Sum(), match.Pep, match.SecondScore, match.Qvalue,
                         match.LibraryInd, match.CalibratedPrecMass, match.UncalibratedPrecMass,
                         match.PrecMatchProfileInd >= 0, match.SampleFragmentOverlap, match.IntensityCorr);
                     identifiedPeptide.modifiedPeptides[modCounts].Evidence.Add(diaEvidence);

@@ -102,7 +102,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
                         match.Charge,
                         match.GetIntensity(diaQuantMethod, diaTopNForQuant, diaFeatureQuantMethod),
                         match.GetIntensities(diaQuantMethod, diaTopNForQuant, diaFeatureQuantMethod),
-                        match.PrecIntensity, match.FragIntensities.Sum(), match.Pep, match.SecondScore, match.Qvalue,
+                        match.PrecIntensity, (float) match.FragIntensities.Sum(), match.Pep, match.SecondScore, match.Qvalue,
                         match.LibraryInd,
                         match.CalibratedPrecMass,
                         match.UncalibratedPrecMass,

@@ -611,7 +611,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
             if (moreMaxima)
             {
                 var isotopePeakWindowSizeSpectrum = GetWindowSizeBtwTwoPeaks(atom, charge);
-                var maxIntCenterMass = CenterMassLightVersion(maximumIntensityInd, spectrum, CentroidPosition.Apex);
+                var maxIntCenterMass = CenterMassLightVersion(maximumIntensityInd, spectrum, CentroidPosition.Mode);
 
                 // The m/z distance to the cluster's first peak times the charge gives a distance
                 // in mass units. It is compared with 1.0 and 2.0, the spacings expected for the
@@ -931,10 +931,10 @@ namespace DorleRaLibS.Domains.Peptides.Features
 
             switch (centroidPosition)
             {
-                case CentroidPosition.Apex:
+                case CentroidPosition.Mode:
                     var half = Convert.ToInt32(Math.Floor(Convert.ToDouble(mzArray.Length / 2)));
                     return 0;
-                case CentroidPosition.Weighted:
+                case CentroidPosition.Weight:
                     return 0;
                 default:
                     throw new Exception("Never get here.");

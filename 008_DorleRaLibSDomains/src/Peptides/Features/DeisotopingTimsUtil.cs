@@ -9,17 +9,10 @@ using DorleRaLibS.Base;
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data.Pdetect;
-using DorleRaLibS.Misc;
-using MsLib.Chem;
-using MsLib.Fragments;
 using MsLib.Raw;
-using MsLib.Table;
-using MsLib.Table.PresenterRecords;
 using MsLib.Util;
-using Utils.IO;
 using Utils.Num;
 using Utils.Num.Test.Univariate;
-using Utils.Threading;
 
 namespace DorleRaLibS.Domains.Peptides.Features {
     public static class DeisotopingTimsUtil {

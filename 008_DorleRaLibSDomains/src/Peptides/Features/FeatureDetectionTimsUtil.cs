@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BaseLibS.Graph.Correlation;
 using BaseLibS.Mol;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
@@ -17,7 +16,6 @@ using DorleRaLibS.Domains.Peptides.Data.Pdetect;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 using DorleRaLibS.Domains.Peptides.Data;
 using DorleRaLibS.Domains.Peptides.Data.RunTypes;
-using DorleRaLibS.Param;
 using MsLib.Analyzer;
 using MsLib.Fragment;
 using MsLib.Instrument;
@@ -70,7 +68,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
         private static void ExtractMsmsMainSearchTdf(string basePath, DorleRaParams mqpar, String rawFileName, GroupParams param) {
             var analyzer = MsmsMassAnalyzer.tof;
             var analyzerKey = analyzer.Name;
-            var fragmentation = FragmentationType.FromEnum(BaseLibS.Ms.FragmentationTypeEnum.ecd);
+            var fragmentation = FragmentationType.FromEnum(BaseLibS.Ms.FragmentationTypeEnum.Ecd);
 
             var fragmentationType = mqpar.GetFragmentationTypeSettings(fragmentation.Name);
             var ftd = mqpar.msmsParams[analyzerKey];
@@ -106,7 +104,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                 var scanNo = indexedMass.ScanNumber;
                 var msmsSpectrum = logData.GetSpectrumFromScanNumber(scanNo);
 
-                ProcessApl(msmsSpectrum, rawFileName, scanNo, pBuffer, indexedMass.Mz, indexedMass.Charge, BaseLibS.Ms.FragmentationTypeEnum.ecd);
+                ProcessApl(msmsSpectrum, rawFileName, scanNo, pBuffer, indexedMass.Mz, indexedMass.Charge, BaseLibS.Ms.FragmentationTypeEnum.Ecd);
 
                 // Flushes the buffer every 100 spectra (not at the first) to bound memory. The
                 // remainder is flushed after the loop.
@@ -1195,7 +1193,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
             } else {
                 var ms2Layer = rawFile.GetDiaMs2IndicesTims();
                 var index = diaInd - 1;
-                var layer = new RawLayerMs2TimsWindowSummedFrames(rawFile, ms2Layer[index], imsLowerBound, imsUpperBound, imsResolution) {
+                var layer = new RawLayerMs2TimsWindowSummedFrames(rawFile, ms2Layer[index], imsLowerBound, imsUpperBound, imsResolution, double.MinValue, double.MaxValue) {
                     Buffered = true
                 };
                 PeakDetection.Detect(group, layer, basePath + "_" + (curImsIndex) + "_.peaks" + ".dia" + index, false, false, false, group.lcmsRunType.IsDia, true);

@@ -703,7 +703,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 var groupParams = mqpar.GetGroupParamsForFile(index);
                 var runLayer = new Run(rawFile).GetPosLayer();
                 var rawFileLayer = runLayer.RawFileLayer;
-                var resolutionValues = rawFileLayer.Ms1Resolution;
+                var resolutionValues = rawFileLayer.Ms1ResolutionValues;
                 var resolution = resolutionValues != null && resolutionValues.Length > 0
                     ? resolutionValues[0]
                     : int.MaxValue;

@@ -72,7 +72,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 double mass1 = (mz1 * ch) - Molecule.massProton;
                 double mdiff = mass1 - mass0;
                 double isotopeRatio = int1/ int0;
-                Molecule mol = MolUtil.GetPeptideMolecule(apep.Peptide1.Sequence);
+                Molecule mol = AminoAcids.GetPeptideMolecule(apep.Peptide1.Sequence);
                 CalcDeuteriumContent(mol, mdiff, isotopeRatio, out var deutMass, out var deutRatio);
                 msmsIdx.Add(msmsId);
                 massDiffVector.Add(deutMass);

@@ -115,7 +115,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
             using (var aplTextWriter = new StreamWriter(aplPath))
             {
                 var writer1 = new AplBinaryWriter(aplBinaryWriter);
-                var writer = new AplTextWriter(aplTextWriter, layer.RawFileName, FragmentationTypeEnum.HCD);
+                var writer = new AplTextWriter(aplTextWriter, layer.RawFileName, FragmentationTypeEnum.Hcd);
                 var indexCount=0;
                 foreach (var tuple in allRes)
                 {
@@ -194,7 +194,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
             var massAnalyzer = ma.Name;
             var numberOfCandidatesMsms = _dorleRaParams.numberOfCandidatesMsms;
             var ftd = _dorleRaParams.msmsParams[massAnalyzer];
-            var ft = _dorleRaParams.GetFragmentationTypeSettings(FragmentationTypeEnum.HCD);
+            var ft = _dorleRaParams.GetFragmentationTypeSettings(FragmentationTypeEnum.Hcd);
             params1.NumberOfCandidates = numberOfCandidatesMsms;
             params1.MassAnalyzer = MsmsMassAnalyzer.tof.Name;
             params1.SetFromFragmentationType(ftd, ft);

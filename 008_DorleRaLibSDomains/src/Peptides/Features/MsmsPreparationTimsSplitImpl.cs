@@ -35,7 +35,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             _dorleRaParams = new DorleRaParams(mqparPath);
             _ma = MsmsMassAnalyzer.tof;
-            _ft = FragmentationType.FromEnum(FragmentationTypeEnum.HCD);
+            _ft = FragmentationType.FromEnum(FragmentationTypeEnum.Hcd);
             _ftd = _dorleRaParams.msmsParams[_ma.Name];
             _groupParams = _dorleRaParams.GetGroupParamsForFile(fileIndex);
             var rawFilePath = _dorleRaParams.RawFilePath(fileIndex);
@@ -69,7 +69,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
             var c = ic.Charge;
             var mass = p / c + Molecule.massProton;
             return MsmsFileWriting.ProcessMsmsSpectrum(c, mass,
-                _groupParams.timsRemovePrecursor, _ftd, s.Masses, s.Intensities, SignalType.Peak, false, _ma.Name, _ft.Name,
+                _groupParams.timsRemovePrecursor, _ftd, s.Masses, s.Intensities, SignalType.Centroid, false, _ma.Name, _ft.Name,
                 false, null, ComplementaryReporterType.None, _dorleRaParams.complementaryIonPpm);
         }
 

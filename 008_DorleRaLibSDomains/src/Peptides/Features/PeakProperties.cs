@@ -65,10 +65,10 @@ namespace DorleRaLibS.Domains.Peptides.Features
             {
                 Spectrum spec = rl.GetSpectrum(index, useCentroids);
 
-                // A profile spectrum is flagged Centroid and any other as Normal; when centroids
-                // are requested the type is forced to Normal regardless.
-                SignalType type = rl.HasProfile(index) ? SignalType.Centroid : SignalType.Normal;
-                if (useCentroids) type = SignalType.Normal;
+                // A profile spectrum is flagged Profile and any other as Centroid; when centroids
+                // are requested the type is forced to Centroid regardless.
+                SignalType type = rl.HasProfile(index) ? SignalType.Profile : SignalType.Centroid;
+                if (useCentroids) type = SignalType.Centroid;
 
                 Ms1CentroidList peaks = PeakDetection.DetectPeaks(spec, double.NaN, double.NaN,
                     type, useCentroids, 0,

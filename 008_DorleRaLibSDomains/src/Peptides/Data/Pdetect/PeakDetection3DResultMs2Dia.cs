@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using BaseLibS.Num;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
-using DorleRaLibS.Domains.Peptides.Data.Msms;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 using DorleRaLibS.Domains.Peptides.Features;
 using MsLib.Raw;

@@ -2799,7 +2799,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
             EnsureIsotopeClusters();
             // The fixed 0.55 is the minimum elution-profile correlation for a charge pair.
             chargePairs = FindChargePairs(
-                par.MsInstrument1.GetCentroidMatchTolDefault(MsDataType.OrbiTrap), par.MsInstrument1.CentroidMatchTolInPpmDefault, 0.55,
+                par.MsInstrument1.GetCentroidMatchTolDefault(MsDataType.Raw), par.MsInstrument1.CentroidMatchTolInPpmDefault, 0.55,
                 Multiplets, getIsotopeCluster, getPeak, Intensities, CenterMz);
         }
 
