@@ -14,5 +14,6 @@ namespace BaseLibS.Graph {
         public static Brush2 OrangeRed => new Brush2(Color2.OrangeRed);
         public static Brush2 Green => new Brush2(Color2.Green);
         public static Brush2 Blue => new Brush2(Color2.Blue);
+        public static Brush2 WhiteSmoke => new Brush2(Color2.WhiteSmoke);
     }
 }

@@ -29,6 +29,9 @@ namespace BaseLibS.Graph {
         public static Color2 Magenta => FromArgb(255, 0, 255);
         public static Color2 LightGray => FromArgb(211, 211, 211);
         public static Color2 Gray => FromArgb(128, 128, 128);
+        public static Color2 WhiteSmoke => FromArgb(245, 245, 245);
+        public static Color2 Pink => FromArgb(255, 192, 203);
+        public static Color2 Crimson => FromArgb(220, 20, 60);
         public static bool operator ==(Color2 a, Color2 b) => a.ToArgb() == b.ToArgb();
         public static bool operator !=(Color2 a, Color2 b) => !(a == b);
         public override bool Equals(object obj) => obj is Color2 c && c == this;

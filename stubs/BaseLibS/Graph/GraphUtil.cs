@@ -1,6 +1,8 @@
 // Stand-in for the outside library's graphics helpers: a fixed palette of distinguishable colours.
 namespace BaseLibS.Graph {
     public static class GraphUtil {
+        public static readonly Font2 defaultFont = new Font2("Arial", 8.25f);
+
         private static readonly Color2[] predefinedColors = {
             Color2.FromArgb(31, 119, 180), Color2.FromArgb(255, 127, 14), Color2.FromArgb(44, 160, 44),
             Color2.FromArgb(214, 39, 40), Color2.FromArgb(148, 103, 189), Color2.FromArgb(140, 86, 75),

@@ -15,7 +15,8 @@ namespace BaseLibS.Graph {
         private readonly List<Point2> points = new List<Point2>();
         public int PointCount => points.Count;
         public Point2[] PathPoints => points.ToArray();
-        public void AddLine(int x1, int y1, int x2, int y2) {
+        public void AddLine(Point2 p1, Point2 p2) => AddLine(p1.X, p1.Y, p2.X, p2.Y);
+        public void AddLine(float x1, float y1, float x2, float y2) {
             if (points.Count == 0 || points[points.Count - 1].X != x1 || points[points.Count - 1].Y != y1) points.Add(new Point2(x1, y1));
             points.Add(new Point2(x2, y2));
         }

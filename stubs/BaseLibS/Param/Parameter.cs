@@ -17,12 +17,21 @@ namespace BaseLibS.Param {
 		/// <summary>The value as text, as shown to the user and as stored by name.</summary>
 		public abstract string StringValue { get; set; }
 
-		/// <summary>No control is attached in this build, so the value already is what is shown.</summary>
+		/// <summary>
+		/// A parameter that makes its own control (CreateControl) copies the control's content into its value
+		/// here; for the others the parameter panel keeps the value in step with the control it makes.
+		/// </summary>
 		public virtual void SetValueFromControl() { }
 
 		public virtual void UpdateControlFromValue() { }
 
+		/// <summary>The parameter's own editing control, or null when the parameter panel makes the control.</summary>
+		public virtual object CreateControl() => null;
+
 		public abstract void ResetValue();
+
+		/// <summary>Sets the value to the empty value of its kind.</summary>
+		public abstract void Clear();
 
 		public override string ToString() => Name + ": " + StringValue;
 	}

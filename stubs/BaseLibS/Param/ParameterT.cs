@@ -9,6 +9,8 @@ namespace BaseLibS.Param {
 		public T Value { get; set; }
 		public T Default { get; set; }
 
+		protected Parameter(string name) : base(name) { }
+
 		protected Parameter(string name, T value) : base(name) {
 			Value = value;
 			Default = value;
@@ -19,6 +21,10 @@ namespace BaseLibS.Param {
 
 		public override void ResetValue() {
 			Value = Default;
+		}
+
+		public override void Clear() {
+			Value = default(T);
 		}
 
 		/// <summary>Scalars in invariant culture; arrays as their items joined by ';'.</summary>

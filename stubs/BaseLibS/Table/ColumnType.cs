@@ -24,6 +24,7 @@ namespace BaseLibS.Table {
         Categorical,
         Category = Categorical,
         Flag,
+        Boolean = Flag,
         Expression,
         IntegerArray,
         IntArray = IntegerArray,
@@ -37,6 +38,8 @@ namespace BaseLibS.Table {
         Other = Object,
         Unknown = Object,
         Label,
-        Sequence
+        Sequence,
+        DateTime,
+        Date = DateTime
     }
 }

@@ -1,19 +1,32 @@
-// Stand-in for the outside library's table interfaces: column definitions (ITable) and row filling (IDataTable).
+// Stand-in for the outside library's table interfaces: column definitions (ITable), row filling (IDataTable)
+// and the rows and cells a table view shows (ITableModel).
 using System.Collections.Generic;
 
 namespace BaseLibS.Table {
-    /// <summary>Read-only view of a table's name, description and columns.</summary>
+    /// <summary>Read-only view of a table's name, description, columns and cells.</summary>
     public interface ITableModel {
         string Name { get; }
         string Description { get; }
         int ColumnCount { get; }
         string GetColumnName(int index);
         string GetColumnDescription(int index);
+        int GetColumnWidth(int index);
+        ColumnType GetColumnType(int index);
+        /// <summary>Index of the named column, or -1.</summary>
+        int GetColumnIndex(string name);
+        int RowCount { get; }
+        /// <summary>The value of one cell; null when unset.</summary>
+        object GetEntry(int row, int column);
+        /// <summary>The value of one cell; an unknown column name throws ArgumentException.</summary>
+        object GetEntry(int row, string columnName);
     }
 
-    public interface ITable : ITableModel {
-        new string Name { get; set; }
-        new string Description { get; set; }
+    public interface ITable {
+        string Name { get; set; }
+        string Description { get; set; }
+        int ColumnCount { get; }
+        string GetColumnName(int index);
+        string GetColumnDescription(int index);
         IList<TableColumn> Columns { get; }
         void AddColumn(string name, int width, ColumnType columnType, string description = "");
         /// <summary>Index of the named column, or -1.</summary>
@@ -63,6 +76,15 @@ namespace BaseLibS.Table {
         public int GetColumnIndex(string name) => nameToIndex.TryGetValue(name, out int i) ? i : -1;
         public string GetColumnName(int index) => columns[index].Name;
         public string GetColumnDescription(int index) => columns[index].Description;
+        public int GetColumnWidth(int index) => columns[index].Width;
+        public ColumnType GetColumnType(int index) => columns[index].ColumnType;
+
+        /// <summary>Index of the named column; an unknown name throws ArgumentException.</summary>
+        protected int GetColumnIndexOrThrow(string name) {
+            int i = GetColumnIndex(name);
+            if (i < 0) throw new System.ArgumentException("Column " + name + " does not exist in table " + Name + ".");
+            return i;
+        }
 
         public DataRow2 NewRow() => new DataRow2(this);
     }

@@ -1,6 +1,6 @@
 // Stand-in for the outside library's table whose rows are not held but fetched on request by index.
 namespace BaseLibS.Table {
-    public abstract class VirtualDataTable : TableBase {
+    public abstract class VirtualDataTable : TableBase, ITableModel {
         protected VirtualDataTable(string name, string description, long rowCount) : base(name, description) {
             RowCount = rowCount;
         }
@@ -12,5 +12,8 @@ namespace BaseLibS.Table {
             object[] data = GetRowData(row);
             return column < data.Length ? data[column] : null;
         }
+        int ITableModel.RowCount => (int) RowCount;
+        object ITableModel.GetEntry(int row, int column) => GetEntry(row, column);
+        public object GetEntry(int row, string columnName) => GetEntry(row, GetColumnIndexOrThrow(columnName));
     }
 }

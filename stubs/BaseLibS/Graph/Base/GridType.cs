@@ -4,6 +4,10 @@ namespace BaseLibS.Graph.Base {
         /// <summary>No grid lines.</summary>
         None,
         /// <summary>Lines at major and minor tics.</summary>
-        Full
+        Full,
+        /// <summary>Lines at major tics only.</summary>
+        Grid,
+        Invisible = None,
+        Both = Full
     }
 }
