@@ -1,90 +1,63 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using BaseLib.Forms.Table;
-using BaseLib.Param;
-using BaseLibS.Param;
 using BaseLibS.Table;
+using DorleRaLib;
+using DorleRaLib.Forms;
+using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaPLib;
 using Xunit;
 
 namespace Tests
 {
-    // The desktop libraries on real Windows Forms (run-tests.sh gives the runner a display): the table view and
-    // the parameter panel.
-    public class DesktopTests
+    // The desktop program: the main window as DorleRa.exe makes it, driven under Xvfb.
+    public class DesktopTests : IDisposable
     {
-        private static T Find<T>(Control parent) where T : Control
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "DesktopTests_" + Guid.NewGuid().ToString("N"));
+
+        public DesktopTests()
         {
-            foreach (Control c in parent.Controls)
-            {
-                if (c is T t) return t;
-                T inner = Find<T>(c);
-                if (inner != null) return inner;
-            }
-            return null;
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
         }
 
         [Fact]
-        public void TableViewShowsTheRowsAndGivesBackTheSelectedRow()
+        public void MainWindowLoadsParameterFileIntoRawFileTable()
         {
-            var table = new DataTable2("Peptides");
-            table.AddColumn("Sequence", 80, ColumnType.String);
-            table.AddColumn("Mass", 80, ColumnType.Double);
-            foreach (var (seq, mass) in new[] { ("PEPTIDE", 799.36), ("ELVIS", 572.33), ("LIVES", 586.35) })
+            string[] rawFiles = { Path.Combine(dir, "a.raw"), Path.Combine(dir, "b.raw") };
+            foreach (string f in rawFiles)
+                File.WriteAllText(f, "");
+            var mqpar = new DorleRaParams
             {
-                DataRow2 row = table.NewRow();
-                row["Sequence"] = seq;
-                row["Mass"] = mass;
-                table.AddRow(row);
-            }
-            using (var form = new Form())
+                name = "session", numThreads = 2, FilePaths = rawFiles, Experiments = new[] { "e1", "e2" },
+                Fractions = new[] { short.MaxValue, short.MaxValue }, Ptms = new[] { false, false },
+                ParamGroupIndices = new[] { 0, 0 }, ReferenceChannel = new[] { "", "" },
+                groups = new[] { new GroupParams() }
+            };
+            string path = Path.Combine(dir, "mqpar.xml");
+            mqpar.Write(path, new Version(2, 1, 0, 0));
+
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            var mainForm = Assert.IsType<DorleRaMainForm>(form);
+            try
             {
-                var view = new TableView { Dock = DockStyle.Fill, TableModel = table };
-                int events = 0;
-                view.SelectionChanged += (s, e) => events++;
-                form.Controls.Add(view);
                 form.Show();
                 Application.DoEvents();
-                Assert.Equal(3, view.RowCount);
-                Assert.Empty(view.GetSelectedRows());
-                view.SetSelectedRow(1);
+                Assert.True(mainForm.FormData.LoadParams(path));
                 Application.DoEvents();
-                Assert.Equal(new[] { 1 }, view.GetSelectedRows());
-                Assert.Equal("ELVIS", view.TableModel.GetEntry(view.GetSelectedRow(), "Sequence"));
-                Assert.Equal(1, events);
-                form.Close();
-            }
-        }
 
-        [Fact]
-        public void ParameterPanelWritesAnEditedValueBackIntoItsParameter()
-        {
-            var parameters = new Parameters(new StringParam("Name", "Trypsin"), new IntParam("Missed cleavages", 2),
-                new SingleChoiceParam("Position") { Values = new[] { "Anywhere", "Any N-term" }, Value = 0 });
-            using (var form = new Form())
-            {
-                var panel = new ParameterPanel { Dock = DockStyle.Fill };
-                panel.Init(parameters);
-                form.Controls.Add(panel);
-                form.Show();
-                Application.DoEvents();
-                TextBox[] boxes = Controls(panel).OfType<TextBox>().ToArray();
-                Assert.Equal(new[] { "Trypsin", "2" }, boxes.Select(b => b.Text));
-                boxes[1].Text = "3";
-                Find<ComboBox>(panel).SelectedIndex = 1;
-                Application.DoEvents();
-                Assert.Equal(3, parameters.GetParam<int>("Missed cleavages").Value2);
-                Assert.Equal(1, parameters.GetParam<int>("Position").Value2);
-                Assert.Equal("Trypsin", parameters.GetParam<string>("Name").Value2);
-                form.Close();
+                DataTable2 table = mainForm.FormData.FileTable;
+                Assert.Equal(rawFiles, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "File")));
+                Assert.Equal(new[] { "e1", "e2" }, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "Experiment")));
             }
-        }
-
-        private static System.Collections.Generic.IEnumerable<Control> Controls(Control parent)
-        {
-            foreach (Control c in parent.Controls)
+            finally
             {
-                yield return c;
-                foreach (Control d in Controls(c)) yield return d;
+                form.Dispose();
             }
         }
     }
