@@ -5,6 +5,7 @@ namespace DorleRaPLib.AndromedaConf{
 	using System.Text;
 
 	using BaseLibS.Mol;
+	using BaseLibS.Ms.Fasta;
 	using BaseLibS.Param;
 	using BaseLibS.Table;
 	using BaseLibS.Util;

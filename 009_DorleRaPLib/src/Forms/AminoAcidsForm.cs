@@ -11,7 +11,7 @@ namespace DorleRaPLib.Forms
     /// <summary>
     /// The form to show the available amino acids.
     /// </summary>
-    public class AminoAcidsForm : Form
+    public partial class AminoAcidsForm : Form
     {
         /// <summary>
         /// Constructor.

@@ -23,6 +23,31 @@ namespace BaseLibS.Mol {
 		public static readonly char[] SingleLetterAas = StandardSingleLetterAas.ToCharArray();
 		/// <summary>The standard amino acids, one object each, in <see cref="StandardSingleLetterAas"/> order.</summary>
 		public static readonly AminoAcid[] standardAminoAcids = SingleLetterAas.Select(c => new AminoAcid(c, AaMonoMasses[c])).ToArray();
+		/// <summary>The standard amino acids with names, symbols, frequencies, codons, side-chain kinds and hydropathy.</summary>
+		public static readonly AminoAcid[] aminoAcids = CreateAminoAcids();
+
+		private static AminoAcid[] CreateAminoAcids() {
+			// Letter, name, symbol, frequency in vertebrates, codons, side chain, Kyte-Doolittle hydropathy.
+			var data = new[] {
+				("A", "Alanine", "Ala", 0.074, "GCT,GCC,GCA,GCG", "aliphatic", 1.8), ("R", "Arginine", "Arg", 0.042, "CGT,CGC,CGA,CGG,AGA,AGG", "basic", -4.5),
+				("N", "Asparagine", "Asn", 0.044, "AAT,AAC", "amide", -3.5), ("D", "Aspartic acid", "Asp", 0.059, "GAT,GAC", "acidic", -3.5),
+				("C", "Cysteine", "Cys", 0.033, "TGT,TGC", "sulfur-containing", 2.5), ("E", "Glutamic acid", "Glu", 0.058, "GAA,GAG", "acidic", -3.5),
+				("Q", "Glutamine", "Gln", 0.037, "CAA,CAG", "amide", -3.5), ("G", "Glycine", "Gly", 0.074, "GGT,GGC,GGA,GGG", "aliphatic", -0.4),
+				("H", "Histidine", "His", 0.029, "CAT,CAC", "basic", -3.2), ("I", "Isoleucine", "Ile", 0.038, "ATT,ATC,ATA", "aliphatic", 4.5),
+				("L", "Leucine", "Leu", 0.076, "TTA,TTG,CTT,CTC,CTA,CTG", "aliphatic", 3.8), ("K", "Lysine", "Lys", 0.072, "AAA,AAG", "basic", -3.9),
+				("M", "Methionine", "Met", 0.018, "ATG", "sulfur-containing", 1.9), ("F", "Phenylalanine", "Phe", 0.040, "TTT,TTC", "aromatic", 2.8),
+				("P", "Proline", "Pro", 0.050, "CCT,CCC,CCA,CCG", "cyclic", -1.6), ("S", "Serine", "Ser", 0.081, "TCT,TCC,TCA,TCG,AGT,AGC", "hydroxyl-containing", -0.8),
+				("T", "Threonine", "Thr", 0.062, "ACT,ACC,ACA,ACG", "hydroxyl-containing", -0.7), ("W", "Tryptophan", "Trp", 0.013, "TGG", "aromatic", -0.9),
+				("Y", "Tyrosine", "Tyr", 0.033, "TAT,TAC", "aromatic", -1.3), ("V", "Valine", "Val", 0.068, "GTT,GTC,GTA,GTG", "aliphatic", 4.2)
+			};
+			return data.Select(d => new AminoAcid(d.Item1[0], AaMonoMasses[d.Item1[0]]) {
+				Name = d.Item2, Abbreviation = d.Item3, Occurence = d.Item4, Codons = d.Item5.Split(','), Type = d.Item6, Gravy = d.Item7
+			}).ToArray();
+		}
+
+		/// <summary>The residue's atoms, or with free those of the free amino acid (residue plus water).</summary>
+		public static Molecule GetResidueMolecule(char letter, bool free) => new Molecule(formulas[letter] + (free ? "H2O" : ""));
+
 		/// <summary>The standard amino acid object for a letter; null for other letters.</summary>
 		public static AminoAcid FromLetter(char letter) => standardAminoAcids.FirstOrDefault(a => a.Letter == letter);
 		public static char[] GetSingleLetters(AminoAcid[] aas) => aas.Select(a => a.Letter).ToArray();

@@ -13,6 +13,9 @@ namespace BaseLibS.Mol {
 			new ChemElement("Cu", 62.9295975), new ChemElement("Zn", 63.9291422), new ChemElement("Ca", 39.96259098),
 			new ChemElement("Mg", 23.9850417)
 		};
+		/// <summary>Monoisotopic mass of a composition such as "H(2) O"; 0 for an empty one.</summary>
+		public static double GetMassFromComposition(string composition) => new Molecule(composition).MonoIsotopicMass;
+
 		private static Dictionary<string, int> index;
 		/// <summary>Position of an element symbol in <see cref="Elements"/>; throws for unknown symbols.</summary>
 		public static int IndexOf(string symbol) {

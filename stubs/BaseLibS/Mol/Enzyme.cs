@@ -3,7 +3,25 @@ using System.Linq;
 
 namespace BaseLibS.Mol {
 	public class Enzyme : StorableItem {
-		private readonly string after, before, notBefore;
+		private string after = "", before = "", notBefore = "";
+		public ushort Index { get; set; }
+
+		/// <summary>An empty enzyme, filled through its properties (as when read from a configuration file).</summary>
+		public Enzyme() { }
+
+		/// <summary>
+		/// The cleavage sites as residue pairs around the cut, 'X' for any residue: "KX" cuts after K, "XD" before D.
+		/// </summary>
+		public string[] Specificity {
+			get => after.Select(c => c + "X").Concat(before.Select(c => "X" + c)).ToArray();
+			set {
+				string[] pairs = (value ?? new string[0]).Select(p => p.Trim()).Where(p => p.Length == 2).ToArray();
+				after = new string(pairs.Where(p => p[1] == 'X' && p[0] != 'X').Select(p => p[0]).ToArray());
+				before = new string(pairs.Where(p => p[0] == 'X' && p[1] != 'X').Select(p => p[1]).ToArray());
+				notBefore = "";
+			}
+		}
+
 		/// <param name="after">residues the enzyme cleaves after</param>
 		/// <param name="before">residues the enzyme cleaves before</param>
 		/// <param name="notBefore">residues that block a cleavage after <paramref name="after"/> when they follow it</param>

@@ -4,13 +4,27 @@ using System.Linq;
 
 namespace BaseLibS.Mol {
 	public class Modification : StorableItem {
-		public ushort Index { get; internal set; }
-		public string Composition { get; }
-		public double DeltaMass { get; }
-		public ModificationPosition Position { get; }
-		public ModificationType ModificationType { get; }
-		public NewTerminusType NewTerminusType { get; }
-		public ModificationSite[] Sites { get; }
+		public ushort Index { get; set; }
+		private string composition;
+		/// <summary>Setting the composition also sets DeltaMass.</summary>
+		public string Composition {
+			get => composition;
+			set {
+				composition = value;
+				DeltaMass = new Molecule(value).MonoIsotopicMass;
+			}
+		}
+		[System.Xml.Serialization.XmlIgnore]
+		public double DeltaMass { get; private set; }
+		public ModificationPosition Position { get; set; }
+		public ModificationType ModificationType { get; set; }
+		public NewTerminusType NewTerminusType { get; set; }
+		public ModificationSite[] Sites { get; set; } = new ModificationSite[0];
+		/// <summary>The configuration file the modification is kept in.</summary>
+		public string Filename { get; set; }
+
+		/// <summary>An empty modification, filled through its properties (as when read from a configuration file).</summary>
+		public Modification() { }
 
 		/// <param name="sites">Residue letters; "-" for any residue (terminal modifications).</param>
 		/// <param name="neutralLoss">Composition lost on fragmentation from the residues named in lossSites.</param>

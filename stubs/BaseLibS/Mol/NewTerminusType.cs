@@ -1,4 +1,4 @@
 // Stand-in for BaseLibS.Mol.NewTerminusType: which peptide terminus a residue modification also modifies.
 namespace BaseLibS.Mol {
-	public enum NewTerminusType { None, Nterm, Cterm }
+	public enum NewTerminusType { None, Nterm, Cterm, NTerm = Nterm, CTerm = Cterm }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
-	public static class Tables {
+	public static partial class Tables {
 		public static readonly Modification[] ModificationList = {
 			new Modification("Carbamidomethyl (C)", "H(3) C(2) N O", "C", ModificationPosition.Anywhere),
 			new Modification("Oxidation (M)", "O", "M", ModificationPosition.Anywhere),

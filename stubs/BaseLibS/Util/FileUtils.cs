@@ -14,6 +14,9 @@ namespace BaseLibS.Util {
     public static class FileUtils {
         public static string executablePath = AppDomain.CurrentDomain.BaseDirectory;
 
+        /// <summary>File dialog filter for FASTA files.</summary>
+        public const string fastaFilter = "FASTA file (*.fasta;*.fas;*.fa;*.faa)|*.fasta;*.fas;*.fa;*.faa|All files (*.*)|*.*";
+
         /// <summary>Folder "conf" beside the running program, holding configuration files.</summary>
         public static bool IsUnix() => Environment.OSVersion.Platform == PlatformID.Unix || Environment.OSVersion.Platform == PlatformID.MacOSX;
 

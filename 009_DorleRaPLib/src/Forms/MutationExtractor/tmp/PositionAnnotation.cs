@@ -1,8 +1,6 @@
 using BaseLibS.Param;
 using BaseLibS.Table;
-using DorleRaLibS.Databases.Protein;
 using DorleRaLibS.Domains.Peptides.Work;
-using DorleRaLibS.IO;
 using QueueingSystem;
 using BaseLibS.Util;
 

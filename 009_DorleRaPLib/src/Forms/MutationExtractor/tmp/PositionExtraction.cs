@@ -2,11 +2,8 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Param;
 using BaseLibS.Util;
-using DorleRaLibS.Databases.Protein;
 using DorleRaLibS.Domains.Peptides;
-using DorleRaLibS.Domains.Peptides.Mutation;
 using DorleRaLibS.Domains.Peptides.Work;
-using DorleRaLibS.Util;
 using QueueingSystem;
 
 namespace DorleRaPLib.Forms.MutationExtractor.tmp

@@ -1,5 +1,4 @@
 using BaseLibS.Util;
-using DorleRaLibS.Util;
 using QueueingSystem;
 using DorleRaLibS.Domains.Peptides.Work;
 

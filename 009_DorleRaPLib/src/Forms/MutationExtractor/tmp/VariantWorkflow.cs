@@ -1,9 +1,6 @@
 using BaseLibS.Param;
 using BaseLibS.Util;
-using DorleRaLibS.Domains.Information;
 using DorleRaLibS.Domains.Peptides.WorkNgs;
-using DorleRaLibS.IO;
-using DorleRaLibS.VariantDBlib;
 using QueueingSystem;
 using System.Collections.Generic;
 
