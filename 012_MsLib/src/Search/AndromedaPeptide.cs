@@ -118,6 +118,52 @@ namespace MsLib.Search {
                 ? d : double.Parse(s, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>Two peptides of one spectrum joined by a link pattern.</summary>
+        public bool IsDipeptide => Peptide2 != null && LinkPatternData != null;
+
+        /// <summary>Two peptides, linked or not.</summary>
+        public bool IsDipeptide2 => Peptide2 != null;
+
+        /// <summary>A link with one free end ("a;" entries in the unsaturated columns).</summary>
+        public bool IsMonolinkedPeptide => LinkPatternData != null &&
+            (HasLinks(LinkPatternData.UnsaturatedLinks1) || HasLinks(LinkPatternData.UnsaturatedLinks2));
+
+        /// <summary>A link within one peptide ("a:b;" entries in the intra columns).</summary>
+        public bool IsLooplinkedPeptide => LinkPatternData != null &&
+            (HasLinks(LinkPatternData.IntraLinks1) || HasLinks(LinkPatternData.IntraLinks2));
+
+        private static bool HasLinks(string links) => links != null && links.Contains(';');
+
+        /// <summary>Mass deviation relative to the theoretical mass, in ppm.</summary>
+        public double MassErrorPpm => DeltaMass / Mass * 1e6;
+
+        /// <summary>
+        /// The second input of the PEP model besides the score: the log of the peptide length,
+        /// summed over both peptides of a pair.
+        /// </summary>
+        public double GetSecondDimension() {
+            return Math.Log(Peptide1.Sequence.Length + (Peptide2?.Sequence.Length ?? 0));
+        }
+
+        /// <summary>True if every peptide occurs in at least one protein that is not a decoy.</summary>
+        public bool IsForward(ProteinSet proteinSet) {
+            return IsForward(Peptide1, proteinSet) && (Peptide2 == null || IsForward(Peptide2, proteinSet));
+        }
+
+        /// <summary>A pair of which one peptide is forward and the other a decoy.</summary>
+        public bool IsHalfDecoy(ProteinSet proteinSet) {
+            return Peptide2 != null && IsForward(Peptide1, proteinSet) != IsForward(Peptide2, proteinSet);
+        }
+
+        private static bool IsForward(AndromedaMonoPeptide peptide, ProteinSet proteinSet) {
+            return peptide.ProteinIndices.Any(i => i >= 0 && !proteinSet.GetIsDecoy(i));
+        }
+
+        /// <summary>Accessions of the proteins the (first) peptide occurs in.</summary>
+        public string[] GetProteinIds(ProteinSet proteinSet) {
+            return Peptide1.ProteinIndices.Where(i => i >= 0).Select(proteinSet.GetName).ToArray();
+        }
+
         public void Dispose() {
             Peptide1 = null;
             Peptide2 = null;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BaseLibS.Util;
@@ -72,6 +74,62 @@ namespace MsLib.Search {
             masses = order.Select(i => masses[i]).ToArray();
             intensities = order.Select(i => intensities[i]).ToArray();
             charges = order.Select(i => charges[i]).ToArray();
+        }
+
+        /// <summary>Removes the peaks with an intensity below the threshold.</summary>
+        public void RemoveBelow(double threshold) {
+            Keep(Enumerable.Range(0, masses.Length).Where(i => intensities[i] >= threshold).ToArray());
+        }
+
+        /// <summary>
+        /// A copy keeping, in each mass window of the given width (counted from 0), the topx most
+        /// intense peaks.
+        /// </summary>
+        public MsmsSpectrum TopX(int topx, double interval) {
+            int[] keep = Enumerable.Range(0, masses.Length).GroupBy(i => Math.Floor(masses[i] / interval))
+                .SelectMany(g => g.OrderByDescending(i => intensities[i]).Take(topx)).OrderBy(i => i).ToArray();
+            MsmsSpectrum copy = Copy();
+            copy.Keep(keep);
+            return copy;
+        }
+
+        /// <summary>The index of the peak closest to the mass if it lies within the tolerance (Da), else -1.</summary>
+        public int GetMatchInd(double mass, double tolerance) {
+            int best = -1;
+            for (int i = 0; i < masses.Length; i++) {
+                if (Math.Abs(masses[i] - mass) <= tolerance && (best < 0 || Math.Abs(masses[i] - mass) < Math.Abs(masses[best] - mass))) {
+                    best = i;
+                }
+            }
+            return best;
+        }
+
+        /// <summary>A copy without the peaks at the given indices.</summary>
+        public MsmsSpectrum RemoveAt(ICollection<int> indices) {
+            MsmsSpectrum copy = Copy();
+            copy.Keep(Enumerable.Range(0, masses.Length).Where(i => !indices.Contains(i)).ToArray());
+            return copy;
+        }
+
+        private MsmsSpectrum Copy() {
+            return new MsmsSpectrum(masses, intensities, charges, masses2, intensities2, charges2, clusterMapping, massAnalyzer, fragType);
+        }
+
+        /// <summary>
+        /// Keeps the peaks at the given ascending indices. The original peaks stay; those merged into
+        /// a removed peak map to -1, the others to the new position of their peak.
+        /// </summary>
+        private void Keep(int[] keep) {
+            if (clusterMapping != null) {
+                var newIndex = Enumerable.Repeat(-1, masses.Length).ToArray();
+                for (int j = 0; j < keep.Length; j++) {
+                    newIndex[keep[j]] = j;
+                }
+                clusterMapping = clusterMapping.Select(m => m >= 0 && m < newIndex.Length ? newIndex[m] : -1).ToArray();
+            }
+            masses = keep.Select(i => masses[i]).ToArray();
+            intensities = keep.Select(i => intensities[i]).ToArray();
+            charges = keep.Select(i => charges[i]).ToArray();
         }
     }
 }

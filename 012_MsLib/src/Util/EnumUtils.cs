@@ -86,7 +86,7 @@ namespace MsLib.Util
         /// Like GetCrosslinkIdentificationType, but it separates intra (1) from inter (2).
         /// ProteinCrosslinkedPeptide has no case here and throws ArgumentOutOfRangeException.
         /// </summary>
-        public static byte GetDiffCrosslinkIdentificationType(CrosslinkIdentificationType type)
+        public static byte GetDiffCrosslinkIdentificationType(this CrosslinkIdentificationType type)
         {
             switch (type)
             {

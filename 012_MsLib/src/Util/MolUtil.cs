@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BaseLibS.Mol;
+using BaseLibS.Num;
 
 namespace MsLib.Util {
     /// <summary>Mass and composition helpers for peptides and their modifications.</summary>
@@ -30,6 +31,45 @@ namespace MsLib.Util {
                 }
             }
             return mass.Where(kv => count[kv.Key] > 1).ToDictionary(kv => kv.Key, kv => kv.Value);
+        }
+
+        /// <summary>Whether two masses agree within the tolerance, given in ppm of m1 or in Da.</summary>
+        public static bool MassMatch(double m1, double m2, double tolerance, bool inPpm) {
+            return Math.Abs(m1 - m2) <= (inPpm ? tolerance * m1 * 1e-6 : tolerance);
+        }
+
+        /// <summary>
+        /// The relative correction of an m/z value by the m/z-dependent calibration of its mass
+        /// range: the spline gives the measured minus the true value (in ppm or Da), so the
+        /// correction is its negative, relative to the m/z. 0 without a calibration for the range.
+        /// </summary>
+        public static double RelativeCorrectionSpline(double mz, CubicSpline[] calibration, int rangeIndex, bool isPpm) {
+            if (calibration == null || rangeIndex < 0 || rangeIndex >= calibration.Length || calibration[rangeIndex].Length == 0) {
+                return 0;
+            }
+            double deviation = calibration[rangeIndex].Interpolate(mz);
+            return isPpm ? -1e-6 * deviation : -deviation / mz;
+        }
+
+        /// <summary>
+        /// The monoisotopic m/z of an isotope cluster as the intensity-weighted mean over its
+        /// peaks, each shifted back by its isotope number (startInd for the first peak) times the
+        /// isotope spacing over the charge.
+        /// </summary>
+        public static double GetFullIsotopePatternMzEstimate(IList<double> masses, IList<float> intensities, int[] cluster,
+            int startInd, int charge) {
+            double sum = 0, weight = 0;
+            for (int j = 0; j < cluster.Length; j++) {
+                double mono = masses[cluster[j]] - (startInd + j) * isotopePatternDiff / charge;
+                sum += mono * intensities[cluster[j]];
+                weight += intensities[cluster[j]];
+            }
+            return weight > 0 ? sum / weight : masses[cluster[0]] - startInd * isotopePatternDiff / charge;
+        }
+
+        /// <summary>Those of the given modifications that sit on residues rather than on a terminus.</summary>
+        public static ushort[] GetInternalModifications(this ushort[] mods) {
+            return mods.Where(m => Tables.ModificationList[m].IsInternal).ToArray();
         }
 
         /// <summary>Residues targeted by more than one of the given internal modifications.</summary>

@@ -26,6 +26,7 @@ namespace BaseLibS.Mol {
 		/// <summary>The standard amino acid object for a letter; null for other letters.</summary>
 		public static AminoAcid FromLetter(char letter) => standardAminoAcids.FirstOrDefault(a => a.Letter == letter);
 		public static char[] GetSingleLetters(AminoAcid[] aas) => aas.Select(a => a.Letter).ToArray();
+		public static AminoAcid[] FromLetters(this char[] letters) => letters.Select(FromLetter).ToArray();
 
 		/// <summary>Mass of the free peptide: residues plus water.</summary>
 		public static double CalcMonoisotopicMass(string sequence) {

@@ -16,14 +16,14 @@ namespace BaseLibS.Mol {
 		}
 
 		/// <summary>
-		/// Missed cleavages inside the peptide (fewest over the enzyme sets). pseudo is set when a residue the enzymes
+		/// Missed cleavages inside the peptide (fewest over the enzyme sets). pseudo tells whether a residue the enzymes
 		/// cut after stays uncut inside the peptide, as K before P for trypsin.
 		/// </summary>
-		public static int GetNcleave(Enzyme[] enzymes, bool independentEnzymes, string sequence, ref bool pseudo) {
+		public static int GetNcleave(Enzyme[] enzymes, bool independentEnzymes, string sequence, out bool pseudo) {
 			int n = CleavageIndices(sequence, enzymes, independentEnzymes).Min(c => c.Length);
 			string special = string.Concat(enzymes.Select(e => e.GetSpecialAas()));
 			int sites = sequence.Take(Math.Max(0, sequence.Length - 1)).Count(c => special.IndexOf(c) >= 0);
-			if (sites > n) pseudo = true;
+			pseudo = sites > n;
 			return n;
 		}
 

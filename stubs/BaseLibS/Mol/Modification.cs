@@ -1,4 +1,5 @@
 // Stand-in for BaseLibS.Mol.Modification: a modification table entry with composition, mass, sites and position.
+using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
@@ -45,5 +46,11 @@ namespace BaseLibS.Mol {
 
 		public static Modification[] FromStrings(string[] names) => Tables.FromStrings(names);
 		public static string[] ToStrings(Modification[] mods) => mods.Select(m => m.Name).ToArray();
+		/// <summary>The modifications by index; a repeated modification is kept once.</summary>
+		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) {
+			var d = new Dictionary<ushort, Modification>();
+			foreach (Modification m in mods) d[m.Index] = m;
+			return d;
+		}
 	}
 }

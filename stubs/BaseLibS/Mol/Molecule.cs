@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 namespace BaseLibS.Mol {
 	public class Molecule {
 		public const double massProton = 1.00727646688;
+		public const decimal massProtonM = 1.00727646688M;
 		public const double massH = 1.00782503207;
 		public const double massWater = 18.0105646837;
 		public const double massAmmonia = 17.0265491015;

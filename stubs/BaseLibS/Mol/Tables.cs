@@ -55,8 +55,8 @@ namespace BaseLibS.Mol {
 		/// <summary>The internal and the terminal label of each isobaric channel, where given.</summary>
 		public static Modification[] ToModifications(IsobaricLabelInfo[] labels) =>
 			FromStrings(labels.SelectMany(l => new[] { l.internalLabel, l.terminalLabel }).Where(n => !string.IsNullOrEmpty(n)).ToArray());
-		public static ushort[] FromStringsToInds(string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
-		public static ushort[] ToModificationIds(string[] names) => FromStringsToInds(names);
+		public static ushort[] FromStringsToInds(this string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
+		public static ushort[] ToModificationIds(this string[] names) => FromStringsToInds(names);
 		public static Modification[] FromIndices(ushort[] indices) => indices.Select(i => ModificationList[i]).ToArray();
 		public static string[] ToModificationStrings(ushort[] indices) => indices.Select(i => ModificationList[i].Name).ToArray();
 

@@ -40,6 +40,7 @@ namespace BaseLibS.Num
         }
 
         public static T[] Concat<T>(this IList<T> a, T b) => Concat(a, new[] {b});
+        public static T[] Concat<T>(this IList<T> a, IList<T> b, IList<T> c) => Concat(Concat(a, b), c);
 
         public static T[] Concat<T>(this T[][] arrays) => arrays.SelectMany(x => x).ToArray();
 

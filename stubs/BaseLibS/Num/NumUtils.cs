@@ -7,7 +7,7 @@ namespace BaseLibS.Num
 {
     public static class NumUtils
     {
-        public static double RoundSignificantDigits(double d, int digits)
+        public static double RoundSignificantDigits(this double d, int digits)
         {
             if (d == 0 || double.IsNaN(d) || double.IsInfinity(d)) return d;
             double scale = Math.Pow(10, Math.Floor(Math.Log10(Math.Abs(d))) + 1);

@@ -32,11 +32,11 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
             var gp = gps[GetCrosslinkGroupFirstIndex(gps)];
             var xlt = gp.crossLinkingType;
             switch (xlt) {
-                case CrossLinkingType.NonCleavable:
+                case CrossLinkingType.NotCleavable:
                     NoncleavableSearchCross.SearchFileCrosslink(searchFolder, combinedFolder, jobIndex, jobCount, delay, calculationType);
                     break;
-                case CrossLinkingType.MassSpecCleavable1:
-                case CrossLinkingType.MassSpecCleavable2:
+                case CrossLinkingType.MS2cleavable:
+                case CrossLinkingType.MS3cleavable:
                     MsCleavableSearchCross.SearchFileCrosslink(searchFolder, combinedFolder, jobIndex, jobCount, delay, mqpar, xlt);
                     break;
             }
@@ -54,11 +54,11 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
             var gp = gps[GetCrosslinkGroupFirstIndex(gps)];
             var crosslinkingType = gp.crossLinkingType;
             switch (crosslinkingType) {
-		        case CrossLinkingType.NonCleavable:
+		        case CrossLinkingType.NotCleavable:
                     PrepareNoncleavableSearch(combinedFolder, nCores, infoFolder, searchFolder, gp, combinedData, mqpar);
                     break;
-		        case CrossLinkingType.MassSpecCleavable1:
-		        case CrossLinkingType.MassSpecCleavable2:
+		        case CrossLinkingType.MS2cleavable:
+		        case CrossLinkingType.MS3cleavable:
                     PrepareCleavableSearch(combinedFolder, nCores, infoFolder, searchFolder, gp, combinedData, mqpar);
                     break;
             }
@@ -236,9 +236,9 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
 		/// </summary>
 		private static DatabasePeptide[] GetModPeps(GroupParams gp, CombinedData combinedData, DorleRaParams mqpar, int nCores, string infoFolder) {
 			switch (gp.CrosslinkMode) {
-				case CrosslinkMode.ModificationStateXCrosslink:
-				case CrosslinkMode.SingleProteinModificationState:
-				case CrosslinkMode.ModificationState:
+				case CrosslinkMode.AllProteinsXPeptidesWithMod:
+				case CrosslinkMode.IdentifiedProteinsXPeptidesWithMod:
+				case CrosslinkMode.PeptidesWithModXPeptidesWithMod:
 				case CrosslinkMode.CleavableCrosslinkerCrosslinkAndDiUnsaturatedProteinPairs:
 				case CrosslinkMode.CleavableCrosslinkerCrosslinkAndDiSaturated:
 					var cleaveableLinkerMods = gp.crosslinkModifications;
@@ -275,11 +275,11 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
             // These modes restrict partners to proteins with identified groups, so the
             // identified-protein set is built only for them. It stays null otherwise, and the
             // Contains checks are guarded by the onlyIdentified flags.
-            bool onlyIdentifiedProteins = mode == CrosslinkMode.PlusDipeptideCrosslink ||
-                                       mode == CrosslinkMode.SingleProteinCrosslink ||
-                                       mode == CrosslinkMode.SingleProteinModificationState ||
+            bool onlyIdentifiedProteins = mode == CrosslinkMode.AllProteinsXIdentifiedProteins ||
+                                       mode == CrosslinkMode.IdentifiedProteinsXIdentifiedProteins ||
+                                       mode == CrosslinkMode.IdentifiedProteinsXPeptidesWithMod ||
                                        mode == CrosslinkMode.SingleProteinCrosslinkAndDiSaturated ||
-                                       mode == CrosslinkMode.SingleProteinSpecificSites;
+                                       mode == CrosslinkMode.IdentifiedProteinsXSpecificSites;
 
             HashSet<int> identifiedProteinIndices = null;
             if (onlyIdentifiedProteins) {
@@ -296,28 +296,28 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
                 peptideSet = FillMonomerPeptides(combinedFolder, searchFolder, mqpar.fastaFiles, mqpar.GetDecoyStrategy(), mqpar.includeContaminants, gp.enzymes, gp.enzymeMode, mqpar.independentEnzymes, gp.maxMissedCleavages, gp.fixedModifications,
                     lengthMin, mqpar.maxPeptideLengthForUnspecificSearch, nCores, infoFolder, mqpar.CalculationType, mqpar.useDotNetCore, mqpar.profilePerformance, mqpar.variationMode, mqpar.variationParseRule, mqpar.disableMd5);
                 switch (mode) {
-                    case CrosslinkMode.Monomer:
+                    case CrosslinkMode.AllProteinsXAllProteins:
                         AddDipeptidesAllVsAll(mqpar, gp, peptideSet, identifiedProteinIndices, false, false, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.PlusDipeptideCrosslink:
+                    case CrosslinkMode.AllProteinsXIdentifiedProteins:
                         AddDipeptidesAllVsAll(mqpar, gp, peptideSet, identifiedProteinIndices, true, false, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.ModificationStateXCrosslink:
+                    case CrosslinkMode.AllProteinsXPeptidesWithMod:
                         AddDipeptidesModPepsVsAll(peptideSet, modPeps, identifiedProteinIndices, false, mqpar, gp, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.SpecificSitesCrosslink:
+                    case CrosslinkMode.AllProteinsXSpecificSites:
                         AddDipeptidesAllVsSpecificSites(mqpar, gp, peptideSet, identifiedProteinIndices, false, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.SingleProteinCrosslink:
+                    case CrosslinkMode.IdentifiedProteinsXIdentifiedProteins:
                         AddDipeptidesAllVsAll(mqpar, gp, peptideSet, identifiedProteinIndices, true, true, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.SingleProteinModificationState:
+                    case CrosslinkMode.IdentifiedProteinsXPeptidesWithMod:
                         AddDipeptidesModPepsVsAll(peptideSet, modPeps, identifiedProteinIndices, true, mqpar, gp, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.SingleProteinSpecificSites:
+                    case CrosslinkMode.IdentifiedProteinsXSpecificSites:
                         AddDipeptidesAllVsSpecificSites(mqpar, gp, peptideSet, identifiedProteinIndices, true, nCores, infoFolder);
                         break;
-                    case CrosslinkMode.ModificationState:
+                    case CrosslinkMode.PeptidesWithModXPeptidesWithMod:
                         AddDipeptidesModPepsVsModPeps(peptideSet, modPeps, gp);
                         break;
                     // Every mode without its own case falls through here, including the
@@ -810,7 +810,7 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
         private static int[] GetCrosslinkSearchGroupInds(IList<GroupParams> gp) {
             var result = new List<int>();
             for (int index = 0; index < gp.Count; index++) {
-                if (gp[index].crossLinkingType != CrossLinkingType.NoCrosslink) {
+                if (gp[index].crossLinkingType != CrossLinkingType.None) {
                     result.Add(index);
                 }
             }

@@ -1,5 +1,3 @@
-using BaseLibS.Ms.Data.Match;
-using BaseLibS.Ms.Data.Quant;
 using BaseLibS.Num;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.Peptides.Basic;
@@ -11,20 +9,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using BaseLibS.File;
 using BaseLibS.Num.Vector;
-using DorleRaLibS.Identification.Utils;
 using MsLib.Data.Protein;
 using MsLib.Search.Crosslink;
 using MsLib.Data.ModPep;
-using MsLib.File.Sec;
-using mqutil = DorleRaLibS.Domains.Util;
-using BaseLibS.Ms.Data.Spectrum;
-using BaseLibS.Ms.Data.Match.Crosslink;
-using BaseLibS.Ms.Data.FragComp.Crosslink;
-using BaseLibS.Ms.Frag;
-using BaseLibS.Ms.Data.Match.Crosslink.Triplet;
-using BaseLibS.Ad.Shared;
 using BaseLibS;
 using BaseLibS.Ms;
 using BaseLibS.Ms.Data;
@@ -69,7 +57,7 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
 
          // The MS3 files sit in a separate folder and are searched only for the Mixed type.
          // Otherwise that folder is never read.
-         if (cltyp.Equals(CrossLinkingType.Mixed)) {
+         if (cltyp.Equals(CrossLinkingType.MS3cleavable)) {
             AndromedaAnalysis.GetAparAplFiles( Path.Combine( parentFolder, AplFilesMs3), out var parFilesMs3, out var aplFilesMs3);
             for (int j = jobIndex; j < parFilesMs3.Length; j += jobCount) {
                Thread.Sleep(delay); //avoid lock conflict in case of parallelization

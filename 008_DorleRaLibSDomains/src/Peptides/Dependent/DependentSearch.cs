@@ -708,8 +708,8 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
             RunLayer layer = new Run(param.FilePaths[fileIndex]).GetPosLayer();
             // Old dependent result files are deleted first, so a failed search leaves no stale
             // results.
-            BaseLibS.Util.FileUtils.DeleteFile(layer.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.multiplet));
-            BaseLibS.Util.FileUtils.DeleteFile(layer.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.isotopePattern));
+            BaseLibS.Util.FileUtils.DeleteFile(layer.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.Multiplet));
+            BaseLibS.Util.FileUtils.DeleteFile(layer.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.Isotope));
 
             var proteinSet = param.GetProteinSet();
             var baseScanNumbers = new List<int>();
@@ -901,7 +901,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                 }
             }
 
-            var identifications1 = new DependentIdentifications(run.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.multiplet), decoys.ToArray(), scores.ToArray(), profiles.ToArray(),
+            var identifications1 = new DependentIdentifications(run.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.Multiplet), decoys.ToArray(), scores.ToArray(), profiles.ToArray(),
                 bestPositions.ToArray(), massDifferences.ToArray(), massDifferencesCal.ToArray(), peptides.ToArray(), fixedMods.ToArray(), scanNumbers1.ToArray(), fileIndices1.ToArray(), scanNumbers.ToArray(),
                 multipletIndices.ToArray(), bestCharges.ToArray());
             return identifications1;
@@ -1028,7 +1028,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                 }
             }
 
-            var identifications1 = new DependentIdentifications(run.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.isotopePattern), decoys.ToArray(), scores.ToArray(), profiles.ToArray(),
+            var identifications1 = new DependentIdentifications(run.BasePath + MsLib.Util.Suffix.Dep(MsLib.Util.QueryType.Isotope), decoys.ToArray(), scores.ToArray(), profiles.ToArray(),
                 bestPositions.ToArray(), massDifferences.ToArray(), massDifferencesCal.ToArray(), peptides.ToArray(), fixedMods.ToArray(), scanNumbers1.ToArray(), fileIndices1.ToArray(), scanNumbers.ToArray(),
                 multipletIndices.ToArray(), bestCharges.ToArray());
             return identifications1;

@@ -40,7 +40,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
             double timeWindow = mqpar.alignmentTimeWindow;
             double ionMobilityWindow = mqpar.alignmentIonMobilityWindow;
             var dataExtractor = new DataExtractor(true, GetNReduce(runFactories));
-            Aligner aligner = new IonMobilityAligner(timeWindow, ionMobilityWindow, nThreads, verbose: false);
+            Aligner aligner = new IonMobilityAligner(timeWindow, ionMobilityWindow, nThreads, doubleGridCalibration: false);
             var results = AlignImpl(nThreads, runFactories, dataExtractor, aligner);
             // results[i] belongs to runFactories[i], because both follow file order.
             WriteAligmnentResults(results, runFactories, (pl, result) =>
@@ -58,7 +58,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
             double timeWindow = mqpar.alignmentTimeWindow;
             double ionMobilityWindow = mqpar.alignmentIonMobilityWindow;
             var dataExtractor = new DataExtractor(false, GetNReduce(runFactories));
-            Aligner aligner = new RetentionTimeAligner(timeWindow, ionMobilityWindow, nThreads, verbose: true);
+            Aligner aligner = new RetentionTimeAligner(timeWindow, ionMobilityWindow, nThreads, doubleGridCalibration: true);
             var results = AlignImpl(nThreads, runFactories, dataExtractor, aligner);
             WriteAligmnentResults(results, runFactories, (pl, result) =>
             {

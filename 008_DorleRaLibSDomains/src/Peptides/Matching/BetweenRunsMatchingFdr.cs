@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
             MatchType type = param.GetGroupParamsForFile(fileIndex).GetMatchType();
             // The match type is taken from the group parameters of this file, so files in
             // different groups can behave differently.
-            if (type == MatchType.no || type == MatchType.MatchFrom) return;
+            if (type == MatchType.NoMatching || type == MatchType.MatchFrom) return;
             Run run = new Run(param.FilePaths[fileIndex]);
             RunLayer runLayer = run.GetPosLayer();
             // LOAD TRAINING DATA

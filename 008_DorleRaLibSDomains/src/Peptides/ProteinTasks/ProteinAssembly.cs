@@ -87,7 +87,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
             
             // In PTM mode, the mutation names are recomputed from a fresh digest so that they also
             // include the calculated sites.
-            if (mqpar.variationMode == VariationMode.Ptm) //Set TmpProteinGroup.MutationNames again to also contain calculated sites
+            if (mqpar.variationMode == VariationMode.codons) //Set TmpProteinGroup.MutationNames again to also contain calculated sites
             {
                 SetVariationNames(tmpProteinGroups, proteinSet, mqpar, nthreads);
             }
@@ -819,7 +819,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
             ProteinSet proteinSet = null;
             // A protein set is needed only for the SiteTransfer LFQ mode. Otherwise null is
             // passed.
-            if (groupParams.lfqMode == LfqMode.SiteTransfer) {
+            if (groupParams.lfqMode == LfqMode.Lfq20) {
                 proteinSet = mqpar.GetProteinSet();
             }
 

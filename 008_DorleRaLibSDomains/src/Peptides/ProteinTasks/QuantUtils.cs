@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using BaseLibS.Data;
 using BaseLibS.Num;
+using BaseLibS.Table;
 using DorleRaLibS.Domains.Peptides.Table;
 using MsLib.Data.Protein;
 using BaseLibS.Mol;
@@ -103,7 +104,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 },
                 false, pqp.ibaq, pqp.top3, pqp.avalon, false, "", new string[0], false,
                 new EquatableArray<string>(new[] {"Trypsin/P"}), false, 7, rawFileIndices, rawFileIndices,
-                QuantMode.LabelFree, false, true,
+                QuantMode.Razor, false, true,
                 1, 0.005, false, null, exp => new EquatableArray<string>(new[] {"Trypsin/P"}),
                 j => (short)(info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction.ContainsKey(j) ? info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction[j] : short.MaxValue),
                 exp => new ReporterQuantParams(), false, pqp.peptideFilter);
@@ -115,7 +116,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
         {
             // Each method runs only when switched on, in this fixed order: LFQ, iBAQ, Top3,
             // avalon.
-            if (pqp.lfqMode != ProteinQuantParams.LfqMode.Off)
+            if (pqp.lfqMode != LfqMode.None)
             {
                 message("Starting MaxLFQ.");
                 MaxLfq.QuantifyLfq(info, pqp, message);

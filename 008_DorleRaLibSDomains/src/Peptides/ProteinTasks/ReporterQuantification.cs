@@ -4,7 +4,6 @@ using System.Linq;
 using BaseLibS.Mol;
 using BaseLibS.Ms;
 using BaseLibS.Num;
-using BaseLibS.Num.Spectra;
 using BaseLibS.Param;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.Peptides.Basic;
@@ -14,7 +13,6 @@ using DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using MsLib.Data.Protein;
 using MsLib.Fragment;
 using MsLib.Search;
-using MsLib.Search.Matching;
 using MsLib.Util;
 using Utils.Num;
 using Run = DorleRaLibS.Domains.Peptides.Data.Run;
@@ -128,7 +126,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 return;
             }
 
-            if (reporterType == ComplementaryReporterType.CMinus1)
+            if (reporterType == ComplementaryReporterType.ChargedLoss)
             {
                 // The complementary ion window is computed at one charge below the precursor. This
                 // must happen before Quant, which builds the windows from charge.
@@ -157,10 +155,10 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 var pepMods = pep.Modifications;
 
                 var zero = 0; int included = 0;
-                // zero and included are ref arguments that these calls may update, so they need to
-                // be variables rather than literals.
-                double[] cMasses = FragmentSeries.GetCtermMasses(pep.Sequence, null, null, ref zero, mi, pepMods, new double[0], new char[0], null, null, new Dictionary<ushort, Modification2>());
-                double[] nMasses = FragmentSeries.GetNtermMasses(pep.Sequence, null, null, ref zero, ref included, mi, pepMods, new double[0], new char[0], null, null, new Dictionary<ushort, Modification2>());
+                // zero and included are out arguments that these calls set, so they need to be
+                // variables rather than literals.
+                double[] cMasses = FragmentSeries.GetCtermMasses(pep.Sequence, null, null, out zero, mi, pepMods, new double[0], new char[0], null, null, new Dictionary<ushort, Modification2>());
+                double[] nMasses = FragmentSeries.GetNtermMasses(pep.Sequence, null, null, out zero, out included, mi, pepMods, new double[0], new char[0], null, null, new Dictionary<ushort, Modification2>());
                 var y = FragmentSeries.GetYSeries(cMasses);
                 var b = FragmentSeries.GetBSeries(nMasses);
 
@@ -279,10 +277,10 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
         {
             // CPlus1 is quantified as the sum of the CPlus1 and CPlus2 windows. dm keeps only the
             // CPlus1 deviations, and a channel counts as valid if either window matched.
-            if (reporterType == ComplementaryReporterType.CPlus1)
+            if (reporterType == ComplementaryReporterType.NeutralLoss)
             {
-                QuantImpl(s, allMasses, allMassesMin, allMassesMax, isEtd, ComplementaryReporterType.CPlus1, mass, charge, complementaryIonPpm, out var intensCPlus1, out dm, out var validsCPlus1, sumOverWindow);
-                QuantImpl(s, allMasses, allMassesMin, allMassesMax, isEtd, ComplementaryReporterType.CPlus2, mass, charge, complementaryIonPpm, out var intensCPlus2, out _, out var validsCPlus2, sumOverWindow);
+                QuantImpl(s, allMasses, allMassesMin, allMassesMax, isEtd, ComplementaryReporterType.NeutralLoss, mass, charge, complementaryIonPpm, out var intensCPlus1, out dm, out var validsCPlus1, sumOverWindow);
+                QuantImpl(s, allMasses, allMassesMin, allMassesMax, isEtd, ComplementaryReporterType.NeutralLoss2, mass, charge, complementaryIonPpm, out var intensCPlus2, out _, out var validsCPlus2, sumOverWindow);
                 intens = new double[intensCPlus1.Length];
                 for (int i = 0; i < intens.Length; i++)
                 {
@@ -390,7 +388,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
             {
                 double dal = complementaryIonPpm * mass / charge * 1e-6;
                 double allMass = allMassesJ - (isEtd ? 12 : 0);
-                if (reporterType == ComplementaryReporterType.CPlus2)
+                if (reporterType == ComplementaryReporterType.NeutralLoss2)
                 {
                     // CPlus2 subtracts the reporter mass twice. For ETD only the first copy
                     // carries the -12 shift.
@@ -399,7 +397,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
 
                 // Both branches compute the same window. CMinus1 differs only in that the caller
                 // has already lowered charge by one.
-                if (reporterType == ComplementaryReporterType.CMinus1)
+                if (reporterType == ComplementaryReporterType.ChargedLoss)
                 {
                     minMass = (mass - allMass + Molecule.massProton) / charge + Molecule.massProton - dal;
                     maxMass = (mass - allMass + Molecule.massProton) / charge + Molecule.massProton + dal;

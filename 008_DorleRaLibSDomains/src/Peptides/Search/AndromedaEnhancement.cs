@@ -181,16 +181,16 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
         private static void CorrectPepNormal(BasicParams mqpar, IList<int> fileInds, double factor, int nthreads)
         {
-            CorrectPep(mqpar, fileInds, QueryType.normal, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.mutated, factor, nthreads);
-            CorrectPep(mqpar, fileInds, QueryType.knownProteins, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Isotope, factor, nthreads);
+            CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads);
         }
 
         public static void CountPepNormal(BasicParams mqpar, ref double sumPep, ref double count, double pepLimit, int nthreads)
         {
-            CountPep(mqpar, QueryType.normal, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.mutated, ref sumPep, ref count, pepLimit, nthreads);
-            CountPep(mqpar, QueryType.knownProteins, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads);
+            CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads);
         }
 
         private static double CalcPep2Sp(DorleRaParams mqpar, IEnumerable<int> fileInds, int nthreads, IList<bool> isRecal, int ndata, double[,] cov)
@@ -1272,16 +1272,16 @@ namespace DorleRaLibS.Domains.Peptides.Search
             var tups = new List<Tuple<double, IList<int>, QueryType>>();
             if (recalFiles.Count > 0)
             {
-                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.normal, nthreads, ndata, cov), recalFiles, QueryType.normal));
-                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.mutated, nthreads, ndata, cov), recalFiles, QueryType.mutated));
+                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, cov), recalFiles, QueryType.Multiplet));
+                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Isotope, nthreads, ndata, cov), recalFiles, QueryType.Isotope));
             }
             if (nonRecalFiles.Count > 0)
             {
-                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.normal, nthreads, ndata, cov), nonRecalFiles, QueryType.normal));
-                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.mutated, nthreads, ndata, cov), nonRecalFiles, QueryType.mutated));
+                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, cov), nonRecalFiles, QueryType.Multiplet));
+                tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Isotope, nthreads, ndata, cov), nonRecalFiles, QueryType.Isotope));
             }
             var inds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, inds, QueryType.knownProteins, nthreads, ndata, cov), inds, QueryType.knownProteins));
+            tups.Add(new Tuple<double, IList<int>, QueryType>(CalcPepNormal(mqpar, inds, QueryType.Peak, nthreads, ndata, cov), inds, QueryType.Peak));
             // Entry 0 (recalibrated normal if there is one, otherwise non-recalibrated normal,
             // otherwise known proteins) sets the scale, and every other group is scaled to its
             // limit. Known proteins is always added and always uses all files, so tups is never
@@ -1299,17 +1299,17 @@ namespace DorleRaLibS.Domains.Peptides.Search
             var counts = new List<int>();
             if (recalFiles.Count > 0)
             {
-                counts.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.normal, cc, nthreads));
-                counts.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.mutated, cc, nthreads));
+                counts.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads));
+                counts.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Isotope, cc, nthreads));
             }
             // Known-protein counts are collected over all files each time this runs for a file
             // layer, so with several layers the same data is counted again and added to cc again.
             var inds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            counts.AddRange(CountPepDataNormal(mqpar, inds, QueryType.knownProteins, cc, nthreads));
+            counts.AddRange(CountPepDataNormal(mqpar, inds, QueryType.Peak, cc, nthreads));
             if (nonRecalFiles.Count > 0)
             {
-                counts.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.normal, cc, nthreads));
-                counts.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.mutated, cc, nthreads));
+                counts.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads));
+                counts.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads));
             }
             if (counts.Count == 0)
             {
@@ -1420,18 +1420,18 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 // Per query type and recalibration state, each group gets its own FDR threshold.
                 // Known proteins are thresholded once over both file lists combined.
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.normal, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.mutated, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             if (nonRecalFiles.Count > 0)
             {
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.normal, perFileThreshold, nthreads);
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.mutated, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Isotope, perFileThreshold, nthreads);
             }
             // The two lists are concatenated, so a file index that appears in both would be
             // processed twice.
             int[] allFiles = ArrayUtils.Concat(recalFiles, nonRecalFiles);
-            FdrThresholdingNormal(mqpar, allFiles, QueryType.knownProteins, perFileThreshold, nthreads);
+            FdrThresholdingNormal(mqpar, allFiles, QueryType.Peak, perFileThreshold, nthreads);
         }
 
         private static void FdrThresholdingSp(DorleRaParams mqpar, IList<int> recalFiles, IList<int> nonRecalFiles, bool perFileThreshold, int nthreads)

@@ -161,33 +161,33 @@ namespace DorleRaLibS.Domains.Peptides.Search
         }
         private static void CorrectPepNormal(DorleRaParams mqpar, IList<int> fileInds, double factor, int nthreads)
         {
-            CorrectPep(mqpar, fileInds, QueryType.Normal, factor, nthreads, false);
+            CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads, false);
             GroupParams[] gps = mqpar.groups;
             GroupParams gp = gps[CrosslinkUtils.GetCrosslinkGroupFirstIndex(gps)];
             CrossLinkingType crossLinkingType = gp.crossLinkingType;
             // MS3 lists are scaled only for CrosslinkId, matching where they were modelled.
-            if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+            if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
             {
-                CorrectPep(mqpar, fileInds, QueryType.Normal, factor, nthreads, true);
-                CorrectPep(mqpar, fileInds, QueryType.Monopeptide, factor, nthreads, true);
+                CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads, true);
+                CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads, true);
             }
-            CorrectPep(mqpar, fileInds, QueryType.LinkPair, factor, nthreads, false);
-            CorrectPep(mqpar, fileInds, QueryType.Monopeptide, factor, nthreads, false);
+            CorrectPep(mqpar, fileInds, QueryType.Isotope, factor, nthreads, false);
+            CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads, false);
         }
 
         private static void CountPepNormal(DorleRaParams mqpar, ref double sumPep, ref double count, double pepLimit, int nthreads)
         {
-            CountPep(mqpar, QueryType.Normal, ref sumPep, ref count, pepLimit, nthreads, false);
+            CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads, false);
             GroupParams[] gps = mqpar.groups;
             GroupParams gp = gps[CrosslinkUtils.GetCrosslinkGroupFirstIndex(gps)];
             CrossLinkingType crossLinkingType = gp.crossLinkingType;
-            if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+            if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
             {
-                CountPep(mqpar, QueryType.Normal, ref sumPep, ref count, pepLimit, nthreads, true);
-                CountPep(mqpar, QueryType.Monopeptide, ref sumPep, ref count, pepLimit, nthreads, true);
+                CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads, true);
+                CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads, true);
             }
-            CountPep(mqpar, QueryType.LinkPair, ref sumPep, ref count, pepLimit, nthreads, false);
-            CountPep(mqpar, QueryType.Monopeptide, ref sumPep, ref count, pepLimit, nthreads, false);
+            CountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads, false);
+            CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads, false);
         }
 
         private static double CalcPep2Normal(DorleRaParams mqpar, IEnumerable<int> fileInds, int nthreads, IList<bool> isRecal, int ndata, CovarianceCollectorCross cc, double[,] cov, bool doesSpCrosslink)
@@ -342,7 +342,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 // On TIMS data every spectrum shares one fixed analyzer, fragmentation and signal
                 // key, so only the identification type separates the models.
-                return new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.HCD, SignalType.Profile,
+                return new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.Hcd, SignalType.Profile,
                     identifications.GetCrosslinkIdentificationType(index));
             }
             int ms2Ind = GetMs2Ind(rfl, identifications,
@@ -374,7 +374,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
         {
             if (isTims)
             {
-                return new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.HCD, SignalType.Profile,
+                return new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.Hcd, SignalType.Profile,
                     identifications.GetCrosslinkIdentificationType(index));
             }
             // The alternate path always maps through the MS2 scan index, even when the MS3
@@ -747,12 +747,12 @@ namespace DorleRaLibS.Domains.Peptides.Search
             td.Start();
             // The MS3 pass reuses the same per-file dictionaries and collectors, so MS2 and MS3
             // counts merge under shared keys.
-            if (!type.Equals(QueryType.LinkPair))
+            if (!type.Equals(QueryType.Isotope))
             {
                 GroupParams[] gps = mqpar.groups;
                 GroupParams gp = gps[CrosslinkUtils.GetCrosslinkGroupFirstIndex(gps)];
                 CrossLinkingType crossLinkingType = gp.crossLinkingType;
-                if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+                if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
                 {
                     td = new ThreadDistributor(Math.Max(nthreads / 2, 1), fileInds.Count,
                         i => CountPepDataNormal1(type, useDeltaScore, dicts[i], ccs[i],
@@ -789,7 +789,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             int total = 0, count = 0;
             foreach (Ms2KeyCross key in dict.Keys)
             {
-                dict[key].GetCounts(ref total, ref count);
+                dict[key].GetCounts(out total, out count);
                 // Only keys with a positive count contribute to the median.
                 if (count > 0)
                 {
@@ -907,7 +907,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     // class. On the fixed-covariance path the passed matrix is used for every key.
                     cov = cc.GetCovariance(key.IdentificationClass);
                 }
-                inversions.Add(key, dict[key].GetResult(nthreads, ndata, cov));
+                inversions.Add(key, dict[key].GetResult(nthreads, ndata, cov, Utils.BuildType.debug));
             }
 
             // Every PEP of these files is overwritten here. A key that was never collected would
@@ -1005,7 +1005,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 Ms2KeyCross key;
                 if (hasTims)
                 {
-                    key = new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.HCD, SignalType.Profile,
+                    key = new Ms2KeyCross(MassAnalyzerEnum.FTMS, FragmentationTypeEnum.Hcd, SignalType.Profile,
                         identifications.GetCrosslinkIdentificationType(i));
                 }
                 else
@@ -1120,12 +1120,12 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     // The pseudo flag is discarded; only the count is kept.
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                         pp.Peptide1.Sequence,
-                        ref pseudo);
+                        out pseudo);
                     if (pp.Peptide2 != null)
                     {
                         ncleave += (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                             pp.Peptide2.Sequence,
-                            ref pseudo);
+                            out pseudo);
                     }
                 }
                 else
@@ -1170,12 +1170,12 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                         pp.Peptide1.Sequence,
-                        ref pseudo);
+                        out pseudo);
                     if (pp.Peptide2 != null)
                     {
                         ncleave += (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                             pp.Peptide2.Sequence,
-                            ref pseudo);
+                            out pseudo);
                     }
                 }
                 else
@@ -1226,12 +1226,12 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                         pp.Peptide1.Sequence,
-                        ref pseudo);
+                        out pseudo);
                     if (pp.Peptide2 != null)
                     {
                         ncleave += (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                             pp.Peptide2.Sequence,
-                            ref pseudo);
+                            out pseudo);
                     }
                 }
                 else
@@ -1272,12 +1272,12 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     bool pseudo = false;
                     ncleave = (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                         pp.Peptide1.Sequence,
-                        ref pseudo);
+                        out pseudo);
                     if (pp.Peptide2 != null)
                     {
                         ncleave += (short)DigestionUtil.GetNcleave(enzymes, independentEnzymes,
                             pp.Peptide2.Sequence,
-                            ref pseudo);
+                            out pseudo);
                     }
                 }
                 else
@@ -1423,39 +1423,39 @@ namespace DorleRaLibS.Domains.Peptides.Search
             if (recalFiles.Count > 0)
             {
                 actions.Add(new Tuple<double, IList<int>, QueryType, bool>(
-                    CalcPepNormal(mqpar, recalFiles, QueryType.Normal, nthreads, ndata, cc, false, null,
-                        false), recalFiles, QueryType.Normal, false));
-                if (crossLinkingType == CrossLinkingType.CrosslinkId) {
+                    CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, cc, false, null,
+                        false), recalFiles, QueryType.Multiplet, false));
+                if (crossLinkingType == CrossLinkingType.MS3cleavable) {
                         actions.Add(new Tuple<double, IList<int>, QueryType, bool>(
-                            CalcPepNormal(mqpar, recalFiles, QueryType.Normal, nthreads, ndata, cc, false, null,
-                                true), recalFiles, QueryType.Normal, true));
+                            CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, cc, false, null,
+                                true), recalFiles, QueryType.Multiplet, true));
                     }
                 actions.Add(new Tuple<double, IList<int>, QueryType, bool>(
-                    CalcPepNormal(mqpar, recalFiles , QueryType.LinkPair, nthreads, ndata, cc, false, null,
-                        false), recalFiles, QueryType.LinkPair, false));
+                    CalcPepNormal(mqpar, recalFiles , QueryType.Isotope, nthreads, ndata, cc, false, null,
+                        false), recalFiles, QueryType.Isotope, false));
             }
             if (nonRecalFiles.Count > 0)
             {
                 actions.Add(new Tuple<double, IList<int>, QueryType, bool>(CalcPepNormal(mqpar, nonRecalFiles,
-                    QueryType.Normal, nthreads, ndata, cc, false, null, false), nonRecalFiles, QueryType.Normal, false));
-                if (crossLinkingType == CrossLinkingType.CrosslinkId) {
+                    QueryType.Multiplet, nthreads, ndata, cc, false, null, false), nonRecalFiles, QueryType.Multiplet, false));
+                if (crossLinkingType == CrossLinkingType.MS3cleavable) {
                     actions.Add(new Tuple<double, IList<int>, QueryType, bool>(
-                        CalcPepNormal(mqpar, nonRecalFiles, QueryType.Normal, nthreads, ndata, cc, false, null,
-                            true), nonRecalFiles, QueryType.Normal, true));
+                        CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, cc, false, null,
+                            true), nonRecalFiles, QueryType.Multiplet, true));
                 }
                 actions.Add(new Tuple<double, IList<int>, QueryType, bool>(CalcPepNormal(mqpar, nonRecalFiles,
-                    QueryType.LinkPair, nthreads, ndata, cc, false, null, false), nonRecalFiles, QueryType.LinkPair, false));
+                    QueryType.Isotope, nthreads, ndata, cc, false, null, false), nonRecalFiles, QueryType.Isotope, false));
             }
             // Monopeptides are modelled over all files at once, regardless of group or
             // recalibration state. This runs for every group, so these PEPs are re-estimated each
             // time.
             IList<int> totalInds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
             actions.Add(new Tuple<double, IList<int>, QueryType, bool>(CalcPepNormal(mqpar, totalInds,
-                QueryType.Monopeptide, nthreads, ndata, cc, false, null, false), totalInds, QueryType.Monopeptide, false));
-            if (crossLinkingType == CrossLinkingType.CrosslinkId)
+                QueryType.Peak, nthreads, ndata, cc, false, null, false), totalInds, QueryType.Peak, false));
+            if (crossLinkingType == CrossLinkingType.MS3cleavable)
             {
                 actions.Add(new Tuple<double, IList<int>, QueryType, bool>(CalcPepNormal(mqpar, totalInds,
-                    QueryType.Monopeptide, nthreads, ndata, cc, false, null, true), totalInds, QueryType.Monopeptide, true));
+                    QueryType.Peak, nthreads, ndata, cc, false, null, true), totalInds, QueryType.Peak, true));
             }
             // Same reference rule inside one group: the first computed type is kept, and every
             // other (files, type, MS3) combination is scaled so its limit matches it.
@@ -1477,11 +1477,11 @@ namespace DorleRaLibS.Domains.Peptides.Search
             if (recalFiles.Count > 0)
             {
                 // Recalibrated files, when present, come first and become the reference.
-                actions.Add(new Tuple<double, IList<int>>(CalcPepNormal(mqpar, recalFiles, QueryType.Normal, nthreads, ndata, null, true, cov, false),recalFiles));
+                actions.Add(new Tuple<double, IList<int>>(CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, null, true, cov, false),recalFiles));
             }
             if (nonRecalFiles.Count > 0)
             {
-                actions.Add(new Tuple<double, IList<int>>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Normal, nthreads, ndata, null, true, cov, false), nonRecalFiles));
+                actions.Add(new Tuple<double, IList<int>>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, null, true, cov, false), nonRecalFiles));
             }
             // Scales the non-recalibrated files onto the limit of the recalibrated files, when
             // both are present.
@@ -1498,18 +1498,18 @@ namespace DorleRaLibS.Domains.Peptides.Search
             var ndataList = new List<int>();
             if (recalFiles.Count > 0)
             {
-                ndataList.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Normal, cc, nthreads));
-                ndataList.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.LinkPair, cc, nthreads));
+                ndataList.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads));
+                ndataList.AddRange(CountPepDataNormal(mqpar, recalFiles, QueryType.Isotope, cc, nthreads));
             }
             // Monopeptide counts come from all files, so every group adds them again to its own
             // list.
             IList<int> totalInds = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-            ndataList.AddRange(CountPepDataNormal(mqpar, totalInds, QueryType.Monopeptide, cc,
+            ndataList.AddRange(CountPepDataNormal(mqpar, totalInds, QueryType.Peak, cc,
                 nthreads));
             if (nonRecalFiles.Count > 0)
             {
-                ndataList.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Normal, cc, nthreads));
-                ndataList.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.LinkPair, cc, nthreads));
+                ndataList.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads));
+                ndataList.AddRange(CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads));
             }
             if (ndataList.Count == 0)
             {
@@ -1622,32 +1622,32 @@ namespace DorleRaLibS.Domains.Peptides.Search
             CrossLinkingType crossLinkingType = gp.crossLinkingType;
             if (recalFiles.Count > 0)
             {
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Normal, perFileThreshold, nthreads, false);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads, false);
                 // MS3 identifications exist only for the CrosslinkId type, so the MS3 passes are
                 // conditional on it. The same rule applies in CorrectPepNormal, CountPepNormal and
                 // CountPepDataNormal.
-                if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+                if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
                 {
-                    FdrThresholdingNormal(mqpar, recalFiles, QueryType.Normal, perFileThreshold, nthreads, true);
+                    FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads, true);
                 }
-                FdrThresholdingNormal(mqpar, recalFiles, QueryType.LinkPair, perFileThreshold, nthreads, false);
+                FdrThresholdingNormal(mqpar, recalFiles, QueryType.Isotope, perFileThreshold, nthreads, false);
             }
             if (nonRecalFiles.Count > 0)
             {
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Normal, perFileThreshold, nthreads, false);
-                if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads, false);
+                if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
                 {
-                    FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Normal, perFileThreshold, nthreads, true);
+                    FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads, true);
                 }
-                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.LinkPair, perFileThreshold, nthreads, false);
+                FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Isotope, perFileThreshold, nthreads, false);
             }
             // Monopeptides are thresholded over the combined files of the group instead of per
             // recalibration state.
             int[] totalInds = ArrayUtils.Concat(recalFiles, nonRecalFiles);
-            FdrThresholdingNormal(mqpar, totalInds, QueryType.Monopeptide, perFileThreshold, nthreads, false);
-            if (crossLinkingType.Equals(CrossLinkingType.CrosslinkId))
+            FdrThresholdingNormal(mqpar, totalInds, QueryType.Peak, perFileThreshold, nthreads, false);
+            if (crossLinkingType.Equals(CrossLinkingType.MS3cleavable))
             {
-                FdrThresholdingNormal(mqpar, totalInds, QueryType.Monopeptide, perFileThreshold, nthreads, true);
+                FdrThresholdingNormal(mqpar, totalInds, QueryType.Peak, perFileThreshold, nthreads, true);
             }
         }
         
@@ -1659,15 +1659,15 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // monolinks and looplinks.
             if (andromedaPeptide.LinkPatternData?.InterLinks != null && andromedaPeptide.LinkPatternData.InterLinks.Contains(":-") && andromedaPeptide.IsDipeptide2)
             {
-                crosslinkIdentificationType = CrosslinkIdentificationType.Mod;
+                crosslinkIdentificationType = CrosslinkIdentificationType.ProteinCrosslinkedPeptide;
             }
             else if (andromedaPeptide.IsDipeptide2 && !andromedaPeptide.IsDipeptide &&! andromedaPeptide.IsMonolinkedPeptide && !andromedaPeptide.IsLooplinkedPeptide)
             {
-                crosslinkIdentificationType = CrosslinkIdentificationType.MultiPeptide;
+                crosslinkIdentificationType = CrosslinkIdentificationType.ProteinCrosslinkedPeptide;
             }
             else if (andromedaPeptide.IsDipeptide && andromedaPeptide.LinkPatternData?.InterLinks != null && !andromedaPeptide.LinkPatternData.InterLinks.Equals("-"))
             {
-                crosslinkIdentificationType = CrosslinkIdentificationType.SameSequence;
+                crosslinkIdentificationType = CrosslinkIdentificationType.InterProteinCrosslinkedPeptide;
                 int[] proteinInds1 = andromedaPeptide.Peptide1.ProteinIndices;
                 int[] proteinInds2 = andromedaPeptide.Peptide2.ProteinIndices;
                 foreach (int proteinIndex in proteinInds1)
@@ -1678,7 +1678,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                         // checked.
                         if (proteinIndex == proteinIndex2)
                         {
-                            crosslinkIdentificationType = CrosslinkIdentificationType.SameProteinSameSeq;
+                            crosslinkIdentificationType = CrosslinkIdentificationType.IntraProteinCrosslinkedPeptide;
                             return crosslinkIdentificationType;
                         }
                     }
@@ -1688,19 +1688,19 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 if (andromedaPeptide.IsMonolinkedPeptide)
                 {
-                    crosslinkIdentificationType = CrosslinkIdentificationType.Monopeptide;
+                    crosslinkIdentificationType = CrosslinkIdentificationType.MonolinkedPeptide;
                     // A looplink is recognised only among monolinked peptides and overrides the
                     // monopeptide class.
                     if (andromedaPeptide.IsLooplinkedPeptide)
                     {
-                        crosslinkIdentificationType = CrosslinkIdentificationType.Looplink;
+                        crosslinkIdentificationType = CrosslinkIdentificationType.MonoAndLooplinkedPeptide;
                     }
                 }
                 else
                 {
                     // Anything not matched above is Invalid, including a dipeptide whose link
                     // pattern is missing or exactly "-".
-                    crosslinkIdentificationType = CrosslinkIdentificationType.Invalid;
+                    crosslinkIdentificationType = CrosslinkIdentificationType.SinglePeptide;
                 }
             }
             return crosslinkIdentificationType;

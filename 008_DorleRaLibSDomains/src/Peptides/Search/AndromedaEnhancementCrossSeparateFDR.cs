@@ -187,16 +187,16 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		/// </summary>
 		private static void CorrectPepNormal(BasicParams mqpar, IList<int> fileInds, double factor, int nthreads, byte idType)
 		{
-			CorrectPep(mqpar, fileInds, QueryType.Inter, factor, nthreads, idType);
-			CorrectPep(mqpar, fileInds, QueryType.Mono, factor, nthreads, idType);
-			CorrectPep(mqpar, fileInds, QueryType.Intra, factor, nthreads, idType);
+			CorrectPep(mqpar, fileInds, QueryType.Multiplet, factor, nthreads, idType);
+			CorrectPep(mqpar, fileInds, QueryType.Isotope, factor, nthreads, idType);
+			CorrectPep(mqpar, fileInds, QueryType.Peak, factor, nthreads, idType);
 		}
 
 	    private static void CountPepNormal(BasicParams mqpar, ref double sumPep, ref double count, double pepLimit,
 		    int nthreads, byte idType) {
-			CountPep(mqpar, QueryType.Inter, ref sumPep, ref count, pepLimit, nthreads, idType);
-			CountPep(mqpar, QueryType.Mono, ref sumPep, ref count, pepLimit, nthreads, idType);
-			CountPep(mqpar, QueryType.Intra, ref sumPep, ref count, pepLimit, nthreads, idType);
+			CountPep(mqpar, QueryType.Multiplet, ref sumPep, ref count, pepLimit, nthreads, idType);
+			CountPep(mqpar, QueryType.Isotope, ref sumPep, ref count, pepLimit, nthreads, idType);
+			CountPep(mqpar, QueryType.Peak, ref sumPep, ref count, pepLimit, nthreads, idType);
 	    }
 
 	    private static Dictionary<byte, double> CalcPep2Normal(DorleRaParams mqpar, IEnumerable<int> fileInds, int nthreads,
@@ -386,7 +386,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				    if (ms2index < 0) continue;
 
 				    key = new Ms2KeyCross(rfl.GetMs2MassAnalyzer(ms2index), rfl.GetMs2FragmentationType(ms2index),
-					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Peak,
+					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Centroid,
 					    identifications.GetCrosslinkIdentificationType(i), true);
 			    }
 
@@ -413,7 +413,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 					if (ms2index < 0) continue;
 
 					key = new Ms2KeyCross(rfl.GetMs2MassAnalyzer(ms2index), rfl.GetMs2FragmentationType(ms2index),
-						rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Peak,
+						rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Centroid,
 						identifications.GetCrosslinkIdentificationType(i), true);
 				}
 
@@ -788,7 +788,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				    if (ms2index < 0) continue;
 
 				    key = new Ms2KeyCross(rfl.GetMs2MassAnalyzer(ms2index), rfl.GetMs2FragmentationType(ms2index),
-					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Peak,
+					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Centroid,
 					    identifications.GetCrosslinkIdentificationType(i), true);
 			    }
 			    if (!dict.ContainsKey(key)) {
@@ -924,7 +924,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				    if (ms2index < 0) continue;
 
 				    key = new Ms2KeyCross(rfl.GetMs2MassAnalyzer(ms2index), rfl.GetMs2FragmentationType(ms2index),
-					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Peak,
+					    rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Centroid,
 					    identifications.GetCrosslinkIdentificationType(j), true);
 			    }
 
@@ -966,7 +966,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 					if (ms2index < 0) continue;
 
 					key = new Ms2KeyCross(rfl.GetMs2MassAnalyzer(ms2index), rfl.GetMs2FragmentationType(ms2index),
-						rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Peak, identifications.GetCrosslinkIdentificationType(j), true);
+						rfl.HasMs2Profile(ms2index) ? SignalType.Profile : SignalType.Centroid, identifications.GetCrosslinkIdentificationType(j), true);
 				}
 				
 				if (!dict.ContainsKey(key)) {
@@ -1350,17 +1350,17 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    var mapRun = new List<Tuple<Dictionary<byte, double>, IList<int>, QueryType>>(allIdTypes.Length);
 		    
 		    if (recalFiles.Count > 0) {
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Inter, nthreads, ndata, cc, false, null, allIdTypes), recalFiles, QueryType.Inter));
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Mono, nthreads, ndata, cc, false, null, allIdTypes), recalFiles, QueryType.Mono));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Multiplet, nthreads, ndata, cc, false, null, allIdTypes), recalFiles, QueryType.Multiplet));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, recalFiles, QueryType.Isotope, nthreads, ndata, cc, false, null, allIdTypes), recalFiles, QueryType.Isotope));
 		    }
 
 		    if (nonRecalFiles.Count > 0) {
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Inter, nthreads, ndata, cc, false, null, allIdTypes), nonRecalFiles, QueryType.Inter));
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Mono, nthreads, ndata, cc, false, null, allIdTypes), nonRecalFiles, QueryType.Mono));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, cc, false, null, allIdTypes), nonRecalFiles, QueryType.Multiplet));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Isotope, nthreads, ndata, cc, false, null, allIdTypes), nonRecalFiles, QueryType.Isotope));
 			}
 
 		    IList<int> allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
-		    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, allFiles, QueryType.Intra, nthreads, ndata, cc, false, null, allIdTypes), allFiles, QueryType.Intra));
+		    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, allFiles, QueryType.Peak, nthreads, ndata, cc, false, null, allIdTypes), allFiles, QueryType.Peak));
 
 		    double[] firstDict = new double[allIdTypes.Length];
 		    int j = 0;
@@ -1400,11 +1400,11 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    var mapRun = new List<Tuple<Dictionary<byte, double>, IList<int>, QueryType>>(allIdTypes.Length);
 
 		    if (recalFiles.Count > 0) {
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>( CalcPepNormal(mqpar, recalFiles,QueryType.Inter, nthreads,ndata, null, true, cov, allIdTypes), recalFiles, QueryType.Inter));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>( CalcPepNormal(mqpar, recalFiles,QueryType.Multiplet, nthreads,ndata, null, true, cov, allIdTypes), recalFiles, QueryType.Multiplet));
 		    }
 
 		    if (nonRecalFiles.Count > 0) {
-			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>( CalcPepNormal(mqpar, nonRecalFiles, QueryType.Inter, nthreads, ndata, null, true, cov, allIdTypes), nonRecalFiles, QueryType.Inter));
+			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>( CalcPepNormal(mqpar, nonRecalFiles, QueryType.Multiplet, nthreads, ndata, null, true, cov, allIdTypes), nonRecalFiles, QueryType.Multiplet));
 		    }
 		    double[] firstDict = new double[allIdTypes.Length];
 		    int j = 0;
@@ -1449,7 +1449,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    var res = new Dictionary<byte, int>();
 
 		    if (recalFiles.Count > 0) {
-			    Dictionary<byte, List<int>> resRecalInter = CountPepDataNormal(mqpar, recalFiles, QueryType.Inter, cc, nthreads, allIdTypes);
+			    Dictionary<byte, List<int>> resRecalInter = CountPepDataNormal(mqpar, recalFiles, QueryType.Multiplet, cc, nthreads, allIdTypes);
 			    foreach (byte id in resRecalInter.Keys) {
 					resRecalInter.TryGetValue(id, out var reid);
 					counts.TryGetValue(id, out var countId);
@@ -1457,7 +1457,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				    countId.AddRange(reid.ToArray());
 			    }
 
-			    Dictionary<byte, List<int>> resRecalMono =  CountPepDataNormal(mqpar, recalFiles, QueryType.Mono, cc, nthreads, allIdTypes);
+			    Dictionary<byte, List<int>> resRecalMono =  CountPepDataNormal(mqpar, recalFiles, QueryType.Isotope, cc, nthreads, allIdTypes);
 			    foreach (byte id in resRecalMono.Keys) {
 				    resRecalMono.TryGetValue(id, out var remono);
 				    counts.TryGetValue(id, out var countId);
@@ -1470,7 +1470,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    IList<int> allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
 
 		    // Intra counts always cover every run, whatever the recalibration split.
-		    Dictionary<byte, List<int>> resInter = CountPepDataNormal(mqpar, allFiles, QueryType.Intra, cc, nthreads, allIdTypes);
+		    Dictionary<byte, List<int>> resInter = CountPepDataNormal(mqpar, allFiles, QueryType.Peak, cc, nthreads, allIdTypes);
 		    foreach (byte id in resInter.Keys) {
 			    resInter.TryGetValue(id, out var resi);
 			    counts.TryGetValue(id, out var countId);
@@ -1479,7 +1479,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    }
 
 		    if (nonRecalFiles.Count > 0) {
-			    Dictionary<byte, List<int>> resNonRecalInter = CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Inter, cc, nthreads, allIdTypes);
+			    Dictionary<byte, List<int>> resNonRecalInter = CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Multiplet, cc, nthreads, allIdTypes);
 			    foreach (byte id in resNonRecalInter.Keys) {
 					resNonRecalInter.TryGetValue(id, out var recin);
 				    counts.TryGetValue(id, out var countId);
@@ -1488,7 +1488,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				}
 
 				Dictionary<byte, List<int>> resNonRecalMono =
-				    CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Mono, cc, nthreads, allIdTypes);
+				    CountPepDataNormal(mqpar, nonRecalFiles, QueryType.Isotope, cc, nthreads, allIdTypes);
 				foreach (byte id in resNonRecalMono.Keys) {
 				    resNonRecalMono.TryGetValue(id, out var recin);
 				    counts.TryGetValue(id, out var countId);
@@ -1621,13 +1621,13 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 					Dictionary<string, List<int>> resRecalInter =
 						doesSpCross
 						? FdrThresholdingSpCross(mqpar, recalFiles, false, nthreads, id)
-						: FdrThresholdingNormal(mqpar, recalFiles, QueryType.Inter, perFileThreshold, nthreads, id);
+						: FdrThresholdingNormal(mqpar, recalFiles, QueryType.Multiplet, perFileThreshold, nthreads, id);
 					FillDicts(resRecalInter, interDict);
 				}
 
 				foreach (byte id in allIdTypes) {
 					Dictionary<string, List<int>> resRecalMono =
-						FdrThresholdingNormal(mqpar, recalFiles, QueryType.Mono, perFileThreshold, nthreads, id);
+						FdrThresholdingNormal(mqpar, recalFiles, QueryType.Isotope, perFileThreshold, nthreads, id);
 					FillDicts(resRecalMono, monoDict);
 				}
 			}
@@ -1638,13 +1638,13 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				    Dictionary<string, List<int>> resNonRecalInter =
 					    doesSpCross
 						    ? FdrThresholdingSpCross(mqpar, nonRecalFiles, false, nthreads, id)
-						    : FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Inter, perFileThreshold, nthreads, id);
+						    : FdrThresholdingNormal(mqpar, nonRecalFiles, QueryType.Multiplet, perFileThreshold, nthreads, id);
 				    FillDicts(resNonRecalInter, interDictNonRecal);
 			    }
 
 			    foreach (byte id in allIdTypes) {
 				    Dictionary<string, List<int>> resNonRecalMono = FdrThresholdingNormal(mqpar, nonRecalFiles,
-					    QueryType.Mono, perFileThreshold, nthreads, id);
+					    QueryType.Isotope, perFileThreshold, nthreads, id);
 				    FillDicts(resNonRecalMono, monoDictNonRecal);
 			    }
 			}
@@ -1654,18 +1654,18 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 
 			foreach (byte id in allIdTypes) {
 				Dictionary<string, List<int>> resIntra =
-					FdrThresholdingNormal(mqpar, allFiles, QueryType.Intra, perFileThreshold, nthreads, id);
+					FdrThresholdingNormal(mqpar, allFiles, QueryType.Peak, perFileThreshold, nthreads, id);
 				FillDicts(resIntra, intraDict);
 			}
 
 			if (!doesSpCross) {
-				selectedInter.Add(QueryType.Intra, intraDict);
-				selectedInter.Add(QueryType.Mono, monoDict);
-				selectedIntra.Add(QueryType.Mono, monoDictNonRecal);
+				selectedInter.Add(QueryType.Peak, intraDict);
+				selectedInter.Add(QueryType.Isotope, monoDict);
+				selectedIntra.Add(QueryType.Isotope, monoDictNonRecal);
 			}
 
-			selectedInter.Add(QueryType.Inter, interDict);
-			selectedIntra.Add(QueryType.Inter, interDictNonRecal);
+			selectedInter.Add(QueryType.Multiplet, interDict);
+			selectedIntra.Add(QueryType.Multiplet, interDictNonRecal);
 			
 			selected[0] = selectedInter;
 			selected[1] = selectedIntra;
@@ -1698,26 +1698,26 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 	    public static CrosslinkIdentificationType GetCrosslinkIdentificationType(AndromedaPeptide andromedaPeptide) {
 			CrosslinkIdentificationType type;
 			if (andromedaPeptide.IsDipeptide2 && !andromedaPeptide.IsDipeptide && !andromedaPeptide.IsMonolinkedPeptide && !andromedaPeptide.IsLooplinkedPeptide) {
-				type = CrosslinkIdentificationType.BetweenDiffSpectra;
+				type = CrosslinkIdentificationType.ProteinCrosslinkedPeptide;
 			} else if (andromedaPeptide.IsDipeptide && !andromedaPeptide.LinkPatternData.InterLinks.Equals("-")) {
-				type = CrosslinkIdentificationType.Inter;
+				type = CrosslinkIdentificationType.InterProteinCrosslinkedPeptide;
 				int[] proteinIndices1 = andromedaPeptide.Peptide1.ProteinIndices;
 				int[] proteinIndices2 = andromedaPeptide.Peptide2.ProteinIndices;
 				foreach (int i1 in proteinIndices1) {
 					foreach (int i2 in proteinIndices2) {
 						if (i1 == i2) {
-							type = CrosslinkIdentificationType.Intra;
+							type = CrosslinkIdentificationType.IntraProteinCrosslinkedPeptide;
 							return type;
 						}
 					}
 				}
 			} else if (andromedaPeptide.IsMonolinkedPeptide) {
-				type = CrosslinkIdentificationType.Mono;
+				type = CrosslinkIdentificationType.MonolinkedPeptide;
 				if (andromedaPeptide.IsLooplinkedPeptide) {
-					type = CrosslinkIdentificationType.Loop;
+					type = CrosslinkIdentificationType.MonoAndLooplinkedPeptide;
 				}
 			} else {
-				type = CrosslinkIdentificationType.Linear;
+				type = CrosslinkIdentificationType.SinglePeptide;
 			}
 			return type;
 		}

@@ -448,7 +448,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
                     intensities = intensities.SubArray(keepi);
                 }
                 MsmsHit msmsHit = new MsmsHit(
-                    p, scanNr, scanEventNumber, fileIndex, MsLib.Util.QueryType.NONE, -1,
+                    p, scanNr, scanEventNumber, fileIndex, MsLib.Util.QueryType.Multiplet, -1,
                     ms2Time, parentMz, charge,
                     FixedModifications[i], param.Multiplicity, param.GetLabels(), ft.Index, analyzer.Index,
                     fracWin, fracTot, bbabRatio, precursorScanNumber, targetValue, ionInjectTime, precAccuracy, precMz, ms2IndexFromScanNumber, null);

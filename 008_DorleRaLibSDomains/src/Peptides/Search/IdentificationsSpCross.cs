@@ -5,7 +5,6 @@ using System.Linq;
 using BaseLibS.Ms.Data.Protein;
 using BaseLibS.Num;
 using BaseLibS.Util;
-using DorleRaLibS.Domains.SilacMs1;
 using MsLib.Search;
 using MsLib.Util;
 
@@ -49,7 +48,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             for (int i = 0; i < queries.Count; i++)
             {
                 peptides[i] = queries[i].GetPeptides();
-                FixedModifications[i] = queries[i].FixedMods;
+                FixedModifications[i] = (ushort[])queries[i].FixedMods;
                 double[] scores = new double[peptides[i].Length];
                 for (int j = 0; j < scores.Length; j++)
                 {

@@ -1382,7 +1382,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             ////DEISOTOPING
             MsmsSpectrum s;
             if (ftd.Deisotope && (reporterType == ComplementaryReporterType.None ||
-                                  reporterType == ComplementaryReporterType.NonIsobaric))
+                                  reporterType == ComplementaryReporterType.ChargedLoss))
             {
                 bool[] flags = CalcFlags(curMasses, allMasses, reporterType, (mz - Molecule.massProton)*precursorCharge,
                     precursorCharge, isEtd, complementaryIonPpm);
@@ -1426,7 +1426,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 return null;
             }
 
-            if (reporterType == ComplementaryReporterType.NonIsobaric)
+            if (reporterType == ComplementaryReporterType.ChargedLoss)
             {
                 charge--;
             }
@@ -1436,7 +1436,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 double ppmDistance = complementaryIonPpm * mass / charge * 1e-6;
                 double m1 = m - (isEtd ? 12 : 0);
-                if (reporterType == ComplementaryReporterType.TmtPlus)
+                if (reporterType == ComplementaryReporterType.NeutralLoss2)
                 {
                     m1 += m;
                 }

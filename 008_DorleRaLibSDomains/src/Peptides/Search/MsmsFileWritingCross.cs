@@ -1,4 +1,3 @@
-using BaseLibS.Algorithm;
 using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Parse;
@@ -67,13 +66,13 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // writes nothing into it.
             switch (clt)
             {
-                case CrossLinkingType.NormalCrosslink:
+                case CrossLinkingType.NotCleavable:
                     PrepareCrosslinkAndromedaFolder(mqparFile, nthreads, andromedaFolder, clt);
                     break;
-                case CrossLinkingType.CleavableMs3Cid:
+                case CrossLinkingType.MS3cleavable:
                     PrepareMs3Cleavable(mqparFile, nthreads, andromedaFolder, clt, false);
                     break;
-                case CrossLinkingType.Cleavable:
+                case CrossLinkingType.MS2cleavable:
                     PrepareCrosslinkAndromedaFolder(mqparFile, nthreads, andromedaFolder, clt);
                     break;
             }
@@ -286,7 +285,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     // the charge-assignment type between underscores.
                     string comment = "RawFile: " + rawFileName
                                      + " Index: " + entry.ScanNumber + " Precursor: " + entry.ScanNumberMs2 + " _" + entry.Type + "_";
-                    AplParser.WriteBlock(ms3AplWriter, entry.Mz, entry.Fte, entry.Charge, comment, masses, entry.Intensities.ToList());
+                    AplParser.WriteBlock(ms3AplWriter, entry.Mz, entry.Fte, entry.Charge, comment, masses.ToArray(), entry.Intensities);
                     cnt++;
 
                     // The buffer is flushed to the writer every 100 written blocks. The cnt > 0
@@ -331,7 +330,6 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 int prevMs2Index = rawFile.Ms3PrevMs2Index[index];
                 int ms2ScanNumber = rawFile.GetScanNumberFromMs2Index(prevMs2Index);
                 FragmentationTypeEnum fte = rawFile.ms3FragmentationTypes[index];
-                index++;
                 var spectrum = new SpectrumInfo(masses, intensities, fte, mass, mz, ch, scanNumber, ms2ScanNumber, type);
                 spectraForMassRange.Add(spectrum);
             }
@@ -402,7 +400,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     masses = entry.Masses.ToList();
                     string comment = "RawFile: " + rawFileName
                                      + " Index: " + entry.ScanNum + " Precursor: " + entry.ScanNumberMs2 + " _" + generateMs3 + "_";
-                    AplParser.WriteBlock(ms3AplWriter, entry.Mz, entry.FragmentationType, entry.Charge, comment, masses, entry.Intensities.ToList());
+                    AplParser.WriteBlock(ms3AplWriter, entry.Mz, entry.FragmentationType, entry.Charge, comment, masses.ToArray(), entry.Intensities);
                     cnt++;
 
                     if ((cnt % 100 == 0))
@@ -480,6 +478,43 @@ namespace DorleRaLibS.Domains.Peptides.Search
                         ms3MzList.Add(mz);
                     }
                 }
+            }
+            return filteredMs2ScanNumbers;
+        }
+
+        /// <summary>
+        /// Returns the MS2 scan numbers whose MS3 scans were taken on intense peaks: at least half
+        /// of NumSignaturePeaks of the MS3 precursor m/z values must lie, within tolerance, on one of
+        /// the NumSignaturePeaks most intense peaks of the MS2 spectrum.
+        /// </summary>
+        private static ArrayList FilterMs3AplsIntensityBased(DorleRaParams mqpar, GroupParams param, RawFileLayer rawFile, double tolerance, int fileIndex)
+        {
+            ArrayList filteredMs2ScanNumbers = new ArrayList();
+            if (param.lcmsRunType.IsDia)
+            {
+                return filteredMs2ScanNumbers;
+            }
+            var rawRun = new Run(mqpar.FilePaths[fileIndex]).GetPosLayer();
+            var hits = new Dictionary<int, int>();
+            for (int runIndex = 0; runIndex < rawFile.Ms3ScanNumbers.Length; runIndex++)
+            {
+                int ms2ScanNumber = rawFile.GetScanNumberFromMs2Index(rawFile.Ms3PrevMs2Index[runIndex]);
+                MsmsSpectrum ms2spec = rawRun.MsmsData.GetSpectrumFromScanNumber(ms2ScanNumber);
+                if (ms2spec == null || ms2spec.masses.Length == 0)
+                {
+                    continue;
+                }
+                double mz = rawFile.GetMs3ParentMz2(runIndex);
+                int[] intense = ms2spec.intensities.Order().Reverse().Take(NumSignaturePeaks).ToArray();
+                if (intense.Any(i => Math.Abs(ms2spec.masses[i] - mz) < tolerance))
+                {
+                    hits.TryGetValue(ms2ScanNumber, out int n);
+                    hits[ms2ScanNumber] = n + 1;
+                }
+            }
+            foreach (var hit in hits.Where(h => h.Value * 2 >= NumSignaturePeaks).OrderBy(h => h.Key))
+            {
+                filteredMs2ScanNumbers.Add(hit.Key);
             }
             return filteredMs2ScanNumbers;
         }
@@ -650,14 +685,14 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
                 switch (clt)
                 {
-                    case CrossLinkingType.NormalCrosslink:
+                    case CrossLinkingType.NotCleavable:
                         MsmsFileWriting.CopyCombinedParametersNoLabel(currFileList, andromedaAllSpectraBase);
                         break;
-                    case CrossLinkingType.CleavableMs3Cid:
+                    case CrossLinkingType.MS3cleavable:
                         MsmsFileWriting.CopyCombinedParametersNoLabel(currFileList, andromedaAllSpectraBase);
                         CopyCombinedParametersNoLabelMs3Cleavable(currFileList, andromedaAllSpectraBase);
                         break;
-                    case CrossLinkingType.Cleavable:
+                    case CrossLinkingType.MS2cleavable:
                         MsmsFileWriting.CopyCombinedParametersNoLabel(currFileList, andromedaAllSpectraBase);
                         break;
                 }
@@ -665,7 +700,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // The MS2 list is always written; the MS3 list is written only for the MS3-cleavable
             // type.
             WriteAplsAndromeda2(andromedaFolder, mqpar, nthreads, nameMapping, false);
-            if (clt.Equals(CrossLinkingType.CleavableMs3Cid))
+            if (clt.Equals(CrossLinkingType.MS3cleavable))
             {
                 WriteAplsAndromeda2(andromedaFolder, mqpar, nthreads, nameMapping, true);
             }

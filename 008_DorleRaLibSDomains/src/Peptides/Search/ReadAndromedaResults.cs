@@ -7,7 +7,6 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Ms;
 using BaseLibS.Ms.Data;
-using BaseLibS.Ms.Data.Enzym;
 using BaseLibS.Ms.Data.Protein;
 using BaseLibS.Util;
 using DorleRaLibS.Data;
@@ -41,13 +40,13 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			// An empty or missing spectrum list means plain merging. Otherwise the merged
 			// identifications are also exported for the listed spectra.
 			if (string.IsNullOrEmpty(writePeptidesForSpectrumFile)) {
-				CollectFiles(rawFile, QueryType.Ms1, nres, isDecoy);
-				CollectFiles(rawFile, QueryType.Ms2, nres, isDecoy);
-				CollectFiles(rawFile, QueryType.Ms3, nres, isDecoy);
+				CollectFiles(rawFile, QueryType.Multiplet, nres, isDecoy);
+				CollectFiles(rawFile, QueryType.Isotope, nres, isDecoy);
+				CollectFiles(rawFile, QueryType.Peak, nres, isDecoy);
 			} else {
-				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Ms1, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
-				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Ms2, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
-				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Ms3, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
+				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Multiplet, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
+				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Isotope, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
+				CollectFiles_WriteFilteredPeptides(rawFile, QueryType.Peak, nres, isDecoy, writePeptidesForSpectrumFile, combinedFolder);
 			}
 
 		}
@@ -328,7 +327,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				foreach (AndromedaQueryStandard query in queries) {
 					// Only MS1 and MS2 queries that have at least one peptide contribute to
 					// calibration.
-					if (query.Count <= 0 || (query.QueryType != QueryType.Ms1 && query.QueryType != QueryType.Ms2)) {
+					if (query.Count <= 0 || (query.QueryType != QueryType.Multiplet && query.QueryType != QueryType.Isotope)) {
 						continue;
 					}
 					AndromedaPeptide best = query.GetBestPeptide();

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using BaseLibS.Num;
 using BaseLibS.Ms;
-using BaseLibS.Ms.Crosslinking;
 using BaseLibS.Ms.Data;
 using BaseLibS.Ms.Data.Protein;
 using DorleRaLibS.Data;
@@ -46,7 +45,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			CrossLinkingType type = gp.crossLinkingType;
 			// Cleavable crosslinkers also produce MS3 result files, which are parsed separately
 			// with the MS3 flag set.
-			if (type.Equals(CrossLinkingType.CleavableCrosslinker)) {
+			if (type.Equals(CrossLinkingType.MS3cleavable)) {
 				string suffix = Suffix.ms3 + Suffix.aplFiles;
 				resFiles = AndromedaAnalysis.GetResFiles(path0, suffix).ToArray();
 				info = new AndromedaResultInfo(true, true);
@@ -66,10 +65,10 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			string rawFile = mqpar.FilePaths[index];
 			ProteinSet proteinSet = mqpar.GetProteinSet();
 			AndromedaResultInfo info = new AndromedaResultInfo(true, false);
-			CollectFiles(rawFile, QueryType.Ms1, nres, proteinSet, info);
-			CollectFiles(rawFile, QueryType.Ms2, nres, proteinSet, info);
-			CollectFiles(rawFile, QueryType.Ms3, nres, proteinSet, info);
-			if (type.Equals(CrossLinkingType.CleavableCrosslinker)) {
+			CollectFiles(rawFile, QueryType.Multiplet, nres, proteinSet, info);
+			CollectFiles(rawFile, QueryType.Isotope, nres, proteinSet, info);
+			CollectFiles(rawFile, QueryType.Peak, nres, proteinSet, info);
+			if (type.Equals(CrossLinkingType.MS3cleavable)) {
 				info = new AndromedaResultInfo(true, true);
 				string suffix = Suffix.ms3 + Suffix.aplFiles;
 				resFiles = AndromedaAnalysis.GetResFiles(path0, suffix).ToArray();
@@ -77,9 +76,9 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				// from the main one.
 				resFilesBins = ArrayUtils.Split(resFiles, ResParser.nsplit);
 				nres = resFilesBins.Length;
-				CollectFiles(rawFile, QueryType.Ms1, nres, proteinSet, info);
-				CollectFiles(rawFile, QueryType.Ms2, nres, proteinSet, info);
-				CollectFiles(rawFile, QueryType.Ms3, nres, proteinSet, info);
+				CollectFiles(rawFile, QueryType.Multiplet, nres, proteinSet, info);
+				CollectFiles(rawFile, QueryType.Isotope, nres, proteinSet, info);
+				CollectFiles(rawFile, QueryType.Peak, nres, proteinSet, info);
 			}
 		}
 

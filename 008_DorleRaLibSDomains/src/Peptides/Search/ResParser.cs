@@ -5,9 +5,7 @@ using System.Linq;
 using BaseLibS.Num;
 using BaseLibS.Ms.Data.Protein;
 using DorleRaLibS.Data;
-using DorleRaLibS.Domains.Details.Extra;
 using DorleRaLibS.Domains.Peptides.Dia.Old;
-using DorleRaLibS.Domains.Spectra;
 using MsLib.Search;
 using MsLib.Util;
 
@@ -91,17 +89,17 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // QueryType value, so any other enum member would fail the dictionary lookup.
             var dict = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>>
             {
-                [QueryType.Standard] = new Dictionary<string, List<AndromedaQueryStandard>>(),
-                [QueryType.Extra] = new Dictionary<string, List<AndromedaQueryStandard>>(),
-                [QueryType.Last] = new Dictionary<string, List<AndromedaQueryStandard>>()
+                [QueryType.Multiplet] = new Dictionary<string, List<AndromedaQueryStandard>>(),
+                [QueryType.Isotope] = new Dictionary<string, List<AndromedaQueryStandard>>(),
+                [QueryType.Peak] = new Dictionary<string, List<AndromedaQueryStandard>>()
             };
             // Buckets are keyed by base name alone. Two raw files with the same name in different
             // folders make Add throw on the duplicate key.
             foreach (var rawFile in rawFiles.Select(GetBaseName))
             {
-                dict[QueryType.Standard].Add(rawFile, new List<AndromedaQueryStandard>());
-                dict[QueryType.Extra].Add(rawFile, new List<AndromedaQueryStandard>());
-                dict[QueryType.Last].Add(rawFile, new List<AndromedaQueryStandard>());
+                dict[QueryType.Multiplet].Add(rawFile, new List<AndromedaQueryStandard>());
+                dict[QueryType.Isotope].Add(rawFile, new List<AndromedaQueryStandard>());
+                dict[QueryType.Peak].Add(rawFile, new List<AndromedaQueryStandard>());
             }
 
             foreach (var slice in resFiles.Select(resFile => ParseRes(resFile, minPepLen, proteinSet))) 

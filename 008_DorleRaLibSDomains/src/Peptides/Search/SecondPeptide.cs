@@ -5,6 +5,7 @@ using BaseLibS.Mol;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.Peptides.Cross;
 using DorleRaLibS.Domains.Peptides.Data;
+using RunTypes = DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Data;
 using MsLib.Analyzer;

@@ -231,17 +231,17 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 IdentificationsCross idsIso = run.IsotopeIdentificationsCross;
                 IdentificationsCross idsSingle = run.PeakIdentificationsCross;
                 
-                WriteCrosslinkIdentifications(table, proteinSet, ids, null, run, gp, mqpar, false, MsLib.Util.QueryType.MULTI, false);
+                WriteCrosslinkIdentifications(table, proteinSet, ids, null, run, gp, mqpar, false, MsLib.Util.QueryType.Multiplet, false);
                 // Second-peptide matches exist only for MULTI queries and are written through the
                 // SCross path, so ids is passed as null and idsSp carries the data.
                 if (mqpar.secondPeptide)
                 {
                     IdentificationsSpCross idsSp = run.MultiIdentificationsSpCross;
-                    WriteCrosslinkIdentifications(table, proteinSet, null, idsSp, run, gp, mqpar, true, MsLib.Util.QueryType.MULTI, false);
+                    WriteCrosslinkIdentifications(table, proteinSet, null, idsSp, run, gp, mqpar, true, MsLib.Util.QueryType.Multiplet, false);
                 }
                 
-                WriteCrosslinkIdentifications(table, proteinSet, idsIso, null, run, gp, mqpar, false, MsLib.Util.QueryType.ISO, false);
-                WriteCrosslinkIdentifications(table, proteinSet, idsSingle, null, run, gp, mqpar, false, MsLib.Util.QueryType.PEAK, false);
+                WriteCrosslinkIdentifications(table, proteinSet, idsIso, null, run, gp, mqpar, false, MsLib.Util.QueryType.Isotope, false);
+                WriteCrosslinkIdentifications(table, proteinSet, idsSingle, null, run, gp, mqpar, false, MsLib.Util.QueryType.Peak, false);
 
                 // The group parameters are replaced here by those of the first crosslink group, so
                 // the MS3 writes below use that group rather than the group of this file.
@@ -249,10 +249,10 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 gp = groups[CrosslinkUtils.GetCrosslinkGroupFirstIndex(groups)];
                 // MS3 identifications are written only for this crosslinker type; their rows are
                 // marked as MS3 so spectra are read from the MS3 data.
-                if (gp.crossLinkingType == CrossLinkingType.XLPDV2)
+                if (gp.crossLinkingType == CrossLinkingType.MS3cleavable)
                 {
-                    WriteCrosslinkIdentifications(table, proteinSet, run.MultiIdentificationsCrossMs3, null, run, gp, mqpar, false, MsLib.Util.QueryType.MULTI, true);
-                    WriteCrosslinkIdentifications(table, proteinSet, run.PeakIdentificationsCrossMs3, null, run, gp, mqpar, false, MsLib.Util.QueryType.PEAK, true);
+                    WriteCrosslinkIdentifications(table, proteinSet, run.MultiIdentificationsCrossMs3, null, run, gp, mqpar, false, MsLib.Util.QueryType.Multiplet, true);
+                    WriteCrosslinkIdentifications(table, proteinSet, run.PeakIdentificationsCrossMs3, null, run, gp, mqpar, false, MsLib.Util.QueryType.Peak, true);
                 }
             }
         }
@@ -536,7 +536,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             var intraLinks2 = ConvertToTuple(bestPeptideLinkPatternData.IntraLinks2);
             var unsaturatedLinks1 = ConvertToIntArr(bestPeptideLinkPatternData.UnsaturatedLinks1);
             var unsaturatedLinks2 = ConvertToIntArr(bestPeptideLinkPatternData.UnsaturatedLinks2);
-            var symmetry = MsCleavableSymmetry.NonCleavable;
+            var symmetry = MsCleavableSymmetry.None;
             
             LinkPatternResult linkResult = new LinkPatternResult(interLinks, intraLinks1, intraLinks2, unsaturatedLinks1, unsaturatedLinks2, symmetry);
             linkResult.CalcFragmentation(seqLen1, seqLen2, crosslinker, false);
@@ -1111,7 +1111,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             }
             else if (isMonoLink)
             {
-                productType = isLoopLinked ? DorleRaLibS.Domains.Peptides.Table.CrosslinkProductType.Unsaturated : DorleRaLibS.Domains.Peptides.Table.CrosslinkProductType.MonoLinked;
+                productType = isLoopLinked ? DorleRaLibS.Domains.Peptides.Table.CrosslinkProductType.Monolinked_Looplinked : DorleRaLibS.Domains.Peptides.Table.CrosslinkProductType.Monolinked;
             }
             else if (isLoopLinked)
             {

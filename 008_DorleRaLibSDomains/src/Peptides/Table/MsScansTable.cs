@@ -8,6 +8,7 @@ using BaseLibS.Table;
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
+using RunTypes = DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using DorleRaLibS.Domains.Peptides.Tasks;
 
 using MsLib.Data.Protein;

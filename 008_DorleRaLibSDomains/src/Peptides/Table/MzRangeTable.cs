@@ -3,6 +3,7 @@ using BaseLibS.Table;
 
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Data;
+using RunTypes = DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 
 using MsLib.Data.Protein;

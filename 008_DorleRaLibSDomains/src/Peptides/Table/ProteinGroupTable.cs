@@ -1489,11 +1489,11 @@ namespace DorleRaLibS.Domains.Peptides.Table {
         /// </summary>
         public static string GetIdentificationTypeString(IdentificationType type) {
             switch (type) {
-                case IdentificationType.Msms:
+                case IdentificationType.ByMsms:
                     return "By MS/MS";
-                case IdentificationType.MatchingOnly:
+                case IdentificationType.ByMatching:
                     return "By matching";
-                case IdentificationType.Decoy:
+                case IdentificationType.NotIdentified:
                     return "";
                 default:
                     throw new Exception("Never get here.");
@@ -1958,7 +1958,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                     return "Linear";
                 case RatioEstimation.Plateau:
                     return "Plateau";
-                case RatioEstimation.LeaveOutRequantified:
+                case RatioEstimation.LeaveOutIso:
                     return "Leave out requantified";
                 default:
                     return "Median";

@@ -1120,7 +1120,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
 		static void FillReporterIntensities(int mult, Site site, GroupParams gp, DataRow2 row, IDictionary<int, IdentifiedPeptide> peptideMap, int nModColumns, DorleRaParams mqpar)
 		{
-			site.GetReporterIntensitiesMultiple(mult, out double[][] intensities, out double[][] intensitiesNotCorrected, out int[][] count, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, peptideMap, gp.complementaryReporterType != Domains.Peptides.Basic.ComplementaryReporterType.None, gp.reporterNormalization, mqpar.ReferenceChannels, gp.isobaricWeightExponent, DorleRaConstants.useFillTimesForRatioNormalization);
+			site.GetReporterIntensitiesMultiple(mult, out double[][] intensities, out double[][] intensitiesNotCorrected, out int[][] count, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, peptideMap, gp.complementaryReporterType != MsLib.Util.ComplementaryReporterType.None, gp.reporterNormalization, mqpar.ReferenceChannels, gp.isobaricWeightExponent, DorleRaConstants.useFillTimesForRatioNormalization);
 			for (int i = 0; i < mult; i++)
 			{
 				for (int j = 1; j <= nModColumns; j++)
@@ -1141,7 +1141,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
 		static void FillReporterIntensities(int mult, Site site, DorleRaParams mqpar, GroupParams gp, DataRow2 row, string exp, IDictionary<int, IdentifiedPeptide> peptideMap, int nModColumns)
 		{
 			HashSet<int> indices = mqpar.GetFileIndices(exp);
-			site.GetReporterIntensitiesMultiple(mult, indices, out double[][] intensities, out double[][] intensitiesNotCorrected, out int[][] count, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, peptideMap, gp.complementaryReporterType != Domains.Peptides.Basic.ComplementaryReporterType.None, gp.reporterNormalization, mqpar.ReferenceChannels, gp.isobaricWeightExponent, DorleRaConstants.useFillTimesForRatioNormalization);
+			site.GetReporterIntensitiesMultiple(mult, indices, out double[][] intensities, out double[][] intensitiesNotCorrected, out int[][] count, gp.filterPif, gp.reporterPif, gp.reporterFraction, gp.reporterBasePeakRatio, peptideMap, gp.complementaryReporterType != MsLib.Util.ComplementaryReporterType.None, gp.reporterNormalization, mqpar.ReferenceChannels, gp.isobaricWeightExponent, DorleRaConstants.useFillTimesForRatioNormalization);
 			for (int i = 0; i < mult; i++)
 			{
 				for (int j = 1; j <= nModColumns; j++)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using MsLib.Data.Evidence.Dia;
+using MsLib.Data.Protein;
 using MsLib.Data.Psm;
 
 namespace MsLib.Data.Evidence {
@@ -83,6 +84,33 @@ namespace MsLib.Data.Evidence {
 
         public virtual void Dispose() {
             MsmsHits.Clear();
+        }
+
+        public void AddMsmsHit(MsmsHit hit) {
+            MsmsHits.Add(hit);
+        }
+
+        /// <summary>Precursor mass error of the best-scoring hit's peptide, in ppm; NaN without hits.</summary>
+        public double GetMassErrorPpm() => GetBestScoreMsmsHit()?.BestPeptide?.MassErrorPpm ?? double.NaN;
+
+        /// <summary>Precursor mass error of the best-scoring hit's peptide, in Da; NaN without hits.</summary>
+        public double GetMassErrorDa() => GetBestScoreMsmsHit()?.BestPeptide?.DeltaMass ?? double.NaN;
+
+        /// <summary>Number of modification placements scored for the best-scoring hit.</summary>
+        public double GetScoreCombinatorics() => GetBestScoreMsmsHit()?.Combinatorics ?? double.NaN;
+
+        /// <summary>
+        /// The reporter intensities of this evidence's MS/MS hits, normalized over the common
+        /// channels of its raw file; zeros when it holds no MS/MS spectra.
+        /// </summary>
+        public void GetReporterIntensities(int mult, out double[] intens, out double[] intensNotCorrected, out int[] counts,
+            bool filterPif, double reporterPif, double repFracThreshold, double bpfThreshold, bool onMonoisotopeOnly,
+            ReporterNormalization normalization, int[][] commonChannels, double isobaricWeightExponent, bool useFillTime) {
+            IMsmsEvidence[] evidence = this is IMsmsEvidence me ? new[] { me } : new IMsmsEvidence[0];
+            int[][] normChannels = commonChannels == null ? null : new[] { commonChannels[RawFileIndex] };
+            ProteinRatiosAndSignificance.GetReporterIntensities(filterPif, reporterPif, repFracThreshold, bpfThreshold, mult,
+                evidence, normChannels, out intens, out intensNotCorrected, out counts, onMonoisotopeOnly, normalization,
+                isobaricWeightExponent, useFillTime);
         }
 
         public MsmsHit GetBestPepMsmsHit() => Best(h => -h.Pep);

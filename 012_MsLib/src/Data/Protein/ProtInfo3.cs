@@ -14,5 +14,13 @@ namespace MsLib.Data.Protein {
             Contaminant = protein.Contaminant;
             TaxonomyId = protein.TaxonomyId;
         }
+
+        /// <summary>Without a protein database: decoy and contaminant follow from the id's prefix, the rest is unknown.</summary>
+        public ProtInfo3(string proteinId) {
+            Description = "";
+            Decoy = proteinId.StartsWith(BaseLibS.Ms.Data.Protein.ProteinSet.decoyPrefix);
+            Contaminant = proteinId.StartsWith(BaseLibS.Ms.Data.Protein.ProteinSet.contaminantPrefix);
+            TaxonomyId = "";
+        }
     }
 }

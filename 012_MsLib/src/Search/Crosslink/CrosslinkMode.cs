@@ -16,6 +16,14 @@ namespace MsLib.Search.Crosslink {
         SpecificProteinsXSpecificProteins,
         SpecificProteinsXSpecificSites,
         SpecificSitesXSpecificSites,
-        ProteinNetwork
+        ProteinNetwork,
+        SingleProteinCrosslinkAndDiSaturated,
+        CleavableCrosslinkerCrosslinkAndDiUnsaturatedProteinPairs,
+        CleavableCrosslinkerCrosslinkAndDiSaturated,
+        Cleavable,
+        CleavableHighRes,
+        CleavableStub,
+        CleavableStubHighRes,
+        CleavableStubHighResHighAcc
     }
 }
