@@ -45,6 +45,9 @@ namespace BaseLibS.Mol {
 		public static bool IsStandardVarMod(ModificationType type) => type == ModificationType.Standard;
 
 		public static Modification[] FromStrings(string[] names) => Tables.FromStrings(names);
+		public static Modification[] FromStrings(IEnumerable<string> names) => Tables.FromStrings(names.ToArray());
+		/// <summary>The modifications keyed by their table index.</summary>
+		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) => mods.ToDictionary(m => m.Index);
 		public static string[] ToStrings(Modification[] mods) => mods.Select(m => m.Name).ToArray();
 		/// <summary>The modifications by index; a repeated modification is kept once.</summary>
 		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) {
