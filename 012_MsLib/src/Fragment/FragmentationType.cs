@@ -64,6 +64,36 @@ namespace MsLib.Fragment {
             out short[] right, MsmsMassAnalyzer ma);
 
         /// <summary>
+        /// The theoretical fragments of a linked pair: those of each peptide with its own
+        /// link-shifted terminal fragments, the second peptide's after the first's.
+        /// isFromSecondSequence tells for each mass which peptide it belongs to.
+        /// </summary>
+        public double[] GetQueryMasses(ScoreArgs args, RankPredictionModel ipm, string sequence1, string sequence2,
+            int[] ntermInds1, int[] ntermInds2, int[] ctermInds1, int[] ctermInds2, double[] ntermMass1, double[] ntermMass2,
+            double[] ctermMass1, double[] ctermMass2, PeptideModificationInfo fixedMods1, PeptideModificationInfo fixedMods2,
+            PeptideModificationState varMods1, PeptideModificationState varMods2, FragmentationType fragType, int charge,
+            bool calcNeighbors, bool includeNeutralLoss, bool secondLoss, double[] fixedMasses, char[] fixedMassesAa,
+            Modification fixedNtermMod, Modification fixedCtermMod, Dictionary<ushort, Modification2> specialMods,
+            out PeakAnnotation[] annotation, out short[] dependent, out short[] ranks, out short[] left, out short[] right,
+            out bool[] isFromSecondSequence, MsmsMassAnalyzer ma) {
+            double[] masses1 = GetQueryMasses(args, ipm, sequence1, ntermInds1, ctermInds1, ntermMass1, ctermMass1, fixedMods1,
+                varMods1, fragType, charge, calcNeighbors, includeNeutralLoss, secondLoss, fixedMasses, fixedMassesAa,
+                fixedNtermMod, fixedCtermMod, specialMods, out PeakAnnotation[] annotation1, out short[] dependent1,
+                out short[] ranks1, out short[] left1, out short[] right1, ma);
+            double[] masses2 = GetQueryMasses(args, ipm, sequence2, ntermInds2, ctermInds2, ntermMass2, ctermMass2, fixedMods2,
+                varMods2, fragType, charge, calcNeighbors, includeNeutralLoss, secondLoss, fixedMasses, fixedMassesAa,
+                fixedNtermMod, fixedCtermMod, specialMods, out PeakAnnotation[] annotation2, out short[] dependent2,
+                out short[] ranks2, out short[] left2, out short[] right2, ma);
+            annotation = annotation1.Concat(annotation2).ToArray();
+            dependent = dependent1.Concat(dependent2).ToArray();
+            ranks = ranks1.Concat(ranks2).ToArray();
+            left = left1.Concat(left2).ToArray();
+            right = right1.Concat(right2).ToArray();
+            isFromSecondSequence = masses1.Select(_ => false).Concat(masses2.Select(_ => true)).ToArray();
+            return masses1.Concat(masses2).ToArray();
+        }
+
+        /// <summary>
         /// As GetQueryMasses without annotations; returns the number of valid entries, which may be
         /// less than the array lengths.
         /// </summary>

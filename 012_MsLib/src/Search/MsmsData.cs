@@ -78,6 +78,11 @@ namespace MsLib.Search {
             return new MsmsSpectrum(reader);
         }
 
+        /// <summary>The number of peaks kept in the scan's spectrum, 0 when the scan has none.</summary>
+        public int GetSpectrumPeakCountFromScanNumber(int scanNumber) {
+            return GetSpectrumFromScanNumber(scanNumber)?.Count ?? 0;
+        }
+
         /// <summary>The summed intensity of the scan's spectrum, 0 when the scan has none.</summary>
         public double GetSpectrumTicFromScanNumber(int scanNumber) {
             MsmsSpectrum spectrum = GetSpectrumFromScanNumber(scanNumber);

@@ -36,6 +36,20 @@ namespace MsLib.Search {
             }
         }
 
+        /// <summary>The modifications already placed on the peptide: the one at each residue and those at the termini.</summary>
+        public PeptideModificationInfo(PeptideModificationState placed) {
+            deltas = new double[placed.Length];
+            for (int i = 0; i < deltas.Length; i++) {
+                deltas[i] = DeltaMass(placed.GetModificationAt(i));
+            }
+            NtermDeltaMass = DeltaMass(placed.NTermModification);
+            CtermDeltaMass = DeltaMass(placed.CTermModification);
+        }
+
+        private static double DeltaMass(ushort mod) {
+            return mod == PeptideModificationState.unmodifiedIndex ? 0 : Tables.ModificationList[mod].DeltaMass;
+        }
+
         /// <summary>From modifications keyed by their index; each internal one applies to its residues.</summary>
         public PeptideModificationInfo(string sequence, Dictionary<ushort, Modification> mods)
             : this(ToMod2(mods), sequence, false, false) { }

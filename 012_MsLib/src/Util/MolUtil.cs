@@ -21,9 +21,14 @@ namespace MsLib.Util {
         /// mass shift of those modifications.
         /// </summary>
         public static Dictionary<char, double> GetConflictingModMasses(string[] modifications) {
+            return GetConflictingModMasses(Tables.FromStrings(modifications));
+        }
+
+        /// <summary>As for the modifications by name.</summary>
+        public static Dictionary<char, double> GetConflictingModMasses(Modification[] modifications) {
             var count = new Dictionary<char, int>();
             var mass = new Dictionary<char, double>();
-            foreach (Modification mod in Tables.FromStrings(modifications).Where(m => m.IsInternal)) {
+            foreach (Modification mod in modifications.Where(m => m.IsInternal)) {
                 for (int i = 0; i < mod.AaCount; i++) {
                     char aa = mod.GetAaAt(i);
                     count[aa] = count.TryGetValue(aa, out int c) ? c + 1 : 1;
@@ -81,7 +86,11 @@ namespace MsLib.Util {
 
         /// <summary>The first N- and C-terminal modification among the given ones, or null.</summary>
         public static void GetTerminalModifications(string[] modifications, out Modification nterm, out Modification cterm) {
-            Modification[] mods = Tables.FromStrings(modifications);
+            GetTerminalModifications(Tables.FromStrings(modifications), out nterm, out cterm);
+        }
+
+        /// <summary>As for the modifications by name.</summary>
+        public static void GetTerminalModifications(Modification[] mods, out Modification nterm, out Modification cterm) {
             nterm = mods.FirstOrDefault(m => !m.IsInternal && m.IsNterminal);
             cterm = mods.FirstOrDefault(m => !m.IsInternal && !m.IsNterminal);
         }

@@ -46,14 +46,8 @@ namespace BaseLibS.Mol {
 
 		public static Modification[] FromStrings(string[] names) => Tables.FromStrings(names);
 		public static Modification[] FromStrings(IEnumerable<string> names) => Tables.FromStrings(names.ToArray());
-		/// <summary>The modifications keyed by their table index.</summary>
-		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) => mods.ToDictionary(m => m.Index);
+		/// <summary>The modifications keyed by their table index; a repeated modification is kept once.</summary>
+		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) => mods.GroupBy(m => m.Index).ToDictionary(g => g.Key, g => g.First());
 		public static string[] ToStrings(Modification[] mods) => mods.Select(m => m.Name).ToArray();
-		/// <summary>The modifications by index; a repeated modification is kept once.</summary>
-		public static Dictionary<ushort, Modification> ToDictionary(Modification[] mods) {
-			var d = new Dictionary<ushort, Modification>();
-			foreach (Modification m in mods) d[m.Index] = m;
-			return d;
-		}
 	}
 }

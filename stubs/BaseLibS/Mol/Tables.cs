@@ -57,6 +57,7 @@ namespace BaseLibS.Mol {
 			FromStrings(labels.SelectMany(l => new[] { l.internalLabel, l.terminalLabel }).Where(n => !string.IsNullOrEmpty(n)).ToArray());
 		public static ushort[] FromStringsToInds(this string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
 		public static ushort[] ToModificationIds(this string[] names) => FromStringsToInds(names);
+		public static ushort[] ToModificationIds(this Modification[] mods) => mods.Select(m => m.Index).ToArray();
 		public static Modification[] FromIndices(ushort[] indices) => indices.Select(i => ModificationList[i]).ToArray();
 		public static string[] ToModificationStrings(ushort[] indices) => indices.Select(i => ModificationList[i].Name).ToArray();
 

@@ -128,6 +128,12 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
             return Rows.FindIndex(r => r.silIsoIndex == silIsoIndex);
         }
 
+        /// <summary>The row of the modified spectrum's scan, or -1 when the scan has no dependent hit.</summary>
+        public int GetRowByScanNumber(int scanNumber)
+        {
+            return Rows.FindIndex(r => r.modScanNumber == scanNumber);
+        }
+
         public string[] GetProteinIds(int i, ProteinSet proteinSet)
         {
             return Rows[i].peptide.GetProteinIds(proteinSet);

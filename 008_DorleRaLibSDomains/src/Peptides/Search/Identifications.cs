@@ -132,6 +132,14 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             return Tables.FromIndices(FixedModifications[index]).Select(m => new Modification2(m)).ToArray();
         }
 
+        public double GetHighestScore(int index) {
+            return GetPeptidesAt(index)[0].Score;
+        }
+
+        public string GetBestSequence(int index) {
+            return GetPeptidesAt(index)[0].Peptide1.Sequence;
+        }
+
         public ModificationKey GetMods(int index) {
             return new ModificationKey(GetPeptidesAt(index)[0]);
         }

@@ -1070,8 +1070,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
             int repCount = 0, isoCount = 0;
             double stdev = 0;
             RatioEstimation type = default;
-            modPeptide.GetRatio(ref ratio0, ref ratio, ref repCount, ref isoCount, ref stdev, mqpar.GetFileIndices(exp), 1, 0, mqpar.advancedRatios, mqpar.pvalThres,
-                ref type);
+            modPeptide.GetRatio(out ratio0, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 1, 0, mqpar.advancedRatios, mqpar.pvalThres,
+                out type);
             row.SetDouble("Ratio M/L " + exp, ratio0, 5);
             row.SetDouble("Ratio M/L normalized " + exp, ratio, 5);
             row.SetDouble("Ratio M/L variability [%] " + exp, stdev, 5);
@@ -1085,8 +1085,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
             // The raw ratio gets a fresh variable for each pair. The other refs carry over their
             // values from the previous call.
             double temp = 0;
-            modPeptide.GetRatio(ref temp, ref ratio, ref repCount, ref isoCount, ref stdev, mqpar.GetFileIndices(exp), 2, 0, mqpar.advancedRatios, mqpar.pvalThres,
-                ref type);
+            modPeptide.GetRatio(out temp, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 0, mqpar.advancedRatios, mqpar.pvalThres,
+                out type);
             row.SetDouble("Ratio H/L " + exp, temp, 5);
             row.SetDouble("Ratio H/L normalized " + exp, ratio, 5);
             row.SetDouble("Ratio H/L variability [%] " + exp, stdev, 5);
@@ -1098,8 +1098,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
             }
 
             double temp2 = 0;
-            modPeptide.GetRatio(ref temp2, ref ratio, ref repCount, ref isoCount, ref stdev, mqpar.GetFileIndices(exp), 2, 1, mqpar.advancedRatios, mqpar.pvalThres,
-                ref type);
+            modPeptide.GetRatio(out temp2, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 1, mqpar.advancedRatios, mqpar.pvalThres,
+                out type);
             row.SetDouble("Ratio H/M " + exp, temp2, 5);
             row.SetDouble("Ratio H/M normalized " + exp, ratio, 5);
             row.SetDouble("Ratio H/M variability [%] " + exp, stdev, 5);
@@ -1119,8 +1119,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
             int repCount = 0, isoCount = 0;
             double stdev = 0;
             RatioEstimation type = default;
-            modPeptide.GetRatio(ref ratio0, ref ratio, ref repCount, ref isoCount, ref stdev, mqpar.GetFileIndices(exp), 1, 0, mqpar.advancedRatios, mqpar.pvalThres,
-                ref type);
+            modPeptide.GetRatio(out ratio0, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 1, 0, mqpar.advancedRatios, mqpar.pvalThres,
+                out type);
             row.SetDouble("Ratio H/L " + exp, ratio0, 5);
             row.SetDouble("Ratio H/L normalized " + exp, ratio, 5);
             row.SetDouble("Ratio H/L variability [%] " + exp, stdev, 5);
@@ -1140,7 +1140,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             int repCount = 0, isoCount = 0;
             double stdev = 0;
             RatioEstimation type = default;
-            modPeptide.GetRatio(ref ratio0, ref ratio, ref repCount, ref isoCount, ref stdev, 1, 0, mqpar.advancedRatios, mqpar.pvalThres, ref type);
+            modPeptide.GetRatio(out ratio0, out ratio, out repCount, out isoCount, out stdev, 1, 0, mqpar.advancedRatios, mqpar.pvalThres, out type);
             row.SetDouble("Ratio M/L", ratio0, 5);
             row.SetDouble("Ratio M/L normalized", ratio, 5);
             row.SetDouble("Ratio M/L variability [%]", stdev, 5);
@@ -1152,7 +1152,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             }
 
             double temp = 0;
-            modPeptide.GetRatio(ref temp, ref ratio, ref repCount, ref isoCount, ref stdev, 2, 0, mqpar.advancedRatios, mqpar.pvalThres, ref type);
+            modPeptide.GetRatio(out temp, out ratio, out repCount, out isoCount, out stdev, 2, 0, mqpar.advancedRatios, mqpar.pvalThres, out type);
             row.SetDouble("Ratio H/L", temp, 5);
             row.SetDouble("Ratio H/L normalized", ratio, 5);
             row.SetDouble("Ratio H/L variability [%]", stdev, 5);
@@ -1164,7 +1164,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             }
 
             double temp2 = 0;
-            modPeptide.GetRatio(ref temp2, ref ratio, ref repCount, ref isoCount, ref stdev, 2, 1, mqpar.advancedRatios, mqpar.pvalThres, ref type);
+            modPeptide.GetRatio(out temp2, out ratio, out repCount, out isoCount, out stdev, 2, 1, mqpar.advancedRatios, mqpar.pvalThres, out type);
             row.SetDouble("Ratio H/M", temp2, 5);
             row.SetDouble("Ratio H/M normalized", ratio, 5);
             row.SetDouble("Ratio H/M variability [%]", stdev, 5);
@@ -1184,7 +1184,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             int repCount = 0, isoCount = 0;
             double stdev = 0;
             RatioEstimation type = default;
-            modPeptide.GetRatio(ref ratio0, ref ratio, ref repCount, ref isoCount, ref stdev, 1, 0, mqpar.advancedRatios, mqpar.pvalThres, ref type);
+            modPeptide.GetRatio(out ratio0, out ratio, out repCount, out isoCount, out stdev, 1, 0, mqpar.advancedRatios, mqpar.pvalThres, out type);
             row.SetDouble("Ratio H/L", ratio0, 5);
             row.SetDouble("Ratio H/L normalized", ratio, 5);
             row.SetDouble("Ratio H/L variability [%]", stdev, 5);

@@ -812,8 +812,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
                         };
             document.Add(p);
             document.Add(new Paragraph(" "));
-            var font = new Font(Font.FontFamily.HELVETICA, 8);
-            var fontB = new Font(Font.FontFamily.HELVETICA, 8, Font.BOLD);
+            var font = new Font(Font.HELVETICA, 8);
+            var fontB = new Font(Font.HELVETICA, 8, Font.BOLD);
             // Three columns with relative widths 1.75 : 0.75 : 3, so the description column takes
             // 3/5.5, about 55 %, of the width.
             var table2 = new PdfPTable(3) { TotalWidth = 250 };

@@ -959,7 +959,7 @@ namespace MsLib.Data.Protein {
         /// The file-restricted form builds iBAQ from multiplet evidence, while the overload without
         /// file indices uses LFQ evidence.
         /// </summary>
-        public double GetIbaq(IProteinQuantData combinedData, HashSet<int> rawFileIndices, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap, bool enhanced) {
+        public double GetIbaq(IProteinQuantData combinedData, HashSet<int> rawFileIndices, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap, bool enhanced = false) {
             var pQuantEvidence = GetMultipletEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             var isoMsmsEv = GetIsotopeMsmsEvidenceRestricted(combinedData, rawFileIndices, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             return ProteinRatiosAndSignificance.GetIbaq(pQuantEvidence, isoMsmsEv, which, pepCount, a, b, logFit, enhanced);
@@ -1032,7 +1032,7 @@ namespace MsLib.Data.Protein {
             return ProteinRatiosAndSignificance.GetNeucodeIntensities(peptideEvidence, len, minRatioCount);
         }
 
-        public double GetIbaq(IProteinQuantData combinedData, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap, bool enhanced) {
+        public double GetIbaq(IProteinQuantData combinedData, int which, int pepCount, double a, double b, bool logFit, QuantMode quantMode, bool useCounterparts, bool restrictProteinQuantification, IDictionary<int, IdentifiedPeptide> peptideMap, bool enhanced = false) {
             var pQuantEvidence = GetLfqEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             var isoMsmsEv = GetIsotopeMsmsEvidenceRestricted(combinedData, quantMode, useCounterparts, restrictProteinQuantification, peptideMap);
             return ProteinRatiosAndSignificance.GetIbaq(pQuantEvidence, isoMsmsEv, which, pepCount, a, b, logFit, enhanced);
