@@ -51,6 +51,7 @@ namespace BaseLibS.Mol {
 		/// <summary>The standard amino acid object for a letter; null for other letters.</summary>
 		public static AminoAcid FromLetter(char letter) => standardAminoAcids.FirstOrDefault(a => a.Letter == letter);
 		public static char[] GetSingleLetters(AminoAcid[] aas) => aas.Select(a => a.Letter).ToArray();
+		public static AminoAcid[] FromLetters(this char[] letters) => letters.Select(FromLetter).ToArray();
 
 		/// <summary>Mass of the free peptide: residues plus water.</summary>
 		public static double CalcMonoisotopicMass(string sequence) {
@@ -58,6 +59,9 @@ namespace BaseLibS.Mol {
 			foreach (char c in sequence) m += AaMonoMasses[c];
 			return m;
 		}
+
+		/// <summary>As with the modifications themselves, by name.</summary>
+		public static double CalcMonoisotopicMass(string sequence, string[] fixedMods) => CalcMonoisotopicMass(sequence, Tables.FromStrings(fixedMods));
 
 		/// <summary>Mass of the free peptide carrying the fixed modifications: residue modifications on every matching residue, terminal ones once.</summary>
 		public static double CalcMonoisotopicMass(string sequence, Modification[] fixedMods) {
