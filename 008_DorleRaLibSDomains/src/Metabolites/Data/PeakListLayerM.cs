@@ -1407,7 +1407,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             }
             MsInstrument instrument = param1.MsInstrument1;
             MsUtil.ReadTmpData(out  int[] scanNrs, out  double[] mzs, basePath + Suffix.peaksI, false);
-            DeIsotopingM.FindIsotopeClusters(1, (byte)param1.MaxCharge, instrument.IsotopeTimeCorrelationDefault, this, dataPath, ref dataReader, scanNrs, mzs, instrument.GetIsotopeMatchTolDefault(MsDataType.Peak), instrument.IsotopeMatchTolInPpmDefault, minTime, maxTime, instrument.TheorIsotopeCorrelationDefault, positiveMode);
+            DeIsotopingM.FindIsotopeClusters(1, (byte)param1.MaxCharge, instrument.IsotopeTimeCorrelationDefault, this, dataPath, ref dataReader, scanNrs, mzs, instrument.GetIsotopeMatchTolDefault(MsDataType.PeakList), instrument.IsotopeMatchTolInPpmDefault, minTime, maxTime, instrument.TheorIsotopeCorrelationDefault, positiveMode);
         }
 
         /// <summary>

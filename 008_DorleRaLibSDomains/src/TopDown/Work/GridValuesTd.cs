@@ -102,7 +102,7 @@ namespace DorleRaLibS.Domains.TopDown.Work {
                 }
             } else {
                 // Any view other than MsRt reads MS2 data.
-                raw = new MsLib.Raw.RawLayerMs2(layer.RawFileLayer);
+                raw = new MsLib.Raw.RawLayerMs2(layer.RawFileLayer, null);
             }
             double[,] vals = MsUtil.GetValuesOnGrid(raw, layer.PeakListLayer, minRt, rtStep, rtCount, minMass, massStep, massCount, blur, recalMasses, recalTimes, readCentroids);
             // Writes the layout that GetValues reads: rows, columns, then doubles row by row.

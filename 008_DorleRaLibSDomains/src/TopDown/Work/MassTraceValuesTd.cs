@@ -97,7 +97,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
             // MS1 layer, otherwise summed TIMS frames are used. That branch reads masses[0] and
             // the last mass, so it needs at least one mass and masses sorted ascending for a
             // sensible range.
-            MsLib.Raw.RawLayer rawFileLayer = visibleData == VisibleData.MsRt ? (imsIndMin < 0 && imsIndMax < 0 ? (MsLib.Raw.RawLayer)new RawLayerMs1(runLayer.RawFileLayer) : new MsLib.Raw.RawLayerMs1TimsWindowSummedFrames(runLayer.RawFileLayer, (int) Math.Round(imsIndMin), (int) Math.Round(imsIndMax), resolution, masses[0], masses[masses.Length - 1])) : (MsLib.Raw.RawLayer)new RawLayerMs2(runLayer.RawFileLayer);
+            MsLib.Raw.RawLayer rawFileLayer = visibleData == VisibleData.MsRt ? (imsIndMin < 0 && imsIndMax < 0 ? (MsLib.Raw.RawLayer)new RawLayerMs1(runLayer.RawFileLayer) : new MsLib.Raw.RawLayerMs1TimsWindowSummedFrames(runLayer.RawFileLayer, (int) Math.Round(imsIndMin), (int) Math.Round(imsIndMax), resolution, masses[0], masses[masses.Length - 1])) : (MsLib.Raw.RawLayer)new RawLayerMs2(runLayer.RawFileLayer, null);
             double[,] values = MsUtil.GetMassTraces(rawFileLayer, runLayer.PeakListLayer, minRt, rtStep, rtCount, masses, blur, visibleData, recalTimes, readCentroids);
 			// Layout must stay in step with GetValues: for a 3 x 4 grid that is 8 bytes of
 			// dimensions followed by 12 doubles.
