@@ -1,5 +1,6 @@
 using System.IO;
 using BaseLibS.Num;
+using BaseLibS.Table;
 using BaseLibS.Util;
 using DeconPluginLib;
 using DorleRaLibS.Base;

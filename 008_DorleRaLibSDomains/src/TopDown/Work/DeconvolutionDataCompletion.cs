@@ -4,6 +4,7 @@ using DorleRaLibS.Base;
 using BaseLibS.Util;
 using DorleRaLibS.Domains.TopDown.Basic;
 using DorleRaLibS.Domains.TopDown.Data;
+using DorleRaLibS.Domains.TopDown.Deconvolution;
 
 namespace DorleRaLibS.Domains.TopDown.Work {
     /// <summary>

@@ -24,6 +24,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
     {
         private readonly ExecutionParams _executionParams;
         private string _procFileName;
+        private string _fileSubPath;
         private RawLayerMs1 _rawFileLayer;
         private StreamWriter _logFile;
         private DeconvolutionData.SpectrumWriter _spectrumWriter;
@@ -58,11 +59,12 @@ namespace DorleRaLibS.Domains.TopDown.Work
             _procFileName = rawFileParams.GroupParams.PreProcessing.PreprocessSpectra
                 ? rawFileParams.PreProcessedFilePath
                 : rawFileParams.FilePath;
+            _fileSubPath = rawFileParams.FileSubPath;
             RunTd run = new RunTd(_procFileName);
             RunLayerTd runLayer = run.GetLayer(true);
             _rawFileLayer = new RawLayerMs1(runLayer.RawFileLayer) {Buffered = true};
             _spectrumWriter = new DeconvolutionData.SpectrumWriter(rawFileParams.FileSubPath, _rawFileLayer.GetTime(0),
-                _rawFileLayer.GetTime(_rawFileLayer.Count));
+                _rawFileLayer.GetTime(_rawFileLayer.Count - 1));
             // Handlers are attached before each plugin runs so no event raised during
             // deconvolution is missed.
             foreach (IDeconvolutionPlugin deconvolutionPlugin in rawFileParams.GroupParams.ActiveDeconvolutionPlugins)
@@ -85,7 +87,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
             var deconvolutionPlugin = (IDeconvolutionPlugin) sender;
             // The running counter gives every feature batch its own file index across all plugins
             // of this file.
-            DeconvolutionData.SerializeIsotopicFeatures(Path.GetDirectoryName(_procFileName), deconvolutionPlugin.Name,
+            DeconvolutionData.SerializeIsotopicFeatures(_fileSubPath, deconvolutionPlugin.Name,
                 _featureFileIndex++, features, true);
         }
 
@@ -94,7 +96,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
             var deconvolutionPlugin = (IDeconvolutionPlugin) sender;
             // The log file name uses the name of the first plugin that logs; later plugins write
             // into that same file.
-            string outF = Path.Combine(Path.GetDirectoryName(_procFileName),
+            string outF = Path.Combine(_fileSubPath,
                 Resources.Tmp_spectrum_name_mass + " [" + deconvolutionPlugin.Name + "].log");
             if (_logFile == null)
                 _logFile = new StreamWriter(outF);

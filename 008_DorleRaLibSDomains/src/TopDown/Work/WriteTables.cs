@@ -1,3 +1,4 @@
+using BaseLibS.Util;
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.TopDown.Basic;
 using DorleRaLibS.Domains.TopDown.Table;
