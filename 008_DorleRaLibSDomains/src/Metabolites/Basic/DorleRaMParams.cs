@@ -20,6 +20,7 @@ namespace DorleRaLibS.Domains.Metabolites.Basic {
     public class DorleRaMParams : BasicParams, IFileIndexProvider {
         internal readonly Dictionary<string, InputParameter> map;
         public GroupParamsM[] groups;
+        public bool msmsConnection;
         public bool msmsRecalibration;
         public double matchingTimeWindow;
         public double alignmentTimeWindow;

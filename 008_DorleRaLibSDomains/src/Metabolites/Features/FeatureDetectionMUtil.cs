@@ -177,7 +177,8 @@ namespace DorleRaLibS.Domains.Metabolites.Features
             MsUtil.ReadData(out indexTimes, out indexSpectrumLocations, out indexCentroidMz, out indexMzMin, out indexMzMax, 
                 out indexMassIndices, out indexMassArrayLengths, basePath + Suffix.peaksI, false, out indexIntensity, out indexRetTimeCalibration);
 
-            peakList.SetIndexData(indexCentroidMz, indexMzMin, indexMzMax, indexTimes, indexSpectrumLocations);
+            // ReadData gives center m/z, file position, intensity, min and max time in this order.
+            peakList.SetIndexData(indexTimes, indexCentroidMz, indexMzMin, indexMzMax, indexSpectrumLocations);
             return peakList;
         }
 
