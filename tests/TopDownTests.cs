@@ -52,7 +52,7 @@ namespace Tests
             string parameters = Path.Combine(dir, "params.json");
             File.WriteAllText(parameters, "{ \"GroupParams\": [ { \"PreProcessing\": { \"PreprocessSpectra\": false }, \"DeconvolutionPluginJsonStrings\": [] } ],\n" +
                                           "  \"DefaultGroupParams\": { \"DeconvolutionPluginJsonStrings\": [] },\n" +
-                                          "  \"RawFileParams\": [ { \"FileName\": \"protein.raw\", \"ParameterGroup\": 0 } ], \"NumThreads\": 2 }");
+                                          "  \"RawFileParams\": [ { \"FileName\": \"protein.raw\", \"ParameterGroup\": 0 } ], \"NumThreads\": 2, \"useDotNetCore\": false }");
             int code = ProgramRunner.Run("DorleRaCmd.exe", "--topdown \"" + parameters + "\"", out string output);
             Assert.True(code == 0, output);
             string[][] rows = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "isotopicClusters.txt")).Select(l => l.Split('\t')).ToArray();
