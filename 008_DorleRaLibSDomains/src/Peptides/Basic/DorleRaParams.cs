@@ -1083,6 +1083,13 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
          };
       }
 
+      /// <summary>
+      /// The first file of parameter group groupIndex; -1 when no file is in it.
+      /// </summary>
+      public int GetIndexForGroup(int groupIndex) {
+         return Array.IndexOf(ParamGroupIndices, groupIndex);
+      }
+
       public int[] GetFileIndicesForGroup(int gInd) {
          var n = new List<int>();
          for (int rawFileIndex = 0; rawFileIndex < ParamGroupIndices.Length; rawFileIndex++) {

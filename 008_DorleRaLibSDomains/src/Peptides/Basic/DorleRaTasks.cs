@@ -27,6 +27,7 @@ using MsLib.Search;
 using MsLib.Search.Crosslink;
 using MsLib.Util;
 using Utils;
+using DiaLibrary = DorleRaLibS.Domains.Peptides.Dia.Library.DiaLibrary;
 
 namespace DorleRaLibS.Domains.Peptides.Basic
 {

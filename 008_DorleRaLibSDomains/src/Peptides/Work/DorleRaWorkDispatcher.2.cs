@@ -1,7 +1,6 @@
 using System;
 using BaseLibS.Util;
 using DorleRaLibS.Base;
-using DorleRaLibS.Base.Files;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Features;
 using DorleRaLibS.Domains.Peptides.Matching;

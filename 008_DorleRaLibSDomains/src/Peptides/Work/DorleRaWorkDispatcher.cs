@@ -184,6 +184,13 @@ namespace DorleRaLibS.Domains.Peptides.Work
         }
 
         /// <summary>
+        /// The arguments of one task and the step's id, for BatchWrapper, which runs several tasks
+        /// of a step as one.
+        /// </summary>
+        internal object[] GetTaskArguments(int taskIndex) => GetArguments(taskIndex);
+        internal int TaskId => Id;
+
+        /// <summary>
         /// Id 0 marks these steps as belonging to this software within the shared dispatcher.
         /// </summary>
         protected override int SoftwareId => 0;

@@ -9,14 +9,11 @@ using DorleRaLibS.Domains.Peptides.Neucode;
 using DorleRaLibS.Domains.Peptides.ProteinTasks;
 using DorleRaLibS.Domains.Peptides.Search;
 using DorleRaLibS.Domains.Peptides.Table;
-using DorleRaLibS.Domains.Peptides.Work.CheckUp;
 using WorkNgs = DorleRaLibS.Domains.Peptides.WorkNgs;
 
 using QueueingSystem;
-using QueueingSystem.Util;
 
 using System;
-using DorleRaLibS.Base.Files;
 using WorkDispatcher=QueueingSystem.WorkDispatcher;
 
 namespace DorleRaLibS.Domains.Peptides.Work {

@@ -1,6 +1,5 @@
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Features;
-using DorleRaLibS.Domains.Peptides.Io;
 using BaseLibS.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Work

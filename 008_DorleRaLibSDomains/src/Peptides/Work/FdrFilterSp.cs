@@ -1,10 +1,7 @@
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Search;
 using DorleRaLibS.Domains.Peptides.Table;
-using DorleRaLibS.Domains.Peptides.Resources;
 using BaseLibS.Param;
-using DorleRaLibS.Domains.Peptides.Io;
-using DorleRaLibS.Domains.Peptides.Parameter;
 using BaseLibS.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Work

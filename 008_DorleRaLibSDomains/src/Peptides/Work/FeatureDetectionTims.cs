@@ -2,7 +2,6 @@ using System;
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Features;
 using BaseLibS.Util;
-using M = DorleRaLibS.Properties.Resources;
 
 namespace DorleRaLibS.Domains.Peptides.Work
 {

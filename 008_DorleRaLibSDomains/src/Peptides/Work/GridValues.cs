@@ -3,7 +3,6 @@ using System.IO;
 using BaseLibS.Ms;
 using BaseLibS.Util;
 using DorleRaLibS.Data;
-using M = DorleRaLibS.Properties.Resources;
 using DorleRaLibS.Domains.Peptides.Data;
 using MsLib.Raw;
 using Utils;

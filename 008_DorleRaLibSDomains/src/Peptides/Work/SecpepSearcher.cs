@@ -1,5 +1,4 @@
 using System;
-using BaseLibS.Calc;
 using BaseLibS.Util;
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Cross;
