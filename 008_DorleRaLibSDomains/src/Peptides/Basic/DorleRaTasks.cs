@@ -353,9 +353,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 proteinSet);
             ((RunLayer)runLayer).FilterIsotopeIdentificationsCross(false, groupParams, proteinSet);
             runLayer.FilterPeakIdentificationsCross(groupParams, proteinSet);
-            // The TMT 2-plex MS2 mode also filters MS3 identifications, chooses between MS2 and
-            // MS3 per precursor, and rewrites all four identification sets.
-            if (crosslinkType == CrossLinkingType.Tmt2plexMs2Easy)
+            // The MS3-cleavable mode also filters MS3 identifications, chooses between MS2 and MS3
+            // per precursor, and rewrites all four identification sets.
+            if (crosslinkType == CrossLinkingType.MS3cleavable)
             {
                 runLayer.FilterMultiIdentificationsCross(false, groupParams.FilterAacounts, groupParams, compPred,
                     proteinSet, false, true);
@@ -724,15 +724,15 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             Run run = new Run(rawFile);
             RunLayer runLayer = run.GetPosLayer();
             var basePath = runLayer.BasePath;
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Dep(QueryType.Protein));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Dep(QueryType.Pep));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Dep(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Dep(QueryType.Isotope));
             FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.requant);
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.Protein));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.Pep));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.SpecLib));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.Protein));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.Pep));
-            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.SpecLib));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.Isotope));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.Iden(QueryType.Peak));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.Multiplet));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.Isotope));
+            FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.IdenCross(QueryType.Peak));
             FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.idenSp);
             FileUtils.DeleteFile(basePath + MsLib.Util.Suffix.idenSpCross);
             runLayer.Dispose();

@@ -1,3 +1,4 @@
+using DorleRaLibS.Domains.Peptides.Search;
 using DorleRaLibS.Graph;
 
 namespace DorleRaLibS.Domains.Peptides.Basic

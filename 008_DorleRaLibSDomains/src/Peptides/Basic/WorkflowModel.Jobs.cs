@@ -5,6 +5,7 @@ using DorleRaLibS.Domains.Peptides.Features;
 using DorleRaLibS.Domains.Peptides.Matching;
 using DorleRaLibS.Domains.Peptides.Work;
 using QueueingSystem;
+using Deisotoping = DorleRaLibS.Domains.Peptides.Work.Deisotoping;
 using DeisotopingTims = DorleRaLibS.Domains.Peptides.Work.DeisotopingTims;
 
 namespace DorleRaLibS.Domains.Peptides.Basic
