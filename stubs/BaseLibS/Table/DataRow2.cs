@@ -3,6 +3,7 @@ using System;
 using BaseLibS.Num;
 
 namespace BaseLibS.Table {
+    [System.Serializable]
     public class DataRow2 {
         private readonly ITable table;
         private object[] values;

@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 
 namespace BaseLibS.Table {
+    [System.Serializable]
     public class DataTable2 : TableBase, IDataTable {
         private readonly List<DataRow2> rows = new List<DataRow2>();
         public DataTable2(string name, string description = "") : base(name, description) { }

@@ -27,6 +27,7 @@ namespace BaseLibS.Table {
         void Clear();
     }
 
+    [System.Serializable]
     public class TableColumn {
         public string Name { get; }
         public int Width { get; }
@@ -41,6 +42,7 @@ namespace BaseLibS.Table {
     }
 
     /// <summary>Keeps the column list shared by the table kinds.</summary>
+    [System.Serializable]
     public abstract class TableBase : ITable {
         private readonly List<TableColumn> columns = new List<TableColumn>();
         private readonly Dictionary<string, int> nameToIndex = new Dictionary<string, int>();

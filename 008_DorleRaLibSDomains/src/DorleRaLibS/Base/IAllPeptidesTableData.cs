@@ -304,7 +304,7 @@ namespace DorleRaLibS.Base
     double GetMs2Rt(int selectedFileIndex, bool positive, int i);
     int GetMs1ScanNumber(int selectedFileIndex, bool positive, int selectedMs1Index);
 
-    BaseLibS.Graph.Bitmap2 PaintRealTimePeaks(Realtime.RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin, double zoomXMax, double zoomYMin, 
+    BaseLibS.Graph.Bitmap2 PaintRealTimePeaks(Domains.Peptides.Realtime.RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin, double zoomXMax, double zoomYMin, 
       double zoomYMax, int selectedFileIndex, bool positive);
     // ReSharper disable once InconsistentNaming
     string InitCombinedData(System.Collections.Generic.IList<string> fileNames);
@@ -474,5 +474,24 @@ namespace DorleRaLibS.Base
     long GetMatchedFeaturesTableCount();
     object[] GetMsmsScansTableRow(long row);
     long GetMsmsScansTableCount();
+  }
+
+  /// <summary>
+  /// The heat-map data of shotgun (peptide) runs.
+  /// </summary>
+  public interface IShotgunHeatMapData : IHeatMapData
+  {
+  }
+
+  /// <summary>
+  /// What the chromatogram viewer reads: mass-trace chromatograms or the total ion current.
+  /// </summary>
+  public interface IChromatogramData
+  {
+    bool IsInitialized();
+    double[,] GetChromatogramValues(int blur, bool recalTimes, bool readCentroids, double minTime, double maxTime, int bins,
+      int selectedFileIndex, bool positive, VisibleData visibleData, double imsIndMin, double imsIndMax, double resolution,
+      int diaWindowIndex, bool dotNetCore);
+    double[][] GetTicOnGrid(int selectedFileIndex, bool positive, double minTime, double maxTime, int bins);
   }
 }

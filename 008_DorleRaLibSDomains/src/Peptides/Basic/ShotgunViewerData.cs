@@ -12,7 +12,7 @@ using DorleRaLibS.Domains.Peptides.Data.Pdetect;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 using DorleRaLibS.Domains.Peptides.Work;
 using DorleRaLibS.Graph;
-using DorleRaLibS.Graph.HeatMapData;
+using static DorleRaLibS.Graph.HeatMapData;
 using MsLib.Raw;
 
 namespace DorleRaLibS.Domains.Peptides.Basic {
@@ -287,5 +287,16 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
             }
             return ret;
         }
+    }
+
+    /// <summary>
+    /// What the 3D view reads: the heat-map grid and the peak outline width.
+    /// </summary>
+    public interface IThreeDViewerData {
+        bool IsInitialized();
+        int GetPeakLineWidth(VisibleData visibleData);
+        double[,] GetValues(int width, int height, double zoomXMin, double zoomXMax, double zoomYMin, double zoomYMax, int blur,
+            bool recalMasses, bool recalTimes, bool readCentroids, int calcInd, int selectedFileIndex, bool positive, int iresolution,
+            VisibleData visibleData, double imsIndMin, double imsIndMax, double resolution, bool dotNetCore, int diaIndex);
     }
 }
