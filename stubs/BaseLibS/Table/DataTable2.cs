@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Table {
+    [System.Serializable]
     public class DataTable2 : TableBase, IDataTable, ITableModel {
         private readonly List<DataRow2> rows = new List<DataRow2>();
         public DataTable2(string name, string description = "") : base(name, description) { }
