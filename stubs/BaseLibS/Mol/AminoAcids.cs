@@ -60,9 +60,6 @@ namespace BaseLibS.Mol {
 			return m;
 		}
 
-		/// <summary>As with the modifications themselves, by name.</summary>
-		public static double CalcMonoisotopicMass(string sequence, string[] fixedMods) => CalcMonoisotopicMass(sequence, Tables.FromStrings(fixedMods));
-
 		/// <summary>Mass of the free peptide carrying the fixed modifications: residue modifications on every matching residue, terminal ones once.</summary>
 		public static double CalcMonoisotopicMass(string sequence, Modification[] fixedMods) {
 			double m = CalcMonoisotopicMass(sequence);

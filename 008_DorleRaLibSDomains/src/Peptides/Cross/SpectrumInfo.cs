@@ -1,6 +1,6 @@
 using BaseLibS.Ms;
 
-namespace DorleRaLibS.Domains.Peptides.Search
+namespace DorleRaLibS.Domains.Peptides.Cross
 {
     /// <summary>
     /// One MS3 spectrum prepared for the search at one candidate charge of its parent: peaks,
