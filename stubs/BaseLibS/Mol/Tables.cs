@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace BaseLibS.Mol {
-	public static class Tables {
+	public static partial class Tables {
 		public static readonly Modification[] ModificationList = {
 			new Modification("Carbamidomethyl (C)", "H(3) C(2) N O", "C", ModificationPosition.Anywhere),
 			new Modification("Oxidation (M)", "O", "M", ModificationPosition.Anywhere),
@@ -55,8 +55,9 @@ namespace BaseLibS.Mol {
 		/// <summary>The internal and the terminal label of each isobaric channel, where given.</summary>
 		public static Modification[] ToModifications(IsobaricLabelInfo[] labels) =>
 			FromStrings(labels.SelectMany(l => new[] { l.internalLabel, l.terminalLabel }).Where(n => !string.IsNullOrEmpty(n)).ToArray());
-		public static ushort[] FromStringsToInds(string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
-		public static ushort[] ToModificationIds(string[] names) => FromStringsToInds(names);
+		public static ushort[] FromStringsToInds(this string[] names) => FromStrings(names).Select(m => m.Index).ToArray();
+		public static ushort[] ToModificationIds(this string[] names) => FromStringsToInds(names);
+		public static ushort[] ToModificationIds(this Modification[] mods) => mods.Select(m => m.Index).ToArray();
 		public static Modification[] FromIndices(ushort[] indices) => indices.Select(i => ModificationList[i]).ToArray();
 		public static string[] ToModificationStrings(ushort[] indices) => indices.Select(i => ModificationList[i].Name).ToArray();
 

@@ -5,7 +5,9 @@ namespace BaseLibS.Graph.Base {
         None,
         /// <summary>Lines at major and minor tics.</summary>
         Full,
-        /// <summary>The names other callers give to the same choices.</summary>
-        Invisible = None, Grid = Full, Both = Full
+        /// <summary>Lines at major tics only.</summary>
+        Grid,
+        Invisible = None,
+        Both = Full
     }
 }
