@@ -78,8 +78,8 @@ namespace DorleRaLibS.Graph {
     /// <summary>A line from a peak's apex to the nearest point of its label.</summary>
     public class Connector : GraphicObject {
         public Connector(Point2 from, Rectangle2 to, Pen2 pen) : base(pen) {
-            int x = Math.Max(to.X, Math.Min(from.X, to.X + to.Width));
-            int y = Math.Max(to.Y, Math.Min(from.Y, to.Y + to.Height));
+            float x = Math.Max(to.X, Math.Min(from.X, to.X + to.Width));
+            float y = Math.Max(to.Y, Math.Min(from.Y, to.Y + to.Height));
             Path.AddLine(from.X, from.Y, x, y);
         }
 
