@@ -35,14 +35,18 @@ namespace DorleRaLibS.Data
   }
 
   /// <summary>
-  /// The m/z calibration of a peak list: one spline per MS1 mass range and whether its
-  /// corrections are in ppm.
+  /// The calibration of a peak list: the m/z splines, one per MS1 mass range, whether their
+  /// corrections are in ppm, and the retention-time alignment.
   /// </summary>
   public interface IRecalibrationData
   {
     CubicSpline[] MzDependentCalibration { get; }
     bool MassRecalibrationInPpm { get; }
     void ReadCalibration();
+    /// <summary>The retention time after the run's time alignment.</summary>
+    double GetCalibratedRtFromRt(double time);
+    /// <summary>The recorded retention time of an aligned one.</summary>
+    double GetDecalibratedRt(double time);
   }
 
   /// <summary>

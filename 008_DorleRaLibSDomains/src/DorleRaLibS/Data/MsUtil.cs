@@ -1,7 +1,11 @@
+using System;
 using System.IO;
 using System.Text;
 using BaseLibS.Mol;
+using BaseLibS.Ms;
+using BaseLibS.Num;
 using BaseLibS.Util;
+using MsLib.Raw;
 
 namespace DorleRaLibS.Data {
     public static class MsUtil {
@@ -80,6 +84,86 @@ namespace DorleRaLibS.Data {
                 sb.Append('(').Append(Tables.ModificationList[mods.CTermModification].Name).Append(')');
             }
             return sb.Append('_').ToString();
+        }
+
+        /// <summary>
+        /// The scan index where each peak begins and its center m/z, from a peak index file (with
+        /// mass bounds if hasMassBounds).
+        /// </summary>
+        public static void ReadTmpData(out int[] scanNumbers, out double[] mzs, string path, bool hasMassBounds) {
+            ReadData(out mzs, out _, out _, out _, out _, out scanNumbers, out _, path, hasMassBounds, out _, out _);
+        }
+
+        /// <summary>
+        /// The spectrum intensity summed on a grid: row i is the scan at time minRt + (i + 0.5)
+        /// rtStep (a time of the alignment if recalTimes), column j the m/z range from minMass + j
+        /// massStep on (calibrated m/z if recalMasses); each value is spread over the blur columns
+        /// on either side.
+        /// </summary>
+        public static double[,] GetValuesOnGrid(RawLayer rawLayer, IRecalibrationData peakList, double minRt, double rtStep,
+            int rtCount, double minMass, double massStep, int massCount, int blur, bool recalMasses, bool recalTimes,
+            bool readCentroids) {
+            var result = new double[rtCount, massCount];
+            if (rawLayer.Count == 0) return result;
+            if (recalMasses && peakList.MzDependentCalibration == null) peakList.ReadCalibration();
+            for (int i = 0; i < rtCount; i++) {
+                Spectrum s = SpectrumAt(rawLayer, peakList, minRt + (i + 0.5) * rtStep, recalTimes, readCentroids, out int ind);
+                for (int k = 0; k < s.Count; k++) {
+                    double mz = recalMasses ? Calibrate(s.Masses[k], peakList, rawLayer.GetMassRangeIndex(ind)) : s.Masses[k];
+                    int j = (int) Math.Floor((mz - minMass) / massStep);
+                    for (int b = Math.Max(0, j - blur); b <= Math.Min(massCount - 1, j + blur); b++) {
+                        result[i, b] += s.Intensities[k];
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The traces of the given m/z over time: row i is the scan at time minRt + (i + 0.5)
+        /// rtStep, column k the highest intensity within 10 ppm of masses[k] there, averaged over
+        /// the blur rows on either side.
+        /// </summary>
+        public static double[,] GetMassTraces(RawLayer rawLayer, IRecalibrationData peakList, double minRt, double rtStep,
+            int rtCount, double[] masses, int blur, VisibleData visibleData, bool recalTimes, bool readCentroids) {
+            var raw = new double[rtCount, masses.Length];
+            if (rawLayer.Count == 0) return raw;
+            for (int i = 0; i < rtCount; i++) {
+                Spectrum s = SpectrumAt(rawLayer, peakList, minRt + (i + 0.5) * rtStep, recalTimes, readCentroids, out _);
+                for (int k = 0; k < masses.Length; k++) {
+                    double tol = masses[k] * 1e-5;
+                    int lo = s.Masses.CeilIndex(masses[k] - tol);
+                    for (int q = Math.Max(0, lo); q >= 0 && q < s.Count && s.Masses[q] <= masses[k] + tol; q++) {
+                        raw[i, k] = Math.Max(raw[i, k], s.Intensities[q]);
+                    }
+                }
+            }
+            var result = new double[rtCount, masses.Length];
+            for (int i = 0; i < rtCount; i++) {
+                for (int k = 0; k < masses.Length; k++) {
+                    int from = Math.Max(0, i - blur), to = Math.Min(rtCount - 1, i + blur);
+                    for (int r = from; r <= to; r++) result[i, k] += raw[r, k];
+                    result[i, k] /= to - from + 1;
+                }
+            }
+            return result;
+        }
+
+        private static Spectrum SpectrumAt(RawLayer rawLayer, IRecalibrationData peakList, double time, bool recalTimes,
+            bool readCentroids, out int ind) {
+            double t = recalTimes ? peakList.GetDecalibratedRt(time) : time;
+            ind = Math.Max(0, Math.Min(rawLayer.Count - 1, rawLayer.GetIndexFromRt(t)));
+            return rawLayer.GetSpectrum(ind, readCentroids);
+        }
+
+        /// <summary>The m/z corrected by the calibration spline of its mass range.</summary>
+        private static double Calibrate(double mz, IRecalibrationData peakList, int massRangeIndex) {
+            CubicSpline[] cal = peakList.MzDependentCalibration;
+            if (cal == null || cal.Length == 0) return mz;
+            CubicSpline cs = cal[Math.Min(massRangeIndex, cal.Length - 1)];
+            if (cs == null || cs.Length == 0) return mz;
+            double v = cs.Interpolate(mz);
+            return mz * (1 + (peakList.MassRecalibrationInPpm ? 1e-6 * v : v / mz));
         }
     }
 }
