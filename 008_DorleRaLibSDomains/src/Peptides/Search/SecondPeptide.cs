@@ -208,7 +208,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 var ms2Inds = rl.RawFileLayer.GetMs2InRectangle(mzMin, mzMax, retMin, retMax, mqpar.ms2PrecursorShift);
                 // Scans already assigned to this multiplet are removed, leaving the co-isolated
                 // spectra that may hold a second peptide.
-                ms2Inds = Filter(ms2Inds, msmsIdsMult);
+                ms2Inds = Filter(ms2Inds, msmsIdsMult).ToArray();
                 foreach (int ms2Ind in ms2Inds)
                 {
                     int scanNumber = rl.RawFileLayer.Ms2ScanNumbers[ms2Ind];

@@ -9,7 +9,7 @@ using DorleRaLibS.Base;
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
-using DorleRaLibS.Domains.Peptides.IO.Dia.SpecLibRead.Base;
+using BaseLibS.Data;
 using MsLib.Data.Evidence;
 using MsLib.Data.Evidence.Dia;
 using MsLib.Data.ModPep;

@@ -6,6 +6,7 @@ using BaseLibS.Num;
 using BaseLibS.Table;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
+using MsLib.Util;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using BaseLibS.Ms.Data.Protein;

@@ -9,10 +9,8 @@ using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using RunTypes = DorleRaLibS.Domains.Peptides.Data.RunTypes;
-using DorleRaLibS.Domains.Peptides.Tasks;
 
 using MsLib.Data.Protein;
-using MsLib.Tables;
 
 namespace DorleRaLibS.Domains.Peptides.Table
 {

@@ -16,17 +16,12 @@ using BaseLibS.Mol;
 using BaseLibS.Ms;
 using BaseLibS.Ms.Data.Protein;
 using BaseLibS.Num;
-using BaseLibS.Num.Rand;
 using BaseLibS.Util;
 using MsLib.Analyzer;
 using MsLib.Data.Evidence;
 using MsLib.Data.Psm;
 using MsLib.Fragment;
-using MsLib.Mod;
-using MsLib.Quant.Xic;
 using MsLib;
-using NumPluginBase.Maths;
-using NumPluginBase.Maths.Distributions;
 
 namespace DorleRaLibS.Domains.Peptides.Table
 {

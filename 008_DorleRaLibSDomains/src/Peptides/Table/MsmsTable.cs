@@ -1,6 +1,5 @@
 using BaseLibS.Data;
 using BaseLibS.Mol;
-using BaseLibS.Mol.Plugin;
 using BaseLibS.Num;
 using BaseLibS.Table;
 using BaseLibS.Util;
@@ -15,7 +14,6 @@ using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Data.Psm;
-using MsLib.Data.Spectrum;
 using MsLib.Util;
 using System;
 using System.Collections.Generic;
@@ -469,7 +467,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
         static void AddReporterColumns(DorleRaParams mqpar, ITable table) {
             // We use multiplicity to see which quantification level was used
             // for the peptide.
-            int mult = mqpar.GetGroupParams().ReporterMultiplicity;
+            int mult = mqpar.GetGroupParams(null).ReporterMultiplicity;
             // A negative multiplicity means no reporter columns at all; zero still adds the PIF
             // and fraction columns but no per-channel ones.
             if (mult < 0) {
@@ -743,7 +741,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
         static void FillReporters(MsmsHit group, DorleRaParams mqpar, DataRow2 row) {
             // Uses the first group's reporter multiplicity, matching the decision in
             // AddReporterColumns.
-            int mult = mqpar.GetGroupParams().ReporterMultiplicity;
+            int mult = mqpar.GetGroupParams(null).ReporterMultiplicity;
             if (mult < 0) {
                 return; // No reporter colums defined
             }

@@ -7,7 +7,8 @@ using RunTypes = DorleRaLibS.Domains.Peptides.Data.RunTypes;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
 
 using MsLib.Data.Protein;
-using MsLib.Tables;
+using BaseLibS.Ms;
+using DorleRaLibS.Domains.Peptides.Basic;
 
 using System;
 

@@ -8,6 +8,8 @@ using MsLib.Data.Protein;
 using MsLib.Data.Sites;
 using MsLib.Data.Peptide;
 using MsLib.Search;
+using MsLib.Util;
+using BaseLibS.Ms.Search;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -967,8 +969,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 {
                     double mass = 0;
                     double ratio = 0;
-                    // Both outputs start at 0, so 0 is written if the call leaves them unchanged.
-                    pep.GetDeuteriumFraction(ref mass, ref ratio);
+                    pep.GetDeuteriumFraction(out mass, out ratio);
                     row["Deuterium fraction (mass)"] = mass;
                     row["Deuterium fraction (ratio)"] = ratio;
                 }

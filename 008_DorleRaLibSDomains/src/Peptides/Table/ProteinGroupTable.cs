@@ -12,6 +12,7 @@ using MsLib.Data.Peptide;
 using MsLib.Data.Protein;
 using MsLib.Output;
 using MsLib.Search;
+using MsLib.Util;
 using System;
 using System.Collections.Generic;
 
