@@ -7,13 +7,21 @@ namespace BaseLibS.Mol {
 			Letter = letter;
 			MonoIsotopicMass = monoIsotopicMass;
 		}
-		/// <summary>The three-letter code, e.g. "Ala"; the letter itself for codes outside the standard set.</summary>
-		public string Abbreviation => abbreviations.TryGetValue(Letter, out string a) ? a : Letter.ToString();
-		private static readonly System.Collections.Generic.Dictionary<char, string> abbreviations = new System.Collections.Generic.Dictionary<char, string> {
-			{'A', "Ala"}, {'R', "Arg"}, {'N', "Asn"}, {'D', "Asp"}, {'C', "Cys"}, {'E', "Glu"}, {'Q', "Gln"}, {'G', "Gly"},
-			{'H', "His"}, {'I', "Ile"}, {'L', "Leu"}, {'K', "Lys"}, {'M', "Met"}, {'F', "Phe"}, {'P', "Pro"}, {'S', "Ser"},
-			{'T', "Thr"}, {'W', "Trp"}, {'Y', "Tyr"}, {'V', "Val"}, {'U', "Sec"}, {'O', "Pyl"}
-		};
+		public string Name { get; internal set; }
+		/// <summary>The three-letter symbol.</summary>
+		public string Abbreviation { get; internal set; }
+		/// <summary>Frequency in vertebrate proteins, as a fraction.</summary>
+		public double Occurence { get; internal set; }
+		/// <summary>The DNA codons coding for this amino acid.</summary>
+		public string[] Codons { get; internal set; }
+		/// <summary>The kind of side chain.</summary>
+		public string Type { get; internal set; }
+		/// <summary>Hydropathy index (Kyte and Doolittle).</summary>
+		public double Gravy { get; internal set; }
+
+		/// <summary>The residue's formula, or with free the free amino acid's (residue plus water).</summary>
+		public string GetEmpiricalFormula(bool free) => AminoAcids.GetResidueMolecule(Letter, free).GetEmpiricalFormula();
+
 		public override string ToString() => Letter.ToString();
 	}
 }
