@@ -9,10 +9,8 @@ using BaseLibS.Util;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Metabolites.Data;
-using DorleRaLibS.Domains.Metabolites.Graph;
 using DorleRaLibS.Domains.Metabolites.Work;
 using DorleRaLibS.Graph;
-using DorleRaLibS.Param;
 using MsLib.Data.Protein;
 using QueueingSystem;
 
