@@ -1,4 +1,3 @@
-using DorleRaLibS.Domains.Peptides.Search;
 using DorleRaLibS.Graph;
 
 namespace DorleRaLibS.Domains.Peptides.Basic

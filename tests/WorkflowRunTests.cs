@@ -1,0 +1,182 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Tests
+{
+    // A whole peptide run of DorleRaCmd on two Thermo raw files (in the stand-in's text layout) and a
+    // FASTA file of three proteins, of which the raw files hold the peptides of two.
+    public class WorkflowRunTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "WorkflowRunTests_" + Guid.NewGuid().ToString("N"));
+
+        public WorkflowRunTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // Tryptic peptides without C and M, so that no modification is needed to explain them.
+        private static readonly string[] PeptidesA = { "ELTGAVPDLFR", "SAEGYLQTNVK", "TPHEIWDLGAR", "GLSDYNAVEPK", "VFQELANSGTPDR" };
+        private static readonly string[] PeptidesB = { "AYVEGLTPFDSK", "NLQEPSWGAVIR", "DTAFLGNYEVK", "HGSPEAVTLDYR", "QFNEVLSGADPTK" };
+        private static readonly string[] PeptidesC = { "IPEGLYDSWANR", "FTDVAGSLEHQK", "LYSPNEQDGAFR", "WEVSLTGADNPK" };
+
+        private static string Protein(string[] peptides) => "MK" + string.Concat(peptides) + "GG";
+
+        private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
+        {
+            {'G', 57.02146}, {'A', 71.03711}, {'S', 87.03203}, {'P', 97.05276}, {'V', 99.06841}, {'T', 101.04768},
+            {'L', 113.08406}, {'I', 113.08406}, {'N', 114.04293}, {'D', 115.02694}, {'Q', 128.05858}, {'K', 128.09496},
+            {'E', 129.04259}, {'H', 137.05891}, {'F', 147.06841}, {'R', 156.10111}, {'Y', 163.06333}, {'W', 186.07931}
+        };
+        private const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355;
+
+        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+
+        // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
+        // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions.
+        private static void WriteRawFile(string path, string[] peptides, double scale)
+        {
+            var lines = new List<string>();
+            int scan = 1;
+            const double start = 1, spacing = 0.5, width = 0.04, cycle = 0.015;
+            double end = start + spacing * peptides.Length;
+            var ms2Done = new HashSet<int>();
+            for (double rt = 0.5; rt < end + 0.5; rt += cycle)
+            {
+                var masses = new List<double>();
+                var intensities = new List<double>();
+                for (int i = 0; i < peptides.Length; i++)
+                {
+                    double apex = start + spacing * i;
+                    double elution = Math.Exp(-0.5 * Math.Pow((rt - apex) / width, 2));
+                    if (elution < 0.01) continue;
+                    double mass = peptides[i].Sum(c => Residues[c]) + Water;
+                    double lambda = 0.000555 * mass;
+                    for (int k = 0; k < 5; k++)
+                    {
+                        double mz = (mass + k * Neutron) / 2 + Proton;
+                        double isotope = Math.Exp(-lambda) * Math.Pow(lambda, k) / Enumerable.Range(1, k).Aggregate(1, (a, b) => a * b);
+                        for (int j = -6; j <= 6; j++)
+                        {
+                            masses.Add(mz + j * 0.0015);
+                            intensities.Add(1e7 * scale * elution * isotope * Math.Exp(-0.5 * Math.Pow(j * 0.0015 / 0.003, 2)));
+                        }
+                    }
+                }
+                var order = Enumerable.Range(0, masses.Count).OrderBy(x => masses[x]).ToArray();
+                lines.Add("scan=" + scan++ + "\trt=" + F(rt) + "\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Profile\tmasses=" +
+                    string.Join(",", order.Select(x => F(masses[x]))) + "\tintensities=" + string.Join(",", order.Select(x => F(intensities[x]))));
+                for (int i = 0; i < peptides.Length; i++)
+                {
+                    double apex = start + spacing * i;
+                    if (rt < apex - cycle || ms2Done.Contains(i)) continue;
+                    ms2Done.Add(i);
+                    string seq = peptides[i];
+                    double mz = (seq.Sum(c => Residues[c]) + Water) / 2 + Proton;
+                    var fragments = new List<(double, double)>();
+                    for (int n = 1; n < seq.Length; n++)
+                    {
+                        fragments.Add((seq.Take(n).Sum(c => Residues[c]) + Proton, 3e4 + 1e3 * n));
+                        fragments.Add((seq.Skip(seq.Length - n).Sum(c => Residues[c]) + Water + Proton, 8e4 + 2e3 * n));
+                    }
+                    fragments.Sort();
+                    for (int repeat = 0; repeat < 2; repeat++)
+                    {
+                        lines.Add("scan=" + scan++ + "\trt=" + F(rt + 0.002 * (repeat + 1)) + "\torder=Ms2\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\t" +
+                            "data=Centroid\tprecursors=" + F(mz) + "\tactivations=HigherEnergyCollisionalDissociation\tenergies=28\t" +
+                            "trailer=Monoisotopic M/Z:=" + F(mz) + "|MS2 Isolation Width:=1.4\tmasses=" + string.Join(",", fragments.Select(f => F(f.Item1))) +
+                            "\tintensities=" + string.Join(",", fragments.Select(f => F(f.Item2 * scale))));
+                    }
+                }
+            }
+            File.WriteAllLines(path, lines);
+        }
+
+        // The template of --create, edited to name the raw files and the FASTA file, as a user does.
+        private string WriteParameterFile()
+        {
+            string fasta = Path.Combine(dir, "proteins.fasta");
+            File.WriteAllLines(fasta, new[]
+            {
+                ">sp|PROTA|PROTA_TEST Protein A", Protein(PeptidesA),
+                ">sp|PROTB|PROTB_TEST Protein B", Protein(PeptidesB),
+                ">sp|PROTC|PROTC_TEST Protein C", Protein(PeptidesC)
+            });
+            var all = PeptidesA.Concat(PeptidesB).ToArray();
+            WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1);
+            WriteRawFile(Path.Combine(dir, "run2.raw"), all.Reverse().ToArray(), 0.7);
+            string path = Path.Combine(dir, "mqpar.xml");
+            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
+            XDocument doc = XDocument.Load(path);
+            XElement root = doc.Root;
+            void SetList(string name, string tag, params string[] values) =>
+                root.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
+            SetList("filePaths", "string", Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
+            SetList("experiments", "string", "e1", "e2");
+            SetList("fractions", "short", "32767", "32767");
+            SetList("ptms", "boolean", "False", "False");
+            SetList("paramGroupIndices", "int", "0", "0");
+            SetList("referenceChannel", "string", "", "");
+            root.Element("numThreads").Value = "2";
+            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
+                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
+                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
+                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            doc.Save(path);
+            return path;
+        }
+
+        private static string[] Column(string table, string name)
+        {
+            string[] lines = File.ReadAllLines(table);
+            int col = Array.IndexOf(lines[0].Split('\t'), name);
+            Assert.True(col >= 0, name + " in " + table);
+            return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
+        }
+
+        private void AssertTables()
+        {
+            string txt = Path.Combine(dir, "combined", "txt");
+            var peptides = Column(Path.Combine(txt, "peptides.txt"), "Sequence");
+            Assert.Contains(PeptidesA[0], peptides);
+            Assert.Contains(PeptidesB[0], peptides);
+            Assert.DoesNotContain(PeptidesC[0], peptides);
+            var evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
+            Assert.Contains(PeptidesA[1], evidence);
+            Assert.NotEmpty(Column(Path.Combine(txt, "msms.txt"), "Sequence"));
+            var proteins = string.Join(";", Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs"));
+            Assert.Contains("PROTA", proteins);
+            Assert.Contains("PROTB", proteins);
+            Assert.DoesNotContain("PROTC", proteins);
+        }
+
+        [Fact]
+        public void RunOnThreadsAndAsTaskProcessesWritesTheTablesOfTheMeasuredProteins()
+        {
+            string mqpar = WriteParameterFile();
+            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
+            try
+            {
+                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
+            }
+            finally
+            {
+                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
+            }
+            AssertTables();
+
+            Directory.Delete(Path.Combine(dir, "combined"), true);
+            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "\"" + mqpar + "\"", out string output));
+            AssertTables();
+        }
+    }
+}
