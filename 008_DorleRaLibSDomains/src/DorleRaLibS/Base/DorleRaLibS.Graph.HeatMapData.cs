@@ -6,6 +6,7 @@ using BaseLibS.Graph;
 using BaseLibS.Ms;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
+using DorleRaLibS.Realtime;
 using MsLib.Data.Protein;
 using QueueingSystem;
 using Utils.Util;
@@ -63,6 +64,8 @@ namespace DorleRaLibS.Graph
             int imsIndMax, double resolution, int diaInd);
         HeatMapData.HeatmapPaintObjects GetMsms(double zoomXMin, double zoomXMax, double zoomYMin, double zoomYMax, bool recalTimes,
             int fileIndex, bool positive, double ms2PrecShift);
+        Bitmap2 PaintRealTimePeaks(RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin,
+            double zoomXMax, double zoomYMin, double zoomYMax, int selectedFileIndex, bool positive);
     }
 
     /// <summary>
@@ -511,6 +514,25 @@ namespace DorleRaLibS.Graph
                 result.AddSymbol(color.Value, mz, rt, SymbolType.Square, 5);
             }
             return result;
+        }
+
+        /// <summary>
+        /// A transparent image of the peaks followed during acquisition: each a line at its m/z from
+        /// the time it was first to the time it was last seen, in the predefined colour
+        /// realTimeColoring.
+        /// </summary>
+        public Bitmap2 PaintRealTimePeaks(RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin,
+            double zoomXMax, double zoomYMin, double zoomYMax, int selectedFileIndex, bool positive)
+        {
+            var b = new Bitmap2(width, height);
+            Color2 color = GraphUtil.GetPredefinedColor(realTimeColoring);
+            foreach (RealTimePeak p in realTimePeaks)
+            {
+                int x = ModelToViewX(p.Mz, width, zoomXMin, zoomXMax);
+                b.DrawLine(color, x, ModelToViewY(p.FirstRt, height, zoomYMin, zoomYMax), x, ModelToViewY(p.LastRt, height, zoomYMin, zoomYMax),
+                    false, 1);
+            }
+            return b;
         }
 
         public void ClearMs2Selection() => Ms2Selection.Clear();

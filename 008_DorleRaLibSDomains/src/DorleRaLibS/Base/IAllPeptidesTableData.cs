@@ -304,7 +304,7 @@ namespace DorleRaLibS.Base
     double GetMs2Rt(int selectedFileIndex, bool positive, int i);
     int GetMs1ScanNumber(int selectedFileIndex, bool positive, int selectedMs1Index);
 
-    BaseLibS.Graph.Bitmap2 PaintRealTimePeaks(Domains.Peptides.Realtime.RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin, double zoomXMax, double zoomYMin, 
+    BaseLibS.Graph.Bitmap2 PaintRealTimePeaks(Realtime.RealTimePeak[] realTimePeaks, int realTimeColoring, int width, int height, double zoomXMin, double zoomXMax, double zoomYMin, 
       double zoomYMax, int selectedFileIndex, bool positive);
     // ReSharper disable once InconsistentNaming
     string InitCombinedData(System.Collections.Generic.IList<string> fileNames);

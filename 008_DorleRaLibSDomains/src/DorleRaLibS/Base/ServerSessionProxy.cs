@@ -4,7 +4,7 @@ using BaseLibS.Graph;
 using BaseLibS.Parse.Uniprot;
 using BaseLibS.Table;
 using DorleRaLibS.Data;
-using DorleRaLibS.Domains.Peptides.Realtime;
+using DorleRaLibS.Realtime;
 using DorleRaLibS.Graph;
 using MsLib.Data.Evidence;
 using MsLib.Data.Protein;
