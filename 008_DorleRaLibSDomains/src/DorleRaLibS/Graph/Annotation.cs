@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BaseLibS.Graph;
 using MsLib.Annot;
 
@@ -77,10 +78,32 @@ namespace DorleRaLibS.Graph {
 
     /// <summary>A line from a peak's apex to the nearest point of its label.</summary>
     public class Connector : GraphicObject {
+        private const float step = 4;
+
         public Connector(Point2 from, Rectangle2 to, Pen2 pen) : base(pen) {
             float x = Math.Max(to.X, Math.Min(from.X, to.X + to.Width));
             float y = Math.Max(to.Y, Math.Min(from.Y, to.Y + to.Height));
             Path.AddLine(from.X, from.Y, x, y);
+        }
+
+        /// <summary>
+        /// The area the line covers, as the bounding boxes of its consecutive pieces of about four
+        /// pixels, so that labels can be kept off it.
+        /// </summary>
+        public List<Rectangle2> List {
+            get {
+                var result = new List<Rectangle2>();
+                Point2[] p = Path.PathPoints;
+                if (p.Length < 2) return result;
+                float dx = p[1].X - p[0].X, dy = p[1].Y - p[0].Y;
+                int n = Math.Max(1, (int) Math.Ceiling(Math.Sqrt(dx * dx + dy * dy) / step));
+                for (int i = 0; i < n; i++) {
+                    float x1 = p[0].X + dx * i / n, y1 = p[0].Y + dy * i / n;
+                    float x2 = p[0].X + dx * (i + 1) / n, y2 = p[0].Y + dy * (i + 1) / n;
+                    result.Add(new Rectangle2(Math.Min(x1, x2), Math.Min(y1, y2), Math.Abs(x2 - x1), Math.Abs(y2 - y1)));
+                }
+                return result;
+            }
         }
 
         public void Draw(IGraphics g) {

@@ -17,6 +17,7 @@ using MsLib.Data.ModPep;
 using MsLib.Data.Peptide;
 using MsLib.Data.Psm;
 using MsLib.Search;
+using MsLib.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Data
 {
@@ -130,6 +131,19 @@ namespace DorleRaLibS.Domains.Peptides.Data
             charge = 0;
             mz = ms2Ind >= 0 ? rawFile.GetMs2ParentMz(ms2Ind, ms2PrecursorShift) : double.NaN;
             type = 2;
+        }
+
+        /// <summary>
+        /// Reads the filtered isotope-cluster identifications and writes them unchanged into the
+        /// "All" store.
+        /// </summary>
+        public void CopyIsotopeIdentifications()
+        {
+            IsotopeIdentifications.Read();
+            IsotopeIdentificationsAll.type = QueryType.Isotope;
+            IsotopeIdentificationsAll.SetData(IsotopeIdentifications.scanNumbers, IsotopeIdentifications.peptides,
+                IsotopeIdentifications.FixedModifications, IsotopeIdentifications.HighestScoringCorrect);
+            IsotopeIdentificationsAll.Write();
         }
 
         /// <summary>

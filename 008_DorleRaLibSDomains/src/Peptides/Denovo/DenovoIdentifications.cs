@@ -8,14 +8,14 @@ namespace DorleRaLibS.Domains.Peptides.Denovo {
             string sequence2, double score2, double normScore2, double nTermMass2, double cTermMass2) {
             Sequence = sequence;
             Score = score;
-            NormScore = normScore;
-            NTermMass = nTermMass;
-            CTermMass = cTermMass;
+            NormalizedScore = normScore;
+            NtermMass = nTermMass;
+            CtermMass = cTermMass;
             Sequence2 = sequence2;
             Score2 = score2;
-            NormScore2 = normScore2;
-            NTermMass2 = nTermMass2;
-            CTermMass2 = cTermMass2;
+            NormalizedScore2 = normScore2;
+            NtermMass2 = nTermMass2;
+            CtermMass2 = cTermMass2;
         }
 
         public DenovoResult(BinaryReader reader) : this(reader.ReadString(), reader.ReadDouble(), reader.ReadDouble(),
@@ -24,27 +24,27 @@ namespace DorleRaLibS.Domains.Peptides.Denovo {
 
         public string Sequence { get; }
         public double Score { get; }
-        public double NormScore { get; }
-        public double NTermMass { get; }
-        public double CTermMass { get; }
+        public double NormalizedScore { get; }
+        public double NtermMass { get; }
+        public double CtermMass { get; }
         public string Sequence2 { get; }
         public double Score2 { get; }
-        public double NormScore2 { get; }
-        public double NTermMass2 { get; }
-        public double CTermMass2 { get; }
+        public double NormalizedScore2 { get; }
+        public double NtermMass2 { get; }
+        public double CtermMass2 { get; }
 
         /// <summary>The fields in constructor order, as the reading constructor takes them.</summary>
         public void Write(BinaryWriter writer) {
             writer.Write(Sequence ?? "");
             writer.Write(Score);
-            writer.Write(NormScore);
-            writer.Write(NTermMass);
-            writer.Write(CTermMass);
+            writer.Write(NormalizedScore);
+            writer.Write(NtermMass);
+            writer.Write(CtermMass);
             writer.Write(Sequence2 ?? "");
             writer.Write(Score2);
-            writer.Write(NormScore2);
-            writer.Write(NTermMass2);
-            writer.Write(CTermMass2);
+            writer.Write(NormalizedScore2);
+            writer.Write(NtermMass2);
+            writer.Write(CtermMass2);
         }
     }
 

@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BaseLibS.Mol;
 using BaseLibS.Num;
 using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Data.Pdetect;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
+using MsLib.Util;
 
 namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
     /// <summary>
@@ -141,6 +143,35 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
                 w += weights[i];
             }
             return w > 0 ? sum / w : double.NaN;
+        }
+
+        /// <summary>
+        /// Per point of the feature: its m/z, the m/z a peptide of calcMass would have at that
+        /// isotope and charge (preferredCharge where the charge is not known), the retention-time
+        /// index and the intensity.
+        /// </summary>
+        public (double[], double[], int[], double[]) GetMzRecalData(double calcMass, int preferredCharge) {
+            var mzs = new List<double>();
+            var preds = new List<double>();
+            var rtInds = new List<int>();
+            var ints = new List<double>();
+            foreach (SubProfileSimple s in subProfiles) {
+                for (int i = 0; i < s.MzVals.Length; i++) {
+                    for (int j = 0; j < s.MzVals[i].Length; j++) {
+                        if (!(s.Intensities[i][j] > 0)) continue;
+                        int charge = s.IsoInd < 0 ? preferredCharge : s.Charge;
+                        int iso = s.IsoInd < 0
+                            ? SubProfile.GetPreferredPeakIndex((s.MzVals[i][j] - Molecule.massProton) * charge)
+                            : i + s.IsotopePatternStart;
+                        if (iso < 0) continue;
+                        mzs.Add(s.MzVals[i][j]);
+                        preds.Add((calcMass + MolUtil.GetAverageDifferenceToMonoisotope(calcMass, iso)) / charge + Molecule.massProton);
+                        rtInds.Add(j + minRtInd);
+                        ints.Add(s.Intensities[i][j]);
+                    }
+                }
+            }
+            return (mzs.ToArray(), preds.ToArray(), rtInds.ToArray(), ints.ToArray());
         }
 
         /// <summary>The time of the apex, recalibrated if recalData is given.</summary>
