@@ -292,7 +292,7 @@ namespace BaseLibS.Num
             return p;
         }
 
-        public static double Sum(this IList<float> a) => a.Sum(x => (double) x);
+        public static float Sum(this IList<float> a) => (float) a.Sum(x => (double) x);
         public static int Sum(IList<int> a) => a.Sum();
         public static long Sum(IList<long> a) => a.Sum();
 
