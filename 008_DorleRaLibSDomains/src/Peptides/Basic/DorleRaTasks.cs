@@ -350,9 +350,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             CrossLinkingType crosslinkType = groupParams1.crossLinkingType;
             // Cross identifications are always filtered without mass recalibration.
             runLayer.FilterMultiIdentificationsCross(false, groupParams.FilterAacounts, groupParams, compPred,
-                proteinSet);
+                proteinSet, false, false);
             ((RunLayer)runLayer).FilterIsotopeIdentificationsCross(false, groupParams, proteinSet);
-            runLayer.FilterPeakIdentificationsCross(groupParams, proteinSet);
+            runLayer.FilterPeakIdentificationsCross(groupParams, proteinSet, false);
             // The MS3-cleavable mode also filters MS3 identifications, chooses between MS2 and MS3
             // per precursor, and rewrites all four identification sets.
             if (crosslinkType == CrossLinkingType.MS3cleavable)
@@ -705,7 +705,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             bool mergeW = true;
             var compPred = mqpar.compositionPrediction == CompositionPredictionMode.Predict;
             runLayer.FilterMultiIdentificationsCross(massRecalibrated, groupParams.FilterAacounts,
-                groupParams, compPred, proteinSet, mergeW);
+                groupParams, compPred, proteinSet, mergeW, false);
 
             runLayer.Dispose();
         }
