@@ -70,6 +70,9 @@ namespace BaseLibS.Mol {
 			return m;
 		}
 
+		/// <summary>As above, with the fixed modifications given by name.</summary>
+		public static double CalcMonoisotopicMass(string sequence, string[] fixedMods) => CalcMonoisotopicMass(sequence, Tables.FromStrings(fixedMods));
+
 		public static bool ValidSequence(string sequence) {
 			foreach (char c in sequence) if (StandardSingleLetterAas.IndexOf(c) < 0) return false;
 			return true;
