@@ -2,8 +2,6 @@ using System.Windows.Forms;
 using BaseLib.Forms;
 using DorleRaLibS.Base;
 using DorleRaLibS.Graph;
-using DorleRaLibS.Utils;
-using DorleRaLibS.Utils.MassSpec;
 using Point = BaseLibS.Graph.Point2;
 
 /// <summary>

@@ -12,6 +12,7 @@ using BaseLib.Param;
 using BaseLib.Query;
 using BaseLibS.Mol;
 using BaseLibS.Ms;
+using BaseLibS.Ms.Fasta;
 using BaseLibS.Param;
 using BaseLibS.Table;
 using BaseLibS.Util;

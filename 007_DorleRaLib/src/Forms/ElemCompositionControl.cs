@@ -357,9 +357,9 @@ namespace DorleRaLib.Forms
                     case 0:
                         return PairedElectronFilter.None;
                     case 1:
-                        return PairedElectronFilter.OddElectron;
+                        return PairedElectronFilter.Odd;
                     case 2:
-                        return PairedElectronFilter.EvenElectron;
+                        return PairedElectronFilter.Even;
                     default:
                         throw new Exception("Never get here.");
                 }

@@ -535,22 +535,22 @@ namespace DorleRaLib.Forms
                 ToolTipText = Resources.ViewerControl_CreateColorPeaksButton_Peaks_are_colored_by;
                 Text = Resources.ViewerControl_CreateColorPeaksButton_Isotope_pattern;
                 DropDownItems.Add(new ToolStripMenuItem()
-                    {Text = Resources.ViewerControl_CreateColorPeaksButton_Multiplet, Tag = PeakColorMode.Mulitiplet});
+                    {Text = Resources.ViewerControl_CreateColorPeaksButton_Multiplet, Tag = PeakColorMode.ByMultiplet});
                 DropDownItems.Add(new ToolStripMenuItem()
                 {
                     Text = Resources.ViewerControl_CreateColorPeaksButton_Isotope_pattern,
                     Checked = true,
-                    Tag = PeakColorMode.IsotopePattern
+                    Tag = PeakColorMode.ByIsotopeCluster
                 });
                 DropDownItems.Add(new ToolStripMenuItem()
                     {Text = Resources.ViewerControl_CreateIsotopeSimulationTabPage_Charge, Tag = PeakColorMode.Charge});
                 DropDownItems.Add(new ToolStripMenuItem()
                 {
                     Text = Resources.ViewerControl_CreateColorPeaksButton_Charge_pair,
-                    Tag = PeakColorMode.ChargePair
+                    Tag = PeakColorMode.ByChargePair
                 });
                 DropDownItems.Add(new ToolStripMenuItem()
-                    {Text = Resources.ViewerControl_CreateColorPeaksButton_Peak, Tag = PeakColorMode.Peak});
+                    {Text = Resources.ViewerControl_CreateColorPeaksButton_Peak, Tag = PeakColorMode.ByPeak});
                 DropDownItems.Add(new ToolStripMenuItem()
                     {Text = Resources.ViewerControl_CreateColorPeaksButton_Refined, Tag = PeakColorMode.Refined});
                 // Index 1 is the isotope-pattern entry, matching the initial Text and the item

@@ -1,11 +1,9 @@
 using System.ComponentModel;
 using DorleRaLibS.Base;
-using DorleRaLibS.Base.Configurables;
 using DorleRaLibS.Data;
 using DorleRaLibS.Graph;
 using Color2 = BaseLibS.Graph.Color2;
 using GridType = BaseLibS.Graph.Base.GridType;
-using IResourcesDecon = DorleRaLibS.Utils.IResourcesDecon;
 
 namespace DorleRaLib.Forms
 {

@@ -1,9 +1,7 @@
 using BaseLib.Graphic;
 using BaseLibS.Graph;
 using BaseLibS.Graph.Base;
-using BaseLibS.Graph.Chromatogram;
 using DorleRaLibS.Base;
-using DorleRaLibS.Raw;
 using System;
 using System.ComponentModel;
 using System.Drawing;

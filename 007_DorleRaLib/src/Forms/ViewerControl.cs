@@ -16,7 +16,6 @@ using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Graph;
 using DorleRaLibS.Masses;
 using DorleRaLibS.Realtime;
-using Utils.Mol;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;

@@ -12,7 +12,6 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 using BaseLibS.Parse.Uniprot;
 using BaseLibS.Util;
-using BaseLib.Util;
 
 using MsLib.Sequence;
 using UtilsWf.Msa;

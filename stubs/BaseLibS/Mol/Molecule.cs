@@ -90,6 +90,31 @@ namespace BaseLibS.Mol {
 		public override bool Equals(object obj) => obj is Molecule m && AtomType.SequenceEqual(m.AtomType) && AtomCount.SequenceEqual(m.AtomCount);
 		public override int GetHashCode() => GetEmpiricalFormula().GetHashCode();
 
+		/// <summary>The atoms of a less those of b; counts may go negative.</summary>
+		public static Molecule Subtract(Molecule a, Molecule b) {
+			var counts = new SortedDictionary<int, int>();
+			for (int i = 0; i < a.AtomType.Length; i++) Add(counts, a.AtomType[i], a.AtomCount[i]);
+			for (int i = 0; i < b.AtomType.Length; i++) Add(counts, b.AtomType[i], -b.AtomCount[i]);
+			return new Molecule(counts);
+		}
+
+		/// <summary>The same molecule with each heavy isotope ("Cx", "Nx", ...) counted as its common element.</summary>
+		public Molecule GetUnlabeledVersion() {
+			var counts = new SortedDictionary<int, int>();
+			for (int i = 0; i < AtomType.Length; i++) Add(counts, ChemElements.IndexOf(ChemElements.Elements[AtomType[i]].Symbol.TrimEnd('x')), AtomCount[i]);
+			return new Molecule(counts);
+		}
+
+		/// <summary>The formula as <see cref="GetEmpiricalFormula()"/>, with a space between the elements when asked.</summary>
+		public string GetEmpiricalFormula(bool withSpaces) {
+			var parts = new List<string>();
+			for (int i = 0; i < AtomType.Length; i++) parts.Add(ChemElements.Elements[AtomType[i]].Symbol + (AtomCount[i] != 1 ? AtomCount[i].ToString() : ""));
+			return string.Join(withSpaces ? " " : "", parts);
+		}
+
+		/// <summary>The neutral mass of an ion seen at m/z with the given charge (protons added or removed).</summary>
+		public static double ConvertToMass(double mz, int charge) => (mz - Math.Sign(charge) * massProton) * Math.Abs(charge);
+
 		/// <summary>Formula such as "C2H3NO", elements in table order, count omitted when 1.</summary>
 		public string GetEmpiricalFormula() {
 			var sb = new StringBuilder();

@@ -4,15 +4,10 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using BaseLib.Forms;
-using BaseLib.Mol;
 using DorleRaLibS.Base;
 using DorleRaLibS.Data;
-using DorleRaLibS.Domains.MsRun.Data;
 using DorleRaLibS.Domains.Peptides.Data;
-using DorleRaLibS.Drawing;
 using DorleRaLibS.Graph;
-using DorleRaLibS.Utils;
-using IResourcesDecon = DorleRaLibS.Utils.IResourcesDecon;
 using Point = BaseLibS.Graph.Point2;
 
 namespace DorleRaLib.Forms.HeatMap

@@ -5,7 +5,6 @@ using System;
 using System.Windows.Forms;
 using IGraphics = BaseLibS.Graph.IGraphics;
 using System.ComponentModel;
-using BaseLib.El;
 using BaseLib.Forms.Base;
 using BaseLibS.Graph.Axis;
 using DorleRaLibS.Data;
@@ -14,7 +13,6 @@ using BaseLibS.Graph.Base;
 using Control = System.Windows.Forms.Control;
 using Utils;
 using Font = System.Drawing.Font;
-using Graphics = BaseLibS.Graph.Graphics;
 using Rectangle = System.Drawing.Rectangle;
 using SizeF = System.Drawing.SizeF;
 

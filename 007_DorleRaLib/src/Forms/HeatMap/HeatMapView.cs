@@ -102,6 +102,10 @@ namespace DorleRaLib.Forms.HeatMap
         private List<Candidate> _sequenced;
 
         internal bool IsLog = true;
+        /// <summary>
+        /// Set from the build type when the panel makes the map.
+        /// </summary>
+        public bool Debug { get; set; }
         internal HeatMapPanel HeatMapViewer;
 
         private bool _overviewCollapsed = false;

@@ -9,6 +9,10 @@ namespace DorleRaLibS.Data
     MsIm,
     RtIm,
     MsmsIm,
-    MsmsDia
+    MsmsDia,
+    // The viewer's names for the same views: MS1 over m/z and time, the mobility planes, the
+    // MS/MS map over mobility and the DIA windows.
+    Ms = MsRt, Ms1 = MsRt, NonMs2 = MsRt, None = MsRt, MsAndRt = MsRt, Targets = MsRt, All = MsRt,
+    MsAndIm = MsIm, RtAndIm = RtIm, Msms = MsmsIm, AllPasef = MsmsDia, Ms2 = MsmsDia, MST = MsmsDia
   }
 }
