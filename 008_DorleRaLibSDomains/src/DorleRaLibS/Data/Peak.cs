@@ -24,7 +24,7 @@ namespace DorleRaLibS.Data {
         public bool Refined { get; set; }
         public bool Flagged { get; set; }
         /// <summary>Intensity-weighted standard deviation of the calibrated centroids in ppm, set by CorrectMassesM.</summary>
-        public double Jitter { get; private set; } = double.NaN;
+        public double Jitter { get; set; } = double.NaN;
 
         public Peak(double[] mzCentroid, float[] mzMin, float[] mzMax, float[] smoothIntensities, float[] origIntensities,
             int[] scanIndices, byte[] charges, bool[] hasMsms,

@@ -391,7 +391,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
         /// or plain cross. doesSearchSpCross takes precedence over isMs3Cleavable. Like the other
         /// filters it runs two passes, keeps only scans with hits, and rewrites the chosen store.
         /// </summary>
-        public void FilterMultiIdentificationsCross(bool doMassFiltering, bool filterAaCounts, GroupParams param, bool filterComposition, ProteinSet proteinSet, bool doesSearchSpCross, bool isMs3Cleavable)
+        public void FilterMultiIdentificationsCross(bool doMassFiltering, bool filterAaCounts, GroupParams param, bool filterComposition, ProteinSet proteinSet, bool doesSearchSpCross = false, bool isMs3Cleavable = false)
         {
             ReadCalibration();
             var minMatchXl = param.minMatchXl;
@@ -728,7 +728,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
         /// Filters peak-level cross-link hits by minMatchXl and sets the forward and half-decoy
         /// flags from the top hit.
         /// </summary>
-        public void FilterPeakIdentificationsCross(GroupParams groupParams, ProteinSet proteinSet, bool isMs3Cleavable)
+        public void FilterPeakIdentificationsCross(GroupParams groupParams, ProteinSet proteinSet, bool isMs3Cleavable = false)
         {
             ReadCalibration();
             var minMatchXl = groupParams.minMatchXl;

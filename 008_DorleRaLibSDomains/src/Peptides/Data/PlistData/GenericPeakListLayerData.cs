@@ -889,6 +889,11 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
             }
         }
 
+        /// <summary>Calibrated m/z of a peak, the intensity-dependent correction taken at the peak's own intensity.</summary>
+        public double GetMz(int peakIndex) {
+            return GetMz(peakIndex, double.NaN);
+        }
+
         public double GetMz(int peakIndex, double intensity) {
             if (MzDependentCalibration == null) {
                 ReadCalibration();
