@@ -8,6 +8,7 @@ using DorleRaLibS.Data;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
+using DorleRaLibS.Domains.Peptides.Search;
 using MsLib.Raw;
 using MsLib.Search;
 using MsLib.Util;
