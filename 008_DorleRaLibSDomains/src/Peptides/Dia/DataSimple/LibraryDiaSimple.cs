@@ -138,24 +138,29 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple
             return recalNwindows1 * ArrayUtils.FullWidthHalfMaximum(deltaMassesPpm);
         }
 
+        /// <summary>
+        /// Per point of the matched profiles: the deviation in ppm of its m/z from the m/z
+        /// calculated for it, its m/z, retention-time index and intensity.
+        /// </summary>
         private (double[], double[], int[], double[]) GetMassCalibrationData(int nranges, string basePath, double qvalue,
             bool intensDependentRecal, bool precursors)
         {
+            var deltaMzsPpm = new List<double>();
             var mzs = new List<double>();
-            var mzPreds = new List<double>();
             var rtInds = new List<int>();
             var ints = new List<double>();
             foreach (var (profile, calcMass) in GetMatchedProfiles(nranges, basePath, qvalue, precursors))
             {
                 var (mzs0, mzPreds0, rtInds0, ints0) = profile.GetMzRecalData(calcMass, precursors ? 2 : 1);
+                for (int i = 0; i < mzs0.Length; i++)
+                    deltaMzsPpm.Add((mzs0[i] - mzPreds0[i]) / mzPreds0[i] * 1e6);
                 mzs.AddRange(mzs0);
-                mzPreds.AddRange(mzPreds0);
                 rtInds.AddRange(rtInds0);
                 // Intensities are collected only for intensity-dependent calibration.
                 if (intensDependentRecal)
                     ints.AddRange(ints0);
             }
-            return (mzs.ToArray(), mzPreds.ToArray(), rtInds.ToArray(), ints.ToArray());
+            return (deltaMzsPpm.ToArray(), mzs.ToArray(), rtInds.ToArray(), ints.ToArray());
         }
 
         /// <summary>
@@ -163,18 +168,18 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple
         /// </summary>
         private IDiaMzRecalibrationData PerformConstantMassCalibration(int nranges, string basePath, double qvalue, bool precursors)
         {
-            var (mzs, _, _, _) = GetMassCalibrationData(nranges, basePath, qvalue, false, precursors);
-            return new ConstantMzRecalibration(ArrayUtils.MostFrequentValue(mzs));
+            var (deltaMzsPpm, _, _, _) = GetMassCalibrationData(nranges, basePath, qvalue, false, precursors);
+            return new ConstantMzRecalibration(ArrayUtils.MostFrequentValue(deltaMzsPpm));
         }
 
         private IDiaMzRecalibrationData PerformNonlinearMassCalibration(int nranges, string basePath, double qvalue,
             GroupParams gp, double[] rts, bool precursors)
         {
-            var (mzs, mzPreds, rtInds, ints) =
+            var (deltaMzsPpm, mzs, rtInds, ints) =
                 GetMassCalibrationData(nranges, basePath, qvalue, gp.intensityDependentCalibration, precursors);
             var (calTimeMzs, calTimeIms, calMzMzs, calImsWeights, timeLs, mzLs) =
                 Recalibration.FirstSearchRecalibration(gp.centroidMatchTol, gp.intensityDependentCalibration, false, false,
-                    mzs, ArrayUtils.SubArray(rts, rtInds), mzPreds, DiaRecal.TransformIntensities(ints), null);
+                    deltaMzsPpm, ArrayUtils.SubArray(rts, rtInds), mzs, DiaRecal.TransformIntensities(ints), null);
             CubicSpline mzRecalFun = DiaRecal.GetMzDepCalibration(calTimeMzs, calMzMzs);
             double[] timeRecalFun = DiaRecal.GetTimeDepCalibration(calTimeIms, calImsWeights, rts);
             return new NonlinearMzRecalibration(mzRecalFun, timeRecalFun, timeLs, mzLs, gp.timsStep);
