@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaLibS.Domains.Peptides.Dia.DataSimple;
+using DorleRaLibS.Domains.Peptides.Dia.Library;
+using Xunit;
+
+namespace Tests
+{
+    // The DIA library search: a spectral library in the tab-separated layout SimpleLibraryParser reads,
+    // matched by the program's DIA steps against a Thermo raw file (in the stand-in's text layout) whose
+    // MS2 scans cycle through two isolation windows.
+    public class DiaTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "DiaTests_" + Guid.NewGuid().ToString("N"));
+
+        public DiaTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
+        {
+            {'G', 57.02146}, {'A', 71.03711}, {'S', 87.03203}, {'P', 97.05276}, {'V', 99.06841}, {'T', 101.04768},
+            {'L', 113.08406}, {'I', 113.08406}, {'N', 114.04293}, {'D', 115.02694}, {'Q', 128.05858}, {'K', 128.09496},
+            {'E', 129.04259}, {'H', 137.05891}, {'F', 147.06841}, {'R', 156.10111}, {'Y', 163.06333}, {'W', 186.07931}
+        };
+        private const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355;
+
+        // Each peptide is doubly charged, elutes at its own time and falls into its own isolation window.
+        private static readonly (string Sequence, string Protein, double Rt)[] Peptides =
+        {
+            ("GLSDYNAVEPK", "PROTA", 2.0), ("NLQEPSWGAVIR", "PROTB", 3.0)
+        };
+        private static readonly (double Min, double Max)[] Windows = { (550, 640), (640, 730) };
+
+        private static string F(double x) => x.ToString("0.######", CultureInfo.InvariantCulture);
+
+        private static double PrecursorMz(string seq) => (seq.Sum(c => Residues[c]) + Water) / 2 + Proton;
+
+        // Six singly charged y ions of the peptide, y3 to y8, with their library intensities.
+        private static (char Type, int Number, double Mz, double Intensity)[] Fragments(string seq) =>
+            Enumerable.Range(3, 6).Select(n => ('y', n, seq.Skip(seq.Length - n).Sum(c => Residues[c]) + Water + Proton, 1000.0 * (9 - n)))
+                .ToArray();
+
+        private static void WriteLibrary(string path)
+        {
+            var lines = new List<string>
+            {
+                "TransitionGroupId\tPrecursorMz\tPrecursorCharge\tDecoy\tProteinId\tModifiedPeptideSequence\tNormalizedRetentionTime\t" +
+                "ProductMz\tProductCharge\tLibraryIntensity\tFragmentType\tFragmentSeriesNumber"
+            };
+            foreach (var (seq, protein, rt) in Peptides)
+            {
+                foreach (var (type, number, mz, intensity) in Fragments(seq))
+                {
+                    lines.Add(string.Join("\t", seq + "_2", F(PrecursorMz(seq)), "2", "0", protein, seq, F(rt), F(mz), "1", F(intensity),
+                        type.ToString(), number.ToString()));
+                }
+            }
+            File.WriteAllLines(path, lines);
+        }
+
+        // An m/z peak in profile mode: 13 points 1.5 mDa apart.
+        private static void AddPeak(List<(double, double)> peaks, double mz, double height)
+        {
+            for (int j = -6; j <= 6; j++)
+            {
+                peaks.Add((mz + j * 0.0015, height * Math.Exp(-0.5 * Math.Pow(j * 0.0015 / 0.003, 2))));
+            }
+        }
+
+        private static string Scan(int scan, double rt, List<(double, double)> peaks, string ms2Fields)
+        {
+            var sorted = peaks.OrderBy(p => p.Item1).ToArray();
+            return "scan=" + scan + "\trt=" + F(rt) + "\torder=" + (ms2Fields == null ? "Ms" : "Ms2") +
+                   "\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Profile\t" + (ms2Fields ?? "") + "masses=" +
+                   string.Join(",", sorted.Select(p => F(p.Item1))) + "\tintensities=" + string.Join(",", sorted.Select(p => F(p.Item2)));
+        }
+
+        // Cycles of an MS1 scan and one MS2 scan per isolation window. A peptide's precursor envelope shows in
+        // the MS1 scans and its fragments (shifted by fragmentShift) in the MS2 scans of its window, while it
+        // elutes.
+        private static void WriteRawFile(string path, double fragmentShift)
+        {
+            var lines = new List<string>();
+            int scan = 1;
+            const double width = 0.04, cycle = 0.015;
+            for (double rt = 1.5; rt < 3.5; rt += cycle)
+            {
+                var ms1 = new List<(double, double)>();
+                var ms2 = Windows.Select(_ => new List<(double, double)>()).ToArray();
+                foreach (var (seq, _, apex) in Peptides)
+                {
+                    double elution = Math.Exp(-0.5 * Math.Pow((rt - apex) / width, 2));
+                    if (elution < 0.01) continue;
+                    double mass = seq.Sum(c => Residues[c]) + Water;
+                    double lambda = 0.000555 * mass;
+                    for (int k = 0; k < 5; k++)
+                    {
+                        double isotope = Math.Exp(-lambda) * Math.Pow(lambda, k) / Enumerable.Range(1, k).Aggregate(1, (a, b) => a * b);
+                        AddPeak(ms1, (mass + k * Neutron) / 2 + Proton, 1e7 * elution * isotope);
+                    }
+                    int w = Array.FindIndex(Windows, x => PrecursorMz(seq) >= x.Min && PrecursorMz(seq) < x.Max);
+                    foreach (var (_, _, mz, intensity) in Fragments(seq))
+                    {
+                        AddPeak(ms2[w], mz + fragmentShift, 100 * intensity * elution);
+                    }
+                }
+                lines.Add(Scan(scan++, rt, ms1, null));
+                for (int w = 0; w < Windows.Length; w++)
+                {
+                    double center = (Windows[w].Min + Windows[w].Max) / 2;
+                    lines.Add(Scan(scan++, rt + 0.005 * (w + 1), ms2[w], "precursors=" + F(center) +
+                        "\tactivations=HigherEnergyCollisionalDissociation\tenergies=28\ttrailer=MS2 Isolation Width:=" +
+                        F(Windows[w].Max - Windows[w].Min) + "\t"));
+                }
+            }
+            File.WriteAllLines(path, lines);
+        }
+
+        // The template of --create, edited as a user does for a DIA run with a spectral library file.
+        private string WriteParameterFile(double fragmentShift)
+        {
+            string fasta = Path.Combine(dir, "proteins.fasta");
+            File.WriteAllLines(fasta, Peptides.SelectMany(p => new[] { ">sp|" + p.Protein + "|" + p.Protein + "_TEST", "MK" + p.Sequence + "GG" }));
+            string library = Path.Combine(dir, "library.tsv");
+            WriteLibrary(library);
+            string raw = Path.Combine(dir, "run.raw");
+            WriteRawFile(raw, fragmentShift);
+            string path = Path.Combine(dir, "mqpar.xml");
+            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out _));
+            XDocument doc = XDocument.Load(path);
+            XElement root = doc.Root;
+            void SetList(XElement parent, string name, string tag, params string[] values) =>
+                parent.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
+            SetList(root, "filePaths", "string", raw);
+            SetList(root, "experiments", "string", "e1");
+            SetList(root, "fractions", "short", "32767");
+            SetList(root, "ptms", "boolean", "False");
+            SetList(root, "paramGroupIndices", "int", "0");
+            SetList(root, "referenceChannel", "string", "");
+            root.Element("numThreads").Value = "1";
+            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
+                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
+                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
+                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            XElement group = root.Element("parameterGroups").Element("parameterGroup");
+            group.Element("lcmsRunType").Value = "MaxDIA";
+            group.Element("diaLibraryType").Value = "1";
+            SetList(group, "diaLibraryPaths", "string", library);
+            foreach (var (name, value) in new[]
+                     {
+                         ("diaScoreN", "7"), ("diaMinScore", "1.99"), ("diaMassWindowFactor", "3.3"), ("diaNoMl", "True"),
+                         ("diaCorrThresholdFeatureClustering", "0.85"), ("diaPrecTolPpmFeatureClustering", "2"),
+                         ("diaFragTolPpmFeatureClustering", "2"), ("diaTopNForQuant", "10")
+                     })
+            {
+                group.Element(name).Value = value;
+            }
+            doc.Save(path);
+            return path;
+        }
+
+        // The library search's matches of the run, from the slice files its last round writes.
+        private (string Sequence, float Rt, bool IsDecoy)[] Matches()
+        {
+            string basePath = DorleRaTasks.GetPosLayerBasePath(Path.Combine(dir, "run.raw"));
+            return Enumerable.Range(0, Windows.Length).SelectMany(i => DiaDataFactorySimple.Read(basePath, i).Matches)
+                .Select(m => (m.Sequence, m.Rt, m.IsDecoy)).ToArray();
+        }
+
+        private void Run(double fragmentShift)
+        {
+            string mqpar = WriteParameterFile(fragmentShift);
+            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
+            try
+            {
+                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new WorkflowModel()));
+            }
+            finally
+            {
+                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
+            }
+        }
+
+        [Fact]
+        public void LibraryPeptidesAreFoundAtTheirRetentionTimes()
+        {
+            Run(0);
+            var matches = Matches();
+            foreach (var (seq, _, rt) in Peptides)
+            {
+                Assert.Contains(matches, m => m.Sequence == seq && !m.IsDecoy && Math.Abs(m.Rt - rt) < 0.03);
+            }
+        }
+
+        [Fact]
+        public void FragmentsOutsideTheMassToleranceAreNotMatched()
+        {
+            // 0.05 Th is about 100 ppm at the fragments' m/z, five times the initial fragment tolerance.
+            Run(0.05);
+            Assert.DoesNotContain(Matches(), m => !m.IsDecoy);
+        }
+    }
+}
