@@ -10,6 +10,7 @@ using DorleRaLibS.Domains.Peptides.ProteinTasks;
 using DorleRaLibS.Domains.Peptides.Search;
 using DorleRaLibS.Domains.Peptides.Table;
 using MsLib.Data.Protein;
+using MsLib.Fragment;
 using MsLib.Search;
 using MsLib.Util;
 using Xunit;
@@ -51,7 +52,10 @@ namespace Tests
                 Ptms = new[] { false }, ParamGroupIndices = new[] { 0 }, ReferenceChannel = new[] { "" }, peptideFdr = peptideFdr,
                 fastaFiles = new[] { new FastaFileInfo(fasta, ">.*\\|(.*)\\|", ">(.*)", "", "", "", "") }
             };
-            mqpar.groups = new[] { new GroupParams() };
+            mqpar.groups = new[] { new GroupParams { enzymes = new[] { "Trypsin/P" } } };
+            // The Orbitrap MS/MS settings: 12 peaks per 100 Da, 20 ppm matching.
+            mqpar.msmsParams["FTMS"] = new FragmentSpectrumSettings("FTMS", 12, 100, 20, true, 10, true, 7, true, true, true,
+                true, true, false, true);
             mqpar.Write(mqparPath, new Version(2, 0, 0, 0));
             return DorleRaParams.Read(mqparPath);
         }
@@ -163,6 +167,8 @@ namespace Tests
             DorleRaParams mqpar = WriteParameters(mqparPath, 0.01);
             string[] sequences = Shared.Concat(Third).ToArray();
             WriteRawFile(mqpar.FilePaths[0], sequences);
+            // The workflow's first step: the combined folder with the settings of all groups.
+            DorleRaTasks.Configure(mqparPath, mqpar.CombinedFolder);
             ProteinSet proteins = mqpar.GetProteinSet();
             var hits = sequences.Select((s, i) => Hit(s, proteins.GetIndex(i < 2 ? "P1" : "P3"), 120, 0.001)).ToList();
             // Peak hits of scans 2 to 5, with the prepared MS/MS spectra of the run beside them.
@@ -189,6 +195,13 @@ namespace Tests
                 buffer.Flush(writer, offsets);
             }
             new MsmsData(layer.BasePath + Suffix.aplBin, layer.BasePath + Suffix.aplInd, offsets.ToArray(), new[] { 2, 3, 4, 5 });
+            // What feature detection leaves for the MS/MS scans when it ends: the scan times, no
+            // precursor intensity fractions and no precursor full scans.
+            var rawLayer = layer.RawFileLayer;
+            layer.PeakListLayer.SetRawInfo(rawLayer.Ms2ScanNumbers, rawLayer.Ms1Rt, rawLayer.Ms2Rt);
+            layer.PeakListLayer.WriteMzrtInfo();
+            layer.PeakListLayer.FillIntensityPercentage(sequences.Length);
+            layer.PeakListLayer.FillPrecursorIntensity(sequences.Length);
             layer.Dispose();
             string combined = mqpar.CombinedFolder;
             Directory.CreateDirectory(combined);
@@ -206,8 +219,15 @@ namespace Tests
             Assert.Contains("Sequence", evidence[0].Split('\t'));
             Assert.Contains("MS/MS scan number", evidence[0].Split('\t'));
             Assert.Equal(sequences.OrderBy(s => s), Column(evidence, "Sequence").OrderBy(s => s));
+            Assert.All(Column(evidence, "Modifications"), m => Assert.Equal("Unmodified", m));
             string[] peptides = File.ReadAllLines(Path.Combine(mqpar.TxtFolder, "peptides.txt"));
             Assert.Equal(sequences.OrderBy(s => s), Column(peptides, "Sequence").OrderBy(s => s));
+            // Each peptide names the protein whose digest holds it.
+            string[] peptideSequences = Column(peptides, "Sequence"), peptideProteins = Column(peptides, "Proteins");
+            for (int i = 0; i < peptideSequences.Length; i++)
+            {
+                Assert.Equal(Shared.Contains(peptideSequences[i]) ? "P1" : "P3", peptideProteins[i]);
+            }
             string[] groups = File.ReadAllLines(Path.Combine(mqpar.TxtFolder, "proteinGroups.txt"));
             Assert.Equal(new[] { "P1", "P3" }, Column(groups, "Protein IDs").OrderBy(s => s));
         }

@@ -20,14 +20,29 @@ namespace MsLib.Search {
         public double Pep { get; set; } = double.NaN;
         public LinkPatternData LinkPatternData { get; }
 
+        /// <summary>
+        /// For cross-links, the smaller number of matched fragments of the two peptides (of the
+        /// one peptide when there is no second); what the minimum-match filter compares.
+        /// </summary>
+        public int MinCountCross { get; }
+
         public AndromedaPeptide(AndromedaMonoPeptide peptide1, double mass, int charge, double deltaMass, double pep,
-            double score, AndromedaMonoPeptide peptide2, LinkPatternData linkPatternData) {
+            double score, AndromedaMonoPeptide peptide2, LinkPatternData linkPatternData)
+            : this(peptide1, mass, charge, deltaMass, pep, score,
+                peptide2 == null ? peptide1.Nmatches : Math.Min(peptide1.Nmatches, peptide2.Nmatches), peptide2,
+                linkPatternData) {
+        }
+
+        /// <summary>A hit with the match count given rather than taken from the peptides.</summary>
+        public AndromedaPeptide(AndromedaMonoPeptide peptide1, double mass, int charge, double deltaMass, double pep,
+            double score, int minCountCross, AndromedaMonoPeptide peptide2, LinkPatternData linkPatternData) {
             Peptide1 = peptide1;
             Mass = mass;
             Charge = charge;
             DeltaMass = deltaMass;
             Pep = pep;
             Score = score;
+            MinCountCross = minCountCross;
             Peptide2 = peptide2;
             LinkPatternData = linkPatternData;
         }
@@ -40,6 +55,7 @@ namespace MsLib.Search {
             DeltaMass = reader.ReadDouble();
             Charge = reader.ReadInt32();
             Pep = reader.ReadDouble();
+            MinCountCross = reader.ReadInt32();
             if (reader.ReadBoolean()) {
                 LinkPatternData = new LinkPatternData(reader.ReadString(), reader.ReadString(), reader.ReadString(),
                     reader.ReadString(), reader.ReadString());
@@ -55,6 +71,7 @@ namespace MsLib.Search {
             writer.Write(DeltaMass);
             writer.Write(Charge);
             writer.Write(Pep);
+            writer.Write(MinCountCross);
             writer.Write(LinkPatternData != null);
             if (LinkPatternData != null) {
                 writer.Write(LinkPatternData.InterLinks);
@@ -162,6 +179,191 @@ namespace MsLib.Search {
         /// <summary>Accessions of the proteins the (first) peptide occurs in.</summary>
         public string[] GetProteinIds(ProteinSet proteinSet) {
             return Peptide1.ProteinIndices.Where(i => i >= 0).Select(proteinSet.GetName).ToArray();
+        }
+
+        /// <summary>True if any of the peptides occurs in a protein that is not a decoy.</summary>
+        public bool HasAForwardHit(ProteinSet proteinSet) {
+            return IsForward(Peptide1, proteinSet) || (Peptide2 != null && IsForward(Peptide2, proteinSet));
+        }
+
+        /// <summary>The modifications of the (first) peptide without its labels.</summary>
+        public PeptideModificationState GetTrueModifications() {
+            return Peptide1.Modifications?.GetTrueModifications() ?? new PeptideModificationState(Peptide1.Sequence.Length);
+        }
+
+        /// <summary>
+        /// Whether every placed modification fits where it sits: a known modification, on a
+        /// residue it names (a terminal one also on the residue at its end), and the terminal
+        /// places holding terminal modifications of that end.
+        /// </summary>
+        public bool ValidModifications() {
+            return ValidModifications(Peptide1) && (Peptide2 == null || ValidModifications(Peptide2));
+        }
+
+        private static bool ValidModifications(AndromedaMonoPeptide peptide) {
+            PeptideModificationState mods = peptide.Modifications;
+            if (mods == null) {
+                return true;
+            }
+            string sequence = peptide.Sequence;
+            for (int i = 0; i < mods.Length; i++) {
+                ushort m = mods.GetModificationAt(i);
+                if (m == PeptideModificationState.unmodifiedIndex) {
+                    continue;
+                }
+                if (m >= Tables.ModificationList.Length || i >= sequence.Length) {
+                    return false;
+                }
+                Modification mod = Tables.ModificationList[m];
+                bool atEnd = mod.IsNterminal && i == 0 || mod.IsCterminal && i == sequence.Length - 1;
+                if (!mod.IsInternal && !atEnd) {
+                    return false;
+                }
+                if (mod.AaCount > 0 && !mod.HasAa(sequence[i])) {
+                    return false;
+                }
+            }
+            return ValidTerminal(mods.NTermModification, true) && ValidTerminal(mods.CTermModification, false);
+        }
+
+        private static bool ValidTerminal(ushort m, bool nterm) {
+            if (m == PeptideModificationState.unmodifiedIndex) {
+                return true;
+            }
+            if (m >= Tables.ModificationList.Length) {
+                return false;
+            }
+            Modification mod = Tables.ModificationList[m];
+            return nterm ? mod.IsNterminal : mod.IsCterminal;
+        }
+
+        /// <summary>
+        /// Whether the peptide's counts of the labelled residues (aas, together over both
+        /// peptides of a pair) equal the counts the multiplet's label spacing implies. Residues
+        /// in conflictingAas, targeted by more than one label, are not compared; nor are any
+        /// when the multiplet has no counts or only zeros (an unpartnered feature whose counts
+        /// are unknown).
+        /// </summary>
+        public bool FitsAaCounts(char[] aas, int[] counts, char[] conflictingAas) {
+            if (aas == null || counts == null || counts.All(c => c == 0)) {
+                return true;
+            }
+            string sequence = Peptide1.Sequence + (Peptide2?.Sequence ?? "");
+            for (int k = 0; k < aas.Length && k < counts.Length; k++) {
+                if (conflictingAas != null && Array.IndexOf(conflictingAas, aas[k]) >= 0) {
+                    continue;
+                }
+                if (sequence.Count(c => c == aas[k]) != counts[k]) {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Elemental composition of the peptide (of both peptides of a pair, without a
+        /// cross-linker): the free residues, the placed modifications, and the given fixed
+        /// modifications on the residues and termini those leave unmodified.
+        /// </summary>
+        public Molecule CalcComposition(Modification[] fixedMods) {
+            Molecule result = CalcComposition(Peptide1, fixedMods);
+            return Peptide2 == null ? result : Molecule.Sum(result, CalcComposition(Peptide2, fixedMods));
+        }
+
+        private static Molecule CalcComposition(AndromedaMonoPeptide peptide, Modification[] fixedMods) {
+            string sequence = peptide.Sequence;
+            Molecule result = AminoAcids.GetPeptideMolecule(sequence);
+            PeptideModificationState mods = peptide.Modifications;
+            bool[] taken = new bool[sequence.Length];
+            bool ntermTaken = false, ctermTaken = false;
+            if (mods != null) {
+                for (int i = 0; i < mods.Length && i < sequence.Length; i++) {
+                    ushort m = mods.GetModificationAt(i);
+                    if (m == PeptideModificationState.unmodifiedIndex) {
+                        continue;
+                    }
+                    result = Molecule.Sum(result, new Molecule(Tables.ModificationList[m].Composition));
+                    taken[i] = true;
+                }
+                if (mods.NTermModification != PeptideModificationState.unmodifiedIndex) {
+                    result = Molecule.Sum(result, new Molecule(Tables.ModificationList[mods.NTermModification].Composition));
+                    ntermTaken = true;
+                }
+                if (mods.CTermModification != PeptideModificationState.unmodifiedIndex) {
+                    result = Molecule.Sum(result, new Molecule(Tables.ModificationList[mods.CTermModification].Composition));
+                    ctermTaken = true;
+                }
+            }
+            foreach (Modification mod in fixedMods ?? new Modification[0]) {
+                if (mod.IsInternal) {
+                    for (int i = 0; i < sequence.Length; i++) {
+                        if (!taken[i] && mod.HasAa(sequence[i])) {
+                            result = Molecule.Sum(result, new Molecule(mod.Composition));
+                            taken[i] = true;
+                        }
+                    }
+                } else if (mod.IsNterminal ? !ntermTaken : !ctermTaken) {
+                    int end = mod.IsNterminal ? 0 : sequence.Length - 1;
+                    if (mod.AaCount > 0 && (sequence.Length == 0 || !mod.HasAa(sequence[end]))) {
+                        continue;
+                    }
+                    result = Molecule.Sum(result, new Molecule(mod.Composition));
+                    if (mod.IsNterminal) {
+                        ntermTaken = true;
+                    } else {
+                        ctermTaken = true;
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The label state (0 to multiplicity - 1) the peptide's labelled residues (aas) carry:
+        /// the one state whose labels (by name, per state) account for the modification on each
+        /// such residue, a residue without a label of the state staying unmodified. -1 when no
+        /// state or more than one fits (as for a peptide without labelled residues). Other
+        /// modifications on a labelled residue count as no label.
+        /// </summary>
+        public int CalcLabelIndex(char[] aas, byte multiplicity, string[][] labels) {
+            int found = -1;
+            for (int state = 0; state < multiplicity && state < labels.Length; state++) {
+                if (!FitsLabelState(aas, labels[state])) {
+                    continue;
+                }
+                if (found >= 0) {
+                    return -1;
+                }
+                found = state;
+            }
+            return found;
+        }
+
+        private bool FitsLabelState(char[] aas, string[] labels) {
+            var labelMods = (labels ?? new string[0]).Where(Tables.Modifications.ContainsKey)
+                .Select(l => Tables.Modifications[l]).Where(m => m.IsInternal).ToArray();
+            foreach (AndromedaMonoPeptide peptide in new[] { Peptide1, Peptide2 }) {
+                if (peptide == null) {
+                    continue;
+                }
+                for (int i = 0; i < peptide.Sequence.Length; i++) {
+                    char aa = peptide.Sequence[i];
+                    if (Array.IndexOf(aas, aa) < 0) {
+                        continue;
+                    }
+                    Modification label = labelMods.FirstOrDefault(m => m.HasAa(aa));
+                    ushort expected = label?.Index ?? PeptideModificationState.unmodifiedIndex;
+                    ushort actual = peptide.Modifications == null || i >= peptide.Modifications.Length
+                        ? PeptideModificationState.unmodifiedIndex
+                        : peptide.Modifications.GetModificationAt(i);
+                    bool actualIsLabel = actual != PeptideModificationState.unmodifiedIndex &&
+                        actual < Tables.ModificationList.Length && Tables.ModificationList[actual].IsIsotopicMod;
+                    if ((actualIsLabel ? actual : PeptideModificationState.unmodifiedIndex) != expected) {
+                        return false;
+                    }
+                }
+            }
+            return true;
         }
 
         public void Dispose() {

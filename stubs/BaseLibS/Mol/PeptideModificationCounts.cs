@@ -53,6 +53,10 @@ namespace BaseLibS.Mol {
 		public string ToStringSemicolon() =>
 			string.Join(";", ModificationTypes.Select((m, i) => (counts[i] > 1 ? counts[i] + " " : "") + Tables.ModificationList[m].Name));
 
+		/// <summary>As the result tables show it: "Unmodified", or such as "Acetyl (Protein N-term),2 Oxidation (M)".</summary>
+		public override string ToString() => IsEmpty ? "Unmodified" :
+			string.Join(",", ModificationTypes.Select((m, i) => (counts[i] > 1 ? counts[i] + " " : "") + Tables.ModificationList[m].Name));
+
 		public override bool Equals(object obj) => obj is PeptideModificationCounts o && o.ModificationTypes.SequenceEqual(ModificationTypes) &&
 			o.counts.SequenceEqual(counts);
 

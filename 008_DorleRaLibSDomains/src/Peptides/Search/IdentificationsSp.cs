@@ -313,6 +313,10 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             if (peptides == null) {
                 Read();
             }
+            // Without a second-peptide file there is nothing to add.
+            if (peptides == null) {
+                return;
+            }
             foreach (AndromedaPeptide[] p in peptides) {
                 AndromedaPeptide p0 = p[0];
                 int[] proteinIndices = p0.Peptide1.ProteinIndices;
@@ -375,6 +379,9 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             ) {
             if (peptides == null) {
                 Read();
+            }
+            if (peptides == null) {
+                return;
             }
             GroupParams param = mqpar.GetGroupParamsForFile(fileIndex);
             Dictionary<ushort, Modification2> specialMods = param.GetSpecialMods();
