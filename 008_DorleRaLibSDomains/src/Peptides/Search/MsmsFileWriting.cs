@@ -1351,7 +1351,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             ////PEAK
             int peakIndex = peakList.GetPeakIndexForMsmsScanNumber(scanNumber);
             charge = -1;
-            return peakIndex != -1 ? peakList.GetMz(peakIndex, double.NaN) : simpleMz;
+            return peakIndex != -1 ? peakList.GetMz(peakIndex) : simpleMz;
         }
 
         /// <summary>

@@ -478,18 +478,18 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 {
                     row["DN Sequence"] = dn.Result[scanIndex].Sequence;
                     row["DN Score"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].Score, 5);
-                    row["DN Normalized Score"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].NormScore, 5);
-                    row["DN nterm mass"] = dn.Result[scanIndex].NTermMass;
-                    row["DN cterm mass"] = dn.Result[scanIndex].CTermMass;
+                    row["DN Normalized Score"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].NormalizedScore, 5);
+                    row["DN nterm mass"] = dn.Result[scanIndex].NtermMass;
+                    row["DN cterm mass"] = dn.Result[scanIndex].CtermMass;
                     // The missing mass is the sum of the unexplained N- and C-terminal masses of
                     // the de novo candidate. For example, 114.04 + 0 gives 114.04.
-                    row["DN missing mass"] = dn.Result[scanIndex].NTermMass + dn.Result[scanIndex].CTermMass;
+                    row["DN missing mass"] = dn.Result[scanIndex].NtermMass + dn.Result[scanIndex].CtermMass;
                     row["DN Sequence2"] = dn.Result[scanIndex].Sequence2;
                     row["DN Score2"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].Score2, 5);
-                    row["DN Normalized Score2"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].NormScore2, 5);
-                    row["DN nterm mass2"] = dn.Result[scanIndex].NTermMass2;
-                    row["DN cterm mass2"] = dn.Result[scanIndex].CTermMass2;
-                    row["DN missing mass2"] = dn.Result[scanIndex].NTermMass2 + dn.Result[scanIndex].CTermMass2;
+                    row["DN Normalized Score2"] = NumUtils.RoundSignificantDigits(dn.Result[scanIndex].NormalizedScore2, 5);
+                    row["DN nterm mass2"] = dn.Result[scanIndex].NtermMass2;
+                    row["DN cterm mass2"] = dn.Result[scanIndex].CtermMass2;
+                    row["DN missing mass2"] = dn.Result[scanIndex].NtermMass2 + dn.Result[scanIndex].CtermMass2;
                     row["DN Score diff"] = dn.Result[scanIndex].Score - dn.Result[scanIndex].Score2;
                 }
 
