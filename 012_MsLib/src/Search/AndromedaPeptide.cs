@@ -29,7 +29,7 @@ namespace MsLib.Search {
         public AndromedaPeptide(AndromedaMonoPeptide peptide1, double mass, int charge, double deltaMass, double pep,
             double score, AndromedaMonoPeptide peptide2, LinkPatternData linkPatternData)
             : this(peptide1, mass, charge, deltaMass, pep, score,
-                peptide2 == null ? peptide1?.Nmatches ?? 0 : Math.Min(peptide1?.Nmatches ?? 0, peptide2.Nmatches), peptide2,
+                peptide2 == null ? peptide1.Nmatches : Math.Min(peptide1.Nmatches, peptide2.Nmatches), peptide2,
                 linkPatternData) {
         }
 

@@ -505,7 +505,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     continue;
                 }
                 double mz = rawFile.GetMs3ParentMz2(runIndex);
-                int[] intense = Enumerable.Reverse(ms2spec.intensities.Order()).Take(NumSignaturePeaks).ToArray();
+                int[] intense = ms2spec.intensities.Order().AsEnumerable().Reverse().Take(NumSignaturePeaks).ToArray();
                 if (intense.Any(i => Math.Abs(ms2spec.masses[i] - mz) < tolerance))
                 {
                     hits.TryGetValue(ms2ScanNumber, out int n);
