@@ -39,6 +39,27 @@ namespace Tests
         };
         private const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355;
 
+        // b and y ions, singly charged, with their intensities; y ions the higher.
+        private static List<(double, double)> Fragments(string seq)
+        {
+            var fragments = new List<(double, double)>();
+            for (int n = 1; n < seq.Length; n++)
+            {
+                fragments.Add((seq.Take(n).Sum(c => Residues[c]) + Proton, 3e4 + 1e3 * n));
+                fragments.Add((seq.Skip(seq.Length - n).Sum(c => Residues[c]) + Water + Proton, 8e4 + 2e3 * n));
+            }
+            fragments.Sort();
+            return fragments;
+        }
+
+        // Tryptic peptides of 7 to 25 residues.
+        private static IEnumerable<string> Digest(string protein) =>
+            System.Text.RegularExpressions.Regex.Split(protein, "(?<=[KR])(?!P)").Where(p => p.Length >= 7 && p.Length <= 25);
+
+        // The decoy peptides (of the reversed proteins) and those of the third protein.
+        private static readonly string[] NoisePeptides = new[] { PeptidesA, PeptidesB, PeptidesC }
+            .SelectMany(p => Digest(new string(Protein(p).Reverse().ToArray()))).Concat(PeptidesC).ToArray();
+
         private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
 
         // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
@@ -50,6 +71,7 @@ namespace Tests
             const double start = 1, spacing = 0.5, width = 0.04, cycle = 0.015;
             double end = start + spacing * peptides.Length;
             var ms2Done = new HashSet<int>();
+            var random = new Random(7);
             for (double rt = 0.5; rt < end + 0.5; rt += cycle)
             {
                 var masses = new List<double>();
@@ -75,6 +97,17 @@ namespace Tests
                 var order = Enumerable.Range(0, masses.Count).OrderBy(x => masses[x]).ToArray();
                 lines.Add("scan=" + scan++ + "\trt=" + F(rt) + "\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Profile\tmasses=" +
                     string.Join(",", order.Select(x => F(masses[x]))) + "\tintensities=" + string.Join(",", order.Select(x => F(intensities[x]))));
+                // A spectrum of noise with a few fragments of a decoy peptide or of a peptide of the
+                // third protein: these random hits give the score distribution that the posterior
+                // error probabilities are estimated from, and fall below the FDR threshold.
+                string decoy = NoisePeptides[scan % NoisePeptides.Length];
+                double decoyMz = (decoy.Sum(c => Residues[c]) + Water) / 2 + Proton;
+                var noise = Enumerable.Range(0, 40).Select(x => 100 + 1400 * random.NextDouble())
+                    .Concat(Fragments(decoy).Where((f, x) => x % 5 == 1).Select(f => f.Item1)).OrderBy(x => x).ToArray();
+                lines.Add("scan=" + scan++ + "\trt=" + F(rt + 0.001) + "\torder=Ms2\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Centroid\t" +
+                    "precursors=" + F(decoyMz) + "\tactivations=HigherEnergyCollisionalDissociation\tenergies=28\ttrailer=Monoisotopic M/Z:=" + F(decoyMz) +
+                    "|MS2 Isolation Width:=1.4\tmasses=" + string.Join(",", noise.Select(F)) + "\tintensities=" +
+                    string.Join(",", noise.Select(x => F(1e4 * (1 + random.NextDouble())))));
                 for (int i = 0; i < peptides.Length; i++)
                 {
                     double apex = start + spacing * i;
@@ -82,13 +115,7 @@ namespace Tests
                     ms2Done.Add(i);
                     string seq = peptides[i];
                     double mz = (seq.Sum(c => Residues[c]) + Water) / 2 + Proton;
-                    var fragments = new List<(double, double)>();
-                    for (int n = 1; n < seq.Length; n++)
-                    {
-                        fragments.Add((seq.Take(n).Sum(c => Residues[c]) + Proton, 3e4 + 1e3 * n));
-                        fragments.Add((seq.Skip(seq.Length - n).Sum(c => Residues[c]) + Water + Proton, 8e4 + 2e3 * n));
-                    }
-                    fragments.Sort();
+                    var fragments = Fragments(seq);
                     for (int repeat = 0; repeat < 2; repeat++)
                     {
                         lines.Add("scan=" + scan++ + "\trt=" + F(rt + 0.002 * (repeat + 1)) + "\torder=Ms2\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\t" +

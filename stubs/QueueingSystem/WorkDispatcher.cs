@@ -160,7 +160,8 @@ namespace QueueingSystem
 				GetNumInternalThreads(taskIndex).ToString(), profile.ToString(), Id.ToString(), SoftwareId.ToString()
 			}.Concat(args).ToList();
 			string program;
-			if (dotNetCore)
+			// Under .NET Core only when its task runner is installed beside the program.
+			if (dotNetCore && File.Exists(Path.Combine(dir, ExecutableCore)))
 			{
 				program = "dotnet";
 				all.Insert(0, Path.Combine(dir, ExecutableCore));

@@ -41,8 +41,10 @@ namespace BaseLibS.Util {
             return o == null ? "" : string.Join(separator1, o.Select(x => Concat(separator2, x)));
         }
 
-        /// <summary>Inverse of Concat(separator1, separator2, o); an empty text gives an empty array.</summary>
+        /// <summary>Inverse of Concat(separator1, separator2, o); an empty text gives an empty array, the text "null" (written for
+        /// a missing list) null.</summary>
         public static string[][] Split(char separator1, char separator2, string s) {
+            if (s == "null") return null;
             if (string.IsNullOrEmpty(s)) return new string[0][];
             return s.Split(separator1).Select(x => x.Length == 0 ? new string[0] : x.Split(separator2)).ToArray();
         }

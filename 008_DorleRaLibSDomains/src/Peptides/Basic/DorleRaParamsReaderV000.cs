@@ -164,11 +164,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 if (level == 3)
                 {
                     StartElementGroupToplevel(qName);
-                    // An empty field is closed at once, so its value is set from an empty buffer.
-                    if (isEmpty)
-                    {
-                        EndElementGroupToplevel(qName);
-                    }
                 }
                 else
                 {

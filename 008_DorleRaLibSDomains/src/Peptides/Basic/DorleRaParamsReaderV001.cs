@@ -158,10 +158,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 if (level == 3)
                 {
                     StartElementGroupToplevel(qName);
-                    if (isEmpty)
-                    {
-                        EndElementGroupToplevel(qName);
-                    }
                 }
                 else
                 {
