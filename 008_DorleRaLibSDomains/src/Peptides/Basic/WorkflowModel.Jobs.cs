@@ -63,7 +63,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 jobs.Add(perFile(new CalcPeakProperties(epar)));
             }
             jobs.Add(perFile(new MassCalculator(epar)));
-            jobs.Add(perFile(new ComplexityCalculator(epar)));
             if (p.compositionPrediction == CompositionPredictionMode.Train)
             {
                 jobs.Add(perFile(new CompositionPredictionTrain(epar)));
@@ -178,6 +177,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(new UPeptideAssembler(epar));
             jobs.Add(new FinishProteinAssembly(epar));
             jobs.Add(perFile(new UpdateIdentifications(epar)));
+            // The complexity of each run counts its identified features and MS/MS scans.
+            jobs.Add(perFile(new ComplexityCalculator(epar)));
 
             // Dependent peptides
             if (p.dependentPeptides)
