@@ -10,6 +10,7 @@ namespace DorleRaLib.Forms
     using BaseLib.Graphic;
     using BaseLibS.Graph;
     using BaseLibS.Graph.Base;
+    using DorleRaLibS.Graph;
     using Utils.Num;
 
     public class IsotopePanel : BaseDrawControl
@@ -100,6 +101,11 @@ namespace DorleRaLib.Forms
         public int OldWidth { private get; set; }
 
         public IsotopeViewer IsotopePlot { private get; set; }
+
+        /// <summary>
+        /// With LinesPoints each column with a value also gets a small square.
+        /// </summary>
+        public SpectrumPlotStyle Style { get; set; }
 
         /// <summary>
         /// Initializes a new instance of the IsotopePanel class.
@@ -269,6 +275,11 @@ namespace DorleRaLib.Forms
 
                 var valMax = this.ModelToViewY(vMax, this.IsotopePlot.Logarithmic);
                 var valMin = this.ModelToViewY(vMin, this.IsotopePlot.Logarithmic);
+
+                if (Style == SpectrumPlotStyle.LinesPoints && vMax > 0)
+                {
+                    g.DrawRectangle(pen, index - 1, valMax - 1, 2, 2);
+                }
 
                 // Skips zero-length bars where min and max round to the same pixel.
                 if (valMax != valMin)

@@ -19,14 +19,14 @@ namespace DorleRaLib.Forms
 	/// </summary>
 	public class IsotopeViewer : BasicUserControl
 	{
-		private readonly NumericAxisView bottomAxis;
+		protected readonly NumericAxisView bottomAxis;
 		private readonly NumericAxisView leftAxis;
 		private readonly NumericAxisView rightAxis;
 		private readonly NumericAxisView topAxis;
 
 		private readonly Control leftAxisControl;
 		private readonly Control topAxisControl;
-		private readonly Control bottomAxisControl;
+		protected readonly Control bottomAxisControl;
 
 		internal CubicSpline moleculeProfile;
 		private bool logarithmic;
@@ -381,7 +381,7 @@ namespace DorleRaLib.Forms
 		/// Does nothing until ViewerControl is set; it samples the current zoom window with one bin
 		/// per panel pixel.
 		/// </summary>
-		public void FireDataNeeded()
+		public virtual void FireDataNeeded()
 		{
 			if (ViewerControl != null)
 			{
@@ -458,7 +458,7 @@ namespace DorleRaLib.Forms
 		/// Scales the left axis from the per-bin maxima. In log mode, non-positive values become
 		/// NaN and never win the comparison.
 		/// </summary>
-		private void AdjustIntensityAxis()
+		protected void AdjustIntensityAxis()
 		{
 			var val = 0.0;
 			var data1 = this.data;

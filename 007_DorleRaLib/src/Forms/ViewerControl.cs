@@ -684,14 +684,14 @@ namespace DorleRaLib.Forms
             double maxIntensity = ranges.Item7;
             double mzMin2 = Math.Min(mzMin, mzMsmsMin);
             double mzMax2 = Math.Max(mzMax, mzMsmsMax);
-            HeatMapViewerMs?.WidenRange(mzMin, mzMax, timeMin, timeMax);
-            HeatMapViewerMsms?.WidenRange(mzMsmsMin, mzMsmsMax, timeMin, timeMax);
-            ms1SpectrumViewer!.WidenRange(mzMin, mzMax);
+            HeatMapViewerMs?.WidenRange(mzMin, mzMax, timeMin, timeMax, false);
+            HeatMapViewerMsms?.WidenRange(mzMsmsMin, mzMsmsMax, timeMin, timeMax, false);
+            ms1SpectrumViewer!.WidenRange(mzMin, mzMax, false);
             // The isotope viewer spans both MS and MS/MS m/z. For example, MS 300–1600 and MS/MS
             // 100–2000 widen it to 100–2000.
-            isotopeViewer!.WidenRange(mzMin2, mzMax2);
-            chromatogramViewer!.WidenRange(timeMin, timeMax);
-            rtAlignmentViewer!.WidenRange(timeMin, timeMax);
+            isotopeViewer!.WidenRange(mzMin2, mzMax2, false);
+            chromatogramViewer!.WidenRange(timeMin, timeMax, false);
+            rtAlignmentViewer!.WidenRange(timeMin, timeMax, false);
             if (HeatMapViewerMs != null)
                 HeatMapViewerMs.ColorScale.Max = Math.Max(HeatMapViewerMs.ColorScale.Max,
                     maxIntensity);
