@@ -5,6 +5,7 @@ using BaseLib.Forms;
 using BaseLib.Forms.Base;
 using BaseLib.Graphic;
 using BaseLibS.Graph;
+using Axis = BaseLibS.Graph.Axis;
 using BaseLibS.Util;
 using DorleRaLibS.Graph;
 using Math = System.Math;

@@ -121,7 +121,7 @@ namespace DorleRaLib.Forms
                     ViewerFormUtils.pointColor,
                     ViewerFormUtils.pointSymbol,
                     _heatMapSettings.Masses, _heatMapSettings.Times,
-                    ColorScale.GetColor, _heatMapData, false, _heatMapSettings.DiaInd);
+                    ColorScale.GetColor, _heatMapData, false, _heatMapSettings.DiaInd, null);
                 lockBackBuffer = false;
             }
 
@@ -211,7 +211,7 @@ namespace DorleRaLib.Forms
                     _heatMapSettings.Positive, _heatMapSettings.Iresolution,
                     _heatMapSettings.MultiMapVisibleData, _heatMapSettings.ZIndMin, _heatMapSettings.ZIndMax,
                     _heatMapSettings.Resolution,
-                    _heatMapSettings.Wmodel.BasicParams.UseDotNetCore);
+                    _heatMapSettings.Wmodel.BasicParams.UseDotNetCore, _heatMapSettings.DiaInd);
                 valuesBuffer[_heatMapData.GetRawFilePath(RunIndex)] = values;
             }
 

@@ -1168,7 +1168,7 @@ namespace DorleRaLib.Forms
             isotopeViewer.ViewerControl = null;
             isotopeViewer.XLabel = "m/z";
             isotopeViewer.YLabel = "Intensity";
-            chromatogramViewer = new ChromatogramControl
+            chromatogramViewer = new ChromatogramControl(_viewerSettings, _viewerData)
             {
                 BackColor = Color.White,
                 FillColor = Color.White,
@@ -1193,7 +1193,7 @@ namespace DorleRaLib.Forms
                 XLabel = "Retention time",
                 YLabel = "Intensity"
             };
-            rtAlignmentViewer = new RtAlignmentViewer
+            rtAlignmentViewer = new RtAlignmentViewer(_viewerSettings, _viewerData)
             {
                 BackColor = Color.White,
                 Dock = DockStyle.Fill,
@@ -1218,7 +1218,7 @@ namespace DorleRaLib.Forms
                 XLabel = "Time",
                 YLabel = "Intensity"
             };
-            multiMapViewer = new MultiMapViewer
+            multiMapViewer = new MultiMapViewer(_viewerSettings, _viewerData, new MultiMapSettings())
             {
                 Dock = DockStyle.Fill,
                 Location = new Point(0, 0),
@@ -1246,6 +1246,7 @@ namespace DorleRaLib.Forms
                 leftTabControl.Controls.Add(isotopeSimulationTab);
                 leftTabControl.Controls.Add(massCalibrationTab);
                 leftTabControl.Controls.Add(rtAlignmentTab);
+                msmsMapTab = new MsmsHeatMapView(_viewerSettings);
                 msmsMapPresenter = new MsmsHeatMapPresenter(ServerSession, msmsMapTab);
                 msmsMapTab.Tag = msmsMapPresenter;
                 TabPage msmsMapSideTabPage = new TabPage(Text =  Properties.Resources.ViewerControl_CreateMsmsMapTabPage_MS_MS_map);
@@ -2759,6 +2760,9 @@ namespace DorleRaLib.Forms
         private DorleRaLib.Forms.HeatMap.MsmsHeatMapView msmsMapTab;
 
 
+        private SplitContainer splitContainer1;
+        private SplitContainer splitContainer2;
+        private TabControl leftTabControl;
         private System.Windows.Forms.SplitContainer splitContainer3;
         private System.Windows.Forms.Panel upperRightPanel;
         private System.Windows.Forms.Panel lowerRightPanel;
@@ -2778,6 +2782,14 @@ namespace DorleRaLib.Forms
         /// </summary>
         private void InitializeComponent()
         {
+            // The frame: the map side with the viewer tabs below it on the left, the client's
+            // tables on the right.
+            splitContainer1 = new SplitContainer {Dock = DockStyle.Fill, Margin = new Padding(0), Name = "splitContainer1"};
+            splitContainer2 = new SplitContainer {Dock = DockStyle.Fill, Margin = new Padding(0), Name = "splitContainer2", Orientation = Orientation.Horizontal};
+            leftTabControl = new TabControl {Dock = DockStyle.Fill, Margin = new Padding(0), Name = "leftTabControl"};
+            splitContainer1.Panel1.Controls.Add(splitContainer2);
+            splitContainer2.Panel2.Controls.Add(leftTabControl);
+            Controls.Add(splitContainer1);
             leftViewerPanel = new System.Windows.Forms.SplitContainer();
             heatMapMsToolStrip1 = new System.Windows.Forms.ToolStrip();
             splitContainer5 = new System.Windows.Forms.SplitContainer();

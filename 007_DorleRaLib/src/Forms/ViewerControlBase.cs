@@ -98,7 +98,7 @@ namespace DorleRaLib.Forms
             var result = new DataTable2("SampleTable", "");
             result.AddColumn("Name", 400, ColumnType.String);
             if (!ServerSession.HasParams) return result;
-            if (ServerSession.BasicParams.HasFractions) result.AddColumn("Fraction", 50);
+            if (ServerSession.BasicParams.HasFractions) result.AddColumn("Fraction", 50, ColumnType.Integer);
             if (ServerSession.BasicParams.HasExperiments) result.AddColumn("Experiment", 80, ColumnType.String);
 
             return result;

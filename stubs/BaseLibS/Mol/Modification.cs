@@ -16,6 +16,12 @@ namespace BaseLibS.Mol {
 		}
 		[System.Xml.Serialization.XmlIgnore]
 		public double DeltaMass { get; private set; }
+		/// <summary>The short name shown in a sequence, by default the name's first two letters in lower case.</summary>
+		public string Abbreviation {
+			get => abbreviation ?? new string((Name ?? "").Take(2).ToArray()).ToLowerInvariant();
+			set => abbreviation = value;
+		}
+		private string abbreviation;
 		public ModificationPosition Position { get; set; }
 		public ModificationType ModificationType { get; set; }
 		public NewTerminusType NewTerminusType { get; set; }

@@ -167,6 +167,71 @@ namespace BaseLibS.Mol {
 		/// <summary>The neutral mass of an ion seen at m/z with the given charge (protons added or removed).</summary>
 		public static double ConvertToMass(double mz, int charge) => (mz - Math.Sign(charge) * massProton) * Math.Abs(charge);
 
+		/// <summary>Isotopes of the elements other than the pure ones: mass above the element's monoisotopic mass, and abundance.</summary>
+		private static readonly Dictionary<string, double[][]> isotopes = new Dictionary<string, double[][]> {
+			{ "C", new[] { new[] { 0, 0.9893 }, new[] { 1.0033548, 0.0107 } } },
+			{ "H", new[] { new[] { 0, 0.999885 }, new[] { 1.0062767, 0.000115 } } },
+			{ "N", new[] { new[] { 0, 0.99636 }, new[] { 0.9970349, 0.00364 } } },
+			{ "O", new[] { new[] { 0, 0.99757 }, new[] { 1.0042169, 0.00038 }, new[] { 2.0042449, 0.00205 } } },
+			{ "S", new[] { new[] { 0, 0.9499 }, new[] { 0.9993878, 0.0075 }, new[] { 1.9957959, 0.0425 }, new[] { 3.9950099, 0.0001 } } },
+			{ "K", new[] { new[] { 0, 0.932581 }, new[] { 1.9981186, 0.067302 } } },
+			{ "Cl", new[] { new[] { 0, 0.7576 }, new[] { 1.9970499, 0.2424 } } },
+			{ "Br", new[] { new[] { 0, 0.5069 }, new[] { 1.9979534, 0.4931 } } },
+			{ "Se", new[] { new[] { -5.9991, 0.0089 }, new[] { -3.9972, 0.0937 }, new[] { -2.9988, 0.0763 }, new[] { -1.9996, 0.2377 }, new[] { 0, 0.4961 }, new[] { 1.9999, 0.0873 } } },
+			{ "Fe", new[] { new[] { -1.9953, 0.05845 }, new[] { 0, 0.91754 }, new[] { 1.0009, 0.02119 }, new[] { 2.0003, 0.00282 } } },
+			{ "Cu", new[] { new[] { 0, 0.6915 }, new[] { 1.9982, 0.3085 } } },
+			{ "Zn", new[] { new[] { 0, 0.4863 }, new[] { 1.9972, 0.279 }, new[] { 2.9995, 0.041 }, new[] { 3.9949, 0.1875 }, new[] { 5.9954, 0.0062 } } },
+			{ "Ca", new[] { new[] { 0, 0.96941 }, new[] { 1.9964, 0.00647 }, new[] { 2.9963, 0.00135 }, new[] { 3.9956, 0.02086 }, new[] { 7.9941, 0.00187 } } },
+			{ "Mg", new[] { new[] { 0, 0.7899 }, new[] { 1.0014, 0.1 }, new[] { 1.9958, 0.1101 } } }
+		};
+
+		/// <summary>
+		/// The isotope pattern of the molecule at this charge as a profile: each isotope peak a
+		/// Gaussian of full width m/z / resolution at half height. Element 0 holds the m/z values,
+		/// element 1 the intensities, the highest being 100.
+		/// </summary>
+		public double[][] GetIsotopeSpectrum(double resolution, int charge) {
+			int z = Math.Max(1, Math.Abs(charge));
+			var peaks = new List<double[]> { new[] { 0.0, 1.0 } };
+			for (int i = 0; i < AtomType.Length; i++) {
+				if (!isotopes.TryGetValue(ChemElements.Elements[AtomType[i]].Symbol, out double[][] iso)) continue;
+				for (int n = 0; n < AtomCount[i]; n++) {
+					var next = new List<double[]>();
+					foreach (double[] p in peaks) foreach (double[] q in iso) next.Add(new[] { p[0] + q[0], p[1] * q[1] });
+					peaks = Merge(next);
+				}
+			}
+			double mono = MonoIsotopicMass;
+			double[] mz = peaks.Select(p => (mono + p[0]) / z).ToArray();
+			double width = mz.Average() / resolution / 2.3548;
+			double from = mz.Min() - 1.0 / z, to = mz.Max() + 1.0 / z;
+			int count = Math.Min(5000, Math.Max(2, (int) ((to - from) / (width / 5))));
+			var x = new double[count];
+			var y = new double[count];
+			for (int k = 0; k < count; k++) {
+				x[k] = from + (to - from) * k / (count - 1);
+				for (int j = 0; j < mz.Length; j++) y[k] += peaks[j][1] * Math.Exp(-0.5 * Math.Pow((x[k] - mz[j]) / width, 2));
+			}
+			double max = y.Max();
+			return new[] { x, y.Select(v => max > 0 ? 100 * v / max : 0).ToArray() };
+		}
+
+		/// <summary>Joins peaks less than 0.005 apart (abundance-weighted) and drops those below 1e-6 of the highest.</summary>
+		private static List<double[]> Merge(List<double[]> peaks) {
+			peaks.Sort((a, b) => a[0].CompareTo(b[0]));
+			var merged = new List<double[]>();
+			foreach (double[] p in peaks) {
+				double[] last = merged.Count > 0 ? merged[merged.Count - 1] : null;
+				if (last != null && p[0] - last[0] < 0.005) {
+					double w = last[1] + p[1];
+					last[0] = (last[0] * last[1] + p[0] * p[1]) / w;
+					last[1] = w;
+				} else merged.Add(new[] { p[0], p[1] });
+			}
+			double top = merged.Max(p => p[1]);
+			return merged.Where(p => p[1] >= top * 1e-6).ToList();
+		}
+
 		/// <summary>Formula such as "C2H3NO", elements in table order, count omitted when 1.</summary>
 		public string GetEmpiricalFormula() {
 			var sb = new StringBuilder();

@@ -244,5 +244,22 @@ namespace BaseLibS.Ms {
 
         /// <summary>Closes the raw file; it reopens on the next read.</summary>
         public void Dispose() => rawFile.Dispose();
+
+        /// <summary>
+        /// Lowest and highest y of the points (x, y) in each of bins equal bins from min to max:
+        /// element 0 holds the minima, element 1 the maxima; NaN where a bin has no point.
+        /// </summary>
+        public static double[][] CalcBinMinMaxInSpectrum(double min, double max, int bins, double[] x, double[] y) {
+            var lo = Enumerable.Repeat(double.NaN, bins).ToArray();
+            var hi = Enumerable.Repeat(double.NaN, bins).ToArray();
+            double step = (max - min) / bins;
+            for (int i = 0; i < x.Length; i++) {
+                int b = (int) Math.Floor((x[i] - min) / step);
+                if (b < 0 || b >= bins) continue;
+                lo[b] = double.IsNaN(lo[b]) ? y[i] : Math.Min(lo[b], y[i]);
+                hi[b] = double.IsNaN(hi[b]) ? y[i] : Math.Max(hi[b], y[i]);
+            }
+            return new[] { lo, hi };
+        }
     }
 }

@@ -12,7 +12,7 @@ namespace DorleRaLib.Forms.HeatMap
     /// </summary>
     public sealed class ProjectionStrip : BasicView
     {
-        private static readonly Pen2 profilePen = new Pen2(Color2.DarkBlue);
+        private static readonly Pen2 profilePen = new Pen2(Color2.Blue);
         private double[] values;
 
         public bool Horizontal { get; set; }

@@ -178,6 +178,16 @@ namespace BaseLib.Forms.Table {
 
         public void SetSelectedRow(int row) => SetSelectedRows(new[] { row });
 
+        /// <summary>Selects the model row with this index, as SetSelectedRow.</summary>
+        public void SetSelectedIndex(int row) => SetSelectedRow(row);
+
+        /// <summary>Selects the row shown at this position of the current (sorted) order.</summary>
+        public void SetSelectedViewIndex(int viewIndex) {
+            if (viewIndex >= 0 && viewIndex < order.Length) {
+                SetSelectedRow(order[viewIndex]);
+            }
+        }
+
         /// <summary>Selects exactly the given model rows and raises SelectionChanged once.</summary>
         public void SetSelectedRows(IList<int> rows) {
             SelectModelRows(rows);
