@@ -5,28 +5,15 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using BaseLib.Forms;
-using BaseLib.Util;
-using UtilsWf.UtilsAppWf;
-using UtilsWf.YParse;
 
-using DorleRaLib.Util;
-using DorleRaLib.Mq.Param;
-using DorleRaLib.Param;
 using DorleRaLib.Sequence;
-using DorleRaLib.Identifier;
 using DorleRaLib.Forms;
-using DorleRaLib.Scan;
-using DorleRaPLib.Proteomics;
 using DorleRaPLib.Forms;
 using DorleRaPLib.AndromedaConf;
 using DorleRaLib;
 using UtilsWf;
 using Utils;
-using DorleRaLibS.Acquisition;
-using DorleRaLibS.WCF;
 using DorleRaLibS.Base;
-using DorleRaLibS.Proteomics;
-using DorleRaLibS.WCF.DorleRa;
 using Point = System.Drawing.Point;
 
 namespace DorleRaPLib
@@ -65,7 +52,7 @@ namespace DorleRaPLib
 
         public Control CreateRightSideOld(ViewerControl viewerControl, out Action<string> loadCombinedFolder, out Action clearTables, out Action enable, out Control lowerPanel, out Action<string, int[]> selectMs2)
         {
-            var tableControl = new ShotgunTableControl();
+            var tableControl = new TableControlShotgun(viewerControl.Settings);
             var multiSequenceControl = new UtilsWf.Msa.MultiSequenceControl();
             tableControl.MultiSequenceModel = new DorleRaMultiSequenceModel();
             // The cast throws if DorleRaMultiSequenceModel is ever replaced by a type that does
@@ -80,7 +67,7 @@ namespace DorleRaPLib
             loadCombinedFolder = (combinedFolder) =>
             {
                 viewerControl.ServerSession.LoadCombinedFolder(combinedFolder);
-                tableControl.SetResultTables(combinedFolder, viewerControl.ServerSession);
+                tableControl.SetResultTables(combinedFolder, viewerControl.TableControlData);
                 tableControl.AddModButtons();
             };
             clearTables = tableControl.ClearTables;

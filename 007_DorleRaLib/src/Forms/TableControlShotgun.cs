@@ -52,7 +52,7 @@ namespace DorleRaLib.Forms
         /// inds. It runs from the settings PropertyChanged handler whenever SelectedMs2Indices
         /// changes.
         /// </summary>
-        internal void SelectMs2(string fileName, int[] inds)
+        public void SelectMs2(string fileName, int[] inds)
         {
             // When this control itself pushed the indices (see the overload below), the flag is
             // consumed here and the scans table is left alone. Only a change made from outside
@@ -1311,6 +1311,15 @@ namespace DorleRaLib.Forms
             MessageBox.Show("Not implemented.");
         }
 
+        /// <summary>
+        /// Writes the spectra of the selected MS/MS rows as a peak list, each block titled with its
+        /// raw file, scan and precursor type.
+        /// </summary>
+        private void ExportMsms()
+        {
+            ExportPeakList(GetMsmsTableViewSelection());
+        }
+
         private bool ShowProteinSequences { get; set; }
 
         private ITableControlData tableControlData;
@@ -2272,6 +2281,25 @@ namespace DorleRaLib.Forms
         /// <summary>
         /// Only the top-level pages and the scans pages are enabled here.
         /// </summary>
+        /// <summary>
+        /// Empties every table, as before any results were loaded.
+        /// </summary>
+        public void ClearTables()
+        {
+            foreach (TableView view in new[] {msScansTableView, msmsScansTableView, ms3ScansTableView, proteinGroupsTableView,
+                         peptidesTableView, modifiedPeptidesTableView, evidenceTableView, msmsTableView, crosslinkMsmsTableView,
+                         fragmentTableView, allPeptidesTableView, summaryTableView, parametersTableView, mzRangeTableView})
+            {
+                view.TableModel = null;
+            }
+        }
+
+        /// <summary>
+        /// The viewer the tables belong to; it shows their selections through the settings they
+        /// share with it.
+        /// </summary>
+        public ViewerControl ViewerMainPanel { get; set; }
+
         public void Enable()
         {
             foreach (TabPage x in toplevelTabControl.Controls)

@@ -35,6 +35,12 @@ namespace DorleRaLib.Forms
 
         public int selectedMs1Index => _viewerSettings.SelectedMs1Index;
 
+        /// <summary>
+        /// The settings that the viewer's pages share, and the data of the files it shows.
+        /// </summary>
+        public ViewerSettings Settings => _viewerSettings;
+        public ITableControlData TableControlData => _viewerData;
+
         public string? GetSelectedFileName() => CurrentFilename;
 
         internal readonly MassInfoData massInfoData = new MassInfoData();

@@ -16,6 +16,14 @@ namespace BaseLibS.Mol {
 		/// <summary>Monoisotopic mass of a composition such as "H(2) O"; 0 for an empty one.</summary>
 		public static double GetMassFromComposition(string composition) => new Molecule(composition).MonoIsotopicMass;
 
+		/// <summary>The elements by symbol.</summary>
+		public static readonly Dictionary<string, ChemElement> ElementDictionary = CreateDictionary();
+		private static Dictionary<string, ChemElement> CreateDictionary() {
+			var d = new Dictionary<string, ChemElement>();
+			foreach (ChemElement e in Elements) d[e.Symbol] = e;
+			return d;
+		}
+
 		private static Dictionary<string, int> index;
 		/// <summary>Position of an element symbol in <see cref="Elements"/>; throws for unknown symbols.</summary>
 		public static int IndexOf(string symbol) {

@@ -12,8 +12,15 @@ namespace BaseLibS.Mol {
 		/// <summary>Positions of known modification sites; none are known here.</summary>
 		public int[] ModPosPsp { get; } = new int[0];
 		/// <summary>UniProt sequence features by kind; none are known here.</summary>
-		public System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, BaseLibS.Parse.Uniprot.UniprotFeature[]> Features { get; } =
-			new System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, BaseLibS.Parse.Uniprot.UniprotFeature[]>();
+		public System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, List<BaseLibS.Parse.Uniprot.UniprotFeature>> Features { get; } =
+			new System.Collections.Generic.Dictionary<BaseLibS.Parse.Uniprot.FeatureType, List<BaseLibS.Parse.Uniprot.UniprotFeature>>();
+		/// <summary>Kinds of the known modification sites (parallel to ModPosPsp); none are known here.</summary>
+		public string[] ModTypesPsp { get; } = new string[0];
+		/// <summary>Pfam domains: ids, names, first and last positions, parallel; none are known here.</summary>
+		public string[] PfamIds { get; } = new string[0];
+		public string[] PfamNames { get; } = new string[0];
+		public int[] PfamStart { get; } = new int[0];
+		public int[] PfamEnd { get; } = new int[0];
 
 		public ProteinAnnotation(string accession, string description) {
 			Accession = accession;

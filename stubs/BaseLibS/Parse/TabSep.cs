@@ -25,6 +25,12 @@ namespace BaseLibS.Parse {
 
         public static bool HasColumn(string name, string filename, char separator = '\t') => GetColumnNames(filename, separator).Contains(name);
 
+        /// <summary>Whether the file has a column of this name in any case; columnName is its name as written there.</summary>
+        public static bool HasColumnCaseInsensitive(string name, string filename, char separator, out string columnName) {
+            columnName = GetColumnNames(filename, separator).FirstOrDefault(c => string.Equals(c, name, StringComparison.OrdinalIgnoreCase));
+            return columnName != null;
+        }
+
         /// <summary>
         /// The named columns, one array per name, in file order; nskip lines after the header are skipped.
         /// A missing column throws ArgumentException; short rows give empty cells.

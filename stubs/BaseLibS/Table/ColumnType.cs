@@ -10,6 +10,7 @@ namespace BaseLibS.Table {
         StringLong = String,
         StringMemo = String,
         StringType = String,
+        StringReadOnly = String,
         Char = String,
         Integer,
         Int = Integer,

@@ -18,6 +18,13 @@ namespace BaseLibS.Util {
             return o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "";
         }
 
+        /// <summary>The number written with Unicode subscript digits, such as "₁₂" for 12.</summary>
+        public static string ToSubscript(this int value) {
+            var sb = new System.Text.StringBuilder();
+            foreach (char c in value.ToString(System.Globalization.CultureInfo.InvariantCulture)) sb.Append(c == '-' ? '\u208B' : (char) ('\u2080' + (c - '0')));
+            return sb.ToString();
+        }
+
         /// <summary>Breaks the text into lines of at most maxLength characters, at whitespace.</summary>
         public static string ReturnAtWhitespace(string s, int maxLength = 80) {
             var lines = new List<string>();

@@ -14,6 +14,10 @@ namespace BaseLibS.Parse.Uniprot {
         public override bool Equals(object obj) => Equals(obj as FeatureType);
         public override int GetHashCode() => Name.GetHashCode();
         public override string ToString() => Name;
+        /// <summary>The kind's name as UniProt writes it.</summary>
+        public string UniprotName => Name;
+        /// <summary>The kind with this UniProt name.</summary>
+        public static FeatureType GetFeatureType(string uniprotName) => new FeatureType(uniprotName);
     }
 
     public class UniprotFeature {
