@@ -28,9 +28,15 @@ namespace DorleRaLib.Forms
         /// <summary>
         /// The masses of the first custom list in [mz1, mz2), ascending, with the list's other
         /// columns for each: otherCols[k][i] belongs to mass i and column remainingColNames[k].
+        /// Without a list there are none.
         /// </summary>
         public double[] GetCustomMzValuesBetween(double mz1, double mz2, out List<string>[] otherCols)
         {
+            if (customData.Count == 0)
+            {
+                otherCols = new List<string>[0];
+                return new double[0];
+            }
             CustomMassList data = customData[0];
             int[] rows = Enumerable.Range(0, data.Mz.Length).Where(i => data.Mz[i] >= mz1 && data.Mz[i] < mz2)
                 .OrderBy(i => data.Mz[i]).ToArray();
