@@ -21,7 +21,7 @@ namespace Tests
         private readonly WorkflowModel wmodel = new WorkflowModel();
 
         // Two Thermo raw files of three MS1 scans in the stand-in's layout, and a parameter file
-        // naming them, read into the model.
+        // (the template, naming them) read into the model.
         public ServerSessionTests()
         {
             Directory.CreateDirectory(dir);
@@ -32,14 +32,19 @@ namespace Tests
                     "scan=" + s + "\trt=" + (0.1 * s) + "\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Profile\t" +
                     "masses=450.2,550.3,650.4\tintensities=" + 100 * s + "," + 200 * s + "," + 300 * s));
             }
-            var mqpar = new DorleRaParams
-            {
-                name = "session", numThreads = 1, FilePaths = rawFiles, Experiments = new[] {"e1", "e2"},
-                Fractions = new[] {short.MaxValue, short.MaxValue}, Ptms = new[] {false, false},
-                ParamGroupIndices = new[] {0, 0}, ReferenceChannel = new[] {"", ""}, groups = new[] {new GroupParams()}
-            };
+            var template = new WorkflowModel();
+            template.SetGroupParams(new[] {template.GetGroupParams(template.GetGroupParameters())});
+            template.UpdateParameters(template.GetGlobalParameters());
+            var p = (DorleRaParams) template.BasicParams;
+            p.useDotNetCore = false;
+            p.FilePaths = rawFiles;
+            p.Experiments = new[] {"e1", "e2"};
+            p.Fractions = new[] {short.MaxValue, short.MaxValue};
+            p.Ptms = new[] {false, false};
+            p.ParamGroupIndices = new[] {0, 0};
+            p.ReferenceChannel = new[] {"", ""};
             string path = Path.Combine(dir, "mqpar.xml");
-            mqpar.Write(path, new Version(2, 1, 0, 0));
+            template.WriteParameterFile(path);
             wmodel.ReadParameterFile(path, out _);
         }
 
@@ -105,7 +110,10 @@ namespace Tests
         {
             IServerSessionProxy proxy = new ServerSessionProxy();
             proxy.Init(wmodel, false);
-            Assert.Null(proxy.RunAnalysis(1, null, wmodel, "session", ""));
+            // The jobs up to the feature detection, which processes the raw files.
+            List<string> jobs = wmodel.GetAllJobs(1, Path.Combine(dir, "mqpar.xml")).Select(j => j.GetMessagePrefix()).ToList();
+            int[] untilFeatures = Enumerable.Range(0, jobs.IndexOf("Feature detection") + 1).ToArray();
+            Assert.Null(proxy.RunAnalysis(1, untilFeatures, wmodel, "session", ""));
             WaitUntilDone(proxy);
             proxy.AddRun(rawFiles[1]);
             Assert.True(proxy.IsProcessed1(0, true));
