@@ -49,4 +49,13 @@ namespace DorleRaLibS.Annotations
     IS_NULL = 2,
     IS_NOT_NULL = 3
   }
+
+  /// <summary>
+  /// Marks the method that raises PropertyChanged for a property, for code analysis; it has no
+  /// effect at run time.
+  /// </summary>
+  [AttributeUsage(AttributeTargets.Method)]
+  public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+  {
+  }
 }
