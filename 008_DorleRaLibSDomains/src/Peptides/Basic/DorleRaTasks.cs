@@ -540,7 +540,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                                     AndromedaPeptide selectedAndromedaPeptide = new AndromedaPeptide(
                                         highest?.Peptide1, diaMass, diaCharge, diaDeltaMass, diaPep,
                                         highest.Score,
-                                        diaMinCountCross, secondHighest?.Peptide1, newLinkPatternData, null);
+                                        diaMinCountCross, secondHighest?.Peptide1, newLinkPatternData);
                                     selectedPeptide3.Add(selectedAndromedaPeptide);
                                 }
                             }
@@ -565,7 +565,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                                 AndromedaPeptide selectedAndromedaPeptide = new AndromedaPeptide(
                                     highest.Peptide1, diaMass, diaCharge, diaDeltaMass, diaPep,
                                     highest.Score,
-                                    diaMinCountCross, secondHighest.Peptide1, newLinkPatternData, null);
+                                    diaMinCountCross, secondHighest.Peptide1, newLinkPatternData);
                                 selectedPeptide3.Add(selectedAndromedaPeptide);
                             }
                         }

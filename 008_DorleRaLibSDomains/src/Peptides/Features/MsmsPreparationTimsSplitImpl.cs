@@ -118,7 +118,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 // Drops low peaks and spectra with fewer than three peaks; such clusters get no
                 // output line.
                 msms.RemoveBelow(10);
-                msms.IntensityThreshold(_groupParams.timsMinMsmsIntensity);
+                msms.RemoveBelow(_groupParams.timsMinMsmsIntensity);
                 if (msms.Count < 3)
                 {
                     continue;
