@@ -1,10 +1,12 @@
 using System.Collections.Generic;
 using BaseLibS.Num;
 using BaseLibS.Table;
+using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using MsLib.Data.Evidence;
 using MsLib.Data.ModPep;
+using MsLib.Data.Protein;
 using MsLib.Data.Peptide;
 
 namespace DorleRaLibS.Domains.Peptides.Table
@@ -12,11 +14,24 @@ namespace DorleRaLibS.Domains.Peptides.Table
     /// <summary>
     /// One row per raw file and a closing "Total" row: how many MS and MS/MS scans were taken,
     /// how many MS/MS scans identified a peptide, and how many distinct peptide sequences each
-    /// file identified.
+    /// file identified. The pipeline writes it (Fill); the viewer shows the written rows through
+    /// the session.
     /// </summary>
-    public static class SummaryTable
+    public class SummaryTable : VirtualDataTable
     {
-        public static void CreateColumns(ITable table, CombinedData combinedData, DorleRaParams mqpar)
+        private readonly ISummaryTableData serverSession;
+
+        public SummaryTable(string name, ISummaryTableData serverSession) : base(name, "", serverSession.GetSummaryTableCount())
+        {
+            this.serverSession = serverSession;
+        }
+
+        public override object[] GetRowData(long row)
+        {
+            return serverSession.GetSummaryTableRow(row);
+        }
+
+        public static void CreateColumns(ITable table, ICombinedDataProvider combinedData, DorleRaParams mqpar)
         {
             table.AddColumn("Raw file", 150, ColumnType.Text, "The raw file processed.");
             table.AddColumn("Experiment", 100, ColumnType.Text, "The experiment the raw file belongs to.");
