@@ -150,6 +150,8 @@ namespace Tests
             SetList(root, "paramGroupIndices", "int", "0");
             SetList(root, "referenceChannel", "string", "");
             root.Element("numThreads").Value = "1";
+            // The task runner is started with mono rather than dotnet.
+            root.Element("useDotNetCore").Value = "False";
             root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
                 new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
                 new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
@@ -171,44 +173,55 @@ namespace Tests
             return path;
         }
 
-        // The library search's matches of the run, from the slice files its last round writes.
-        private (string Sequence, float Rt, bool IsDecoy)[] Matches()
+        // The library search's matches of the run, from the slice files it writes.
+        private (string Sequence, bool IsDecoy)[] Matches()
         {
             string basePath = DorleRaTasks.GetPosLayerBasePath(Path.Combine(dir, "run.raw"));
             return Enumerable.Range(0, Windows.Length).SelectMany(i => DiaDataFactorySimple.Read(basePath, i).Matches)
-                .Select(m => (m.Sequence, m.Rt, m.IsDecoy)).ToArray();
+                .Select(m => (m.Sequence, m.IsDecoy)).ToArray();
         }
 
-        private void Run(double fragmentShift)
+        private string[] Column(string name)
+        {
+            string[] lines = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "evidence.txt"));
+            int col = Array.IndexOf(lines[0].Split('\t'), name);
+            Assert.True(col >= 0, name);
+            return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
+        }
+
+        // Runs the program's jobs for the parameter file, all of them or up to and including lastStep.
+        private void Run(double fragmentShift, string lastStep)
         {
             string mqpar = WriteParameterFile(fragmentShift);
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
+            var args = new List<string> { mqpar };
+            if (lastStep != null)
             {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new WorkflowModel()));
+                var model = new WorkflowModel();
+                model.ReadParameterFile(mqpar, out _);
+                var names = model.GetAllJobs(1, mqpar).Select(j => j.GetMessagePrefix()).ToList();
+                Assert.Contains(lastStep, names);
+                args.AddRange(new[] { "-e", (names.IndexOf(lastStep) + 1).ToString() });
             }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(args.ToArray(), new WorkflowModel()));
         }
 
         [Fact]
         public void LibraryPeptidesAreFoundAtTheirRetentionTimes()
         {
-            Run(0);
-            var matches = Matches();
+            Run(0, null);
+            var evidence = Column("Sequence").Zip(Column("Retention time"), (seq, rt) => (seq, double.Parse(rt, CultureInfo.InvariantCulture)))
+                .ToArray();
             foreach (var (seq, _, rt) in Peptides)
             {
-                Assert.Contains(matches, m => m.Sequence == seq && !m.IsDecoy && Math.Abs(m.Rt - rt) < 0.03);
+                Assert.Contains(evidence, e => e.seq == seq && Math.Abs(e.Item2 - rt) < 0.03);
             }
         }
 
         [Fact]
         public void FragmentsOutsideTheMassToleranceAreNotMatched()
         {
-            // 0.05 Th is about 100 ppm at the fragments' m/z, five times the initial fragment tolerance.
-            Run(0.05);
+            // 0.05 Th is 70 to 140 ppm at the fragments' m/z, beyond the initial fragment tolerance of 20 ppm.
+            Run(0.05, "DIA library search1");
             Assert.DoesNotContain(Matches(), m => !m.IsDecoy);
         }
     }

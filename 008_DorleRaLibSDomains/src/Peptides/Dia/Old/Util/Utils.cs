@@ -150,7 +150,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old.Util
                 // Array.Sort is not stable, so the order among equal scores is not defined.
                 Array.Sort(score, index);
                 // Reverse turns the ascending sort into descending order.
-                return index.Reverse().Select(ind => (ind, element[ind]));
+                return Enumerable.Reverse(index).Select(ind => (ind, element[ind]));
             }
 
 
