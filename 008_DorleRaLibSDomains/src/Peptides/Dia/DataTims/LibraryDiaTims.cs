@@ -411,6 +411,14 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims
             return ims;
         }
 
+        /// <summary>
+        /// The deviations in ppm of the measured m/z from the m/z calculated for them.
+        /// </summary>
+        private static IEnumerable<double> DeltaMzsPpm(double[] mzs, double[] mzPreds)
+        {
+            return mzs.Select((mz, i) => (mz - mzPreds[i]) / mzPreds[i] * 1e6);
+        }
+
         private (double[], double[], int[], double[], int[]) GetFragMassCalibrationData(int nranges, string basePath,
             double qvalue, bool intensDependentRecal)
         {
@@ -434,7 +442,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims
                         PeakProfileTims fragProfile = diaData.Fragments[match.FragMatchProfileInds[i]];
                         var (mzs0, mzPreds0, mzCharges0, ints00, ionMobInds0) =
                             fragProfile.GetMzRecalData(match.CalcFragMasses[i], 1);
-                        mzs.AddRange(mzs0);
+                        mzs.AddRange(DeltaMzsPpm(mzs0, mzPreds0));
                         mzPreds.AddRange(mzPreds0);
                         mzCharges.AddRange(mzCharges0);
                         // Intensities are gathered only for intensity-dependent calibration, so
@@ -471,7 +479,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims
                     PeakProfileTims precProfile = diaData.Precursors[match.PrecMatchProfileInd];
                     var (mzs0, mzPreds0, mzCharges0, ints00, ionMobInds0) =
                         precProfile.GetMzRecalData(match.CalcPrecMass, 2);
-                    mzs.AddRange(mzs0);
+                    mzs.AddRange(DeltaMzsPpm(mzs0, mzPreds0));
                     mzPreds.AddRange(mzPreds0);
                     mzCharges.AddRange(mzCharges0);
                     if (intensDependentRecal)
