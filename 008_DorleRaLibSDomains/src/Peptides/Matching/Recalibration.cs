@@ -230,7 +230,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
             return (dm, rt, mzs, intens, ionMob);
         }
 
-        private static void WriteEmptyCalibration(GenericRun run, GenericPeakListLayerData peakList, bool isPpm, IntensityDetermination idet, bool isTims)
+        internal static void WriteEmptyCalibration(GenericRun run, GenericPeakListLayerData peakList, bool isPpm, IntensityDetermination idet, bool isTims)
         {
             BaseLibS.Ms.RawFileLayer rawFile = run.GetPosLayerGeneric().RawFileLayer;
             SetTimeDepCalibration(new double[0], new double[0],
