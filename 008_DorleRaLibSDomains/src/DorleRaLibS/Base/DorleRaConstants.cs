@@ -35,7 +35,7 @@ namespace DorleRaLibS.Base
         public static bool advancedIonMobilityCalc = !BuildType.publicVersion;
         public static bool hasNewOpenFileDialog = false;
         public static bool hasLfq20 = false;
-        public static bool hasLibraryDia = false;
+        public static bool hasLibraryDia = true;
         public static bool hasNoLibraryDia = false;
         public static bool hasLibraryBoxcarDia = false;
         public static bool hasNoLibraryBoxcarDia = false;

@@ -33,7 +33,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
 
             // Combined folder, tests of the input files, and the task counts per file
             jobs.Add(new InitializeWorkflow(epar));
-            jobs.Add(new ConfigureCombinedFolder(epar));
+            if (!hasDia)
+            {
+                jobs.Add(new ConfigureCombinedFolder(epar));
+            }
             jobs.Add(perFile(new RawFileTester(epar)));
             if (p.NeedsFasta)
             {
@@ -237,6 +240,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(new DiaPrep0(epar, ngroups));
             jobs.Add(new DiaPrep1(epar, ngroups));
             jobs.Add(new DiaPrep2(epar, runInfo));
+            // The combined settings take a DIA group's variable mods from the ".mods" files DiaPrep2 writes.
+            jobs.Add(new ConfigureCombinedFolder(epar));
             jobs.Add(new DiaLibrarySearch1(epar));
             jobs.Add(new DiaRtTrain(epar, 0));
             jobs.Add(new DiaRtPrediction(epar, runInfo, 0));

@@ -107,11 +107,11 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
             return subProfiles.Any(s => s.IsoInd >= 0);
         }
 
-        /// <summary>The profile's intensity at the retention-time index, and whether it has any there.</summary>
+        /// <summary>The profile's intensity at the retention-time index relative to its apex, and whether the index lies before the apex.</summary>
         public (float, bool) CalcMatchScore(int rtInd) {
             int k = rtInd - minRtInd;
-            float v = k >= 0 && k < profile.Length ? profile[k] : 0;
-            return (v, v > 0);
+            float v = k >= 0 && k < profile.Length ? profile[k] / profile[ApexInd] : 0;
+            return (v, k < ApexInd);
         }
 
         /// <summary>Takes in the sub-profiles of other, on the retention-time axis covering both.</summary>

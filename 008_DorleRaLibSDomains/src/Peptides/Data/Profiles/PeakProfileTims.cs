@@ -139,11 +139,11 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims {
             return parts.Any(p => p.IsoInd >= 0);
         }
 
-        /// <summary>The profile's intensity at the point, and whether the feature is an isotope cluster.</summary>
-        public (float score, bool hasIso) CalcMatchScore(int rtInd, int imsInd) {
+        /// <summary>The profile's intensity at the point relative to its apex, and whether the point lies before the apex in retention time.</summary>
+        public (float score, bool before) CalcMatchScore(int rtInd, int imsInd) {
             int i = rtInd - minRtInd, j = imsInd - minImsInd;
-            float v = i >= 0 && i < profile.GetLength(0) && j >= 0 && j < profile.GetLength(1) ? profile[i, j] : 0;
-            return (v, HasIso());
+            float v = i >= 0 && i < profile.GetLength(0) && j >= 0 && j < profile.GetLength(1) ? profile[i, j] / profile[ApexInd0, ApexInd1] : 0;
+            return (v, i < ApexInd0);
         }
 
         /// <summary>Takes in the points of other; the box grows to cover both.</summary>
@@ -205,12 +205,12 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims {
 
         /// <summary>
         /// Per point of the feature: its m/z, the m/z a peptide of calcMass would have at that
-        /// isotope and charge, the charge, the intensity and the mobility slice.
+        /// isotope and charge, the retention-time (frame) index, the intensity and the mobility slice.
         /// </summary>
         public (double[], double[], int[], double[], int[]) GetMzRecalData(double calcMass, int preferredCharge) {
             var mzs = new List<double>();
             var preds = new List<double>();
-            var charges = new List<int>();
+            var frames = new List<int>();
             var intens = new List<double>();
             var ims = new List<int>();
             foreach (Part p in parts) {
@@ -219,12 +219,12 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims {
                     if (iso < 0 || !(p.Intensities[i] > 0)) continue;
                     mzs.Add(p.Mz[i]);
                     preds.Add((calcMass + MolUtil.GetAverageDifferenceToMonoisotope(calcMass, iso)) / charge + Molecule.massProton);
-                    charges.Add(charge);
+                    frames.Add(p.Frames[i]);
                     intens.Add(p.Intensities[i]);
                     ims.Add(p.Slices[i]);
                 }
             }
-            return (mzs.ToArray(), preds.ToArray(), charges.ToArray(), intens.ToArray(), ims.ToArray());
+            return (mzs.ToArray(), preds.ToArray(), frames.ToArray(), intens.ToArray(), ims.ToArray());
         }
     }
 }

@@ -272,13 +272,13 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataTims
                 {
                     var match = Precursors[ind2].CalcMatchScore(rtInd, imsInd);
                     precScore = match.score;
-                    precHasIso = match.hasIso;
+                    precHasIso = match.before;
                 }
                 else
                 {
                     var match = Fragments[ind2].CalcMatchScore(rtInd, imsInd);
                     fragScores[ind1] = match.score;
-                    fragHasIso[ind1] = match.hasIso;
+                    fragHasIso[ind1] = match.before;
                 }
             }
 
