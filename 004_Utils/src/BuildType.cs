@@ -15,8 +15,9 @@ namespace Utils
 		public static readonly bool debug = false;
 #endif
 		/// <summary>
-		/// How workers run their tasks: each task in its own task-runner process.
+		/// How workers run their tasks: by default each task in its own task-runner process; a
+		/// program run in one process (and the tests) may set Thread.
 		/// </summary>
-		public static readonly CalculationType calculationType = CalculationType.ExternalProcess;
+		public static CalculationType calculationType = CalculationType.ExternalProcess;
 	}
 }
