@@ -64,11 +64,11 @@ namespace Tests
 
         // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
         // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions.
-        private static void WriteRawFile(string path, string[] peptides, double scale)
+        private static void WriteRawFile(string path, string[] peptides, double scale, double start)
         {
             var lines = new List<string>();
             int scan = 1;
-            const double start = 1, spacing = 0.5, width = 0.04, cycle = 0.015;
+            const double spacing = 0.5, width = 0.04, cycle = 0.015;
             double end = start + spacing * peptides.Length;
             var ms2Done = new HashSet<int>();
             var random = new Random(7);
@@ -139,8 +139,8 @@ namespace Tests
                 ">sp|PROTC|PROTC_TEST Protein C", Protein(PeptidesC)
             });
             var all = PeptidesA.Concat(PeptidesB).ToArray();
-            WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1);
-            WriteRawFile(Path.Combine(dir, "run2.raw"), all.AsEnumerable().Reverse().ToArray(), 0.7);
+            WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1, 1);
+            WriteRawFile(Path.Combine(dir, "run2.raw"), all, 0.7, 1.1);
             string path = Path.Combine(dir, "mqpar.xml");
             Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
             XDocument doc = XDocument.Load(path);

@@ -206,13 +206,15 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 }
                 for (int lfqInd = 0; lfqInd < p.LfqGroupCount; lfqInd++)
                 {
-                    jobs.Add(new LfqCollect(epar, lfqInd, false));
+                    // Quantification reads the normalization coefficients (lfqNorm_i) and writes
+                    // one part per task (tmpLfq_j), which collecting joins.
                     jobs.Add(new LfqNorm(epar, lfqInd));
                     jobs.Add(new LfqQuant(epar, lfqInd, false));
+                    jobs.Add(new LfqCollect(epar, lfqInd, false));
                     if (isCustomQuant)
                     {
-                        jobs.Add(new LfqCollect(epar, lfqInd, true));
                         jobs.Add(new LfqQuant(epar, lfqInd, true));
+                        jobs.Add(new LfqCollect(epar, lfqInd, true));
                     }
                 }
             }
