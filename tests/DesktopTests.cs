@@ -32,14 +32,16 @@ namespace Tests
             string[] rawFiles = { Path.Combine(dir, "a.raw"), Path.Combine(dir, "b.raw") };
             foreach (string f in rawFiles)
                 File.WriteAllText(f, "");
-            var mqpar = new DorleRaParams
-            {
-                name = "session", numThreads = 2, FilePaths = rawFiles, Experiments = new[] { "e1", "e2" },
-                Fractions = new[] { short.MaxValue, short.MaxValue }, Ptms = new[] { false, false },
-                ParamGroupIndices = new[] { 0, 0 }, ReferenceChannel = new[] { "", "" },
-                groups = new[] { new GroupParams() }
-            };
+            // The template of --create, naming the two raw files, as a user does.
             string path = Path.Combine(dir, "mqpar.xml");
+            Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { "--create", path }, new WorkflowModel()));
+            DorleRaParams mqpar = DorleRaParams.Read(path);
+            mqpar.FilePaths = rawFiles;
+            mqpar.Experiments = new[] { "e1", "e2" };
+            mqpar.Fractions = new[] { short.MaxValue, short.MaxValue };
+            mqpar.Ptms = new[] { false, false };
+            mqpar.ParamGroupIndices = new[] { 0, 0 };
+            mqpar.ReferenceChannel = new[] { "", "" };
             mqpar.Write(path, new Version(2, 1, 0, 0));
 
             Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);

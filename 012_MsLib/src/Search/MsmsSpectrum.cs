@@ -10,7 +10,7 @@ namespace MsLib.Search {
     /// analyzer and fragmentation it was measured with. Spectra merged from deisotoping keep the
     /// original peaks as a second list with a mapping from original to merged peak.
     /// </summary>
-    public class MsmsSpectrum {
+    public class MsmsSpectrum : IDisposable {
         public double[] masses;
         public float[] intensities;
         public int[] charges;
@@ -67,6 +67,25 @@ namespace MsLib.Search {
         }
 
         public int Count => masses.Length;
+
+        public double GetMass(int index) {
+            return masses[index];
+        }
+
+        public float GetIntensity(int index) {
+            return intensities[index];
+        }
+
+        /// <summary>Releases the peak arrays once a caller has written the spectrum out.</summary>
+        public void Dispose() {
+            masses = null;
+            intensities = null;
+            charges = null;
+            masses2 = null;
+            intensities2 = null;
+            charges2 = null;
+            clusterMapping = null;
+        }
 
         /// <summary>Sorts the peaks by mass, keeping each intensity and charge with its mass.</summary>
         public void SortMasses() {

@@ -8,6 +8,13 @@ namespace DorleRaLibS.Domains.TopDown.Basic
 {
     public class TopDownViewerData : Base.ViewerData
     {
+        /// <summary>What the heat map marks on the MS1 data.</summary>
+        public ShowPeakMode ShowPeakModeMs
+        {
+            get => GetShowPeakMode(VisibleData.Ms);
+            set => SetShowPeakMode(value, VisibleData.Ms);
+        }
+
         /// <summary>
         /// fileIndex must be a valid index into runs; clusters are read for that run's selected
         /// layer.
