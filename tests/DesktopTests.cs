@@ -62,5 +62,30 @@ namespace Tests
                 form.Dispose();
             }
         }
+        [Fact]
+        public void MainWindowAddsRawFileRow()
+        {
+            string raw = Path.Combine(dir, "c.raw");
+            File.WriteAllText(raw, "scan=1\trt=0.5\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Centroid\t" +
+                                   "masses=400.1,500.25\tintensities=10,200\n");
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            var mainForm = Assert.IsType<DorleRaMainForm>(form);
+            try
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.Equal(0, mainForm.FormData.AddRawFiles(new[] { Path.Combine(dir, "missing.raw") }, "", false));
+                Assert.Equal(1, mainForm.FormData.AddRawFiles(new[] { raw }, "e3", false));
+
+                DataTable2 table = mainForm.FormData.FileTable;
+                Assert.Equal(1, table.RowCount);
+                Assert.Equal(raw, table.GetEntry(0, "File"));
+                Assert.Equal("e3", table.GetEntry(0, "Experiment"));
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
     }
 }

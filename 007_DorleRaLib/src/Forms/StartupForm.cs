@@ -55,14 +55,14 @@ namespace DorleRaLib.Forms
             integratedButton.Checked = true;
             integratedButton.Location = new Point(12, 12);
             integratedButton.Name = "integratedButton";
-            integratedButton.Size = new Size(280, 20);
+            integratedButton.Size = new Size(330, 20);
             integratedButton.Text = "Integrated: the server session runs in this program";
             //
             // standaloneButton
             //
             standaloneButton.Location = new Point(12, 36);
             standaloneButton.Name = "standaloneButton";
-            standaloneButton.Size = new Size(280, 20);
+            standaloneButton.Size = new Size(330, 20);
             standaloneButton.Text = "Standalone: start a DorleRa server process";
             //
             // portLabel
@@ -106,7 +106,7 @@ namespace DorleRaLib.Forms
             // okButton
             //
             okButton.DialogResult = DialogResult.OK;
-            okButton.Location = new Point(136, 174);
+            okButton.Location = new Point(186, 174);
             okButton.Name = "okButton";
             okButton.Size = new Size(75, 23);
             okButton.Text = "OK";
@@ -114,7 +114,7 @@ namespace DorleRaLib.Forms
             // cancelButton
             //
             cancelButton.DialogResult = DialogResult.Cancel;
-            cancelButton.Location = new Point(217, 174);
+            cancelButton.Location = new Point(267, 174);
             cancelButton.Name = "cancelButton";
             cancelButton.Size = new Size(75, 23);
             cancelButton.Text = "Cancel";
@@ -123,7 +123,7 @@ namespace DorleRaLib.Forms
             //
             AcceptButton = okButton;
             CancelButton = cancelButton;
-            ClientSize = new Size(304, 209);
+            ClientSize = new Size(354, 209);
             Controls.AddRange(new Control[]
             {
                 integratedButton, standaloneButton, portLabel, portUpDown, showServerShellBox,

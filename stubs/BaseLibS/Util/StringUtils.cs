@@ -48,9 +48,13 @@ namespace BaseLibS.Util {
             return o == null ? "" : string.Join(separator1, o.Select(x => Concat(separator2, x)));
         }
 
-        /// <summary>Inverse of Concat(separator1, separator2, o); an empty text gives an empty array.</summary>
+        /// <summary>
+        /// Inverse of Concat(separator1, separator2, o); an empty text gives an empty array, and the
+        /// literal "null", which the writers put for a missing array, gives null.
+        /// </summary>
         public static string[][] Split(char separator1, char separator2, string s) {
             if (string.IsNullOrEmpty(s)) return new string[0][];
+            if (s == "null") return null;
             return s.Split(separator1).Select(x => x.Length == 0 ? new string[0] : x.Split(separator2)).ToArray();
         }
 
