@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BaseLibS.Ms;
+using DorleRaLibS.Domains.Metabolites.Data;
 using MsLib.Raw;
 
 namespace DorleRaLibS.Domains.TopDown.Data {
@@ -31,8 +32,13 @@ namespace DorleRaLibS.Domains.TopDown.Data {
         }
     }
 
+    /// <summary>
+    /// The scans of one polarity and the peak list of their results folder beside the raw file
+    /// (for /data/a.raw, /data/a/p0/a), whose calibrations the viewer's grids read when present.
+    /// </summary>
     public class RunLayerTd : IDisposable {
         private readonly RunTd run;
+        private PeakListLayerM peakListLayer;
 
         internal RunLayerTd(RunTd run, bool positive) {
             this.run = run;
@@ -41,6 +47,8 @@ namespace DorleRaLibS.Domains.TopDown.Data {
 
         public bool Positive { get; }
         public RawFileLayer RawFileLayer => run.RawFile.GetLayer(Positive);
+        public PeakListLayerM PeakListLayer => peakListLayer ?? (peakListLayer = new PeakListLayerM(Path.Combine(
+            Path.GetDirectoryName(run.RawFilePath), run.RawFileName, Positive ? "p0" : "n0", run.RawFileName)));
 
         public void Dispose() {
             run.Dispose();
