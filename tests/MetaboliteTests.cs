@@ -79,6 +79,9 @@ namespace Tests
             int composition = Array.IndexOf(rows[0], "Composition"), a = Array.IndexOf(rows[0], "Intensity A"), b = Array.IndexOf(rows[0], "Intensity B");
             Assert.Equal(new[] { "C11H12N2O2", "C8H10N4O2" }, rows.Skip(1).Select(r => r[composition]).OrderBy(c => c, StringComparer.Ordinal));
             Assert.All(rows.Skip(1), r => Assert.True(double.Parse(r[a], CultureInfo.InvariantCulture) > 0 && double.Parse(r[b], CultureInfo.InvariantCulture) > 0));
+            // Each at its elution time (aligned between the files), tryptophan at 7 min, caffeine at 5 min.
+            int time = Array.IndexOf(rows[0], "Calibrated retention time");
+            Assert.Equal(new[] { 7.0, 5.0 }, rows.Skip(1).OrderBy(r => r[composition], StringComparer.Ordinal).Select(r => Math.Round(double.Parse(r[time], CultureInfo.InvariantCulture))));
         }
     }
 }

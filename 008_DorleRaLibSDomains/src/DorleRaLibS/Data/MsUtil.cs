@@ -87,11 +87,17 @@ namespace DorleRaLibS.Data {
         }
 
         /// <summary>
-        /// The scan index where each peak begins and its center m/z, from a peak index file (with
-        /// mass bounds if hasMassBounds).
+        /// The scan index where each peak begins and its retention time (the middle of its time
+        /// range), from a peak index file (with mass bounds if hasMassBounds); the metabolite
+        /// de-isotoping weighs these times by intensity into each isotope pattern's time.
         /// </summary>
-        public static void ReadTmpData(out int[] scanNumbers, out double[] mzs, string path, bool hasMassBounds) {
-            ReadData(out mzs, out _, out _, out _, out _, out scanNumbers, out _, path, hasMassBounds, out _, out _);
+        public static void ReadTmpData(out int[] scanNumbers, out double[] times, string path, bool hasMassBounds) {
+            ReadData(out _, out _, out _, out double[] minTimes, out double[] maxTimes, out scanNumbers, out _, path,
+                hasMassBounds, out _, out _);
+            times = new double[minTimes.Length];
+            for (int i = 0; i < times.Length; i++) {
+                times[i] = 0.5 * (minTimes[i] + maxTimes[i]);
+            }
         }
 
         /// <summary>
