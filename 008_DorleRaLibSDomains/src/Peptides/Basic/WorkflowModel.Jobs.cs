@@ -33,7 +33,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
 
             // Combined folder, tests of the input files, and the task counts per file
             jobs.Add(new InitializeWorkflow(epar));
-            jobs.Add(new ConfigureCombinedFolder(epar));
+            if (!hasDia)
+            {
+                jobs.Add(new ConfigureCombinedFolder(epar));
+            }
             jobs.Add(perFile(new RawFileTester(epar)));
             if (p.NeedsFasta)
             {
@@ -63,7 +66,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 jobs.Add(perFile(new CalcPeakProperties(epar)));
             }
             jobs.Add(perFile(new MassCalculator(epar)));
-            jobs.Add(perFile(new ComplexityCalculator(epar)));
             if (p.compositionPrediction == CompositionPredictionMode.Train)
             {
                 jobs.Add(perFile(new CompositionPredictionTrain(epar)));
@@ -178,6 +180,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(new UPeptideAssembler(epar));
             jobs.Add(new FinishProteinAssembly(epar));
             jobs.Add(perFile(new UpdateIdentifications(epar)));
+            // The complexity of each run counts its identified features and MS/MS scans.
+            jobs.Add(perFile(new ComplexityCalculator(epar)));
 
             // Dependent peptides
             if (p.dependentPeptides)
@@ -237,6 +241,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(new DiaPrep0(epar, ngroups));
             jobs.Add(new DiaPrep1(epar, ngroups));
             jobs.Add(new DiaPrep2(epar, runInfo));
+            // The combined settings take a DIA group's variable mods from the ".mods" files DiaPrep2 writes.
+            jobs.Add(new ConfigureCombinedFolder(epar));
             jobs.Add(new DiaLibrarySearch1(epar));
             jobs.Add(new DiaRtTrain(epar, 0));
             jobs.Add(new DiaRtPrediction(epar, runInfo, 0));
