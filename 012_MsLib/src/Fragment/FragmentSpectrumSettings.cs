@@ -7,6 +7,7 @@ namespace MsLib.Fragment {
     /// Fragment-spectrum settings of one mass analyzer: matching, de novo and de-isotoping
     /// tolerances, top-x filtering and which losses and charges enter the theoretical spectra.
     /// </summary>
+    [System.Serializable]
     public class FragmentSpectrumSettings {
         public string Name { get; set; }
         public int Topx { get; set; }

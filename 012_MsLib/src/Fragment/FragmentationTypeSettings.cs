@@ -6,6 +6,7 @@ namespace MsLib.Fragment {
     /// <summary>
     /// Scoring settings of one fragmentation type: connected-ladder scoring and internal fragments.
     /// </summary>
+    [System.Serializable]
     public class FragmentationTypeSettings {
         public string Name { get; set; }
         public bool Connected { get; set; }

@@ -19,6 +19,7 @@ using System.IO;
 using System.Linq;
 
 namespace DorleRaLibS.Domains.Peptides.Basic {
+    [Serializable]
     public class GroupParams: BasicGroupParams {
         internal readonly Dictionary<string, InputParameter> map;
         internal readonly Dictionary<string, InputParameter> mapIsobaricLabels;

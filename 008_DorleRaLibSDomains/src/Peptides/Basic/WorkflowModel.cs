@@ -15,6 +15,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
     /// <summary>
     /// The peptide analysis: its parameters (DorleRaParams), their forms, and the jobs of a run.
     /// </summary>
+    [Serializable]
     public partial class WorkflowModel : IWorkflowModel
     {
         private DorleRaParams mqpar;
