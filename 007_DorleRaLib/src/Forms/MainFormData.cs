@@ -412,6 +412,7 @@ namespace DorleRaLib.Forms
         public void InvalidateFileTable(){
             switch (Mode){
                 case ApplicationMode.Client:
+                case ApplicationMode.Standalone:
                     FileTableView.TableModel = ServerSessionProxy.GetFileTable();
                     break;
             }
@@ -496,6 +497,7 @@ namespace DorleRaLib.Forms
                     MainForm.DispatcherInvoke(() => {
                         switch (Mode){
                             case ApplicationMode.Client:
+                            case ApplicationMode.Standalone:
                                 ProcessTableView.TableModel = ServerSessionProxy.GetProcessTable();
                                 break;
                         }
