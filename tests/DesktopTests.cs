@@ -32,14 +32,16 @@ namespace Tests
             string[] rawFiles = { Path.Combine(dir, "a.raw"), Path.Combine(dir, "b.raw") };
             foreach (string f in rawFiles)
                 File.WriteAllText(f, "");
-            var mqpar = new DorleRaParams
-            {
-                name = "session", numThreads = 2, FilePaths = rawFiles, Experiments = new[] { "e1", "e2" },
-                Fractions = new[] { short.MaxValue, short.MaxValue }, Ptms = new[] { false, false },
-                ParamGroupIndices = new[] { 0, 0 }, ReferenceChannel = new[] { "", "" },
-                groups = new[] { new GroupParams() }
-            };
+            // The template of --create, naming the two raw files, as a user does.
             string path = Path.Combine(dir, "mqpar.xml");
+            Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { "--create", path }, new WorkflowModel()));
+            DorleRaParams mqpar = DorleRaParams.Read(path);
+            mqpar.FilePaths = rawFiles;
+            mqpar.Experiments = new[] { "e1", "e2" };
+            mqpar.Fractions = new[] { short.MaxValue, short.MaxValue };
+            mqpar.Ptms = new[] { false, false };
+            mqpar.ParamGroupIndices = new[] { 0, 0 };
+            mqpar.ReferenceChannel = new[] { "", "" };
             mqpar.Write(path, new Version(2, 1, 0, 0));
 
             Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
@@ -54,6 +56,31 @@ namespace Tests
                 DataTable2 table = mainForm.FormData.FileTable;
                 Assert.Equal(rawFiles, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "File")));
                 Assert.Equal(new[] { "e1", "e2" }, Enumerable.Range(0, (int) table.RowCount).Select(i => (string) table.GetEntry(i, "Experiment")));
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
+        [Fact]
+        public void MainWindowAddsRawFileRow()
+        {
+            string raw = Path.Combine(dir, "c.raw");
+            File.WriteAllText(raw, "scan=1\trt=0.5\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Centroid\t" +
+                                   "masses=400.1,500.25\tintensities=10,200\n");
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            var mainForm = Assert.IsType<DorleRaMainForm>(form);
+            try
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.Equal(0, mainForm.FormData.AddRawFiles(new[] { Path.Combine(dir, "missing.raw") }, "", false));
+                Assert.Equal(1, mainForm.FormData.AddRawFiles(new[] { raw }, "e3", false));
+
+                DataTable2 table = mainForm.FormData.FileTable;
+                Assert.Equal(1, table.RowCount);
+                Assert.Equal(raw, table.GetEntry(0, "File"));
+                Assert.Equal("e3", table.GetEntry(0, "Experiment"));
             }
             finally
             {
