@@ -85,8 +85,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
         private static Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>> ParseRes(IEnumerable<string> rawFiles, IEnumerable<string> resFiles, int minPepLen, ProteinSet proteinSet)
         {
-            // Only these three query types get buckets. ParseFiles asks ProcessQueries for every
-            // QueryType value, so any other enum member would fail the dictionary lookup.
+            // Only these three query types get buckets, and ParseFiles writes these.
             var dict = new Dictionary<QueryType, Dictionary<string, List<AndromedaQueryStandard>>>
             {
                 [QueryType.Multiplet] = new Dictionary<string, List<AndromedaQueryStandard>>(),
@@ -130,7 +129,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
             foreach (var rawFile in rawFiles)
             {
-                foreach (var type in (QueryType[]) Enum.GetValues(typeof (QueryType)))
+                foreach (var type in allQueries.Keys)
                 {
                     ProcessQueries(allQueries, type, rawFile, splitIndex, info);
                 }
@@ -214,11 +213,11 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
         private static void WriteIdentifications(string filePath, IList<AndromedaQueryStandard> queries, QueryType type)
         {
-            // DeepDispose follows Write, so the identifications object is of no use after the file
-            // has been written.
+            // The cross-link writer reads the same queries next, and ParseFiles disposes them at
+            // the end, so only the identifications object itself is released here.
             var iden = new Identifications(queries, filePath, type);
             iden.Write();
-            iden.DeepDispose();
+            iden.Dispose();
         }
 
         private static void WriteIdentificationsCross(string filePath, IList<AndromedaQueryStandard> queries, QueryType type)
