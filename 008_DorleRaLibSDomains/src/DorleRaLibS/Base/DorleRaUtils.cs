@@ -338,8 +338,11 @@ namespace DorleRaLibS.Base {
 
 		public static void StartServerProcess(int portNumber, bool hasShell)
 		{
-			// The port number is the server's only command-line argument.
-			var startInfo = new System.Diagnostics.ProcessStartInfo("DorleRaServer.exe", portNumber.ToString()) {
+			// The port number is the server's only command-line argument. Under mono the server runs
+			// through mono, from the program's folder.
+			bool onMono = Environment.OSVersion.Platform == PlatformID.Unix;
+			string server = Path.Combine(Path.GetDirectoryName(typeof(DorleRaUtils).Assembly.Location), "DorleRaServer.exe");
+			var startInfo = new System.Diagnostics.ProcessStartInfo(onMono ? "mono" : "DorleRaServer.exe", (onMono ? "\"" + server + "\" " : "") + portNumber) {
 				WindowStyle = hasShell ? System.Diagnostics.ProcessWindowStyle.Normal : System.Diagnostics.ProcessWindowStyle.Hidden};
 			var newProcess = new System.Diagnostics.Process()
 			{

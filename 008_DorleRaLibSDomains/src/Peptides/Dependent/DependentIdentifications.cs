@@ -186,6 +186,11 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
         public void SetClusterInfo(int i, int clusterIndex, double clusterMass, double clusterMassError, int forwardSize,
             int reverseSize, string modName)
         {
+            // The placeholder that stands for a file without rows (CalcMassHistogram1) has no row.
+            if (i >= Rows.Count)
+            {
+                return;
+            }
             Row r = Rows[i];
             r.clusterIndex = clusterIndex;
             r.clusterMass = clusterMass;
