@@ -63,12 +63,13 @@ namespace Tests
         private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
 
         // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
-        // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions.
-        private static void WriteRawFile(string path, string[] peptides, double scale, double start)
+        // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions, except for the
+        // peptide noMs2, which matching between runs must find.
+        private static void WriteRawFile(string path, string[] peptides, double scale, double start, double spacing, int noMs2)
         {
             var lines = new List<string>();
             int scan = 1;
-            const double spacing = 0.5, width = 0.04, cycle = 0.015;
+            const double width = 0.5, cycle = 0.18;
             double end = start + spacing * peptides.Length;
             var ms2Done = new HashSet<int>();
             var random = new Random(7);
@@ -111,7 +112,7 @@ namespace Tests
                 for (int i = 0; i < peptides.Length; i++)
                 {
                     double apex = start + spacing * i;
-                    if (rt < apex - cycle || ms2Done.Contains(i)) continue;
+                    if (rt < apex - cycle || ms2Done.Contains(i) || i == noMs2) continue;
                     ms2Done.Add(i);
                     string seq = peptides[i];
                     double mz = (seq.Sum(c => Residues[c]) + Water) / 2 + Proton;
@@ -139,8 +140,9 @@ namespace Tests
                 ">sp|PROTC|PROTC_TEST Protein C", Protein(PeptidesC)
             });
             var all = PeptidesA.Concat(PeptidesB).ToArray();
-            WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1, 1);
-            WriteRawFile(Path.Combine(dir, "run2.raw"), all, 0.7, 1.1);
+            // The second run elutes later and later, so that the retention times must be aligned.
+            WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1, 1, 6, -1);
+            WriteRawFile(Path.Combine(dir, "run2.raw"), all, 0.7, 1.1, 6.3, 3);
             string path = Path.Combine(dir, "mqpar.xml");
             Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
             XDocument doc = XDocument.Load(path);
@@ -154,6 +156,11 @@ namespace Tests
             SetList("paramGroupIndices", "int", "0", "0");
             SetList("referenceChannel", "string", "", "");
             root.Element("numThreads").Value = "2";
+            // Matching between runs with the windows the desktop program gives it, and iBAQ.
+            root.Element("matchBetweenRuns").Value = "True";
+            root.Element("matchingTimeWindow").Value = "0.7";
+            root.Element("alignmentTimeWindow").Value = "20";
+            root.Element("ibaq").Value = "True";
             root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
                 new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
                 new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
@@ -184,6 +191,14 @@ namespace Tests
             Assert.Contains("PROTA", proteins);
             Assert.Contains("PROTB", proteins);
             Assert.DoesNotContain("PROTC", proteins);
+            // The peptide without MS/MS in run2 is matched there from run1.
+            var types = Column(Path.Combine(txt, "evidence.txt"), "Type");
+            var files = Column(Path.Combine(txt, "evidence.txt"), "Raw file");
+            Assert.Contains(Enumerable.Range(0, evidence.Length), i => evidence[i] == PeptidesA[3] && files[i] == "run2" && types[i] == "MULTI-MATCH");
+            // iBAQ: the intensity over the five tryptic peptides of each protein.
+            string groups = Path.Combine(txt, "proteinGroups.txt");
+            double intensity = double.Parse(Column(groups, "Intensity")[0], CultureInfo.InvariantCulture);
+            Assert.InRange(double.Parse(Column(groups, "iBAQ")[0], CultureInfo.InvariantCulture), intensity / 5 * 0.999, intensity / 5 * 1.001);
         }
 
         [Fact]
