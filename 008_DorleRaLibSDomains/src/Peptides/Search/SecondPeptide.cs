@@ -176,6 +176,8 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 // + that label's mass difference.
                 for (int labelInd = 0; labelInd < massDiffs1.Length; labelInd++)
                 {
+                    // -1 marks an empty label channel, which has no cluster to isolate.
+                    if (mult.IsotopeClusterIndices[labelInd] == -1) continue;
                     double precMass = mult.Mass + massDiffs1[labelInd];
                     silClustInds.Add(silInd);
                     massDiffInds.Add(labelInd);

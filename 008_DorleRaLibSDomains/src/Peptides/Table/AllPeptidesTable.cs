@@ -815,16 +815,17 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     DorleRaUtils.SetDouble(row, "Intensity", intensity, 5);
                     break;
                 case 2:
-                    double intensityL = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[0]).Intensity;
-                    double intensityH = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[1]).Intensity;
+                    // An empty label channel (cluster index -1) has no intensity.
+                    double intensityL = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[0])?.Intensity ?? 0;
+                    double intensityH = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[1])?.Intensity ?? 0;
                     DorleRaUtils.SetDouble(row, "Intensity L", intensityL, 5);
                     DorleRaUtils.SetDouble(row, "Intensity H", intensityH, 5);
                     DorleRaUtils.SetDouble(row, "Intensity", intensityL + intensityH, 5);
                     break;
                 case 3:
-                    double intensityL1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[0]).Intensity;
-                    double intensityM1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[1]).Intensity;
-                    double intensityH1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[2]).Intensity;
+                    double intensityL1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[0])?.Intensity ?? 0;
+                    double intensityM1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[1])?.Intensity ?? 0;
+                    double intensityH1 = peakList.GetIsotopeCluster(mp.IsotopeClusterIndices[2])?.Intensity ?? 0;
                     DorleRaUtils.SetDouble(row, "Intensity L", intensityL1, 5);
                     DorleRaUtils.SetDouble(row, "Intensity M", intensityM1, 5);
                     DorleRaUtils.SetDouble(row, "Intensity H", intensityH1, 5);

@@ -2556,7 +2556,8 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
         private int[] GetPeakIndis(int ind) {
             var indis = new List<int>();
             Multiplet mu = GetMultiplet(ind);
-            foreach (IsotopeCluster iCl in mu.IsotopeClusterIndices.Select(GetGenericIsotopeCluster)) {
+            // -1 marks an empty label channel, which has no peaks.
+            foreach (IsotopeCluster iCl in mu.IsotopeClusterIndices.Where(i => i != -1).Select(GetGenericIsotopeCluster)) {
                 indis.AddRange(iCl.Members);
             }
             return indis.ToArray();
