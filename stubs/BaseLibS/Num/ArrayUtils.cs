@@ -244,7 +244,8 @@ namespace BaseLibS.Num
 
         // ---- extrema ----
         public static T Min<T>(this IList<T> a) => a[MinInd(a)];
-        public static T Max<T>(this IList<T> a) => a[MaxInd(a)];
+        // An empty list gives default(T), as for the empty slice map of a TIMS feature cluster.
+        public static T Max<T>(this IList<T> a) => a.Count == 0 ? default : a[MaxInd(a)];
 
         public static int MinInd<T>(this IList<T> a)
         {

@@ -122,6 +122,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 {
                     jobs.Add(perFile(hasTims ? (DorleRaWorkDispatcher)new SecPepMsmsGeneratorTims(epar) : new SecPepMsmsGenerator(epar)));
                     jobs.Add(hasTims ? (WorkDispatcher)new SecpepCombineFilesTims(epar) : new SecpepCombineFiles(epar));
+                }
+                // The TIMS second peptide workers write no peak lists (secpepFiles), so nothing is searched.
+                if (p.secondPeptide && !hasTims)
+                {
                     jobs.Add(new SecpepSearcher(epar, searchFolder));
                     jobs.Add(perFile(new ResultsReaderSp(epar)));
                     jobs.Add(perFile(new ResultsReaderSpFinish(epar)));

@@ -1,4 +1,12 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BaseLibS.Num;
 using DorleRaLibS.Base;
+using DorleRaLibS.Data;
+using DorleRaLibS.Domains.Peptides.Basic;
+using MsLib.Search;
+using MsLib.Util;
 using DorleRaLibS.Domains.Peptides.Search;
 using BaseLibS.Util;
 
@@ -49,9 +57,27 @@ namespace DorleRaLibS.Domains.Peptides.Work
 
         internal CombineFilesTims() { }
 
+        /// <summary>
+        /// A TIMS run's peak list is one .apl (ascending in mass) and .apar in its layer folder;
+        /// those of each search setting are merged as CombineFiles merges the others.
+        /// </summary>
         public override void Calculation(string[] args, Responder responder)
         {
-            MsmsFileWriting.WriteCombinedFiles(args[0], args[1], int.Parse(args[2]));
+            var mqpar = DorleRaParams.Read(args[0]);
+            string folder = Path.Combine(args[1], "andromeda");
+            Directory.CreateDirectory(folder);
+            FileUtils.RemoveFiles(folder, Suffix.apl);
+            FileUtils.RemoveFiles(folder, Suffix.apar);
+            var data = new List<CombinedAplWriteData>();
+            foreach (var entry in MsmsFileWriting.GetNameMapping(mqpar))
+            {
+                string name = Path.Combine(folder, Suffix.AppendAllSpectra(MsUtil.ReplaceBadCharacters(entry.Key)));
+                string[] bases = mqpar.FilePaths.SubArray(entry.Value).Select(MsmsFileWriting.LayerBase).ToArray();
+                File.Copy(bases[0] + Suffix.apar, name + Suffix.apar, true);
+                data.Add(new CombinedAplWriteData(name + Suffix.isoUnderscore, name + Suffix.apar, bases.Select(b => b + Suffix.apl).ToList(), 52428800));
+            }
+            File.WriteAllLines(Path.Combine(folder, Suffix.aplFiles),
+                MsmsFileWriting.WriteCombinedFiles(data, int.Parse(args[2])).Select(kv => kv.Key + "\t" + kv.Value));
         }
 
         protected override object[] GetArguments(int taskIndex)
