@@ -25,22 +25,22 @@ namespace Tests
         }
 
         // Tryptic peptides without C and M, so that no modification is needed to explain them.
-        private static readonly string[] PeptidesA = { "ELTGAVPDLFR", "SAEGYLQTNVK", "TPHEIWDLGAR", "GLSDYNAVEPK", "VFQELANSGTPDR" };
-        private static readonly string[] PeptidesB = { "AYVEGLTPFDSK", "NLQEPSWGAVIR", "DTAFLGNYEVK", "HGSPEAVTLDYR", "QFNEVLSGADPTK" };
-        private static readonly string[] PeptidesC = { "IPEGLYDSWANR", "FTDVAGSLEHQK", "LYSPNEQDGAFR", "WEVSLTGADNPK" };
+        internal static readonly string[] PeptidesA = { "ELTGAVPDLFR", "SAEGYLQTNVK", "TPHEIWDLGAR", "GLSDYNAVEPK", "VFQELANSGTPDR" };
+        internal static readonly string[] PeptidesB = { "AYVEGLTPFDSK", "NLQEPSWGAVIR", "DTAFLGNYEVK", "HGSPEAVTLDYR", "QFNEVLSGADPTK" };
+        internal static readonly string[] PeptidesC = { "IPEGLYDSWANR", "FTDVAGSLEHQK", "LYSPNEQDGAFR", "WEVSLTGADNPK" };
 
-        private static string Protein(string[] peptides) => "MK" + string.Concat(peptides) + "GG";
+        internal static string Protein(string[] peptides) => "MK" + string.Concat(peptides) + "GG";
 
-        private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
+        internal static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
         {
             {'G', 57.02146}, {'A', 71.03711}, {'S', 87.03203}, {'P', 97.05276}, {'V', 99.06841}, {'T', 101.04768},
             {'L', 113.08406}, {'I', 113.08406}, {'N', 114.04293}, {'D', 115.02694}, {'Q', 128.05858}, {'K', 128.09496},
             {'E', 129.04259}, {'H', 137.05891}, {'F', 147.06841}, {'R', 156.10111}, {'Y', 163.06333}, {'W', 186.07931}
         };
-        private const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355;
+        internal const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355;
 
         // b and y ions, singly charged, with their intensities; y ions the higher.
-        private static List<(double, double)> Fragments(string seq)
+        internal static List<(double, double)> Fragments(string seq)
         {
             var fragments = new List<(double, double)>();
             for (int n = 1; n < seq.Length; n++)
@@ -57,7 +57,7 @@ namespace Tests
             System.Text.RegularExpressions.Regex.Split(protein, "(?<=[KR])(?!P)").Where(p => p.Length >= 7 && p.Length <= 25);
 
         // The decoy peptides (of the reversed proteins) and those of the third protein.
-        private static readonly string[] NoisePeptides = new[] { PeptidesA, PeptidesB, PeptidesC }
+        internal static readonly string[] NoisePeptides = new[] { PeptidesA, PeptidesB, PeptidesC }
             .SelectMany(p => Digest(new string(Protein(p).Reverse().ToArray()))).Concat(PeptidesC).ToArray();
 
         private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
@@ -169,7 +169,7 @@ namespace Tests
             return path;
         }
 
-        private static string[] Column(string table, string name)
+        internal static string[] Column(string table, string name)
         {
             string[] lines = File.ReadAllLines(table);
             int col = Array.IndexOf(lines[0].Split('\t'), name);

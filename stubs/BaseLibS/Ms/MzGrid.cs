@@ -37,7 +37,8 @@ namespace BaseLibS.Ms {
         }
 
         private Spectrum Sum(IEnumerable<(double[] masses, float[] intensities)> spectra, double res) {
-            var sum = new double[mz.Length];
+            // Only the points that peaks reach are kept: a whole grid is some 10^5 to 10^6 points.
+            var sum = new Dictionary<int, double>();
             foreach ((double[] masses, float[] intensities) in spectra) {
                 for (int j = 0; j < masses.Length; j++) {
                     double sigma = masses[j] / res / 2.3548;
@@ -45,11 +46,12 @@ namespace BaseLibS.Ms {
                     int hi = Math.Min(mz.Length - 1, (int)Math.Floor(Math.Log((masses[j] + nsigma * sigma) / mz[0]) / step));
                     for (int k = lo; k <= hi; k++) {
                         double d = (mz[k] - masses[j]) / sigma;
-                        sum[k] += intensities[j] * Math.Exp(-d * d / 2);
+                        sum.TryGetValue(k, out double s);
+                        sum[k] = s + intensities[j] * Math.Exp(-d * d / 2);
                     }
                 }
             }
-            int[] inds = Enumerable.Range(0, sum.Length).Where(k => sum[k] > 0).ToArray();
+            int[] inds = sum.Keys.Where(k => sum[k] > 0).OrderBy(k => k).ToArray();
             return new Spectrum(inds.Select(k => mz[k]).ToArray(), inds.Select(k => (float)sum[k]).ToArray());
         }
     }
