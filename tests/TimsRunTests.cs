@@ -166,6 +166,7 @@ namespace Tests
             var evidence = Column(Path.Combine(txt, "evidence.txt"), "Sequence");
             Assert.Contains(PeptidesA[1], evidence);
             Assert.DoesNotContain(PeptidesC[0], evidence);
+            Assert.DoesNotContain("", Column(Path.Combine(txt, "evidence.txt"), "1/K0"));
             var proteins = string.Join(";", Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs"));
             Assert.Contains("PROTA", proteins);
             Assert.Contains("PROTB", proteins);

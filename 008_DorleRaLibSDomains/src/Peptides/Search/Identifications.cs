@@ -443,6 +443,20 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             switch (type) {
                 case QueryType.Multiplet:
                     Multiplet m = peakList.GetMultiplet(featureIndex);
+                    if (peakList is PeakListLayerDataTims tims) {
+                        // A TIMS multiplet is its isotope cluster, which holds the ion mobility, as for matches.
+                        var iso = tims.GetIsotopeCluster(featureIndex);
+                        double k0Inv = tims.GetCalibratedIonMobFromIonMob(iso.K0InvMean);
+                        ev = new TimsMultipletMsmsEvidence(featureIndex, fileIndex, peakList.GetMultipletCharge(m),
+                            peakList.GetCalibratedRtFromRt(m.RetentionTime), m.RetentionTime, m.RetentionTimeMin, m.RetentionTimeMax,
+                            m.Ratios, m.Shifts, m.NormalizedRatios, m.Intensities, m.IntensityCorrection, m.Mass, m.UncalibratedMass,
+                            m.HighestPeakMzs, m.Npoints, m.Niso, m.Nscans, null, iso.IonMobilityInd, iso.IonMobilityIndDip,
+                            iso.IonMobilityIndMin, iso.IonMobilityIndMax, iso.K0InvMean, iso.K0InvMin, iso.K0InvMax, iso.CcsMean,
+                            iso.CcsMin, iso.CcsMax, k0Inv, iso.ProfileK0Inv, iso.ProfileK0Inv?.Select(tims.GetCalibratedIonMobFromIonMob).ToArray(),
+                            iso.ProfileIntensities, iso.ProfileIndices, m.MassDiffs,
+                            DeisotopingTims.Transform(k0Inv, iso.Charge, m.Mass + iso.Charge * Molecule.massProton));
+                        break;
+                    }
                     ev = new MultipletMsmsEvidence(featureIndex, fileIndex, peakList.GetMultipletCharge(m),
                         peakList.GetCalibratedRtFromRt(m.RetentionTime), m.RetentionTime, m.RetentionTimeMin, m.RetentionTimeMax,
                         m.Ratios, m.Shifts, m.NormalizedRatios, m.Intensities, m.IntensityCorrection, m.Mass, m.UncalibratedMass,
