@@ -95,10 +95,13 @@ namespace MsLib.Util {
             cterm = mods.FirstOrDefault(m => !m.IsInternal && !m.IsNterminal);
         }
 
-        /// <summary>The amino acids carrying a label in any of the label sets, by letter; terminal labels carry none.</summary>
+        /// <summary>
+        /// The amino acids carrying a label in any of the label sets, in the order they first
+        /// appear (the order of the multiplets' residue counts); terminal labels carry none.
+        /// </summary>
         public static AminoAcid[] CalcAllAas(string[][] labels) {
             return labels.SelectMany(l => l).Select(LabelModification.GetAminoAcidFromLabel).Where(aa => aa != null)
-                .Distinct().OrderBy(aa => aa.Letter).ToArray();
+                .Distinct().ToArray();
         }
 
         public static int CountAas(string sequence, char aa) {
