@@ -114,12 +114,12 @@ namespace DorleRaLibS.Domains.Peptides.Data {
 
         /// <summary>
         /// Counts per bin of the given width, divided by norm, as a function of the bin centers;
-        /// null when there are no values.
+        /// zero everywhere when there are no values (a run without identified MS/MS).
         /// </summary>
         private static LinearInterpolator Histogram(IList<double> values, double binWidth, double norm) {
             double[] v = values.Where(x => !double.IsNaN(x) && !double.IsInfinity(x)).ToArray();
             if (v.Length == 0) {
-                return null;
+                return new LinearInterpolator(0);
             }
             var counts = new SortedDictionary<long, int>();
             foreach (double x in v) {
