@@ -84,11 +84,13 @@ namespace MsLib.Fragment {
                 varMods2, fragType, charge, calcNeighbors, includeNeutralLoss, secondLoss, fixedMasses, fixedMassesAa,
                 fixedNtermMod, fixedCtermMod, specialMods, out PeakAnnotation[] annotation2, out short[] dependent2,
                 out short[] ranks2, out short[] left2, out short[] right2, ma);
-            annotation = annotation1.Concat(annotation2).ToArray();
-            dependent = dependent1.Concat(dependent2).ToArray();
-            ranks = ranks1.Concat(ranks2).ToArray();
-            left = left1.Concat(left2).ToArray();
-            right = right1.Concat(right2).ToArray();
+            // Arrays a fragment series leaves out (ranks, or neighbours without calcNeighbors) stay null.
+            T[] Join<T>(T[] a, T[] b) => a == null || b == null ? null : a.Concat(b).ToArray();
+            annotation = Join(annotation1, annotation2);
+            dependent = Join(dependent1, dependent2);
+            ranks = Join(ranks1, ranks2);
+            left = Join(left1, left2);
+            right = Join(right1, right2);
             isFromSecondSequence = masses1.Select(_ => false).Concat(masses2.Select(_ => true)).ToArray();
             return masses1.Concat(masses2).ToArray();
         }

@@ -21,6 +21,9 @@ namespace MsLib.Search {
             UnsaturatedLinks2 = unsaturatedLinks2;
         }
 
+        /// <summary>The five columns, tab-separated in the order of the result files.</summary>
+        public override string ToString() => string.Join("\t", InterLinks, IntraLinks1, IntraLinks2, UnsaturatedLinks1, UnsaturatedLinks2);
+
         /// <summary>
         /// Follows a swap of the two peptides: the per-peptide columns trade places and each
         /// inter link "a:b;" becomes "b:a;".

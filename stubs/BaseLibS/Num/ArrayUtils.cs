@@ -243,8 +243,9 @@ namespace BaseLibS.Num
         }
 
         // ---- extrema ----
-        public static T Min<T>(this IList<T> a) => a[MinInd(a)];
-        public static T Max<T>(this IList<T> a) => a[MaxInd(a)];
+        // A list of NaNs only has NaN as its extremum.
+        public static T Min<T>(this IList<T> a) => a[Math.Max(MinInd(a), 0)];
+        public static T Max<T>(this IList<T> a) => a[Math.Max(MaxInd(a), 0)];
 
         public static int MinInd<T>(this IList<T> a)
         {
