@@ -130,7 +130,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 }
                 if (p.HasCrosslink)
                 {
-                    AddCrosslinkJobs(jobs, epar, searchFolder, perFile);
+                    AddCrosslinkJobs(jobs, epar, searchFolder, perFile, p.secondPeptide);
                 }
                 if (p.deNovoSequencing)
                 {
@@ -259,11 +259,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         }
 
         /// <summary>
-        /// The crosslink search beside the linear one, with its own peak lists, results, FDR and
-        /// second peptides.
+        /// The crosslink search beside the linear one, with its own peak lists, results, FDR and,
+        /// as the cross-link table reads them, second peptides when these are searched.
         /// </summary>
         private static void AddCrosslinkJobs(List<WorkDispatcher> jobs, ExecutionParams epar, string searchFolder,
-            Func<DorleRaWorkDispatcher, DorleRaWorkDispatcher> perFile)
+            Func<DorleRaWorkDispatcher, DorleRaWorkDispatcher> perFile, bool secondPeptide)
         {
             jobs.Add(new PrepareCrosslinkSearch(epar, searchFolder));
             jobs.Add(new CombineFilesCrosslink(epar));
@@ -272,6 +272,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(perFile(new ResultsReaderCrossFinish(epar)));
             jobs.Add(new FdrFilterXl(epar));
             jobs.Add(perFile(new IdentificationFilterXl(epar)));
+            if (!secondPeptide)
+            {
+                return;
+            }
             jobs.Add(perFile(new SecPepMsmsGeneratorCross(epar)));
             jobs.Add(new SecpepCombineFileCrosss(epar));
             jobs.Add(new SecpepSearcherCross(epar, searchFolder));
