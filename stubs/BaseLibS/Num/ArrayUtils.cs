@@ -243,9 +243,10 @@ namespace BaseLibS.Num
         }
 
         // ---- extrema ----
-        public static T Min<T>(this IList<T> a) => a[MinInd(a)];
-        // An empty list gives default(T), as for the empty slice map of a TIMS feature cluster.
-        public static T Max<T>(this IList<T> a) => a.Count == 0 ? default : a[MaxInd(a)];
+        // A list of NaNs only has NaN as its extremum. An empty list has no minimum, and its
+        // maximum is default(T), as for the empty slice map of a TIMS feature cluster.
+        public static T Min<T>(this IList<T> a) => a[Math.Max(MinInd(a), 0)];
+        public static T Max<T>(this IList<T> a) => a.Count == 0 ? default : a[Math.Max(MaxInd(a), 0)];
 
         public static int MinInd<T>(this IList<T> a)
         {
