@@ -34,13 +34,15 @@ namespace BaseLibS.Mol {
 
 		/// <param name="sites">Residue letters; "-" for any residue (terminal modifications).</param>
 		/// <param name="neutralLoss">Composition lost on fragmentation from the residues named in lossSites.</param>
+		/// <param name="diagnosticIon">Composition of the ion, less a proton, that the modification gives off on fragmentation (an isobaric label's reporter).</param>
 		public Modification(string name, string composition, string sites, ModificationPosition position,
 			ModificationType type = ModificationType.Standard, NewTerminusType newTerminus = NewTerminusType.None,
-			string neutralLoss = null, string lossSites = "") {
+			string neutralLoss = null, string lossSites = "", string diagnosticIon = null) {
 			Name = name;
 			Composition = composition;
 			DeltaMass = new Molecule(composition).MonoIsotopicMass;
-			Sites = sites.Select(c => new ModificationSite(c, lossSites.IndexOf(c) >= 0 ? new[] { neutralLoss } : null)).ToArray();
+			Sites = sites.Select(c => new ModificationSite(c, lossSites.IndexOf(c) >= 0 ? new[] { neutralLoss } : null,
+				diagnosticIon == null ? null : new[] { diagnosticIon })).ToArray();
 			Position = position;
 			ModificationType = type;
 			NewTerminusType = newTerminus;

@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace BaseLibS.Mol {
 	public static partial class Tables {
-		public static readonly Modification[] ModificationList = {
+		public static readonly Modification[] ModificationList = new[] {
 			new Modification("Carbamidomethyl (C)", "H(3) C(2) N O", "C", ModificationPosition.Anywhere),
 			new Modification("Oxidation (M)", "O", "M", ModificationPosition.Anywhere),
 			new Modification("Acetyl (Protein N-term)", "H(2) C(2) O", "-", ModificationPosition.ProteinNterm),
@@ -23,7 +23,15 @@ namespace BaseLibS.Mol {
 			new Modification("Arg10", "C(-6) Cx(6) N(-4) Nx(4)", "R", ModificationPosition.Anywhere, ModificationType.Label),
 			new Modification("Lys4", "H(-4) Hx(4)", "K", ModificationPosition.Anywhere, ModificationType.Label),
 			new Modification("Lys8", "C(-6) Cx(6) N(-2) Nx(2)", "K", ModificationPosition.Anywhere, ModificationType.Label),
-		};
+		}.Concat(Tmt6plex()).ToArray();
+
+		/// <summary>TMT 6-plex, channels 126 to 131: one tag mass on K and on the peptide N-terminus, each channel with its reporter.</summary>
+		private static IEnumerable<Modification> Tmt6plex() => new[] {
+			"C(8) H(15) N", "C(8) H(15) Nx", "C(6) Cx(2) H(15) N", "C(6) Cx(2) H(15) Nx", "C(4) Cx(4) H(15) N", "C(4) Cx(4) H(15) Nx"
+		}.SelectMany((reporter, i) => new[] {
+			new Modification("TMT6plex-Lys" + (126 + i), "H(20) C(8) Cx(4) N Nx O(2)", "K", ModificationPosition.Anywhere, ModificationType.IsobaricLabel, diagnosticIon: reporter),
+			new Modification("TMT6plex-Nter" + (126 + i), "H(20) C(8) Cx(4) N Nx O(2)", "-", ModificationPosition.AnyNterm, ModificationType.IsobaricLabel, diagnosticIon: reporter)
+		});
 		public static readonly Dictionary<string, Modification> Modifications = new Dictionary<string, Modification>();
 		static Tables() {
 			for (int i = 0; i < ModificationList.Length; i++) {

@@ -168,10 +168,11 @@ namespace BaseLibS.Num
             return r;
         }
 
+        /// <summary>Sorted by the default comparer, as the callers' Array.BinarySearch looks them up.</summary>
         public static T[] UniqueValues<T>(this IEnumerable<T> a)
         {
             T[] r = new HashSet<T>(a).ToArray();
-            Array.Sort(r, Cmp);
+            Array.Sort(r);
             return r;
         }
 
