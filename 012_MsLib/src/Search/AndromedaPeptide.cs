@@ -208,10 +208,11 @@ namespace MsLib.Search {
             string sequence = peptide.Sequence;
             for (int i = 0; i < mods.Length; i++) {
                 ushort m = mods.GetModificationAt(i);
-                if (m == PeptideModificationState.unmodifiedIndex) {
+                // Indices past the table are the special labels the search places (NeuCode, GroupParams.GetSpecialMods).
+                if (m == PeptideModificationState.unmodifiedIndex || m >= Tables.ModificationList.Length && i < sequence.Length) {
                     continue;
                 }
-                if (m >= Tables.ModificationList.Length || i >= sequence.Length) {
+                if (i >= sequence.Length) {
                     return false;
                 }
                 Modification mod = Tables.ModificationList[m];
@@ -279,7 +280,8 @@ namespace MsLib.Search {
             if (mods != null) {
                 for (int i = 0; i < mods.Length && i < sequence.Length; i++) {
                     ushort m = mods.GetModificationAt(i);
-                    if (m == PeptideModificationState.unmodifiedIndex) {
+                    // A special label (index past the table) leaves the composition unlabelled.
+                    if (m == PeptideModificationState.unmodifiedIndex || m >= Tables.ModificationList.Length) {
                         continue;
                     }
                     result = Molecule.Sum(result, new Molecule(Tables.ModificationList[m].Composition));

@@ -15,7 +15,7 @@ namespace BaseLibS.Mol {
 			}
 		}
 		[System.Xml.Serialization.XmlIgnore]
-		public double DeltaMass { get; private set; }
+		public double DeltaMass { get; internal set; }
 		/// <summary>The short name shown in a sequence, by default the name's first two letters in lower case.</summary>
 		public string Abbreviation {
 			get => abbreviation ?? new string((Name ?? "").Take(2).ToArray()).ToLowerInvariant();

@@ -5,7 +5,7 @@ using System.Linq;
 namespace BaseLibS.Mol {
 	public class Modification2 {
 		private readonly Modification mod;
-		public Modification2(string name) : this(Tables.Modifications[name]) { }
+		public Modification2(string name) : this(Tables.Lookup(name)) { }
 		public Modification2(Modification mod) {
 			this.mod = mod;
 		}

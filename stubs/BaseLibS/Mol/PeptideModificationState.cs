@@ -52,7 +52,8 @@ namespace BaseLibS.Mol {
 			return new PeptideModificationState(Modifications.Select(Keep).ToArray(), Keep(NTermModification), Keep(CTermModification));
 		}
 
-		private static bool IsLabel(ushort m) => m != unmodifiedIndex && (Tables.ModificationList[m].IsIsotopicMod ||
+		/// <summary>An index past the table is a special label of the search (a NeuCode label, GroupParams.GetSpecialMods).</summary>
+		private static bool IsLabel(ushort m) => m != unmodifiedIndex && (m >= Tables.ModificationList.Length || Tables.ModificationList[m].IsIsotopicMod ||
 			Tables.ModificationList[m].ModificationType == ModificationType.IsobaricLabel);
 
 		/// <summary>

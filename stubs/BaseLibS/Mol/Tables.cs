@@ -23,7 +23,7 @@ namespace BaseLibS.Mol {
 			new Modification("Arg10", "C(-6) Cx(6) N(-4) Nx(4)", "R", ModificationPosition.Anywhere, ModificationType.Label),
 			new Modification("Lys4", "H(-4) Hx(4)", "K", ModificationPosition.Anywhere, ModificationType.Label),
 			new Modification("Lys8", "C(-6) Cx(6) N(-2) Nx(2)", "K", ModificationPosition.Anywhere, ModificationType.Label),
-		}.Concat(Tmt6plex()).ToArray();
+		}.Concat(Tmt6plex()).Concat(NeucodeLysines()).ToArray();
 
 		/// <summary>TMT 6-plex, channels 126 to 131: one tag mass on K and on the peptide N-terminus, each channel with its reporter.</summary>
 		private static IEnumerable<Modification> Tmt6plex() => new[] {
@@ -32,6 +32,11 @@ namespace BaseLibS.Mol {
 			new Modification("TMT6plex-Lys" + (126 + i), "H(20) C(8) Cx(4) N Nx O(2)", "K", ModificationPosition.Anywhere, ModificationType.IsobaricLabel, diagnosticIon: reporter),
 			new Modification("TMT6plex-Nter" + (126 + i), "H(20) C(8) Cx(4) N Nx O(2)", "-", ModificationPosition.AnyNterm, ModificationType.IsobaricLabel, diagnosticIon: reporter)
 		});
+		/// <summary>NeuCode lysines, named K and the counts of heavy C, H, N and O: "K6020" is 13C(6) 15N(2), +8.0142; "K3410" is +8.0322.</summary>
+		private static IEnumerable<Modification> NeucodeLysines() => new[] {
+			"K2020", "K0400", "K6020", "K3410", "K0800", "K5210", "K4400", "K6420", "K1920", "K3900"
+		}.Select(name => new Modification(name, string.Join(" ", name.Substring(1).Select((c, i) => (e: "CHNO"[i], n: c - '0')).Where(x => x.n > 0)
+			.Select(x => x.e + "(-" + x.n + ") " + x.e + "x(" + x.n + ")")), "K", ModificationPosition.Anywhere, ModificationType.NeuCodeLabel));
 		public static readonly Dictionary<string, Modification> Modifications = new Dictionary<string, Modification>();
 		static Tables() {
 			for (int i = 0; i < ModificationList.Length; i++) {
@@ -54,7 +59,17 @@ namespace BaseLibS.Mol {
 		}.ToDictionary(x => x.Name);
 
 		/// <summary>Looks up modifications by name; an unknown name throws.</summary>
-		public static Modification[] FromStrings(string[] names) => names.Select(n => Modifications[n]).ToArray();
+		public static Modification[] FromStrings(string[] names) => names.Select(Lookup).ToArray();
+
+		/// <summary>A table entry, or the NeuCode label constructed as "Mass:&lt;aa&gt;:&lt;delta mass&gt;:&lt;group index&gt;" (GroupParams.GetLabels),
+		/// which stays out of the table and is indexed as GroupParams.GetSpecialMods keys it.</summary>
+		internal static Modification Lookup(string name) {
+			if (!name.StartsWith("Mass:")) return Modifications[name];
+			string[] w = name.Split(':');
+			return new Modification(name, "", w[1], ModificationPosition.Anywhere, ModificationType.NeuCodeLabel) {
+				Index = (ushort)(ushort.MaxValue - 1 - int.Parse(w[3])), DeltaMass = double.Parse(w[2])
+			};
+		}
 
 		/// <summary>All modifications named in the lists, each once.</summary>
 		public static Modification[] FromStrings(string[][] names) => FromStrings(names.SelectMany(n => n).Distinct().ToArray());

@@ -76,7 +76,7 @@ namespace DorleRaLibS.Data {
             }
             for (int i = 0; i < sequence.Length; i++) {
                 sb.Append(sequence[i]);
-                if (mods != null && i < mods.Length && mods.GetModificationAt(i) != PeptideModificationState.unmodifiedIndex) {
+                if (mods != null && i < mods.Length && mods.GetModificationAt(i) < Tables.ModificationList.Length) { // no name for the unmodified index, nor for the search's special (NeuCode) labels past the table
                     sb.Append('(').Append(Tables.ModificationList[mods.GetModificationAt(i)].Name).Append(')');
                 }
             }

@@ -103,10 +103,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 {
                     jobs.Add(perFile(new QuantOnlyRecalibration(epar)));
                 }
-                if (p.HasNeuCode)
-                {
-                    jobs.Add(perFile(new NeucodeRecalibration(epar)));
-                }
                 jobs.Add(perFile(hasTims ? (DorleRaWorkDispatcher)new MsmsPreparationMainTims(epar) : new MsmsPreparationForMainSearch(epar)));
                 jobs.Add(hasTims ? (WorkDispatcher)new CombineFilesTims(epar) : new CombineFiles(epar));
                 jobs.Add(new CombinedSearcher(epar, searchFolder, false));
@@ -171,6 +167,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             jobs.Add(perFile(new ReporterIonQuant(epar)));
             if (p.HasNeuCode)
             {
+                // The NeuCode offset is taken from the multiplets' identifications of the main search.
+                jobs.Add(perFile(new NeucodeRecalibration(epar)));
                 jobs.Add(perFile(new NeucodeQuantification(epar)));
             }
             if (p.isotopeCalc)

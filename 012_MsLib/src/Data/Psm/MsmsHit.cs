@@ -418,7 +418,8 @@ namespace MsLib.Data.Psm {
             diagnosticPeaks.Clear();
             for (int i = 0; i < mods.Length; i++) {
                 ushort mod = mods.GetModificationAt(i);
-                if (mod == PeptideModificationState.unmodifiedIndex) {
+                // Special labels (indices past the table) give no diagnostic ions.
+                if (mod == PeptideModificationState.unmodifiedIndex || mod >= Tables.ModificationList.Length) {
                     continue;
                 }
                 ModificationSite site = Tables.ModificationList[mod].GetSite(sequence[i]);
