@@ -66,7 +66,7 @@ namespace Tests
             }
         }
 
-        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+        private static string F(double x) => WorkflowRunTests.F(x);
 
         private static string Ms2(int scan, double rt, double mz, IEnumerable<(double, double)> peaks)
         {
@@ -154,10 +154,7 @@ namespace Tests
             // six keep the run short, and no linear second peptides are searched.
             foreach (XElement topx in root.Descendants("topx")) topx.Value = "6";
             root.Element("secondPeptide").Value = "False";
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
             foreach (var (name, value) in new[] { ("crossLinkingType", "1"), ("crossLinker", "DSS"), ("crosslinkMaxMonoUnsaturated", "1"),
                 ("crosslinkMaxMonoSaturated", "1"), ("crosslinkMaxDiUnsaturated", "2"), ("crosslinkMaxDiSaturated", "2"), ("minMatchXl", "2") })
@@ -170,15 +167,7 @@ namespace Tests
         public void NoncleavableRunListsTheLinkedPairsInTheCrosslinkTable()
         {
             string mqpar = WriteParameterFile();
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            WorkflowRunTests.RunOnThreads(mqpar);
             string[] lines = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "crosslinkMsms.txt"));
             string[] header = lines[0].Split('\t');
             var rows = lines.Skip(1).Select(l => header.Zip(l.Split('\t'), (h, v) => (h, v)).ToDictionary(x => x.h, x => x.v)).ToArray();

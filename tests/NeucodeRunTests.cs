@@ -46,7 +46,7 @@ namespace Tests
             return fragments;
         }
 
-        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+        private static string F(double x) => WorkflowRunTests.F(x);
 
         private static string Ms2(int scan, double rt, string seq, IEnumerable<(double, double)> peaks)
         {
@@ -151,10 +151,7 @@ namespace Tests
             group.Element("neucodeResolutionInMda").Value = "True";
             group.Element("neucodeInSilicoLowRes").Value = "False";
             group.Element("maxLabeledAa").Value = "3";
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             doc.Save(path);
             return path;
         }
@@ -163,15 +160,7 @@ namespace Tests
         public void DuplexRunGivesTheProteinsTheirNeucodeRatio()
         {
             string mqpar = WriteParameterFile();
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            WorkflowRunTests.RunOnThreads(mqpar);
             string groups = Path.Combine(dir, "combined", "txt", "proteinGroups.txt");
             string[] ids = Column(groups, "Protein IDs");
             double[] k6020 = Column(groups, "Neucode K6020").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();

@@ -43,7 +43,7 @@ namespace Tests
             return fragments;
         }
 
-        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+        private static string F(double x) => WorkflowRunTests.F(x);
 
         private static string Ms2(int scan, double rt, double mz, IEnumerable<(double, double)> peaks) =>
             "scan=" + scan + "\trt=" + F(rt) + "\torder=Ms2\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Centroid\tprecursors=" + F(mz) +
@@ -111,10 +111,7 @@ namespace Tests
             SetList(root.Element("paramGroupIndices"), "int", "0");
             SetList(root.Element("referenceChannel"), "string", "");
             root.Element("numThreads").Value = "2";
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             // The run type with the six channels, and the reporter settings the desktop program gives
             // it (the template leaves them NaN): 0.003 Da, no PIF filter, no reporter fraction or base
             // peak ratio threshold.
@@ -131,15 +128,7 @@ namespace Tests
             group.Element("reporterFraction").Value = "0";
             group.Element("reporterBasePeakRatio").Value = "0";
             doc.Save(mqpar);
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            WorkflowRunTests.RunOnThreads(mqpar);
             // Each protein sums five peptides of two MS/MS each.
             string groups = Path.Combine(dir, "combined", "txt", "proteinGroups.txt");
             var ids = Column(groups, "Protein IDs");

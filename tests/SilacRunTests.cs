@@ -29,13 +29,9 @@ namespace Tests
 
         private static string Protein(string[] peptides) => "MK" + string.Concat(peptides) + "GG";
 
-        private static readonly Dictionary<char, double> Residues = new Dictionary<char, double>
-        {
-            {'G', 57.02146}, {'A', 71.03711}, {'S', 87.03203}, {'P', 97.05276}, {'V', 99.06841}, {'T', 101.04768},
-            {'L', 113.08406}, {'I', 113.08406}, {'N', 114.04293}, {'D', 115.02694}, {'Q', 128.05858}, {'K', 128.09496},
-            {'E', 129.04259}, {'H', 137.05891}, {'F', 147.06841}, {'R', 156.10111}, {'Y', 163.06333}, {'W', 186.07931}
-        };
-        private const double Proton = 1.007276, Water = 18.010565, Neutron = 1.003355, Lys8 = 8.014199, Arg10 = 10.008269;
+        private static readonly Dictionary<char, double> Residues = WorkflowRunTests.Residues;
+        private const double Proton = WorkflowRunTests.Proton, Water = WorkflowRunTests.Water, Neutron = WorkflowRunTests.Neutron,
+            Lys8 = 8.014199, Arg10 = 10.008269;
 
         private static List<(double, double)> Fragments(string seq)
         {
@@ -54,7 +50,7 @@ namespace Tests
             .SelectMany(p => System.Text.RegularExpressions.Regex.Split(new string(Protein(p).Reverse().ToArray()), "(?<=[KR])(?!P)"))
             .Where(p => p.Length >= 7 && p.Length <= 25).ToArray();
 
-        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+        private static string F(double x) => WorkflowRunTests.F(x);
 
         // Every peptide elutes as a doubly charged light envelope with its heavy partner at half the
         // intensity, and one MS/MS scan at its apex holds the b and y ions of the light form. Each cycle
@@ -150,10 +146,7 @@ namespace Tests
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
             group.Element("multiplicity").Value = "2";
             SetList(group, "labelMods", "string", "", "Arg10;Lys8");
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             doc.Save(path);
             return path;
         }
@@ -162,15 +155,7 @@ namespace Tests
         public void DoubletRunGivesTheProteinsTheirHeavyToLightRatio()
         {
             string mqpar = WriteParameterFile();
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            WorkflowRunTests.RunOnThreads(mqpar);
             string[] lines = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "proteinGroups.txt"));
             string[] header = lines[0].Split('\t');
             var ratios = lines.Skip(1).Select(l => l.Split('\t')).ToDictionary(

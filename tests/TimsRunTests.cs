@@ -146,20 +146,9 @@ namespace Tests
             group.Element("timsStep").Value = "3";
             group.Element("timsResolution").Value = "32000";
             group.Element("timsMinMsmsIntensity").Value = "1.5";
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             doc.Save(mqpar);
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            WorkflowRunTests.RunOnThreads(mqpar);
             string txt = Path.Combine(dir, "combined", "txt");
             var peptides = Column(Path.Combine(txt, "peptides.txt"), "Sequence");
             Assert.Equal(PeptidesA.Concat(PeptidesB).OrderBy(s => s), peptides.OrderBy(s => s));

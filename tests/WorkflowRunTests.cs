@@ -60,7 +60,7 @@ namespace Tests
         internal static readonly string[] NoisePeptides = new[] { PeptidesA, PeptidesB, PeptidesC }
             .SelectMany(p => Digest(new string(Protein(p).Reverse().ToArray()))).Concat(PeptidesC).ToArray();
 
-        private static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
+        internal static string F(double x) => x.ToString("0.#####", CultureInfo.InvariantCulture);
 
         // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
         // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions, except for the
@@ -161,12 +161,32 @@ namespace Tests
             root.Element("matchingTimeWindow").Value = "0.7";
             root.Element("alignmentTimeWindow").Value = "20";
             root.Element("ibaq").Value = "True";
+            SetFasta(root, fasta);
+            doc.Save(path);
+            return path;
+        }
+
+        // The FASTA file, with the parse rules of its UniProt-style headers.
+        internal static void SetFasta(XElement root, string fasta)
+        {
             root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
                 new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
                 new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
                 new XElement("modificationParseRule"), new XElement("taxonomyId")));
-            doc.Save(path);
-            return path;
+        }
+
+        // A whole run of the command-line start, in this process on threads.
+        internal static void RunOnThreads(string mqpar)
+        {
+            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
+            try
+            {
+                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
+            }
+            finally
+            {
+                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
+            }
         }
 
         internal static string[] Column(string table, string name)
@@ -205,15 +225,7 @@ namespace Tests
         public void RunOnThreadsAndAsTaskProcessesWritesTheTablesOfTheMeasuredProteins()
         {
             string mqpar = WriteParameterFile();
-            Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.Thread;
-            try
-            {
-                Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { mqpar }, new DorleRaLibS.Domains.Peptides.Basic.WorkflowModel()));
-            }
-            finally
-            {
-                Utils.BuildType.calculationType = BaseLibS.Util.CalculationType.ExternalProcess;
-            }
+            RunOnThreads(mqpar);
             AssertTables();
 
             Directory.Delete(Path.Combine(dir, "combined"), true);
