@@ -1,10 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Remoting;
 using System.Windows.Forms;
 using BaseLibS.Table;
 using DorleRaLib;
 using DorleRaLib.Forms;
+using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaPLib;
 using Xunit;
@@ -85,6 +89,45 @@ namespace Tests
             finally
             {
                 form.Dispose();
+            }
+        }
+
+        [Fact]
+        public void StartupDialogInStandaloneModeOpensMainWindowOnServerProcess()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            listener.Stop();
+            string raw = Path.Combine(dir, "d.raw");
+            File.WriteAllText(raw, "");
+            // The user's choice in the startup dialog: standalone on a free port, then OK.
+            var timer = new Timer {Interval = 100};
+            timer.Tick += (sender, args) =>
+            {
+                StartupForm startup = Application.OpenForms.OfType<StartupForm>().FirstOrDefault();
+                if (startup == null) return;
+                timer.Stop();
+                ((RadioButton) startup.Controls["standaloneButton"]).Checked = true;
+                ((NumericUpDown) startup.Controls["portUpDown"]).Value = port;
+                ((Button) startup.Controls["okButton"]).PerformClick();
+            };
+            timer.Start();
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), false);
+            try
+            {
+                var mainForm = Assert.IsType<DorleRaMainForm>(form);
+                Assert.Equal(ApplicationMode.Standalone, mainForm.FormData.Mode);
+                Assert.True(RemotingServices.IsTransparentProxy(mainForm.FormData.ServerSessionProxy));
+                Assert.Equal(1, mainForm.FormData.AddRawFiles(new[] { raw }, "e4", false));
+                Assert.Equal(raw, mainForm.FormData.FileTable.GetEntry(0, "File"));
+            }
+            finally
+            {
+                timer.Dispose();
+                form?.Dispose();
+                // The server process that the program started: mono running DorleRaServer.exe on the port.
+                System.Diagnostics.Process.Start("pkill", "-f \"DorleRaServer.exe " + port + "$\"")?.WaitForExit();
             }
         }
     }

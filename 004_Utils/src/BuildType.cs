@@ -4,11 +4,12 @@ namespace Utils
 {
 	/// <summary>
 	/// Settings of this build. publicVersion stays a const, since callers use it in constant
-	/// expressions; the public build hides the features still in development.
+	/// expressions; a public build hides the features still in development and the desktop
+	/// program's startup dialog. This build is not public: the desktop program asks for its mode.
 	/// </summary>
 	public static class BuildType
 	{
-		public const bool publicVersion = true;
+		public const bool publicVersion = false;
 #if DEBUG
 		public static readonly bool debug = true;
 #else
