@@ -9,9 +9,9 @@ using static Tests.WorkflowRunTests;
 
 namespace Tests
 {
-    // A whole "Reporter ion MS2" run of DorleRaCmd on one Thermo raw file (in the stand-in's text layout)
-    // of TMT 6-plex labelled peptides of WorkflowRunTests' proteins A and B, whose MS/MS hold the six
-    // reporter ions in the ratios 1:2:3:4:5:6 (protein A) and 6:5:4:3:2:1 (protein B).
+    // Whole "Reporter ion MS2" and "Reporter ion MS3" runs of DorleRaCmd on one Thermo raw file (in the
+    // stand-in's text layout) of TMT 6-plex labelled peptides of WorkflowRunTests' proteins A and B, whose
+    // MS/MS (or MS3) hold the six reporter ions in the ratios 1:2:3:4:5:6 (protein A) and 6:5:4:3:2:1 (protein B).
     public class ReporterRunTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "ReporterRunTests_" + Guid.NewGuid().ToString("N"));
@@ -52,8 +52,9 @@ namespace Tests
 
         // As WorkflowRunTests' raw files: each peptide elutes as a doubly charged isotope envelope, two
         // MS/MS near its apex hold its b and y ions and the reporters, and every cycle has a noise MS/MS
-        // with a few fragments of a decoy or third-protein peptide.
-        private static void WriteRawFile(string path, string[] peptides)
+        // with a few fragments of a decoy or third-protein peptide. With ms3 the reporters are left out
+        // of the MS/MS and sit in an MS3 scan after each, of a y ion of the MS/MS.
+        private static void WriteRawFile(string path, string[] peptides, bool ms3)
         {
             var lines = new List<string>();
             int scan = 1;
@@ -81,9 +82,18 @@ namespace Tests
                 {
                     if (rt < 1 + 3 * i - 0.18 || !done.Add(i)) continue;
                     bool a = PeptidesA.Contains(peptides[i]);
-                    var peaks = LabelledFragments(peptides[i]).Concat(Reporters.Select((m, c) => (m, 5e3 * (a ? c + 1 : 6 - c)))).ToArray();
+                    var reporters = Reporters.Select((m, c) => (m, 5e3 * (a ? c + 1 : 6 - c))).ToArray();
+                    var peaks = LabelledFragments(peptides[i]).Concat(ms3 ? new (double, double)[0] : reporters).ToArray();
+                    double mz = (Labelled(peptides[i], true) + Water) / 2 + Proton;
                     for (int repeat = 0; repeat < 2; repeat++)
-                        lines.Add(Ms2(scan++, rt + 0.002 * (repeat + 1), (Labelled(peptides[i], true) + Water) / 2 + Proton, peaks));
+                    {
+                        lines.Add(Ms2(scan++, rt + 0.002 * (repeat + 1), mz, peaks));
+                        if (ms3)
+                            lines.Add("scan=" + scan++ + "\trt=" + F(rt + 0.002 * (repeat + 1) + 0.0005) + "\torder=Ms3\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS" +
+                                "\tdata=Centroid\tprecursors=" + F(mz) + "," + F(LabelledFragments(peptides[i])[5].Item1) +
+                                "\tactivations=HigherEnergyCollisionalDissociation,HigherEnergyCollisionalDissociation\tenergies=28,65\tmasses=" +
+                                string.Join(",", reporters.Select(p => F(p.Item1))) + "\tintensities=" + string.Join(",", reporters.Select(p => F(p.Item2))));
+                    }
                 }
             }
             File.WriteAllLines(path, lines);
@@ -92,6 +102,18 @@ namespace Tests
         [Fact]
         public void ReporterIonMs2RunWritesTheReporterIntensitiesOfEachProtein()
         {
+            RunAndAssertReporterIntensities("Reporter ion MS2");
+        }
+
+        // The MS/MS hold no reporters: the proteins' reporter intensities come from the MS3 scans.
+        [Fact]
+        public void ReporterIonMs3RunWritesTheReporterIntensitiesOfTheMs3Scans()
+        {
+            RunAndAssertReporterIntensities("Reporter ion MS3");
+        }
+
+        private void RunAndAssertReporterIntensities(string runType)
+        {
             string fasta = Path.Combine(dir, "proteins.fasta"), raw = Path.Combine(dir, "run1.raw"), mqpar = Path.Combine(dir, "mqpar.xml");
             File.WriteAllLines(fasta, new[]
             {
@@ -99,7 +121,7 @@ namespace Tests
                 ">sp|PROTB|PROTB_TEST Protein B", Protein(PeptidesB),
                 ">sp|PROTC|PROTC_TEST Protein C", Protein(PeptidesC)
             });
-            WriteRawFile(raw, PeptidesA.Concat(PeptidesB).ToArray());
+            WriteRawFile(raw, PeptidesA.Concat(PeptidesB).ToArray(), runType == "Reporter ion MS3");
             Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + mqpar + "\"", out string output));
             XDocument doc = XDocument.Load(mqpar);
             XElement root = doc.Root;
@@ -116,7 +138,7 @@ namespace Tests
             // it (the template leaves them NaN): 0.003 Da, no PIF filter, no reporter fraction or base
             // peak ratio threshold.
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
-            group.Element("lcmsRunType").Value = "Reporter ion MS2";
+            group.Element("lcmsRunType").Value = runType;
             SetList(group.Element("isobaricLabels"), "IsobaricLabelInfo", Enumerable.Range(126, 6).Select(c => new object[]
             {
                 new XElement("internalLabel", "TMT6plex-Lys" + c), new XElement("terminalLabel", "TMT6plex-Nter" + c),
@@ -129,7 +151,7 @@ namespace Tests
             group.Element("reporterBasePeakRatio").Value = "0";
             doc.Save(mqpar);
             WorkflowRunTests.RunOnThreads(mqpar);
-            // Each protein sums five peptides of two MS/MS each.
+            // Each protein sums five peptides of two MS/MS (or MS3) each.
             string groups = Path.Combine(dir, "combined", "txt", "proteinGroups.txt");
             var ids = Column(groups, "Protein IDs");
             for (int c = 0; c < 6; c++)

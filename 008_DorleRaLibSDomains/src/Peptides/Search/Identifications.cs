@@ -496,7 +496,8 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             };
         }
 
-        /// <summary>The reporter intensities measured in the MS3 scan.</summary>
+        /// <summary>The reporter intensities measured in the MS3 scan. Its base peak fraction is 0, which passes the
+        /// threshold 0 that MS3 runs take.</summary>
         public static ReporterResult GetReporterResultMs3(ReporterQuantResult rqr, int ms3Ind) {
             return new ReporterResult {
                 ReporterIntensities = rqr.GetIntensitiesFromScanIndex(ms3Ind),
@@ -505,7 +506,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
                 IsotopeIndex = rqr.GetIsotopeIndexFromScanIndex(ms3Ind),
                 ReporterFraction = rqr.GetReporterFractionFromScanIndex(ms3Ind),
                 ReporterPif = double.NaN,
-                BasePeakFraction = double.NaN,
+                BasePeakFraction = 0,
                 PrecursorIntensity = double.NaN,
                 InjectionTime = double.NaN
             };
