@@ -65,7 +65,7 @@ namespace Tests
         // One raw file: every peptide elutes at its own time as a doubly charged isotope envelope in
         // profile MS1 scans, and two MS/MS scans near its apex hold its b and y ions, except for the
         // peptide noMs2, which matching between runs must find.
-        private static void WriteRawFile(string path, string[] peptides, double scale, double start, double spacing, int noMs2)
+        internal static void WriteRawFile(string path, string[] peptides, double scale, double start, double spacing, int noMs2)
         {
             var lines = new List<string>();
             int scan = 1;
