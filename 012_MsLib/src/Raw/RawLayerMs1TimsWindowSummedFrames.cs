@@ -4,8 +4,7 @@ using BaseLibS.Ms;
 
 namespace MsLib.Raw {
     /// <summary>
-    /// MS1 frames of a TIMS file restricted to an ion-mobility window, each summed with its
-    /// neighbouring frames (one on each side) to smooth the sparse single-frame spectra.
+    /// MS1 frames of a TIMS file, each summed over an ion-mobility window.
     /// </summary>
     public class RawLayerMs1TimsWindowSummedFrames : RawLayer {
         private readonly RawFileLayer rawFile;
@@ -34,8 +33,8 @@ namespace MsLib.Raw {
         }
 
         /// <summary>
-        /// For each MS1 frame, the first and last frame summed into it (itself and its direct
-        /// neighbours, clipped at the ends) and its retention time.
+        /// For each MS1 frame, the first and last frame read for it (itself: the reader takes the
+        /// spectrum of the first frame of a range) and its retention time.
         /// </summary>
         public static void Prepare(IList<int> ms1ScanNumbers, IList<double> ms1Rts, out int[] minRtInds,
             out int[] maxRtInds, out double[] rts) {
@@ -44,8 +43,8 @@ namespace MsLib.Raw {
             maxRtInds = new int[n];
             rts = new double[n];
             for (int i = 0; i < n; i++) {
-                minRtInds[i] = Math.Max(0, i - 1);
-                maxRtInds[i] = Math.Min(n - 1, i + 1);
+                minRtInds[i] = i;
+                maxRtInds[i] = i;
                 rts[i] = ms1Rts[i];
             }
         }
@@ -61,7 +60,7 @@ namespace MsLib.Raw {
 
         public override bool HasProfile(int j) => rawFile.HasMs1Profile(j);
         public override byte GetMassRangeIndex(int i) => 0;
-        public override double[] GetTimeSpan(int i) => new[] { rts[minRtInds[i]], rts[maxRtInds[i]] };
+        public override double[] GetTimeSpan(int i) => rawFile.GetMs1TimeSpan(i);
         public override double GetTime(int i) => rts[i];
         public override int GetIndexFromRt(double time) => rawFile.GetMs1IndexFromRt(time);
         public override int Capacity => 50;
