@@ -13,7 +13,8 @@ namespace Tests
 {
     // The DIA library search: a spectral library in the tab-separated layout SimpleLibraryParser reads,
     // matched by the program's DIA steps against a Thermo raw file (in the stand-in's text layout) whose
-    // MS2 scans cycle through two isolation windows.
+    // MS2 scans cycle through two isolation windows; and on TIMS data, a library of DDA tables matched
+    // against dia-PASEF frames.
     public class DiaTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "DiaTests_" + Guid.NewGuid().ToString("N"));
@@ -128,21 +129,82 @@ namespace Tests
             File.WriteAllLines(path, lines);
         }
 
-        // The template of --create, edited as a user does for a DIA run with a spectral library file.
-        private string WriteParameterFile(double fragmentShift)
+        // A dia-PASEF run in the stand-in's Bruker layout (TimsRunTests.WriteTdf): each second an MS1 frame and a
+        // frame of each window group, the g-th group isolating Windows[g] in the mobility scans 0 to 19 and the
+        // other window in the scans 20 to 39. Each peptide elutes at its own mobility scan, in the lower half, so its
+        // fragments are in the frames of the group of its window.
+        private static readonly int[] MobilityScans = { 7, 16 };
+
+        private static void WriteTimsRun(string path)
+        {
+            var peaks = new Dictionary<(int, int), Dictionary<int, int>>();
+            var frames = new List<(int, double, int)>();
+            var rows = new List<(string, object[])>();
+            int id = 0;
+            for (double t = 90; t < 210; t++)
+            {
+                frames.Add((++id, t, 0));
+                for (int g = 1; g <= Windows.Length; g++)
+                {
+                    frames.Add((++id, t + 0.3 * g, 9));
+                    rows.Add(("INSERT INTO DiaFrameMsMsInfo VALUES (?, ?)", new object[] { id, g }));
+                }
+                for (int i = 0; i < Peptides.Length; i++)
+                {
+                    var (seq, _, apex) = Peptides[i];
+                    double elution = Math.Exp(-0.5 * Math.Pow((t - 60 * apex) / 2.4, 2)), mass = seq.Sum(c => Residues[c]) + Water;
+                    double lambda = 0.000555 * mass;
+                    int group = Array.FindIndex(Windows, x => PrecursorMz(seq) >= x.Min && PrecursorMz(seq) < x.Max) + 1;
+                    for (int ds = -4; ds <= 4 && elution > 0.01; ds++)
+                    {
+                        double mobility = Math.Exp(-0.5 * Math.Pow(ds / 1.5, 2));
+                        for (int k = 0; k < 4; k++)
+                            TimsRunTests.AddPeak(peaks, id - Windows.Length, MobilityScans[i] + ds, (mass + k * Neutron) / 2 + Proton,
+                                3000 * elution * mobility * Math.Exp(-lambda) * Math.Pow(lambda, k) / new[] { 1, 1, 2, 6 }[k]);
+                        foreach (var (_, _, mz, intensity) in Fragments(seq))
+                            TimsRunTests.AddPeak(peaks, id - Windows.Length + group, MobilityScans[i] + ds, mz, intensity / 20 * elution * mobility);
+                    }
+                }
+            }
+            for (int g = 0; g < Windows.Length; g++)
+                for (int half = 0; half < 2; half++)
+                {
+                    var (min, max) = Windows[(g + half) % Windows.Length];
+                    rows.Add(("INSERT INTO DiaFrameMsMsWindows VALUES (?, ?, ?, ?, ?, 30)", new object[] { g + 1, 20 * half, 20 * half + 19, (min + max) / 2, max - min }));
+                }
+            TimsRunTests.WriteTdf(path, peaks, frames, "CREATE TABLE DiaFrameMsMsInfo (Frame INTEGER, WindowGroup INTEGER); CREATE TABLE " +
+                "DiaFrameMsMsWindows (WindowGroup INTEGER, ScanNumBegin INTEGER, ScanNumEnd INTEGER, IsolationMz REAL, IsolationWidth REAL, " +
+                "CollisionEnergy REAL)", rows);
+        }
+
+        // A library of a TIMS DDA run: its evidence and msms tables, with each peptide's calibrated 1/K0 and a
+        // retention time 0.02 minutes off the run's.
+        private static void WriteTimsLibrary(string evidence, string msms)
+        {
+            File.WriteAllLines(evidence, new[]
+            {
+                "Sequence\tModified sequence\tProteins\tMS/MS IDs\tType\tReverse\tCharge\tCalibrated retention time\t" +
+                "Calibrated retention time start\tCalibrated retention time finish\tRetention time\tIntensity\tCalibrated 1/K0"
+            }.Concat(Peptides.Select((p, i) => string.Join("\t", p.Sequence, "_" + p.Sequence + "_", p.Protein, i, "MULTI-MSMS", "", 2,
+                F(p.Rt + 0.02 * (2 * i - 1)), F(p.Rt - 0.1), F(p.Rt + 0.1), F(p.Rt), 1e6, F(1.45 - 0.02 * MobilityScans[i])))));
+            File.WriteAllLines(msms, new[] { "id\tMatches\tIntensities\tScore" }.Concat(Peptides.Select((p, i) => string.Join("\t", i,
+                string.Join(";", Fragments(p.Sequence).Select(f => f.Type + f.Number.ToString())),
+                string.Join(";", Fragments(p.Sequence).Select(f => F(f.Intensity))), 150))));
+        }
+
+        private static void SetList(XElement parent, string name, string tag, params string[] values) =>
+            parent.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
+
+        // The template of --create, edited as a user does for a DIA run of the raw file with a spectral library,
+        // which setLibrary names in the parameter group.
+        private string WriteParameterFile(string raw, string runType, Action<XElement> setLibrary)
         {
             string fasta = Path.Combine(dir, "proteins.fasta");
             File.WriteAllLines(fasta, Peptides.SelectMany(p => new[] { ">sp|" + p.Protein + "|" + p.Protein + "_TEST", "MK" + p.Sequence + "GG" }));
-            string library = Path.Combine(dir, "library.tsv");
-            WriteLibrary(library);
-            string raw = Path.Combine(dir, "run.raw");
-            WriteRawFile(raw, fragmentShift);
             string path = Path.Combine(dir, "mqpar.xml");
             Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out _));
             XDocument doc = XDocument.Load(path);
             XElement root = doc.Root;
-            void SetList(XElement parent, string name, string tag, params string[] values) =>
-                parent.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
             SetList(root, "filePaths", "string", raw);
             SetList(root, "experiments", "string", "e1");
             SetList(root, "fractions", "short", "32767");
@@ -152,14 +214,10 @@ namespace Tests
             root.Element("numThreads").Value = "1";
             // The task runner is started with mono rather than dotnet.
             root.Element("useDotNetCore").Value = "False";
-            root.Element("fastaFiles").ReplaceNodes(new XElement("FastaFileInfo",
-                new XElement("fastaFilePath", fasta), new XElement("identifierParseRule", ">.*\\|(.*)\\|"),
-                new XElement("descriptionParseRule", ">(.*)"), new XElement("taxonomyParseRule"), new XElement("variationParseRule"),
-                new XElement("modificationParseRule"), new XElement("taxonomyId")));
+            WorkflowRunTests.SetFasta(root, fasta);
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
-            group.Element("lcmsRunType").Value = "MaxDIA";
-            group.Element("diaLibraryType").Value = "1";
-            SetList(group, "diaLibraryPaths", "string", library);
+            group.Element("lcmsRunType").Value = runType;
+            setLibrary(group);
             foreach (var (name, value) in new[]
                      {
                          ("diaScoreN", "7"), ("diaMinScore", "1.99"), ("diaMassWindowFactor", "3.3"), ("diaNoMl", "True"),
@@ -181,18 +239,19 @@ namespace Tests
                 .Select(m => (m.Sequence, m.IsDecoy)).ToArray();
         }
 
-        private string[] Column(string name)
-        {
-            string[] lines = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "evidence.txt"));
-            int col = Array.IndexOf(lines[0].Split('\t'), name);
-            Assert.True(col >= 0, name);
-            return lines.Skip(1).Select(l => l.Split('\t')[col]).ToArray();
-        }
+        private string[] Column(string name) => WorkflowRunTests.Column(Path.Combine(dir, "combined", "txt", "evidence.txt"), name);
 
         // Runs the program's jobs for the parameter file, all of them or up to and including lastStep.
         private void Run(double fragmentShift, string lastStep)
         {
-            string mqpar = WriteParameterFile(fragmentShift);
+            string raw = Path.Combine(dir, "run.raw"), library = Path.Combine(dir, "library.tsv");
+            WriteRawFile(raw, fragmentShift);
+            WriteLibrary(library);
+            string mqpar = WriteParameterFile(raw, "MaxDIA", group =>
+            {
+                group.Element("diaLibraryType").Value = "1";
+                SetList(group, "diaLibraryPaths", "string", library);
+            });
             var args = new List<string> { mqpar };
             if (lastStep != null)
             {
@@ -223,6 +282,33 @@ namespace Tests
             // 0.05 Th is 70 to 140 ppm at the fragments' m/z, beyond the initial fragment tolerance of 20 ppm.
             Run(0.05, "DIA library search1");
             Assert.DoesNotContain(Matches(), m => !m.IsDecoy);
+        }
+
+        [Fact]
+        public void TimsLibraryPeptidesAreFoundAtTheirRetentionTimesAndMobilities()
+        {
+            string raw = Path.Combine(dir, "run.d"), evidence = Path.Combine(dir, "evidence.txt"), msms = Path.Combine(dir, "msms.txt");
+            WriteTimsRun(raw);
+            WriteTimsLibrary(evidence, msms);
+            // The library's tables, the instrument and the TIMS settings the desktop program gives.
+            string mqpar = WriteParameterFile(raw, "TIMS MaxDIA", group =>
+            {
+                group.Element("diaLibraryType").Value = "0";
+                SetList(group, "diaEvidencePaths", "string", evidence);
+                SetList(group, "diaMsmsPaths", "string", msms);
+                group.Element("msInstrument").Value = "2";
+                group.Element("timsHalfWidth").Value = "6";
+                group.Element("timsStep").Value = "3";
+                group.Element("timsResolution").Value = "32000";
+            });
+            WorkflowRunTests.RunOnThreads(mqpar);
+            double[] Doubles(string name) => Column(name).Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            var sequences = Column("Sequence");
+            double[] rts = Doubles("Retention time"), dK0s = Doubles("Sample 1/K0 - library 1/K0");
+            foreach (var (seq, _, rt) in Peptides)
+            {
+                Assert.Contains(Enumerable.Range(0, sequences.Length), i => sequences[i] == seq && Math.Abs(rts[i] - rt) < 0.03 && Math.Abs(dK0s[i]) < 0.03);
+            }
         }
     }
 }

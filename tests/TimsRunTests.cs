@@ -34,18 +34,13 @@ namespace Tests
         private static void WriteRun(string path, double scale, double shift, double stretch)
         {
             var peaks = new Dictionary<(int, int), Dictionary<int, int>>();
-            void Add(int frame, int scan, double mz, double intensity)
-            {
-                if (!peaks.TryGetValue((frame, scan), out var d)) peaks[(frame, scan)] = d = new Dictionary<int, int>();
-                int index = (int)Math.Round(mz / 0.0005);
-                d.TryGetValue(index, out int old);
-                d[index] = old + (int)intensity;
-            }
+            void Add(int frame, int scan, double mz, double intensity) => AddPeak(peaks, frame, scan, mz, intensity);
             var features = PeptidesA.Concat(PeptidesB).Select((s, i) => (s, t: 20 + 15.0 * i, scan: 6 + i * 7 % 10, msms: 2))
                 .Concat(Enumerable.Range(0, 40).Select(j => (s: NoisePeptides[j % NoisePeptides.Length], t: 10 + 3.7 * j, scan: 26 + j * 3 % 10, msms: 1)))
                 .ToArray();
             var frames = new List<(int, double, int)>();
             var precursors = new List<object[]>();
+            var rows = new List<(string, object[])>();
             var done = new HashSet<(int, int)>();
             var random = new Random(7);
             int id = 0;
@@ -81,6 +76,30 @@ namespace Tests
                                 Add(id, f.scan + ds, x, y * Math.Exp(-0.5 * Math.Pow(ds / 1.5, 2)) / 2.5);
                     }
             }
+            foreach (object[] p in precursors)
+            {
+                rows.Add(("INSERT INTO Precursors VALUES (?, ?, ?, ?, ?, ?, ?, ?)", p.Take(8).ToArray()));
+                rows.Add(("INSERT INTO PasefFrameMsMsInfo VALUES (?, ?, ?, ?, ?, 2, 30)", new[] { p[8], p[0], p[9], p[10], p[2] }));
+            }
+            WriteTdf(path, peaks, frames, "CREATE TABLE Precursors (Id INTEGER, Parent INTEGER, LargestPeakMz REAL, AverageMz REAL, " +
+                "MonoisotopicMz REAL, Charge INTEGER, ScanNumber REAL, Intensity REAL); CREATE TABLE PasefFrameMsMsInfo (Frame INTEGER, " +
+                "Precursor INTEGER, ScanNumBegin INTEGER, ScanNumEnd INTEGER, IsolationMz REAL, IsolationWidth REAL, CollisionEnergy REAL)", rows);
+        }
+
+        // Sums a peak into the peaks of a frame's mobility scan, at its m/z index.
+        internal static void AddPeak(Dictionary<(int, int), Dictionary<int, int>> peaks, int frame, int scan, double mz, double intensity)
+        {
+            if (!peaks.TryGetValue((frame, scan), out var d)) peaks[(frame, scan)] = d = new Dictionary<int, int>();
+            int index = (int)Math.Round(mz / 0.0005);
+            d.TryGetValue(index, out int old);
+            d[index] = old + (int)intensity;
+        }
+
+        // A .d folder: the peaks in analysis.tdf_bin; in analysis.tdf the frames (id, time, MS/MS type) of 40
+        // scans and the acquisition's own tables with their rows.
+        internal static void WriteTdf(string path, Dictionary<(int, int), Dictionary<int, int>> peaks, List<(int, double, int)> frames,
+            string tables, List<(string, object[])> rows)
+        {
             Directory.CreateDirectory(path);
             File.WriteAllLines(Path.Combine(path, "analysis.tdf_bin"), new[] { "calibration 0 0.0005 1.45 -0.02" }.Concat(
                 peaks.OrderBy(p => p.Key).SelectMany(p => p.Value.OrderBy(x => x.Key).Select(x => $"{p.Key.Item1} {p.Key.Item2} {x.Key} {x.Value}"))));
@@ -96,20 +115,13 @@ namespace Tests
                     cmd.ExecuteNonQuery();
                 }
                 Run("CREATE TABLE GlobalMetadata (Key TEXT, Value TEXT); CREATE TABLE Frames (Id INTEGER, Time REAL, Polarity TEXT, MsMsType INTEGER, " +
-                    "TimsId INTEGER, MaxIntensity REAL, SummedIntensities REAL, NumScans INTEGER); CREATE TABLE Precursors (Id INTEGER, Parent INTEGER, " +
-                    "LargestPeakMz REAL, AverageMz REAL, MonoisotopicMz REAL, Charge INTEGER, ScanNumber REAL, Intensity REAL); CREATE TABLE " +
-                    "PasefFrameMsMsInfo (Frame INTEGER, Precursor INTEGER, ScanNumBegin INTEGER, ScanNumEnd INTEGER, IsolationMz REAL, " +
-                    "IsolationWidth REAL, CollisionEnergy REAL); BEGIN");
+                    "TimsId INTEGER, MaxIntensity REAL, SummedIntensities REAL, NumScans INTEGER); " + tables + "; BEGIN");
                 foreach (var (frame, time, type) in frames)
                 {
                     var ints = peaks.Where(p => p.Key.Item1 == frame).SelectMany(p => p.Value.Values).DefaultIfEmpty(0).ToArray();
                     Run("INSERT INTO Frames VALUES (?, ?, '+', ?, 0, ?, ?, 40)", frame, time, type, ints.Max(), ints.Sum());
                 }
-                foreach (object[] p in precursors)
-                {
-                    Run("INSERT INTO Precursors VALUES (?, ?, ?, ?, ?, ?, ?, ?)", p.Take(8).ToArray());
-                    Run("INSERT INTO PasefFrameMsMsInfo VALUES (?, ?, ?, ?, ?, 2, 30)", p[8], p[0], p[9], p[10], p[2]);
-                }
+                foreach (var (sql, values) in rows) Run(sql, values);
                 Run("COMMIT");
             }
         }
