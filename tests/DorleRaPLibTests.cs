@@ -53,6 +53,88 @@ namespace Tests
             }
         }
 
+        // A tool form's input fields, in their order on the form.
+        private static TextBox Field(Control form, int index) => Find<TableLayoutPanel>(form, p => true).Controls.OfType<TextBox>().ElementAt(index);
+
+        [Fact]
+        public void DorleRaAtlasFormListsEachProteinWithTheAnalysesThatFoundIt()
+        {
+            string a = Path.Combine(dir, "a"), b = Path.Combine(dir, "b"), atlas = Path.Combine(dir, "atlas.txt");
+            Directory.CreateDirectory(a);
+            Directory.CreateDirectory(b);
+            File.WriteAllLines(Path.Combine(a, "proteinGroups.txt"), new[] {"Protein IDs\tScore", "P1;P2\t10", "P3\t5"});
+            File.WriteAllLines(Path.Combine(b, "proteinGroups.txt"), new[] {"Score\tProtein IDs", "7\tP2"});
+            using (var form = new DorleRaAtlasForm())
+            {
+                form.Show();
+                Field(form, 0).Text = a + "\r\n" + b;
+                Field(form, 1).Text = atlas;
+                Find<Button>(form, x => x.Text == "Build atlas").PerformClick();
+                Assert.Equal("3 proteins from 2 analyses written to " + atlas, Find<TextBox>(form, x => x.ReadOnly).Text);
+            }
+            Assert.Equal(new[] {"Protein ID\tAnalyses\tFolders", "P1\t1\t" + a, "P2\t2\t" + a + ";" + b, "P3\t1\t" + a}, File.ReadAllLines(atlas));
+        }
+
+        [Fact]
+        public void PositionalIsomersFormListsEveryPlacement()
+        {
+            using (var form = new PositionalIsomersForm())
+            {
+                form.Show();
+                Field(form, 0).Text = "pepsTyk";
+                Field(form, 2).Text = "2";
+                Find<Button>(form, x => x.Text == "List").PerformClick();
+                Assert.Equal(new[] {"3 positional isomers", "PEPS(ph)T(ph)YK", "PEPS(ph)TY(ph)K", "PEPST(ph)Y(ph)K"}, Find<TextBox>(form, x => x.ReadOnly).Lines);
+            }
+        }
+
+        [Fact]
+        public void UniprotDorleRaAnnotationFormWritesTheEntriesAnnotation()
+        {
+            string input = Path.Combine(dir, "uniprot.dat"), annotation = Path.Combine(dir, "annotation.txt");
+            File.WriteAllLines(input, new[]
+            {
+                "ID   ALBU_HUMAN              Reviewed;         12 AA.", "AC   P02768; A6NBZ8;", "AC   Q56G89;",
+                "DE   RecName: Full=Albumin {ECO:0000305};", "DE   AltName: Full=Serum albumin;", "GN   Name=ALB {ECO:0000312}; Synonyms=X;",
+                "OS   Homo sapiens", "OS   (Human).", "OX   NCBI_TaxID=9606 {ECO:0000312};",
+                "SQ   SEQUENCE   12 AA;  1400 MW;  0 CRC64;", "     MKWVTF ISLLFL", "//",
+                "ID   CYC_HORSE               Reviewed;          5 AA.", "AC   P00004;", "DE   RecName: Full=Cytochrome c;", "GN   Name=CYCS;",
+                "OS   Equus caballus (Horse).", "OX   NCBI_TaxID=9796;", "SQ   SEQUENCE   5 AA;", "     GDVEK", "//"
+            });
+            using (var form = new UniprotDorleRaAnnotationForm())
+            {
+                form.Show();
+                Field(form, 0).Text = input;
+                Field(form, 1).Text = annotation;
+                Find<Button>(form, x => x.Text == "Extract").PerformClick();
+                Assert.Equal("2 proteins written to " + annotation, Find<TextBox>(form, x => x.ReadOnly).Text);
+            }
+            Assert.Equal(new[]
+            {
+                "Accessions\tEntry name\tProtein name\tGene names\tOrganism\tTaxonomy ID\tLength",
+                "P02768;A6NBZ8;Q56G89\tALBU_HUMAN\tAlbumin\tALB\tHomo sapiens (Human)\t9606\t12",
+                "P00004\tCYC_HORSE\tCytochrome c\tCYCS\tEquus caballus (Horse)\t9796\t5"
+            }, File.ReadAllLines(annotation));
+        }
+
+        [Fact]
+        public void ElemCompositionFormFindsTheCompositionOfAnIon()
+        {
+            using (var form = new ElemCompositionForm())
+            {
+                form.Show();
+                ToolStripItem Item(string name) => Find<ToolStrip>(form, s => s.Items.ContainsKey(name)).Items[name];
+                // Glucose, C6H12O6, protonated: 180.06339 + 1.00728.
+                Item("massBox").Text = "181.07067";
+                Item("massToleranceBox").Text = "2";
+                Item("calculate1Button").PerformClick();
+                var table = Find<BaseLib.Forms.Table.TableView>(form, v => v.Name == "resultsTableView1").TableModel;
+                // The closest composition first, its formula in the element table's order.
+                Assert.Equal("H12C6O6", table.GetEntry(0, "Formula2"));
+                Assert.Equal(1.0, table.GetEntry(0, "DU"));
+            }
+        }
+
         [Fact]
         public void ConfigurationKeepsAnAddedModificationInItsFile()
         {

@@ -24,7 +24,7 @@ namespace DorleRaPLib.Forms
 
         protected override string Run()
         {
-            string[] folders = foldersBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+            string[] folders = foldersBox.Text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
             var found = new SortedDictionary<string, List<string>>(StringComparer.Ordinal);
             foreach (string folder in folders)
             {
