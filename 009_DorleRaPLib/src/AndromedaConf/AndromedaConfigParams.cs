@@ -110,7 +110,7 @@ namespace DorleRaPLib.AndromedaConf
 
 		public override void SetValueFromControl()
 		{
-			Value = control.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+			Value = control.Text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
 		}
 
 		public override void UpdateControlFromValue()

@@ -28,7 +28,7 @@ namespace DorleRaPLib.Forms
 
         protected override string Run()
         {
-            string[] files = filesBox.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
+            string[] files = filesBox.Text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
             if (!int.TryParse(threadsBox.Text, out int threads) || threads < 1)
             {
                 throw new FormatException("The number of threads must be a positive whole number.");
