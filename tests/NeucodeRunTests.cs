@@ -130,22 +130,12 @@ namespace Tests
                 "(?<=[KR])(?!P)")).Where(p => p.Length >= 7 && p.Length <= 25).ToArray();
             WriteRawFile(Path.Combine(dir, "run1.raw"), PepsA.Concat(PepsB).ToArray(), new[] { 0.5, 0.5, 0.5, 2, 2, 2 }, decoys);
             string path = Path.Combine(dir, "mqpar.xml");
-            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
-            XDocument doc = XDocument.Load(path);
+            XDocument doc = WorkflowRunTests.CreateParameterFile(path, Path.Combine(dir, "run1.raw"));
             XElement root = doc.Root;
-            void SetList(XElement parent, string name, string tag, params string[] values) =>
-                parent.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
-            SetList(root, "filePaths", "string", Path.Combine(dir, "run1.raw"));
-            SetList(root, "experiments", "string", "e1");
-            SetList(root, "fractions", "short", "32767");
-            SetList(root, "ptms", "boolean", "False");
-            SetList(root, "paramGroupIndices", "int", "0");
-            SetList(root, "referenceChannel", "string", "");
-            root.Element("numThreads").Value = "2";
             root.Element("includeContaminants").Value = "False";
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
             group.Element("lcmsRunType").Value = "NeuCode";
-            SetList(group, "neucodeLabels", "string", "K6020", "K3410");
+            group.Element("neucodeLabels").ReplaceNodes(new XElement("string", "K6020"), new XElement("string", "K3410"));
             group.Element("neucodeMaxPpm").Value = "3";
             group.Element("neucodeResolution").Value = "4";
             group.Element("neucodeResolutionInMda").Value = "True";

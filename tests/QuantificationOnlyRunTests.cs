@@ -38,18 +38,9 @@ namespace Tests
             WorkflowRunTests.WriteRawFile(Path.Combine(dir, "run1.raw"), Peptides, 1, 1, 6, -1);
             WorkflowRunTests.WriteRawFile(Path.Combine(dir, "run2.raw"), Peptides, 0.5, 1.1, 6.3, -1);
             string path = Path.Combine(dir, "mqpar.xml");
-            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
-            XDocument doc = XDocument.Load(path);
+            XDocument doc = WorkflowRunTests.CreateParameterFile(path, Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
             XElement root = doc.Root;
-            void SetList(string name, string tag, params string[] values) =>
-                root.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
-            SetList("filePaths", "string", Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
-            SetList("experiments", "string", "e1", "e2");
-            SetList("fractions", "short", "32767", "32767");
-            SetList("ptms", "boolean", "False", "False");
-            SetList("paramGroupIndices", "int", "0", "1");
-            SetList("referenceChannel", "string", "", "");
-            root.Element("numThreads").Value = "2";
+            root.Element("paramGroupIndices").Elements().Last().Value = "1";
             root.Element("includeContaminants").Value = "False";
             root.Element("matchBetweenRuns").Value = "True";
             root.Element("matchingTimeWindow").Value = "0.7";

@@ -130,22 +130,12 @@ namespace Tests
             File.WriteAllLines(fasta, new[] { ">sp|PROTA|PROTA_TEST Protein A", Protein(PeptidesA), ">sp|PROTB|PROTB_TEST Protein B", Protein(PeptidesB) });
             WriteRawFile(Path.Combine(dir, "run1.raw"), PeptidesA.Concat(PeptidesB).ToArray());
             string path = Path.Combine(dir, "mqpar.xml");
-            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
-            XDocument doc = XDocument.Load(path);
+            XDocument doc = WorkflowRunTests.CreateParameterFile(path, Path.Combine(dir, "run1.raw"));
             XElement root = doc.Root;
-            void SetList(XElement parent, string name, string tag, params string[] values) =>
-                parent.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
-            SetList(root, "filePaths", "string", Path.Combine(dir, "run1.raw"));
-            SetList(root, "experiments", "string", "e1");
-            SetList(root, "fractions", "short", "32767");
-            SetList(root, "ptms", "boolean", "False");
-            SetList(root, "paramGroupIndices", "int", "0");
-            SetList(root, "referenceChannel", "string", "");
-            root.Element("numThreads").Value = "2";
             root.Element("includeContaminants").Value = "False";
             XElement group = root.Element("parameterGroups").Element("parameterGroup");
             group.Element("multiplicity").Value = "2";
-            SetList(group, "labelMods", "string", "", "Arg10;Lys8");
+            group.Element("labelMods").ReplaceNodes(new XElement("string", ""), new XElement("string", "Arg10;Lys8"));
             WorkflowRunTests.SetFasta(root, fasta);
             doc.Save(path);
             return path;

@@ -144,18 +144,8 @@ namespace Tests
             WriteRawFile(Path.Combine(dir, "run1.raw"), all, 1, 1, 6, -1);
             WriteRawFile(Path.Combine(dir, "run2.raw"), all, 0.7, 1.1, 6.3, 3);
             string path = Path.Combine(dir, "mqpar.xml");
-            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out string output));
-            XDocument doc = XDocument.Load(path);
+            XDocument doc = CreateParameterFile(path, Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
             XElement root = doc.Root;
-            void SetList(string name, string tag, params string[] values) =>
-                root.Element(name).ReplaceNodes(values.Select(v => new XElement(tag, v)));
-            SetList("filePaths", "string", Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
-            SetList("experiments", "string", "e1", "e2");
-            SetList("fractions", "short", "32767", "32767");
-            SetList("ptms", "boolean", "False", "False");
-            SetList("paramGroupIndices", "int", "0", "0");
-            SetList("referenceChannel", "string", "", "");
-            root.Element("numThreads").Value = "2";
             // Matching between runs with the windows the desktop program gives it, and iBAQ.
             root.Element("matchBetweenRuns").Value = "True";
             root.Element("matchingTimeWindow").Value = "0.7";
@@ -164,6 +154,24 @@ namespace Tests
             SetFasta(root, fasta);
             doc.Save(path);
             return path;
+        }
+
+        // The template of --create, naming the raw files, each its own experiment e1, e2, … in
+        // parameter group 0, run on two threads.
+        internal static XDocument CreateParameterFile(string path, params string[] rawFiles)
+        {
+            Assert.Equal(0, ProgramRunner.Run("DorleRaCmd.exe", "--create \"" + path + "\"", out _));
+            XDocument doc = XDocument.Load(path);
+            void SetList(string name, string tag, Func<int, string> value) =>
+                doc.Root.Element(name).ReplaceNodes(rawFiles.Select((f, i) => new XElement(tag, value(i))));
+            SetList("filePaths", "string", i => rawFiles[i]);
+            SetList("experiments", "string", i => "e" + (i + 1));
+            SetList("fractions", "short", i => "32767");
+            SetList("ptms", "boolean", i => "False");
+            SetList("paramGroupIndices", "int", i => "0");
+            SetList("referenceChannel", "string", i => "");
+            doc.Root.Element("numThreads").Value = "2";
+            return doc;
         }
 
         // The FASTA file, with the parse rules of its UniProt-style headers.
