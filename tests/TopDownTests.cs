@@ -25,8 +25,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// Centroids of a protein's isotope envelope (Poisson in the number of 13C atoms) at the
-        /// given charges, in MS1 scans 0.1 min apart.
+        /// Profile peaks (0.002 m/z apart, zero at their ends) of a protein's isotope envelope
+        /// (Poisson in the number of 13C atoms) at the given charges, in MS1 scans 0.1 min apart.
         /// </summary>
         private static void WriteProteinRaw(string path, double monoMass, int[] charges, int scans)
         {
@@ -35,9 +35,11 @@ namespace Tests
             var lines = Enumerable.Range(0, scans).Select(s =>
             {
                 var peaks = charges.SelectMany(z => Enumerable.Range(0, p.Length).Where(k => p[k] > 0.02 * p.Max())
-                    .Select(k => ((monoMass + k * 1.0033548378) / z + 1.00727646688, 1e6 * p[k] / p.Max()))).OrderBy(x => x.Item1).ToArray();
+                    .Select(k => ((monoMass + k * 1.0033548378) / z + 1.00727646688, 1e6 * p[k] / p.Max())))
+                    .SelectMany(c => Enumerable.Range(-4, 9).Select(j => (c.Item1 + j * 0.002, Math.Abs(j) == 4 ? 0 : c.Item2 * Math.Exp(-j * j / 2.0))))
+                    .OrderBy(x => x.Item1).ToArray();
                 return "scan=" + (s + 1) + "\trt=" + (1 + 0.1 * s).ToString(CultureInfo.InvariantCulture) +
-                       "\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Centroid\tmasses=" +
+                       "\torder=Ms\tpolarity=Positive\tanalyzer=MassAnalyzerFTMS\tdata=Profile\tmasses=" +
                        string.Join(",", peaks.Select(x => x.Item1.ToString("R", CultureInfo.InvariantCulture))) + "\tintensities=" +
                        string.Join(",", peaks.Select(x => x.Item2.ToString("R", CultureInfo.InvariantCulture)));
             });
@@ -50,7 +52,7 @@ namespace Tests
             const double mass = 8559.6163;
             WriteProteinRaw(Path.Combine(dir, "protein.raw"), mass, new[] { 10, 12 }, 3);
             string parameters = Path.Combine(dir, "params.json");
-            File.WriteAllText(parameters, "{ \"GroupParams\": [ { \"PreProcessing\": { \"PreprocessSpectra\": false }, \"DeconvolutionPluginJsonStrings\": [] } ],\n" +
+            File.WriteAllText(parameters, "{ \"GroupParams\": [ { \"DeconvolutionPluginJsonStrings\": [] } ],\n" +
                                           "  \"DefaultGroupParams\": { \"DeconvolutionPluginJsonStrings\": [] },\n" +
                                           "  \"RawFileParams\": [ { \"FileName\": \"protein.raw\", \"ParameterGroup\": 0 } ], \"NumThreads\": 2, \"useDotNetCore\": false }");
             int code = ProgramRunner.Run("DorleRaCmd.exe", "--topdown \"" + parameters + "\"", out string output);

@@ -8,21 +8,21 @@ using BaseLibS.Ms;
 namespace MsLib.Raw
 {
 	/// <summary>
-	/// Opens raw files through the reader plug-ins, PluginRaw*.dll beside this library. They reference this library,
-	/// so they are found by assembly name at run time.
+	/// Opens raw files through this library's mzXML reader and the reader plug-ins, PluginRaw*.dll beside this
+	/// library. They reference this library, so they are found by assembly name at run time.
 	/// </summary>
 	public static class RawFileUtil
 	{
 		private static RawFile[] templates;
 
-		/// <summary>One instance, without a path, of every reader type in the plug-ins.</summary>
+		/// <summary>One instance, without a path, of the mzXML reader and of every reader type in the plug-ins.</summary>
 		private static RawFile[] Templates
 		{
 			get
 			{
 				if (templates != null) return templates;
 				var dir = Path.GetDirectoryName(typeof(RawFileUtil).Assembly.Location);
-				var result = new List<RawFile>();
+				var result = new List<RawFile> { new MzXmlRawFile() };
 				foreach (var dll in Directory.GetFiles(dir, "PluginRaw*.dll").OrderBy(f => f, StringComparer.Ordinal))
 				{
 					var asm = Assembly.Load(Path.GetFileNameWithoutExtension(dll));
