@@ -1,10 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 using BaseLibS.Mol;
 using BaseLibS.Param;
 using BaseLibS.Util;
+using DorleRaLib;
+using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaPLib;
 using DorleRaPLib.AndromedaConf;
 using DorleRaPLib.Forms;
 using Xunit;
@@ -117,22 +121,53 @@ namespace Tests
             }, File.ReadAllLines(annotation));
         }
 
+        // Opens a tool from the main window's Tools menu as a user does, runs use on its window, closes it, and
+        // checks that the main window is usable again.
+        private static void FromToolsMenu(string tool, Action<Form> use)
+        {
+            Form main = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            try
+            {
+                main.Show();
+                Exception error = null;
+                var timer = new Timer {Interval = 100};
+                timer.Tick += (s, e) =>
+                {
+                    Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == tool && f.Visible);
+                    if (form == null) return;
+                    timer.Stop();
+                    try { use(form); } catch (Exception ex) { error = ex; }
+                    form.Close();
+                };
+                timer.Start();
+                var menu = (ToolStripMenuItem) Find<MenuStrip>(main, m => true).Items.Cast<ToolStripItem>().Single(i => i.Text == "Tools");
+                menu.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == tool).PerformClick();
+                timer.Dispose();
+                if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+                Assert.True(main.Enabled);
+            }
+            finally
+            {
+                main.Dispose();
+            }
+        }
+
         [Fact]
         public void ElemCompositionFormFindsTheCompositionOfAnIon()
         {
-            using (var form = new ElemCompositionForm())
+            FromToolsMenu("Elemental composition", form =>
             {
-                form.Show();
-                ToolStripItem Item(string name) => Find<ToolStrip>(form, s => s.Items.ContainsKey(name)).Items[name];
+                Assert.Equal(6, Find<BaseLib.Forms.Table.TableView>(form, v => v.Name == "elementsTable").RowCount);
+                ToolStrip strip = Find<ToolStrip>(form, s => s.Items.ContainsKey("massBox"));
                 // Glucose, C6H12O6, protonated: 180.06339 + 1.00728.
-                Item("massBox").Text = "181.07067";
-                Item("massToleranceBox").Text = "2";
-                Item("calculate1Button").PerformClick();
+                strip.Items["massBox"].Text = "181.07067";
+                Find<ToolStrip>(form, s => s.Items.ContainsKey("massToleranceBox")).Items["massToleranceBox"].Text = "2";
+                strip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Calculate").PerformClick();
                 var table = Find<BaseLib.Forms.Table.TableView>(form, v => v.Name == "resultsTableView1").TableModel;
                 // The closest composition first, its formula in the element table's order.
                 Assert.Equal("H12C6O6", table.GetEntry(0, "Formula2"));
                 Assert.Equal(1.0, table.GetEntry(0, "DU"));
-            }
+            });
         }
 
         [Fact]
@@ -165,15 +200,13 @@ namespace Tests
         [Fact]
         public void AminoAcidsFormListsTheAminoAcids()
         {
-            using (var form = new AminoAcidsForm())
+            FromToolsMenu("Amino acids", form =>
             {
-                form.Show();
-                Application.DoEvents();
                 var view = Find<BaseLib.Forms.Table.TableView>(form, v => true);
                 Assert.Equal(20, view.RowCount);
                 Assert.Equal("Tryptophan", view.TableModel.GetEntry(17, "Name"));
                 Assert.Equal(186.079, view.TableModel.GetEntry(17, "Monoisotopic mass"));
-            }
+            });
         }
     }
 }

@@ -63,11 +63,12 @@ namespace DorleRaPLib.Forms
         }
 
         /// <summary>
-        /// Closing only hides the form, so the same instance and its table can be shown again.
+        /// Closing only hides the form, so the same instance and its table can be shown again. A modal
+        /// dialog closes, as hiding it would leave its owner disabled under mono; it too can be shown again.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
         {
-            e.Cancel = true;
+            e.Cancel = !Modal;
             Visible = false;
         }
     }

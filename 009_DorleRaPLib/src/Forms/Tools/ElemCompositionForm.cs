@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows.Forms;
 using DorleRaLib.Forms;
 
@@ -11,7 +12,23 @@ namespace DorleRaPLib.Forms
             Text = "Elemental composition";
             StartPosition = FormStartPosition.CenterParent;
             ClientSize = new System.Drawing.Size(800, 560);
-            Controls.Add(new ElemCompositionControl {Dock = DockStyle.Fill});
+            var control = new ElemCompositionControl {Dock = DockStyle.Fill};
+            Controls.Add(control);
+            // The buttons' images are blank placeholders, so each button shows its tool tip as its text.
+            ShowButtonTexts(control);
+        }
+
+        private static void ShowButtonTexts(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                foreach (ToolStripButton b in (c as ToolStrip)?.Items.OfType<ToolStripButton>() ?? Enumerable.Empty<ToolStripButton>())
+                {
+                    b.DisplayStyle = ToolStripItemDisplayStyle.Text;
+                    b.Text = b.ToolTipText;
+                }
+                ShowButtonTexts(c);
+            }
         }
     }
 }

@@ -151,6 +151,14 @@ namespace BaseLib.Forms.Table {
             grid.Invalidate();
         }
 
+        /// <summary>Rows added before the view had a window were not taken in, as Invalidate did nothing then.</summary>
+        protected override void OnHandleCreated(EventArgs e) {
+            base.OnHandleCreated(e);
+            if ((tableModel?.RowCount ?? 0) != grid.RowCount) {
+                SetCounts();
+            }
+        }
+
         protected override void OnInvalidated(InvalidateEventArgs e) {
             base.OnInvalidated(e);
             if ((tableModel?.RowCount ?? 0) != grid.RowCount) {
