@@ -1,6 +1,6 @@
 // Stand-in for the outside library's parameter panel: one labelled field per parameter of a Parameters object,
 // in its groups. Every edit is written back into the parameter at once, so its Value (and Value2) always hold
-// what the panel shows.
+// what the panel shows; a value set later shows in its field on the parameter's UpdateControlFromValue.
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -58,19 +58,23 @@ namespace BaseLib.Param {
             switch (p) {
                 case BoolWithSubParams b: {
                     var box = new CheckBox { Checked = b.Value, AutoSize = true };
+                    b.ShowValueInField = () => box.Checked = b.Value;
                     return WithSubPanel(box, b, () => b.Value = box.Checked, h => box.CheckedChanged += h);
                 }
                 case SingleChoiceWithSubParams s: {
                     ComboBox box = Choices(s.Values, s.Value);
+                    s.ShowValueInField = () => box.SelectedIndex = s.Value;
                     return WithSubPanel(box, s, () => s.Value = box.SelectedIndex, h => box.SelectedIndexChanged += h);
                 }
                 case BoolParam b: {
                     var box = new CheckBox { Checked = b.Value, AutoSize = true };
+                    b.ShowValueInField = () => box.Checked = b.Value;
                     box.CheckedChanged += (o, e) => b.Value = box.Checked;
                     return box;
                 }
                 case SingleChoiceParam s: {
                     ComboBox box = Choices(s.Values, s.Value);
+                    s.ShowValueInField = () => box.SelectedIndex = s.Value;
                     box.SelectedIndexChanged += (o, e) => s.Value = box.SelectedIndex;
                     return box;
                 }
@@ -79,6 +83,12 @@ namespace BaseLib.Param {
                     for (int i = 0; i < m.Values.Count; i++) {
                         box.Items.Add(m.Values[i], m.Value.Contains(i));
                     }
+                    m.ShowValueInField = () => {
+                        int[] value = m.Value;
+                        for (int i = 0; i < box.Items.Count; i++) {
+                            box.SetItemChecked(i, value.Contains(i));
+                        }
+                    };
                     box.ItemCheck += (o, e) => {
                         var checkedItems = box.CheckedIndices.Cast<int>().ToList();
                         if (e.NewValue == CheckState.Checked) {
@@ -92,6 +102,7 @@ namespace BaseLib.Param {
                 }
                 case MultiStringParam m: {
                     var box = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 80, Lines = m.Value ?? new string[0] };
+                    m.ShowValueInField = () => box.Lines = m.Value ?? new string[0];
                     box.TextChanged += (o, e) => m.Value = box.Lines.Where(l => l.Length > 0).ToArray();
                     return box;
                 }
@@ -114,12 +125,16 @@ namespace BaseLib.Param {
             }
         }
 
-        /// <summary>A text field bound to StringValue; text that does not parse is marked and left out of the value.</summary>
+        /// <summary>
+        /// A text field bound to StringValue; text that does not parse is marked and left out of the value, and text
+        /// that is the value's own leaves it as it is.
+        /// </summary>
         private static TextBox TextField(Parameter p) {
             var box = new TextBox { Text = p.StringValue, Width = 200 };
+            p.ShowValueInField = () => box.Text = p.StringValue;
             box.TextChanged += (o, e) => {
                 try {
-                    p.StringValue = box.Text;
+                    if (box.Text != p.StringValue) p.StringValue = box.Text;
                     box.BackColor = System.Drawing.SystemColors.Window;
                 } catch (Exception ex) when (ex is FormatException || ex is OverflowException || ex is InvalidCastException) {
                     box.BackColor = System.Drawing.Color.MistyRose;

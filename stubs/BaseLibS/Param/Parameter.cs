@@ -23,7 +23,11 @@ namespace BaseLibS.Param {
 		/// </summary>
 		public virtual void SetValueFromControl() { }
 
-		public virtual void UpdateControlFromValue() { }
+		/// <summary>Set by the parameter panel that made the field of a parameter: shows the value in that field.</summary>
+		[NonSerialized] public Action ShowValueInField;
+
+		/// <summary>Shows the value in the parameter's field, for a value set after the field was made.</summary>
+		public virtual void UpdateControlFromValue() => ShowValueInField?.Invoke();
 
 		/// <summary>The parameter's own editing control, or null when the parameter panel makes the control.</summary>
 		public virtual object CreateControl() => null;

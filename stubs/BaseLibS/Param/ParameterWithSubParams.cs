@@ -10,6 +10,7 @@ namespace BaseLibS.Param {
 		public abstract Parameters GetSubParameters();
 
 		public override void UpdateControlFromValue() {
+			base.UpdateControlFromValue();
 			GetSubParameters()?.UpdateControlsFromValue();
 		}
 	}
