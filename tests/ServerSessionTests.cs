@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using BaseLibS.Table;
+using DorleRaLib.Forms;
 using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using Xunit;
@@ -63,8 +64,8 @@ namespace Tests
             Assert.Null(proxy.Message);
         }
 
-        [Fact]
-        public void ServerProgramServesTheSessionOverRemoting()
+        // DorleRaServer.exe on a free port, and the session it serves, started on the model.
+        private void OnServer(Action<IServerSessionProxy> test)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -83,26 +84,51 @@ namespace Tests
                     var proxy = (IServerSessionProxy) Activator.GetObject(typeof(ServerSessionProxy),
                         "tcp://localhost:" + port + "/DorleRaServer");
                     proxy.Init(wmodel, false);
-                    DataTable2 files = proxy.GetFileTable();
-                    Assert.Equal(rawFiles, files.Rows.Select(r => (string) r["File"]));
-                    Assert.Equal(new[] {"e1", "e2"}, files.Rows.Select(r => (string) r["Experiment"]));
-                    Assert.Equal("DorleRa " + wmodel.Version, proxy.GetTitle());
-
-                    proxy.SetShowAllActivities(true);
-                    Assert.Null(proxy.RunAnalysis(1, new[] {0, 1}, wmodel, "session", ""));
-                    WaitUntilDone(proxy);
-                    IEnumerable<string> jobs = wmodel.GetAllJobs(1, Path.Combine(dir, "mqpar.xml")).Take(2).Select(j => j.GetMessagePrefix().Trim());
-                    DataTable2 processes = proxy.GetProcessTable();
-                    Assert.Equal(jobs, processes.Rows.Select(r => (string) r["Job"]));
-                    Assert.All(processes.Rows, r => Assert.Equal("done", r["Status"]));
-                    proxy.SetShowAllActivities(false);
-                    Assert.Equal(0, proxy.GetProcessTable().RowCount);
+                    test(proxy);
                 }
                 finally
                 {
                     server.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void ServerProgramServesTheSessionOverRemoting()
+        {
+            OnServer(proxy =>
+            {
+                DataTable2 files = proxy.GetFileTable();
+                Assert.Equal(rawFiles, files.Rows.Select(r => (string) r["File"]));
+                Assert.Equal(new[] {"e1", "e2"}, files.Rows.Select(r => (string) r["Experiment"]));
+                Assert.Equal("DorleRa " + wmodel.Version, proxy.GetTitle());
+
+                proxy.SetShowAllActivities(true);
+                Assert.Null(proxy.RunAnalysis(1, new[] {0, 1}, wmodel, "session", ""));
+                WaitUntilDone(proxy);
+                IEnumerable<string> jobs = wmodel.GetAllJobs(1, Path.Combine(dir, "mqpar.xml")).Take(2).Select(j => j.GetMessagePrefix().Trim());
+                DataTable2 processes = proxy.GetProcessTable();
+                Assert.Equal(jobs, processes.Rows.Select(r => (string) r["Job"]));
+                Assert.All(processes.Rows, r => Assert.Equal("done", r["Status"]));
+                proxy.SetShowAllActivities(false);
+                Assert.Equal(0, proxy.GetProcessTable().RowCount);
+            });
+        }
+
+        // The main window's edits of the raw-file table (Remove, then Set experiment) in standalone
+        // mode, and the table as Save parameters reads it.
+        [Fact]
+        public void MainWindowEditsTheServersFileTable()
+        {
+            OnServer(proxy =>
+            {
+                var data = new MainFormData {ServerSessionProxy = proxy, Wmodel = wmodel, Mode = ApplicationMode.Standalone};
+                data.FileTable.RemoveRows(new[] {0});
+                data.FileTable.SetEntry(0, data.FileTable.GetColumnIndex("Experiment"), "x");
+                data.ReadTable(out string[] files, out _, out string[] experiments, out _, out _, out _);
+                Assert.Equal(new[] {rawFiles[1]}, files);
+                Assert.Equal(new[] {"x"}, experiments);
+            });
         }
 
         [Fact]

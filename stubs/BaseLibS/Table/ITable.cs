@@ -54,9 +54,13 @@ namespace BaseLibS.Table {
         }
     }
 
-    /// <summary>Keeps the column list shared by the table kinds.</summary>
+    /// <summary>
+    /// Keeps the column list shared by the table kinds. Over remoting a table goes by reference, for as long as the
+    /// process that holds it, so that an edit of a table handed out by a server lands in the server's table.
+    /// </summary>
     [System.Serializable]
-    public abstract class TableBase : ITable {
+    public abstract class TableBase : System.MarshalByRefObject, ITable {
+        public override object InitializeLifetimeService() => null;
         private readonly List<TableColumn> columns = new List<TableColumn>();
         private readonly Dictionary<string, int> nameToIndex = new Dictionary<string, int>();
         protected TableBase(string name, string description) {

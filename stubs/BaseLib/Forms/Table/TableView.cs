@@ -135,8 +135,15 @@ namespace BaseLib.Forms.Table {
             }
         }
 
-        /// <summary>Takes in rows added to or removed from the model; the selected model rows stay selected.</summary>
+        /// <summary>
+        /// Takes in rows added to or removed from the model; the selected model rows stay selected. Columns added to
+        /// the model are taken in as a new model.
+        /// </summary>
         public void SetCounts() {
+            if (grid.ColumnCount != (tableModel?.ColumnCount ?? 0)) {
+                TableModel = tableModel;
+                return;
+            }
             int n = tableModel?.RowCount ?? 0;
             int[] selected = order.Length == n ? GetSelectedRows() : new int[0];
             order = Enumerable.Range(0, n).ToArray();
@@ -224,8 +231,9 @@ namespace BaseLib.Forms.Table {
             selectionUpdating = false;
         }
 
+        /// <summary>A row that the model no longer has (it lost rows since SetCounts) shows empty.</summary>
         private void Grid_CellValueNeeded(object sender, DataGridViewCellValueEventArgs e) {
-            if (tableModel == null || e.RowIndex < 0 || e.RowIndex >= order.Length) {
+            if (tableModel == null || e.RowIndex < 0 || e.RowIndex >= order.Length || order[e.RowIndex] >= tableModel.RowCount) {
                 return;
             }
             object o = tableModel.GetEntry(order[e.RowIndex], e.ColumnIndex);
