@@ -16,7 +16,8 @@ namespace BaseLibS.Num
         /// <summary><paramref name="correct"/>[i] is false for decoy hits. The densities of targets and decoys are
         /// smoothed with Gaussian kernels whose widths follow the data spread (taken from <paramref name="cov"/>
         /// when given) and the number of data <paramref name="ndata"/> (the count of points when 0).
-        /// The PEP of a target at a point is the decoy density over the target density, capped at 1.</summary>
+        /// The PEP of a target at a point is the decoy density over the target density, capped at 1, made
+        /// non-increasing in the score at each second dimension, as the callers rank hits by it.</summary>
         public BayesianInversion2D(IList<double> scores, IList<double> second, IList<bool> correct, int nthreads, int ndata,
             double[,] cov, bool debug)
         {
@@ -55,9 +56,32 @@ namespace BaseLibS.Num
             t = Smooth(t, hx / ((maxX - minX) / (grid - 1)), hy / ((maxY - minY) / (grid - 1)));
             fl = Smooth(fl, hx / ((maxX - minX) / (grid - 1)), hy / ((maxY - minY) / (grid - 1)));
             pep = new double[grid, grid];
-            for (int a = 0; a < grid; a++)
-                for (int b = 0; b < grid; b++)
-                    pep[a, b] = t[a, b] <= 0 ? 1 : Math.Min(1, fl[a, b] / t[a, b]);
+            // Pool adjacent violators along the score: neighbouring cells whose decoy-to-target ratio rises
+            // are pooled, their densities summed, until the ratio falls with the score. Cells with neither
+            // density carry no evidence and join the pool below them.
+            var start = new int[grid];
+            var sf = new double[grid];
+            var st = new double[grid];
+            for (int b = 0; b < grid; b++)
+            {
+                int k = -1;
+                for (int a = 0; a < grid; a++)
+                {
+                    start[++k] = a;
+                    sf[k] = fl[a, b];
+                    st[k] = t[a, b];
+                    for (; k > 0 && (sf[k] == 0 && st[k] == 0 || sf[k] * st[k - 1] > sf[k - 1] * st[k]); k--)
+                    {
+                        sf[k - 1] += sf[k];
+                        st[k - 1] += st[k];
+                    }
+                }
+                for (int a = grid - 1; a >= 0; a--)
+                {
+                    while (start[k] > a) k--;
+                    pep[a, b] = st[k] <= 0 ? 1 : Math.Min(1, sf[k] / st[k]);
+                }
+            }
         }
 
         public bool IsValid() => valid && pep != null;

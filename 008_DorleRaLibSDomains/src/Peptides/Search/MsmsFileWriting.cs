@@ -647,7 +647,8 @@ namespace DorleRaLibS.Domains.Peptides.Search
         /// Merges the per-run peak lists of one setting group into numbered combined files ordered
         /// by neutral precursor mass. It keeps one current block per reader and always writes the
         /// block with the smallest mass next, so the output is only ordered if every input file is
-        /// already in ascending mass order. A mass of -1 marks a reader that has no blocks left.
+        /// already in ascending mass order. A reader that has no blocks left gets decimal.MaxValue, so
+        /// it is never the minimum while another reader has blocks, and the loop ends when all have none.
         /// </summary>
         private static void WriteAplFiles(CombinedAplWriteData d, IDictionary<string, string> allAplFiles)
         {
@@ -666,14 +667,14 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 readers[j] = new AplReader(d.inFiles[j]);
                 blocks[j] = readers[j].GetNextBlock();
-                masses[j] = blocks[j] == null ? new decimal(-1) : GetMass(blocks[j]);
+                masses[j] = blocks[j] == null ? decimal.MaxValue : GetMass(blocks[j]);
             }
 
             while (true)
             {
                 //// MINIMUM
                 int minInd = masses.MinInd();
-                if (masses[minInd] == new decimal(-1))
+                if (masses[minInd] == decimal.MaxValue)
                 {
                     break;
                 }
@@ -684,7 +685,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
                 ////GET NEXT MIN BLOCK
                 blocks[minInd] = readers[minInd].GetNextBlock();
-                masses[minInd] = blocks[minInd] == null ? new decimal(-1) : GetMass(blocks[minInd]);
+                masses[minInd] = blocks[minInd] == null ? decimal.MaxValue : GetMass(blocks[minInd]);
 
                 ////MAX FILE SIZE REACHED?
                 if (writer.BaseStream.Length > GetMaxSize(d.maxSize, minMass))
