@@ -30,6 +30,8 @@ namespace DorleRaLib.Forms
                 case nameof(IMs1SpectrumSettings.SelectedFileIndex):
                 case nameof(IMs1SpectrumSettings.Positive):
                 case nameof(IMs1SpectrumSettings.HeatMapData):
+                // The files' data are read in before their paths are set.
+                case nameof(IRawFileSettings.RawFilePaths):
                     ShowRanges();
                     ProvideMs1Data(Settings.SelectedMs1Index, Settings.SelectedFileIndex, GetMinX(), GetMaxX());
                     break;

@@ -131,7 +131,8 @@ namespace DorleRaLib.Forms
             SpectrumPanel.XMax = max;
             SpectrumPanel.InvalidateLayout();
             AdjustIntensityAxis();
-            Invalidate(true);
+            // The axes are the table's children; under mono, Invalidate(true) reaches direct children only.
+            table.Invalidate(true);
         }
 
         protected override void OnPaint(PaintEventArgs e)

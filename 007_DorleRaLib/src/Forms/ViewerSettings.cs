@@ -108,6 +108,7 @@ namespace DorleRaLib.Forms
             get => selectedFileIndex;
             set
             {
+                if (value == selectedFileIndex) return;
                 Set(ref selectedFileIndex, value);
                 if (value >= 0 && value < RawFileNames.Length) SelectedFileName = RawFileNames[value];
             }
@@ -121,6 +122,7 @@ namespace DorleRaLib.Forms
             get => selectedFileName;
             set
             {
+                if (value == selectedFileName) return;
                 Set(ref selectedFileName, value);
                 int ind = Array.IndexOf(RawFileNames, value);
                 if (ind >= 0) SelectedFileIndex = ind;
@@ -131,7 +133,20 @@ namespace DorleRaLib.Forms
         /// The raw files' names, without folder and extension, in the order of RawFilePaths.
         /// </summary>
         public string[] RawFileNames => RawFilePaths.Select(Path.GetFileNameWithoutExtension).ToArray();
-        public string[] RawFilePaths { get => rawFilePaths; set => Set(ref rawFilePaths, value ?? new string[0]); }
+
+        /// <summary>
+        /// New paths keep the selected index, and select the name the index now stands for.
+        /// </summary>
+        public string[] RawFilePaths
+        {
+            get => rawFilePaths;
+            set
+            {
+                Set(ref rawFilePaths, value ?? new string[0]);
+                if (SelectedFileIndex >= 0 && SelectedFileIndex < RawFileNames.Length) SelectedFileName = RawFileNames[SelectedFileIndex];
+            }
+        }
+
         public bool TopDown { get => topDown; set => Set(ref topDown, value); }
         public string SelectedRawFileLayer { get => selectedRawFileLayer; set => Set(ref selectedRawFileLayer, value ?? ""); }
         public bool Positive { get => positive; set => Set(ref positive, value); }

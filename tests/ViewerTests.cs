@@ -1,0 +1,129 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using BaseLib.Forms.Table;
+using BaseLibS.Graph.Base;
+using DorleRaLib;
+using DorleRaLib.Forms;
+using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaPLib;
+using Xunit;
+
+namespace Tests
+{
+    // The viewer of the desktop program on two processed Thermo raw files (the stand-in's layout), opened
+    // as its tab opens it after File > Load parameters.
+    public class ViewerTests : IClassFixture<ViewerTests.ProcessedRuns>
+    {
+        // Two raw files of two peptides each, processed once for the class.
+        public class ProcessedRuns : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "ViewerTests_" + Guid.NewGuid().ToString("N"));
+            public readonly string Mqpar;
+
+            public ProcessedRuns()
+            {
+                Directory.CreateDirectory(Dir);
+                string[] peptides = WorkflowRunTests.PeptidesA.Take(2).ToArray();
+                string fasta = Path.Combine(Dir, "proteins.fasta");
+                File.WriteAllLines(fasta, new[] { ">sp|PROTA|PROTA_TEST Protein A", WorkflowRunTests.Protein(WorkflowRunTests.PeptidesA) });
+                WorkflowRunTests.WriteRawFile(Path.Combine(Dir, "run1.raw"), peptides, 1, 1, 3, -1);
+                WorkflowRunTests.WriteRawFile(Path.Combine(Dir, "run2.raw"), peptides, 0.7, 1.5, 3, -1);
+                Mqpar = Path.Combine(Dir, "mqpar.xml");
+                XDocument doc = WorkflowRunTests.CreateParameterFile(Mqpar, Path.Combine(Dir, "run1.raw"), Path.Combine(Dir, "run2.raw"));
+                WorkflowRunTests.SetFasta(doc.Root, fasta);
+                doc.Save(Mqpar);
+                WorkflowRunTests.RunOnThreads(Mqpar);
+            }
+
+            public void Dispose()
+            {
+                Directory.Delete(Dir, true);
+            }
+        }
+
+        private readonly ProcessedRuns runs;
+
+        public ViewerTests(ProcessedRuns runs)
+        {
+            this.runs = runs;
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control c in parent.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        // The main window with the parameter file loaded and the Viewer tab chosen.
+        private Form OpenViewer()
+        {
+            Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true);
+            var mainForm = (DorleRaMainForm) form;
+            form.Show();
+            Application.DoEvents();
+            Assert.True(mainForm.FormData.LoadParams(runs.Mqpar));
+            All(form).OfType<TabControl>().First(t => t.Name == "tabControl1").SelectedIndex = mainForm.FormData.ViewerTabIndex;
+            return form;
+        }
+
+        [Fact]
+        public void ChoosingTheSecondRawFileInTheFileListSelectsIt()
+        {
+            using (Form form = OpenViewer())
+            {
+                var settings = (ViewerSettings) All(form).OfType<HeatMapContainer>().First().HeatMapSettings;
+                var fileList = All(form).OfType<ToolStrip>().SelectMany(s => s.Items.OfType<MqToolStripSplitButton>()).First(b => b.ToolTipText == "File list");
+                Assert.Equal(new[] { "run1", "run2" }, fileList.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text));
+                fileList.DropDownItems[1].PerformClick();
+                Assert.Equal(1, settings.SelectedFileIndex);
+                Assert.Equal("run2", settings.SelectedFileName);
+            }
+        }
+
+        [Fact]
+        public void ClickInTheMapAndDisplaySelectedSpectrumShowTheScansSpectrum()
+        {
+            using (Form form = OpenViewer())
+            {
+                var map = All(form).OfType<HeatMapContainer>().First().HeatMapMs;
+                var plot = All(form).OfType<Ms2SpectrumPlot>().First();
+                TabPage plotTab = All(form).OfType<TabPage>().First(t => t.Contains(plot));
+                ((TabControl) plotTab.Parent).SelectedTab = plotTab;
+                TabPage scansTab = All(form).OfType<TabPage>().First(t => t.Text == "MS/MS scans");
+                TableView scans = All(scansTab).OfType<TableView>().First();
+                int ScanNumber(int row) => Convert.ToInt32(scans.TableModel.GetEntry(row, "Scan number"));
+                int Shown()
+                {
+                    plot.Refresh();
+                    Assert.NotEmpty(plot.SpectrumPanel.SpectrumInfo.spectrum.masses);
+                    return plot.SpectrumPanel.SpectrumInfo.ScanNumber;
+                }
+
+                // A click on the precursor of the second peptide's first MS/MS scan in run1 (rows 3 and 4 hold the
+                // first peptide's two; the next scan that directly follows another is the second's): the MS/MS scans
+                // table selects it, and its spectrum is shown.
+                int row = Enumerable.Range(5, 30).First(r => ScanNumber(r) == ScanNumber(r - 1) + 1);
+                double mz = Convert.ToDouble(scans.TableModel.GetEntry(row, "m/z"));
+                double rt = Convert.ToDouble(scans.TableModel.GetEntry(row, "Retention time"));
+                const int w = 10000, h = 1000;
+                int x = (int) Math.Round((mz - map.ZoomXMin) / (map.ZoomXMax - map.ZoomXMin) * w);
+                int y = h - 1 - (int) Math.Round((rt - map.ZoomYMin) / (map.ZoomYMax - map.ZoomYMin) * h);
+                map.OnMouseClick(new BasicMouseEventArgs(x, y, w, h, true, false));
+                Assert.Contains(row, scans.GetSelectedRows());
+                Assert.Equal(ScanNumber(row), Shown());
+
+                // The first peptide's scan, chosen in the table and shown by the button.
+                scans.SetSelectedRow(3);
+                All(scansTab).OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>()).First(b => b.Text == "Display selected spectrum").PerformClick();
+                Assert.Equal(ScanNumber(3), Shown());
+            }
+        }
+    }
+}
