@@ -106,8 +106,11 @@ namespace Tests {
                    "<binary>" + Binary(values, bits64, zlib) + "</binary>\n</binaryDataArray>\n";
         }
 
-        /// <summary>Writes an indexed mzML file with one MS1 and one zlib-compressed MS2 spectrum.</summary>
-        private string WriteMzMl() {
+        /// <summary>Writes an indexed mzML file with one MS1 and one zlib-compressed MS2 spectrum, which holds the
+        /// b and y ions of peptide, fragmented by CID, if one is given.</summary>
+        private string WriteMzMl(string peptide = null) {
+            var ions = peptide == null ? new List<(double, double)> { (101.5, 7), (202.25, 9) } : WorkflowRunTests.Fragments(peptide);
+            double mz = peptide == null ? 450.75 : (peptide.Sum(c => WorkflowRunTests.Residues[c]) + WorkflowRunTests.Water) / 2 + WorkflowRunTests.Proton;
             var sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<indexedmzML>\n<mzML>\n<run>\n<spectrumList count=\"2\">\n");
             var offsets = new List<long>();
@@ -123,12 +126,13 @@ namespace Tests {
             offsets.Add(sb.Length);
             sb.Append("<spectrum index=\"1\" id=\"controllerType=0 controllerNumber=1 scan=6\">\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
-                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"450.75\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000580\" name=\"MSn spectrum\" value=\"\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"" + WorkflowRunTests.F(mz) + "\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/>\n" +
-                      "  <cvParam cvRef=\"MS\" accession=\"MS:1000598\" name=\"ETD\" value=\"\"/>\n" +
+                      "  <cvParam cvRef=\"MS\" accession=\"" + (peptide == null ? "MS:1000598\" name=\"ETD" : "MS:1000133\" name=\"CID") + "\" value=\"\"/>\n" +
                       "  <binaryDataArrayList count=\"2\">\n" +
-                      Array("MS:1000514", new[] { 101.5, 202.25 }, false, true) +
-                      Array("MS:1000515", new[] { 7.0, 9.0 }, false, true) +
+                      Array("MS:1000514", ions.Select(i => i.Item1).ToArray(), false, true) +
+                      Array("MS:1000515", ions.Select(i => i.Item2).ToArray(), false, true) +
                       "</binaryDataArrayList>\n</spectrum>\n");
             sb.Append("</spectrumList>\n</run>\n</mzML>\n");
             long indexOffset = sb.Length;
@@ -170,6 +174,40 @@ namespace Tests {
         public void MzMlRejectsScanOutsideIndex() {
             var mzml = new MzMl(WriteMzMl());
             Assert.ThrowsAny<Exception>(() => mzml.GetSpectrumFromScanNum(7));
+        }
+
+        // ---- standalone search ----
+
+        [Fact]
+        public void StandaloneSearchOfMzMlFindsTheProteinOfItsLastScan() {
+            // The last scan is the MS/MS spectrum of the protein's first peptide (the search scores a spectrum once a
+            // heavier database peptide follows its candidates); one top peak a window keeps the score table small.
+            string fasta = Path.Combine(dir, "proteins.fasta");
+            File.WriteAllText(fasta, ">PROTA\n" + WorkflowRunTests.Protein(WorkflowRunTests.PeptidesA) + "\n");
+            string apar = Path.Combine(dir, "search.apar");
+            File.WriteAllLines(apar, new[] {
+                "enzymes=Trypsin/P", "enzyme mode=specific", "decoy mode=reverse", "fixed modifications=", "variable modifications=",
+                "multi modifications=", "max combinations=60", "max peptide mass=4000", "peptide mass tolerance=20",
+                "peptide mass tolerance unit=ppm", "fragment mass tolerance=20", "fragment mass tolerance unit=ppm", "top peaks=1",
+                "number of candidates=10", "internal fragment aas=", "import intensity predictions=", "fasta file path=" + fasta
+            });
+            var errors = new List<string>();
+            Assert.Equal(0, new SearchFileStandalone().Start(2, new[] { WriteMzMl(WorkflowRunTests.PeptidesA[0]) }, new[] { apar }, null,
+                true, 0, null, errors.Add, CalculationType.Thread, false, false));
+            Assert.Empty(errors);
+            string summary = Path.Combine(dir, "proteinSummary.txt");
+            Assert.Equal(new[] { "\"PROTA\"" }, WorkflowRunTests.Column(summary, "Proteins"));
+            Assert.Equal(new[] { WorkflowRunTests.PeptidesA[0] }, WorkflowRunTests.Column(summary, "Peptides"));
+        }
+
+        [Fact]
+        public void StandaloneSearchRejectsPeakListOfUnknownExtension() {
+            string mgf = Path.Combine(dir, "run1.mgf");
+            File.WriteAllText(mgf, "");
+            string message = null;
+            Assert.Equal(1, new SearchFileStandalone().Start(1, new[] { mgf }, new[] { Path.Combine(dir, "search.apar") }, null, true, 0,
+                null, m => message = m, CalculationType.Thread, false, false));
+            Assert.Equal("Unrecognized extension .mgf in peakList file " + mgf, message);
         }
 
         // ---- evidence files ----

@@ -258,7 +258,7 @@ namespace MsLib.Search
         private static SortKeyMass[] GetOrder(MzMl mzml)
         {
             var keyMasses = new List<SortKeyMass>();
-            for (int i = mzml.GetFirstSpectrumNumber(); i < mzml.GetLastSpectrumNumber(); i++)
+            for (int i = mzml.GetFirstSpectrumNumber(); i <= mzml.GetLastSpectrumNumber(); i++)
             {
                 var scanHeader = mzml.GetScanHeader(i);
                 if (scanHeader.ScanType != ScanType.Ms2) continue;
