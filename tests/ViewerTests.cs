@@ -125,5 +125,25 @@ namespace Tests
                 Assert.Equal(ScanNumber(3), Shown());
             }
         }
+
+        [Fact]
+        public void ShowInMapZoomsTheMapToItsAxes()
+        {
+            using (Form form = OpenViewer())
+            {
+                var container = All(form).OfType<HeatMapContainer>().First();
+                var panel = container.HeatMapPanel;
+                var map = container.HeatMapMs;
+                var spectra = All(form).OfType<Ms2SpectrumContainer>().First();
+                TabPage scansTab = All(form).OfType<TabPage>().First(t => t.Text == "MS/MS scans");
+                // An MS/MS scan chosen and shown; Show in map moves the axes to its window (time ± 1.4), and the map draws that window.
+                All(scansTab).OfType<TableView>().First().SetSelectedRow(3);
+                All(scansTab).OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>()).First(b => b.Text == "Display selected spectrum").PerformClick();
+                All(spectra).OfType<SpectrumViewerToolStrip>().First().showInMap.PerformClick();
+                Assert.Equal(new[] { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY },
+                    new[] { map.ZoomXMin, map.ZoomXMax, map.ZoomYMin, map.ZoomYMax });
+                Assert.Equal(2.8, panel.MaxY - panel.MinY, 6);
+            }
+        }
     }
 }

@@ -15,6 +15,7 @@ namespace BaseLib.Forms {
 
     public class NumericAxisView : BasicView {
         public string Text { get; set; } = "";
+        /// <summary>The fonts of the numbers and of the title; the view's own font until a caller sets them.</summary>
         public Font2 numbersFont;
         public Font2 labelFont;
         public AxisPositioning Positioning { get; set; } = AxisPositioning.Bottom;
@@ -49,6 +50,10 @@ namespace BaseLib.Forms {
         private bool Overview => ZoomType == AxisZoomType.ContinuousView;
         private double ShownMin => Overview ? TotalMin : ZoomMin;
         private double ShownMax => Overview ? TotalMax : ZoomMax;
+
+        public NumericAxisView() {
+            numbersFont = labelFont = Font;
+        }
 
         public BasicControl CreateControl() => BasicControl.CreateControl(this);
 
@@ -242,7 +247,6 @@ namespace BaseLib.Forms {
             using (var form = new Query.RangeQueryForm(ZoomMin, ZoomMax)) {
                 if (form.ShowDialog() == DialogResult.OK) {
                     SetZoom(Math.Min(form.Min, form.Max), Math.Max(form.Min, form.Max));
-                    Fire();
                 }
             }
         }
@@ -265,11 +269,11 @@ namespace BaseLib.Forms {
             ZoomMax = max;
         }
 
-        /// <summary>Sets the zoomed range without raising OnZoomChange.</summary>
+        /// <summary>Sets the zoomed range and raises OnZoomChange, so views linked to the axis follow it.</summary>
         public void SetZoom(double min, double max) {
             ZoomMin = min;
             ZoomMax = max;
-            Invalidate();
+            Fire();
         }
 
         /// <summary>Zooms to the values at two pixel positions of an axis of the given length and raises OnZoomChange.</summary>

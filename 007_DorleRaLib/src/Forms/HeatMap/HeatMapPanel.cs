@@ -794,9 +794,11 @@ namespace DorleRaLib.Forms.HeatMap
                     dialog.TitleFontSize,
                     dialog.TitleFontBold ? FontStyle2.Bold : FontStyle2.Regular);
                 // The cached map image must be discarded so grid and colour changes show.
-                // Invalidate(true) also repaints the axis and strip children.
+                // Under mono, Invalidate(true) reaches direct children only: the axes and strips
+                // are the table's children, and the map is repainted through its own view.
                 HeatMap.InvalidateImage();
-                Invalidate(true);
+                HeatMap.Invalidate();
+                _tableLayoutPanel.Invalidate(true);
             }
             dialog.Dispose();
         }
