@@ -106,6 +106,13 @@ namespace FloatingTabs {
                 table.SetRowSpan(control, Math.Max(1, cell.rowSpan));
             }
             Controls.Add(table);
+            // Pages come again now that their tab controls have windows: under mono a page whose window was made in an
+            // earlier grid (Clear, then a rebuild) is otherwise not moved into its new tab control's window.
+            foreach (var (control, _) in controls) {
+                var pages = control.TabPages.Cast<TabPage>().ToArray();
+                control.TabPages.Clear();
+                control.TabPages.AddRange(pages);
+            }
             ResumeLayout();
         }
 
