@@ -51,7 +51,8 @@ namespace DorleRaLib.Forms
                 if (args.PropertyName == nameof(settings.SelectedMs2Indices) || args.PropertyName == nameof(settings.SelectedFileIndex) ||
                     args.PropertyName == nameof(settings.Positive))
                 {
-                    InvalidateData();
+                    // Read now: under mono a hidden plot gets no paint of its own when its tab comes to front.
+                    LoadSpectrum();
                     Invalidate(true);
                 }
             };

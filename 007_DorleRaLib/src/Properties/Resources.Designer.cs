@@ -308,7 +308,7 @@ namespace DorleRaLib.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to |Tab separated files (*.txt)|*.txt.
+        ///   Looks up a localized string similar to Tab separated files (*.txt)|*.txt.
         /// </summary>
         public static string HeatMapControlMs_HeatMapControlMs_Tab_Separated_Files____txt____txt {
             get {
