@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using BaseLib.Forms.Base;
 using BaseLib.Forms.Table;
+using BaseLib.Graphic;
 using BaseLibS.Graph.Base;
 using DorleRaLib;
 using DorleRaLib.Forms;
+using DorleRaLib.Forms.HeatMap;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaPLib;
 using Xunit;
@@ -84,6 +89,46 @@ namespace Tests
                 fileList.DropDownItems[1].PerformClick();
                 Assert.Equal(1, settings.SelectedFileIndex);
                 Assert.Equal("run2", settings.SelectedFileName);
+            }
+        }
+
+        [Fact]
+        public void ExportGraphicsWritesTheMapAsItPaintsItself()
+        {
+            using (Form form = OpenViewer())
+            {
+                HeatMapView view = All(form).OfType<HeatMapContainer>().First().HeatMapMs;
+                BasicControl map = view.Control;
+                Control cell = map.Parent;
+                // The map's values come from a worker thread that its paint starts; the overview's follow them there.
+                for (int i = 0; i < 300 && view.ValuesNeedRecalc(); i++)
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(1000);
+                Application.DoEvents();
+                // The toolbar's "Export graphics" writes the map's table (HeatMapPanel.SaveAs); here the file is named, not chosen.
+                string file = Path.Combine(runs.Dir, "map.png");
+                ExportGraphics.ExportGraphic(cell.Parent, file, false);
+                using (var own = new Bitmap(map.Width, map.Height))
+                using (var image = new Bitmap(file))
+                {
+                    map.DrawToBitmap(own, new Rectangle(0, 0, own.Width, own.Height));
+                    // Each pixel the map paints, outside the buttons that lie over it, is in the image at the map's place.
+                    int painted = 0;
+                    for (int x = 0; x < own.Width; x++)
+                    {
+                        for (int y = 0; y < own.Height; y++)
+                        {
+                            Color c = own.GetPixel(x, y);
+                            if (c.ToArgb() == Color.White.ToArgb() || cell.Controls.Cast<Control>().Any(b => b != map && b.Bounds.Contains(x, y))) continue;
+                            Assert.Equal(c, image.GetPixel(cell.Left + x, cell.Top + y));
+                            painted++;
+                        }
+                    }
+                    Assert.True(painted > 0);
+                }
             }
         }
 

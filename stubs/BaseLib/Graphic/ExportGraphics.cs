@@ -54,8 +54,20 @@ namespace BaseLib.Graphic {
 
         private static Bitmap Render(Control control) {
             var bitmap = new Bitmap(System.Math.Max(1, control.Width), System.Math.Max(1, control.Height));
-            control.DrawToBitmap(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height));
+            Draw(control, bitmap, 0, 0);
             return bitmap;
+        }
+
+        // Under mono DrawToBitmap paints the control alone, so its visible children follow at their offsets,
+        // the back-most first.
+        private static void Draw(Control control, Bitmap bitmap, int x, int y) {
+            control.DrawToBitmap(bitmap, new Rectangle(x, y, control.Width, control.Height));
+            for (int i = control.Controls.Count - 1; i >= 0; i--) {
+                Control child = control.Controls[i];
+                if (child.Visible) {
+                    Draw(child, bitmap, x + child.Left, y + child.Top);
+                }
+            }
         }
 
         private static ImageFormat GetFormat(string path) {
