@@ -174,10 +174,13 @@ namespace Tests
             proxy.Init(wmodel, false);
             proxy.SelectMs2(new List<int> {5, 3}, false, false, 10);
             Assert.Equal(3, proxy.GetSelectedMs2Index());
-            proxy.SelectMs2(new List<int> {3, 7}, false, true, 10);
+            proxy.SelectMs2(new List<int> {3, 7}, true, true, 10);
             Assert.Equal(5, proxy.GetSelectedMs2Index());
             proxy.SelectMs2(new List<int> {12, 1}, true, false, 10);
             Assert.Equal(1, proxy.GetSelectedMs2Index());
+            // A plain click in the map (toggle without add) replaces the selection.
+            proxy.SelectMs2(new List<int> {7}, false, true, 10);
+            Assert.Equal(7, proxy.GetSelectedMs2Index());
             proxy.SelectMs2(new List<int> {12}, false, false, 10);
             Assert.False(proxy.HasMs2Selected());
         }

@@ -38,7 +38,6 @@ namespace FloatingTabs {
             }
             TabPages.Remove(page);
             var content = new TabControl { Dock = DockStyle.Fill };
-            content.TabPages.Add(page);
             var window = new Form { Text = page.Text, Size = new Size(Math.Max(Width, 300), Math.Max(Height, 200)), ShowInTaskbar = false };
             window.Controls.Add(content);
             window.FormClosed += (s, e) => {
@@ -48,6 +47,9 @@ namespace FloatingTabs {
             };
             windows.Add(window);
             window.Show(FindForm());
+            // The page comes once the window's tab control has a window of its own (under mono a page is not moved
+            // into one made after it).
+            content.TabPages.Add(page);
         }
 
         protected override void Dispose(bool disposing) {

@@ -82,6 +82,10 @@ namespace BaseLib.Forms {
 
         /// <summary>Fits the range to the finite values given.</summary>
         public void Adjust(double[,] values) {
+            // The heat map's overview values may not have come from their worker yet.
+            if (values == null) {
+                return;
+            }
             double min = double.MaxValue, max = double.MinValue;
             foreach (double v in values) {
                 if (double.IsNaN(v) || double.IsInfinity(v)) {

@@ -77,13 +77,13 @@ namespace DorleRaLibS.Graph
         private readonly SortedSet<int> selected = new SortedSet<int>();
 
         /// <summary>
-        /// Replaces the selection by the indices below count, adds them (add) or flips each of them
-        /// (toggle). True when the selection changed.
+        /// Replaces the selection by the indices below count, or adds them (add); with add and toggle
+        /// each of them is flipped. True when the selection changed.
         /// </summary>
         public bool Select(List<int> indices, bool add, bool toggle, int count)
         {
             int[] before = selected.ToArray();
-            if (!add && !toggle)
+            if (!add)
             {
                 selected.Clear();
             }
