@@ -172,6 +172,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ResetViewerLayoutWithTheFocusInTheMapGivesBackItsPages()
+        {
+            using (Form form = OpenViewer())
+            {
+                var container = All(form).OfType<HeatMapContainer>().First();
+                // The map holds the focus, as after a click in it.
+                Assert.True(container.HeatMapMs.Control.Focus());
+                All(form).OfType<MenuStrip>().SelectMany(m => m.Items.OfType<ToolStripMenuItem>()).SelectMany(i => i.DropDownItems.OfType<ToolStripMenuItem>())
+                    .First(i => i.Text == "Reset viewer layout").PerformClick();
+                TabPage page = All(form).OfType<TabPage>().First(t => t.Contains(container));
+                Assert.Same(page, ((TabControl) page.Parent).SelectedTab);
+            }
+        }
+
+        [Fact]
         public void ShowInMapZoomsTheMapToItsAxes()
         {
             using (Form form = OpenViewer())
@@ -184,10 +199,17 @@ namespace Tests
                 // An MS/MS scan chosen and shown; Show in map moves the axes to its window (time ± 1.4), and the map draws that window.
                 All(scansTab).OfType<TableView>().First().SetSelectedRow(3);
                 All(scansTab).OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>()).First(b => b.Text == "Display selected spectrum").PerformClick();
-                All(spectra).OfType<SpectrumViewerToolStrip>().First().showInMap.PerformClick();
-                Assert.Equal(new[] { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY },
-                    new[] { map.ZoomXMin, map.ZoomXMax, map.ZoomYMin, map.ZoomYMax });
+                double[] full = { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY };
+                var showInMap = All(spectra).OfType<SpectrumViewerToolStrip>().First().showInMap;
+                showInMap.PerformClick();
+                double[] shown = { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY };
+                Assert.Equal(shown, new[] { map.ZoomXMin, map.ZoomXMax, map.ZoomYMin, map.ZoomYMax });
                 Assert.Equal(2.8, panel.MaxY - panel.MinY, 6);
+                // Zoomed back out, the same request again zooms to the scan again.
+                panel.SetHorizontalZoom(full[0], full[1]);
+                panel.SetVerticalZoom(full[2], full[3]);
+                showInMap.PerformClick();
+                Assert.Equal(shown, new[] { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY });
             }
         }
     }

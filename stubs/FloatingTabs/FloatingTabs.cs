@@ -137,11 +137,13 @@ namespace FloatingTabs {
             foreach (Form w in Windows.ToArray()) {
                 w.Close();
             }
+            // The grid leaves its parent before the pages leave their tab controls: under mono a page that holds the focus
+            // would otherwise hand it to a tab control that keeps a selected page that is gone (and throws on it).
+            Controls.Clear();
+            table?.Controls.Clear();
             foreach (var (control, _) in controls) {
                 control.TabPages.Clear();
             }
-            table?.Controls.Clear();
-            Controls.Clear();
             controls.Clear();
             table = null;
         }

@@ -170,9 +170,15 @@ namespace DorleRaLib.Forms
         public float Resolution { get => resolution; set => Set(ref resolution, value); }
         public MassInfoData MassInfoData { get => massInfoData; set => Set(ref massInfoData, value); }
         public List<int> SelectedMs2Indices { get => selectedMs2Indices; set => Set(ref selectedMs2Indices, value); }
-        public Tuple<int, double, double> ShowMs1RegionInMap { get => showMs1RegionInMap; set => Set(ref showMs1RegionInMap, value); }
-        public Tuple<double, double, double, double> ShowMapZoom { get => showMapZoom; set => Set(ref showMapZoom, value); }
-        public Tuple<int, double, double> ShowMs2RegionInMap { get => showMs2RegionInMap; set => Set(ref showMs2RegionInMap, value); }
+
+        /// <summary>
+        /// Requests to the map: each assignment raises PropertyChanged, one equal to the last too, so a request made
+        /// again is answered again.
+        /// </summary>
+        public Tuple<int, double, double> ShowMs1RegionInMap { get => showMs1RegionInMap; set { showMs1RegionInMap = value; OnPropertyChanged(); } }
+        public Tuple<double, double, double, double> ShowMapZoom { get => showMapZoom; set { showMapZoom = value; OnPropertyChanged(); } }
+        public Tuple<int, double, double> ShowMs2RegionInMap { get => showMs2RegionInMap; set { showMs2RegionInMap = value; OnPropertyChanged(); } }
+
         public VisibleData VisibleData { get => visibleData; set => Set(ref visibleData, value); }
         public int DiaInd { get => diaInd; set => Set(ref diaInd, value); }
         public int Blur { get => blur; set => Set(ref blur, value); }
