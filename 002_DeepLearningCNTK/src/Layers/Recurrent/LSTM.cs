@@ -71,8 +71,15 @@ namespace DeepLearningCNTK.Layers.Recurrent
         }
         public override int GetNumberParameters()
         {
+            if (_result != null)
+            {
+                int count = 0;
+                foreach (var parameter in _result.Parameters())
+                    count += parameter.Shape.TotalSize;
+                return count;
+            }
             if (OutputDimension != Int32.MinValue && InputDimension != Int32.MinValue)
-                return (InputDimension * OutputDimension + OutputDimension) * 4 + OutputDimension * InputDimension;
+                return (InputDimension * OutputDimension + OutputDimension * OutputDimension + OutputDimension) * 4;
             return 0;
         }
 
