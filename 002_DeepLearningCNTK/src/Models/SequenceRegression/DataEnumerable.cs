@@ -23,8 +23,8 @@ namespace DeepLearningCNTK.Models.SequenceRegression
 
         public IEnumerator<Tuple<Dictionary<Variable, Value>, bool>> GetEnumerator()
         {
-            // Always returns the same enumerator, so iterating twice resumes where the last pass
-            // stopped unless Reset is called.
+            // Always returns the same enumerator, so iterating twice resumes where an unfinished
+            // pass stopped unless Reset is called; a finished pass starts over.
             return _enumerator;
         }
 
@@ -169,6 +169,7 @@ namespace DeepLearningCNTK.Models.SequenceRegression
                     // or less is never reached by the equality test.
                     if (_curEpoch == _maxEpoch)
                     {
+                        Reset();
                         return false;
                     }
 
