@@ -540,11 +540,11 @@ namespace DorleRaLib.Forms
         {
             if (bottomAxis != null)
             {
-                return bottomAxis.ZoomMin;
+                return bottomAxis.TotalMin;
             }
             if (topAxis != null)
             {
-                return topAxis.ZoomMin;
+                return topAxis.TotalMin;
             }
             return double.NaN;
         }
@@ -553,11 +553,11 @@ namespace DorleRaLib.Forms
         {
             if (bottomAxis != null)
             {
-                return bottomAxis.ZoomMax;
+                return bottomAxis.TotalMax;
             }
             if (topAxis != null)
             {
-                return topAxis.ZoomMax;
+                return topAxis.TotalMax;
             }
             return double.NaN;
         }
