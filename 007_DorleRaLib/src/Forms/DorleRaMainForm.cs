@@ -181,7 +181,7 @@ namespace DorleRaLib.Forms
                 tabControl1.TabPages.Add(serverTabPage);
                 FormData.ServerTabIndex = ind;
             }
-            groupSpecificCommands.Pack();
+            groupSpecificCommands?.Pack();
             SetTitle();
             DragEnter += MainFormDragEnter;
             DragDrop += MainFormDragDrop;
