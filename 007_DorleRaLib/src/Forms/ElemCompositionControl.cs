@@ -97,7 +97,7 @@ namespace DorleRaLib.Forms
                     DataRow2 row = results2Table.GetRow(i);
                     // The annotation uses the plain-digit formula, with the ppm error appended
                     // when present. For example, "C6H12O6 // 1.5".
-                    string formula = ((object)row["Formula2"]).ToString();
+                    string formula = ((object)row["Formula2"])?.ToString() ?? "";
                     object dm = row["dm [ppm]"];
                     string ppm = "";
                     if (dm != null)
@@ -551,11 +551,13 @@ namespace DorleRaLib.Forms
                 SetProgress((int)(r * 100) / (int)results2Table.RowCount);
                 resultsTableView2.Invalidate(true);
             }
-            // Calculate and Load are disabled while the worker runs, so a second run or a reload
-            // cannot replace the rows it is walking. Calc2End or Cancel re-enables them.
+            // Calculate, Load and Delete are disabled while the worker runs, so a second run, a
+            // reload or a deletion cannot change the rows it is walking. Calc2End or Cancel
+            // re-enables them.
             cancel2Button.Enabled = true;
             calculate2Button.Enabled = false;
             loadMassesButton.Enabled = false;
+            deleteButton.Enabled = false;
 
             // n is fixed before the thread starts, so the worker visits exactly the rows present
             // now.
@@ -565,6 +567,7 @@ namespace DorleRaLib.Forms
 
         private void Calc2End()
         {
+            deleteButton.Enabled = true;
             cancel2Button.Enabled = false;
             calculate2Button.Enabled = true;
             loadMassesButton.Enabled = true;
@@ -718,6 +721,7 @@ namespace DorleRaLib.Forms
         private void Cancel2Button_OnClick(object sender, EventArgs e)
         {
             this.calc2Thread?.Abort();
+            deleteButton.Enabled = true;
             cancel2Button.Enabled = false;
             calculate2Button.Enabled = true;
             loadMassesButton.Enabled = true;
