@@ -317,7 +317,7 @@ namespace DorleRaLib.Forms.HeatMap
                 if (rawFileIndex == value)
                     return;
                 rawFileIndex = value;
-                string rawFilePath = serverSession.GetRawFilePath(0);
+                string rawFilePath = serverSession.GetRawFilePath(rawFileIndex);
                 Run run = new Run(rawFilePath);
 
                 // Minimum and maximum bounds are paired by position, for example mins [400, 425]
