@@ -354,7 +354,10 @@ namespace DorleRaLib.Forms.HeatMap
                         HeatMapSettings.Iresolution,
                         HeatMapSettings.VisibleData, ld, ud, HeatMapSettings.Resolution,
                         HeatMapSettings.Wmodel.BasicParams.UseDotNetCore, useDia ? HeatMapSettings.DiaInd : 0);
-                    _overviewValuesBuffer[rawInd] = _overviewValues;
+                    if (_overviewValues != null)
+                    {
+                        _overviewValuesBuffer[rawInd] = _overviewValues;
+                    }
                 }
             }
 
@@ -607,7 +610,7 @@ namespace DorleRaLib.Forms.HeatMap
                         // Only this property name is handled. On a match, the grids are recomputed
                         // from the kept cache, which is keyed by DiaInd, and both bitmaps are
                         // rebuilt.
-                        case "DiaInd ":
+                        case "DiaInd":
                             InvalidateData(false);
                             InvalidateImage();
                             InvalidateOverview();
