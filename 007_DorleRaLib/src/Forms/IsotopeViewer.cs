@@ -269,8 +269,10 @@ namespace DorleRaLib.Forms
 			// with zero end values.
 			moleculeProfile = new BaseLibS.Num.CubicSpline(result[0], result[1], 0, 0);
 			moleculeProfile.CalcSpline();
-			// Pads the range by half of 1/|charge| on each side, e.g. 0.25 m/z for charge 2.
-			UpdateRange(result[0][0] - 0.5 / Math.Abs(charge), result[0][result[0].Length-1] + 0.5 / Math.Abs(charge), true);
+			// Pads the range by half of 1/|charge| on each side, e.g. 0.25 m/z for charge 2, and
+			// by 0.5 for a neutral molecule.
+			var pad = 0.5 / Math.Max(1, Math.Abs(charge));
+			UpdateRange(result[0][0] - pad, result[0][result[0].Length-1] + pad, true);
 		}
 
 		public bool Logarithmic
@@ -514,12 +516,12 @@ namespace DorleRaLib.Forms
 
 		public double GetTotalMinX()
 		{
-			return bottomAxis?.ZoomMin ?? (topAxis?.ZoomMin ?? double.NaN);
+			return bottomAxis?.TotalMin ?? (topAxis?.TotalMin ?? double.NaN);
 		}
 
 		public double GetTotalMaxX()
 		{
-			return bottomAxis?.ZoomMax ?? (topAxis?.ZoomMax ?? double.NaN);
+			return bottomAxis?.TotalMax ?? (topAxis?.TotalMax ?? double.NaN);
 		}
 
 		#endregion
