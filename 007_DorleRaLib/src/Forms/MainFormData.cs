@@ -787,7 +787,16 @@ namespace DorleRaLib.Forms
             AddOnStartFunction();
             // UpdateMqParameters must run before Wmodel.BasicParams.GlobalBaseFolder is read
             // below, because it rebuilds BasicParams from the file table.
-            UpdateMqParameters(GetNumThreads(), GetSendEmail(), GetGroupParams);
+            try{
+                UpdateMqParameters(GetNumThreads(), GetSendEmail(), GetGroupParams);
+            } catch (Exception){
+                editWorkflow = false;
+                StopPerformanceTable();
+                StopCheckDoneThread();
+                StopCheckMessageThread();
+                MainForm.DispatcherInvoke(Enable);
+                return;
+            }
             UpdateParameters();
             string globalBaseFolder = Wmodel.BasicParams.GlobalBaseFolder;
             string mqparFile = Path.Combine(globalBaseFolder, "mqpar.xml");
