@@ -300,6 +300,7 @@ namespace DorleRaLib.Forms
                         // paired.
                         colors.RemoveAt(mouseOverIndex);
                         masses.RemoveAt(mouseOverIndex);
+                        mouseOverIndex = -1;
                        
                         mouseDragIndex = -1;
                         Changed();
