@@ -204,7 +204,7 @@ namespace DorleRaLib.Forms
         /// </summary>
         internal void GoToPreviousScan()
         {
-            if (_settings.SelectedMs2Indices == null) return;
+            if (_settings.SelectedMs2Indices == null || _settings.SelectedMs2Indices.Count == 0) return;
             var pos = _settings.SelectedMs2Indices.First();
             // At index 0, the selection stays where it is.
             if (pos == 0) return;
@@ -214,7 +214,7 @@ namespace DorleRaLib.Forms
 
         internal void GoToFirstScan()
         {
-            if (_settings.SelectedMs2Indices == null) return;
+            if (_settings.SelectedMs2Indices == null || _settings.SelectedMs2Indices.Count == 0) return;
             var pos = _settings.SelectedMs2Indices.First();
             if (pos == 0) return;
             var next = 0;
@@ -223,7 +223,7 @@ namespace DorleRaLib.Forms
 
         internal void GoToNextScan()
         {
-            if (_settings.SelectedMs2Indices == null) return;
+            if (_settings.SelectedMs2Indices == null || _settings.SelectedMs2Indices.Count == 0) return;
             // The count applies to the selected file and polarity. The valid indices run from 0 to
             // max - 1.
             var max = _data.GetMs2Count(_settings.SelectedFileIndex, _settings.Positive);
@@ -237,7 +237,7 @@ namespace DorleRaLib.Forms
 
         internal void GoToLastScan()
         {
-            if (_settings.SelectedMs2Indices == null) return;
+            if (_settings.SelectedMs2Indices == null || _settings.SelectedMs2Indices.Count == 0) return;
             var max = _data.GetMs2Count(_settings.SelectedFileIndex, _settings.Positive);
             var pos = _settings.SelectedMs2Indices.First();
             // From any index below max, the selection jumps to max - 1. When the last scan is
