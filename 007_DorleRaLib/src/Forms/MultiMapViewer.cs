@@ -50,6 +50,7 @@ namespace DorleRaLib.Forms
 
         private void CreateTablePanel()
         {
+            _tablePanel?.Dispose();
             _tablePanel = new TableLayoutPanel();
             _tablePanel.SuspendLayout();
             mainPanel.Controls.Clear();
