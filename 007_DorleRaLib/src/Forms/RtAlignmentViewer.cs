@@ -436,11 +436,11 @@ namespace DorleRaLib.Forms
 		{
 			if (bottomAxis != null)
 			{
-				return bottomAxis.ZoomMin;
+				return bottomAxis.TotalMin;
 			}
 			if (topAxis != null)
 			{
-				return topAxis.ZoomMin;
+				return topAxis.TotalMin;
 			}
 			return double.NaN;
 		}
@@ -449,11 +449,11 @@ namespace DorleRaLib.Forms
 		{
 			if (bottomAxis != null)
 			{
-				return bottomAxis.ZoomMax;
+				return bottomAxis.TotalMax;
 			}
 			if (topAxis != null)
 			{
-				return topAxis.ZoomMax;
+				return topAxis.TotalMax;
 			}
 			return double.NaN;
 		}
