@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -841,6 +842,7 @@ namespace DorleRaLib.Forms
             // Keyed by neutral mass, so the blocks are written in ascending mass. Scans with the
             // same mass go into one list rather than clashing on a key.
             var toWrite = new SortedList<double, List<string>>();
+            RunLayer[] runs = new RunLayer[rawFiles.Count];
 
             for (int i = 0; i < rawFiles.Count; i++)
             {
@@ -849,7 +851,7 @@ namespace DorleRaLib.Forms
                 // gives -1, and indexing RawFilePaths with it throws.
                 int rfInd = this.tableControlShotgunSettings.RawFileNames.ToList().IndexOf(rf);
                 string rawFilePath = this.tableControlShotgunSettings.RawFilePaths[rfInd];
-                // One run is opened per raw file and disposed once all of its scans are collected.
+                // One run is opened per raw file and kept open until all peak lists are written.
                 RunLayer run = new Run(rawFilePath).GetPosLayer();
 
                 var rfl = run.RawFileLayer;
@@ -881,12 +883,12 @@ namespace DorleRaLib.Forms
                     // "1234,0,_iso_,500.25,2,CID,0" is scan 1234, m/z 500.25, charge 2, from
                     // rawFiles[0]. The field order must match the Split indices in the write loop
                     // below.
-                    string toWriteStr = string.Format("{0},{1},{2},{3},{4},{5},{6}", scanNum, 0, precursorType, mzMono, charge, frag, i);
+                    string toWriteStr = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", scanNum, 0, precursorType, mzMono, charge, frag, i);
 
                     if (!toWrite.ContainsKey(mass)) toWrite.Add(mass, new List<string>());
                     toWrite[mass].Add(toWriteStr);
                 }
-                run.Dispose();
+                runs[i] = run;
             }
             int nWritten = 0;
             foreach (List<string> lst in toWrite.Values)
@@ -898,14 +900,14 @@ namespace DorleRaLib.Forms
                     string pt = toWriteStrs[2];
                     // Field 3 holds the m/z. The variable is named mass, and it is passed to
                     // WriteBlock as such.
-                    double mass = Convert.ToDouble(toWriteStrs[3]);
+                    double mass = Convert.ToDouble(toWriteStrs[3], CultureInfo.InvariantCulture);
                     int cg = Convert.ToInt32(toWriteStrs[4]);
                     // Parsed without regard to case from the enum's ToString in the record, so
                     // every FragmentationTypeEnum name round-trips.
                     FragmentationTypeEnum type = (FragmentationTypeEnum)Enum.Parse(typeof(FragmentationTypeEnum), toWriteStrs[5], true);
                     string rawFile = rawFiles[Convert.ToInt32(toWriteStrs[6])];
 
-                    MsmsSpectrum peakList = GetMsmsPeakList(null, num);
+                    MsmsSpectrum peakList = GetMsmsPeakList(runs[Convert.ToInt32(toWriteStrs[6])], num);
                     string title = string.Format("RawFile: {0} Index: {1} Precursor: {2} {3}", Path.GetFileNameWithoutExtension(rawFile), num, 0, pt);
                     AplParser.WriteBlock(writer, mass, type, cg, title, peakList.masses, peakList.intensities);
                     peakList.Dispose();
@@ -917,6 +919,7 @@ namespace DorleRaLib.Forms
                 GC.Collect();
             }
             writer.Close();
+            foreach (RunLayer r in runs) r.Dispose();
 
             MessageBox.Show("Export of PeakList finished. Wrote to " + filename + " " + nWritten + " entries");
         }
@@ -1265,8 +1268,11 @@ namespace DorleRaLib.Forms
         {
             var evidence = tableControlData.GetEvidenceAt(evidenceId);
             int charge = evidence.Charge;
+            string rawFileName = mqpar.GetFileNameWithoutExtension(evidence.RawFileIndex);
+            // The file is switched first, so the traces and MS1 index below use the evidence's file.
+            tableControlShotgunSettings.SelectedFileName = rawFileName;
             var xValues = tableControlData.CalcShotgunMzTracesForEvidence(evidenceId, tableControlShotgunSettings.SelectedFileIndex, tableControlShotgunSettings.Positive);
-            // No traces means the map is left as it was, including the selected MS1 index.
+            // No traces means the window, zoom and selected MS1 index are left as they were.
             if (xValues == null) return;
 
             tableControlShotgunSettings.SelectedMs1Index = tableControlData.GetMs1IndexFromRt(tableControlShotgunSettings.SelectedFileIndex, tableControlShotgunSettings.Positive, evidence.RetentionTime);
@@ -1287,9 +1293,6 @@ namespace DorleRaLib.Forms
             tableControlShotgunSettings.ShowMapZoom = Tuple.Create(xMin - xSpan * .05, xMax + xSpan * .05, yMin - ySpan * .05, yMax + ySpan * .05);
 
             tableControlData.SetMassTraces(VisibleData.All, xValues);
-            string rawFileName = mqpar.GetFileNameWithoutExtension(evidence.RawFileIndex);
-            // The file name is set last, after the window, zoom and traces.
-            tableControlShotgunSettings.SelectedFileName = rawFileName;
         }
 
         /// <summary>
