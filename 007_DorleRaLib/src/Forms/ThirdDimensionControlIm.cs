@@ -13,6 +13,8 @@ namespace DorleRaLib.Forms {
     /// </summary>
     public class ThirdDimensionControlIm : UserControl, IThirdDimensionControl {
         internal double[] vals;
+        private bool typingMin;
+        private bool typingMax;
         private TableLayoutPanel tableLayoutPanel1;
         private TextBox textBoxMax;
         private TextBox textBoxMin;
@@ -65,8 +67,12 @@ namespace DorleRaLib.Forms {
             if (!Parser.TryDouble(textBoxMin.Text, out double returnValue)) {
                 return;
             }
+            typingMin = true;
             sliderMin.Value = returnValue;
-            textBoxMin.Text = returnValue.ToString();
+            typingMin = false;
+            if (!textBoxMin.Focused) {
+                textBoxMin.Text = returnValue.ToString();
+            }
         }
 
         private void TextBox_OnTextChangedMax(object sender, EventArgs e) {
@@ -74,8 +80,12 @@ namespace DorleRaLib.Forms {
                 return;
             }
 
+            typingMax = true;
             sliderMax.Value = returnValue;
-            textBoxMax.Text = returnValue.ToString();
+            typingMax = false;
+            if (!textBoxMax.Focused) {
+                textBoxMax.Text = returnValue.ToString();
+            }
         }
 
         /// <summary>
@@ -83,6 +93,9 @@ namespace DorleRaLib.Forms {
         /// own value. With vals null or empty, the raw slider value is shown.
         /// </summary>
         private void SliderMin_OnValueChanged(object sender, EventArgs e) {
+            if (typingMin) {
+                return;
+            }
             if (vals != null && vals.Length != 0) {
                 int closestIndex = ArrayUtils.ClosestIndex(vals, sliderMin.Value);
                 textBoxMin.Text = vals[closestIndex].ToString();
@@ -92,6 +105,9 @@ namespace DorleRaLib.Forms {
         }
 
         private void SliderMax_OnValueChanged(object sender, EventArgs e) {
+            if (typingMax) {
+                return;
+            }
             if (vals != null && vals.Length != 0) {
                 int closestIndex = ArrayUtils.ClosestIndex(vals, sliderMax.Value);
                 textBoxMax.Text = vals[closestIndex].ToString();
