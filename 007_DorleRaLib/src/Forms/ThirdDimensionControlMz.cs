@@ -78,7 +78,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind > 0) {
                     MoveToIndMin(ind - 1);
-                }else if (ind < 0) {
+                }else if (ind < -1) {
                     MoveToIndMin((-2) - ind);
                 }
             } else {
@@ -94,7 +94,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind >= 0 && ind < vals.Length - 1) {
                     MoveToIndMin(ind + 1);
-                } else if (ind < 0) {
+                } else if (ind < 0 && (-1) - ind < vals.Length) {
                     MoveToIndMin((-1) - ind);
                 }
             } else {
