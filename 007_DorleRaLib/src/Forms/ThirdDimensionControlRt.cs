@@ -184,6 +184,9 @@ namespace DorleRaLib.Forms {
             }
             var frameInds = ms2FrameIndsMin[closestIndex];
             var frameInds1 = ms2FrameIndsMax[closestIndex];
+            if (frameInds == null || frameInds1 == null) {
+                return;
+            }
             // new double[] is zero-filled, so every width passed on is 0.
             SetPrecursors?.Invoke(this, (frameInds, frameInds1, new double[frameInds.Length]));
         }
