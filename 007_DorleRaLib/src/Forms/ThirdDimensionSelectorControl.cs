@@ -196,6 +196,10 @@ namespace DorleRaLib.Forms
 
             this.subPanel.Controls.Clear();
             this.subPanel.Controls.Add(this.currentControl as UserControl);
+            if (this.currentControl == null)
+            {
+                return;
+            }
             // Total and zoom are both reset to the full range of the newly selected dimension.
             this.axis.TotalMin = this.currentControl.MinVal;
             this.axis.TotalMax = this.currentControl.MaxVal;
