@@ -256,8 +256,8 @@ namespace DorleRaLib.Forms
             this.topSlider.Dock = DockStyle.Fill;
             this.topSlider.Location = new Point(0, 57);
             this.topSlider.Margin = new Padding(0);
-            this.topSlider.Maximum = -180d;
-            this.topSlider.Minimum = 180d;
+            this.topSlider.Maximum = 180d;
+            this.topSlider.Minimum = -180d;
             this.topSlider.Name = "topSlider";
             this.topSlider.Orientation = Orientation.Horizontal;
             this.topSlider.Size = new Size(1023, 57);
