@@ -880,7 +880,7 @@ namespace DorleRaLib.Forms
         /// </summary>
         public void EnsureMs2TabVisible()
         {
-            leftTabControl.SelectedIndex = 1;
+            leftTabControl.SelectedIndex = 2;
         }
 
         /// <summary>
@@ -1833,13 +1833,13 @@ namespace DorleRaLib.Forms
                     HeatMapMs!.InvalidateData(true);
                     HeatMapMs.InvalidateImage();
                     HeatMapMs.Invalidate();
-                    HeatMapMsms!.InvalidateData(true);
-                    HeatMapMsms.InvalidateImage();
-                    HeatMapMsms.Invalidate();
+                    HeatMapMsms?.InvalidateData(true);
+                    HeatMapMsms?.InvalidateImage();
+                    HeatMapMsms?.Invalidate();
                     HeatMapViewerMs!.MassInfoStrip.InvalidateData();
                     HeatMapViewerMs.MassInfoStrip.Invalidate();
-                    HeatMapViewerMsms!.MassInfoStrip.InvalidateData();
-                    HeatMapViewerMsms.MassInfoStrip.Invalidate();
+                    HeatMapViewerMsms?.MassInfoStrip.InvalidateData();
+                    HeatMapViewerMsms?.MassInfoStrip.Invalidate();
                 }
             };
             minusMenuItem.Click += (sender, args) =>
@@ -1853,13 +1853,13 @@ namespace DorleRaLib.Forms
                     HeatMapMs!.InvalidateData(true);
                     HeatMapMs.InvalidateImage();
                     HeatMapMs.Invalidate();
-                    HeatMapMsms!.InvalidateData(true);
-                    HeatMapMsms.InvalidateImage();
-                    HeatMapMsms.Invalidate();
+                    HeatMapMsms?.InvalidateData(true);
+                    HeatMapMsms?.InvalidateImage();
+                    HeatMapMsms?.Invalidate();
                     HeatMapViewerMs!.MassInfoStrip.InvalidateData();
                     HeatMapViewerMs.MassInfoStrip.Invalidate();
-                    HeatMapViewerMsms!.MassInfoStrip.InvalidateData();
-                    HeatMapViewerMsms.MassInfoStrip.Invalidate();
+                    HeatMapViewerMsms?.MassInfoStrip.InvalidateData();
+                    HeatMapViewerMsms?.MassInfoStrip.Invalidate();
                 }
             };
             polarityButton.DropDownItems.Add(plusMenuItem);
