@@ -18,8 +18,8 @@ namespace DorleRaLib.Forms
         /// </summary>
         internal List<string> allRawFilePaths = new List<string>();
         /// <summary>
-        /// Filled on the UI thread by RawFileLoading and drained by the map-loading thread, with no
-        /// lock around either side.
+        /// Filled on the UI thread by RawFileLoading and drained by the map-loading thread, both
+        /// under a lock on this queue.
         /// </summary>
         internal Queue<string> loadQueue = new Queue<string>();
 
@@ -110,15 +110,27 @@ namespace DorleRaLib.Forms
         /// </summary>
         protected void WorkOnLoadQueue()
         {
-            while (loadQueue.Count > 0)
+            bool more = true;
+            while (more)
             {
-                var file = loadQueue.Dequeue();
-                if (!allRawFilePaths.Contains(file))
+                lock (loadQueue)
                 {
-                    allRawFilePaths.Add(file);
+                    while (loadQueue.Count > 0)
+                    {
+                        var file = loadQueue.Dequeue();
+                        if (!allRawFilePaths.Contains(file))
+                        {
+                            allRawFilePaths.Add(file);
+                        }
+                    }
+                }
+                DoWorkOnLoadQueue?.Invoke(this, allRawFilePaths);
+                lock (loadQueue)
+                {
+                    more = loadQueue.Count > 0;
+                    if (!more) loadMapThread = null;
                 }
             }
-            DoWorkOnLoadQueue?.Invoke(this, allRawFilePaths);
         }
 
         /// <summary>
@@ -135,12 +147,18 @@ namespace DorleRaLib.Forms
 
             if (isNull && rawfileTable != null)
             {
-                Invoke(new Action(() => fileListForm.RawFilesTableView.TableModel = rawfileTable));
-                fileListForm.RawFilesTableView.Sortable = false;
+                Invoke(new Action(() =>
+                {
+                    fileListForm.RawFilesTableView.TableModel = rawfileTable;
+                    fileListForm.RawFilesTableView.Sortable = false;
+                }));
             }
 
-            fileListForm.RawFilesTableView.Select();
-            fileListForm.RawFilesTableView.Invalidate(true);
+            Invoke(new Action(() =>
+            {
+                fileListForm.RawFilesTableView.Select();
+                fileListForm.RawFilesTableView.Invalidate(true);
+            }));
 
             if (rawfileTable != null)
             {
@@ -172,11 +190,14 @@ namespace DorleRaLib.Forms
             // is started.
             var resultFolder = ServerSession.InitCombinedData(fileNames);
 
-            foreach (var entry in fileNames) loadQueue.Enqueue(entry);
-            if (loadMapThread == null || !loadMapThread.IsAlive)
+            lock (loadQueue)
             {
-                loadMapThread = new Thread(WorkOnLoadQueue);
-                loadMapThread.Start();
+                foreach (var entry in fileNames) loadQueue.Enqueue(entry);
+                if (loadMapThread == null || !loadMapThread.IsAlive)
+                {
+                    loadMapThread = new Thread(WorkOnLoadQueue);
+                    loadMapThread.Start();
+                }
             }
 
             // A result load already in progress is not restarted, so a new folder returned while
