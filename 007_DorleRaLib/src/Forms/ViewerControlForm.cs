@@ -92,9 +92,9 @@ namespace DorleRaLib.Forms
             _viewerSettings1 = new ViewerSettings { Wmodel = wmodel, Positive = true, HeatMapData = _viewerData1, TopDown = true };
             _viewerData1.ShowPeakModeMs = DorleRaLibS.Graph.ShowPeakMode.FeatureDetection;
 
-            // HeatMapData is _viewerData1 here too, even though the second heat map and 3D tab are
-            // built with _viewerData2.
-            _viewerSettings2 = new ViewerSettings { Wmodel = wmodel, Positive = true, HeatMapData = _viewerData1, TopDown = true };
+            // HeatMapData is _viewerData2 here, matching the data the second heat map and 3D tab
+            // are built with.
+            _viewerSettings2 = new ViewerSettings { Wmodel = wmodel, Positive = true, HeatMapData = _viewerData2, TopDown = true };
 
             heatMapTabPage = new DorleRaLib.Forms.HeatMap.HeatMapTabPage(_viewerSettings1, _viewerData1);
             heatMapTabPage2 = new DorleRaLib.Forms.HeatMap.HeatMapTabPage(_viewerSettings2, _viewerData2) { Text = Properties.Resources.ViewerControl_HeatmapTabpage_2 };
