@@ -327,6 +327,10 @@ namespace DorleRaLib.Sequence
             // Both start at 0 for the first group, and each later group adds the previous group's
             // proteins × tracks. For protein counts [2, 1], 3 tracks and 20 px per row, this gives
             // rows [0, 6] and pixels [0, 120].
+            if (GroupIndices == null)
+            {
+                return;
+            }
             ProteinGroupStartsOld = new int[GroupIndices.Length];
             ProteinGroupStarts = new int[GroupIndices.Length];
             for (int i = 1; i < GroupIndices.Length; i++)
