@@ -139,11 +139,14 @@ namespace DorleRaLibS.Base
             // Only one heat-map calculation per run index is kept. A previous one still registered
             // is aborted and removed before a new one is added, because Dictionary.Add would throw
             // on a duplicate key.
-            if (gridValuesMulti.ContainsKey(runIndex))
+            lock (gridValuesMulti)
             {
-                if (gridValuesMulti[runIndex] != null)
-                    gridValuesMulti[runIndex].Abort();
-                gridValuesMulti.Remove(runIndex);
+                if (gridValuesMulti.ContainsKey(runIndex))
+                {
+                    if (gridValuesMulti[runIndex] != null)
+                        gridValuesMulti[runIndex].Abort();
+                    gridValuesMulti.Remove(runIndex);
+                }
             }
 
             var run = GetRun(runIndex);
@@ -162,7 +165,10 @@ namespace DorleRaLibS.Base
                     diaIndex);
                 try
                 {
-                    gridValuesMulti.Add(runIndex, gvalues);
+                    lock (gridValuesMulti)
+                    {
+                        gridValuesMulti.Add(runIndex, gvalues);
+                    }
                     gvalues.Start();
                     return gvalues.GetValues();
                 }
@@ -797,10 +803,10 @@ namespace DorleRaLibS.Base
                 GetRawData(rawFile, spectrumInfo);
             }
             // Add fragment settings from mqpar
-            if (pars != null)
+            if (pars != null && spectrumInfo.MassAnalyzer != null)
             {
                 // GetRawData may leave MassAnalyzer unset when its lookup fails, in which case
-                // this call throws.
+                // no fragment settings are added.
                 spectrumInfo.FragmentSpectrumSettings = pars.GetFragmentSpectrumSettings(spectrumInfo.MassAnalyzer.ToString());
             }
             spectrumInfo.RawFileName = Path.GetFileNameWithoutExtension(rawFilePath);
