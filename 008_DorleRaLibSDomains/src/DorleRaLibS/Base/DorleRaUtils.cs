@@ -191,6 +191,7 @@ namespace DorleRaLibS.Base {
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			finally
 			{
@@ -384,12 +385,13 @@ namespace DorleRaLibS.Base {
 					StartInfo = startInfo
 				};
 				newProcess.Start();
+				newProcess.BeginErrorReadLine();
+				var output = newProcess.StandardOutput.ReadToEnd();
 				newProcess.WaitForExit();
 				int exitCode = newProcess.ExitCode;
-				// A non-zero exit counts as not installed, without reading the output.
+				// A non-zero exit counts as not installed, whatever the output.
 				if (exitCode != 0)
 					return false;
-				var output = newProcess.StandardOutput.ReadToEnd();
 				newProcess.Close();
 				var lines = output.Split(new[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
 				foreach (var line in lines)
