@@ -1245,6 +1245,10 @@ namespace DorleRaLibS.Domains.Metabolites.Data
 
         internal void ReadIntensityFractions()
         {
+            if (!File.Exists(intensityFractionPath))
+            {
+                return;
+            }
             BinaryReader r = FileUtils.GetBinaryReader(intensityFractionPath);
             IntensityFractionsWindow = FileUtils.ReadDoubleArray(r);
             IntensityFractionsTotal = FileUtils.ReadDoubleArray(r);
@@ -2507,14 +2511,18 @@ namespace DorleRaLibS.Domains.Metabolites.Data
         }
 
         /// <summary>
-        /// Reads PeakCount records from the reader's current position without seeking. The reader
-        /// is closed afterwards, so the next access reopens the file.
+        /// Reads PeakCount records from the start of the data file. The reader is closed
+        /// afterwards, so the next access reopens the file.
         /// </summary>
         internal void CalcCalibrationMatrix(double[,] matrix, double[] values, bool[] valid)
         {
             if (dataReader == null)
             {
                 InitReader();
+            }
+            else
+            {
+                dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             }
             for (int i = 0; i < PeakCount; i++)
             {
