@@ -684,7 +684,7 @@ namespace DorleRaLibS.Domains.Metabolites.Features
                 // profile.
                 Interpolate(ref scanIndices, ref sint);
 
-                for (int j = 0; j < peakScans[i].Length; j++)
+                for (int j = 0; j < scanIndices.Length; j++)
                 {
                     // Slot 0 and the last slot of sumProfile stay zero as padding, so scan s lands
                     // at index s - minIndex + 1. For example, scans 10..12 fill indices 1..3 of a
