@@ -554,11 +554,11 @@ namespace DorleRaLibS.Domains.Metabolites.Matching {
         }
 
         /// <summary>
-        /// The binary search assumes fileIndex is ascending. Appending runs in processing order
-        /// does not guarantee this when fractions reorder the runs.
+        /// Uses a linear scan, because fileIndex is not necessarily ascending. Appending runs in
+        /// processing order does not guarantee this when fractions reorder the runs.
         /// </summary>
         public int GetIndexFromFileIndex(int fileInd) {
-            int pos = fileIndex.BinarySearch((ushort)fileInd);
+            int pos = fileIndex.IndexOf((ushort)fileInd);
             if (pos >= 0) {
                 return pos;
             }
@@ -567,7 +567,7 @@ namespace DorleRaLibS.Domains.Metabolites.Matching {
         }
 
         internal bool ContainsFileIndex(int fileInd) {
-            return fileIndex.BinarySearch((ushort)fileInd) >= 0;
+            return fileIndex.IndexOf((ushort)fileInd) >= 0;
         }
 
         public void Dispose() {
