@@ -433,18 +433,18 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             int[] ms3ScanNumbers = rawFileLayer.Ms3ScanNumbers;
             ArrayList scanNumsMs3 = new ArrayList();
             // Starts the block tracker at the first MS3 precursor so the first scan does not close
-            // an empty block. With no MS3 scans, index 0 is still read.
-            int ms3PrevScanNum = rawFileLayer.Ms3PrevMs2Index[0];
+            // an empty block. With no MS3 scans, -1 is used and no block is evaluated.
+            int ms3PrevScanNum = ms3ScanNumbers.Length > 0 ? rawFileLayer.Ms3PrevMs2Index[0] : -1;
             HashSet<int> ms2IndexDone=new HashSet<int>();
-            for (int i = 0; i < ms3ScanNumbers.Length; i++)
+            for (int i = 0; i <= ms3ScanNumbers.Length; i++)
             {
                 // more than one Ms3 spectrum with same precursor -> handle them in block
-                int ms3PrevIndex = rawFileLayer.Ms3PrevMs2Index[i];
+                int ms3PrevIndex = i < ms3ScanNumbers.Length ? rawFileLayer.Ms3PrevMs2Index[i] : -1;
                 // A block of MS3 scans ends when the MS2 precursor index changes; the collected
                 // block is then evaluated against its parent MS2 scan before the current scan
                 // starts a new block. The ms2IndexDone check means a precursor index seen again
-                // later is never evaluated a second time. The final block after the loop ends is
-                // never evaluated.
+                // later is never evaluated a second time. The final block is evaluated in one extra
+                // pass after the last scan.
                 if (ms3PrevScanNum != ms3PrevIndex && !ms2IndexDone.Contains(ms3PrevIndex) )
                 {
                     int ms2ScanNum = rawFileLayer.GetScanNumberFromMs2Index(ms3PrevScanNum);
@@ -583,6 +583,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     ms2IndexDone.Add(ms3PrevIndex);
                     ms3PrevScanNum = ms3PrevIndex;
                     scanNumsMs3 = new ArrayList();
+                }
+
+                if (i == ms3ScanNumbers.Length)
+                {
+                    break;
                 }
 
                 int ms3ScanNum = rawFileLayer.Ms3ScanNumbers[i];
