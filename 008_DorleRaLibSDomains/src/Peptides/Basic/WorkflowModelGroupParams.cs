@@ -844,6 +844,9 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             SetLfqMode(groupParams.lfqMode, parameters);
             if (groupParams.lfqMode != LfqMode.None)
             {
+                // Fast LFQ is set first, because the neighbour setters below write only when it
+                // is on.
+                SetFastLfq(groupParams.fastLfq, parameters);
                 SetLfqAverageNumberOfNeighbors(groupParams.lfqAvEdgesPerNode, parameters);
                 SetLfqMaxFeatures(groupParams.lfqMaxFeatures, parameters);
                 SetLfqMinNumberOfNeighbors(groupParams.lfqMinEdgesPerNode, parameters);
@@ -851,9 +854,6 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 // the norm type control already holds 2.
                 SetLfqNormType(groupParams.lfqNormType, parameters);
                 SetLfqNormClusterSize(groupParams.lfqNormClusterSize, parameters);
-                // The neighbour setters above run before fast LFQ is set, so they see the
-                // control's previous state. They write only if that state was on.
-                SetFastLfq(groupParams.fastLfq, parameters);
                 // Only classic mode has the min. ratio count control.
                 if (groupParams.lfqMode == LfqMode.Lfq)
                 {
@@ -1844,6 +1844,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             iparam.GetParam<double>("DIA min. precursor score").Value = gp.diaMinPrecursorScore;
             iparam.GetParam<double>("DIA min. profile correlation").Value = gp.diaMinProfileCorrelation;
             iparam.GetParam<double>("DIA XGBoost Base Score").Value = gp.diaXgBoostBaseScore;
+            iparam.GetParam<int>("DIA XGBoost Estimators").Value = gp.diaXgBoostEstimators;
+            iparam.GetParam<double>("DIA XGBoost Gamma").Value = gp.diaXgBoostGamma;
+            iparam.GetParam<int>("DIA XGBoost Max Delta Step").Value = gp.diaXgBoostMaxDeltaStep;
+            iparam.GetParam<int>("DIA XGBoost Maximum Tree Depth").Value = gp.diaXgBoostMaximumTreeDepth;
             iparam.GetParam<double>("DIA XGBoost Sub Sample").Value = gp.diaXgBoostSubSample;
             iparam.GetParam<int>("DIA XGBoost Min child weight").Value = gp.diaXgBoostMinChildWeight;
             iparam.GetParam<bool>("DIA global ML").Value = gp.diaGlobalMl;
@@ -2912,7 +2916,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     modifications = modIndex11 < 0 ? new string[0] : new[] { Tables.GetCleavedCrosslinkModifications()[modIndex11] };
                     Parameters subParams12 = modeParam.GetSubParameters();
                     Parameter<string[][]> fastaFilesP12 = subParams12.GetParam<string[][]>("Fasta files");
-                    modParam11.SetValueFromControl();
+                    fastaFilesP12.SetValueFromControl();
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP12.Value);
                     return CrosslinkMode.PeptidesWithModXSpecificProteins;
                 case 11://peptides with spec. mod,specific sites
@@ -2923,7 +2927,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     modifications = modIndex13 < 0 ? new string[0] : new[] { Tables.GetCleavedCrosslinkModifications()[modIndex13] };
                     Parameters subParams14 = modeParam.GetSubParameters();
                     Parameter<string[]> sitesParam14 = subParams14.GetParam<string[]>("Sites");
-                    modParam13.SetValueFromControl();
+                    sitesParam14.SetValueFromControl();
                     sites = sitesParam14.Value;
                     return CrosslinkMode.PeptidesWithModXSpecificSites;
                 case 12:
@@ -2939,7 +2943,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     fastaFiles = FastaFileInfo.AdaptFastaFiles(fastaFilesP16.Value);
                     Parameters subParams17 = modeParam.GetSubParameters();
                     Parameter<string[]> sitesParam17 = subParams17.GetParam<string[]>("Sites");
-                    fastaFilesP16.SetValueFromControl();
+                    sitesParam17.SetValueFromControl();
                     sites = sitesParam17.Value;
                     return CrosslinkMode.SpecificProteinsXSpecificSites;
                 case 14:
@@ -3230,8 +3234,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 reporterType = IndexToReporterType(reporterTypeP.Value);
             }
             var reporterNormalizationP1 = runTypeSubParams1.GetParam<int>("Normalization");
-            reporterNormalization = IndexToReporterNorm(reporterNormalizationP1.Value);
             reporterNormalizationP1.SetValueFromControl();
+            reporterNormalization = IndexToReporterNorm(reporterNormalizationP1.Value);
             timsIsobaricLabels = false;
             return isobaricLabels;
         }
