@@ -774,7 +774,7 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
         }
 
         /// <summary>
-        /// Each pair is added twice with the same arguments.
+        /// Each pair is added once, and again with the specificities swapped when they differ.
         /// </summary>
         private static void AddAll(PeptideSet ps, DatabasePeptide dp, IEnumerable<DatabasePeptide> peptides, CrossLinker linker, GroupParams gp, HashSet<char> specificity1, HashSet<char> specificity2) {
             foreach (var p2 in peptides) {
@@ -782,7 +782,9 @@ namespace DorleRaLibS.Domains.Peptides.Cross {
                     continue;
                 }
                 ps.AddCrosslinkPair(dp, p2, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity1, specificity2);
-                ps.AddCrosslinkPair(dp, p2, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity1, specificity2);
+                if (!specificity1.SetEquals(specificity2)) {
+                    ps.AddCrosslinkPair(dp, p2, linker, gp.crosslinkMaxDiUnsaturated, gp.crosslinkMaxDiSaturated, specificity2, specificity1);
+                }
             }
         }
 
