@@ -255,6 +255,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
                 if (index < 0) continue;
                 int multipletId = match.GetMultipletIndex(index);
                 Multiplet labelCluster = GenericPeakListLayer.GetMultiplet(multipletId);
+                if (labelCluster == null) continue;
                 int peptideIndex = i + startInd - peptideSplitStartInd;
                 if (peptideIndex < 0 || peptideIndex >= unidentifiedPeptides.Length) continue;
                 AddMatches(unidentifiedPeptides[peptideIndex], fileIndex, multipletId,
@@ -471,7 +472,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
             }
             // Writes the first-pass result into the chosen store so the second pass reads filtered
             // hits.
-            if (doesSearchSpCross && !isMs3Cleavable)
+            if (doesSearchSpCross)
             {
                 MultiIdentificationsSpCross.SetData(peptides, myScanNumbers, msmsIds, myFixedMods, hsc2, hsHD2);
             }
@@ -565,7 +566,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
                 MultiIdentificationsCross.SetData(msmsIds, peptides, myFixedMods, hsc2, hsHD2);
                 MultiIdentificationsCross.Write();
             }
-            else if (doesSearchSpCross && !isMs3Cleavable)
+            else if (doesSearchSpCross)
             {
                 // Only the second-peptide cross store carries separate scan numbers, so only that
                 // array is compacted here.
