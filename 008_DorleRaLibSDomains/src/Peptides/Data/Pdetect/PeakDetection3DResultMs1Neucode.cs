@@ -161,7 +161,15 @@ namespace DorleRaLibS.Domains.Peptides.Data.Pdetect {
         /// Reads Intensities from the neutron-encoded arrays, so they must be set before this call.
         /// </summary>
         public void PrecalcIntensities() {
-            Deisotoping.PrecalcIntensities(IsotopeClusterCount, GetIsotopeCluster, Intensities, peakList.GetPeaks);
+            Deisotoping.PrecalcIntensities(IsotopeClusterCount, GetIsotopeCluster, Intensities, GetPeaksNeucode);
+        }
+
+        private Dictionary<int, GenericPeak> GetPeaksNeucode(HashSet<int> inds) {
+            var result = new Dictionary<int, GenericPeak>();
+            foreach (int ind in inds) {
+                result.Add(ind, GetPeak(ind));
+            }
+            return result;
         }
 
         /// <summary>
