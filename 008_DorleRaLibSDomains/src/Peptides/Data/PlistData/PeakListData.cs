@@ -187,7 +187,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
 
         public override int GetIsotopeClusterChargeDia(int i, int diaInd)
         {
-            return this.GetIsotopeClusterDia(0, diaInd).Charge;
+            return this.GetIsotopeClusterDia(i, diaInd).Charge;
         }
 
         public override double GetIsotopeClusterIntensity(int ind, Func<int, GenericPeak> getPeak)
@@ -970,6 +970,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             // The reader on the old file is closed before the old file is deleted and replaced by
             // the temporary one.
             this.dataReader?.Close();
+            this.dataReader = null;
             File.Delete(this.dataPath);
             File.Move(this.dataPath + "_", this.dataPath);
         }
