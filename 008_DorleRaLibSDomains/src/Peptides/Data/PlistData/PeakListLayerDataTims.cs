@@ -550,7 +550,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
         /// Rewrites every peak with corrected masses into a temporary file, then swaps it in for
         /// the data file. Compressed peaks can change length, so each new start offset is recorded
         /// while writing. The index file is then copied field by field with only the Int64 offset
-        /// replaced. Peaks are read sequentially from the reader's current position, so the data
+        /// replaced. Peaks are read sequentially from the start of the data file, so the data
         /// file and index must list peaks in the same order.
         /// </summary>
         public override void CorrectMasses(double[] scanDependentCali, bool isPpm,
@@ -562,6 +562,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             {
                 this.InitReader();
             }
+            this.dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
             long[] newFilePos = new long[this.PeakCount];
             for (int i = 0; i < this.PeakCount; i++)
             {
@@ -617,6 +618,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             writerIdx.Close();
             File.Delete(indexPath);
             File.Move(indexTmpPath, indexPath);
+            this.FilePos = newFilePos;
         }
 
         public override int GetIsotopeClusterCharge(int index)
