@@ -300,7 +300,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
             // outside all windows return null and stay unnamed.
             if (d > 0.7 && d < 1.3)
             {
-                return "Diffuse:2";
+                return "Diffuse:1";
             }
             if (d > 1.7 && d < 2.3)
             {
@@ -898,6 +898,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                         bestCharges.Add(labelInd);
                         fixedMods.Add(fixedModsArray);
                     }
+                    run1.Dispose();
                 }
             }
 
@@ -1025,6 +1026,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                         bestCharges.Add(which);
                         fixedMods.Add(fixedModsArray);
                     }
+                    run1.Dispose();
                 }
             }
 
@@ -1043,6 +1045,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
             int bestInd = -1;
             bestPosition = -1;
             bestDeltaMass = double.NaN;
+            int bestWhich = which;
             
             for (int i = 0; i < massLists.Count; i++)
             {
@@ -1054,6 +1057,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                 double locBestScore = -1;
                 double[] locBestProfile = null;
                 int locBestPosition = -1;
+                int locWhich = which;
 
                 // The ratio is symmetric and always at least 1. Candidates whose precursor mass
                 // differs from the base peptide by a factor of 1.8 or more are skipped. Example:
@@ -1093,7 +1097,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                             locBestProfile = profile;
                             locBestPosition = position;
                             locBestDeltaMass = deltaMass;
-                            which = j;
+                            locWhich = j;
                         }
                     }
                 }
@@ -1106,10 +1110,12 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                     bestProfile = locBestProfile;
                     bestPosition = locBestPosition;
                     bestDeltaMass = locBestDeltaMass;
+                    bestWhich = locWhich;
                 }
             }
             if(bestProfile != null)
                 bestProfile = TransformProfile(bestProfile);
+            which = bestWhich;
             return bestInd;
         }
 
@@ -1262,6 +1268,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
                 {
                     continue;
                 }
+                hitPeaks.Add(i);
                 // Matches are cumulative by rank. A hit on a peak with top-x rank r adds to every
                 // slot from r to topx-1, so matches[o] counts hits among peaks ranked at most o.
                 // With topx 4, a hit on a rank-1 peak adds to slots 1, 2 and 3.
