@@ -36,9 +36,9 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
         {
             var mqpar = DorleRaParams.Read(mqparFile);
             var group = mqpar.groups[0];
-            // Only the first group's setting decides whether training runs at all, while
-            // prediction checks the group of each file.
-            if (!group.diaRtPrediction) return;
+            // Training runs when any group has prediction enabled, while prediction checks the
+            // group of each file.
+            if (!mqpar.groups.Any(g => g.diaRtPrediction)) return;
             // Each entry of vmodss pairs with the entry of fileIndss at the same index, and that
             // index becomes the model number in the file name.
             var (vmodss, fileIndss) = GetVarMods(mqpar);
