@@ -200,7 +200,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
             var shortened = new bool[fileInds.Length];
             // Each worker writes only its own slot in the per-file arrays, so the workers need no
             // locking.
-            var td = new ThreadDistributor(Math.Max(nthreads, 32), fileInds.Length, index => GetMlDataPerFile(fileInds[index], index, mqpar, gp, xAll, yAll, scoresAll, sequencesAll, inds, maxEntriesPerFile, shortened));
+            var td = new ThreadDistributor(Math.Min(nthreads, 32), fileInds.Length, index => GetMlDataPerFile(fileInds[index], index, mqpar, gp, xAll, yAll, scoresAll, sequencesAll, inds, maxEntriesPerFile, shortened));
             td.Start();
             var xList = new List<BaseVector>();
             var yList = new List<int[]>();
