@@ -25,7 +25,7 @@ public class NonlinearMzRecalibration : IDiaMzRecalibrationData {
         mz *= 1 + 1e-6 * mzDependentCalibration.Interpolate(mz);
         if (intensDependentCalibration != null) {
             double a = 1 / Math.Log(intensity);
-            mz *= 1 - 1e-6* intensDependentCalibration.Get(a) / mz;
+            mz *= 1 - 1e-6* intensDependentCalibration.Get(a);
         }
         if (mobDependentCalibration != null) {
             mz *= 1 + 1e-6 * mobDependentCalibration.Get(ionMobIndex * imsStep);
