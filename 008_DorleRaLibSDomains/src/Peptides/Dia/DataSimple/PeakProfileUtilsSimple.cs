@@ -89,7 +89,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
         /// </summary>
         internal static int BestMatch((double, int, float[])[] profiles, (double, int, float[]) profile, double tolPpm,
                                       double corrThreshold, out double correlation) {
-            double ppm = tolPpm * profile.Item1 * 0.00001;
+            double ppm = tolPpm * profile.Item1 * 0.000001;
             double ppmMin = profile.Item1 - ppm;
             double ppmMax = profile.Item1 + ppm;
             // ceil and floor bound the candidates inside the window. If the window falls between
