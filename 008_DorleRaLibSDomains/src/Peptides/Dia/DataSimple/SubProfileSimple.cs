@@ -147,10 +147,10 @@ namespace DorleRaLibS.Domains.Peptides.Dia.DataSimple {
                         rtInds.Add(j + minRtInd);
                         intens.Add(Intensities[0][j]);
                         double calcMz = calcMass / preferredCharge + Molecule.massProton;
-                        double mass = (mz - Molecule.massProton) * Charge;
+                        double mass = (mz - Molecule.massProton) * preferredCharge;
                         double massCorr = mass -
                             MolUtil.GetAverageDifferenceToMonoisotope(mass, GetPreferredPeakIndex(mass));
-                        double mzCorr = massCorr / Charge + Molecule.massProton;
+                        double mzCorr = massCorr / preferredCharge + Molecule.massProton;
                         // For example, mzCorr 500.2505 against calcMz 500.2500 gives (0.0005 /
                         // 500.25) * 1e6 ≈ 1.0 ppm.
                         double diff = (mzCorr - calcMz) / calcMz * 1000000;
