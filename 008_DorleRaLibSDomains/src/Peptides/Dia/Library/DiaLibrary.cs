@@ -258,7 +258,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
         }
 
         /// <summary>
-        /// Empty fields give an empty array. float.Parse uses the current culture.
+        /// Empty fields give an empty array. Values are parsed independently of the current culture.
         /// </summary>
         private float[] Conv(string s)
         {
@@ -266,7 +266,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             var f = new float[ss.Length];
             for (int i = 0; i < ss.Length; i++)
             {
-                f[i] = float.Parse(ss[i]);
+                f[i] = (float) Parser.Float(ss[i]);
             }
 
             return f;
