@@ -33,11 +33,14 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             this.evidenceEntries.Add(evidenceEntry);
             this.calibratedRetentionTimeMin = evidenceEntry.CalibratedRetentionTimeMin;
             this.calibratedRetentionTimeMax = evidenceEntry.CalibratedRetentionTimeMax;
-            // Without a profile the inverse mobility bounds stay at zero and are widened by later
+            // Without a profile the inverse mobility bounds start inverted and are widened by later
             // entries that do carry one.
             if (evidenceEntry.ProfileCalibratedK0Inv != null) {
                 this.calibratedK0InvMin = evidenceEntry.ProfileCalibratedK0Inv[0];
                 this.calibratedK0InvMax = evidenceEntry.ProfileCalibratedK0Inv[evidenceEntry.ProfileCalibratedK0Inv.Length - 1];
+            } else {
+                this.calibratedK0InvMin = float.MaxValue;
+                this.calibratedK0InvMax = float.MinValue;
             }
         }
 
@@ -99,7 +102,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             EvidenceEntryTims evidenceEntryTims = (EvidenceEntryTims)evidenceEntry;
             if (this.calibratedRetentionTimeMin > evidenceEntry.CalibratedRetentionTimeMax) return false;
             if (this.calibratedRetentionTimeMax < evidenceEntry.CalibratedRetentionTimeMin) return false;
-            if (evidenceEntryTims.ProfileCalibratedK0Inv != null) {
+            if (evidenceEntryTims.ProfileCalibratedK0Inv != null && this.calibratedK0InvMin <= this.calibratedK0InvMax) {
                 if (this.calibratedK0InvMin > evidenceEntryTims.ProfileCalibratedK0Inv[evidenceEntryTims.ProfileCalibratedK0Inv.Length - 1]) return false;
                 if (this.calibratedK0InvMax < evidenceEntryTims.ProfileCalibratedK0Inv[0]) return false;
             }
