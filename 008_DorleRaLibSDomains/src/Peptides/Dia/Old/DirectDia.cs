@@ -173,10 +173,10 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old
                 foreach ((double penalty, PeptideModificationState modificationState, AndromedaForPeptide andromedaForPeptide) in matches)
                 {
                     double[] peptideMzArray = andromedaForPeptide.TheoreticalPeakMasses(modificationState).OrderBy(mass => mass).ToArray();
-                    // Matching uses a tolerance of 20 ppm (20 * mz * 1e-5 = 2e-4 * mz). For
-                    // example, at m/z 500 the window is 0.1, so peaks within that distance of a
+                    // Matching uses a tolerance of 20 ppm (20 * mz * 1e-6 = 2e-5 * mz). For
+                    // example, at m/z 500 the window is 0.01, so peaks within that distance of a
                     // theoretical mass count as matches.
-                    int[] matchingIndices = Utils.MatchSorted(peaks.Select(peak => peak.Item1).ToArray(), peptideMzArray, mz => 20 * mz * 1e-5).ToArray();
+                    int[] matchingIndices = Utils.MatchSorted(peaks.Select(peak => peak.Item1).ToArray(), peptideMzArray, mz => 20 * mz * 1e-6).ToArray();
                     List<int> fragmentIndices = new List<int>();
                     List<double> matchingMzs = new List<double>();
                     List<float> matchingIntensities = new List<float>();
