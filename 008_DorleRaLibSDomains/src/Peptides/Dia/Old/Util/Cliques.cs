@@ -100,6 +100,9 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old.Util
                             foreach (var i in cand) {
                                 if(!adjU.Contains(i)) extU.Add(i);
                             }
+                        } else {
+                            pool.Free(subgQ);
+                            pool.Free(candQ);
                         }
                     }
                 } else {
