@@ -172,6 +172,8 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             var eachScanInd = GetPeakData(pll, c, spectrumCache, rawFile, charge, "S");
             var bestInd = GetBestScanIndex(eachScanInd);
+            if (bestInd < 0)
+                return;
             // Only the single most intense scan is turned into features.
             var peaksArray = eachScanInd[bestInd];
             var spectrumArray = new Spectrum[peaksArray.Length];
@@ -210,6 +212,8 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             var eachScanInd = GetPeakData(pll, c, spectrumCache, rawFile, charge, "O");
             var bestInd = GetBestScanIndex(eachScanInd);
+            if (bestInd < 0)
+                return;
             var peaksArray = eachScanInd[bestInd];
             var spectrumArray = new Spectrum[peaksArray.Length];
 
@@ -242,6 +246,8 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             var eachScanInd = GetPeakData(pll, c, spectrumCache, rawFile, charge, "H");
             var bestInd = GetBestScanIndex(eachScanInd);
+            if (bestInd < 0)
+                return;
             var peaksArray = eachScanInd[bestInd];
             var spectrumArray = new Spectrum[peaksArray.Length];
 
