@@ -121,9 +121,9 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                     var subPeak = peak.Peaks[i];
                     int timsInd = peak.SliceInds[i];
                     for (int j = 0; j < subPeak.Count; j++) {
-                        // numPoints grows by subPeak.Count on each inner iteration, so a sub-peak
-                        // of n points adds n*n.
-                        numPoints += subPeak.Count;
+                        // numPoints grows by one on each inner iteration, so a sub-peak of n
+                        // points adds n.
+                        numPoints++;
                         double intensity = subPeak.OrigIntensityProfile[j];
                         int scIdx = subPeak.ScanIndices[j];
                         double t = rt[scIdx];
