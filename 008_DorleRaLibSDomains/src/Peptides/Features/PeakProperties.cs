@@ -274,7 +274,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
                     if (scanIndExact == -1)
                     {
                         p.PrecursorIntensities[i] = double.NaN;
-                        p.PrecursorFullScanNumber[i] = -1;
+                        p.PrecursorFullScanNumbers[i] = -1;
                         p.PrecursorApexFractions[i] = double.NaN;
                         p.PrecursorApexOffsets[i] = 0;
                         p.PrecursorApexOffsetsTime[i] = double.NaN;
@@ -282,11 +282,11 @@ namespace DorleRaLibS.Domains.Peptides.Features
                     }
                     int apexInd = peak.OrigIntensityProfile.MaxInd();
 
-                    p.PrecursorFullScanNumber[i] = ms1Num;
+                    p.PrecursorFullScanNumbers[i] = ms1Num;
                     p.PrecursorIntensities[i] = peak.GetOriginalIntensity(scanIndExact);
                     // Apex fraction is intensity at the precursor scan over the peak's maximum;
                     // e.g. 250 against an apex of 1000 gives 0.25.
-                    p.PrecursorApexFraction[i] = p.PrecursorIntensities[i] / peak.OrigIntensityProfile[apexInd];
+                    p.PrecursorApexFractions[i] = p.PrecursorIntensities[i] / peak.OrigIntensityProfile[apexInd];
                     // Offset is counted in peak points; negative means the MS2 was triggered
                     // before the apex.
                     p.PrecursorApexOffsets[i] = scanIndExact - apexInd;
