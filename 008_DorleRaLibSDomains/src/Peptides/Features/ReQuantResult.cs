@@ -187,9 +187,16 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             if (ratioInfo == null)
             {
-                // If the file does not exist, the dictionaries remain null and the loops below
-                // throw.
+                // If the file does not exist, empty dictionaries are created instead.
                 Read();
+            }
+            if (ratioInfo == null)
+            {
+                ratioInfo = new Dictionary<int, double[][]>();
+            }
+            if (intensityInfo == null)
+            {
+                intensityInfo = new Dictionary<int, double[]>();
             }
 
             foreach (var pair in ratioInfoIn)
