@@ -147,12 +147,12 @@ namespace DorleRaLibS.Domains.Peptides.Matching {
                     int kk = inds2[j];
                     // The weights are crossed: each mass is weighted by the other side's squared
                     // error, so the mass with the smaller error counts more. The pooled error
-                    // value is the product of the two squared errors divided by their sum.
+                    // value is the square root of the product of the two squared errors divided by their sum.
                     double ww = massErrs1[jj] * massErrs1[jj];
                     double www = massErrs2[kk] * massErrs2[kk];
 
                     cMasses[j] = (masses1[jj] * www + masses2[kk] * ww) / (ww + www);
-                    cMassErrors[j] = ww * www / (ww + www);
+                    cMassErrors[j] = Math.Sqrt(ww * www / (ww + www));
                     // The left target is shifted onto the right scale before averaging, so pooled
                     // targets stay on the right side's scale.
                     cTarget[j] = 0.5 * (Apply(tlCurve, deltaCurve, target1[jj]) + target2[kk]);
