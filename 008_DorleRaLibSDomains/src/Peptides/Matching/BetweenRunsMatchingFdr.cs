@@ -215,7 +215,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
                 double refT1 = ts[tOrder[t + numBins - 1]];
                 // Chooses which end of the sorted shifts provides the reference slope for this
                 // time window.
-                bool isLeftT = tOrder[t + numBins / 2] < tOrder.Length / 2;
+                bool isLeftT = t + numBins / 2 < tOrder.Length / 2;
                 for (int lni = 0; lni < n; lni += lag)
                 {
                     if (lni > n - numBins) lni = n - numBins;
