@@ -402,8 +402,8 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
 
         /// <summary>
         /// Finds the parameter along q at which q meets the line through p, and accepts it within
-        /// [0,1] with a 1e-10 tolerance. The parameter along p itself is never bounded, so this
-        /// tests segment q against the whole line of p. Parallel segments count only when
+        /// [0,1] with a 1e-10 tolerance. The parameter along p is bounded the same way, so this
+        /// tests segment q against segment p. Parallel segments count only when
         /// collinear.
         /// </summary>
         private static bool LineSegmentsIntersect(double p1X, double p1Y, double p2X, double p2Y, double q1X, double q1Y, double q2X, double q2Y)
@@ -422,7 +422,8 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
                 return Math.Abs(udet) < epsilon;
             }
             double udetDet = udet / uu;
-            return udetDet > 0.0 - epsilon && udetDet < 1.0 + epsilon;
+            double sdetDet = (u2 * (p1Y - q1Y) - v2 * (p1X - q1X)) / uu;
+            return udetDet > 0.0 - epsilon && udetDet < 1.0 + epsilon && sdetDet > 0.0 - epsilon && sdetDet < 1.0 + epsilon;
         }
     }
 }
