@@ -171,8 +171,7 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
 
         /// <summary>
         /// Picks the single isotope with the most positive channel sums. A tie over the count goes
-        /// to the first maximum, because after the subset step every count is equal. The m totals
-        /// are not used in the choice.
+        /// to the isotope with the largest m total.
         /// </summary>
         private static int[] GetValidIsotopesMax(double[,][] sums)
         {
@@ -201,8 +200,8 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
             {
                 return new int[1] { inds[0] };
             }
-            c = ArrayUtils.SubArray(c, inds);
-            return new int[1] { inds[ArrayUtils.MaxInd(c)] };
+            m = ArrayUtils.SubArray(m, inds);
+            return new int[1] { inds[ArrayUtils.MaxInd(m)] };
         }
 
         /// <summary>
