@@ -550,6 +550,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
         /// </summary>
         internal void DeepDispose() {
             scanNumbers = null;
+            multipletIndices = null;
             if (peptides != null) {
                 for (int i = 0; i < peptides.Length; i++) {
                     if (peptides[i] != null) {
