@@ -138,9 +138,10 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			string rawFile = mqpar.FilePaths[index];
 			string resPath0 = Path.Combine(combinedFolder, CrosslinkUtils.CrosslinkAndromedaFolder);
 			string[] resFiles = AndromedaAnalysis.GetResFiles(resPath0).ToArray();
-			string[][] resFilesBins = ArrayUtils.Split(resFiles, ResParser.nsplit);
-			// The bin count is taken from the cross-linking result files, not from the
-			// second-peptide list.
+			AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out var specSecPeps, out var apls, true);
+			string[] secPeps = SecondPeptide.ToResFiles(specSecPeps.ToArray());
+			string[][] resFilesBins = ArrayUtils.Split(secPeps, ResParser.nsplit);
+			// The bin count is taken from the second-peptide list, as in the read step.
 			int nres = resFilesBins.Length;
 			CollectFilesSpCross(rawFile, nres);
 		}
