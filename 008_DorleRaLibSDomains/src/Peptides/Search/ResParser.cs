@@ -64,7 +64,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 WriteIdentificationsCross(baseFilePath + Suffix.IdenCross(type) + "_" + Suffix.ms3 + "_" + splitIndex, qs, type);
             }
-            else
+            else if (info.IsCrosslink)
             {
                 WriteIdentificationsCross(baseFilePath + Suffix.IdenCross(type) + "_" + splitIndex, qs, type);
             }
@@ -213,8 +213,8 @@ namespace DorleRaLibS.Domains.Peptides.Search
 
         private static void WriteIdentifications(string filePath, IList<AndromedaQueryStandard> queries, QueryType type)
         {
-            // The cross-link writer reads the same queries next, and ParseFiles disposes them at
-            // the end, so only the identifications object itself is released here.
+            // ParseFiles disposes the queries at the end, so only the identifications object
+            // itself is released here.
             var iden = new Identifications(queries, filePath, type);
             iden.Write();
             iden.Dispose();
