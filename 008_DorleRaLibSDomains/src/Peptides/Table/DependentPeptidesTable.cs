@@ -233,7 +233,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     break;
                 case 3:
                     //Header: Base Ratio M/L raw file
-                    CreateMultiplicityColumnsRuns("Base Ratio M/L raw file ", table, ColumnType.Integer, mqpar, "Dependent peptide search: Base Ratio M/L");
+                    CreateMultiplicityColumnsRuns("Base Ratio M/L raw file: ", table, ColumnType.Integer, mqpar, "Dependent peptide search: Base Ratio M/L");
                     //Header: Base Ratio M/L normalized raw file
                     CreateMultiplicityColumnsRuns("Base Ratio M/L normalized raw file: ", table, ColumnType.Integer, mqpar, "Dependent peptide search: Base Ratio medium to light normalized");
                     //Header: Base Ratio H/L raw file
@@ -955,9 +955,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
             upep.GetRatio(out double ratio, out double normratio, out _, out _, out _,
                 mqpar.GetFileIndices(exp), 1, 0, out _, mqpar.advancedRatios, mqpar.pvalThres);
             upep.GetRatio(out double ratio2, out double normratio2, out _, out _, out _,
-                2, 0, out _, mqpar.advancedRatios, mqpar.pvalThres);
+                mqpar.GetFileIndices(exp), 2, 0, out _, mqpar.advancedRatios, mqpar.pvalThres);
             upep.GetRatio(out double ratio21, out double normratio21, out _, out _, out _,
-                2, 1, out _, mqpar.advancedRatios, mqpar.pvalThres);
+                mqpar.GetFileIndices(exp), 2, 1, out _, mqpar.advancedRatios, mqpar.pvalThres);
             rat1 = ratio;
             normRat1 = normratio;
             rat2 = ratio2;
