@@ -97,9 +97,10 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 // This division is not guarded. Zero or missing SILAC pairs give NaN or infinity
                 // in the rate cell, unlike the guarded MS/MS rate below.
                 row["SILAC identification rate [%]"] = (identifiedMultiplets / multiplets * 100).RoundSignificantDigits(4);
-                // The MS/MS histograms are read for every standard run here, with no HasMsms
-                // check. The MS/MS columns exist only when CreateColumns saw HasMsms.
-                if (Equals(lcmsRunType, RunTypes.LcmsRunTypes.standard))
+                // The MS/MS histograms are read for standard runs with MS/MS data and histograms.
+                // The MS/MS columns exist only when CreateColumns saw HasMsms.
+                if (Equals(lcmsRunType, RunTypes.LcmsRunTypes.standard) && combinedData.HasMsms &&
+                    cdata.msmsHistMInt != null && cdata.msmsIdenHistMInt != null)
                 {
                     double msMs = cdata.msmsHistMInt.Get(m);
                     double msMsIdentified = cdata.msmsIdenHistMInt.Get(m);
