@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using BaseLibS.Mol;
 using BaseLibS.Table;
@@ -11,8 +12,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
     {
         /// <summary>
         /// This static cache maps a file name without its extension to an "ms_run[n]" label. It
-        /// persists across calls and outputs, so a later parameter set reuses the first mapping
-        /// unless the dictionary is empty.
+        /// is rebuilt whenever a metadata section is filled, and later lookups reuse that mapping
+        /// until the next fill.
         /// </summary>
         internal static Dictionary<string, string> FileName_MsRun;
 
@@ -59,13 +60,13 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     Modification mod = Tables.Modifications[modificationName];
                     // A comment row holding the mass and name is written before the entries for
                     // each modification.
-                    AddRow("[, CHEMMOD:" + mod.DeltaMass.ToString() + ", " + modificationName + ",]", table);
+                    AddRow("[, CHEMMOD:" + mod.DeltaMass.ToString(CultureInfo.InvariantCulture) + ", " + modificationName + ",]", table);
 
                     ModificationSite[] modSites = mod.Sites;
                     ModificationPosition modPos = mod.Position;
                     foreach (ModificationSite s in modSites)
                     {
-                        AddRow(Mods + "[" + indexMods.ToString() + "]", "[, , CHEMMOD:" + mod.DeltaMass.ToString() + ",]", table);
+                        AddRow(Mods + "[" + indexMods.ToString() + "]", "[, , CHEMMOD:" + mod.DeltaMass.ToString(CultureInfo.InvariantCulture) + ",]", table);
 
                         string modSite = s.Site;
                         // A site of "-" means the modification has no residue, so the site is
@@ -90,11 +91,11 @@ namespace DorleRaLibS.Domains.Peptides.Table
             // the fixed or variable section is never empty.
             if (indexMods == 1 & isFixedMod)
             {
-                AddRow("fixed_mod[1]", "[MS, MS: 1002453, No fixed modifications searched", table);
+                AddRow("fixed_mod[1]", "[MS, MS:1002453, No fixed modifications searched, ]", table);
             }
             else if (indexMods == 1 && !isFixedMod)
             {
-                AddRow("variable_mod[1]", "[MS, MS:1002454, No variable modifications searched", table);
+                AddRow("variable_mod[1]", "[MS, MS:1002454, No variable modifications searched, ]", table);
             }
         }
         private static string PrepareModSite(ModificationPosition modificationPosition)
@@ -168,6 +169,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
         private static void RunRawFileBased(DataTableWriterSerializer table, DorleRaParams mqpar)
         {
+            FileName_MsRun = null;
             FileName_MsRun = GetMsRun_fileNum(mqpar);
             for (int i = 0; i < mqpar.FilePaths.Length; i++)
             {
