@@ -125,7 +125,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
             table.AddColumn(postCol, 40, ColumnType.String);
             table.AddColumn(startCol, 40, ColumnType.String);
             table.AddColumn(endCol, 40, ColumnType.String);
-            table.AddColumn(newCvNameSpecLibraryCol, 120, ColumnType.Integer);
+            table.AddColumn(newCvNameSpecLibraryCol, 120, ColumnType.String);
             table.AddColumn(newCvNameSpecRefCol, 120, ColumnType.String);
 
         }
