@@ -695,7 +695,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     // because there is no following residue to report.
                     row["Amino acid after"] = pos < 0 || pos + sequence.Length >= protseq.Length ? "-" : protseq[pos + sequence.Length].ToString();
                     // Window spans 15 residues before the first peptide residue and 14 from it
-                    // onward, 30 in total. With pos below 15, GetWindow returns only underscores.
+                    // onward, 30 in total. With pos below 15, GetWindow pads the left side with
+                    // underscores; a miss (pos -1) returns only underscores.
                     row["N-term cleavage window"] = GetWindow(pos - cleaveWindowHalf, cleaveWindowHalf * 2, protseq);
                     // Same 30-wide window, centred on the boundary after the last peptide residue.
                     row["C-term cleavage window"] = GetWindow(pos - cleaveWindowHalf + sequence.Length, cleaveWindowHalf * 2, protseq);
@@ -1039,14 +1040,15 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
         /// <summary>
         /// Returns a fixed-width slice of seq starting at start, padded with '_' past the
-        /// C-terminal end. Any negative start returns len underscores and nothing from the
-        /// sequence. For example, pos 5 gives start -10 and a window of 30 underscores. Only the
-        /// right side is padded: with seq length 100, start 80 and len 30, num2 is 10, the
-        /// substring is 20 residues, and 10 underscores follow.
+        /// C-terminal end and before the N-terminal start. A start below -cleaveWindowHalf returns
+        /// len underscores and nothing from the sequence. For example, pos 5 gives start -10, so
+        /// 10 underscores are followed by the first 20 residues. On the right side: with seq
+        /// length 100, start 80 and len 30, num2 is 10, the substring is 20 residues, and 10
+        /// underscores follow.
         /// </summary>
         private static string GetWindow(int start, int len, string seq)
         {
-            if (start < 0)
+            if (start < -cleaveWindowHalf)
             {
                 return BaseLibS.Util.StringUtils.Repeat('_', len);
             }
@@ -1056,6 +1058,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             if (start < 0)
             {
                 num1 = -start;
+                len -= num1;
                 start = 0;
             }
             if (start + len > seq.Length)
