@@ -1406,9 +1406,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
 			site.GetUnmodPeptideRatio(out var proRatioPepHL, out var oldProRatioPepHl, 1, 0, peptideMap, mqpar.advancedRatios, mqpar.pvalThres);
 			if(chosen != -1)
             {
-                // Unlike the other fill methods, this one always uses the second outputs of the
-                // peptide and protein ratio calls. Only the site ratio follows the flag u here.
-                CalcOccupancyDoublets(u ? ratiosHLNorm[chosen] : ratiosHL[chosen], oldProRatioPepHl, oldProRatioHL, out double occH, out double occL);
+                // As in the other fill methods, the flag u selects the normalized site ratio and
+                // the second outputs of the peptide and protein ratio calls together.
+                CalcOccupancyDoublets(u ? ratiosHLNorm[chosen] : ratiosHL[chosen], u ? oldProRatioPepHl : proRatioPepHL, u ? oldProRatioHL : proRatioHL, out double occH, out double occL);
 				DorleRaUtils.SetDouble(row, "Ratio H/L", ratiosHL[chosen], 5);
 				for(int i = 1; i <= mqpar.nModColumns; i++)
 					DorleRaUtils.SetDouble(row, "Ratio H/L___"+i, ratiosHL[i-1], 5);
