@@ -3,6 +3,7 @@ using BaseLibS.Parse;
 using BaseLibS.Param;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -233,7 +234,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
             int ind1 = ps.IndexOf('(');
             int ind2 = ps.IndexOf(')');
             string probString = ps.Substring(ind1 + 1, ind2 - ind1 - 1);
-            return double.Parse(probString);
+            return double.Parse(probString, CultureInfo.InvariantCulture);
         }
 
         private static bool[] ModOk(string[][] mods, string mod)
