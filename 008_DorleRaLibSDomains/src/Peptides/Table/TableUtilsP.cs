@@ -316,8 +316,8 @@ namespace DorleRaLibS.Domains.Peptides.Table
                         for (int i = 0; i < res.Length; i++)
                         {
                             // Field 2 is rewritten as a running counter that starts at 0. A value
-                            // equal to the last one kept repeats the counter; a jump of 1 or of
-                            // more than 2 takes the next counter value and becomes the new
+                            // equal to the last one kept repeats the counter; a jump of 1 or
+                            // more takes the next counter value and becomes the new
                             // reference.
                             if (i == 2)
                             {
@@ -340,7 +340,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                                 {
                                     sw.Write(index);
                                 }
-                                else if (d > 2)
+                                else if (d >= 2)
                                 {
                                     ++index;
                                     sw.Write(index);
@@ -441,9 +441,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
             {
                 return;
             }
-            // When the flag is true the method returns at once, so the library table is written
-            // only while the flag is false.
-            if (DorleRaConstants.writeDiaLibraryTable)
+            // When the flag is false the method returns at once, so the library table is written
+            // only while the flag is true.
+            if (!DorleRaConstants.writeDiaLibraryTable)
             {
                 return;
             }
