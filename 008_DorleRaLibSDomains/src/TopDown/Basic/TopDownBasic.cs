@@ -368,7 +368,7 @@ namespace DorleRaLibS.Domains.TopDown.Basic
 
             [System.Xml.Serialization.XmlIgnore]
             [Newtonsoft.Json.JsonIgnore]
-            public const string PrefixPreprocessed = "01_m-z spectrum [pre-filtered].mzXML";
+            public const string PrefixPreprocessed = "01_m-z spectrum [pre-filtered]";
             [System.Xml.Serialization.XmlIgnore]
             [Newtonsoft.Json.JsonIgnore]
             public const string SuffixPreprocessed = ".mzXML";
