@@ -24,21 +24,22 @@ namespace DorleRaLibS.Domains.TopDown.Data {
 
             public void WriteSpectrum(string pluginName, int scanNum, double retentionTime, double[] massToCharge, double[] intensities, string suffix) {
                 var fileName = Path.Combine(_directory, MassSpectrumFileName(pluginName, suffix));
-                var isNew = !_outputFiles.ContainsKey(fileName);
-                if (isNew) {
-                    var fileStream = File.Open(fileName, FileMode.CreateNew);
-                    var tw = new StreamWriter(fileStream);
-                    _outputFiles.Add(fileName, (fileStream, tw, new List<long>()));
+                (FileStream, StreamWriter, List<long>) output;
+                lock (_outputFiles) {
+                    if (!_outputFiles.TryGetValue(fileName, out output)) {
+                        var fileStream = File.Open(fileName, FileMode.CreateNew);
+                        var tw = new StreamWriter(fileStream);
+                        tw.WriteLine(MzXmlWriter.XmlHeader(_totalStartTime, _totalEndTime));
+                        tw.Flush();
+                        output = (fileStream, tw, new List<long>());
+                        _outputFiles.Add(fileName, output);
+                    }
                 }
 
-                lock (_outputFiles[fileName].Item2) {
-                    var writer = _outputFiles[fileName].Item2;
-                    if (isNew) {
-                        writer.WriteLine(MzXmlWriter.XmlHeader(_totalStartTime, _totalEndTime));
-                        writer.Flush();
-                    }
+                lock (output.Item2) {
+                    var writer = output.Item2;
 
-                    _outputFiles[fileName].Item3.Add(_outputFiles[fileName].Item1.Position);
+                    output.Item3.Add(output.Item1.Position);
                     writer.WriteLine(MzXmlWriter.ToXmlLine(massToCharge, intensities, scanNum, retentionTime, 1e-07));
                     writer.Flush();
                 }
