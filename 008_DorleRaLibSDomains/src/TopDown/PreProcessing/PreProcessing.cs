@@ -73,7 +73,7 @@ namespace DorleRaLibS.Domains.TopDown.PreProcessing {
             }
 
             for (var i = 0; i < tBins; i++)
-                if (scanNums[i] > 2)
+                if (scanNums[i] > 1)
                     for (var j = 0; j < mzBins; j++)
                         intData[i][j] /= scanNums[i];
 
