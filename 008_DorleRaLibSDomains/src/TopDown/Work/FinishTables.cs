@@ -14,7 +14,7 @@ namespace DorleRaLibS.Domains.TopDown.Work {
 
         protected override string MessagePrefix => "Finalizing tables";
 
-        public FinishTables(ExecutionParams epar) : base(epar.Nthreads, epar.Nfiles, epar.InfoFolder, epar.CalculationType, epar.UseDotNetCore, epar.ProfilePerformance) {
+        public FinishTables(ExecutionParams epar) : base(epar.Nthreads, 1, epar.InfoFolder, epar.CalculationType, epar.UseDotNetCore, epar.ProfilePerformance) {
             _executionParams = epar;
         }
 
