@@ -27,6 +27,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
         private string _fileSubPath;
         private RawLayerMs1 _rawFileLayer;
         private StreamWriter _logFile;
+        private readonly object _logLock = new object();
         private DeconvolutionData.SpectrumWriter _spectrumWriter;
         private int _featureFileIndex;
 
@@ -98,10 +99,13 @@ namespace DorleRaLibS.Domains.TopDown.Work
             // into that same file.
             string outF = Path.Combine(_fileSubPath,
                 Resources.Tmp_spectrum_name_mass + " [" + deconvolutionPlugin.Name + "].log");
-            if (_logFile == null)
-                _logFile = new StreamWriter(outF);
-            _logFile.Write(DateTime.Now + " " + msg.index + " " + msg.mes + "\n");
-            _logFile.Flush();
+            lock (_logLock)
+            {
+                if (_logFile == null)
+                    _logFile = new StreamWriter(outF);
+                _logFile.Write(DateTime.Now + " " + msg.index + " " + msg.mes + "\n");
+                _logFile.Flush();
+            }
         }
 
         private void DeconvolutionAlgorithmOnWriteSpectrumToXml(
