@@ -15,7 +15,7 @@ namespace DorleRaLibS.Domains.TopDown.Work
 
 		public WriteTables(ExecutionParams epar)
             : base(
-                epar.Nthreads, epar.Nfiles, epar.InfoFolder, epar.CalculationType, epar.UseDotNetCore,
+                epar.Nthreads, 1, epar.InfoFolder, epar.CalculationType, epar.UseDotNetCore,
                 epar.ProfilePerformance)
         {
 			_executionParams = epar;
