@@ -198,7 +198,7 @@ namespace DorleRaPLib.AndromedaConf
 			AndromedaConfigUtil.UpdateStringParameter(Specificity2, parameters, selectedRows);
 			int position2 = parameters.GetParam<int>(Position2).Value2;
 			foreach (DataRow2 cRow in selectedRows)
-				cRow[Position2] = AndromedaConfigUtil.positionInPeptide1Strings[position2];
+				cRow[Position2] = AndromedaConfigUtil.positionInPeptide2Strings[position2];
 
 			bool nterm2 = parameters.GetParam<bool>(Nterm2).Value2;
 			foreach (DataRow2 cRow in selectedRows)
