@@ -21,6 +21,7 @@ using DorleRaLib.Data;
 using DorleRaLib.Forms;
 using Bitmap = System.Drawing.Bitmap;
 using System.Windows.Media.Imaging;
+using System.Runtime.InteropServices;
 using BaseLib.Graphic;
 using DorleRaLibS.Data.DiaFrames;
 using DorleRaLibS.Graph.HeatMapData;
@@ -151,8 +152,10 @@ namespace DorleRaRenderWpf
 			bm = bm.Transpose();
 			bm.MirrorX();
 			bm.MirrorY();
-			Bitmap pic = bm.ToBitmap();
-			return CreateGeometry(positions, triangleIndices, textureCoordinates, pic);
+			using (Bitmap pic = bm.ToBitmap())
+			{
+				return CreateGeometry(positions, triangleIndices, textureCoordinates, pic);
+			}
 		}
 
 		private VisibleData ThreeDVisibleData() { return _settings.VisibleData; }
@@ -230,6 +233,9 @@ namespace DorleRaRenderWpf
 			};
 		}
 
+		[DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(IntPtr hObject);
+
 		private static BitmapSource ToBitmapSource(Bitmap source)
 		{
 			BitmapSource res;
@@ -242,6 +248,10 @@ namespace DorleRaRenderWpf
 			catch (Win32Exception)
 			{
 				res = null;
+			}
+			finally
+			{
+				DeleteObject(ip);
 			}
 			return res;
 		}
