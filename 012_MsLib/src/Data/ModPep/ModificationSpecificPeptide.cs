@@ -321,7 +321,7 @@ namespace MsLib.Data.ModPep
                     return libraryIndices[0];
                 }
 
-                return ArrayUtils.MostFrequentValue(libraryIndices);
+                return ArrayUtils.MostFrequentValue(LibraryDiaEvidence.Select(lib => lib.LibraryIndex).ToArray());
             }
         }
 
