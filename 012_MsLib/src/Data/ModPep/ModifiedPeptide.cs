@@ -212,6 +212,7 @@ namespace MsLib.Data.ModPep
             indexLengths = FileUtils.ReadInt64Array(reader);
             indexLengthFloors = FileUtils.ReadInt64Array(reader);
             masses = FileUtils.ReadDoubleArray(reader);
+            reader.Close();
         }
 
         /// <summary>
@@ -629,7 +630,7 @@ namespace MsLib.Data.ModPep
             // index is the global bin of the record about to be read. Moving to a different file
             // reopens that file's reader at offset zero. Otherwise reading simply continues from
             // the current stream position.
-            long index = position / binSize;
+            long index = (position - 1) / binSize;
             int newFileIndex = ArrayUtils.FloorIndex(indexLengthFloors, index);
 
             if (newFileIndex != fileIndex)
