@@ -505,7 +505,6 @@ namespace MsLib.Data.Peptide
             var help = new List<ModifiedPeptide>() { peptide };
             foreach (var mod in mods)
             {
-                help.Add(peptide);
                 var appliedMod = ApplyMultiModification(peptide, mod, sequence, maxMods, fixedMasses, fixedNtermMod, fixedCtermMod);
                 if (appliedMod != null)
                 {
