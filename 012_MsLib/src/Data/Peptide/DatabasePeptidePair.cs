@@ -132,10 +132,9 @@ namespace MsLib.Data.Peptide
                 tempVarModList.AddRange(vMods);
                 for (int i = 0; i < additionalProteinIndices.Length; i++)
                 {
-                    // This path needs Peptide2 to be non-null whenever extra variable mods are
-                    // enabled.
+                    // Peptide2 is checked only when it is present.
                     if (PeptideUtil.ProteinMatch(this.Peptide1.ProteinIndices, additionalProteinIndices[i]) ||
-                        PeptideUtil.ProteinMatch(this.Peptide2.ProteinIndices, additionalProteinIndices[i]))
+                        (this.Peptide2 != null && PeptideUtil.ProteinMatch(this.Peptide2.ProteinIndices, additionalProteinIndices[i])))
                     {
                         tempVarModList.AddRange(addlVmods[i]);
                     }
