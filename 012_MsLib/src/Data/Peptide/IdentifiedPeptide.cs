@@ -225,8 +225,7 @@ namespace MsLib.Data.Peptide
                     indLi.Add(ldie.LibraryIndex);
                 }
 
-                // Indices are deduplicated before MostFrequentValue, so with several distinct
-                // libraries each occurs once.
+                // Indices are deduplicated, so with several distinct libraries each occurs once.
                 int[] ind = [.. indLi];
                 Array.Sort(ind);
 
@@ -242,7 +241,7 @@ namespace MsLib.Data.Peptide
                 // -1 means no library DIA evidence.
                 if (ind.Length == 0) return -1;
                 if (ind.Length == 1) return ind[0];
-                return ind.MostFrequentValue();
+                return LibraryDiaEvidence.Select(e => e.LibraryIndex).ToArray().MostFrequentValue();
             }
         }
 
