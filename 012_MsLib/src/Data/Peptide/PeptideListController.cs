@@ -77,6 +77,7 @@ namespace MsLib.Data.Peptide {
                 WriteVersion();
                 return proteinSet;
             } catch (Exception) {
+                throw;
             } finally {
                 lk.Release();
             }
@@ -251,11 +252,19 @@ namespace MsLib.Data.Peptide {
             }
 
             // Sorting makes the settings string, and so the cache folder, independent of the order
-            // the additional modifications were given in. The two arrays are sorted independently,
-            // so a pairing by index between them is not kept.
+            // the additional modifications were given in. The protein lists are reordered together
+            // with the modifications, so the pairing by index between them is kept.
             if (hasAddtlVarMods) {
-                Array.Sort(addtlVarMods);
-                Array.Sort(addtlVarModProteins);
+                string[][] mods = addtlVarMods;
+                string[][] prots = addtlVarModProteins;
+                string[] keys = Array.ConvertAll(mods, m => string.Join("\t", m));
+                int[] order = new int[mods.Length];
+                for (int i = 0; i < order.Length; i++) {
+                    order[i] = i;
+                }
+                Array.Sort(keys, order, StringComparer.Ordinal);
+                addtlVarMods = Array.ConvertAll(order, i => mods[i]);
+                addtlVarModProteins = prots.Length == mods.Length ? Array.ConvertAll(order, i => prots[i]) : prots;
             }
 
             string path = GetModPeptidePath(fastaFiles, fastaFilesPg,
