@@ -215,17 +215,17 @@ namespace MsLib.Data.Protein
                 var actualEnzInd = -1;
                 if (enz != null)
                 {
-                    // The first enz applies to the combined value; enz is then overwritten for
-                    // each experiment.
+                    // The given enz applies to the combined value; each experiment looks up its
+                    // own enzymes.
                     actualEnzInd = iccs[enz];
                 }
                 var enzInds = new Dictionary<string, int>();
                 foreach (var ex in exps)
                 {
-                    enz = getEnzymes(ex);
-                    if (enz != null)
+                    var exEnz = getEnzymes(ex);
+                    if (exEnz != null)
                     {
-                        enzInds.Add(ex, iccs[enz]);
+                        enzInds.Add(ex, iccs[exEnz]);
                     }
                     else
                     {
