@@ -324,7 +324,6 @@ namespace MsLib.Data.Protein
                         var intensityCross = Math.Sqrt(ProteinGroupIntensities[i, 0][j]) * Math.Sqrt(ProteinGroupIntensities[i, 1][j]);
                         ProteinGroupIntensities[i, 1][j] = intensityCross * Math.Sqrt(ratio);
                         ProteinGroupIntensities[i, 0][j] = intensityCross / Math.Sqrt(ratio);
-                        break;
                     }
                 }
             }
