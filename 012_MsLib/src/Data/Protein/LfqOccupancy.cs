@@ -120,7 +120,8 @@ namespace MsLib.Data.Protein
             double[] lfqSums = new double[pgIds.Count];
             for (int i = 0; i < lfqSums.Length; i++)
             {
-                lfqSums[i] = lfqResult.GetRow(pgIds[i], 0).Sum();
+                double[] row = lfqResult.GetRow(pgIds[i], 0);
+                lfqSums[i] = row != null ? row.Sum() : double.NaN;
             }
             int maxInd = lfqSums.MaxInd();
             if (maxInd < 0)
