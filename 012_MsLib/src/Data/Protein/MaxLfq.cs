@@ -1426,8 +1426,9 @@ namespace MsLib.Data.Protein
             var norm = FileUtils.ReadDoubleArray(reader);
             reader.Close();
             var numRows = pqd.ProteinGroupCount;
-            // Sorts the caller's array in place. Column order in the result follows this sorted
+            // Sorts a copy of the caller's array. Column order in the result follows this sorted
             // order.
+            exps = (string[]) exps.Clone();
             Array.Sort(exps);
             var rawFileIndices = new HashSet<int>[exps.Length];
             for (var i = 0; i < exps.Length; i++)
