@@ -136,8 +136,8 @@ namespace MsLib.Data.Protein
                 {
                     citem.rightIsRepresentative = true;
                 }
-                citem.left = map[citem.left];
-                citem.right = map[citem.right];
+                citem.left = citem.left < 0 ? map[citem.left] : citem.left;
+                citem.right = citem.right < 0 ? map[citem.right] : citem.right;
             }
             return (new HierarchicalClusterData(subclean), representativeChildLeaf);
         }
@@ -254,8 +254,8 @@ namespace MsLib.Data.Protein
                 {
                     //Filter ims and exps by fileInds, the subset of files required here.
                     var imi = ArrayUtils.Concat(ArrayUtils.SubArray(mopf, exp2Files[expi]));
-                    var imisubs = new int[imi.Length];
-                    for (var expiInd = 0; expiInd < imisubs.Length; expiInd++)
+                    var imisubs = new List<int>();
+                    for (var expiInd = 0; expiInd < imi.Length; expiInd++)
                     {
                         var x = imi[expiInd].GetIntensitySum();
                         // fileInds must be sorted ascending for this binary search.
@@ -264,7 +264,7 @@ namespace MsLib.Data.Protein
                         {
                             // Each ims entry points into imss, so imss and files must grow
                             // together.
-                            imisubs[expiInd] = imss.Count;
+                            imisubs.Add(imss.Count);
                             // Intensities of files with a supplied factor are pre-multiplied here.
                             // Exp then gives those files 1.0, so the factor is not applied twice.
                             if (fileInd2Norm.ContainsKey(fileInds[ii]))
@@ -277,7 +277,7 @@ namespace MsLib.Data.Protein
                             files.Add(ii);
                         }
                     }
-                    ims[mpInd, expi] = imisubs;
+                    ims[mpInd, expi] = imisubs.ToArray();
                 }
             }
 
