@@ -88,22 +88,21 @@ namespace MsLib.Data.Protein {
 
                 for (var j = 0; j < nexps; j++) {
                     var evidence = evs.SubArray(fileIndsByExp[j]).Concat();
-                    var myInds = new int[evidence.Length];
-                    for (var t = 0; t < myInds.Length; t++) {
+                    var myInds = new List<int>();
+                    for (var t = 0; t < evidence.Length; t++) {
                         var w = evidence[t].GetIntensitySum();
                         // fileInds must be sorted for the binary search. Evidence from files
-                        // outside fileInds, or with zero intensity, is not recorded, and its slot
-                        // in myInds stays 0. Note that slot 0 points at the first stored
-                        // intensity, not at an empty value.
+                        // outside fileInds, or with zero intensity, is not recorded and gets no
+                        // entry in myInds.
                         var rawInd = Array.BinarySearch(fileInds, evidence[t].RawFileIndex);
                         if (w > 0 && rawInd >= 0) {
-                            myInds[t] = intensities.Count;
+                            myInds.Add(intensities.Count);
                             intensities.Add(w);
                             rawFileLookup.Add(rawInd);
                         }
                     }
 
-                    indices[i, j] = myInds;
+                    indices[i, j] = myInds.ToArray();
                 }
             }
 
