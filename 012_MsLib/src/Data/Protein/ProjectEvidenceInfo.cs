@@ -289,9 +289,9 @@ namespace MsLib.Data.Protein {
             }
             colNames = namesList.ToArray();
             colNamesCorrected = namesCorrectedList.ToArray();
-            // The multiplicity is the highest channel number, not the count of columns, and it is
-            // -1 when there are none.
-            return nrList.Count == 0 ? -1 : nrList.Max();
+            // The multiplicity is the count of corrected columns, whatever their numbering, and it
+            // is -1 when there are none.
+            return nrList.Count == 0 ? -1 : nrList.Count;
         }
 
         /// <summary>
