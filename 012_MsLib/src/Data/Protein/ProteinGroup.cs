@@ -293,7 +293,7 @@ namespace MsLib.Data.Protein {
                 return -1;
             if (a.Length == 1)
                 return a[0];
-            return ArrayUtils.MostFrequentValue(a);
+            return ArrayUtils.MostFrequentValue(GetLibraryDiaEvidence(peptideMap).Select(e => e.LibraryIndex).ToArray());
         }
 
         /// <summary>
