@@ -79,10 +79,9 @@ namespace MsLib.Data.Protein {
                     }
                     double[] leftOuts = reporter.ReporterIntensitiesNoCorrection;
                     if (leftOuts != null) {
-                        // The uncorrected values share the divisor taken from the corrected array,
-                        // so both outputs use the same reference scale; this is why a null
-                        // corrected array cannot be paired with uncorrected values here.
-                        double leftOutNormFactor = normalization == ReporterNormalization.None ? 1 : ArrayUtils.Sum(ArrayUtils.SubArray(complete, normChanList));
+                        // The uncorrected values are divided by the sum over their own reference
+                        // channels, so they do not depend on the corrected array.
+                        double leftOutNormFactor = normalization == ReporterNormalization.None ? 1 : ArrayUtils.Sum(ArrayUtils.SubArray(leftOuts, normChanList));
                         for (int ch = 0; ch < leftOuts.Length; ch++) {
                             if (leftOuts[ch] == 0 || leftOutNormFactor == 0) continue;
                             leftOut[ch].Add(leftOuts[ch] / leftOutNormFactor);
