@@ -218,7 +218,7 @@ namespace MsLib.Fragment {
             if (args.includeWater) {
                 ntermWaterStartInd = FragmentSeries.GetNtermWaterLossInd(sequence);
                 for (int i = bInd; i < BIons.Length; i++) {
-                    if (ntermWaterStartInd >= 0 && !(i < ntermWaterStartInd)) {
+                    if (ntermWaterStartInd >= 0 && !((ntermInds != null ? ntermInds[i] : i) < ntermWaterStartInd)) {
                         masses[idx] = BIons[i] - Molecule.massWater;
                         // Parent index of this loss peak within the b block. For example, bStart =
                         // 20, bInd = 1 and i = 3 point to entry 22, which holds BIons[3].
@@ -236,7 +236,7 @@ namespace MsLib.Fragment {
             if (args.includeAmmonia) {
                 ntermNh3StartInd = FragmentSeries.GetNtermNh3LossInd(sequence);
                 for (int i = bInd; i < BIons.Length; i++) {
-                    if (ntermNh3StartInd >= 0 && ! (i < ntermNh3StartInd)) {
+                    if (ntermNh3StartInd >= 0 && ! ((ntermInds != null ? ntermInds[i] : i) < ntermNh3StartInd)) {
                         masses[idx] = BIons[i] - Molecule.massAmmonia;
                         dependents[idx] = (short)(args.dependentLosses ? bStart + i - bInd : -1);
                         if (calcNeighbors) {
