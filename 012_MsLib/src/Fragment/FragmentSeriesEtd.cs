@@ -56,7 +56,7 @@ namespace MsLib.Fragment
                         // leftList.Count is read before the add, Count - 1 is the index of the
                         // entry added just before this one.
                         leftList.Add((short)(ySIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(ySIndex == ySeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(ySIndex == ySeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
             }
@@ -74,7 +74,7 @@ namespace MsLib.Fragment
                     if (calcNeighbors)
                     {
                         leftList.Add((short)(cIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(cIndex == cMinusOneSeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(cIndex == cMinusOneSeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
 
@@ -87,7 +87,7 @@ namespace MsLib.Fragment
                     if (calcNeighbors)
                     {
                         leftList.Add((short)(zDotSIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(zDotSIndex == zDotSeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(zDotSIndex == zDotSeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
                 double[] zPrimeSeries = FragmentSeries.GetZPrimeSeries(sequence, fixedMods, varMods, out cAnnots, specialMods);
@@ -98,7 +98,7 @@ namespace MsLib.Fragment
                     if (calcNeighbors)
                     {
                         leftList.Add((short)(zPrimeIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(zPrimeIndex == zPrimeSeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(zPrimeIndex == zPrimeSeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
             }
@@ -114,7 +114,7 @@ namespace MsLib.Fragment
                     if (calcNeighbors)
                     {
                         leftList.Add((short)(cPSIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(cPSIndex == cPlusOneSeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(cPSIndex == cPlusOneSeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
 
@@ -126,7 +126,7 @@ namespace MsLib.Fragment
                     if (calcNeighbors)
                     {
                         leftList.Add((short)(cPDIndex == 0 ? -1 : leftList.Count - 1));
-                        rightList.Add((short)(cPDIndex == cPDotSeries.Length - 1 ? -1 : leftList.Count + 1));
+                        rightList.Add((short)(cPDIndex == cPDotSeries.Length - 1 ? -1 : leftList.Count));
                     }
                 }
             }
