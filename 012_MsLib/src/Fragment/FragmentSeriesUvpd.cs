@@ -165,11 +165,10 @@ namespace MsLib.Fragment {
                         // have to add dependentBase to get the same result.
                         dependents[count] = (short)(dependentLosses ? j : -1);
                         if (calcNeighbors) {
-                            // The neighbor indices assume that every j produces an entry. When
-                            // earlier positions are filtered out by the loss index, the first kept
-                            // entry can still point to count - 1. That slot belongs to the block
-                            // written before this one.
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            // The kept entries form one contiguous run. When earlier positions are
+                            // filtered out by the loss index, the first kept entry gets -1 as its
+                            // left neighbor.
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < yMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -186,7 +185,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.ySeriesAmmonia[ctermInds != null ? ctermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? j : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < yMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -247,7 +246,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.xSeriesWater[ctermInds != null ? ctermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < xMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -264,7 +263,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.xSeriesAmmonia[ctermInds != null ? ctermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < xMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -321,7 +320,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.zSeriesWater[ctermInds != null ? ctermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < zMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -338,7 +337,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.zSeriesAmmonia[ctermInds != null ? ctermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > 0) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > 0 && (ctermInds != null ? ctermInds[j - 1] : j - 1) >= ctermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < zMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -400,7 +399,7 @@ namespace MsLib.Fragment {
                         // 1, the loss at j = 3 points to slot 42.
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < bMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -417,7 +416,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.bSeriesAmmonia[ntermInds != null ? ntermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < bMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -475,7 +474,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.aSeriesWater[ntermInds != null ? ntermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < aMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -492,7 +491,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.aSeriesAmmonia[ntermInds != null ? ntermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < aMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -544,7 +543,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.cSeriesWater[ntermInds != null ? ntermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermWaterLossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < cMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
@@ -561,7 +560,7 @@ namespace MsLib.Fragment {
                         annotations[count] = (j < 200) ? FragmentSeries.cSeriesAmmonia[ntermInds != null ? ntermInds[j] : j] : null;
                         dependents[count] = (short)(dependentLosses ? dependentBase + j - bStart1 : -1);
                         if (calcNeighbors) {
-                            left[count] = (j > bStart1) ? (short)(count - 1) : (short)(-1);
+                            left[count] = (j > bStart1 && (ntermInds != null ? ntermInds[j - 1] : j - 1) >= ntermNh3LossInd) ? (short)(count - 1) : (short)(-1);
                             right[count] = (j < cMasses.Length - 1) ? (short)(count + 1) : (short)(-1);
                         }
                         count++;
