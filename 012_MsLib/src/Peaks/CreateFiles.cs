@@ -351,7 +351,7 @@ namespace MsLib.Peaks
 
                 // Buckets that are too small borrow neighbour buckets, first upward through higher
                 // centers and then downward once the top is reached. If all data together are
-                // still fewer than the minimum, down runs below 0 and indexing throws.
+                // still fewer than the minimum, all of them are used.
                 if (atomCounts.Count >= minimalDataPoints)
                 {
                     numberOfDatapoints = atomCounts.Count;
@@ -361,7 +361,7 @@ namespace MsLib.Peaks
                     List<int> newAtomCounts = new List<int>(atomCounts);
                     int up = i;
                     int down = i;
-                    while (newAtomCounts.Count < minimalDataPoints)
+                    while (newAtomCounts.Count < minimalDataPoints && (up + 1 < centers.Count || down > 0))
                     {
                         up++;
                         if (up < centers.Count)
