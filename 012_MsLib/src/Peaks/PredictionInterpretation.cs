@@ -88,7 +88,7 @@ namespace MsLib.Peaks
 			}
 
 			var featuresMinMax = Normalization.GetFeaturesMinMaxDict(charge, element, resolution);
-			var reader = new StreamReader(identifiedInRawFile + "_" + element + "_charge2.features.txt");
+			var reader = new StreamReader(identifiedInRawFile + "_" + element + "_charge" + charge.ToString() + ".features.txt");
 			// The header row of a features file starts with "seq"; every other row is data.
 			Regex firstLine = new Regex("^seq.*");
 			string line;
