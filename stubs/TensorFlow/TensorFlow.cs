@@ -47,11 +47,13 @@ namespace TensorFlow
 		public object GetValue() => value;
 	}
 
-	public class TFSession
+	public class TFSession : IDisposable
 	{
 		public TFGraph Graph { get; }
 
 		public TFSession(TFGraph graph) => Graph = graph;
+
+		public void Dispose() { }
 
 		public Runner GetRunner() => new Runner();
 

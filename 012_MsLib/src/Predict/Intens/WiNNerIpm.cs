@@ -275,22 +275,23 @@ namespace MsLib.Predict.Intens {
         {
             using (var graph = new TFGraph()) {
                 graph.Import(Model);
-                var session = new TFSession(graph);
-                var runner = session.GetRunner();
+                using (var session = new TFSession(graph)) {
+                    var runner = session.GetRunner();
 
-                // The model inputs
-                var modelInputName = graph["dense_1_input"][0];
-                // Every row has the same width, so the list becomes a 2-D float input batch with
-                // one row per cleavage site.
-                runner.AddInput(modelInputName, (Array) modelInput.ToArray());
+                    // The model inputs
+                    var modelInputName = graph["dense_1_input"][0];
+                    // Every row has the same width, so the list becomes a 2-D float input batch with
+                    // one row per cleavage site.
+                    runner.AddInput(modelInputName, (Array) modelInput.ToArray());
 
-                // The model output
-                runner.Fetch("output_node0", 0);
-                var output = runner.Run();
+                    // The model output
+                    runner.Fetch("output_node0", 0);
+                    var output = runner.Run();
 
-                var modelOutput = output[0];
-                
-                return (modelOutput);
+                    var modelOutput = output[0];
+
+                    return (modelOutput);
+                }
             }
         }
     }
