@@ -186,7 +186,7 @@ namespace MsLib.Search
                 if (hasAddVmods)
                 {
                     allVmods = ArrayUtils.Concat(vmods, Tables.FromStrings(sp.AdditionalVariableModifications));
-                    (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(lMods, vmods);
+                    (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(lMods, allVmods);
                 }
 
 
@@ -270,7 +270,7 @@ namespace MsLib.Search
                 if (hasAddVmods)
                 {
                     allVmods = ArrayUtils.Concat(vmods, Tables.FromStrings(sp.AdditionalVariableModifications));
-                    (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(lMods, vmods);
+                    (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(lMods, allVmods);
                 }
 
                 ICache<MassListKey, MassListValue> massListCache = CreateMassListCache(sp, nthreads);
