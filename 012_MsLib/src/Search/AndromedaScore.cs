@@ -692,6 +692,8 @@ namespace MsLib.Search
                     scores2 = ArrayUtils.SubArray(scores2, reverse);
                     counts1 = ArrayUtils.SubArray(counts1, reverse);
                     counts2 = ArrayUtils.SubArray(counts2, reverse);
+                    fragOverlaps1 = ArrayUtils.SubArray(fragOverlaps1, reverse);
+                    fragOverlaps2 = ArrayUtils.SubArray(fragOverlaps2, reverse);
                 }
                 theorMasses = ArrayUtils.SubArray(theorMasses, reverse);
                 mods1 = ArrayUtils.SubArray(mods1, reverse);
@@ -1549,17 +1551,23 @@ namespace MsLib.Search
                     {
                         pep.mass += mod.DeltaMass;
                         pep.modifications1.NTermModification = mod.Index;
-                        // Terminal labels are applied to both peptides, so the pair's mass
-                        // receives the delta twice.
-                        pep.mass += mod.DeltaMass;
-                        pep.modifications2.NTermModification = mod.Index;
+                        // Terminal labels are applied to both peptides when a second one is
+                        // present, so the pair's mass then receives the delta twice.
+                        if (sequence2 != null)
+                        {
+                            pep.mass += mod.DeltaMass;
+                            pep.modifications2.NTermModification = mod.Index;
+                        }
                     }
                     else
                     {
                         pep.mass += mod.DeltaMass;
                         pep.modifications1.CTermModification = mod.Index;
-                        pep.mass += mod.DeltaMass;
-                        pep.modifications2.CTermModification = mod.Index;
+                        if (sequence2 != null)
+                        {
+                            pep.mass += mod.DeltaMass;
+                            pep.modifications2.CTermModification = mod.Index;
+                        }
                     }
                 }
             }
