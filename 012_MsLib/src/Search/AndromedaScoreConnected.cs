@@ -362,6 +362,7 @@ namespace MsLib.Search
                     // 0, 1 or 2 matched sequence neighbours. The neighbour flags come from the
                     // first loop, so this must run after every fragment has been matched.
                     int connected = IsConnected(matchedInds[i], left, right, ms1Matched);
+                    int minRank = topIntLen > 0 ? matchedInds[i].Min(ii => (int) ranks[ii]) : 0;
                     // A peak ranked r in its window counts towards every top-x level from its rank
                     // upwards, so k[r] is a cumulative count of weighted matches among the top r+1
                     // peaks.
@@ -372,9 +373,8 @@ namespace MsLib.Search
                         k[r] += connectedScore;
                         for (int j = 0; j < topIntLen; j++)
                         {
-                            // This indexes ranks with the peak index i, while the first loop
-                            // indexes it with the fragment index.
-                            if (ranks[i] < topIntens[j])
+                            // The peak uses the best rank among the fragments matched to it.
+                            if (minRank < topIntens[j])
                             {
                                 // k is laid out as consecutive rows of args.topx entries: row 0
                                 // holds all fragments, and row j+1 holds fragments with rank below
