@@ -36,14 +36,17 @@ namespace MsLib.Search
         /// </summary>
         public void Parse (string fname)
         {
-            Reset (fname);
-            while (HasNext ()) {
-                handleEntry (Next ());
-                if (pleaseStop) {
-                    break;
+            try {
+                Reset (fname);
+                while (HasNext ()) {
+                    handleEntry (Next ());
+                    if (pleaseStop) {
+                        break;
+                    }
                 }
+            } finally {
+                Close ();
             }
-            Close ();
         }
 
         /// <summary>
@@ -169,6 +172,7 @@ namespace MsLib.Search
             else
             {
                 reader.BaseStream.Seek(0, SeekOrigin.Begin);
+                reader.DiscardBufferedData();
             }
         }
 
