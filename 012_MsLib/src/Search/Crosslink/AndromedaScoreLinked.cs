@@ -2047,13 +2047,13 @@ namespace MsLib.Search.Crosslink {
 		}
 
 		private static LinkPatternResult[] GetAllLinkPatterns(int sum1, int sum2, int unsatCount, int satCount, bool isDipeptide, MsCleavableSymmetry mscls, bool isMs3Cleavable) {
-			// Patterns depend only on the key's five values, so results are computed once and
+			// Patterns depend only on the key's values, so results are computed once and
 			// shared between threads. The lock covers both the lookup and the insert, because
 			// Dictionary is not safe for concurrent writers.
 			lock (locker) {
-				// The key holds sum1, sum2, unsatCount, satCount and isDipeptide only. Callers
-				// with equal values for these receive the same cached array.
-				var t = new Tuple<int, int, int, int, bool>(sum1, sum2, unsatCount, satCount, isDipeptide);
+				// The key holds sum1, sum2, unsatCount, satCount, isDipeptide, mscls and
+				// isMs3Cleavable. Callers with equal values for these receive the same cached array.
+				var t = new Tuple<int, int, int, int, bool, MsCleavableSymmetry, bool>(sum1, sum2, unsatCount, satCount, isDipeptide, mscls, isMs3Cleavable);
 				if (!linkPatternCache.ContainsKey(t)) {
 					var x = GetAllLinkPatternsImpl(sum1, sum2, unsatCount, satCount, isDipeptide, mscls, isMs3Cleavable);
 					linkPatternCache.Add(t, x);
@@ -2391,7 +2391,7 @@ namespace MsLib.Search.Crosslink {
 		}
 
 		private static readonly object locker = new object();
-		private static readonly Dictionary<Tuple<int, int, int, int, bool>, LinkPatternResult[]> linkPatternCache = new Dictionary<Tuple<int, int, int, int, bool>, LinkPatternResult[]>();
+		private static readonly Dictionary<Tuple<int, int, int, int, bool, MsCleavableSymmetry, bool>, LinkPatternResult[]> linkPatternCache = new Dictionary<Tuple<int, int, int, int, bool, MsCleavableSymmetry, bool>, LinkPatternResult[]>();
 
 		// specific positions, sum1 might be different, remains unresolved
 		private static Tuple<int, int>[] GetInterLinks(int[] c1, int[] c2, int[] perm) {
