@@ -172,6 +172,8 @@ namespace MsLib.Search.Crosslink
 
                     foreach (var mp in modifications)
                     {
+                        mp1.Clear();
+                        mp2.Clear();
                         List<int> pos1 = new List<int>();
                         List<int> pos2 = new List<int>();
                         for (int i = 0; i < sequence.Length; i++)
