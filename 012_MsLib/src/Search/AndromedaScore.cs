@@ -346,10 +346,8 @@ namespace MsLib.Search
             int[] binInds;
             if (massListCache != null)
             {
-                // The key holds no series type, so lists for different ETD series types share one
-                // key. The first list cached for a peptide is the one returned to later series
-                // types.
-                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, args.higherCharges, fixedMassesAas, charge, ipm != null && !(ipm is EmptyRankPredictionModel));
+                // The key holds the series type, so each ETD series type caches its own list.
+                MassListKeyEtd key = new MassListKeyEtd(peptideIndex, varMods, args.higherCharges, fixedMassesAas, charge, ipm != null && !(ipm is EmptyRankPredictionModel), type);
                 lock (locker)
                 {
                     if (massListCache.ContainsKey(key))

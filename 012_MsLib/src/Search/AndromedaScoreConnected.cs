@@ -138,7 +138,7 @@ namespace MsLib.Search
                 // Unlike the CID key, this key leaves out the neutral-loss flags. The ETD mass
                 // lists here are always built without losses.
                 var key = new MassListKeyEtd(peptideIndex, varMods, args.higherCharges,
-                    fixedMassesAas, charge, ipm != null && !(ipm is EmptyRankPredictionModel));
+                    fixedMassesAas, charge, ipm != null && !(ipm is EmptyRankPredictionModel), type);
                 lock (locker)
                 {
                     if (massListCache.ContainsKey(key))

@@ -2,6 +2,8 @@ using BaseLibS.Mol;
 using BaseLibS.Num;
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using MsLib.Fragment;
 
 namespace MsLib.Search
 {
@@ -30,9 +32,9 @@ namespace MsLib.Search
             this.cTermModification = cTermModification;
             this.higherCharges = higherCharges;
             this.fixedMassesAas = fixedMassesAas;
-            // Without ranks the charge is stored as 0, so keys that differ only in charge become
-            // the same key.
-            this.charge = hasRanks ? (short)charge : (short)0;
+            // The charge changes a list only through its ranks or its doubly charged fragments.
+            // Without both it is stored as 0, so keys that differ only in charge become the same key.
+            this.charge = hasRanks || higherCharges ? (short)charge : (short)0;
         }        
 
         public void Dispose()
@@ -45,10 +47,15 @@ namespace MsLib.Search
 
         internal virtual bool Equals(MassListKeyCid other)
         {
+            return FieldsEqual(other);
+        }
+
+        private bool FieldsEqual(MassListKey other)
+        {
             // Both keys having no variable modifications (null) counts as a match.
             return other.peptideIndex == peptideIndex
                 && (other.encodedMods == null && encodedMods == null ||
-                    Equals(other.encodedMods, encodedMods))
+                    other.encodedMods != null && encodedMods != null && other.encodedMods.SequenceEqual(encodedMods))
                 && other.higherCharges == higherCharges
                 && other.fixedMassesAas.EqualArrays(fixedMassesAas)
                 && other.nTermModification == nTermModification
@@ -83,7 +90,8 @@ namespace MsLib.Search
         {
             if (ReferenceEquals(null, obj)) return false;
             if (ReferenceEquals(this, obj)) return true;
-            return obj.GetType() == typeof(MassListKeyEtd) && Equals((MassListKeyEtd)obj);
+            if (obj.GetType() != GetType()) return false;
+            return obj is MassListKeyCid ? Equals((MassListKeyCid)obj) : FieldsEqual((MassListKey)obj);
         }
     }
 
@@ -114,7 +122,13 @@ namespace MsLib.Search
             if (hash == 0)
             {
                 int result = peptideIndex.GetHashCode();
-                result = (result * 397) ^ (encodedMods?.GetHashCode() ?? 0);
+                if (encodedMods != null)
+                {
+                    foreach (ushort m in encodedMods)
+                    {
+                        result = (result * 397) ^ m.GetHashCode();
+                    }
+                }
                 result = (result * 397) ^ higherCharges.GetHashCode();
                 result = (result * 397) ^ nTermModification.GetHashCode();
                 result = (result * 397) ^ cTermModification.GetHashCode();
@@ -136,11 +150,20 @@ namespace MsLib.Search
 
     internal class MassListKeyEtd : MassListKey
     {
+        private readonly EtdSeriesType type;
+
         internal MassListKeyEtd(long peptideIndex, PeptideModificationState varMods,
-            bool higherCharges, char[] fixedMassesAas, int charge, bool hasRanks) 
+            bool higherCharges, char[] fixedMassesAas, int charge, bool hasRanks, EtdSeriesType type) 
             : base(peptideIndex, EncodeMods(varMods), varMods.NTermModification, varMods.CTermModification,
                 higherCharges, fixedMassesAas, charge, hasRanks)
         {
+            this.type = type;
+        }
+
+        public override bool Equals(object obj)
+        {
+            // ETD keys also have to agree on the series type the list was built for.
+            return base.Equals(obj) && ((MassListKeyEtd)obj).type == type;
         }
 
         public override int GetHashCode()
@@ -148,11 +171,18 @@ namespace MsLib.Search
             if (hash == 0)
             {
                 int result = peptideIndex.GetHashCode();
-                result = (result * 397) ^ (encodedMods == null ? 0 : encodedMods.GetHashCode());
+                if (encodedMods != null)
+                {
+                    foreach (ushort m in encodedMods)
+                    {
+                        result = (result * 397) ^ m.GetHashCode();
+                    }
+                }
                 result = (result * 397) ^ higherCharges.GetHashCode();
                 result = (result * 397) ^ nTermModification.GetHashCode();
                 result = (result * 397) ^ cTermModification.GetHashCode();
                 result = (result * 397) ^ charge.GetHashCode();
+                result = (result * 397) ^ type.GetHashCode();
                 if (fixedMassesAas != null)
                 {
                     foreach (char aa in fixedMassesAas)
