@@ -20,9 +20,10 @@ namespace MsLib.Search{
       if(mp != null) return mp;
       // The second try uses the full modification set.
       if(hasAddVmods){
-        return GetModifiedPeptide(p, dmp, useModHash, allVmods, labelMods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);        
+        mp = GetModifiedPeptide(p, dmp, useModHash, allVmods, labelMods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod);
+        if(mp != null) return mp;
       }
-      // Reached only when the first try fails and no extra variable mods exist.
+      // Reached only when every try fails.
       throw new Exception("Modification reconstruction did not prove to be successful from a given ModifiedPeptide and the sequence it was pointing to.");
     }
 
