@@ -95,6 +95,8 @@ namespace MsLib.Search
                    other.includeContaminants.Equals(includeContaminants) &&
                    ArrayUtils.EqualArrays(other.enzymes, enzymes) &&
                    other.enzymeMode == enzymeMode &&
+                   other.independentEnzymes == independentEnzymes &&
+                   other.variationMode == variationMode &&
                    other.maxMissedCleavages == maxMissedCleavages &&
                    ArrayUtils.EqualArrays(other.fixedModifications, fixedModifications) &&
                    ArrayUtils.EqualArrays(other.variableModifications, variableModifications) &&
