@@ -70,8 +70,7 @@ namespace MsLib.Search
             {
                 return true;
             }
-            // variationMode is not compared here, so two requests differing only in it count as
-            // equal although GetPeptideString receives it.
+            // variationMode is compared here as well, since GetPeptideString receives it.
             return ArrayUtils.EqualArrays(other.fastaFiles, fastaFiles) &&
                    ArrayUtils.EqualArrays(other.fastaFilesPg, fastaFilesPg) &&
                    Equals(other.decoyStrategy, decoyStrategy) &&
@@ -83,6 +82,7 @@ namespace MsLib.Search
                    ArrayUtils.EqualArrays(other.fixedModifications, fixedModifications) &&
                    other.minPepLenNoEnzyme == minPepLenNoEnzyme &&
                    other.maxPepLenNoEnzyme == maxPepLenNoEnzyme &&
+                   other.variationMode == variationMode &&
                    other.disableMd5 == disableMd5;
         }
 
