@@ -205,7 +205,7 @@ namespace MsLib.Util {
                     }
                     else if (accession == "MS:1000579")
                     {
-                        sh.ScanType = ScanType.Ms2;
+                        sh.ScanType = ScanType.FullScan;
                     }
                     else if (accession == "MS:1000580")
                     {
@@ -490,9 +490,9 @@ namespace MsLib.Util {
             } while (!currentLine.Contains("<binaryDataArrayList"));
             string scanInfo = stringBuilder.ToString();
             int startPosition = scanInfo.IndexOf("<spectrum", StringComparison.InvariantCulture);
-            // The substring ends one character before "<binaryDataArrayList", and "</spectrum>" is
+            // The substring ends just before "<binaryDataArrayList", and "</spectrum>" is
             // appended so that the cut spectrum element is closed.
-            return scanInfo.Substring(startPosition, scanInfo.IndexOf("<binaryDataArrayList", StringComparison.InvariantCulture) - 1 - startPosition) + "</spectrum>";
+            return scanInfo.Substring(startPosition, scanInfo.IndexOf("<binaryDataArrayList", StringComparison.InvariantCulture) - startPosition) + "</spectrum>";
         }
 
 
