@@ -254,8 +254,8 @@ namespace PluginRawBrukerTdf {
                 while (reader.Read()) {
                     if (reader.IsDBNull(0)) continue;
                     int id = reader.GetInt32(0);
-                    // Parent is never read from the query. Every precursor gets -1.
-                    int parent = -1;
+                    // Parent is read from the query. A precursor without a parent gets -1.
+                    int parent = reader.IsDBNull(1) ? -1 : reader.GetInt32(1);
                     double largestPeakMz = reader.GetDouble(2);
                     double averageMz = reader.GetDouble(3);
                     // MonoisotopicMz may be null or non-numeric. Such values become NaN instead of
