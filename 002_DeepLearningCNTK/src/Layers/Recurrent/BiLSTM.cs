@@ -17,6 +17,8 @@ namespace DeepLearningCNTK.Layers.Recurrent
         public bool IsLastLstmLayer { get; }
 
         public Layer SelfStabilizerLayer { get; }
+
+        private Function _result;
         public BiLSTM(int outputDimension, bool usePeephole = true, bool isLastLstm = true, Layer selfStabilizerLayer = null, Activation activation = null, Activation recurrentActivation = null, Initializer kernelInitializer = null,
             Initializer recurrentInitializer = null, Initializer biasInitializer = null, Axis spliceAxis = null, string name = "BiLSTM")
             : base(name,outputDimension,
@@ -80,12 +82,20 @@ namespace DeepLearningCNTK.Layers.Recurrent
             // Splicing on axis 0 doubles the feature size. For example, OutputDimension 64 gives a
             // 128-wide output, which the next layer receives as its input.
             var biDirectionalLstmOutput = CNTKLib.Splice(inputVector, new Axis(0));
-            return Function.Alias(biDirectionalLstmOutput, Name);
+            _result = Function.Alias(biDirectionalLstmOutput, Name);
+            return _result;
         }
         public override int GetNumberParameters()
         {
+            if (_result != null)
+            {
+                int count = 0;
+                foreach (var parameter in _result.Parameters())
+                    count += parameter.Shape.TotalSize;
+                return count;
+            }
             if (OutputDimension != Int32.MinValue && InputDimension != Int32.MinValue)
-                return (InputDimension * OutputDimension + OutputDimension) * 4 + OutputDimension * InputDimension;
+                return (InputDimension * OutputDimension + OutputDimension * OutputDimension + OutputDimension) * 8;
             return 0;
         }
 
