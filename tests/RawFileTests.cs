@@ -135,6 +135,18 @@ namespace Tests
         }
 
         [Fact]
+        public void BrukerTdfPrecursorKeepsItsParentFrame()
+        {
+            string path = Path.Combine(dir, "run.d");
+            Directory.CreateDirectory(path);
+            WriteTdf(Path.Combine(path, "analysis.tdf"));
+            File.WriteAllLines(Path.Combine(path, "analysis.tdf_bin"), new[] { "calibration 100 0.1 1.5 -0.001", "1 0 1000 100" });
+            RawFileLayer pos = RawFileUtil.CreateRawFile(path).GetPosLayer(0);
+            // Precursor 7 was picked in MS1 frame 1.
+            Assert.Equal(1, pos.GetPasefPrecursorInfo(pos.GetPasefMsmsInfo(0).Precursor).Parent);
+        }
+
+        [Fact]
         public void FoldersAndFilesOfNoReaderAreNoRawFiles()
         {
             string folder = Path.Combine(dir, "other.d");
