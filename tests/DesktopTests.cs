@@ -130,5 +130,19 @@ namespace Tests
                 System.Diagnostics.Process.Start("pkill", "-f \"DorleRaServer.exe " + port + "$\"")?.WaitForExit();
             }
         }
+
+        [Fact]
+        public void ExpressSessionOpensMainWindow()
+        {
+            var wmodel = new WorkflowModel();
+            var server = new ServerSessionProxy();
+            server.Init(wmodel, true);
+            using (var form = new DorleRaMainForm(wmodel, server, new ClientModel(), ApplicationMode.Integrated, false))
+            {
+                form.Show();
+                Application.DoEvents();
+                Assert.True(form.FormData.ServerSessionProxy.IsExpress);
+            }
+        }
     }
 }
