@@ -212,5 +212,19 @@ namespace Tests
                 Assert.Equal(shown, new[] { panel.MinX, panel.MaxX, panel.MinY, panel.MaxY });
             }
         }
+
+        [Fact]
+        public void NextScanWithNoMsmsScanSelectedLeavesTheSelectionEmpty()
+        {
+            using (Form form = OpenViewer())
+            {
+                var settings = (ViewerSettings) All(form).OfType<HeatMapContainer>().First().HeatMapSettings;
+                var spectra = All(form).OfType<Ms2SpectrumContainer>().First();
+                // As after a selection rectangle in the map around no precursor.
+                settings.SelectedMs2Indices = new List<int>();
+                All(spectra).OfType<SpectrumViewerToolStrip>().First().GotoNext.PerformClick();
+                Assert.Empty(settings.SelectedMs2Indices);
+            }
+        }
     }
 }
