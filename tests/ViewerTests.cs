@@ -226,5 +226,32 @@ namespace Tests
                 Assert.Empty(settings.SelectedMs2Indices);
             }
         }
+
+        [Fact]
+        public void TwoRightClicksOnTheLastMassMarkerRemoveOnlyIt()
+        {
+            using (Form form = OpenViewer())
+            {
+                var container = All(form).OfType<HeatMapContainer>().First();
+                MassInfoStrip strip = All(container).OfType<BasicControl>().Select(c => c.View).OfType<MassInfoStrip>().First();
+                IHeatMapSettings settings = container.HeatMapSettings;
+                List<double> masses = settings.HeatMapData.GetMassTraces(settings.VisibleData);
+                List<BaseLibS.Graph.Color2> colors = settings.HeatMapData.GetMassTraceColors(settings.VisibleData);
+                int w = strip.Horizontal ? 200 : 20, h = strip.Horizontal ? 20 : 200;
+                masses.Clear();
+                colors.Clear();
+                masses.AddRange(new[] { strip.ViewToModel(50, w, h), strip.ViewToModel(150, w, h) });
+                colors.AddRange(new[] { BaseLibS.Graph.Color2.Red, BaseLibS.Graph.Color2.Blue });
+                // The pointer rests on the second marker and is right-clicked twice.
+                var e = strip.Horizontal ? new BasicMouseEventArgs(150, 5, w, h, false, false) : new BasicMouseEventArgs(5, 150, w, h, false, false);
+                strip.OnMouseMoved(e);
+                for (int i = 0; i < 2; i++)
+                {
+                    strip.OnMouseIsDown(e);
+                    strip.OnMouseIsUp(e);
+                }
+                Assert.Equal(new[] { strip.ViewToModel(50, w, h) }, masses);
+            }
+        }
     }
 }
