@@ -212,7 +212,7 @@ namespace DorleRaLib.Forms
                     _heatMapSettings.MultiMapVisibleData, _heatMapSettings.ZIndMin, _heatMapSettings.ZIndMax,
                     _heatMapSettings.Resolution,
                     _heatMapSettings.Wmodel.BasicParams.UseDotNetCore, _heatMapSettings.DiaInd);
-                valuesBuffer[_heatMapData.GetRawFilePath(RunIndex)] = values;
+                if (values != null) valuesBuffer[_heatMapData.GetRawFilePath(RunIndex)] = values;
             }
 
             // New values come first, then the stale image is dropped. Invalidate is marshalled to
