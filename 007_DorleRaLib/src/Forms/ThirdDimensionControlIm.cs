@@ -152,7 +152,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind > 0) {
                     MoveToIndMin(ind - 1);
-                }else if (ind < 0) {
+                }else if (ind < -1) {
                     MoveToIndMin((-2) - ind);
                 }
             } else {
@@ -168,7 +168,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind > 0) {
                     MoveToIndMax(ind - 1);
-                } else if (ind < 0) {
+                } else if (ind < -1) {
                     MoveToIndMax((-2) - ind);
                 }
             } else {
@@ -187,7 +187,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind >= 0 && ind < vals.Length - 1) {
                     MoveToIndMin(ind + 1);
-                } else if (ind < 0) {
+                } else if (ind < 0 && (-1) - ind < vals.Length) {
                     MoveToIndMin((-1) - ind);
                 }
             } else {
@@ -203,7 +203,7 @@ namespace DorleRaLib.Forms {
                 int ind = Array.BinarySearch(vals, value);
                 if (ind >= 0 && ind < vals.Length - 1) {
                     MoveToIndMax(ind + 1);
-                } else if (ind < 0) {
+                } else if (ind < 0 && (-1) - ind < vals.Length) {
                     MoveToIndMax((-1) - ind);
                 }
             } else {
