@@ -253,5 +253,57 @@ namespace Tests
                 Assert.Equal(new[] { strip.ViewToModel(50, w, h) }, masses);
             }
         }
+
+        [Fact]
+        public void ThirdDimensionStepsFromATypedValueOutsideTheValuesStayPut()
+        {
+            using (var selector = new ThirdDimensionSelectorControl())
+            {
+                // Ion mobility (values 0..99): one below the first value, then one above the last.
+                var im = All(selector).OfType<ThirdDimensionControlIm>().First();
+                TextBox imMin = All(im).OfType<TextBox>().First(t => t.Name == "textBoxMin");
+                TextBox imMax = All(im).OfType<TextBox>().First(t => t.Name == "textBoxMax");
+                imMin.Text = "0";
+                imMin.Text = "-1";
+                im.MoveLeft();
+                Assert.Equal("-1", imMin.Text);
+                imMax.Text = "99";
+                imMax.Text = "100";
+                im.MoveRight();
+                Assert.Equal("100", imMax.Text);
+
+                // m/z (values 200..2000), the same.
+                selector.SelectedIndex = 2;
+                var mz = All(selector).OfType<ThirdDimensionControlMz>().First();
+                TextBox mzBox = All(mz).OfType<TextBox>().First(t => t.Name == "textBoxMin");
+                mzBox.Text = "200";
+                mzBox.Text = "150";
+                mz.MoveLeft();
+                Assert.Equal("150", mzBox.Text);
+                mzBox.Text = "2000";
+                mzBox.Text = "2500";
+                mz.MoveRight();
+                Assert.Equal("2500", mzBox.Text);
+            }
+        }
+
+        [Fact]
+        public void RemovingASequenceTrackBeforeAnyProteinIsShownHidesIt()
+        {
+            var model = new DorleRaLib.Sequence.DorleRaMultiSequenceModel();
+            model.Init(new BaseLibS.Parse.Uniprot.FeatureType[0]);
+            model.GetTracksButton().PerformClick();
+            var form = Application.OpenForms.OfType<DorleRaLib.Sequence.TracksSelectionForm>().Last();
+            try
+            {
+                form.TracksTableView1.SetSelectedRow(1);
+                All(form).OfType<ToolStrip>().SelectMany(s => s.Items.Cast<ToolStripItem>()).First(b => b.ToolTipText == "Remove selection").PerformClick();
+                Assert.Equal(3, form.TrackCount);
+            }
+            finally
+            {
+                form.Dispose();
+            }
+        }
     }
 }
