@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using BaseLibS.Cl;
@@ -322,12 +323,12 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                 // modification. A C-terminal match skips the residue checks.
                 if (trueModifications.NTermModification == vmi)
                 {
-                    sb.Append("0").Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass).Append(separator);
+                    sb.Append("0").Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass.ToString(CultureInfo.InvariantCulture)).Append(separator);
                     hasVarMods = true;
                 }
                 else if (trueModifications.CTermModification == vmi)
                 {
-                    sb.Append(trueModifications.Modifications.Length + 1).Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass)
+                    sb.Append(trueModifications.Modifications.Length + 1).Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass.ToString(CultureInfo.InvariantCulture))
                         .Append(separator);
                     hasVarMods = true;
                 }
@@ -339,7 +340,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                         if (modificationIndex == vmi)
                         {
                             int position = j + 1;
-                            sb.Append(position).Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass).Append(separator);
+                            sb.Append(position).Append("-").Append("CHEMMOD:").Append(Tables.ModificationList[vmi].DeltaMass.ToString(CultureInfo.InvariantCulture)).Append(separator);
                             hasVarMods = true;
                         }
                     }
