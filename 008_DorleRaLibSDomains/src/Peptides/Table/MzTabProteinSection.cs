@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using BaseLibS.Mol;
 using BaseLibS.Ms.Data.Protein;
@@ -154,7 +155,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                         Modification mod = Tables.Modifications[ intMod[j] ];
                         // Appends to whatever the cell already holds. A cell that starts empty
                         // counts as an empty string.
-                        row[modificationCol] = row[modificationCol]?.ToString() + loc[k] + "-CHEMMOD:" + mod.DeltaMass + ",";
+                        row[modificationCol] = row[modificationCol]?.ToString() + loc[k] + "-CHEMMOD:" + mod.DeltaMass.ToString(CultureInfo.InvariantCulture) + ",";
                     }
                 }
                 //remove the last comma in the modifications column (applies to both Types and Locations combined)
