@@ -62,5 +62,23 @@ namespace Tests
             Assert.Equal(new[] { "10", "12" }, rows.Skip(1).Select(r => r[chargeCol]).Distinct().OrderBy(c => c));
             Assert.All(rows.Skip(1), r => Assert.InRange(double.Parse(r[massCol], CultureInfo.InvariantCulture), mass * (1 - 10e-6), mass * (1 + 10e-6)));
         }
+
+        [Fact]
+        public void TwoRawFilesGiveOneTableWithTheClustersOfEach()
+        {
+            WriteProteinRaw(Path.Combine(dir, "first.raw"), 8559.6163, new[] { 10 }, 3);
+            WriteProteinRaw(Path.Combine(dir, "second.raw"), 8559.6163, new[] { 12 }, 3);
+            string parameters = Path.Combine(dir, "params.json");
+            File.WriteAllText(parameters, "{ \"GroupParams\": [ { \"DeconvolutionPluginJsonStrings\": [] } ],\n" +
+                                          "  \"DefaultGroupParams\": { \"DeconvolutionPluginJsonStrings\": [] },\n" +
+                                          "  \"RawFileParams\": [ { \"FileName\": \"first.raw\", \"ParameterGroup\": 0 }, { \"FileName\": \"second.raw\", \"ParameterGroup\": 0 } ],\n" +
+                                          "  \"NumThreads\": 2, \"useDotNetCore\": false }");
+            int code = ProgramRunner.Run("DorleRaCmd.exe", "--topdown \"" + parameters + "\"", out string output);
+            Assert.True(code == 0, output);
+            string[][] rows = File.ReadAllLines(Path.Combine(dir, "combined", "txt", "isotopicClusters.txt")).Select(l => l.Split('\t')).ToArray();
+            int fileCol = Array.IndexOf(rows[0], "Raw File"), chargeCol = Array.IndexOf(rows[0], "Charge");
+            Assert.Equal(new[] { "10" }, rows.Skip(1).Where(r => r[fileCol].StartsWith("first")).Select(r => r[chargeCol]).Distinct());
+            Assert.Equal(new[] { "12" }, rows.Skip(1).Where(r => r[fileCol].StartsWith("second")).Select(r => r[chargeCol]).Distinct());
+        }
     }
 }
