@@ -228,6 +228,10 @@ namespace Tests
             {
                 Assert.Equal(Shared.Contains(peptideSequences[i]) ? "P1" : "P3", peptideProteins[i]);
             }
+            // ELTGAVPDLFR starts P1 after MK: its window of 15 residues before and 15 from it pads
+            // the missing 13 with underscores.
+            Assert.Equal("_____________MKELTGAVPDLFRSAEG",
+                Column(peptides, "N-term cleavage window")[Array.IndexOf(peptideSequences, Shared[0])]);
             string[] groups = File.ReadAllLines(Path.Combine(mqpar.TxtFolder, "proteinGroups.txt"));
             Assert.Equal(new[] { "P1", "P3" }, Column(groups, "Protein IDs").OrderBy(s => s));
         }
