@@ -48,6 +48,7 @@ namespace MsLib.Data.Peptide {
                 filePointers[i] = indexReader.ReadInt64();
                 entryIndex[i] = indexReader.ReadInt64();
             }
+            indexReader.Close();
         }
 
         private String PeptideFile => Path.Combine(folderName, "peptides");
