@@ -1206,15 +1206,14 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                 // throw.
                 Dictionary<string, int> ePepCounts = new Dictionary<string, int>();
                 foreach (string exp in allExperimentValues) {
-                    // The enzymes parameter is overwritten here with each experiment's own set.
-                    // Any later use of enzymes in this row sees the last experiment's value, not
-                    // the global one.
-                    enzymes = getEnzymes(exp);
-                    if (enzymes != null) {
+                    // Each experiment looks up its own enzyme set; the global enzymes stay as
+                    // given for the next rows.
+                    EquatableArray<string> expEnzymes = getEnzymes(exp);
+                    if (expEnzymes != null) {
                         // The indexer throws if the experiment's enzyme set is not among
                         // allEnzymes. Unlike the global check above, there is no explanatory
                         // message here.
-                        ePepCounts.Add(exp, peptideCounts[enzymes]);
+                        ePepCounts.Add(exp, peptideCounts[expEnzymes]);
                     } else {
                         // -1 marks an experiment without its own enzyme set; it is passed to the
                         // per-experiment iBAQ as its peptide count.
