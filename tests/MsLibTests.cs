@@ -73,6 +73,26 @@ namespace Tests {
             Assert.DoesNotContain("MAGK", peptides);
         }
 
+        [Fact]
+        public void GetModPeptideSetKeepsEachAdditionalModificationWithItsProteins() {
+            string fasta = Path.Combine(dir, "test.fasta");
+            File.WriteAllText(fasta, ">P1 first\n" + protein1 + "\n>P2 second\n" + protein2 + "\n");
+            var info = new FastaFileInfo(fasta, ">([^ ]*)", ">[^ ]* (.*)", "", "", "", "");
+            string cache = Path.Combine(dir, "m");
+            Directory.CreateDirectory(cache);
+            var controller = new PeptideListController(cache);
+            // Oxidation (M) applies to P1 only, Acetyl (K) to P2 only: of PEPTIDER and SAMPLEK, only
+            // SAMPLEK (P1) gains a variant.
+            var set = controller.GetModPeptideSet(cache, new[] { info }, new FastaFileInfo[0], null, false,
+                new[] { "Trypsin/P" }, EnzymeMode.Specific, false, 0, new string[0], new string[0], new string[0],
+                new string[0][], true, new[] { new[] { "Oxidation (M)" }, new[] { "Acetyl (K)" } },
+                new[] { new[] { "P1" }, new[] { "P2" } }, 4600, 3, 7, 25, 2, dir,
+                CalculationType.Thread, false, false, VariationMode.none, false);
+            int count = set.GetPeptidesInRange(0, 10000).Length;
+            set.Dispose();
+            Assert.Equal(3, count);
+        }
+
         // ---- mzML ----
 
         private static string Binary(double[] values, bool bits64, bool zlib) {
