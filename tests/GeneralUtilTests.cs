@@ -46,5 +46,26 @@ namespace Tests
 				File.Delete(file);
 			}
 		}
+
+		[Fact]
+		public void ReporterEvidenceWithChannelsCountedFromZeroKeepsEveryChannel()
+		{
+			var file = Path.Combine(Path.GetTempPath(), "evidence" + Guid.NewGuid() + ".txt");
+			File.WriteAllText(file,
+				"Sequence\tModified sequence\tProteins\tRaw file\tType\tCharge\tCalibrated retention time\t" +
+				"Calibrated retention time start\tCalibrated retention time finish\tIntensity\tPIF\t" +
+				"Reporter intensity 0\tReporter intensity 1\tReporter intensity corrected 0\tReporter intensity corrected 1\n" +
+				"AAK\t_AAK_\tP1\trawA\tMULTI-MSMS\t2\t10.5\t10\t11\t1000\t0.9\t10\t20\t11\t21\n" +
+				"CCK\t_CCK_\tP2\trawA\tMULTI-MSMS\t3\t20.25\t20\t21\t2000\t0.8\t30\t40\t31\t41\n");
+			try {
+				var info = new ProjectEvidenceInfo(file, 0, 0, null);
+				Assert.Equal(2, info.multiplicity);
+				Assert.Equal(new[] { 20.0, 40 }, info.reporterIntensities[1]);
+				Assert.Equal(new[] { 11.0, 31 }, info.reporterIntensitiesCorrected[0]);
+				Assert.Equal(new[] { 21.0, 41 }, info.reporterIntensitiesCorrected[1]);
+			} finally {
+				File.Delete(file);
+			}
+		}
 	}
 }
