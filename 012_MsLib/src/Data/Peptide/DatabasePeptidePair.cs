@@ -184,8 +184,7 @@ namespace MsLib.Data.Peptide
         }
 
         /// <summary>
-        /// The result always holds the input peptide. Each mod adds the input again plus at most
-        /// one modified copy, so duplicates here are left to the later conversion.
+        /// The result holds the input peptide once, and each mod adds at most one modified copy.
         /// </summary>
         private IEnumerable<ModifiedPeptidePair> ApplyMultiModification(ModifiedPeptidePair peptide, IEnumerable<Modification> mods, string sequence1, string sequence2, int maxMods,
             IDictionary<char, double> fixedMasses, Modification fixedNtermMod, Modification fixedCtermMod)
@@ -193,7 +192,6 @@ namespace MsLib.Data.Peptide
             var result = new List<ModifiedPeptidePair> { peptide };
             foreach (var mod in mods)
             {
-                result.Add(peptide);
                 var modifiedPeptide = ApplyMultiModification(peptide, mod, sequence1, sequence2, maxMods, fixedMasses, fixedNtermMod, fixedCtermMod);
                 if (modifiedPeptide != null)
                     result.Add(modifiedPeptide);
