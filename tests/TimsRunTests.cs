@@ -172,6 +172,13 @@ namespace Tests
             Assert.Contains("PROTA", proteins);
             Assert.Contains("PROTB", proteins);
             Assert.DoesNotContain("PROTC", proteins);
+            // Each data point of a feature is one frame of one mobility slice of one isotopic peak.
+            string all = Path.Combine(txt, "allPeptides.txt");
+            int[] Ints(string name) => Column(all, name).Select(int.Parse).ToArray();
+            int[] points = Ints("Number of data points"), frames = Ints("Number of frames"), isotopes = Ints("Number of isotopic peaks");
+            double[] mobility = Column(all, "Ion mobility index length").Select(x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            Assert.NotEmpty(points);
+            Assert.All(Enumerable.Range(0, points.Length), i => Assert.InRange<double>(points[i], 1, isotopes[i] * frames[i] * (mobility[i] / 3 + 1)));
         }
     }
 }
