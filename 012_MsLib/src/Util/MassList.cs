@@ -18,9 +18,8 @@ namespace MsLib.Util
         public MassListPeptideInfo PeptideInfo { get; set; }
 
         /// <summary>
-        /// fileIndex and multipletId are parallel lists, as are the two FDR lists. BinarySearch
-        /// below needs fileIndex and fileIndexFdr sorted, so files must be added in ascending
-        /// order.
+        /// fileIndex and multipletId are parallel lists, as are the two FDR lists. Files are added
+        /// in processing order, which fractions can make differ from ascending file order.
         /// </summary>
         private List<ushort> fileIndex = new List<ushort>();
         private List<int> multipletId = new List<int>();
@@ -239,12 +238,11 @@ namespace MsLib.Util
         }
 
         /// <summary>
-        /// Returns the file's position in fileIndex, or -1 when absent; relies on fileIndex being
-        /// sorted.
+        /// Returns the file's position in fileIndex, or -1 when absent.
         /// </summary>
         public int GetIndexFromFileIndex(int fileInd)
         {
-            var ind = fileIndex.BinarySearch((ushort)fileInd);
+            var ind = fileIndex.IndexOf((ushort)fileInd);
             if (ind >= 0)
             {
                 return ind;
@@ -263,7 +261,7 @@ namespace MsLib.Util
             {
                 return multipletId[ind];
             }
-            ind = fileIndexFdr.BinarySearch((ushort)fileInd);
+            ind = fileIndexFdr.IndexOf((ushort)fileInd);
             if (ind >= 0)
             {
                 return multipletIdFdr[ind];
@@ -273,18 +271,18 @@ namespace MsLib.Util
 
         public bool ContainsFileIndex(int fileInd)
         {
-            var ind = fileIndex.BinarySearch((ushort)fileInd);
+            var ind = fileIndex.IndexOf((ushort)fileInd);
             return ind >= 0;
         }
 
         public bool ContainsFileIndexFdr(int fileInd)
         {
-            var ind = fileIndex.BinarySearch((ushort)fileInd);
+            var ind = fileIndex.IndexOf((ushort)fileInd);
             if (ind >= 0)
             {
                 return true;
             }
-            ind = fileIndexFdr.BinarySearch((ushort)fileInd);
+            ind = fileIndexFdr.IndexOf((ushort)fileInd);
             return ind >= 0;
         }
 
