@@ -712,6 +712,10 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             {
                 this.InitReader();
             }
+            else
+            {
+                this.dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
+            }
 
             for (int i = 0; i < this.PeakCount; i++)
             {
@@ -738,9 +742,12 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             {
                 this.InitReader();
             }
+            else
+            {
+                // A reader left mid-file by an earlier seek is rewound before the sequential pass.
+                this.dataReader.BaseStream.Seek(0, SeekOrigin.Begin);
+            }
 
-            // Reading sequentially assumes the reader is positioned at the start. A reader left
-            // elsewhere by an earlier seek would misalign the records.
             for (int i = 0; i < this.PeakCount; i++)
             {
                 var p = new Peak(this.dataReader);
