@@ -26,7 +26,7 @@ namespace Tests
 
         private static readonly string[] Peptides = WorkflowRunTests.PeptidesA.Concat(WorkflowRunTests.PeptidesB).ToArray();
 
-        private string WriteParameterFile()
+        private string WriteParameterFile(bool fractionated = false)
         {
             string fasta = Path.Combine(dir, "proteins.fasta");
             File.WriteAllLines(fasta, new[]
@@ -40,7 +40,14 @@ namespace Tests
             string path = Path.Combine(dir, "mqpar.xml");
             XDocument doc = WorkflowRunTests.CreateParameterFile(path, Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw"));
             XElement root = doc.Root;
-            root.Element("paramGroupIndices").Elements().Last().Value = "1";
+            root.Element("paramGroupIndices").Elements().ElementAt(fractionated ? 0 : 1).Value = "1";
+            if (fractionated)
+            {
+                // run1, quantification only, is fraction 2 and run2 fraction 1, so the runs are
+                // matched in the order run2, run1.
+                root.Element("fractions").Elements().First().Value = "2";
+                root.Element("fractions").Elements().Last().Value = "1";
+            }
             root.Element("includeContaminants").Value = "False";
             root.Element("matchBetweenRuns").Value = "True";
             root.Element("matchingTimeWindow").Value = "0.7";
@@ -73,6 +80,19 @@ namespace Tests
             var e2 = WorkflowRunTests.Column(groups, "Intensity e2").Select(x => double.Parse(x, CultureInfo.InvariantCulture)).ToArray();
             Assert.Equal(2, e1.Length);
             Assert.All(Enumerable.Range(0, 2), i => Assert.InRange(e2[i] / e1[i], 0.45, 0.55));
+        }
+
+        [Fact]
+        public void QuantificationOnlyRunOfTheHigherFractionGetsItsPeptidesByMatching()
+        {
+            WorkflowRunTests.RunOnThreads(WriteParameterFile(true));
+            string evidence = Path.Combine(dir, "combined", "txt", "evidence.txt");
+            var sequences = WorkflowRunTests.Column(evidence, "Sequence");
+            var files = WorkflowRunTests.Column(evidence, "Raw file");
+            var types = WorkflowRunTests.Column(evidence, "Type");
+            var run1 = Enumerable.Range(0, files.Length).Where(i => files[i] == "run1").ToArray();
+            Assert.Equal(Peptides.OrderBy(s => s), run1.Select(i => sequences[i]).OrderBy(s => s));
+            Assert.All(run1, i => Assert.StartsWith("MULTI-MATCH", types[i]));
         }
     }
 }
