@@ -133,7 +133,7 @@ namespace MsLib.Fragment {
                         // derived from. Otherwise it stands alone with -1.
                         dependents[idx] = (short)(args.dependentLosses ? i : -1);
                         if (calcNeighbors) {
-                            left[idx]  = i > 0                ? (short)(idx - 1) : (short)-1;
+                            left[idx]  = i > 0 && (ctermInds != null ? ctermInds[i - 1] : i - 1) >= ctermWaterStartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < YIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -149,7 +149,7 @@ namespace MsLib.Fragment {
                         masses[idx] = YIons[i] - Molecule.massAmmonia;
                         dependents[idx] = (short)(args.dependentLosses ? i : -1);
                         if (calcNeighbors) {
-                            left[idx]  = i > 0                ? (short)(idx - 1) : (short)-1;
+                            left[idx]  = i > 0 && (ctermInds != null ? ctermInds[i - 1] : i - 1) >= ctermNh3StartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < YIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -224,7 +224,7 @@ namespace MsLib.Fragment {
                         // 20, bInd = 1 and i = 3 point to entry 22, which holds BIons[3].
                         dependents[idx] = (short)(args.dependentLosses ? bStart + i - bInd : -1);
                         if (calcNeighbors) {
-                            left[idx] = i > bInd ? (short)(idx - 1) : (short)-1;
+                            left[idx] = i > bInd && (ntermInds != null ? ntermInds[i - 1] : i - 1) >= ntermWaterStartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < BIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -240,7 +240,7 @@ namespace MsLib.Fragment {
                         masses[idx] = BIons[i] - Molecule.massAmmonia;
                         dependents[idx] = (short)(args.dependentLosses ? bStart + i - bInd : -1);
                         if (calcNeighbors) {
-                            left[idx] = i > bInd ? (short)(idx - 1) : (short)-1;
+                            left[idx] = i > bInd && (ntermInds != null ? ntermInds[i - 1] : i - 1) >= ntermNh3StartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < BIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -340,7 +340,7 @@ namespace MsLib.Fragment {
                         annotations[idx] = i < 200 ? FragmentSeries.ySeriesWater[ctermInds != null ? ctermInds[i] : i] : null;
                         dependents[idx] = (short)(args.dependentLosses ? i : -1);
                         if (calcNeighbors) {
-                            left[idx]  = i > 0                ? (short)(idx - 1) : (short)-1;
+                            left[idx]  = i > 0 && (ctermInds != null ? ctermInds[i - 1] : i - 1) >= ctermWaterStartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < YIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -357,7 +357,7 @@ namespace MsLib.Fragment {
                         annotations[idx] = i < 200 ? FragmentSeries.ySeriesAmmonia[ctermInds != null ? ctermInds[i] : i] : null;
                         dependents[idx] = (short)(args.dependentLosses ? i : -1);
                         if (calcNeighbors) {
-                            left[idx]  = i > 0                ? (short)(idx - 1) : (short)-1;
+                            left[idx]  = i > 0 && (ctermInds != null ? ctermInds[i - 1] : i - 1) >= ctermNh3StartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < YIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -431,7 +431,7 @@ namespace MsLib.Fragment {
                         annotations[idx] = (i < 200 ? FragmentSeries.bSeriesWater[ntermInds != null ? ntermInds[i] : i] : null);
                         dependents[idx] = (short)(args.dependentLosses ? bStart + i - bInd : -1);
                         if (calcNeighbors) {
-                            left[idx] = i > bInd ? (short)(idx - 1) : (short)-1;
+                            left[idx] = i > bInd && (ntermInds != null ? ntermInds[i - 1] : i - 1) >= ntermWaterStartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < BIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
@@ -448,7 +448,7 @@ namespace MsLib.Fragment {
                         annotations[idx] = (i < 200 ? FragmentSeries.bSeriesAmmonia[ntermInds != null ? ntermInds[i] : i] : null);
                         dependents[idx] = (short)(args.dependentLosses ? bStart + i - bInd : -1);
                         if (calcNeighbors) {
-                            left[idx] = i > bInd ? (short)(idx - 1) : (short)-1;
+                            left[idx] = i > bInd && (ntermInds != null ? ntermInds[i - 1] : i - 1) >= ntermNh3StartInd ? (short)(idx - 1) : (short)-1;
                             right[idx] = i < BIons.Length - 1 ? (short)(idx + 1) : (short)-1;
                         }
                         idx++;
