@@ -54,7 +54,7 @@ namespace MsLib.Search
             if (sp.HasAdditionalVariableModifications)
             {
                 allVmods = ArrayUtils.Concat(vmods, Tables.FromStrings(sp.AdditionalVariableModifications));
-                (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(labelMods, vmods);
+                (allDependentMods, hasAllDependentMods) = PepUtils.CreateDependentMods(labelMods, allVmods);
             }
         }
 
