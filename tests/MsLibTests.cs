@@ -128,7 +128,7 @@ namespace Tests {
 
         /// <summary>Writes an indexed mzML file with one MS1 and one zlib-compressed MS2 spectrum, which holds the
         /// b and y ions of peptide, fragmented by CID, if one is given.</summary>
-        private string WriteMzMl(string peptide = null) {
+        private string WriteMzMl(string peptide = null, string indent = "  ") {
             var ions = peptide == null ? new List<(double, double)> { (101.5, 7), (202.25, 9) } : WorkflowRunTests.Fragments(peptide);
             double mz = peptide == null ? 450.75 : (peptide.Sum(c => WorkflowRunTests.Residues[c]) + WorkflowRunTests.Water) / 2 + WorkflowRunTests.Proton;
             var sb = new StringBuilder();
@@ -139,7 +139,7 @@ namespace Tests {
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
-                      "  <binaryDataArrayList count=\"2\">\n" +
+                      indent + "<binaryDataArrayList count=\"2\">\n" +
                       Array("MS:1000514", new[] { 500.25, 300.5, 400.125 }, true, false) +
                       Array("MS:1000515", new[] { 10.0, 30.0, 20.0 }, true, false) +
                       "</binaryDataArrayList>\n</spectrum>\n");
@@ -150,7 +150,7 @@ namespace Tests {
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"" + WorkflowRunTests.F(mz) + "\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000041\" name=\"charge state\" value=\"2\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"" + (peptide == null ? "MS:1000598\" name=\"ETD" : "MS:1000133\" name=\"CID") + "\" value=\"\"/>\n" +
-                      "  <binaryDataArrayList count=\"2\">\n" +
+                      indent + "<binaryDataArrayList count=\"2\">\n" +
                       Array("MS:1000514", ions.Select(i => i.Item1).ToArray(), false, true) +
                       Array("MS:1000515", ions.Select(i => i.Item2).ToArray(), false, true) +
                       "</binaryDataArrayList>\n</spectrum>\n");
@@ -188,6 +188,14 @@ namespace Tests {
             Assert.Equal(450.75, header.PrecursorMz, 6);
             Assert.Equal(2, header.PrecursorCharge);
             Assert.Equal(BaseLibS.Ms.FragmentationTypeEnum.Etd, header.FragmentationType);
+        }
+
+        [Fact]
+        public void MzMlReadsHeaderOfFileWithoutIndentation() {
+            // The binary array list follows the last cvParam's closing bracket directly.
+            MzMl.ScanHeader header = new MzMl(WriteMzMl(indent: "")).GetScanHeader(6);
+            Assert.Equal(2, header.PrecursorCharge);
+            Assert.Equal(450.75, header.PrecursorMz, 6);
         }
 
         [Fact]
