@@ -229,6 +229,39 @@ namespace Tests {
         }
 
         [Fact]
+        public void StandaloneSearchOfTwoEtdSpectraOfOnePeptideScoresBoth() {
+            // The second spectrum scores the candidates of the first again, through their cached mass lists.
+            string fasta = Path.Combine(dir, "proteins.fasta");
+            File.WriteAllText(fasta, ">PROTA\n" + WorkflowRunTests.Protein(WorkflowRunTests.PeptidesA) + "\n");
+            string apar = Path.Combine(dir, "search.apar");
+            File.WriteAllLines(apar, new[] {
+                "enzymes=Trypsin/P", "enzyme mode=specific", "decoy mode=reverse", "fixed modifications=", "variable modifications=",
+                "multi modifications=", "max combinations=60", "max peptide mass=4000", "peptide mass tolerance=20",
+                "peptide mass tolerance unit=ppm", "fragment mass tolerance=20", "fragment mass tolerance unit=ppm", "top peaks=1",
+                "number of candidates=10", "internal fragment aas=", "import intensity predictions=", "fragmentation type=ETD", "cache size=350000",
+                "fasta file path=" + fasta
+            });
+            string peptide = WorkflowRunTests.PeptidesA[0];
+            var ions = WorkflowRunTests.Fragments(peptide);
+            double mz = (peptide.Sum(c => WorkflowRunTests.Residues[c]) + WorkflowRunTests.Water) / 2 + WorkflowRunTests.Proton;
+            string apl = Path.Combine(dir, "run1.apl");
+            using (var writer = new StreamWriter(apl)) {
+                for (int i = 1; i <= 2; i++) {
+                    AplParser.WriteBlock(writer, mz, BaseLibS.Ms.FragmentationTypeEnum.Etd, 2, "RawFile: run1 Index: " + i + " Precursor: 0",
+                        ions.Select(x => x.Item1).ToArray(), ions.Select(x => (float) x.Item2).ToArray());
+                }
+            }
+            var errors = new List<string>();
+            Assert.Equal(0, new SearchFileStandalone().Start(2, new[] { apl }, new[] { apar }, null,
+                true, 0, null, errors.Add, CalculationType.Thread, false, false));
+            Assert.Empty(errors);
+            // Each spectrum's hit, scored by its y ions in the series types that hold them.
+            string[] hits = File.ReadAllLines(Path.Combine(dir, "run1.res")).Where(l => !l.StartsWith(">") && !l.StartsWith("FixedMods=")).ToArray();
+            Assert.Equal(2, hits.Length);
+            Assert.All(hits, h => Assert.True(double.Parse(h.Split('\t')[1], System.Globalization.CultureInfo.InvariantCulture) > 0));
+        }
+
+        [Fact]
         public void StandaloneSearchRejectsPeakListOfUnknownExtension() {
             string mgf = Path.Combine(dir, "run1.mgf");
             File.WriteAllText(mgf, "");
