@@ -1262,10 +1262,11 @@ namespace MsLib.Search
             // The second peptide shares one position index space with the first. With lengths 5
             // and 4: 0 is N-term 1, 1 to 5 are residues of peptide 1, 6 is C-term 1, 7 is N-term
             // 2, 8 to 11 are residues of peptide 2, and 12 is C-term 2.
-            string ss2 = p.Peptide2.Sequence;
-            bool isProteinNterm2 = p.Peptide2.IsProteinNterm;
-            bool isProteinCterm2 = p.Peptide2.IsProteinCterm;
-            for (int i = 0; i < labelMods.Length; i++)
+            // A pair without a second peptide labels the first one only.
+            string ss2 = p.Peptide2?.Sequence ?? "";
+            bool isProteinNterm2 = p.Peptide2?.IsProteinNterm ?? false;
+            bool isProteinCterm2 = p.Peptide2?.IsProteinCterm ?? false;
+            for (int i = 0; p.Peptide2 != null && i < labelMods.Length; i++)
             {
                 Modification2 labelMod = labelMods[i];
                 Modification2[] dependentMods = dependentModifications[i];
