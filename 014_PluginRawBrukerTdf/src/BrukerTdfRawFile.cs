@@ -322,7 +322,7 @@ namespace PluginRawBrukerTdf
                     // own intensity.
                     dict.TryGetValue(ind, out prev);
                     // The sum is done in uint and can wrap if many scans hit one index.
-                    dict[ind] = (uint)(intensity + prev);
+                    dict[ind] = intensity + prev;
                 }
             }
 
