@@ -55,9 +55,7 @@ namespace DorleRaPLib
             var tableControl = new TableControlShotgun(viewerControl.Settings);
             var multiSequenceControl = new UtilsWf.Msa.MultiSequenceControl();
             tableControl.MultiSequenceModel = new DorleRaMultiSequenceModel();
-            // The cast throws if DorleRaMultiSequenceModel is ever replaced by a type that does
-            // not derive from UtilsWf.Msa.MultiSequenceModel.
-            multiSequenceControl.Model = (UtilsWf.Msa.MultiSequenceModel)tableControl.MultiSequenceModel;
+            multiSequenceControl.Model = tableControl.MultiSequenceModel;
             multiSequenceControl.AddButton(tableControl.MultiSequenceModel.GetTracksButton());
             lowerPanel = multiSequenceControl;
             tableControl.SequenceWindow = multiSequenceControl;
