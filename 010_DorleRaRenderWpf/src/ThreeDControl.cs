@@ -71,7 +71,7 @@ namespace DorleRaRenderWpf
 		internal void SaveImage()
 		{
 			System.Windows.Controls.PrintDialog pdlg = new System.Windows.Controls.PrintDialog();
-			if ((bool)pdlg.ShowDialog().GetValueOrDefault())
+			if (pdlg.ShowDialog().GetValueOrDefault())
 			{
 				pdlg.PrintVisual(this, "3D peaks");
 			}
