@@ -209,8 +209,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return double.NaN;
             }
-            double p = IntensityFractionsWindow[ind];
-            return p;
+            return IntensityFractionsWindow[ind];
         }
 
         public double GetMs2ParentIntensityFractionTotal(int ind)
@@ -227,8 +226,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return double.NaN;
             }
-            double p = IntensityFractionsTotal[ind];
-            return p;
+            return IntensityFractionsTotal[ind];
         }
 
         public double GetMs2ParentBasePeakFraction(int ind)
@@ -245,8 +243,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return double.NaN;
             }
-            double p = BasePeakFractions[ind];
-            return p;
+            return BasePeakFractions[ind];
         }
 
         public double GetMs2ParentIntensityFractionMs(int ind)
@@ -263,8 +260,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return double.NaN;
             }
-            double p = IntensityFractionsMs?[ind] ?? double.NaN;
-            return p;
+            return IntensityFractionsMs?[ind] ?? double.NaN;
         }
         
         internal int IsotopeClusterCountChargeGreaterOne
@@ -713,8 +709,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return null;
             }
-            IsotopePatternM ic = IsotopePatterns[index];
-            return ic;
+            return IsotopePatterns[index];
         }
 
         void InitReader()
@@ -1896,8 +1891,7 @@ namespace DorleRaLibS.Domains.Metabolites.Data
             {
                 return -1;
             }
-            int ipsm = msmsScanNumberToPeakIndex[scanNumber];
-            return ipsm;
+            return msmsScanNumberToPeakIndex[scanNumber];
         }
 
         /// <summary>
