@@ -290,8 +290,7 @@ namespace PluginRawThermo
         private float GetRt(int scanNumber)
         {
             if (!this.preInitialized) this.PreInit();
-            double temp = rawFile.RetentionTimeFromScanNumber(scanNumber);
-            return (float)temp;
+            return (float)rawFile.RetentionTimeFromScanNumber(scanNumber);
         }
 
         private float GetTic(int scanNumber)
