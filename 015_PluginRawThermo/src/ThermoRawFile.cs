@@ -82,7 +82,7 @@ namespace PluginRawThermo
                 string[] labels, values;
                 MsLevel msLevel;
                 SignalType signalType;
-                double min, max, tic, monoisoMz, ms2IsolationWindow;
+                double min, max, basepeakIntensity, monoisoMz, ms2IsolationWindow;
                 int arraySize;
                 GetTrailerExtraForScanNum(scanNumber, out oLabels, out oValues, out arraySize);
                 labels = (string[])oLabels;
@@ -141,13 +141,11 @@ namespace PluginRawThermo
                         break;
                 }
 
-                double temporyValue1, basepeakMz;
-                GetScanHeaderInfoForScanNum(scanNumber, out min, out max, out temporyValue1, out basepeakMz, out tic);
+                double tic, basepeakMz;
+                GetScanHeaderInfoForScanNum(scanNumber, out min, out max, out tic, out basepeakMz, out basepeakIntensity);
                 scanInfo.min = min;
                 scanInfo.max = max;
-                // The value stored as base peak intensity is the TIC out-parameter, not
-                // temporyValue1 or basepeakMz.
-                scanInfo.basepeakIntensity = (float)tic;
+                scanInfo.basepeakIntensity = (float)basepeakIntensity;
                 scanInfo.resolution = GetResolution(labels, values);
                 scanInfo.elapsedTime = GetElapsedScanTime(labels, values);
                 scanInfo.faimsVoltageOn = GetFaims(labels, values, out scanInfo.faimsCv);
@@ -296,8 +294,8 @@ namespace PluginRawThermo
         private float GetTic(int scanNumber)
         {
             if (!this.preInitialized) this.PreInit();
-            double tic, min, max, temporyValue1, temporyValue2;
-            GetScanHeaderInfoForScanNum(scanNumber, out min, out max, out tic, out temporyValue1, out temporyValue2);
+            double tic, min, max, basepeakMz, basepeakIntensity;
+            GetScanHeaderInfoForScanNum(scanNumber, out min, out max, out tic, out basepeakMz, out basepeakIntensity);
             return (float)tic;
         }
 
