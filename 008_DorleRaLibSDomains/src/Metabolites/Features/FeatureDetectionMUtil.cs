@@ -36,7 +36,7 @@ namespace DorleRaLibS.Domains.Metabolites.Features
             // The per-file folder is wiped once, before both ion modes. Each mode then writes into
             // it, and wiping inside the per-mode call would delete the other mode's output.
             FileUtils.Rmdir(folder);
-            DirectoryInfo dir = Directory.CreateDirectory(folder);
+            Directory.CreateDirectory(folder);
 
             // Positive mode runs first, then negative. Each call builds its own layer from the raw
             // file.
