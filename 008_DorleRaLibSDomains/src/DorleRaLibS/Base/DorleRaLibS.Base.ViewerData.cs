@@ -445,7 +445,7 @@ namespace DorleRaLibS.Base
                     return CalcMzTracesIso(isoEvidence, CombinedData, pll, groupParams.GetLabels());
                 }
 
-                if (evidence is PeakMsmsEvidence peakEvidence)
+                if (evidence is PeakMsmsEvidence)
                 {
                     return CalcMzTracesPeak(groupParams.GetLabels(), evidence, CombinedData,
                         groupParams.fixedModifications);
