@@ -522,9 +522,6 @@ namespace DorleRaLibS.Domains.Metabolites.Matching {
             deltaCurve = WindowMedian(deltaCurve);
             List<int> finalIndices = new List<int>();
             for (int i = 0; i < diff.Length; i++) {
-                double diff1 = ms1Rt1[i];
-                double diff2 = diff[i];
-                int idxmin = tlCurve.ClosestIndex(diff1);
                 finalIndices.Add(i);
             }
             int[] finalIndices1 = finalIndices.ToArray();
