@@ -87,8 +87,8 @@ namespace PluginRawBrukerTdf {
                         double collisionEnergy = reader.GetDouble(5);
                         // The first row of a window group creates its DiaWindowGroup, and later
                         // rows append windows to it in query order.
-                        var i = !result.ContainsKey(wg) ? new DiaWindowGroup() : null;
-                        if (i != null) result.Add(wg, i);
+                        var newGroup = !result.ContainsKey(wg) ? new DiaWindowGroup() : null;
+                        if (newGroup != null) result.Add(wg, newGroup);
                         result[wg].Add(scanNumBegin, scanNumEnd, isolationMz, isolationWidth, collisionEnergy);
                     }
             }
