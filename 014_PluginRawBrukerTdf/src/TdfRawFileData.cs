@@ -264,10 +264,10 @@ namespace PluginRawBrukerTdf {
                     double monoisotopicMz;
                     if (!Parser.TryDouble(monoMz, out monoisotopicMz))
                         monoisotopicMz = double.NaN;
-                    string cng = Parser.ToString(reader.GetValue(5));
+                    string chargeString = Parser.ToString(reader.GetValue(5));
                     int charge;
                     // A charge that is missing or unparsable defaults to 2.
-                    if (!Parser.TryInt(cng, out charge))
+                    if (!Parser.TryInt(chargeString, out charge))
                         charge = 2;
                     // ScanNumber is kept as a double because the column may hold fractional scan
                     // positions.
