@@ -149,10 +149,9 @@ namespace DeepLearningCNTK.Layers.Recurrent
         /// </summary>
         public static Function LSTMNet(Variable input, int outDim, DeviceDescriptor device, string outputName)
         {
-            int numOutputClasses = outDim;
             int cellDim = outDim;
             Func<Variable, Function> pastValueRecurrenceHook = (x) => CNTKLib.PastValue(x);
-            var LSTMH = LSTMPComponentWithSelfStabilization<float>(input, NDShape.CreateNDShape(new[] { numOutputClasses }),
+            var LSTMH = LSTMPComponentWithSelfStabilization<float>(input, NDShape.CreateNDShape(new[] { outDim }),
                 NDShape.CreateNDShape(new[] { cellDim }), pastValueRecurrenceHook, pastValueRecurrenceHook, device);
             var LSTMHFn = LSTMH.Item1;
             var thoughtVectorFn = CNTKLib.SequenceLast(LSTMHFn);
