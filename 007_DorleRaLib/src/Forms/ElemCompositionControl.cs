@@ -97,7 +97,7 @@ namespace DorleRaLib.Forms
                     DataRow2 row = results2Table.GetRow(i);
                     // The annotation uses the plain-digit formula, with the ppm error appended
                     // when present. For example, "C6H12O6 // 1.5".
-                    string formula = ((object)row["Formula2"])?.ToString() ?? "";
+                    string formula = row["Formula2"]?.ToString() ?? "";
                     object dm = row["dm [ppm]"];
                     string ppm = "";
                     if (dm != null)
@@ -548,7 +548,7 @@ namespace DorleRaLib.Forms
                 row["dm [ppm]"] = null;
                 row["DU"] = null;
                 row["Time [sec]"] = null;
-                SetProgress((int)(r * 100) / (int)results2Table.RowCount);
+                SetProgress(r * 100 / (int)results2Table.RowCount);
                 resultsTableView2.Invalidate(true);
             }
             // Calculate, Load and Delete are disabled while the worker runs, so a second run, a
@@ -622,7 +622,7 @@ namespace DorleRaLib.Forms
                 row["Time [sec]"] = span.TotalSeconds;
                 // Progress is an integer percent of rows done. For example, row 3 of 8 gives 300 /
                 // 8 = 37.
-                SetProgress((int)(r * 100) / (int)results2Table.RowCount);
+                SetProgress(r * 100 / (int)results2Table.RowCount);
             }
             // Button state must be restored on the UI thread, so it goes through Invoke.
             this.Invoke(new Action(Calc2End));
