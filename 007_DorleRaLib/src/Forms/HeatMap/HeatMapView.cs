@@ -906,13 +906,13 @@ namespace DorleRaLib.Forms.HeatMap
             // instead of starting a drag.
             if (e.X > e.Width - size.Width && e.Y < size.Height)
             {
-                OnMouseIsDownOverview((int)e.X, (int)(e.Y - e.Height + size.Height), (int)e.Width, (int)e.Height);
+                OnMouseIsDownOverview(e.X, (int)(e.Y - e.Height + size.Height), e.Width, e.Height);
             }
             else
             {
-                _indicatorX1 = (int)e.X;
+                _indicatorX1 = e.X;
                 _indicatorX2 = _indicatorX1;
-                _indicatorY1 = (int)e.Y;
+                _indicatorY1 = e.Y;
                 _indicatorY2 = _indicatorY1;
             }
         }
@@ -964,7 +964,7 @@ namespace DorleRaLib.Forms.HeatMap
                 case ZoomablePlaneMouseMode.Move:
                     if (HasMoved())
                     {
-                        FireMove((int)e.Width, (int)e.Height);
+                        FireMove(e.Width, e.Height);
                     }
                     break;
                 case ZoomablePlaneMouseMode.Select:
@@ -973,15 +973,15 @@ namespace DorleRaLib.Forms.HeatMap
                         var alt = e.ControlPressed;
                         // The larger view y is passed as the lower bound, because view y grows
                         // downwards while retention time grows upwards.
-                        SelectMs2(MinIndicatorX, MaxIndicatorX, MaxIndicatorY, MinIndicatorY, alt, (int)e.Width, (int)e.Height, 0);
+                        SelectMs2(MinIndicatorX, MaxIndicatorX, MaxIndicatorY, MinIndicatorY, alt, e.Width, e.Height, 0);
                         HeatMapSettings.Ms2SelectionChanged();
                     }
                     break;
                 case ZoomablePlaneMouseMode.DefineWindow:
                     if (HasMoved())
                     {
-                        DefineWindow(ViewToModelX(MinIndicatorX, (int)e.Width), ViewToModelX(MaxIndicatorX, (int)e.Width),
-                            ViewToModelY(MaxIndicatorY, (int)e.Height), ViewToModelY(MinIndicatorY, (int)e.Height));
+                        DefineWindow(ViewToModelX(MinIndicatorX, e.Width), ViewToModelX(MaxIndicatorX, e.Width),
+                            ViewToModelY(MaxIndicatorY, e.Height), ViewToModelY(MinIndicatorY, e.Height));
                     }
                     break;
             }
@@ -1069,14 +1069,14 @@ namespace DorleRaLib.Forms.HeatMap
                 case ZoomablePlaneMouseMode.Move:
                     if (!HasMoved())
                     {
-                        _indicatorX1 = (int)e.X;
+                        _indicatorX1 = e.X;
                         // A single click in Move mode pans the clicked point to the view centre.
                         // The offset is clamped to the total range first.
-                        _indicatorX2 = (int)e.Width / 2;
-                        _indicatorY1 = (int)e.Y;
-                        _indicatorY2 = (int)e.Height / 2;
-                        MoveIntoRanges((int)e.Width, (int)e.Height);
-                        FireMove((int)e.Width, (int)e.Height);
+                        _indicatorX2 = e.Width / 2;
+                        _indicatorY1 = e.Y;
+                        _indicatorY2 = e.Height / 2;
+                        MoveIntoRanges(e.Width, e.Height);
+                        FireMove(e.Width, e.Height);
                         _indicatorX1 = -1;
                         _indicatorX2 = -1;
                         _indicatorY1 = -1;
@@ -1089,7 +1089,7 @@ namespace DorleRaLib.Forms.HeatMap
                     if (!HasMoved())
                     {
                         var alt = e.ControlPressed;
-                        SelectMs2At((int)e.X, (int)e.Y, alt, (int)e.Width, (int)e.Height, 0);
+                        SelectMs2At(e.X, e.Y, alt, e.Width, e.Height, 0);
                         HeatMapSettings.Ms2SelectionChanged();
                     }
                     break;
@@ -1105,7 +1105,7 @@ namespace DorleRaLib.Forms.HeatMap
                         _heatMapSettings.WindowYMin = double.NaN;
 
                         var alt = e.ControlPressed;
-                        SelectMs2At((int)e.X, (int)e.Y, alt, (int)e.Width, (int)e.Height, 0);
+                        SelectMs2At(e.X, e.Y, alt, e.Width, e.Height, 0);
                         HeatMapSettings.Ms2SelectionChanged();
                         Invalidate();
                     }
@@ -1143,17 +1143,17 @@ namespace DorleRaLib.Forms.HeatMap
             }
             else
             {
-                _indicatorX2 = (int)e.X;
+                _indicatorX2 = e.X;
                 _indicatorX2 = Math.Max(0, _indicatorX2);
                 // The drag end is clamped to the visible pixel area, from 0 to width-1 and from 0
                 // to height-1.
-                _indicatorX2 = Math.Min((int)e.Width - 1, _indicatorX2);
-                _indicatorY2 = (int)e.Y;
+                _indicatorX2 = Math.Min(e.Width - 1, _indicatorX2);
+                _indicatorY2 = e.Y;
                 _indicatorY2 = Math.Max(0, _indicatorY2);
-                _indicatorY2 = Math.Min((int)e.Height - 1, _indicatorY2);
+                _indicatorY2 = Math.Min(e.Height - 1, _indicatorY2);
                 if (MouseMode == ZoomablePlaneMouseMode.Move)
                 {
-                    MoveIntoRanges((int)e.Width, (int)e.Height);
+                    MoveIntoRanges(e.Width, e.Height);
                 }
                 Invalidate();
             }
