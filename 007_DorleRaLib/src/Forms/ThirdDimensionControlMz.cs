@@ -108,9 +108,7 @@ namespace DorleRaLib.Forms {
         /// </summary>
         public double SliderMinValue {
             get {
-                string val = "0";
-                val = textBoxMin.Text;
-                return Parser.TryDouble(val, out double returnValue) ? returnValue : 0;
+                return Parser.TryDouble(textBoxMin.Text, out double returnValue) ? returnValue : 0;
             }
         }
 
