@@ -163,8 +163,6 @@ namespace DorleRaLib.Forms {
 
         private static void Process(IEnumerable<int> ms2FrameInds, out int[] ms2FrameIndsMin, out int[] ms2FrameIndsMax,
             out double[] ms2IsolationWidth, IHeatMapData serverSession, int fileIndex) {
-            var dict = new Dictionary<double, List<int>>();
-
             ms2FrameIndsMin = null;
             ms2FrameIndsMax = null;
             ms2IsolationWidth = new double[0];
