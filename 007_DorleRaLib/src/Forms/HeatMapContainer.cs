@@ -202,11 +202,11 @@ namespace DorleRaLib.Forms {
       Invalidate();
     }
     private void SetMzRtIntensityRanges(bool isMsms) {
-      var (minMz, maxMz, maxMzMs, maxMzMssms, rtMin, rtMax, maxInt) = HeatMapData.GetRanges(HeatMapSettings.SelectedFileIndex);
+      var (minMz, maxMz, mzMsmsMin, mzMsmsMax, rtMin, rtMax, maxInt) = HeatMapData.GetRanges(HeatMapSettings.SelectedFileIndex);
       // In MS/MS mode the horizontal axis uses the two MS/MS bounds from GetRanges in place of the
       // MS1 range.
-      double mzMin = isMsms ? maxMzMs : minMz;
-      double mzMax = isMsms ? maxMzMssms : maxMz;
+      double mzMin = isMsms ? mzMsmsMin : minMz;
+      double mzMax = isMsms ? mzMsmsMax : maxMz;
       HeatMapPanel?.WidenRange(mzMin, mzMax, rtMin, rtMax, false);
       HeatMapPanel.ColorScale.Max = maxInt;
       if (HeatMapSettings.TopDown) HeatMapPanel.ColorScale.ColorStrip.LoadPalette(BaseLib.Forms.ColorPalettes.Jet);
