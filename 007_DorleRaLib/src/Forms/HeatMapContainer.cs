@@ -165,9 +165,9 @@ namespace DorleRaLib.Forms {
 
     private void ShowMapZoomsChanged() {
       // The tuple holds the horizontal minimum and maximum, then the vertical minimum and maximum.
-      var (item1, item2, item3, item4) = HeatMapSettings.ShowMapZoom;
-      HeatMapPanel.SetHorizontalZoom(item1, item2);
-      HeatMapPanel.SetVerticalZoom(item3, item4);
+      var (xMin, xMax, yMin, yMax) = HeatMapSettings.ShowMapZoom;
+      HeatMapPanel.SetHorizontalZoom(xMin, xMax);
+      HeatMapPanel.SetVerticalZoom(yMin, yMax);
       HeatMapPanel.Invalidate(true);
     }
 
