@@ -357,12 +357,12 @@ namespace DorleRaLib.Forms
             if (string.IsNullOrEmpty(path)){
                 return;
             }
-            (RawFile t, int y) = MsLib.Raw.RawFileUtil.FindSuitableTemplate(path);
+            (RawFile t, int code) = MsLib.Raw.RawFileUtil.FindSuitableTemplate(path);
             // Type 3 means the matching reader is not installed. Its install message is shown
             // instead of adding anything.
-            if (y == 3){
+            if (code == 3){
                 messageErrorDispatched(t.InstallMessage);
-            } else if (y == 0){
+            } else if (code == 0){
                 int na = AddRawFiles(new[]{path}, "", true);
                 if (na > 0){
                     (int[] delGinds, int[] addGinds) = SetGroups();
