@@ -252,8 +252,7 @@ namespace DorleRaLib.Forms
             for (int i = 0; i < FileTable.RowCount; i++){
                 // Accepts entries such as "Group 3". The text must reduce to an integer, or
                 // int.Parse throws.
-                int guindx = int.Parse(((string) FileTable.GetEntry(i, columnindex)).Replace("Group", "").Trim());
-                l.Add(guindx);
+                l.Add(int.Parse(((string) FileTable.GetEntry(i, columnindex)).Replace("Group", "").Trim()));
             }
 
             return l.UniqueValues();
@@ -278,8 +277,7 @@ namespace DorleRaLib.Forms
         static int ToGroup(string x){
             int k = x.IndexOf(' ');
             string u = x.Substring(k + 1);
-            int v = int.Parse(u);
-            return v;
+            return int.Parse(u);
         }
         public void ReadTable(out string[] filePaths, out int[] groupIndices, out string[] experiments, out short[] fractions, out bool[] ptms, out string[] commonChannel){
             DataTable2 table = FileTable;
@@ -292,8 +290,7 @@ namespace DorleRaLib.Forms
             string[] qCommonChannel = new string[n];
             for (int i = 0; i < n; i++){
                 DataRow2 row = table.GetRow(i);
-                string s = (string) row["File"];
-                qfilePaths[i] = s;
+                qfilePaths[i] = (string) row["File"];
                 string qexp = (string) row["Experiment"];
                 qexperiments[i] = qexp.Trim();
                 if (Wmodel.HasFractions){
@@ -307,8 +304,7 @@ namespace DorleRaLib.Forms
                             v = short.MaxValue;
                         }
 
-                        short v1 = Math.Min(v, short.MaxValue);
-                        qfractions[i] = v1;
+                        qfractions[i] = Math.Min(v, short.MaxValue);
                     }
                 }
 
@@ -328,12 +324,10 @@ namespace DorleRaLib.Forms
                     if (row["Reference channels"] == null){
                         qCommonChannel[i] = "";
                     } else{
-                        string s1 = row["Reference channels"].ToString();
-                        qCommonChannel[i] = s1;
+                        qCommonChannel[i] = row["Reference channels"].ToString();
                     }
                 }
-                int ggroupIndex = ToGroup((string) row["Parameter group"]);
-                qgroupIndices[i] = ggroupIndex;
+                qgroupIndices[i] = ToGroup((string) row["Parameter group"]);
             }
 
             filePaths = qfilePaths;
