@@ -111,9 +111,7 @@ namespace DorleRaLib.Forms
             try
             {
                 var obj = Activator.CreateInstance("DorleRaRenderWpf", "DorleRaRenderWpf.ThreeDRendererWpf");
-                var result = (Control)obj.Unwrap();
-
-                return result;
+                return (Control)obj.Unwrap();
             }
             catch (Exception)
             {

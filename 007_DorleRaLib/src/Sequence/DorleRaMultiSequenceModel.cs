@@ -106,8 +106,7 @@ namespace DorleRaLib.Sequence
 
             var tracks = GetTracks();
             DisplayTrack track = tracks[trackIndex];
-            string res = proteinIdsInGroup[protDisplayGroupInd] + " " + track.Title;
-            return res;
+            return proteinIdsInGroup[protDisplayGroupInd] + " " + track.Title;
         }
 
         public override string GetHeaderRowHeader(int row)

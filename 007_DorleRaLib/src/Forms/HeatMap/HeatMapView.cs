@@ -1185,8 +1185,7 @@ namespace DorleRaLib.Forms.HeatMap
         /// </summary>
         private int ModelToViewX(double m, int width)
         {
-            var x = (int)Math.Round((m - ZoomXMin) / (ZoomXMax - ZoomXMin) * width);
-            return x;
+            return (int)Math.Round((m - ZoomXMin) / (ZoomXMax - ZoomXMin) * width);
         }
 
         /// <summary>
