@@ -1550,26 +1550,22 @@ namespace DorleRaLib.Forms
 
         private ToolStrip GetMzRangeButtons()
         {
-            var toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
 
         private ToolStrip GetParametersButtons()
         {
-            var toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
 
         private ToolStrip GetSummaryButtons()
         {
-            var toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
 
         private ToolStrip GetMatchedFeaturesButtons()
         {
-            var toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
 
         private ToolStrip GetAllFeaturesButtons()
@@ -2058,8 +2054,7 @@ namespace DorleRaLib.Forms
 
         private ToolStrip GetMs3ScansButtons()
         {
-            var toolStrip = new ToolStrip();
-            return toolStrip;
+            return new ToolStrip();
         }
 
         private ToolStrip GetMsmsScansButtons()
