@@ -1071,8 +1071,7 @@ namespace DorleRaLib.Forms.HeatMap
                     button.Width = height;
                     button.Highlight = true;
                 }
-                Control[] gb = buttons;
-                RegisterButtons(gb);
+                RegisterButtons(buttons);
                 // The panel width is one square per registered button.
                 SetBounds(0,0, height * Controls.Count, height);
             }
