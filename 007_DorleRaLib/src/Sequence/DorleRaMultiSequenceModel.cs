@@ -283,13 +283,10 @@ namespace DorleRaLib.Sequence
                 peps0.Add(position);
                 peps1.Add(pepSeq.Length);
 
-                bool unique = model.PeptideIsUniqueGroup(pepId);
-                isUniqueGroups.Add(unique);
-                bool unique1 = model.PeptideIsUniqueProtein(pepId);
-                isUniqueProteins.Add(unique1);
+                isUniqueGroups.Add(model.PeptideIsUniqueGroup(pepId));
+                isUniqueProteins.Add(model.PeptideIsUniqueProtein(pepId));
 
-                bool u2 = razor1[index];
-                isRazor.Add(u2);
+                isRazor.Add(razor1[index]);
             }
             return new SequenceTrackInfo(proteinSeq, peps0.ToArray(), peps1.ToArray(), 
                 isUniqueGroups.ToArray(), isUniqueProteins.ToArray(), isRazor.ToArray());
