@@ -843,9 +843,9 @@ namespace MsLib.Data.ModPep
                 var l = map[k];
 
                 nameWriter.WriteLine(l.Count);
-                foreach (string llll in l)
+                foreach (string fileName in l)
                 {
-                    nameWriter.WriteLine(llll);
+                    nameWriter.WriteLine(fileName);
                 }
             }
         }
