@@ -642,28 +642,28 @@ namespace MsLib.Data.Protein {
 
                     pepIndices.Add(j);
                     for (var k = 0; k < eviList.Count; k++) {
-                        AbstractEvidence eviDdd = eviList[k];
-                        eviDdd.Id = eviPeptideIds.Count;
-                        eviDdd.ModifiedPeptideId = modp.Id;
+                        AbstractEvidence evidence = eviList[k];
+                        evidence.Id = eviPeptideIds.Count;
+                        evidence.ModifiedPeptideId = modp.Id;
                         eviPeptideIds.Add(modp.Id);
 
                         eviIndices.Add(k);
-                        List<MsmsHit> msmsHitsAll = eviDdd.MsmsHits;
+                        List<MsmsHit> msmsHitsAll = evidence.MsmsHits;
                         for (int jx = 0; jx < msmsHitsAll.Count; jx++) {
                             MsmsHit mhx = msmsHitsAll[jx];
                             mhx.Id = msmsHitEviIds.Count;
-                            mhx.EvidenceId = eviDdd.Id;
-                            msmsHitEviIds.Add(eviDdd.Id);
+                            mhx.EvidenceId = evidence.Id;
+                            msmsHitEviIds.Add(evidence.Id);
                             msmsHitIndices.Add(jx);
                         }
-                        if (eviDdd is DiaEvidence) {
-                            DiaEvidence diaEvidence = (DiaEvidence) eviDdd;
+                        if (evidence is DiaEvidence) {
+                            DiaEvidence diaEvidence = (DiaEvidence) evidence;
                             List<DiaFragmentHit> diaHits = diaEvidence.fragments;
                             for (int l = 0; l < diaHits.Count; l++) {
                                 DiaFragmentHit df = diaHits[l];
                                 df.Id = diaFragmentHitEviIds.Count;
-                                df.EvidenceId = eviDdd.Id;
-                                diaFragmentHitEviIds.Add(eviDdd.Id);
+                                df.EvidenceId = evidence.Id;
+                                diaFragmentHitEviIds.Add(evidence.Id);
                                 diaFragmentHitIndices.Add(l);
                             }
                         }
