@@ -311,10 +311,10 @@ namespace MsLib.Data.Peptide
         {
             get
             {
-                ModificationSpecificPeptide[] pwsa = ModifcationSpecificPeptides;
-                int[] ids = new int[pwsa.Length];
-                for (int i = 0; i < pwsa.Length; i++)
-                    ids[i] = pwsa[i].Id;
+                ModificationSpecificPeptide[] modPeps = ModifcationSpecificPeptides;
+                int[] ids = new int[modPeps.Length];
+                for (int i = 0; i < modPeps.Length; i++)
+                    ids[i] = modPeps[i].Id;
                 return ids;
             }
         }
