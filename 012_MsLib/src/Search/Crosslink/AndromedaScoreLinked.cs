@@ -423,9 +423,9 @@ namespace MsLib.Search.Crosslink {
 										if (seq2.MonoisotopicMass >= lowerPeptMassLimit && seq2.MonoisotopicMass <= higherPeptMassLimit) {
 											// qq numbers the candidates in insertion order. The
 											// two lists stay aligned index by index.
-											var ase = new DatabaseModifiedPeptidePair(qq, modifiedPeptideMass, modificationHashCode);
+											var dmp = new DatabaseModifiedPeptidePair(qq, modifiedPeptideMass, modificationHashCode);
 											peptidesToScorePairIndex.AddLast(seq2);
-											peptidesToScore.AddLast(ase);
+											peptidesToScore.AddLast(dmp);
 											qq++;
 
 											peptideSetToScore.CleanX();
@@ -441,9 +441,9 @@ namespace MsLib.Search.Crosslink {
 											spec2ToRemove, spec1ToRemove, out modifiedPeptideMass);
 										if (modifiedPeptideMass > 0) {
 											foreach (DatabasePeptidePair seq2 in results2.Values) {
-												var ase = new DatabaseModifiedPeptidePair(qq, modifiedPeptideMass, modificationHashCode);
+												var dmp = new DatabaseModifiedPeptidePair(qq, modifiedPeptideMass, modificationHashCode);
 												peptidesToScorePairIndex.AddLast(seq2);
-												peptidesToScore.AddLast(ase);
+												peptidesToScore.AddLast(dmp);
 												qq++;
 
 												peptideSetToScore.CleanX();
