@@ -476,7 +476,7 @@ namespace MsLib.Search
                 // The first and last candidates always get true. An interior candidate gets true
                 // only when a direct neighbour's mass is within massMatchTol of its own, which
                 // depends on the list order. The value is passed on as useModHash.
-                bool noSameMass = !(i != 0 && i != len - 1) || AdjacentPeptidesHaveSameMass(modPeptides, i, dmp);
+                bool useModHash = !(i != 0 && i != len - 1) || AdjacentPeptidesHaveSameMass(modPeptides, i, dmp);
                 DatabasePeptidePair dp = GetDatabasePeptide(peptideSet, dmp, peptideCache);
                 linked[i] = dp.IsLinked;
                 peptideIndicesObj[i] = dmp.peptideIndex;
@@ -504,13 +504,13 @@ namespace MsLib.Search
                     }
                     ProcessPeptidePair(dmp, scores, scores1, scores2, sequences1, sequences2, proteinNterm1, proteinCterm1, proteinNterm2, proteinCterm2, msCleavableSymmetries,
                          satLinkCount, unsatLinkCount, theorMasses, labelMods, hasDependentMods, dependentMods, vmods, aa, aac, maxMods, hasAddVmods, allVmods,
-                        hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, noSameMass, peptideIndices, dp, i, varMods, tcounts, valids);
+                        hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, useModHash, peptideIndices, dp, i, varMods, tcounts, valids);
                 }
                 else
                 {
                     ProcessSinglePeptide(dmp, scores, sequences1, proteinNterm1, proteinCterm1, theorMasses, labelMods, hasDependentMods, dependentMods, vmods, aa, aac, maxMods,
                        hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, fixedMasses, 
-                       fixedMassesAas, fixedNtermMod, fixedCtermMod, noSameMass, peptideIndices, dp.Peptide1, i, varMods, tcounts, valids);
+                       fixedMassesAas, fixedNtermMod, fixedCtermMod, useModHash, peptideIndices, dp.Peptide1, i, varMods, tcounts, valids);
                 }
             }
             // connected and its weights are copied into the shared arguments here; the
