@@ -452,7 +452,7 @@ namespace MsLib.Search
 
             // Gives each spectrum peak its top-x depth level, which the counting later uses to
             // spread a match over k levels.
-            int[] tmp = AndromedaScorePositioning.CalcSpecTopx(fragMasses, fragIntensities, cachedAndromedaScore.TopxWindow);
+            int[] specTopx = AndromedaScorePositioning.CalcSpecTopx(fragMasses, fragIntensities, cachedAndromedaScore.TopxWindow);
             (bool[] bins, double f) = AndromedaScorePositioning.CalcBins(fragMasses, fragmentTol, fragTolPpm);
 
             List<int> valids = new List<int>();
@@ -519,7 +519,7 @@ namespace MsLib.Search
                        connected, connectedScore0, connectedScore1, connectedScore2, isMs3Cleavable);
             CalcScores(sargs, ipm, nthreads, valids, scores, scores1, scores2, counts1, counts2, fragOverlaps1, fragOverlaps2, sequences1, sequences2, proteinNterm1,
                 proteinCterm1, proteinNterm2, proteinCterm2, msCleavableSymmetries, peptideIndicesObj, satLinkCount, unsatLinkCount, fixedMods, varMods, tcounts,
-                fragMasses, tmp, charge, mods1, mods2, linkPatternResults, massListCache, precursorMass, fixedMasses, fixedMassesAas, fixedNtermMod,
+                fragMasses, specTopx, charge, mods1, mods2, linkPatternResults, massListCache, precursorMass, fixedMasses, fixedMassesAas, fixedNtermMod,
                 fixedCtermMod, fragType, bins, f, linked, crossLinker, cacheBinInds, etdIncludeB, topIntens, cachedAndromedaScore, internalFragments, internalFragmentWeight, internalFragmentAas, massAnalyzer);
             for (int i = 0; i < len; i++)
             {
