@@ -772,21 +772,21 @@ namespace MsLib.Search.Crosslink {
 
 			(bool[] bins, double binFactor) = AndromedaScorePositioning.CalcBins(fragMasses, fragmentIonToleranceUsed, ppmToleranceForMatchedCurrentPeaks);
 
-			List<int> ord = new List<int>(10000);
+			List<int> valids = new List<int>(10000);
 			var localVariableModifications = new Modification2[modPeptidesToScore.Count][];
-			var allBinInds = new int[modPeptidesToScore.Count][];
-			var enzymeLike = new bool[modPeptidesToScore.Count];
+			var tcounts = new int[modPeptidesToScore.Count][];
+			var linked = new bool[modPeptidesToScore.Count];
 			var modPeptideIndices = new long[modPeptidesToScore.Count];
 			for (int i = 0; i < n2; i++) {
 				var modPepToScore = modPeptidesToScore[i];
 
 				// The first and last candidates, and those whose neighbours have the same mass,
-				// are flagged as done for unspecific enzymes.
-				bool unspecificEnzymeDone = (i == 0) || (i == n2 - 1) || AndromedaScore.AdjacentPeptidesHaveSameMass(modPeptidesToScore, i, modPepToScore);
+				// use the modification hash when their modifications are reconstructed.
+				bool useModHash = (i == 0) || (i == n2 - 1) || AndromedaScore.AdjacentPeptidesHaveSameMass(modPeptidesToScore, i, modPepToScore);
 
 				var peptidesToScore1 = peptidesToScore[i];
 
-				enzymeLike[i] = peptidesToScore1.IsLinked;
+				linked[i] = peptidesToScore1.IsLinked;
 
 				modPeptideIndices[i] = modPepToScore.peptideIndex;
 
@@ -815,14 +815,14 @@ namespace MsLib.Search.Crosslink {
 					AndromedaScore.ProcessPeptidePair(modPepToScore, scores, scores1, scores2, sequences1, sequences2, proteogenomic1_, peptideFlags1, proteogenomic2_, peptideFlags2,
 						msCleavableSymmetries, satLinkCount, unsatLinkCount,
 						theorMasses, labelMods, hasDependentMods, dependentMods, vmods, aa,
-						aac, maxMods, hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, unspecificEnzymeDone, unmodpi_, peptidesToScore1, i,
-						localVariableModifications, allBinInds, ord);
+						aac, maxMods, hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, useModHash, unmodpi_, peptidesToScore1, i,
+						localVariableModifications, tcounts, valids);
 				} else {
 					AndromedaScore.ProcessSinglePeptide(modPepToScore, scores, sequences1, proteogenomic1_, peptideFlags1,
 						theorMasses, labelMods, 
 						hasDependentMods, dependentMods, vmods, aa, aac, maxMods,
-						hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, unspecificEnzymeDone,
-						unmodpi_, peptidesToScore1.Peptide1, i, localVariableModifications, allBinInds, ord);
+						hasAddVmods, allVmods, hasAllDependentMods, allDependentMods, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod, useModHash,
+						unmodpi_, peptidesToScore1.Peptide1, i, localVariableModifications, tcounts, valids);
 				}
 			}
 
@@ -836,17 +836,17 @@ namespace MsLib.Search.Crosslink {
 
 			AndromedaScore.CalcScores(scoreArgs,
 				ipm, nthreads,
-				ord, scores, scores1, scores2,
+				valids, scores, scores1, scores2,
 				counts1, counts2, fragOverlaps1, fragOverlaps2,
 				sequences1, sequences2,
 				proteogenomic1_, peptideFlags1, proteogenomic2_, peptideFlags2,
 				msCleavableSymmetries,
 				modPeptideIndices,
 				satLinkCount, unsatLinkCount,
-				fixedModifications, localVariableModifications, allBinInds, fragMasses, specTopx,
+				fixedModifications, localVariableModifications, tcounts, fragMasses, specTopx,
 				charge, mods1, mods2, linkPatternResults,
 				massListCache, precursorMass, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod,
-				fragType, bins, binFactor, enzymeLike, crossLinker,
+				fragType, bins, binFactor, linked, crossLinker,
 				cacheBinInds, etdIncludeB, topIntens,
 				cachedAndromedaScore, internalFragments, internalFragmentWeight, internalFragmentAas, ma);
 
