@@ -1083,7 +1083,6 @@ namespace MsLib.Data.Protein
             }
 
             var setj = intensj.Length;
-            var setk = intensk.Length;
             var totalNum = Math.Max(intensj.Length + intensjU.Length, intensk.Length + intenskU.Length);
             // When every peptide on the larger side is shared, the unique-peptide sum adds
             // nothing, so the median ratio is returned as is.
