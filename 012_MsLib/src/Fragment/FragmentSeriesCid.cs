@@ -173,8 +173,7 @@ namespace MsLib.Fragment {
                         double mh = mz + Molecule.massProton;
                         // Adds a second proton and halves the mass. For example, YIons[i] = 1001.0
                         // gives (1001.0 + 1.00728) / 2 ≈ 501.004.
-                        double imarp = mh / 2;
-                        masses[idx] = imarp;
+                        masses[idx] = mh / 2;
                         dependents[idx] = (short)-1;
                         if (calcNeighbors) {
                             left[idx]  = i > preCharge2Start  ? (short)(idx - 1) : (short)-1;
@@ -260,8 +259,7 @@ namespace MsLib.Fragment {
                     for (int i = preCharge2End; i < BIons.Length; i++) {
                         double mz = BIons[i];
                         double mh = mz + Molecule.massProton;
-                        double imarp = mh / 2;
-                        masses[idx] = imarp;
+                        masses[idx] = mh / 2;
                         dependents[idx] = (short)-1;
                         if (calcNeighbors) {
                             left[idx] = i > preCharge2End ? (short)(idx - 1) : (short)-1;
@@ -378,8 +376,7 @@ namespace MsLib.Fragment {
                     for (int i = preCharge2Start; i < YIons.Length; i++) {
                         double mz = YIons[i];
                         double mh = mz + Molecule.massProton;
-                        double imarp = mh / 2;
-                        masses[idx] = imarp;
+                        masses[idx] = mh / 2;
                         annotations[idx] = (i < 200 ? FragmentSeries.y2SeriesAnnot[ctermInds != null ? ctermInds[i] : i] : null);
                         dependents[idx] = (short)-1;
                         if (calcNeighbors) {
@@ -469,8 +466,7 @@ namespace MsLib.Fragment {
                     for (int i = preCharge2End; i < BIons.Length; i++) {
                         double mz = BIons[i];
                         double mh = mz + Molecule.massProton;
-                        double imarp = mh / 2;
-                        masses[idx] = imarp;
+                        masses[idx] = mh / 2;
                         annotations[idx] = (i < 200 ? FragmentSeries.b2SeriesAnnot[ntermInds != null ? ntermInds[i] : i] : null);
                         dependents[idx] = (short)-1;
                         if (calcNeighbors) {
