@@ -233,9 +233,9 @@ namespace MsLib.Util
                     // Of the many out values, only modProb is kept; the rest are discarded.
                     return Search.AndromedaScorePositioning.CalcAndromedaScore(scoreArgs, 
                         ipm, ms2Tol, inPpm, cachedAndromedaScore, pep.Peptide1.Sequence, varMs, fmods, fixedModVals, specMasses, specIntensities, charge, 
-                       epsilonMutationScore? pep.IsAlwaysMutated:(byte)0, out var ded, out var pdm, out var pdm2, out var pdsc, out var pds, out var pdg, out var pde, out var pdI, out modProb, out var medals,
-                       fragType, lmodShifts, mass, out var factsh, out var factsiz, out var trun, conflModMa, conflModAas, vmod4nTer, vmod4cTer,
-                       out var glen, out var gfrag, etdIncludeB, topIntens, ma);
+                       epsilonMutationScore? pep.IsAlwaysMutated:(byte)0, out _, out _, out _, out _, out _, out _, out _, out _, out modProb, out _,
+                       fragType, lmodShifts, mass, out _, out _, out _, conflModMa, conflModAas, vmod4nTer, vmod4cTer,
+                       out _, out _, etdIncludeB, topIntens, ma);
                 }
             }
         }
