@@ -261,7 +261,7 @@ namespace MsLib.Search
             // Fraction of total spectrum intensity explained by matched peaks.
             intensityCoverage = int1 / AndromedaScorePositioning.SumSafe(specIntensities);
             // Distinct matched peaks over all peaks: 5 of 50 gives 0.1.
-            peakCoverage = (double)int2 / nspec;
+            peakCoverage = int2 / nspec;
             for (var spec = 0; spec < nspec; spec++)
             {
                 if (matchedMs[spec])

@@ -205,7 +205,7 @@ namespace MsLib.Util
                     var labelMods = pep.Peptide1.Modifications.GetLabelModifications(fixedMods, pep.Peptide1.Sequence);
                     var varModIndexes = labelMods.ProjectToCounts().ModificationTypes;
                     foreach (var m in varModIndexes)
-                        varMods.Add(((StorableItem)Tables.ModificationList[m]).Name);
+                        varMods.Add(Tables.ModificationList[m].Name);
                     var conflMods = MolUtil.GetConflictingModMasses(varMods.ToArray());
                     char[] conflModAas = conflMods.Keys.ToArray();
                     // The residues are sorted, and conflModMa is filled in the same order, so
@@ -225,7 +225,7 @@ namespace MsLib.Util
                     int[] fixedModVals = new int[modIds.Length];
                     for (int i = 0; i < modIds.Length; i++)
                     {
-                        fixedModifications[i] = ((StorableItem)Tables.ModificationList[modIds[i]]).Name;
+                        fixedModifications[i] = Tables.ModificationList[modIds[i]].Name;
                         fixedModVals[i] = projectedMods.GetModificationCount(modIds[i]);
                     }
                     var fmods = Modification2.FromStrings(fixedModifications);

@@ -129,7 +129,7 @@ namespace MsLib.Data.ModPep
                 PeptideModificationCounts counts = modifications1.ProjectToCounts();
                 // The second peptide is optional, so the counts come from the first peptide alone
                 // when it is absent.
-                return (object) modifications2 == null ? counts : counts.Add(modifications2.ProjectToCounts());
+                return modifications2 == null ? counts : counts.Add(modifications2.ProjectToCounts());
             }
         }
 
@@ -224,10 +224,10 @@ namespace MsLib.Data.ModPep
 
             writer.Write(Count);
             writer.Write(binSize);
-            FileUtils.Write((IList<long>) counts, writer);
-            FileUtils.Write((IList<long>) indexLengths, writer);
-            FileUtils.Write((IList<long>) indexLengthFloors, writer);
-            FileUtils.Write((IList<double>) masses, writer);
+            FileUtils.Write(counts, writer);
+            FileUtils.Write(indexLengths, writer);
+            FileUtils.Write(indexLengthFloors, writer);
+            FileUtils.Write(masses, writer);
 
             writer.Close();
         }
@@ -322,8 +322,8 @@ namespace MsLib.Data.ModPep
             streamWriter.WriteLine("searchFolder\t" + searchFolder);
             streamWriter.WriteLine("infoFolder\t" + infoFolder);
             streamWriter.WriteLine("fastaFiles\t" + StringUtils.Concat(",", fastaFiles));
-            streamWriter.WriteLine("decoyMode\t" + ((object) decoyStrategy == null ? "" : decoyStrategy.DecoyMode.ToString()));
-            streamWriter.WriteLine("specialAas\t" + ((object) decoyStrategy == null ? "" : decoyStrategy.SpecialAas));
+            streamWriter.WriteLine("decoyMode\t" + (decoyStrategy == null ? "" : decoyStrategy.DecoyMode.ToString()));
+            streamWriter.WriteLine("specialAas\t" + (decoyStrategy == null ? "" : decoyStrategy.SpecialAas));
             streamWriter.WriteLine("includeContaminants\t" + includeContaminants);
             streamWriter.WriteLine("enzyme\t" + StringUtils.Concat(",", enzymes));
             streamWriter.WriteLine("enzymeMode\t" + enzymeMode);
@@ -749,7 +749,7 @@ namespace MsLib.Data.ModPep
         {
             // o orders the buffered peptides by ascending mass. Bins and the sub-arrays written
             // for them follow this order.
-            int[] o = ArrayUtils.Order((IList<double>) m);
+            int[] o = ArrayUtils.Order(m);
 
             string filename = System.IO.Path.Combine(folderName, tempPrefix + tempFileNames.Count);
             DumpTempFileBins(filename, o);
@@ -779,9 +779,9 @@ namespace MsLib.Data.ModPep
                 // sub lists the original buffer positions of this bin's peptides, in mass order,
                 // and selects the matching index, mass and hash values.
                 int[] sub = ArrayUtils.SubArray(o, startInds[i], startInds[i + 1]);
-                long[] ii = ArrayUtils.SubArray((IList<long>) ind, (IList<int>) sub);
-                double[] mi = ArrayUtils.SubArray((IList<double>) m, (IList<int>) sub);
-                int[] hi = ArrayUtils.SubArray((IList<int>) hash, (IList<int>) sub);
+                long[] ii = ArrayUtils.SubArray(ind, sub);
+                double[] mi = ArrayUtils.SubArray(m, sub);
+                int[] hi = ArrayUtils.SubArray(hash, sub);
                 ModPepUtil.WriteBin(name, ii, mi, hi);
             }
         }

@@ -141,7 +141,7 @@ namespace MsLib.Data.Peptide
             {
                 if (fileIndices.Contains(evidence.RawFileIndex))
                 {
-                    ev.Add((MultipletEvidence)evidence);
+                    ev.Add(evidence);
                 }
             }
 

@@ -173,7 +173,7 @@ namespace MsLib.Predict.Intens
 
         public double PositionNormalize(double value, double maxValue)
         {
-            return (double)value / (double)maxValue;
+            return value / maxValue;
         }
 
         /// <summary>
