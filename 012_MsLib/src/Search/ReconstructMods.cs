@@ -77,7 +77,7 @@ namespace MsLib.Search{
         // A tolerance of 1e-10 asks for an effectively exact mass. With useModHash the
         // modification hash must also equal the stored one, which tells apart candidates of equal
         // mass.
-        if(Math.Abs(mp1.mass - dmp.mass) < 1e-10 && (!useModHash || mp1.modifications.GetHashCode() == dmp.modHash)){
+        if(Math.Abs(mp1.mass - dmp.mass) < AndromedaScore.massMatchTol && (!useModHash || mp1.modifications.GetHashCode() == dmp.modHash)){
           return mp1;
         }
       }

@@ -92,7 +92,7 @@ namespace MsLib.Search.Crosslink
             {
                 // The mass must match almost exactly. The modification hash is compared only when
                 // useModHash is set.
-                if (Math.Abs(mp.mass - dmp.mass) < 1e-10 && (!useModHash || mp.ModificationHashCode == dmp.modHash))
+                if (Math.Abs(mp.mass - dmp.mass) < AndromedaScore.massMatchTol && (!useModHash || mp.ModificationHashCode == dmp.modHash))
                     return mp;
             }
             return null;
