@@ -35,7 +35,6 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Activities
         internal static void TrainRtPredictor(string mqparFile, int nthreads, int round, Responder responder)
         {
             var mqpar = DorleRaParams.Read(mqparFile);
-            var group = mqpar.groups[0];
             // Training runs when any group has prediction enabled, while prediction checks the
             // group of each file.
             if (!mqpar.groups.Any(g => g.diaRtPrediction)) return;
