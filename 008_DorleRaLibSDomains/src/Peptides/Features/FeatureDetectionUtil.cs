@@ -1153,9 +1153,9 @@ namespace DorleRaLibS.Domains.Peptides.Features
             int fileCount = mqpar.FileCount;
 
             int[] numSlices = new int[fileCount], numDia = new int[fileCount];
-            int[] numFeatureTasks = new int[fileCount], numSliceTasks = new int[fileCount],
-                numDiaTasks = new int[fileCount], numClusterFeaturesTasks = new int[fileCount],
-                numMsmsTasks = new int[fileCount];
+            int[] numFeatureTasks = new int[fileCount], numSlicesMatchSlices = new int[fileCount],
+                numTotalClusterFeatures = new int[fileCount], numTotalMatchSlices = new int[fileCount],
+                numDiaIndsRtPrediction = new int[fileCount];
             for (int i = 0; i < fileCount; i++)
             {
                 string rawFile = mqpar.RawFilePath(i);
@@ -1170,14 +1170,14 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 numDia[i] = runInfo.numDia;
                 // These task counts are derived from runInfo. AssembleRunInfo must have written
                 // runInfo for every file before this runs.
-                numMsmsTasks[i] = runInfo.numDia - 1;
+                numDiaIndsRtPrediction[i] = runInfo.numDia - 1;
                 numFeatureTasks[i] = runInfo.numDia * runInfo.numSlices;
-                numSliceTasks[i] = runInfo.numSlices - 1;
-                numClusterFeaturesTasks[i] = runInfo.numDia * (runInfo.numSlices - 1);
-                numDiaTasks[i] = runInfo.numDia;
+                numSlicesMatchSlices[i] = runInfo.numSlices - 1;
+                numTotalMatchSlices[i] = runInfo.numDia * (runInfo.numSlices - 1);
+                numTotalClusterFeatures[i] = runInfo.numDia;
             }
 
-            var combinedInfo = new CombinedRunInfo(numSlices, numDia, numFeatureTasks, numSliceTasks, numClusterFeaturesTasks, numDiaTasks, numMsmsTasks);
+            var combinedInfo = new CombinedRunInfo(numSlices, numDia, numFeatureTasks, numSlicesMatchSlices, numTotalMatchSlices, numTotalClusterFeatures, numDiaIndsRtPrediction);
             var writer = FileUtils.GetBinaryWriter(Path.Combine(mqpar.CombinedFolder, "combinedRunInfo"));
             combinedInfo.Write(writer);
             writer.Close();
