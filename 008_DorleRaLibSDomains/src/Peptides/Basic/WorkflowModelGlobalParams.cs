@@ -1552,8 +1552,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         private static VariationMode GetMutationMode(Parameters param, out string parseRule)
         {
             VariationMode r;
-            ParameterWithSubParams<int> mmmmmm = param.GetParamWithSubParams<int>("Variation mode");
-            switch (mmmmmm.Value2)
+            ParameterWithSubParams<int> variationModeP = param.GetParamWithSubParams<int>("Variation mode");
+            switch (variationModeP.Value2)
             {
                 case 0:
                     r = VariationMode.none;
@@ -1567,8 +1567,8 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                     }
                     else
                     {
-                        mmmmmm.SetValueFromControl();
-                        Parameters parameters = mmmmmm.GetSubParameters();
+                        variationModeP.SetValueFromControl();
+                        Parameters parameters = variationModeP.GetSubParameters();
                         ParameterWithSubParams<bool> def = parameters.GetParamWithSubParams<bool>("Define subset");
                         if (!def.Value2)
                         {
@@ -1643,19 +1643,19 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         /// </summary>
         private static void SetMutationMode(VariationMode value, string parseRule, Parameters parameters)
         {
-            ParameterWithSubParams<int> mmmmmm = parameters.GetParamWithSubParams<int>("Variation mode");
+            ParameterWithSubParams<int> variationModeP = parameters.GetParamWithSubParams<int>("Variation mode");
 
             switch (value)
             {
                 case VariationMode.none:
-                    mmmmmm.Value = 0;
+                    variationModeP.Value = 0;
                     break;
                 case VariationMode.FASTA:
-                    mmmmmm.Value = 1;
+                    variationModeP.Value = 1;
                     if (!BuildType.publicVersion)
                     {
                         bool visible = !string.IsNullOrEmpty(parseRule);
-                        ParameterWithSubParams<bool> def = mmmmmm.GetSubParameters().GetParamWithSubParams<bool>("Define subset");
+                        ParameterWithSubParams<bool> def = variationModeP.GetSubParameters().GetParamWithSubParams<bool>("Define subset");
                         def.Value = visible;
                         if (visible)
                         {
@@ -1665,7 +1665,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
 
                     break;
                 case VariationMode.codons:
-                    mmmmmm.Value = 2;
+                    variationModeP.Value = 2;
                     break;
                 default:
                     throw new Exception("Never get here.");
