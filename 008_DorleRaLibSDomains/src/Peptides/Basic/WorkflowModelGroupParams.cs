@@ -2184,10 +2184,10 @@ namespace DorleRaLibS.Domains.Peptides.Basic
         {
             var instrumentP = parameters.GetParamWithSubParams<int>("Instrument type");
             instrumentP.SetValueFromControl();
-            var isotopeTimeCorrelativeBecauseofwhatParamP = instrumentP.GetSubParameters().GetParam<double>("Isotope time correlation");
-            isotopeTimeCorrelativeBecauseofwhatParamP.SetValueFromControl();
-            var isotopeTimeCorrelativeBecauseofwhatParam = isotopeTimeCorrelativeBecauseofwhatParamP.Value2;
-            return isotopeTimeCorrelativeBecauseofwhatParam;
+            var isotopeTimeCorrParamP = instrumentP.GetSubParameters().GetParam<double>("Isotope time correlation");
+            isotopeTimeCorrParamP.SetValueFromControl();
+            var isotopeTimeCorrelation = isotopeTimeCorrParamP.Value2;
+            return isotopeTimeCorrelation;
         }
 
         private static double GetValleyFactor(Parameters parameters)
