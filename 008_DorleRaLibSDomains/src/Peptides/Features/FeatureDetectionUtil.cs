@@ -443,8 +443,8 @@ namespace DorleRaLibS.Domains.Peptides.Features
                     // time tests, because most peaks have no candidate at all.
                     if (peak == null) peak = peakList.GetPeak(i);
                     var ind = msmsInd[ind2];
-                    var stuff = rawFile.GetPreviousMs1IndForMs2Ind(ind);
-                    if (!Contains(peak, curMz, curTime, minTimes, maxTimes, stuff)) continue;
+                    var ms1Ind = rawFile.GetPreviousMs1IndForMs2Ind(ind);
+                    if (!Contains(peak, curMz, curTime, minTimes, maxTimes, ms1Ind)) continue;
                     // The taken check comes after Contains, so an MS/MS already claimed by an
                     // earlier peak is simply not counted again; the earlier peak keeps it.
                     if (takenInd.Contains(ind2)) continue;
