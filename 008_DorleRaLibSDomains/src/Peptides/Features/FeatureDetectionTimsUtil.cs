@@ -1018,15 +1018,14 @@ namespace DorleRaLibS.Domains.Peptides.Features {
             // 1-based first mobility index of this slice, e.g. slice 3 with step 10 gives 31.
             var curImsIndex = sliceIndex * imsStep + 1;
             
-            var didaInd = diaInd;
             var run = new Run(tdfFile);
             var runLayer = run.GetLayer(true);
             var basePath = runLayer.BasePath;
             // diaInd 0 selects MS1 slices. Any other value selects DIA window diaInd - 1.
-            if (didaInd==0) { 
+            if (diaInd==0) { 
                 MatchSlices(basePath + "_"+ curImsIndex + "_.peaks", basePath + "_" + (curImsIndex+imsStep) + "_.peaks");
             } else {
-                var ext = ".dia" + (didaInd - 1);
+                var ext = ".dia" + (diaInd - 1);
                 MatchSlices(basePath + "_" + curImsIndex + "_.peaks" + ext, basePath + "_" + (curImsIndex + imsStep) + "_.peaks" + ext);
             }
         }
