@@ -17,7 +17,7 @@ namespace DorleRaLibS.Domains.Peptides.Dependent
         public static void DependentCalculation(string mqparFile, int nThreads)
         {
             DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
-            int nClusters = ReCalculateClusterProperties(mqpar.FilePaths, nThreads);
+            ReCalculateClusterProperties(mqpar.FilePaths, nThreads);
         }
 
         public static void CalcPep(string mqparFile, int nThreads)

@@ -39,7 +39,6 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 throw new Exception(string.Format("Invalid file index: {0}", fileIndex));
             }
             _groupParams = _dorleRaParams.GetGroupParamsForFile(fileIndex);
-            var lcmsRunType = _groupParams.lcmsRunType;
             var rawFilePath = _dorleRaParams.RawFilePath(fileIndex);
             _timsRun = new TimsRun(rawFilePath);
             var layer = _timsRun.GetPosLayer();
