@@ -625,7 +625,7 @@ namespace DorleRaLibS.Domains.Peptides.Data
             for (int i = 0; i < msmsIds.Length; i++)
             {
                 Modification[] fms = null;
-                if (filterComposition) fms = Tables.FromIndices((ushort[])fixedMod[i]);
+                if (filterComposition) fms = Tables.FromIndices(fixedMod[i]);
                 var mIndInfo = GenericPeakListLayer.GetMultipletInfoForMsmsScanNumber(msmsIds[i]);
                 if (mIndInfo == null)
                 {

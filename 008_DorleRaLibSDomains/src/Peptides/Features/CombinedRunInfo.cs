@@ -36,7 +36,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
         {
             this.numSlicesFeatureDetectionTims = numSlicesFeatureDetectionTims;
             this.numDiaIndsFeatureDetectionTims = numDiaIndsFeatureDetectionTims;
-            TotalTasksFeatureDetectionTims = (int)numTotalFeatureDetectionTims.Sum();
+            TotalTasksFeatureDetectionTims = numTotalFeatureDetectionTims.Sum();
             numTotalCumulativeFeatureDetectionTims = new int[numTotalFeatureDetectionTims.Length];
             // Exclusive prefix sum: totals {4, 6, 2} give starts {0, 4, 10}, with 12 tasks in
             // total.
@@ -44,12 +44,12 @@ namespace DorleRaLibS.Domains.Peptides.Features
                 numTotalCumulativeFeatureDetectionTims[i] = numTotalCumulativeFeatureDetectionTims[i - 1] + numTotalFeatureDetectionTims[i - 1];
 
             this.numSlicesMatchSlices = numSlicesMatchSlices;
-            TotalTasksMatchSlices = (int)numTotalMatchSlices.Sum();
+            TotalTasksMatchSlices = numTotalMatchSlices.Sum();
             numTotalCumulativeMatchSlices = new int[numTotalMatchSlices.Length];
             for (int i = 1; i < numTotalMatchSlices.Length; i++)
                 numTotalCumulativeMatchSlices[i] = numTotalCumulativeMatchSlices[i - 1] + numTotalMatchSlices[i - 1];
 
-            TotalTasksClusterFeatures = (int)numTotalClusterFeatures.Sum();
+            TotalTasksClusterFeatures = numTotalClusterFeatures.Sum();
             numTotalCumulativeClusterFeatures = new int[numTotalClusterFeatures.Length];
             for (int i = 1; i < numTotalClusterFeatures.Length; i++)
                 numTotalCumulativeClusterFeatures[i] =
@@ -61,7 +61,7 @@ namespace DorleRaLibS.Domains.Peptides.Features
             // totals here.
             for (int i = 1; i < numTotalCumulativeDiaIndsRtPrediction.Length; i++)
                 numTotalCumulativeDiaIndsRtPrediction[i] = numTotalCumulativeDiaIndsRtPrediction[i - 1] + numDiaIndsRtPrediction[i - 1];
-            TotalTasksRtPrediction = (int)numDiaIndsRtPrediction.Sum();
+            TotalTasksRtPrediction = numDiaIndsRtPrediction.Sum();
         }
 
         /// <summary>

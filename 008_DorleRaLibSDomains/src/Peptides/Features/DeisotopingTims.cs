@@ -292,8 +292,8 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                                 continue;
                             }
 
-                            var ordj = (int) order[j];
-                            var ordi = (int) order[i];
+                            var ordj = order[j];
+                            var ordi = order[i];
                             // The current peak is loaded only once some partner passes every cheap
                             // check.
                             if (workingPeak == null) {
@@ -335,7 +335,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                         // Converts the sorted position to an original peak index.
                         var nextInd3 = order[nextInd2];
 
-                        Deisotoping.CalcClusters(neighbourList, sw, ref nClusters, currentMz - 2.2, (int) nextInd3,
+                        Deisotoping.CalcClusters(neighbourList, sw, ref nClusters, currentMz - 2.2, nextInd3,
                             centerMz);
                         if (DorleRaConstants.explicitGcCalls) {
                             GC.Collect();

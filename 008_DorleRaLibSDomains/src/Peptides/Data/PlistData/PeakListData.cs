@@ -635,7 +635,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData
             var masses = new double[2][];
             var intens = new float[2][][];
             var ind = new int[2][][];
-            var charge = (int)ic1.Charge;
+            var charge = ic1.Charge;
             var membs = ic1.GetStandardMembers(approxMass);
             masses[0] = new double[membs.Length];
             intens[0] = new float[membs.Length][];

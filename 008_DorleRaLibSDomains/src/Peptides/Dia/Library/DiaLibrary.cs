@@ -266,7 +266,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             var f = new float[ss.Length];
             for (int i = 0; i < ss.Length; i++)
             {
-                f[i] = (float) Parser.Float(ss[i]);
+                f[i] = Parser.Float(ss[i]);
             }
 
             return f;
@@ -279,8 +279,8 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
         {
             HashSet<UInt16> s = new HashSet<UInt16>()
             {
-                (UInt16)Tables.Modifications["Deamidation (N)"].Index,
-                (UInt16)Tables.Modifications["Deamidation (NQ)"].Index
+                Tables.Modifications["Deamidation (N)"].Index,
+                Tables.Modifications["Deamidation (NQ)"].Index
             };
             return s;
         }
@@ -370,7 +370,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
             float[] f = new float[sl.Length];
             for (int i = 0; i < f.Length; i++)
             {
-                f[i] = (float) Parser.Float(sl[i]);
+                f[i] = Parser.Float(sl[i]);
             }
 
             return f;

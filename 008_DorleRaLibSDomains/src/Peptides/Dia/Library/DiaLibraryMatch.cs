@@ -369,18 +369,18 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
                 case DiaQuantMethod.SummedMs2IntensitiesTopNMatched:
                     {
                         var arr = this.GetFragIntensitiesForQuant(featureQuantMethod);
-                        return new float[] { (float)(arr.Length > diaTopNForQuant ? arr.SubArray(diaTopNForQuant) : arr).Sum() };
+                        return new float[] { (arr.Length > diaTopNForQuant ? arr.SubArray(diaTopNForQuant) : arr).Sum() };
                     }
                 case DiaQuantMethod.SummedMs2Intensities:
-                    return new float[] { (float)this.QuantFragIntensities.Sum() };
+                    return new float[] { this.QuantFragIntensities.Sum() };
                 case DiaQuantMethod.Ms2Intensities3:
-                    return new float[] { (float)this.QuantFragIntensitiesImputed.Sum() };
+                    return new float[] { this.QuantFragIntensitiesImputed.Sum() };
                 case DiaQuantMethod.Ms2Intensities4:
                     return this.QuantFragIntensities;
                 case DiaQuantMethod.Ms2Intensities3imputed:
                     return this.QuantFragIntensitiesImputed;
                 case DiaQuantMethod.Ms1AreaMs2Intensities:
-                    return new float[] { this.GetPrecIntensityForQuant(featureQuantMethod), (float)this.QuantFragIntensities.Sum() };
+                    return new float[] { this.GetPrecIntensityForQuant(featureQuantMethod), this.QuantFragIntensities.Sum() };
                 case DiaQuantMethod.Ms1AreaMs2Intensities3:
                     // Fragment values come first and the precursor value goes last.
                     return ArrayUtils.Concat(this.QuantFragIntensities, this.GetPrecIntensityForQuant(featureQuantMethod));
