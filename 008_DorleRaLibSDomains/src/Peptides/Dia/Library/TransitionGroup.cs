@@ -21,7 +21,7 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Library
         public override string ToString() {
             // The output shows fragment count, m/z to one decimal, charge, retention time,
             // protein, sequence and decoy flag.
-            return string.Format("TransitionGroup[{0}] {1:N1}|{2}|{3:N1}|{4}|{5}|{6}", (object)this.fragments.Length, (object)this.mz,(object)this.charge,(object)this.retentionTime,(object)this.proteinName, (object)this.peptideModSequence, (object)this.decoy);
+            return string.Format("TransitionGroup[{0}] {1:N1}|{2}|{3:N1}|{4}|{5}|{6}", this.fragments.Length, this.mz,this.charge,this.retentionTime,this.proteinName, this.peptideModSequence, this.decoy);
         }
     }
 }
