@@ -195,7 +195,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
             // Below a dip of 0.015 the mobility profile is treated as one peak and the plain
             // maximum is used; otherwise the largest local maximum index is taken, i.e. the
             // rightmost maximum and not the highest one.
-            if (!DorleRaConstants.advancedIonMobilityCalc || dip < 0.015) {
+            if (!DorleRaConstants.advancedIonMobilityCalc || dip < DorleRaConstants.dipLimit) {
                 return ArrayUtils.MaxInd(timsIntensProfile);
             } else {
                 var maxPos = GetMaxPos(timsIntensProfile);

@@ -587,7 +587,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                 // A dip statistic of 0.015 or more is taken as a multimodal mobility profile, and
                 // the peak is split in two at a valley. Below the threshold the peak is dropped
                 // here rather than written.
-                if (dip >= 1.5e-2) {
+                if (dip >= DorleRaConstants.dipLimit) {
                     var maxPos = DeisotopingTimsUtil.GetMaxPos(profile);
                     // A single maximum gives no valley to split at, so the peak is written whole.
                     if (maxPos.Length <= 1) {
