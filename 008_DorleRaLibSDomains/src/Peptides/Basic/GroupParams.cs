@@ -511,7 +511,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic {
             }
             int maxCombi = mqpar.mainSearchMaxCombinations;
             if (firstSearch) {
-                maxCombi = 60;
+                maxCombi = DorleRaPConstants.firstSearchMaxCombinations;
             }
             double maxPepMass = mqpar.maxPeptideMass;
             if (firstSearch) {
