@@ -136,8 +136,6 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		public static void FinishSearchEngineResultsSpCross(string mqparFile, string combinedFolder, int index) {
 			DorleRaParams mqpar = DorleRaParams.Read(mqparFile);
 			string rawFile = mqpar.FilePaths[index];
-			string resPath0 = Path.Combine(combinedFolder, CrosslinkUtils.CrosslinkAndromedaFolder);
-			string[] resFiles = AndromedaAnalysis.GetResFiles(resPath0).ToArray();
 			AndromedaAnalysis.ReadSecpepAplFiles(combinedFolder, out var specSecPeps, out var apls, true);
 			string[] secPeps = SecondPeptide.ToResFiles(specSecPeps.ToArray());
 			string[][] resFilesBins = ArrayUtils.Split(secPeps, ResParser.nsplit);
