@@ -802,7 +802,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 List<AbstractEvidence> evidence = peptide.Evidence;
                 if (mqpar.HasFractions)
                 {
-                    var foo = new Dictionary<int, double>();
+                    var fractionCounts = new Dictionary<int, double>();
                     double ifrsum = 0;
                     double ifrvar = 0;
                     int ifrcount = 0;
@@ -817,13 +817,13 @@ namespace DorleRaLibS.Domains.Peptides.Table
                         {
                             continue;
                         }
-                        if (!foo.ContainsKey(fr2))
+                        if (!fractionCounts.ContainsKey(fr2))
                         {
-                            foo.Add(fr2, 0);
+                            fractionCounts.Add(fr2, 0);
                         }
                         // The dictionary counts the evidence entries per fraction, which become
                         // the "Fraction <n>" cells.
-                        foo[fr2]++;
+                        fractionCounts[fr2]++;
                         ifrsum += fr2;
                         ifrvar += fr2 * fr2;
                         ifrcount++;
@@ -849,9 +849,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     row.SetDouble("Fraction Std. Dev.", ifrvar, 3);
                     // Only fractions that actually occur get a value. Columns for the other
                     // fractions stay empty rather than 0.
-                    foreach (int f in foo.Keys)
+                    foreach (int f in fractionCounts.Keys)
                     {
-                        row["Fraction " + f] = (int)Math.Round(foo[f]);
+                        row["Fraction " + f] = (int)Math.Round(fractionCounts[f]);
                     }
                 }
                 if (mqpar.HasExperiments)
@@ -859,7 +859,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     string[] expStrings = { "Experiment" };
                     foreach (string st in expStrings)
                     {
-                        var foo = new Dictionary<string, double>();
+                        var experimentCounts = new Dictionary<string, double>();
                         foreach (AbstractEvidence evi in evidence)
                         {
                             // Experiments is indexed by raw file. Evidence whose experiment is
@@ -869,18 +869,18 @@ namespace DorleRaLibS.Domains.Peptides.Table
                             {
                                 continue;
                             }
-                            if (!foo.ContainsKey(ex))
+                            if (!experimentCounts.ContainsKey(ex))
                             {
-                                foo.Add(ex, 0);
+                                experimentCounts.Add(ex, 0);
                             }
-                            foo[ex]++;
+                            experimentCounts[ex]++;
                         }
                         // Only experiments with at least one evidence entry are written. Other
                         // "Experiment <name>" columns stay empty.
-                        string[] allExps = foo.Keys.ToArray();
+                        string[] allExps = experimentCounts.Keys.ToArray();
                         foreach (string ex in allExps)
                         {
-                            row[st + " " + ex] = (int)Math.Round(foo[ex]);
+                            row[st + " " + ex] = (int)Math.Round(experimentCounts[ex]);
                         }
                     }
                 }
