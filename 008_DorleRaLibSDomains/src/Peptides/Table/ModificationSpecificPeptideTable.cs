@@ -1084,10 +1084,10 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
             // The raw ratio gets a fresh variable for each pair. The other refs carry over their
             // values from the previous call.
-            double temp = 0;
-            modPeptide.GetRatio(out temp, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 0, mqpar.advancedRatios, mqpar.pvalThres,
+            double ratioHl = 0;
+            modPeptide.GetRatio(out ratioHl, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 0, mqpar.advancedRatios, mqpar.pvalThres,
                 out type);
-            row.SetDouble("Ratio H/L " + exp, temp, 5);
+            row.SetDouble("Ratio H/L " + exp, ratioHl, 5);
             row.SetDouble("Ratio H/L normalized " + exp, ratio, 5);
             row.SetDouble("Ratio H/L variability [%] " + exp, stdev, 5);
             row["Ratio H/L count " + exp] = repCount;
@@ -1097,10 +1097,10 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 row["Ratio H/L type " + exp] = ProteinGroupTable.RatioEstimationToString(type);
             }
 
-            double temp2 = 0;
-            modPeptide.GetRatio(out temp2, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 1, mqpar.advancedRatios, mqpar.pvalThres,
+            double ratioHm = 0;
+            modPeptide.GetRatio(out ratioHm, out ratio, out repCount, out isoCount, out stdev, mqpar.GetFileIndices(exp), 2, 1, mqpar.advancedRatios, mqpar.pvalThres,
                 out type);
-            row.SetDouble("Ratio H/M " + exp, temp2, 5);
+            row.SetDouble("Ratio H/M " + exp, ratioHm, 5);
             row.SetDouble("Ratio H/M normalized " + exp, ratio, 5);
             row.SetDouble("Ratio H/M variability [%] " + exp, stdev, 5);
             row["Ratio H/M count " + exp] = repCount;
@@ -1151,9 +1151,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 row["Ratio M/L type"] = ProteinGroupTable.RatioEstimationToString(type);
             }
 
-            double temp = 0;
-            modPeptide.GetRatio(out temp, out ratio, out repCount, out isoCount, out stdev, 2, 0, mqpar.advancedRatios, mqpar.pvalThres, out type);
-            row.SetDouble("Ratio H/L", temp, 5);
+            double ratioHl = 0;
+            modPeptide.GetRatio(out ratioHl, out ratio, out repCount, out isoCount, out stdev, 2, 0, mqpar.advancedRatios, mqpar.pvalThres, out type);
+            row.SetDouble("Ratio H/L", ratioHl, 5);
             row.SetDouble("Ratio H/L normalized", ratio, 5);
             row.SetDouble("Ratio H/L variability [%]", stdev, 5);
             row["Ratio H/L count"] = repCount;
@@ -1163,9 +1163,9 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 row["Ratio H/L type"] = ProteinGroupTable.RatioEstimationToString(type);
             }
 
-            double temp2 = 0;
-            modPeptide.GetRatio(out temp2, out ratio, out repCount, out isoCount, out stdev, 2, 1, mqpar.advancedRatios, mqpar.pvalThres, out type);
-            row.SetDouble("Ratio H/M", temp2, 5);
+            double ratioHm = 0;
+            modPeptide.GetRatio(out ratioHm, out ratio, out repCount, out isoCount, out stdev, 2, 1, mqpar.advancedRatios, mqpar.pvalThres, out type);
+            row.SetDouble("Ratio H/M", ratioHm, 5);
             row.SetDouble("Ratio H/M normalized", ratio, 5);
             row.SetDouble("Ratio H/M variability [%]", stdev, 5);
             row["Ratio H/M count"] = repCount;
