@@ -36,7 +36,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 5;
+        protected override int Id => taskCompositionPredictionTrain;
 
         protected override string MessagePrefix => "Train composition predictor";
         

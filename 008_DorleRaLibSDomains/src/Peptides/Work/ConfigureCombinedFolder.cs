@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder };
         }
 
-        protected override int Id => 62;
+        protected override int Id => taskConfigureCombinedFolder;
 
         protected override string MessagePrefix => "Preparing combined folder ";
     }

@@ -38,7 +38,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         /// </summary>
         public override bool IsFallbackPosition => false;
 
-        protected override int Id => 113;
+        protected override int Id => taskCopyIdentifications;
 
         protected override string MessagePrefix => "Copying identifications";
     }

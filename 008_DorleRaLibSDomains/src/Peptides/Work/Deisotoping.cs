@@ -46,7 +46,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex, positiveMode };
         }
 
-        protected override int Id => 11;
+        protected override int Id => taskDeisotoping;
 
         protected override string MessagePrefix => "Deisotoping";
         

@@ -43,7 +43,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex };
         }
 
-        protected override int Id => 3;
+        protected override int Id => taskDeisotopingTims;
 
         protected override string MessagePrefix => "De-isotoping TIMS";
         

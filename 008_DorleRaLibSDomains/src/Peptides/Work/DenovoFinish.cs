@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 37;
+        protected override int Id => taskDeNovoFinishing;
 
         protected override string MessagePrefix => "De-novo finish ";
     }

@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 13;
+        protected override int Id => taskDeNovoSequencing;
 
         protected override string MessagePrefix => "De-novo sequencing ";
     }

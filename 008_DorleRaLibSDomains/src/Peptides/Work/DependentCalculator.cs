@@ -35,6 +35,6 @@ namespace DorleRaLibS.Domains.Peptides.Work
 
         protected override string MessagePrefix => "Finish dependent peptide calculations";
 
-        protected override int Id => 43;
+        protected override int Id => taskFinishDependentPep;
     }
 }

@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 31;
+        protected override int Id => taskDependentExtendedPep;
 
         protected override string MessagePrefix => "Extending dependent peptides";
     }

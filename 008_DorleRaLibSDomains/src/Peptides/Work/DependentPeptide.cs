@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 30;
+        protected override int Id => taskDependentPep;
 
         protected override string MessagePrefix => "Finding Dependent Peptides";
     }

@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads };
         }
 
-        protected override int Id => 35;
+        protected override int Id => taskDependentPeptideFdr;
 
         protected override string MessagePrefix => "Dependent peptide apply FDR";
     }

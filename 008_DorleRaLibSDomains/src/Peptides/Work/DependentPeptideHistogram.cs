@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads };
         }
 
-        protected override int Id => 33;
+        protected override int Id => taskDependentPepHistogram;
 
         protected override string MessagePrefix => "Dependent peptide histogram";
     }

@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads };
         }
 
-        protected override int Id => 34;
+        protected override int Id => taskDependentPeptidePep;
 
         protected override string MessagePrefix => "Dependent peptide PEP";
     }

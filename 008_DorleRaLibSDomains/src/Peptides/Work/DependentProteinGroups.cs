@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile };
         }
 
-        protected override int Id => 109;
+        protected override int Id => taskDependentProt;
 
         protected override string MessagePrefix => "Assigning dependent peptides to protein groups";
     }

@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 32;
+        protected override int Id => taskDependentRequant;
 
         protected override string MessagePrefix => "Re-quantifying dependent peptides";
     }

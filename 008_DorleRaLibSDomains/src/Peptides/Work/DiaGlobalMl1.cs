@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads };
         }
 
-        protected override int Id => 118;
+        protected override int Id => taskDiaPeptideFdr1;
 
         protected override string MessagePrefix => "Peptide FDR1";
         

@@ -41,7 +41,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 119;
+        protected override int Id => taskDiaPeptideFdr2;
 
         protected override string MessagePrefix => "Peptide FDR2";
         

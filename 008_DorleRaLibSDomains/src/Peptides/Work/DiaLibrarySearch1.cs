@@ -79,7 +79,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex, nThreads[taskIndex % nThreads.Length] };
         }
 
-        protected override int Id => 97;
+        protected override int Id => taskDiaLibrarySearch1;
 
         protected override string MessagePrefix => "DIA library search1";
         

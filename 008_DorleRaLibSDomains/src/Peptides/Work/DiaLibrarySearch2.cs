@@ -45,7 +45,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex, nThreads[taskIndex % nThreads.Length] };
         }
 
-        protected override int Id => 114;
+        protected override int Id => taskDiaLibrarySearch2;
 
         protected override string MessagePrefix => "DIA library search2";
         

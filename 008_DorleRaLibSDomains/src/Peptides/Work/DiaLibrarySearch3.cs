@@ -44,7 +44,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex, nThreads[taskIndex % nThreads.Length] };
         }
 
-        protected override int Id => 115;
+        protected override int Id => taskDiaLibrarySearch3;
 
         protected override string MessagePrefix => "DIA library search3";
         

@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 123;
+        protected override int Id => taskDiaPreparation0;
 
         protected override string MessagePrefix => "DIA preparation0";
         

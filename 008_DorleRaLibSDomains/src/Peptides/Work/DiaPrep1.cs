@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 92;
+        protected override int Id => taskDiaPreparation1;
 
         protected override string MessagePrefix => "DIA preparation1";
         

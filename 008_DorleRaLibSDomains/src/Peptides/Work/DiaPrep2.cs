@@ -42,7 +42,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 93;
+        protected override int Id => taskDiaPreparation2;
 
         protected override string MessagePrefix => "DIA preparation2";
         

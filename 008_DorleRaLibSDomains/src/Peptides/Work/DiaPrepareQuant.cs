@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.MaxThreadsPerNode };
         }
 
-        protected override int Id => 110;
+        protected override int Id => taskDiaQuantPreparation;
 
         protected override string MessagePrefix => "DIA quant preparation";
         

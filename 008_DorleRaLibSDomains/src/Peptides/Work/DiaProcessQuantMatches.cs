@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 111;
+        protected override int Id => taskDiaProcessQuantMatches;
 
         protected override string MessagePrefix => "DIA quant processing quant matches";
         

@@ -47,7 +47,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         }
 
 
-        protected override int Id => 117;
+        protected override int Id => taskDiaRtPredict;
 
         /// <summary>
         /// The round number is appended directly, so round 1 shows as "DIA RT prediction1".

@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads, round };
         }
 
-        protected override int Id => 116;
+        protected override int Id => taskDiaRtTrain;
 
         protected override string MessagePrefix => "DIA train RT predictor" + round;
         

@@ -45,7 +45,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 27; }
+            get { return taskMsmsPreparation2; }
         }
 
         protected override string MessagePrefix {
@@ -84,7 +84,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 18; }
+            get { return taskMsmsPreparation; }
         }
 
         protected override string MessagePrefix {
@@ -121,7 +121,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 4; }
+            get { return msmsPreparationMainTims; }
         }
 
         protected override string MessagePrefix {
@@ -170,7 +170,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 108; }
+            get { return msmsPreparationFirstTimsCombine; }
         }
 
         protected override string MessagePrefix {
@@ -231,7 +231,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 107; }
+            get { return msmsPreparationFirstTimsSplit; }
         }
 
         protected override string MessagePrefix {
@@ -270,7 +270,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 83; }
+            get { return taskNeucodeQuantification; }
         }
 
         protected override string MessagePrefix {
@@ -302,7 +302,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 84; }
+            get { return taskNeucodeRecalibration; }
         }
 
         protected override string MessagePrefix {
@@ -345,7 +345,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 112; }
+            get { return taskPepCalculation; }
         }
 
         protected override string MessagePrefix {
@@ -384,7 +384,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 78; }
+            get { return taskCrosslinkSearchPrepare; }
         }
 
         protected override string MessagePrefix {
@@ -416,7 +416,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 47; }
+            get { return taskPrepareProteinAssembly; }
         }
 
         protected override string MessagePrefix {
@@ -454,7 +454,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 96; }
+            get { return taskPrepareReverse; }
         }
 
         protected override string MessagePrefix {
@@ -519,7 +519,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 22; }
+            get { return taskWriteTablePrepare; }
         }
 
         protected override string MessagePrefix {
@@ -554,7 +554,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 46; }
+            get { return taskProteinAssembly; }
         }
 
         protected override string MessagePrefix {
@@ -594,7 +594,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 65; }
+            get { return taskCreateProteinFiles; }
         }
 
         protected override string MessagePrefix {
@@ -629,7 +629,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 66; }
+            get { return taskQuantOnly; }
         }
 
         protected override string MessagePrefix {
@@ -661,7 +661,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 61; }
+            get { return taskFileTester; }
         }
 
         protected override string MessagePrefix {
@@ -696,7 +696,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 15; }
+            get { return taskReporterIon; }
         }
 
         protected override string MessagePrefix {
@@ -724,7 +724,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 21; }
+            get { return taskRequantification; }
         }
 
         protected override string MessagePrefix {
@@ -760,7 +760,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 16; }
+            get { return taskDistributeResults; }
         }
 
         protected override string MessagePrefix {
@@ -791,7 +791,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 36; }
+            get { return taskResultReader; }
         }
 
         protected override string MessagePrefix {
@@ -827,7 +827,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 81; }
+            get { return taskResultReaderCross; }
         }
 
         protected override string MessagePrefix {
@@ -865,7 +865,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         }
 
         protected override int Id {
-            get { return 82; }
+            get { return taskFinishReadingResultsCross; }
         }
 
         protected override string MessagePrefix {

@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         /// <summary>
         /// Identifier the dispatcher uses for this step.
         /// </summary>
-        protected override int Id => 60;
+        protected override int Id => taskErrorCorrection;
         protected override string MessagePrefix => "Correcting errors";
     }
 }

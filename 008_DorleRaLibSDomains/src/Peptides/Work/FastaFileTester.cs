@@ -30,7 +30,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             // The parameter file path is the only argument passed through.
             return new object[] { epar.ParameterFile };
         }
-        protected override int Id => 94;
+        protected override int Id => taskFastaFileTester;
         protected override string MessagePrefix => "Testing fasta files";
     }
 }

@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         /// Returns false here, so this step is not treated as a fallback position.
         /// </summary>
         public override bool IsFallbackPosition => false;
-        protected override int Id => 63;
+        protected override int Id => taskFdrFilter;
         protected override string MessagePrefix => "Applying FDR";
     }
 }

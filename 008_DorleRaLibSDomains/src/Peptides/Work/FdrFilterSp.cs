@@ -33,7 +33,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             AndromedaEnhancement.FdrThresholdingSp(args[0], args[1], int.Parse(args[2]));
         }
 
-        protected override int Id => 64;
+        protected override int Id => taskFdrFilterSp;
         protected override string MessagePrefix => "Applying FDR (SP)";
     }
 }

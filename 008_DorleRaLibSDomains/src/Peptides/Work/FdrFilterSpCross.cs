@@ -39,7 +39,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             else
                 AndromedaEnhancementCross.FdrThresholdingSpCross(args[0], int.Parse(args[1]), args[2]);
         }
-        protected override int Id => 103;
+        protected override int Id => taskFdrFilterSpCross;
         protected override string MessagePrefix => "Applying second peptide search FDR (crosslink)";
     }
 }

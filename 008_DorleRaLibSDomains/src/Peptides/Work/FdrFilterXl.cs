@@ -45,7 +45,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         /// Returns false here, like the other FDR steps in this set.
         /// </summary>
         public override bool IsFallbackPosition => false;
-        protected override int Id { get { return 90; } }
+        protected override int Id { get { return taskFdrFilterXl; } }
         protected override string MessagePrefix { get { return "Applying FDR (crosslink)"; } }
     }
 }

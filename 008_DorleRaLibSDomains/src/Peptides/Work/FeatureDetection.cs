@@ -43,7 +43,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex, positiveMode };
         }
 
-        protected override int Id => 0;
+        protected override int Id => taskFeatureDetection;
         protected override string MessagePrefix => "Feature detection";
         protected override string GetComment(int taskIndex)
         {

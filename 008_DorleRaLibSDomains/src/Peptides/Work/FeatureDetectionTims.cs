@@ -38,7 +38,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex };
         }
 
-        protected override int Id => 1;
+        protected override int Id => taskFeatureDetectionTims;
         protected override string MessagePrefix => "Feature detection TIMS";
         protected override string GetComment(int taskIndex)
         {

@@ -37,7 +37,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex };
         }
 
-        protected override int Id => 2;
+        protected override int Id => taskFeatureDetectionTimsCluster;
         protected override string MessagePrefix => "Feature detection TIMS cluster";
         protected override string GetComment(int taskIndex)
         {

@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex };
         }
 
-        protected override int Id => 14;
+        protected override int Id => taskFeatureDetectionTimsCreatePeaks;
         protected override string MessagePrefix => "Feature detection TIMS create peaks";
         protected override string GetComment(int taskIndex)
         {

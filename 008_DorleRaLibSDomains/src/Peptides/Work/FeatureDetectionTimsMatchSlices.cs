@@ -36,7 +36,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { parameterFile, taskIndex };
         }
 
-        protected override int Id => 17;
+        protected override int Id => taskFeatureDetectionTimsMatchSlices;
         protected override string MessagePrefix => "Matching slices";
         protected override string GetComment(int taskIndex)
         {

@@ -27,7 +27,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         {
             return new object[] { epar.ParameterFile };
         }
-        protected override int Id => 26;
+        protected override int Id => taskFinishRunInfoAssembly;
         protected override string MessagePrefix => "Finish run info";
         /// <summary>
         /// Returns an empty comment, so progress shows no per-task detail.

@@ -29,7 +29,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         {
             return new object[] { epar.CombinedFolder, epar.ParameterFile, epar.Nthreads };
         }
-        protected override int Id => 48;
+        protected override int Id => taskFinishProteinAssembly;
 
         protected override string MessagePrefix => "Finish protein assembly";
         /// <summary>

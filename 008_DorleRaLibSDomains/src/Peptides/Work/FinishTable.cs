@@ -35,7 +35,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.CombinedFolder, epar.ParameterFile, hasTims };
         }
 
-        protected override int Id => 24;
+        protected override int Id => taskWriteTableFinish;
         protected override string MessagePrefix => "Finish writing tables ";
         public override bool IsFallbackPosition => false;
     }

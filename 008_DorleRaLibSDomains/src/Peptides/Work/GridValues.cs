@@ -274,7 +274,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
                 imsIndMin, imsIndMax, resolution, neucodeInSilicoLowRes , neucodeResolution, neucodeResolutionInMda,
                 diaIndex};
         }
-        protected override int Id => 75;
+        protected override int Id => taskGridValues;
         protected override string MessagePrefix => "Calculate grid values";
     }
 }

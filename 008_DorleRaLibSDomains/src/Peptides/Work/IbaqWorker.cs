@@ -27,7 +27,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         {
             return new object[] { epar.ParameterFile, epar.CombinedFolder };
         }
-        protected override int Id => 50;
+        protected override int Id => taskIbaq;
         protected override string MessagePrefix => "iBAQ";
     }
 }

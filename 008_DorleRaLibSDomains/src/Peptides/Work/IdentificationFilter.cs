@@ -28,7 +28,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         {
             return new object[] { epar.ParameterFile, taskIndex, isTims };
         }
-        protected override int Id => 40;
+        protected override int Id => taskIdentificationFilter;
         protected override string MessagePrefix => "Filter identifications (MS/MS)";
         /// <summary>
         /// Returns false here, so this step is not treated as a fallback position.

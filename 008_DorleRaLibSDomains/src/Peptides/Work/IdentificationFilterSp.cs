@@ -27,7 +27,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
         {
             return new object[] { epar.ParameterFile, taskIndex };
         }
-        protected override int Id => 44;
+        protected override int Id => taskIdentificationFilterSp;
         protected override string MessagePrefix => "Filtering identifications (SP)";
     }
 }

@@ -37,7 +37,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 54;
+        protected override int Id => taskFinishReadingResults;
 
         protected override string MessagePrefix => "Finish search engine results";
         /// <summary>
@@ -73,7 +73,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 38;
+        protected override int Id => taskResultReaderSp;
 
         protected override string MessagePrefix => "Reading search engine results (SP)";
 
@@ -111,7 +111,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 100;
+        protected override int Id => taskResultReaderSpCross;
 
         protected override string MessagePrefix => "Reading second peptide search engine results (crosslink)";
 
@@ -147,7 +147,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 101;
+        protected override int Id => taskFinishReadingResultsSpCross;
 
         protected override string MessagePrefix => "Finish second peptide search engine results (crosslink)";
     }
@@ -177,7 +177,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder, taskIndex };
         }
 
-        protected override int Id => 58;
+        protected override int Id => taskFinishReadingResultsSp;
 
         protected override string MessagePrefix => "Finish search engine results (SP)";
     }

@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             Alignment.RtAlign(args[0], int.Parse(args[1]));
         }
 
-        protected override int Id => 29;
+        protected override int Id => taskRtAlign;
 
         protected override string MessagePrefix => "Retention time alignment";
 

@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.Nthreads, epar.InfoFolder };
         }
 
-        protected override int Id => 70;
+        protected override int Id => taskPrepareSearches;
 
         protected override string MessagePrefix => "Preparing searches";
     }

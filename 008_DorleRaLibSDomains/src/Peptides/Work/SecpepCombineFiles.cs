@@ -36,7 +36,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.CombinedFolder, epar.ParameterFile, epar.Nthreads };
         }
 
-        protected override int Id => 95;
+        protected override int Id => taskSecpepCombineFilesCross;
 
         protected override string MessagePrefix => "Combining second peptide files (crosslink)";
     }
@@ -68,7 +68,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
 
         protected override string MessagePrefix => "Combining second peptide files";
 
-        protected override int Id => 45;
+        protected override int Id => taskSecpepCombineFiles;
     }
 
     /// <summary>
@@ -96,6 +96,6 @@ namespace DorleRaLibS.Domains.Peptides.Work
 
         protected override string MessagePrefix => "Combining second peptide files";
 
-        protected override int Id => 52;
+        protected override int Id => taskSecpepCombineFilesTims;
     }
 }

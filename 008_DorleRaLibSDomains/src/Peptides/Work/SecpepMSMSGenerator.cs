@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 28;
+        protected override int Id => taskAssembleSecpepMsms;
 
         protected override string MessagePrefix => "Assembling second peptide MS/MS";
 
@@ -65,7 +65,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 104;
+        protected override int Id => taskAssembleSecpepMsmsCross;
 
         protected override string MessagePrefix => "Assembling second peptide MS/MS (crosslink)";
         protected override string GetComment(int taskIndex)
@@ -98,7 +98,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { taskIndex, epar.ParameterFile };
         }
 
-        protected override int Id => 42;
+        protected override int Id => taskAssembleSecpepMsmsTims;
 
         protected override string MessagePrefix => "Assembling second peptide MS/MS";
 

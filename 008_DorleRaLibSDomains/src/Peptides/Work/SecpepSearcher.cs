@@ -38,7 +38,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { searchFolder, epar.CombinedFolder, taskIndex, Math.Max(epar.Nfiles, epar.Nthreads), 100 * (taskIndex % Nthreads), epar.CalculationType, epar.UseDotNetCore, epar.ProfilePerformance };
         }
 
-        protected override int Id => 74;
+        protected override int Id => taskSecpepSearch;
 
         protected override string MessagePrefix => "Second peptide search";
 
@@ -72,7 +72,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { searchFolder, epar.CombinedFolder, taskIndex, Math.Max(epar.Nfiles, epar.Nthreads), 100 * (taskIndex % Nthreads), epar.CalculationType };
         }
 
-        protected override int Id => 99;
+        protected override int Id => taskSecpepSearchCross;
 
         protected override string MessagePrefix => "Second peptide search (crosslink)";
     }

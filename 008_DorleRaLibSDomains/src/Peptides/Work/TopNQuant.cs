@@ -30,7 +30,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.ParameterFile, epar.CombinedFolder };
         }
 
-        protected override int Id => 51;
+        protected override int Id => taskTop3Quant;
 
         protected override string MessagePrefix => "Top N quant";
     }

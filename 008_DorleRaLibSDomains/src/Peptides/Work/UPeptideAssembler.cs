@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.CombinedFolder, epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 72;
+        protected override int Id => taskUPeptideAssembly;
 
         protected override string MessagePrefix => "Assembling unidentified peptides";
     }

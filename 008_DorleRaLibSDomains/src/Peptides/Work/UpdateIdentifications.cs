@@ -31,7 +31,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.CombinedFolder, epar.ParameterFile, taskIndex };
         }
 
-        protected override int Id => 71;
+        protected override int Id => taskUpdateIdentifications;
 
         protected override string MessagePrefix => "Updating identifications";
     }

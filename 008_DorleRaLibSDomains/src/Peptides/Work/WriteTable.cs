@@ -43,7 +43,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             return new object[] { epar.CombinedFolder, epar.ParameterFile, hasTims, taskIndex };
         }
 
-        protected override int Id => 23;
+        protected override int Id => taskWriteTable;
 
         protected override string MessagePrefix => "Writing tables";
         public override bool IsFallbackPosition => false;
