@@ -34,7 +34,7 @@ namespace DorleRaLibS.Domains.Peptides.WorkNgs
             return new object[] {paramFile};
         }
 
-        protected override int Id => 88;
+        protected override int Id => taskVariantAnnotation;
         protected override string MessagePrefix => "Variant annotation";
     }
 }

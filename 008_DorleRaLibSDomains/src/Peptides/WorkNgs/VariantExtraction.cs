@@ -35,7 +35,7 @@ namespace DorleRaLibS.Domains.Peptides.WorkNgs
             return new object[] { filenames[taskIndex], paramFile };
         }
 
-        protected override int Id => 86;
+        protected override int Id => taskVariantExtraction;
         protected override string MessagePrefix => "Variant extraction";
         /// <summary>
         /// The progress comment is the input file name of that task.

@@ -32,7 +32,7 @@ namespace DorleRaLibS.Domains.Peptides.WorkNgs
             return new object[] { paramFile };
         }
 
-        protected override int Id => 87;
+        protected override int Id => taskVariantMerge;
 
         protected override string MessagePrefix => "Variant merge";
     }
