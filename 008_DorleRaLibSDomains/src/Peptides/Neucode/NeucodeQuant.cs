@@ -138,30 +138,30 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
             // Keeps only isotopes accepted for every channel, so all channels are summed over the
             // same isotopes.
             int[] countIsotopeNonZero = GetValidIsotopes(sums, dm, mode);
-            double[][][] temp = new double[sums.GetLength(1)][][];
-            for (int i2 = 0; i2 < temp.Length; i2++)
+            double[][][] intensities = new double[sums.GetLength(1)][][];
+            for (int i2 = 0; i2 < intensities.Length; i2++)
             {
-                temp[i2] = new double[dm[i2].Length][];
-                for (int j = 0; j < temp[i2].Length; j++)
+                intensities[i2] = new double[dm[i2].Length][];
+                for (int j = 0; j < intensities[i2].Length; j++)
                 {
-                    temp[i2][j] = new double[countIsotopeNonZero.Length];
+                    intensities[i2][j] = new double[countIsotopeNonZero.Length];
                 }
             }
-            for (int j2 = 0; j2 < temp.Length; j2++)
+            for (int j2 = 0; j2 < intensities.Length; j2++)
             {
-                for (int k = 0; k < temp[j2].Length; k++)
+                for (int k = 0; k < intensities[j2].Length; k++)
                 {
                     for (int i = 0; i < countIsotopeNonZero.Length; i++)
                     {
                         int ii = countIsotopeNonZero[i];
                         if (sums[ii, j2] != null)
                         {
-                            temp[j2][k][i] = sums[ii, j2][k];
+                            intensities[j2][k][i] = sums[ii, j2][k];
                         }
                     }
                 }
             }
-            return ArrayUtils.Concat(temp);
+            return ArrayUtils.Concat(intensities);
         }
 
         private static int[] GetValidIsotopes(double[,][] sums, double[][] dm, NeucodeIntensityMode mode)
@@ -216,17 +216,17 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
             {
                 for (int j = 0; j < dm[kk].Length; j++)
                 {
-                    List<int> temp = new List<int>();
+                    List<int> presentIsotopes = new List<int>();
                     for (int i = 0; i < sums.GetLength(0); i++)
                     {
                         if (sums[i, kk] != null && sums[i, kk][j] > 0.0)
                         {
-                            temp.Add(i);
+                            presentIsotopes.Add(i);
                         }
                     }
-                    if (temp.Count > 0 && temp.Count < sums.GetLength(0))
+                    if (presentIsotopes.Count > 0 && presentIsotopes.Count < sums.GetLength(0))
                     {
-                        int[] s = ArrayUtils.Complement(temp, sums.GetLength(0));
+                        int[] s = ArrayUtils.Complement(presentIsotopes, sums.GetLength(0));
                         foreach (int ind3 in s)
                         {
                             invalidInds.Add(ind3);
