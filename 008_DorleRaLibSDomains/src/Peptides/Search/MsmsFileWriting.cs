@@ -1639,8 +1639,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 double mass = clusterCh[i]*(masses[cl[0]] - Molecule.massProton);
                 double[][] averageIsotopePattern = Match.GetAverageIsotopePattern(mass, true);
 
-                double temp;
-                int si = NumUtils.Fit(averageIsotopePattern[1], interVals, out temp);
+                int si = NumUtils.Fit(averageIsotopePattern[1], interVals, out _);
 
                 startInds[i] = si;
             }
