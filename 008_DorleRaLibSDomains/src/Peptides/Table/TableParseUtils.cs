@@ -280,11 +280,11 @@ namespace DorleRaLibS.Domains.Peptides.Table
             var locProbs = TabSep.GetDoubleColumns(locProbCols, siteTablePath);
             var locProbCons = TabSep.GetDoubleColumn("Localization prob", siteTablePath);
             var seqWindows = TabSep.GetColumn("Sequence window", siteTablePath);
-            var temp = TabSep.GetColumns(new string[] { "Peptide IDs", "Amino acid", "Number of Phospho (STY)", "Evidence IDs" }, siteTablePath);
-            var pepIds = temp[0];
-            var aas = temp[1];
-            var phosphos = temp[2];
-            var evIds = temp[3];
+            var siteColumns = TabSep.GetColumns(new string[] { "Peptide IDs", "Amino acid", "Number of Phospho (STY)", "Evidence IDs" }, siteTablePath);
+            var pepIds = siteColumns[0];
+            var aas = siteColumns[1];
+            var phosphos = siteColumns[2];
+            var evIds = siteColumns[3];
             var pepIdsToSitesIds = new Dictionary<int, List<int>>();
             for (int i = 0; i < locProbCons.Length; i++)
             {
