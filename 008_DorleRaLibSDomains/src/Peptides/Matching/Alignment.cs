@@ -86,8 +86,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
         private static AlignmentResult[] AlignImpl(int nThreads, List<RunFactoryBase> runFactories, DataExtractor dataExtractor, Aligner aligner)
         {
             var data = ExtractData(runFactories, dataExtractor, nThreads);
-            var results = aligner.Align(data);
-            return results;
+            return aligner.Align(data);
         }
 
         /// <summary>

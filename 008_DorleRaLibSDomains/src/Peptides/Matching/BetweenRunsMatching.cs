@@ -400,8 +400,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching {
             long[] filePos = FileUtils.ReadInt64Array(reader2);
             reader2.Close();
             long[][] splitFilePos = GetSplitFilePos(filePos);
-            int nsplits = splitFilePos.Length;
-            return nsplits;
+            return splitFilePos.Length;
         }
 
         public static void FindBestSearchEngineHitsJob(string mqparFile, string combinedFolder, string infoFolder, int nthreads, int isplit) {

@@ -200,8 +200,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching
                 if (Math.Abs(rt1 - rt[i]) < matchTimeTolMin)
                     candidates.Add(i);
             if (candidates.Count == 0) return -1;
-            int best = GetBestCandidate(candidates, rt1, rt);
-            return best;
+            return GetBestCandidate(candidates, rt1, rt);
         }
 
         private static int GetBestCandidate(IList<int> candidates, double rt1, double[] rt)
