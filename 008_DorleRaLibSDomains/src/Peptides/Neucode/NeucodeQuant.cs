@@ -234,8 +234,7 @@ namespace DorleRaLibS.Domains.Peptides.Neucode
                     }
                 }
             }
-            int[] validInds = ArrayUtils.Complement(invalidInds, sums.GetLength(0));
-            return validInds;
+            return ArrayUtils.Complement(invalidInds, sums.GetLength(0));
         }
 
         private static double[,][] SumProfiles(double[,][][] profiles, NeucodeIntensityMode mode)
