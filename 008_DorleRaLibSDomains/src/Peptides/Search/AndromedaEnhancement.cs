@@ -739,8 +739,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // back, and before the limit is computed from the corrected values.
             new ThreadDistributor(nthreads, fileInds.Count, j => SetPep1(mqpar.useDeltaScore, type, inversions, mqpar.FilePaths[fileInds[j]], mqpar.HasTims)).Start();
             CorrectNmodsNcleave(mqpar, fileInds, type, nthreads);
-            double regPep = GetLimitPep(mqpar, fileInds, type, nthreads);
-            return regPep;
+            return GetLimitPep(mqpar, fileInds, type, nthreads);
         }
 
         private static void SetPep1(bool useDeltaScore, QueryType type, IDictionary<Ms2Key, BayesianInversion2D> inversions, string filename, bool hasTims)
@@ -945,8 +944,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             }
             new ThreadDistributor(nthreads, fileInds.Count, i => CalcPepSp2(inversions, mqpar.FilePaths[fileInds[i]], mqpar.useDeltaScore, mqpar.HasTims)).Start();
             CorrectNmodsNcleaveSp(mqpar, fileInds, nthreads);
-            double regPep = GetLimitPepSp(mqpar, fileInds, nthreads);
-            return regPep;
+            return GetLimitPepSp(mqpar, fileInds, nthreads);
         }
 
         private static void CalcPepSp2(IDictionary<Ms2Key, BayesianInversion2D> inversions, string filename, bool useDeltaScore, bool hasTims)

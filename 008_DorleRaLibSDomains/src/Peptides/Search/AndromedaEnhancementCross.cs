@@ -920,8 +920,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             // Order matters: the correction needs the freshly set PEPs, and the limit must be
             // taken after correction.
             CorrectNmodsNcleave(mqpar, fileInds, type, nthreads, doesSpCrosslinkSearch, isMs3Identification);
-            double limitPep = GetLimitPep(mqpar, fileInds, type, nthreads, doesSpCrosslinkSearch, isMs3Identification);
-            return limitPep;
+            return GetLimitPep(mqpar, fileInds, type, nthreads, doesSpCrosslinkSearch, isMs3Identification);
         }
 
         private static void SetPep1(bool useDeltaScore, QueryType type, IDictionary<Ms2KeyCross, BayesianInversion2D> inversions,

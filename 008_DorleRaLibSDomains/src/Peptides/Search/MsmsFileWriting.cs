@@ -144,8 +144,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             }
 
             ////CALL WRITER
-            var allAplFiles = WriteCombinedFiles(combinedAplWriteData, nthreads);
-            return allAplFiles;
+            return WriteCombinedFiles(combinedAplWriteData, nthreads);
         }
 
         public static void PrepareMsmsMainSearch(int fileIndex, string mqparFile)
@@ -1667,8 +1666,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 }
             }
 
-            IEnumerable<int> ret = l.ToArray();
-            return ret;
+            return l.ToArray();
         }
 
         private static double[] GetClusterMassesAndIntensities(double[] masses, float[] intensities, out float[] intens,

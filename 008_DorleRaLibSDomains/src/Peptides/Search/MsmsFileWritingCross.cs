@@ -741,8 +741,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 File.Delete(fileName);
             }
-            StreamWriter fileListWriter = new StreamWriter(fileName);
-            return fileListWriter;
+            return new StreamWriter(fileName);
         }
 
         internal static Dictionary<string, string> WriteCombinedFilesMs3Cleavable(Dictionary<string, int[]> nameMapping, string andromedaFolder, DorleRaParams mqpar, int nthreads)

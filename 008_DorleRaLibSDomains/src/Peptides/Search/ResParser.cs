@@ -248,8 +248,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             {
                 list.AddRange(arr);
             }
-            var res = list.ToArray();
-            return res;
+            return list.ToArray();
         }
 
         public static AndromedaQuerySp[] ParseResSp(string resFile, int minPepLen, ProteinSet proteinSet)
