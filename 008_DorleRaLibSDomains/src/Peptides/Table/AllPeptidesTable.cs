@@ -39,8 +39,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
         public override object[] GetRowData(long row)
         {
-            var tableRow = serverSession.GetAllPeptideTableRow(row);
-            return tableRow;
+            return serverSession.GetAllPeptideTableRow(row);
         }
 
         /// <summary>

@@ -905,8 +905,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     }
                 }
             }
-            int[] taxIds = taxIdSet.ToArray();
-            return taxIds;
+            return taxIdSet.ToArray();
         }
 
         private static void FillReporters(AbstractEvidence evidence, DorleRaParams mqpar, DataRow2 row, string exp)
