@@ -179,8 +179,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
 
         protected override string GetComment(int taskIndex) {
             var rawFile = epar.Filenames[taskIndex];
-            var part = $"{rawFile}_{taskIndex}";
-            return part;
+            return $"{rawFile}_{taskIndex}";
         }
     }
 
@@ -245,8 +244,7 @@ namespace DorleRaLibS.Domains.Peptides.Work {
         protected override string GetComment(int taskIndex) {
             var nSplitsPerFile = GetNumberOfSplitsPerFile(epar.Nfiles, epar.Nthreads);
             var rawFile = epar.Filenames[taskIndex/nSplitsPerFile];
-            var part = $"{rawFile}_{taskIndex}";
-            return part;
+            return $"{rawFile}_{taskIndex}";
         }
     }
 

@@ -229,8 +229,7 @@ namespace DorleRaLibS.Domains.Peptides.Work
             }
             if (nresolution <= 1)
             {
-                var rawFileLayer = new RawLayerMs1(layer);
-                return rawFileLayer;
+                return new RawLayerMs1(layer);
             }
             var hasAlternativeResolution = layer.Ms1ResolutionValues.Length > 1;
             // Resolution slot 0 is buffered; a nonzero slot returns an unbuffered layer.
