@@ -452,7 +452,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 var tmpFeatureIds = basepepentry.Select(tuple => tuple.Item2.ToString());
                 // The first entry seeds these sets, and the loop below unions in the others,
                 // dropping duplicates.
-                IEnumerable<string> fileslost = basepepentry[0].Item8.Item2;
+                IEnumerable<string> aaLocalizations = basepepentry[0].Item8.Item2;
                 IEnumerable<int> fileswhereFound = basepepentry.Select(tuple => tuple.Item1);
                 IEnumerable<string> proteinIds = basepepentry[0].Item8.Item3;
                 IEnumerable<string> tmpProtNames = basepepentry[0].Item8.Item8.Item6;
@@ -562,7 +562,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
 
                     // Union keeps the first occurrence and removes duplicates across all
                     // detections of the row.
-                    fileslost = fileslost.Union(item8.Item8.Item2);
+                    aaLocalizations = aaLocalizations.Union(item8.Item8.Item2);
 
                     proteinIds = proteinIds.Union(item8.Item8.Item3);
 
@@ -572,7 +572,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                 }
 
                 newRow["Protein IDs"] = string.Join(";", proteinIds);
-                newRow["Aminoacid localizations"] = string.Join(";", fileslost);
+                newRow["Aminoacid localizations"] = string.Join(";", aaLocalizations);
                 if (combineddata.HasGeneNames)
                 {
                     //Gene names
