@@ -1204,7 +1204,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
         public static double[] GetIntensities(int baseScanNumber, PeakListLayerData peakList, GroupParams param, bool reQuantify, ReQuantResult reQuantResult, GenericRunLayer run, out double[] ratios, out double[] normalizedRatios)
         {
             // Single-letter codes for all amino acids, used only for the label lookup below.
-            char[] ssss = AminoAcids.GetSingleLetters(param.GetAllAas());
+            char[] aaSymbols = AminoAcids.GetSingleLetters(param.GetAllAas());
 
             var msmsInfo = peakList.GetMultipletInfoForMsmsScanNumber(baseScanNumber);
             // A scan mapped to a multiplet takes the multiplet's own intensities and ratios ahead
@@ -1241,7 +1241,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                     }
                     // The 0 passed here and the label arguments come from param. A negative
                     // labelIndex leaves every intensity at zero.
-                    var labelIndex = run.GetLabelIndex(baseScanNumber, 0, ssss, param.multiplicity, param.GetLabels());
+                    var labelIndex = run.GetLabelIndex(baseScanNumber, 0, aaSymbols, param.multiplicity, param.GetLabels());
                     double[] intensities = new double[2];
                     // Without requantification, only the detected label slot gets the intensity
                     // and the other slots stay 0. The ratios are NaN.
@@ -1262,7 +1262,7 @@ namespace DorleRaLibS.Domains.Peptides.Table
                         normalizedRatios = reQuantResult.GetNormalizedRatios(baseIsotopeIndex);
                         return intensitiesx;
                     }
-                    var labelIndex = run.GetLabelIndex(baseScanNumber, 0, ssss, param.multiplicity, param.GetLabels());
+                    var labelIndex = run.GetLabelIndex(baseScanNumber, 0, aaSymbols, param.multiplicity, param.GetLabels());
                     double[] intensities = new double[3];
                     if (labelIndex >= 0)
                     {
