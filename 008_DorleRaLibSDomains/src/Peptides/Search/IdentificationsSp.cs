@@ -525,7 +525,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             if (ncQuantResult != null) {
                 normRatios = ncQuantResult.GetAt(multipletId);
             }
-            MultipletSecpepEvidence mwx = new MultipletSecpepEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(m),
+            MultipletSecpepEvidence evidence = new MultipletSecpepEvidence(multipletId, fileIndex, peakList.GetMultipletCharge(m),
                                                                     rtcalib,
                                                                     m.RetentionTime, m.RetentionTimeMin, m.RetentionTimeMax,
                                                                     m.Ratios, m.Shifts,
@@ -537,10 +537,10 @@ namespace DorleRaLibS.Domains.Peptides.Search {
                                                                     m.Npoints, m.Niso, m.Nscans,
                                                                     normRatios,
                                                                     m.MassDiffs);
-            msp.Evidence.Add(mwx);
+            msp.Evidence.Add(evidence);
             // The evidence is added to the peptide before the MS/MS hit is attached to the
             // evidence.
-            mwx.AddMsmsHit(msmsHit);
+            evidence.AddMsmsHit(msmsHit);
         }
 
         /// <summary>
