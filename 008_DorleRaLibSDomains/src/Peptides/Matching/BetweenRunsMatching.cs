@@ -464,7 +464,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching {
                 // Precursor intensity is the summed multiplet intensity rounded to float
                 // precision.
                 double precint = (float)ArrayUtils.Sum(multiplet.Intensities);
-                AndromedaPeptide[] bestHits = posLayer.GetBestHitForMultiplet(mlInd, out object iStie, out int scanNumber);
+                AndromedaPeptide[] bestHits = posLayer.GetBestHitForMultiplet(mlInd, out object fixedMods, out int scanNumber);
                 MassListPeptideInfo massListPeptideInfo = null;
                 if (bestHits != null) {
                     MsmsSpectrum spec = msms.GetSpectrumFromScanNumber(scanNumber);
@@ -479,7 +479,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching {
                         cachedScore = new CachedAndromedaScoreDynamic(frag.TopxInterval, 500);
                         cachedScores[massAnalyzer] = cachedScore;
                     }
-                    massListPeptideInfo = new MassListPeptideInfo(bestHits, precint, frag.MatchTolerance, frag.MatchToleranceInPpm, frag.Topx, cachedScore, gMqpar.fixedModifications, peakMasses, peakIntensities, fragType, frag.HigherCharges, null, frag.IncludeWater, frag.IncludeAmmonia, frag.DependentLosses, (ushort[])iStie, massList1.Charge, massList1.AvMass, (ushort)fileInd, time, mqpar.epsilonMutationScore, fragType.ConnectedDefault, (float)fragType.ConnectedScore0Default, (float)fragType.ConnectedScore1Default, (float)fragType.ConnectedScore2Default, mqpar.etdIncludeB, intensityPredictionModel, psmsForTraining, msmsMassAnalyzer);
+                    massListPeptideInfo = new MassListPeptideInfo(bestHits, precint, frag.MatchTolerance, frag.MatchToleranceInPpm, frag.Topx, cachedScore, gMqpar.fixedModifications, peakMasses, peakIntensities, fragType, frag.HigherCharges, null, frag.IncludeWater, frag.IncludeAmmonia, frag.DependentLosses, (ushort[])fixedMods, massList1.Charge, massList1.AvMass, (ushort)fileInd, time, mqpar.epsilonMutationScore, fragType.ConnectedDefault, (float)fragType.ConnectedScore0Default, (float)fragType.ConnectedScore1Default, (float)fragType.ConnectedScore2Default, mqpar.etdIncludeB, intensityPredictionModel, psmsForTraining, msmsMassAnalyzer);
                 }
                 if (massListPeptideInfo != null) {
                     // The key is the position within the split, not the global list index.
