@@ -1138,7 +1138,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     new Tuple<ModificationKey, short, short, byte, bool>(
                         key, ncleave,
                         (short)pp.Charge,
-                        mutatedPeptidesSeparately ? (byte)pp.IsAlwaysMutated : (byte)0,
+                        mutatedPeptidesSeparately ? pp.IsAlwaysMutated : (byte)0,
                         proteogenomicPeptidesSeparately && pp.Proteogenomic
                     ));
                 bool isCorrect = identifications.IsHighestScoringCorrect(i);
@@ -1188,7 +1188,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                     new Tuple<ModificationKey, short, short, byte, bool>(
                         key, ncleave,
                         (short)pp.Charge,
-                        mutatedPeptidesSeparately ? (byte)pp.IsAlwaysMutated : (byte)0,
+                        mutatedPeptidesSeparately ? pp.IsAlwaysMutated : (byte)0,
                         proteogenomicPeptidesSeparately && pp.Proteogenomic
                     ));
                 bool isCorrect = identifications.IsHighestScoringCorrect(i);
@@ -1241,7 +1241,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 // The key must be built exactly as in Correct1, or the fitted correction is looked
                 // up under a different key.
                 pp.Pep = pc.CorrectPep(pep, new Tuple<ModificationKey, short, short, byte, bool>(key, ncleave,
-                    (short)pp.Charge, mutatedPeptidesSeparately ? (byte)pp.IsAlwaysMutated : (byte)0, proteogenomicPeptidesSeparately && pp.Proteogenomic));
+                    (short)pp.Charge, mutatedPeptidesSeparately ? pp.IsAlwaysMutated : (byte)0, proteogenomicPeptidesSeparately && pp.Proteogenomic));
             }
             identifications.Write();
             runLayer.Dispose();
@@ -1286,7 +1286,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 ModificationKey key = identifications.GetMods(i);
                 // Must mirror the key built in CorrectSpCross1.
                 pp.Pep = pc.CorrectPep(pep, new Tuple<ModificationKey, short, short, byte, bool>(key, ncleave,
-                    (short)pp.Charge, mutatedPeptidesSeparately ? (byte)pp.IsAlwaysMutated : (byte)0, proteogenomicPeptidesSeparately && pp.Proteogenomic));
+                    (short)pp.Charge, mutatedPeptidesSeparately ? pp.IsAlwaysMutated : (byte)0, proteogenomicPeptidesSeparately && pp.Proteogenomic));
             }
             identifications.Write();
             runLayer.Dispose();
