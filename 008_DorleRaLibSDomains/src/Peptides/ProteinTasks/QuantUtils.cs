@@ -106,7 +106,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 new EquatableArray<string>(new[] {"Trypsin/P"}), false, 7, rawFileIndices, rawFileIndices,
                 QuantMode.Razor, false, true,
                 1, 0.005, false, null, exp => new EquatableArray<string>(new[] {"Trypsin/P"}),
-                j => (short)(info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction.ContainsKey(j) ? info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction[j] : short.MaxValue),
+                j => info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction.ContainsKey(j) ? info.projectEvidence[info.globalFileIndex2EvidenceFileIndex[j]].globalRawFileIndex2Fraction[j] : short.MaxValue,
                 exp => new ReporterQuantParams(), false, pqp.peptideFilter);
             // Close is reached only if Fill returns; an exception in Fill leaves the writer open.
             proteinGroup.Close();
