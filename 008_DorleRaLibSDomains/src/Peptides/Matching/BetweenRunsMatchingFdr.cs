@@ -28,7 +28,6 @@ namespace DorleRaLibS.Domains.Peptides.Matching
         public static void Calculate(string combinedFolder, string mqparFile, int fileIndex)
         {
             DorleRaParams param = DorleRaParams.Read(mqparFile);
-            GroupParams group = param.GetGroupParamsForFile(fileIndex);
             MatchType type = param.GetGroupParamsForFile(fileIndex).GetMatchType();
             // The match type is taken from the group parameters of this file, so files in
             // different groups can behave differently.
