@@ -272,7 +272,6 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             EnsureRead();
             other.EnsureRead();
             var rows = new SortedDictionary<int, int>();
-            int n = scanNumbers.Length;
             int[] s = scanNumbers.Concat(other.scanNumbers).ToArray();
             AndromedaPeptide[][] p = peptides.Concat(other.peptides).ToArray();
             for (int i = 0; i < s.Length; i++) {
