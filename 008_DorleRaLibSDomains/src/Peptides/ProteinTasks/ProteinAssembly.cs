@@ -19,7 +19,6 @@ using System.Linq;
 using System.Threading;
 using MsLib.Util;
 using Path = System.IO.Path;
-using rMath = System.Math;
 using Utils.Num;
 using MsLib.Data.Protein;
 using MsLib.Data.Evidence;
@@ -839,8 +838,8 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 // next job's start minus one. The ranges tile 0..N-1 with no gaps or overlap. With
                 // N=10 groups and 4 jobs, Math.Round rounds halves to even, giving 0-1, 2-4, 5-7
                 // and 8-9.
-                int firstProtein = (int)rMath.Round((double)jobIndex / njobs * nproteinGroups);
-                int lastProtein = (int)(rMath.Round((jobIndex + 1.0) / njobs * nproteinGroups)) - 1;
+                int firstProtein = (int)Math.Round((double)jobIndex / njobs * nproteinGroups);
+                int lastProtein = (int)(Math.Round((jobIndex + 1.0) / njobs * nproteinGroups)) - 1;
                 MaxLfq.QuantifyImpl(jobIndex, ret2, firstProtein, lastProtein, lfqInd, fileInds, groupParams.lfqMinRatioCount, mqpar.GetExperimentValues(fileInds),
                     mqpar.quantMode, mqpar.useCounterparts, mqpar.restrictProteinQuantification, mqpar.lfqStabilizeLargeRatios, mqpar.lfqRequireMsms,
                     i => mqpar.GetFileIndices(i), (int)groupParams.Multiplicity, mqpar.lfqTopNPeptides,
