@@ -16,7 +16,6 @@ using MsLib.Fragment;
 using MsLib.Search;
 using MsLib.Util;
 using Parser = BaseLibS.Util.Parser;
-using Match = MsLib.Util.MolUtil;
 using Path = System.IO.Path;
 using Directory = System.IO.Directory;
 
@@ -1167,7 +1166,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 }
 
                 double m3 = m2*(1d +
-                               Match.RelativeCorrectionSpline(m2, peakList.MzDependentCalibration, (int) rawFile.GetMs1MassRangeIndex(ms1Ind), isPpm));
+                               MolUtil.RelativeCorrectionSpline(m2, peakList.MzDependentCalibration, (int) rawFile.GetMs1MassRangeIndex(ms1Ind), isPpm));
                 // The intensity correction is looked up at 1 / ln(intensity).
                 double d = 1/Math.Log(intensities[j]);
                 m3 *= 1 - (isPpm ? 1e-6*peakList.intensDependentCalibration.Get(d) : peakList.intensDependentCalibration.Get(d)/m3);
@@ -1636,7 +1635,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
                 }
 
                 double mass = clusterCh[i]*(masses[cl[0]] - Molecule.massProton);
-                double[][] averageIsotopePattern = Match.GetAverageIsotopePattern(mass, true);
+                double[][] averageIsotopePattern = MolUtil.GetAverageIsotopePattern(mass, true);
 
                 int si = NumUtils.Fit(averageIsotopePattern[1], interVals, out _);
 
@@ -1676,7 +1675,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             intens = new float[massesC.Length];
             for (int i = 0; i < massesC.Length; i++)
             {
-                massesC[i] = Match.GetFullIsotopePatternMzEstimate(masses, intensities, clusters[i], startInds[i],
+                massesC[i] = MolUtil.GetFullIsotopePatternMzEstimate(masses, intensities, clusters[i], startInds[i],
                     clusterCh[i]);
                 intens[i] = (float) intensities.SubArray(clusters[i]).Sum();
             }
@@ -1704,7 +1703,7 @@ namespace DorleRaLibS.Domains.Peptides.Search
             //algorithm
             for (int i = 1; i < newM.Length; i++)
             {
-                if (Match.MassMatch(returnM[returnM.Count - 1], newM[i], tolerance, inPpm))
+                if (MolUtil.MassMatch(returnM[returnM.Count - 1], newM[i], tolerance, inPpm))
                 {
                     returnM[returnM.Count - 1] = (returnM[returnM.Count - 1]*returnI[returnI.Count - 1] +
                                                   newM[i]*newI[i])/(returnI[returnI.Count - 1] + newI[i]);
