@@ -418,7 +418,7 @@ namespace DorleRaLibS.Domains.Peptides.Matching {
         /// the same way.
         /// </summary>
         internal static long[][] GetSplitFilePos(long[] filePos) {
-            return NumUtil.Cut(filePos, 2000000);
+            return NumUtil.Cut(filePos, DorleRaConstants.nMassMatches);
         }
 
         /// <summary>

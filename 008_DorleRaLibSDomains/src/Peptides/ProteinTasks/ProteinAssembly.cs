@@ -5,6 +5,7 @@ using BaseLibS.Ms.Search;
 using BaseLibS.Mol;
 using BaseLibS.Parse;
 using BaseLibS.Util;
+using DorleRaLibS.Base;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using DorleRaLibS.Domains.Peptides.Search;
@@ -125,7 +126,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 UnidentifiedPeptide[] unidentifiedPeptides = CreateUnidentifiedPeptides(cdata);
                 // The chunk size here must stay equal to the offset multiplier in
                 // ProcessUnidentifiedPeptides.
-                UnidentifiedPeptide[][] uSplits = NumUtil.Cut(unidentifiedPeptides, 100000);
+                UnidentifiedPeptide[][] uSplits = NumUtil.Cut(unidentifiedPeptides, DorleRaConstants.nPeptideSplitU);
                 BinaryWriter nsplitsUWriter = FileUtils.GetBinaryWriter(combinedFolder + Path.DirectorySeparatorChar + "nsplitsU");
                 nsplitsUWriter.Write(uSplits.Length);
                 nsplitsUWriter.Close();
@@ -432,7 +433,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
                 // the unidentified peptides in PrepareProteinAssembly. It turns split-local
                 // positions into global peptide indices. Split 3 starts at 300000. Both numbers
                 // must change together.
-                ProcessMatches(pepsArr, matchesFilePos, tmpFileName, mqpar, fileIndex * 100000);
+                ProcessMatches(pepsArr, matchesFilePos, tmpFileName, mqpar, fileIndex * DorleRaConstants.nPeptideSplitU);
             }
 
             foreach (UnidentifiedPeptide peptide in pepsArr) {
@@ -653,7 +654,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
             // Match positions are processed in chunks of 2,000,000 so that only that many mass
             // lists are held in memory at once. For each match, the reader seeks to its stored
             // offset before reading.
-            long[][] splits = NumUtil.Cut(matchesFilePos, 2000000);
+            long[][] splits = NumUtil.Cut(matchesFilePos, DorleRaConstants.nMassMatches);
             BinaryReader reader = FileUtils.GetBinaryReader(tmpFileName);
             int si = 0;
             foreach (long[] split in splits) {
@@ -677,7 +678,7 @@ namespace DorleRaLibS.Domains.Peptides.ProteinTasks
 
         private static void ProcessMatches(IdentifiedPeptide[] peptides, long[] matchesFilePos, string tmpFileName, DorleRaParams mqpar)
         {
-            long[][] splits = NumUtil.Cut(matchesFilePos, 2000000);
+            long[][] splits = NumUtil.Cut(matchesFilePos, DorleRaConstants.nMassMatches);
             BinaryReader reader = FileUtils.GetBinaryReader(tmpFileName);
             foreach (long[] split in splits) {
                 MassList[] matches = new MassList[split.Length];
