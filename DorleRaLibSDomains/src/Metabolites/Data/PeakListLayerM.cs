@@ -770,8 +770,8 @@ namespace DorleRaLibS.Domains.Metabolites.Data
         }
 
         /// <summary>
-        /// This uses the same layout and the same null-for-empty rule as ReadMsmsMatches, and also
-        /// overwrites peakCount.
+        /// This uses the same layout and the same null-for-empty rule as ReadMsmsMatches, but its
+        /// count is the multiplet count and leaves peakCount alone.
         /// </summary>
         internal void ReadMsmsMatchesMulti()
         {
@@ -780,9 +780,9 @@ namespace DorleRaLibS.Domains.Metabolites.Data
                 return;
             }
             BinaryReader r = FileUtils.GetBinaryReader(msmsMatchesMultiPath);
-            peakCount = r.ReadInt32();
-            MsmsMatchesMultiplet = new int[peakCount][];
-            for (int i = 0; i < peakCount; i++)
+            int multipletCount = r.ReadInt32();
+            MsmsMatchesMultiplet = new int[multipletCount][];
+            for (int i = 0; i < multipletCount; i++)
             {
                 int numMatches = r.ReadInt32();
                 if (numMatches > 0)

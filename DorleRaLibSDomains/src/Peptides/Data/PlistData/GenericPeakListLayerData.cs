@@ -988,10 +988,10 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
                 return;
             }
             BinaryReader reader = FileUtils.GetBinaryReader(msmsMatchesMultiPath);
-            // This also overwrites peakCount, even though the entries are indexed by multiplet.
-            peakCount = reader.ReadInt32();
-            MsmsMatchesMultiplet = new int[peakCount][];
-            for (int i = 0; i < peakCount; i++) {
+            // The entries are indexed by multiplet, so the leading count leaves peakCount alone.
+            int multipletCount = reader.ReadInt32();
+            MsmsMatchesMultiplet = new int[multipletCount][];
+            for (int i = 0; i < multipletCount; i++) {
                 int matches = reader.ReadInt32();
                 if (matches <= 0) {
                     continue;
