@@ -141,5 +141,28 @@ namespace Tests
             Assert.Equal((4, 5), clusters.Where(c => Math.Abs(c.mz - (massB / 4 + Proton)) < 0.005).Select(c => (c.charge, c.count)).Single());
             Assert.DoesNotContain(clusters, c => c.charge == 2);
         }
+
+        [Fact]
+        public void APeakListReadAgainKeepsItsPeakCountAndItsStoredMultiplets()
+        {
+            double massA = Mass("SAEGYLQTNVK"), massB = Mass("NLQEPSWGAVIR");
+            var scans = new List<IList<(double, double)>>();
+            for (int s = 0; s < 40; s++)
+            {
+                scans.Add(Envelope(s, massA, 2, 15, 2e7).Concat(Envelope(s, massB, 3, 22, 1e7)).ToList());
+            }
+            string raw = EngineDataTests.WriteRaw(Path.Combine(dir, "run1.raw"), scans);
+            var peaks = RunThroughDeisotoping(WriteParameterFile(raw), raw);
+            int peakCount = peaks.PeakCount, multipletCount = peaks.MultipletCount;
+
+            // The MS/MS matches of the multiplets are stored one per multiplet, not per peak.
+            var layer = new Run(raw).GetPosLayer().PeakListLayer;
+            Assert.Empty(layer.GetMsmsIdsForMultiplet(0));
+            Assert.Equal(peakCount, layer.PeakCount);
+
+            // Writing the multiplets of a layer that has not read them yet keeps the stored ones.
+            new Run(raw).GetPosLayer().PeakListLayer.WriteMultiplets();
+            Assert.Equal(multipletCount, new Run(raw).GetPosLayer().PeakListLayer.MultipletCount);
+        }
     }
 }

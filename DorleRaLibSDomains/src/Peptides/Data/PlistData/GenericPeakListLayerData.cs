@@ -2602,12 +2602,13 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
         }
 
         public void WriteMultiplets() {
-            BinaryWriter writer = FileUtils.GetBinaryWriter(multipletPath);
-            // This read can throw if the file is missing. A null result is replaced by an empty
-            // array, which writes a count of 0.
+            // Multiplets not yet in memory are read before the writer truncates their file. This
+            // read can throw if the file is missing. A null result is replaced by an empty array,
+            // which writes a count of 0.
             if (Multiplets == null) {
                 multiplets = new Multiplet[0];
             }
+            BinaryWriter writer = FileUtils.GetBinaryWriter(multipletPath);
             writer.Write(multiplets.Length);
             foreach (Multiplet p in multiplets) {
                 p.Write(writer);
