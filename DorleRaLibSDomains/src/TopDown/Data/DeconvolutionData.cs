@@ -109,7 +109,7 @@ namespace DorleRaLibS.Domains.TopDown.Data {
                 IsotopicCluster[] features = null;
                 var file = new FileStream(name, FileMode.Open);
                 try {
-                    var bf = new BinaryFormatter();
+                    var bf = new BinaryFormatter { Binder = new IsotopicClusterBinder() };
                     features = (IsotopicCluster[])bf.Deserialize(file);
                 }
                 catch (SerializationException) {
@@ -124,6 +124,21 @@ namespace DorleRaLibS.Domains.TopDown.Data {
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// Admits only the types SerializeIsotopicFeatures writes, so a cluster file placed in the
+        /// raw data folder cannot make the formatter create objects of any other type.
+        /// </summary>
+        private sealed class IsotopicClusterBinder : SerializationBinder {
+            private static readonly Type[] admittedTypes = { typeof(IsotopicCluster[]), typeof(IsotopicCluster), typeof(double[]) };
+
+            public override Type BindToType(string assemblyName, string typeName) {
+                foreach (var type in admittedTypes) {
+                    if (type.FullName == typeName) return type;
+                }
+                throw new SerializationException("Type not allowed in an isotopic cluster file: " + typeName);
+            }
         }
     }
 
