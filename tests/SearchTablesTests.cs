@@ -236,6 +236,21 @@ namespace Tests
             Assert.Equal(new[] { "P1", "P3" }, Column(groups, "Protein IDs").OrderBy(s => s));
         }
 
+        [Fact]
+        public void ParametersTableWritesTheEpsilonScoreForMutations()
+        {
+            string mqparPath = Path.Combine(dir, "mqpar.xml");
+            DorleRaParams mqpar = WriteParameters(mqparPath, 0.01);
+            DorleRaTasks.Configure(mqparPath, mqpar.CombinedFolder);
+            Directory.CreateDirectory(mqpar.TxtFolder);
+            Directory.CreateDirectory(mqpar.SerFolder);
+
+            TableUtilsP.WriteTables(mqpar.CombinedFolder, mqparPath, 4);
+
+            string[][] rows = File.ReadAllLines(Path.Combine(mqpar.TxtFolder, "parameters.txt")).Select(l => l.Split('\t')).ToArray();
+            Assert.Equal("True", rows.Single(r => r[0] == "Epsilon score for mutations")[1]);
+        }
+
         private static string[] Column(string[] lines, string name)
         {
             int col = Array.IndexOf(lines[0].Split('\t'), name);

@@ -161,7 +161,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
             Add(row, table, "Disable MD5", mqpar.disableMd5.ToString());
             Add(row, table, "Max mods in site table", Parser.ToString(mqpar.nModColumns));
             Add(row, table, "Match unidentified features", mqpar.matchUnidentifiedFeatures.ToString());
-            Add(row, table, "Epsilon score for mutations", Parser.ToString(mqpar.fixedCombinedFolder));
+            Add(row, table, "Epsilon score for mutations", mqpar.epsilonMutationScore.ToString());
             Add(row, table, "Evaluate variant peptides separately", mqpar.mutatedPeptidesSeparately.ToString());
             Add(row, table, "Variation mode", mqpar.variationMode.ToString());
             // These rows are written only in non-public builds, so the two build types produce
