@@ -237,10 +237,12 @@ namespace Tests
         }
 
         [Fact]
-        public void ParametersTableWritesTheEpsilonScoreForMutations()
+        public void ParametersTableWritesTheEpsilonScoreAndTheMassDifferenceModifications()
         {
             string mqparPath = Path.Combine(dir, "mqpar.xml");
             DorleRaParams mqpar = WriteParameters(mqparPath, 0.01);
+            mqpar.massDifferenceMods = new[] { "Oxidation (M)", "Acetyl (K)" };
+            mqpar.Write(mqparPath, new Version(2, 0, 0, 0));
             DorleRaTasks.Configure(mqparPath, mqpar.CombinedFolder);
             Directory.CreateDirectory(mqpar.TxtFolder);
             Directory.CreateDirectory(mqpar.SerFolder);
@@ -249,6 +251,7 @@ namespace Tests
 
             string[][] rows = File.ReadAllLines(Path.Combine(mqpar.TxtFolder, "parameters.txt")).Select(l => l.Split('\t')).ToArray();
             Assert.Equal("True", rows.Single(r => r[0] == "Epsilon score for mutations")[1]);
+            Assert.Equal("Oxidation (M);Acetyl (K)", rows.Single(r => r[0] == "Mass difference search modifications")[1]);
         }
 
         private static string[] Column(string[] lines, string name)

@@ -180,7 +180,7 @@ namespace DorleRaLibS.Domains.Peptides.Table {
                 Add(row, table, "De-novo include variable modifications", mqpar.deNovoVarMods.ToString());
                 Add(row, table, "Mass difference search", mqpar.massDifferenceSearch.ToString());
                 // A null modification set is written as an empty string.
-                Add(row, table, "Mass difference search modifications", mqpar.massDifferenceMods?.ToString() ?? "");
+                Add(row, table, "Mass difference search modifications", StringUtils.Concat(";", mqpar.massDifferenceMods ?? new string[0]));
                 Add(row, table, "Variation parse rule", mqpar.variationParseRule ?? "");
                 Add(row, table, "Custom protein quantification", mqpar.customProteinQuantification.ToString());
                 Add(row, table, "Custom protein quantification file", mqpar.customProteinQuantificationFile ?? "");
