@@ -9,6 +9,7 @@ using BaseLibS.Ms.Search;
 using BaseLibS.Util;
 using MsLib.Annot;
 using MsLib.Data.Evidence;
+using MsLib.Data.Evidence.Dia;
 using MsLib.Data.Psm;
 using MsLib.Data.Peptide;
 using MsLib.Fragment;
@@ -302,6 +303,16 @@ namespace Tests {
             var evidence = new PseudoPeakMsmsEvidence(1, 2, 5.0, 5.0, new[] { 1.0, 2.0 }, new[] { 1.5, 2.5 });
             var read = Assert.IsType<PseudoPeakMsmsEvidence>(RoundTrip(evidence));
             Assert.Equal(new[] { 1.5, 2.5 }, read.ReporterIntensitiesCorrected);
+        }
+
+        [Fact]
+        public void DiaEvidenceKeepsItsPrecursorAndFragmentIntensities() {
+            var evidence = new NoLibrarySimpleDiaEvidence(0, 20.0, 20.5, 2, 1000, new[] { 1000f }, 300f, 700f, 0.01, 50, 0.001,
+                1000.5, 1000.51, true, 3, 0.9f);
+            var read = Assert.IsType<NoLibrarySimpleDiaEvidence>(RoundTrip(evidence));
+            Assert.Equal(300f, read.precursorIntensity);
+            Assert.Equal(700f, read.summedFragmentIntensity);
+            Assert.Equal(0.9f, read.intensityCorrelation);
         }
 
         // ---- search results ----

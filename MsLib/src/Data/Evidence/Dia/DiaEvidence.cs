@@ -57,6 +57,8 @@ namespace MsLib.Data.Evidence.Dia {
 		protected DiaEvidence(BinaryReader reader) : base(reader) {
 			quantIntensity = reader.ReadSingle();
 			quantIntensities = FileUtils.ReadFloatArray(reader);
+			precursorIntensity = reader.ReadSingle();
+			summedFragmentIntensity = reader.ReadSingle();
 			pep = reader.ReadDouble();
 			score = reader.ReadDouble();
 			qvalue = reader.ReadDouble();
@@ -75,6 +77,8 @@ namespace MsLib.Data.Evidence.Dia {
 			base.Write(writer);
 			writer.Write(quantIntensity);
 			FileUtils.Write(quantIntensities, writer);
+			writer.Write(precursorIntensity);
+			writer.Write(summedFragmentIntensity);
 			writer.Write(pep);
 			writer.Write(score);
 			writer.Write(qvalue);
