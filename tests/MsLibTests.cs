@@ -315,6 +315,16 @@ namespace Tests {
             Assert.Equal(0.9f, read.intensityCorrelation);
         }
 
+        [Fact]
+        public void TimsEvidenceKeepsItsCalibratedCcs() {
+            var e = new double[0];
+            var evidence = new TimsMultipletMsmsEvidence(1, 0, 2, 20.0, 20.0, 19.9, 20.1, e, new int[0], e, e, 1, 1000.5, 1000.51, e, 10, 3,
+                5, e, 400, 400, 390, 410, 0.95, 0.94, 0.96, 410.5, 409, 412, 0.951, null, null, null, null, e, 411.25);
+            var read = Assert.IsType<TimsMultipletMsmsEvidence>(RoundTrip(evidence));
+            Assert.Equal(411.25, read.CalibratedCcs);
+            Assert.Equal(0.951, read.CalibratedK0Inv);
+        }
+
         // ---- search results ----
 
         [Fact]

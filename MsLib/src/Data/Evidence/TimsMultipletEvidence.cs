@@ -72,7 +72,7 @@ namespace MsLib.Data.Evidence {
         }
 
         /// <summary>
-        /// Reads the base fields, then eleven doubles in a fixed order. Nothing in the stream
+        /// Reads the base fields, then twelve doubles in a fixed order. Nothing in the stream
         /// labels a value, so this must match Write exactly.
         /// </summary>
         protected TimsMultipletEvidence(BinaryReader reader) : base(reader) {
@@ -87,6 +87,7 @@ namespace MsLib.Data.Evidence {
             K0InvMin = reader.ReadDouble();
             K0InvMax = reader.ReadDouble();
             CalibratedK0Inv = reader.ReadDouble();
+            CalibratedCcs = reader.ReadDouble();
             // One flag covers all four profile arrays, which are always read together in this
             // order.
             bool hasProfile = reader.ReadBoolean();
@@ -114,6 +115,7 @@ namespace MsLib.Data.Evidence {
             writer.Write(K0InvMin);
             writer.Write(K0InvMax);
             writer.Write(CalibratedK0Inv);
+            writer.Write(CalibratedCcs);
             // Only ProfileIntensities decides the flag, yet all four arrays are written, so set
             // them together or leave all of them null.
             bool hasProfile = ProfileIntensities != null;
