@@ -129,14 +129,14 @@ namespace Tests {
 
         /// <summary>Writes an indexed mzML file with one MS1 and one zlib-compressed MS2 spectrum, which holds the
         /// b and y ions of peptide, fragmented by CID, if one is given.</summary>
-        private string WriteMzMl(string peptide = null, string indent = "  ") {
+        private string WriteMzMl(string peptide = null, string indent = "  ", string id = "controllerType=0 controllerNumber=1 scan=") {
             var ions = peptide == null ? new List<(double, double)> { (101.5, 7), (202.25, 9) } : WorkflowRunTests.Fragments(peptide);
             double mz = peptide == null ? 450.75 : (peptide.Sum(c => WorkflowRunTests.Residues[c]) + WorkflowRunTests.Water) / 2 + WorkflowRunTests.Proton;
             var sb = new StringBuilder();
             sb.Append("<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<indexedmzML>\n<mzML>\n<run>\n<spectrumList count=\"2\">\n");
             var offsets = new List<long>();
             offsets.Add(sb.Length);
-            sb.Append("<spectrum index=\"0\" id=\"controllerType=0 controllerNumber=1 scan=5\">\n" +
+            sb.Append("<spectrum index=\"0\" id=\"" + id + "5\">\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"1\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000127\" name=\"centroid spectrum\" value=\"\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000016\" name=\"scan start time\" value=\"12.5\"/>\n" +
@@ -145,7 +145,7 @@ namespace Tests {
                       Array("MS:1000515", new[] { 10.0, 30.0, 20.0 }, true, false) +
                       "</binaryDataArrayList>\n</spectrum>\n");
             offsets.Add(sb.Length);
-            sb.Append("<spectrum index=\"1\" id=\"controllerType=0 controllerNumber=1 scan=6\">\n" +
+            sb.Append("<spectrum index=\"1\" id=\"" + id + "6\">\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000511\" name=\"ms level\" value=\"2\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000580\" name=\"MSn spectrum\" value=\"\"/>\n" +
                       "  <cvParam cvRef=\"MS\" accession=\"MS:1000744\" name=\"selected ion m/z\" value=\"" + WorkflowRunTests.F(mz) + "\"/>\n" +
@@ -158,8 +158,8 @@ namespace Tests {
             sb.Append("</spectrumList>\n</run>\n</mzML>\n");
             long indexOffset = sb.Length;
             sb.Append("<indexList count=\"1\">\n<index name=\"spectrum\">\n");
-            sb.Append("<offset idRef=\"controllerType=0 controllerNumber=1 scan=5\">" + offsets[0] + "</offset>\n");
-            sb.Append("<offset idRef=\"controllerType=0 controllerNumber=1 scan=6\">" + offsets[1] + "</offset>\n");
+            sb.Append("<offset idRef=\"" + id + "5\">" + offsets[0] + "</offset>\n");
+            sb.Append("<offset idRef=\"" + id + "6\">" + offsets[1] + "</offset>\n");
             sb.Append("</index>\n</indexList>\n<indexListOffset>" + indexOffset + "</indexListOffset>\n</indexedmzML>\n");
             string path = Path.Combine(dir, "test.mzML");
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
@@ -197,6 +197,16 @@ namespace Tests {
             MzMl.ScanHeader header = new MzMl(WriteMzMl(indent: "")).GetScanHeader(6);
             Assert.Equal(2, header.PrecursorCharge);
             Assert.Equal(450.75, header.PrecursorMz, 6);
+        }
+
+        [Fact]
+        public void MzMlWithoutScanTokensNumbersSpectraByTheirPlaceInTheIndex() {
+            var mzml = new MzMl(WriteMzMl(id: "spectrum="));
+            Assert.Equal(1, mzml.GetFirstSpectrumNumber());
+            Assert.Equal(2, mzml.GetLastSpectrumNumber());
+            MzMl.ScanHeader header = mzml.GetScanHeader(2);
+            Assert.Equal(2, header.ScanNumber);
+            Assert.Equal(2, header.PrecursorCharge);
         }
 
         [Fact]

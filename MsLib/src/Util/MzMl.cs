@@ -73,7 +73,7 @@ namespace MsLib.Util {
         private readonly Regex _regexInteger = new Regex(@"([\d]+)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
         /// <summary>
         /// Keyed by the scan number parsed from each idRef, not by the position of the entry in the
-        /// index.
+        /// index, unless the idRef has no scan token.
         /// </summary>
         private Dictionary<int, Index> _scanNumberToIndex = new Dictionary<int, Index>();
 
@@ -110,9 +110,11 @@ namespace MsLib.Util {
                         continue;
                     }
                     // Splitting on space and '=' turns "controllerType=0 controllerNumber=1
-                    // scan=17" into tokens in which 17 follows "scan".
+                    // scan=17" into tokens in which 17 follows "scan". An id without a scan token,
+                    // such as "index=4", takes its 1-based position in the index instead.
                     string[] idrefs = idRef.Split(new char[] { ' ', '=' });
-                    int scanNumber = int.Parse(idrefs[idrefs.IndexOf("scan") + 1]);
+                    int scanToken = idrefs.IndexOf("scan");
+                    int scanNumber = scanToken < 0 ? _scanNumberToIndex.Count + 1 : int.Parse(idrefs[scanToken + 1]);
                     _minScanNumber = Math.Min(_minScanNumber, scanNumber);
                     _maxScanNumber = Math.Max(_maxScanNumber, scanNumber);
                     // ReadElementContentAsLong consumes the offset element, so the reader
@@ -173,8 +175,9 @@ namespace MsLib.Util {
                     string id = xmlTextReader.GetAttribute("id");
                     string[] idrefs = id.Split(new char[] { ' ', '=' });
                     // The scan number is taken from the spectrum id in the same way as from the
-                    // index idRef.
-                    sh.ScanNumber = int.Parse(idrefs[idrefs.IndexOf("scan") + 1]);
+                    // index idRef; an id without a scan token keeps the number it was looked up by.
+                    int scanToken = idrefs.IndexOf("scan");
+                    sh.ScanNumber = scanToken < 0 ? scannumber : int.Parse(idrefs[scanToken + 1]);
                 }
                 else if (xmlTextReader.IsStartElement("cvParam"))
                 {
