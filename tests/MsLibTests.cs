@@ -158,7 +158,7 @@ namespace Tests {
             sb.Append("</spectrumList>\n</run>\n</mzML>\n");
             long indexOffset = sb.Length;
             sb.Append("<indexList count=\"1\">\n<index name=\"spectrum\">\n");
-            sb.Append("<offset idRef=\"" + id + "5\">" + offsets[0] + "</offset>\n");
+            sb.Append("<offset idRef=\"" + id + "5\">" + offsets[0] + "</offset>" + (indent == "" ? "" : "\n"));
             sb.Append("<offset idRef=\"" + id + "6\">" + offsets[1] + "</offset>\n");
             sb.Append("</index>\n</indexList>\n<indexListOffset>" + indexOffset + "</indexListOffset>\n</indexedmzML>\n");
             string path = Path.Combine(dir, "test.mzML");
@@ -193,7 +193,8 @@ namespace Tests {
 
         [Fact]
         public void MzMlReadsHeaderOfFileWithoutIndentation() {
-            // The binary array list follows the last cvParam's closing bracket directly.
+            // The binary array list follows the last cvParam's closing bracket directly, and the
+            // second offset the first.
             MzMl.ScanHeader header = new MzMl(WriteMzMl(indent: "")).GetScanHeader(6);
             Assert.Equal(2, header.PrecursorCharge);
             Assert.Equal(450.75, header.PrecursorMz, 6);

@@ -117,12 +117,12 @@ namespace MsLib.Util {
                     int scanNumber = scanToken < 0 ? _scanNumberToIndex.Count + 1 : int.Parse(idrefs[scanToken + 1]);
                     _minScanNumber = Math.Min(_minScanNumber, scanNumber);
                     _maxScanNumber = Math.Max(_maxScanNumber, scanNumber);
-                    // ReadElementContentAsLong consumes the offset element, so the reader
-                    // continues after it.
+                    // ReadString stops on the offset's end tag, so the loop's next Read also
+                    // finds an offset that follows it directly.
                     Index index = new Index
                     {
                         ScanNumber = scanNumber,
-                        Position = xmlTextReader.ReadElementContentAsLong()
+                        Position = long.Parse(xmlTextReader.ReadString())
                     };
                     // Add throws ArgumentException if two offsets carry the same scan number.
                     _scanNumberToIndex.Add(scanNumber, index);
