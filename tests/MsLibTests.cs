@@ -391,6 +391,15 @@ namespace Tests {
         }
 
         [Fact]
+        public void ZeroCountModificationKeepsTheOtherPlacements() {
+            var mods = new[] { new Modification2("Oxidation (M)"), new Modification2("Phospho (STY)") };
+            PeptideModificationState[] states = AndromedaScorePositioning.ApplyVariableModificationsFixedNumbers("PEMMK", mods,
+                new[] { 1, 0 }, out _, 100);
+            // One oxidation on either methionine; the phospho count of zero leaves both as they are.
+            Assert.Equal(2, states.Length);
+        }
+
+        [Fact]
         public void RankPredictionRanksByPredictedValue() {
             FragmentSeries.CreateAnnot();
             var values = new Dictionary<PeakAnnotation, double> {

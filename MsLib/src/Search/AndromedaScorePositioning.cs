@@ -1538,10 +1538,10 @@ namespace MsLib.Search {
         {
             var pos = mod.Position;
             incomplete = false;
-            // A count of zero yields no states for this base state.
+            // A count of zero leaves the base state as it is.
             if (n == 0)
             {
-                return new PeptideModificationState[0];
+                return new PeptideModificationState[] { peptide };
             }
             // A terminal modification can be placed only once, and only while its terminus is
             // free. Any other count yields nothing.
