@@ -400,6 +400,24 @@ namespace Tests {
         }
 
         [Fact]
+        public void EthcdFastScoreWonByCidReportsTheCidAnnotation() {
+            var args = new ScoreArgs(20, true, false, false, false, false, 100000, 12, false, 1, 1, 1);
+            const string sequence = "PEPTIDEK";
+            double[] masses = FragmentationType.hcd.GetQueryMasses(args, null, sequence, null, null, null, null,
+                new PeptideModificationInfo(new Modification2[0], sequence, false, false),
+                new PeptideModificationState(sequence.Length), FragmentationType.hcd, 1, false, false, false,
+                new double[0], new char[0], null, null, null, out _, out _, out _, out _, out _, null);
+            System.Array.Sort(masses);
+            float[] intensities = masses.Select(m => 100f).ToArray();
+            AndromedaScorePositioning.CalcAndromedaScoreFast(args, null, 20, true, new CachedAndromedaScoreDynamic(100), sequence,
+                new Modification2[0], new Modification2[0], new int[0], masses, intensities, 2, 0, out _, out _, out _,
+                out PeakAnnotation[] annotation, FragmentationType.ethcd, null, AminoAcids.CalcMonoisotopicMass(sequence),
+                new double[0], new char[0], null, null, out _, out EthcdSeriesType ethcdType, false, null, null);
+            Assert.Equal(EthcdSeriesType.Cid, ethcdType);
+            Assert.Contains("b2", PeakAnnotation.ToStrings(annotation));
+        }
+
+        [Fact]
         public void RankPredictionRanksByPredictedValue() {
             FragmentSeries.CreateAnnot();
             var values = new Dictionary<PeakAnnotation, double> {

@@ -1094,7 +1094,7 @@ namespace MsLib.Search {
             )
         {
             var score1 = ScoreMainCidFast(args, ipm, specMasses, specIntensities, specTopx, sequence, 
-                fixedModifications, tolerance, isPpm, charge, varMods, fragType, lmodShifts, out annot, hasNeutralLosses,
+                fixedModifications, tolerance, isPpm, charge, varMods, fragType, lmodShifts, out MsLib.Annot.PeakAnnotation[] annot1, hasNeutralLosses,
                 hasSecondNeutralLoss, mass, fixedMasses, fixedMassesAas, fixedNtermMod, fixedCtermMod,
                 specialMods, cachedAndromedaScore, topIntens, ma
                 );
@@ -1104,6 +1104,7 @@ namespace MsLib.Search {
             // Ties go to ETD, as in ScoreMainEthcd.
             if (score1 > score2)
             {
+                annot = annot1;
                 type = MsLib.Fragment.EthcdSeriesType.Cid;
                 return score1;
             }
