@@ -259,11 +259,10 @@ namespace MsLib.Search
         {
             var position = mod.Position;
             incomplete = false;
-            // A count of zero yields no pairs, which removes the input pair rather than passing it
-            // through.
+            // A count of zero passes the input pair through unchanged.
             if (n == 0)
             {
-                return new Tuple<PeptideModificationState, PeptideModificationState>[] {  };
+                return new Tuple<PeptideModificationState, PeptideModificationState>[] { pms };
             }
             PeptideModificationState peptide1 = pms.Item1;
             PeptideModificationState peptide2 = pms.Item2;

@@ -1192,7 +1192,7 @@ namespace MsLib.Search.Crosslink {
 			var position = mod.Position;
 			incomplete = false;
 			if (n == 0) {
-				return new Tuple<PeptideModificationState, PeptideModificationState>[0];
+				return new[] { pms };
 			}
 
 			PeptideModificationState peptide1 = pms.Item1;
