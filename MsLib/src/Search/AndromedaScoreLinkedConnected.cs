@@ -585,9 +585,9 @@ namespace MsLib.Search
                 // throws.
                 dependent[i + massesLen1] = depnt == -1 ? (short)-1 : (short)(ind[depnt] + massesLen1);
                 short lft = left2[valids[i]];
-                left[i + massesLen1] = lft == -1 ? (short)-1 : ind.ContainsKey(depnt) ? (short)(ind[depnt] + massesLen1) : (short)-1;
+                left[i + massesLen1] = lft == -1 ? (short)-1 : ind.ContainsKey(lft) ? (short)(ind[lft] + massesLen1) : (short)-1;
                 short rgt = right2[valids[i]];
-                right[i + massesLen1] = rgt == -1 ? (short)-1 : ind.ContainsKey(depnt) ? (short)(ind[depnt] + massesLen1) : (short)-1;
+                right[i + massesLen1] = rgt == -1 ? (short)-1 : ind.ContainsKey(rgt) ? (short)(ind[rgt] + massesLen1) : (short)-1;
             }
             // Ranks are never merged, so scoring receives null ranks for joined spectra.
             ranks = null;
