@@ -161,6 +161,10 @@ namespace Tests
             WorkflowRunTests.SetFasta(root, fasta);
             doc.Save(mqpar);
             WorkflowRunTests.RunOnThreads(mqpar);
+            // The main search takes the PASEF spectra as collision-induced, as the first search does.
+            string andromeda = Path.Combine(dir, "combined", "andromeda");
+            Assert.Contains("fragmentation type=HCD", File.ReadAllLines(Path.Combine(andromeda, "allSpectra.apar")));
+            Assert.Contains("fragmentation=HCD", File.ReadAllLines(Path.Combine(andromeda, "allSpectra.iso_0.apl")));
             string txt = Path.Combine(dir, "combined", "txt");
             var peptides = Column(Path.Combine(txt, "peptides.txt"), "Sequence");
             Assert.Equal(PeptidesA.Concat(PeptidesB).OrderBy(s => s), peptides.OrderBy(s => s));

@@ -68,7 +68,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
         private static void ExtractMsmsMainSearchTdf(string basePath, DorleRaParams mqpar, String rawFileName, GroupParams param) {
             var analyzer = MsmsMassAnalyzer.tof;
             var analyzerKey = analyzer.Name;
-            var fragmentation = FragmentationType.FromEnum(BaseLibS.Ms.FragmentationTypeEnum.Ecd);
+            var fragmentation = FragmentationType.FromEnum(BaseLibS.Ms.FragmentationTypeEnum.Hcd);
 
             var fragmentationType = mqpar.GetFragmentationTypeSettings(fragmentation.Name);
             var ftd = mqpar.msmsParams[analyzerKey];
@@ -104,7 +104,7 @@ namespace DorleRaLibS.Domains.Peptides.Features {
                 var scanNo = indexedMass.ScanNumber;
                 var msmsSpectrum = logData.GetSpectrumFromScanNumber(scanNo);
 
-                ProcessApl(msmsSpectrum, rawFileName, scanNo, pBuffer, indexedMass.Mz, indexedMass.Charge, BaseLibS.Ms.FragmentationTypeEnum.Ecd);
+                ProcessApl(msmsSpectrum, rawFileName, scanNo, pBuffer, indexedMass.Mz, indexedMass.Charge, BaseLibS.Ms.FragmentationTypeEnum.Hcd);
 
                 // Flushes the buffer every 100 spectra (not at the first) to bound memory. The
                 // remainder is flushed after the loop.
