@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using DorleRaLibS.Domains.Peptides.Basic;
+using DorleRaLibS.Domains.Peptides.Dia.Data;
 using DorleRaLibS.Domains.Peptides.Dia.DataSimple;
 using DorleRaLibS.Domains.Peptides.Dia.Library;
 using Xunit;
@@ -282,6 +283,13 @@ namespace Tests
             // 0.05 Th is 70 to 140 ppm at the fragments' m/z, beyond the initial fragment tolerance of 20 ppm.
             Run(0.05, "DIA library search1");
             Assert.DoesNotContain(Matches(), m => !m.IsDecoy);
+        }
+
+        [Fact]
+        public void DirectDataKeepsTheMzRangeOfItsWindow()
+        {
+            var data = new DirectDiaData(null, null, null, new DiaRangeCombination(550, 640));
+            Assert.Equal((550.0, 640.0), (data.mzMin, data.mzMax));
         }
 
         [Fact]

@@ -55,6 +55,9 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Data
             imIndexMaxs = FileUtils.ReadInt32List(reader);
         }
 
+        public double MzMin => mzMins.Min();
+        public double MzMax => mzMaxs.Max();
+
         public void Write(BinaryWriter writer)
         {
             FileUtils.Write(mzMins, writer);

@@ -790,8 +790,8 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Data
             this.precursors = precursors;
             this.singleMsmsPeaks = singleMsmsPeaks;
             this.tags = tags;
-            this.mzMin = mzMin;
-            this.mzMax = mzMax;
+            this.mzMin = range.MzMin;
+            this.mzMax = range.MzMax;
         }
     }
 }
