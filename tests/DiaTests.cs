@@ -8,6 +8,7 @@ using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Dia.Data;
 using DorleRaLibS.Domains.Peptides.Dia.DataSimple;
 using DorleRaLibS.Domains.Peptides.Dia.Library;
+using DorleRaLibS.Domains.Peptides.Dia.Old;
 using Xunit;
 
 namespace Tests
@@ -290,6 +291,12 @@ namespace Tests
         {
             var data = new DirectDiaData(null, null, null, new DiaRangeCombination(550, 640));
             Assert.Equal((550.0, 640.0), (data.mzMin, data.mzMax));
+        }
+
+        [Fact]
+        public void DirectSearchWritesEachRawFileItsOwnSliceFiles()
+        {
+            Assert.NotEqual(DirectDia.ResFilePath(dir, "run1", 0), DirectDia.ResFilePath(dir, "run2", 0));
         }
 
         [Fact]

@@ -214,14 +214,14 @@ namespace DorleRaLibS.Domains.Peptides.Dia.Old
         }
 
         /// <summary>
-        /// Only the slice number is used in the file name, so running a second raw file into the
-        /// same folder overwrites that slice's file.
+        /// The raw file name and the slice number make the file name, so each raw file sharing the
+        /// folder keeps its own slice files.
         /// </summary>
-        public static string ResFilePath(string andromedaFolder, int slice) => Path.Combine(andromedaFolder, $"slice_{slice}.res");
+        public static string ResFilePath(string andromedaFolder, string rawFile, int slice) => Path.Combine(andromedaFolder, $"{rawFile}_slice_{slice}.res");
 
         private static void WriteResFile(string folder, string rawFile, int slice, IEnumerable<(int[], (double, PeptideModificationState, AndromedaForPeptide))> peptideMatches, ProteinSet proteinSet)
         {
-            using (StreamWriter streamWriter = new StreamWriter(ResFilePath(folder, slice)))
+            using (StreamWriter streamWriter = new StreamWriter(ResFilePath(folder, rawFile, slice)))
             {
                 foreach ((int[] clique, (double, PeptideModificationState, AndromedaForPeptide) match) in peptideMatches)
                 {
