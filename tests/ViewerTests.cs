@@ -214,6 +214,26 @@ namespace Tests
         }
 
         [Fact]
+        public void ZoomingOutToOneLimitOfTheMapStoresTheNewBounds()
+        {
+            using (Form form = OpenViewer())
+            {
+                var container = All(form).OfType<HeatMapContainer>().First();
+                var panel = container.HeatMapPanel;
+                IHeatMapSettings settings = container.HeatMapSettings;
+                double x0 = panel.MinX, x1 = panel.MaxX, y0 = panel.MinY, y1 = panel.MaxY;
+                double dx = (x1 - x0) / 4, dy = (y1 - y0) / 4;
+                // Zoomed in on both axes, then out again to the lower limits only.
+                panel.SetHorizontalZoom(x0 + dx, x1 - dx);
+                panel.SetVerticalZoom(y0 + dy, y1 - dy);
+                panel.SetHorizontalZoom(x0, x1 - dx);
+                panel.SetVerticalZoom(y0, y1 - dy);
+                Assert.Equal(Tuple.Create(x0, x1 - dx), settings.MassToChargeBounds);
+                Assert.Equal((y0, y1 - dy), settings.RtBounds);
+            }
+        }
+
+        [Fact]
         public void NextScanWithNoMsmsScanSelectedLeavesTheSelectionEmpty()
         {
             using (Form form = OpenViewer())

@@ -628,13 +628,13 @@ namespace DorleRaLib.Forms.HeatMap
 
             OnHorizontalZoomChange?.Invoke(source, min, max);
 
-            // Bounds are only stored in MS mode, and only when both ends differ from the stored
-            // values. A zoom that keeps one end unchanged leaves MassToChargeBounds as it was.
+            // Bounds are only stored in MS mode, and only when either end differs from the stored
+            // values. A zoom that keeps both ends unchanged leaves MassToChargeBounds as it was.
             // Tuples are compared through null-conditional access, so a null tuple counts as
             // different.
             if (_heatMapSettings.VisibleData == VisibleData.Ms
-                && _heatMapSettings.MassToChargeBounds?.Item1 != min
-                && _heatMapSettings.MassToChargeBounds?.Item2 != max)
+                && (_heatMapSettings.MassToChargeBounds?.Item1 != min
+                || _heatMapSettings.MassToChargeBounds?.Item2 != max))
                 _heatMapSettings.MassToChargeBounds = new Tuple<double, double>(min, max);
         }
 
@@ -650,11 +650,11 @@ namespace DorleRaLib.Forms.HeatMap
 
             OnVerticalZoomChange?.Invoke(source, min, max);
 
-            // Same rule for retention time: both ends must differ by more than double.Epsilon
+            // Same rule for retention time: either end must differ by more than double.Epsilon
             // before RtBounds is replaced.
             if (_heatMapSettings.VisibleData == VisibleData.Ms
-                && Math.Abs(_heatMapSettings.RtBounds.Item1 - min) > double.Epsilon
-                && Math.Abs(_heatMapSettings.RtBounds.Item2 - max) > double.Epsilon) _heatMapSettings.RtBounds = (min, max);
+                && (Math.Abs(_heatMapSettings.RtBounds.Item1 - min) > double.Epsilon
+                || Math.Abs(_heatMapSettings.RtBounds.Item2 - max) > double.Epsilon)) _heatMapSettings.RtBounds = (min, max);
         }
 
         void InvalidateDependants()
