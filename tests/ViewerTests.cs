@@ -234,6 +234,30 @@ namespace Tests
         }
 
         [Fact]
+        public void APressInTheOverviewMovesTheMapThere()
+        {
+            using (Form form = OpenViewer())
+            {
+                var container = All(form).OfType<HeatMapContainer>().First();
+                var panel = container.HeatMapPanel;
+                var map = container.HeatMapMs;
+                double x0 = panel.MinX, x1 = panel.MaxX, y0 = panel.MinY, y1 = panel.MaxY;
+                double xm = (x0 + x1) / 2, ym = (y0 + y1) / 2;
+                // Zoomed in on the lower masses and the later times: the top left quarter of the overview.
+                panel.SetHorizontalZoom(x0, xm);
+                panel.SetVerticalZoom(ym, y1);
+                // A press near the overview's bottom right corner (the top right 100 by 100 of the map) moves
+                // the window there, as far as the map reaches.
+                int w = map.Control.Width, h = map.Control.Height;
+                var e = new BasicMouseEventArgs(w - 2, 98, w, h, true, false);
+                map.OnMouseIsDown(e);
+                map.OnMouseIsUp(e);
+                Assert.InRange(panel.MinX, xm - (x1 - x0) / 50, xm + (x1 - x0) / 50);
+                Assert.InRange(panel.MaxY, ym - (y1 - y0) / 50, ym + (y1 - y0) / 50);
+            }
+        }
+
+        [Fact]
         public void NextScanWithNoMsmsScanSelectedLeavesTheSelectionEmpty()
         {
             using (Form form = OpenViewer())

@@ -903,10 +903,10 @@ namespace DorleRaLib.Forms.HeatMap
         {
             var size = new Size2(100f, 100f);
             // A press inside the 100 by 100 top-right corner goes to the overview navigator
-            // instead of starting a drag.
+            // instead of starting a drag, with the press point relative to that corner.
             if (e.X > e.Width - size.Width && e.Y < size.Height)
             {
-                OnMouseIsDownOverview(e.X, (int)(e.Y - e.Height + size.Height), e.Width, e.Height);
+                OnMouseIsDownOverview((int)(e.X - e.Width + size.Width), e.Y, e.Width, e.Height);
             }
             else
             {
@@ -933,18 +933,23 @@ namespace DorleRaLib.Forms.HeatMap
                 overviewOffset,
                 1.0f,
                 (float)totalAspectRatio);
-            if (win.Contains(overviewOffsetX, overviewOffsetY))
+            if (win.Contains(x, y))
             {
-                _navigatorData.Start(overviewOffsetX, overviewOffsetY, overviewOffset.X, overviewOffset.Y);
+                _navigatorData.Start(x, y, overviewOffset.X, overviewOffset.Y);
             }
             else
             {
-                var tmpX = overviewOffsetX - win.Width / 2.0f;
-                var tmpY = overviewOffsetY - win.Height / 2.0f;
+                var tmpX = x - win.Width / 2.0f;
+                var tmpY = y - win.Height / 2.0f;
                 var x2 = (int)Math.Round(tmpX * overviewSize.Width / size.Width);
                 var y2 = (int)Math.Round(tmpY * overviewSize.Height / size.Height);
                 x2 = (int)Math.Min(Math.Max(x2, 0.0), (overviewSize.Width - overviewOffset.Width));
                 y2 = (int)Math.Min(Math.Max(y2, 0), overviewSize.Height - overviewOffset.Height / totalAspectRatio);
+                // The window is centred on the press: its new offset is moved into view as a pan
+                // by the difference, the vertical one scaled back from overview to view pixels.
+                var deltaX = x2 - overviewOffsetX;
+                var deltaY = (int)Math.Round((y2 - overviewOffsetY) * totalAspectRatio);
+                OnZoomChange?.Invoke(deltaX, width + deltaX, deltaY, height + deltaY, true);
                 invalidate();
             }
         }
