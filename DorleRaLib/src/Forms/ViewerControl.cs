@@ -214,9 +214,9 @@ namespace DorleRaLib.Forms
 
         internal bool ShowTracesMsms => HeatMapMsms!.ShowTraces;
 
-        internal bool ReadCentroidsMs {get; private set;}
+        internal bool ReadCentroidsMs { get => _viewerSettings.ReadCentroidsMs; private set => _viewerSettings.ReadCentroidsMs = value; }
 
-        internal bool ReadCentroidsMsms { get; private set; }
+        internal bool ReadCentroidsMsms { get => _viewerSettings.ReadCentroidsMsms; private set => _viewerSettings.ReadCentroidsMsms = value; }
 
         public VisibleData ChromatogramVisibleData { get; set; }
 
