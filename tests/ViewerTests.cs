@@ -258,6 +258,19 @@ namespace Tests
         }
 
         [Fact]
+        public void AViewerControlWithAMapShowsTheMapOfItsContainer()
+        {
+            using (Form form = DorleRaUtil.GetForm(new WorkflowModel(), new ClientModel(), true))
+            {
+                var mainForm = (DorleRaMainForm) form;
+                using (var viewer = new ViewerControl(mainForm, mainForm.FormData.Wmodel, mainForm.FormData.Cmodel, mainForm.FormData.ServerSessionProxy, false))
+                {
+                    Assert.Same(All(viewer).OfType<HeatMapContainer>().First().HeatMapMs, viewer.HeatMapMs);
+                }
+            }
+        }
+
+        [Fact]
         public void NextScanWithNoMsmsScanSelectedLeavesTheSelectionEmpty()
         {
             using (Form form = OpenViewer())

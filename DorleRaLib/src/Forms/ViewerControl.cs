@@ -242,6 +242,7 @@ namespace DorleRaLib.Forms
                 (sender, tup) => selectMs2InTables!(tup.Item1, tup.Item2);
             leftViewerPanel!.Panel1.Controls.Add(_HeatmapContainer1);
 
+            heatMapControl = _HeatmapContainer1.HeatMapControl;
             heatMapControl!.BackColor = Color.White;
             heatMapControl.Dock = DockStyle.Fill;
             heatMapControl.Location = new Point(0, 25);
