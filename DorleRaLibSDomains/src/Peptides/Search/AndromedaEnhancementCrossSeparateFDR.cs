@@ -575,7 +575,8 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			            if (dicts == null) continue;
 			            foreach (string key in dicts.Keys) {
 			                RunLayer rl = new Run(key).GetPosLayer();
-			                IdentificationsCross identifications = rl.GetIdentificationsCross(type);
+			                IdentificationsSpCross identifications = rl.GetIdentificationsSpCross();
+			                identifications.Read();
 			                dicts.TryGetValue(key, out var res);
 			                if (res != null) identifications.Extract(res.ToArray());
 			                identifications.Write();
