@@ -638,14 +638,13 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 				return 1.0;
 			}
 
-			// Entries of other types stay at value zero and not correct, so they sort first and
-			// count as wrong hits in the ratio below.
-			var peps = new double[count];
-			var correct = new bool[count];
+			// Only entries of this type take part in the ratio below.
+			var peps = new List<double>();
+			var correct = new List<bool>();
 			for (int i = 0; i < count; i++) {
 				if (identifications.GetCrosslinkIdentificationType(i).GetDiffCrosslinkIdentificationType() == idType) {
-					peps[i] = identifications.GetPeptidesAt(i)[0].Pep;
-					correct[i] = identifications.IsHighestScoringCorrect(i);
+					peps.Add(identifications.GetPeptidesAt(i)[0].Pep);
+					correct.Add(identifications.IsHighestScoringCorrect(i));
 				}
 			}
 
@@ -653,7 +652,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
             
 			double nCorrect = 0;
 			var pepThresholds = new List<double>();
-			for (int i = 0; i < count; i++) {
+			for (int i = 0; i < order.Length; i++) {
 			    int index = order[i];
 				bool isCorrect = correct[index];
 				if (isCorrect) {
