@@ -1345,8 +1345,8 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    int nthreads, Dictionary<byte, int> ndata, CovarianceCollectorCross cc, byte[] allIdTypes) {
 
 		    // Entries are, in order: recalibrated inter and mono, non-recalibrated inter and mono,
-		    // then intra over all runs. Index zero is therefore the first non-empty group and is
-		    // the reference for the others.
+		    // then intra over all runs of this group. Index zero is therefore the first non-empty
+		    // group and is the reference for the others.
 		    var mapRun = new List<Tuple<Dictionary<byte, double>, IList<int>, QueryType>>(allIdTypes.Length);
 		    
 		    if (recalFiles.Count > 0) {
@@ -1359,7 +1359,7 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, nonRecalFiles, QueryType.Isotope, nthreads, ndata, cc, false, null, allIdTypes), nonRecalFiles, QueryType.Isotope));
 			}
 
-		    IList<int> allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
+		    IList<int> allFiles = ArrayUtils.Concat(recalFiles, nonRecalFiles);
 		    mapRun.Add(new Tuple<Dictionary<byte, double>, IList<int>, QueryType>(CalcPepNormal(mqpar, allFiles, QueryType.Peak, nthreads, ndata, cc, false, null, allIdTypes), allFiles, QueryType.Peak));
 
 		    double[] firstDict = new double[allIdTypes.Length];
@@ -1467,9 +1467,9 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 			}
 
 
-		    IList<int> allFiles = ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length);
+		    IList<int> allFiles = ArrayUtils.Concat(recalFiles, nonRecalFiles);
 
-		    // Intra counts always cover every run, whatever the recalibration split.
+		    // Intra counts cover every run of this group, whatever the recalibration split.
 		    Dictionary<byte, List<int>> resInter = CountPepDataNormal(mqpar, allFiles, QueryType.Peak, cc, nthreads, allIdTypes);
 		    foreach (byte id in resInter.Keys) {
 			    resInter.TryGetValue(id, out var resi);
