@@ -51,6 +51,14 @@ namespace Tests
         }
 
         [Fact]
+        public void MainSearchPreparationPastTheLastFileDoesNothing()
+        {
+            string mqpar = Path.Combine(dir, "mqpar.xml");
+            WorkflowRunTests.CreateParameterFile(mqpar, Path.Combine(dir, "run1.raw"), Path.Combine(dir, "run2.raw")).Save(mqpar);
+            MsmsFileWriting.PrepareMsmsMainSearch(2, mqpar);
+        }
+
+        [Fact]
         public void PepNeverRisesWithTheScoreAtOneLength()
         {
             // Forward hits over the scores at lengths 7 and 12; decoys at low scores and a few at high ones,

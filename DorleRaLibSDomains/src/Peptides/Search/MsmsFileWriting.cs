@@ -150,10 +150,9 @@ namespace DorleRaLibS.Domains.Peptides.Search
         {
             ////INITIALIZATION
             var mqpar = DorleRaParams.Read(mqparFile);
+            if (fileIndex >= mqpar.FileCount) return;
             string filename = mqpar.RawFilePath(fileIndex);
             GroupParams param = mqpar.GetGroupParamsForFile(fileIndex);
-
-            if (fileIndex >= mqpar.FileCount) return;
 
             PrepareMsmsMainSearchImpl(filename, mqpar, param);
         }
