@@ -25,8 +25,9 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 
 		/// <summary>
 		/// Fits and calibrates error probabilities for every type, writes the calibrated limit with
-		/// its covariance to the combined folder for a later split-spectrum run, then applies the
-		/// rate cut. Calibration must run before the cut because the cut reads the stored values.
+		/// its covariance of each type with hits to the combined folder for a later split-spectrum
+		/// run, then applies the rate cut. Calibration must run before the cut because the cut
+		/// reads the stored values.
 		/// </summary>
 		public static void FdrThresholdingCross(string mqparFile, int nthreads, string combinedFolder) {
 
@@ -57,7 +58,10 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		        // written limit stays on the calibrated scale.
 		        pepLimit *= pepcal;
 
-		        WritePepLimitsCross(cc, pepLimit, ndata, combinedFolder,idtypePep);
+		        // A type without hits has no covariance, so no limit is written for it.
+		        if (cc.covMatrix.ContainsKey(idtypePep)) {
+		            WritePepLimitsCross(cc, pepLimit, ndata, combinedFolder,idtypePep);
+		        }
 
 		    }
 		    FdrThresholdingNormal(mqpar, isRecal, nthreads, AllIdTypes);
