@@ -4,6 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using DorleRaLibS.Domains.Peptides.Data;
+using DorleRaLibS.Domains.Peptides.Search;
+using MsLib.Util;
 using Xunit;
 
 namespace Tests
@@ -176,6 +179,23 @@ namespace Tests
                 r["Proteins2"] == "PROTA" && r["Crosslink Product Type"] == "InterProXL" && r["Decoy"] == "forward" && r["Search Mode"] == "Cross");
             Assert.Contains(rows, r => r["Sequence1"] == Pairs[1].Item3 && r["Sequence2"] == Pairs[1].Item1 && r["Crosslink Product Type"] == "IntraProXL");
             Assert.All(rows.Where(r => r["Sequence2"] != "-"), r => Assert.True(r["Annotation"].Contains("alpha-y") && r["Annotation"].Contains("beta-")));
+        }
+
+        [Fact]
+        public void SeparateFdrPassesRunOverARunOfLinkedPairsOnly()
+        {
+            string mqpar = WriteParameterFile();
+            WorkflowRunTests.RunOnThreads(mqpar);
+            string combined = Path.Combine(dir, "combined");
+            int Count() => new Run(Path.Combine(dir, "run1.raw")).GetPosLayer().GetIdentificationsCross(QueryType.Multiplet).Count;
+            // The split-spectrum pass, with limits for every type, over a run without split-spectrum hits.
+            for (int type = 0; type < 3; type++) File.WriteAllLines(Path.Combine(combined, "pepLimitCross" + type), new[] { "0.01", "10", "1", "0", "0", "1" });
+            int n = Count();
+            AndromedaEnhancementCrossSeparateFDR.FdrThresholdingSpCross(mqpar, 1, combined);
+            Assert.True(n > 0);
+            Assert.Equal(n, Count());
+            // The cross-link pass over hits that are all linked pairs, so with none of the linear type.
+            AndromedaEnhancementCrossSeparateFDR.FdrThresholdingCross(mqpar, 1, combined);
         }
     }
 }
