@@ -103,16 +103,22 @@ namespace Tests
             }).ToArray();
         }
 
-        [Fact]
-        public void FeatureDetectionAndDeisotopingFindTheIsotopeClustersOfTwoPeptides()
+        /// <summary>40 scans with a doubly charged envelope of massA and a triply charged one of massB.</summary>
+        private string WriteRawOfTwoPeptides(double massA, double massB)
         {
-            double massA = Mass("SAEGYLQTNVK"), massB = Mass("NLQEPSWGAVIR");
             var scans = new List<IList<(double, double)>>();
             for (int s = 0; s < 40; s++)
             {
                 scans.Add(Envelope(s, massA, 2, 15, 2e7).Concat(Envelope(s, massB, 3, 22, 1e7)).ToList());
             }
-            string raw = EngineDataTests.WriteRaw(Path.Combine(dir, "run1.raw"), scans);
+            return EngineDataTests.WriteRaw(Path.Combine(dir, "run1.raw"), scans);
+        }
+
+        [Fact]
+        public void FeatureDetectionAndDeisotopingFindTheIsotopeClustersOfTwoPeptides()
+        {
+            double massA = Mass("SAEGYLQTNVK"), massB = Mass("NLQEPSWGAVIR");
+            string raw = WriteRawOfTwoPeptides(massA, massB);
             var clusters = Clusters(RunThroughDeisotoping(WriteParameterFile(raw), raw));
 
             Assert.Contains(clusters, c => c.charge == 2 && Math.Abs(c.mz - (massA / 2 + Proton)) < 0.005 && c.count == 4);
@@ -146,12 +152,7 @@ namespace Tests
         public void APeakListReadAgainKeepsItsPeakCountAndItsStoredMultiplets()
         {
             double massA = Mass("SAEGYLQTNVK"), massB = Mass("NLQEPSWGAVIR");
-            var scans = new List<IList<(double, double)>>();
-            for (int s = 0; s < 40; s++)
-            {
-                scans.Add(Envelope(s, massA, 2, 15, 2e7).Concat(Envelope(s, massB, 3, 22, 1e7)).ToList());
-            }
-            string raw = EngineDataTests.WriteRaw(Path.Combine(dir, "run1.raw"), scans);
+            string raw = WriteRawOfTwoPeptides(massA, massB);
             var peaks = RunThroughDeisotoping(WriteParameterFile(raw), raw);
             int peakCount = peaks.PeakCount, multipletCount = peaks.MultipletCount;
 
