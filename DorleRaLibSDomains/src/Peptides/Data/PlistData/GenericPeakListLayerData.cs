@@ -1356,7 +1356,9 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
         }
 
         internal void ReadIntensityFractions() {
-            // Unlike the other readers, this one does not check that the file exists first.
+            if (!File.Exists(intensityFractionPath)) {
+                return;
+            }
             BinaryReader reader = FileUtils.GetBinaryReader(intensityFractionPath);
             IntensityFractionsWindow = FileUtils.ReadDoubleArray(reader);
             IntensityFractionsTotal = FileUtils.ReadDoubleArray(reader);
