@@ -1763,9 +1763,7 @@ namespace DorleRaLibS.Domains.Peptides.Data.PlistData {
 
         public Dictionary<int, int> GetMultipletCluster2ChargePair() {
             if (chargePairs == null) {
-                // chargePairs is not loaded by this call. The ChargePairs getter in the loop below
-                // loads it on first access.
-                ReadCalibration();
+                ReadChargePairs();
             }
             var result = new Dictionary<int, int>();
             for (int i = 0; i < ChargePairs.Length; i++) {
