@@ -231,10 +231,11 @@ namespace DorleRaLibS.Domains.Peptides.Features {
         private static double[] GetK0InvValues(double[] frameK0, int minTimsSliceInd, int maxTimsSliceInd, int timsStep, out int[] profileIndices) {
             var numInds = maxTimsSliceInd - minTimsSliceInd + 1;
             profileIndices = new int[numInds];
-            // Slice i maps to raw scan index (min + i) * timsStep. Example: min 3, max 5, step 2
-            // gives scan indices 6, 8 and 10.
+            // Slice i maps to raw scan index (min + i) * timsStep, listed from the last slice, in
+            // the order of the reversed profile. Example: min 3, max 5, step 2 gives scan indices
+            // 10, 8 and 6.
             for (int i = numInds - 1; i >= 0; i--) {
-                profileIndices[i] = (minTimsSliceInd + i) * timsStep;
+                profileIndices[numInds - 1 - i] = (minTimsSliceInd + i) * timsStep;
             }
             var k0Values = new double[profileIndices.Length];
             for (int i = 0; i < profileIndices.Length; i++) {
