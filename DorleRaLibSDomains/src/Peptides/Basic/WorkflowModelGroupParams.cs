@@ -624,6 +624,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 lfqNormClusterSize = GetLfqNormClusterSize(parameters),
                 lfqAvEdgesPerNode = GetLfqAverageNumberOfNeighbors(parameters),
                 lfqMaxFeatures = GetLfqMaxFeatures(parameters),
+                lfqRestrictFeatures = GetLfqRestrictFeatures(parameters),
                 fastLfq = GetFastLfq(parameters),
                 lfqMinRatioCount = GetLfqMinRatioCount(parameters),
                 minPeakLen = GetMinPeakLength(parameters),
@@ -848,7 +849,7 @@ namespace DorleRaLibS.Domains.Peptides.Basic
                 // is on.
                 SetFastLfq(groupParams.fastLfq, parameters);
                 SetLfqAverageNumberOfNeighbors(groupParams.lfqAvEdgesPerNode, parameters);
-                SetLfqMaxFeatures(groupParams.lfqMaxFeatures, parameters);
+                SetLfqMaxFeatures(groupParams.lfqRestrictFeatures, groupParams.lfqMaxFeatures, parameters);
                 SetLfqMinNumberOfNeighbors(groupParams.lfqMinEdgesPerNode, parameters);
                 // Norm type must come before cluster size. SetLfqNormClusterSize writes only when
                 // the norm type control already holds 2.
@@ -1438,10 +1439,11 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             lfqAverageNumberOfNeighborsP.Value = value;
         }
 
-        private static void SetLfqMaxFeatures(int value, Parameters parameters)
+        private static void SetLfqMaxFeatures(bool restrict, int value, Parameters parameters)
         {
             var lfqParamsP = parameters.GetParamWithSubParams<int>("Label-free quantification");
             var restrictFeaturesP = lfqParamsP.GetSubParameters().GetParamWithSubParams<bool>("Restrict features");
+            restrictFeaturesP.Value = restrict;
             if (!restrictFeaturesP.Value) return;
             var lfqMaxFeaturesP = restrictFeaturesP.GetSubParameters().GetParam<int>("LFQ max. number of features");
             lfqMaxFeaturesP.Value = value;
@@ -3394,6 +3396,16 @@ namespace DorleRaLibS.Domains.Peptides.Basic
             if (!restrictFeaturesP.Value) return 100000;
             var lfqMaxFeaturesP = restrictFeaturesP.GetSubParameters().GetParam<int>("LFQ max. number of features");
             return lfqMaxFeaturesP.Value2;
+        }
+
+        private static bool GetLfqRestrictFeatures(Parameters parameters)
+        {
+            var lfqParamsP = parameters.GetParamWithSubParams<int>("Label-free quantification");
+            lfqParamsP.SetValueFromControl();
+            if (lfqParamsP.Value == 0) return false;
+            var restrictFeaturesP = lfqParamsP.GetSubParameters().GetParamWithSubParams<bool>("Restrict features");
+            restrictFeaturesP.SetValueFromControl();
+            return restrictFeaturesP.Value;
         }
 
         private static bool GetFastLfq(Parameters parameters)
