@@ -173,8 +173,8 @@ namespace DorleRaLibS.Domains.Peptides.Search
             double pepMean = sumPep / count;
             // Rescales every PEP so that the mean PEP of identifications at or below pepLimit
             // becomes 0.01. Example: a mean of 0.02 gives a factor of 0.5. If no identification is
-            // at or below the limit, count is 0 and the mean is NaN.
-            double pepCorrect = 0.01 / pepMean;
+            // at or below the limit, there is no mean and the values stay as they are.
+            double pepCorrect = count > 0 ? 0.01 / pepMean : 1;
             CorrectPepNormal(mqpar, ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length), pepCorrect, nthreads);
             return pepCorrect;
         }

@@ -153,7 +153,8 @@ namespace DorleRaLibS.Domains.Peptides.Search
             var p0 = sumPep / count;
             // Scales PEPs so that the mean PEP of identifications at or below the limit becomes
             // 0.01. Example: a mean of 0.02 gives a factor of 0.5, which halves every stored PEP.
-            var globalPepCalibration = 0.01 / p0;
+            // Without any identification at or below the limit, the PEPs stay as they are.
+            var globalPepCalibration = count > 0 ? 0.01 / p0 : 1;
             // The calibration is written into every file before it is returned; the caller only
             // multiplies it into its own copy of the limit.
             CorrectPepNormal(mqpar, ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length), globalPepCalibration, nthreads);

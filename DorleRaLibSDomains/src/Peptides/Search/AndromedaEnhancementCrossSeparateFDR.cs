@@ -177,9 +177,9 @@ namespace DorleRaLibS.Domains.Peptides.Search {
 		    double pepLimit;
 			pepLimits.TryGetValue(idType, out pepLimit);
 	        CountPepNormal(mqpar, ref sumPep, ref count, pepLimit, nthreads, idType);
-	        // If no hit passes the limit, count is zero and the factor becomes NaN or infinity.
+	        // If no hit passes the limit, there is no mean to scale by, and the values stay as they are.
 	        double pepFactor = sumPep / count;
-	        double multi = 0.01 / pepFactor; // choose scaling such that mean pep will be 0.01
+	        double multi = count > 0 ? 0.01 / pepFactor : 1; // choose scaling such that mean pep will be 0.01
 	        CorrectPepNormal(mqpar, ArrayUtils.ConsecutiveInts(mqpar.FilePaths.Length), multi, nthreads, idType); // correct the peps
 	        return multi;
 	    }
