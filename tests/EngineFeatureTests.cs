@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using BaseLibS.Num;
 using DorleRaLibS.Domains.Peptides.Basic;
 using DorleRaLibS.Domains.Peptides.Data;
 using DorleRaLibS.Domains.Peptides.Data.PlistData;
@@ -164,6 +165,26 @@ namespace Tests
             // Writing the multiplets of a layer that has not read them yet keeps the stored ones.
             new Run(raw).GetPosLayer().PeakListLayer.WriteMultiplets();
             Assert.Equal(multipletCount, new Run(raw).GetPosLayer().PeakListLayer.MultipletCount);
+        }
+
+        [Fact]
+        public void APeakListWithoutStoredFractionsGivesNoneAndReadsItsChargePairsWithoutItsStoredCalibration()
+        {
+            string raw = WriteRawOfTwoPeptides(Mass("SAEGYLQTNVK"), Mass("NLQEPSWGAVIR"));
+            var peaks = RunThroughDeisotoping(WriteParameterFile(raw), raw);
+            // A peak list whose intensity fractions were never written, as after DIA feature detection.
+            File.Delete(Directory.GetFiles(dir, "*.if", SearchOption.AllDirectories).Single());
+            Assert.True(double.IsNaN(peaks.GetMs2ParentIntensityFractionWindow(0)));
+
+            peaks.Recalibrate2(1, new CubicSpline(0));
+            peaks.Recalibrate3(new LinearInterpolator(0));
+            peaks.SetTimeDependentMassCorrection(new[] {0.0}, false);
+            peaks.WriteCalibration();
+            var layer = new Run(raw).GetPosLayer().PeakListLayer;
+            layer.SetTimeDependentMassCorrection(new[] {2.0}, true);
+            layer.GetMultipletCluster2ChargePair();
+            Assert.True(layer.MassRecalibrationInPpm);
+            Assert.Equal(new[] {2.0}, layer.ScanDependentCalibration);
         }
     }
 }

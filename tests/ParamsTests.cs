@@ -87,6 +87,26 @@ namespace Tests
         }
 
         [Fact]
+        public void AGroupReadIntoTheFormKeepsItsRestrictionOfTheLfqFeatures()
+        {
+            string path = Path.Combine(dir, "mqpar.xml");
+            Assert.Equal(0, DorleRaLibS.Base.CommandLine.Run(new[] { "--create", path }, new WorkflowModel()));
+            XDocument doc = XDocument.Load(path);
+            XElement stored = doc.Root.Element("parameterGroups").Element("parameterGroup");
+            stored.Element("lfqMode").Value = "1";
+            stored.Element("lfqRestrictFeatures").Value = "True";
+            stored.Element("lfqMaxFeatures").Value = "500";
+            doc.Save(path);
+
+            var model = new WorkflowModel();
+            model.ReadParameterFile(path, out var form);
+            var group = (GroupParams) model.GetGroupParams(form[0]);
+
+            Assert.True(group.lfqRestrictFeatures);
+            Assert.Equal(500, group.lfqMaxFeatures);
+        }
+
+        [Fact]
         public void LabelSetsGiveTheirResiduesAndTwoLabelsOfEqualMassFailTheCountFilter()
         {
             var group = new GroupParams { multiplicity = 2, labelMods = new[] { "", "Lys8;Arg10" } };

@@ -172,6 +172,11 @@ namespace Tests
             Assert.Contains(PeptidesA[1], evidence);
             Assert.DoesNotContain(PeptidesC[0], evidence);
             Assert.DoesNotContain("", Column(Path.Combine(txt, "evidence.txt"), "1/K0"));
+            // The mobility profile of each evidence lists its 1/K0 values rising, with their own indices.
+            double[][] Lists(string name) => Column(Path.Combine(txt, "evidence.txt"), name).Select(x =>
+                x.Split(';').Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
+            Assert.All(Lists("1/K0 values"), k0 => Assert.All(Enumerable.Range(1, k0.Length - 1), j => Assert.True(k0[j] > k0[j - 1])));
+            Assert.All(Lists("Ion mobility indices"), ind => Assert.All(Enumerable.Range(1, ind.Length - 1), j => Assert.True(ind[j] < ind[j - 1])));
             var proteins = string.Join(";", Column(Path.Combine(txt, "proteinGroups.txt"), "Protein IDs"));
             Assert.Contains("PROTA", proteins);
             Assert.Contains("PROTB", proteins);
